@@ -1,0 +1,24 @@
+namespace BrinoRex.Blazor.Components.Identity.Setup.Models;
+
+/// <summary>
+/// Current mode of the SX application's identity setup
+/// </summary>
+public enum IdentityMode
+{
+    /// <summary>
+    /// None means identity is not configured.
+    /// </summary>
+    None,
+    Mock,
+    Oidc
+}
+
+/// <summary>
+/// State of a managed service
+/// </summary>
+public enum ServiceState
+{
+    Running,
+    Stopped,
+    NotFound
+}

@@ -1,0 +1,8 @@
+namespace BrinoRex.Blazor.Components
+{
+    public enum SwitchCheckedColor
+    {
+        Brand,
+        Success
+    }
+}

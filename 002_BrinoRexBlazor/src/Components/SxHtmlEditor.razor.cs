@@ -1,0 +1,67 @@
+using Microsoft.AspNetCore.Components;
+using Microsoft.AspNetCore.Components.Rendering;
+using Microsoft.JSInterop;
+using System;
+using System.Threading.Tasks;
+
+namespace BrinoRex.Blazor.Components;
+
+/// <summary>
+/// The <see cref="SxHtmlEditor"/> component provides an editable HTML content area.
+/// </summary>
+public class SxHtmlEditor : SxComponentBase, IAsyncDisposable
+{
+    private ElementReference _editorContainer;
+
+    [Inject] private IJSRuntime JSRuntime { get; set; } = default!;
+
+    protected override void BuildRenderTree(RenderTreeBuilder __builder)
+    {
+        __builder.OpenElement(0, "div");
+        __builder.AddAttribute(1, "id", Id);
+        __builder.AddAttribute(2, "class", CombineClass("sx-html-editor", IsDisabled ? "sx-is-disabled" : null));
+        __builder.AddAttribute(3, "style", CombineStyle());
+        __builder.AddAttribute(4, "title", Title);
+        __builder.AddMultipleAttributes(5, AdditionalAttributes);
+        __builder.AddAttribute(6, "brinorex-blazor");
+        __builder.OpenElement(7, "div");
+        __builder.AddAttribute(8, "class", "sx-editor-content");
+        __builder.AddAttribute(9, "contenteditable", !IsDisabled);
+        __builder.AddAttribute(10, "data-placeholder", Placeholder);
+        __builder.AddAttribute(11, "oninput", EventCallback.Factory.Create<ChangeEventArgs>(this, HandleInput));
+        __builder.AddAttribute(12, "brinorex-blazor");
+        __builder.AddElementReferenceCapture(13, __value => _editorContainer = __value);
+        __builder.AddContent(14, (MarkupString)(Value ?? ""));
+        __builder.CloseElement();
+        __builder.CloseElement();
+    }
+
+    /// <summary>
+    /// Gets or sets the HTML content.
+    /// </summary>
+    [Parameter] public string? Value { get; set; }
+
+    /// <summary>
+    /// Callback invoked when the HTML content changes.
+    /// </summary>
+    [Parameter] public EventCallback<string?> ValueChanged { get; set; }
+
+    /// <summary>
+    /// Gets or sets the placeholder text.
+    /// </summary>
+    [Parameter] public string? Placeholder { get; set; }
+
+    private async Task HandleInput(ChangeEventArgs e)
+    {
+        if (IsDisabled)
+            return;
+
+        Value = e.Value?.ToString();
+        await ValueChanged.InvokeAsync(Value);
+    }
+
+    public async ValueTask DisposeAsync()
+    {
+        await Task.CompletedTask;
+    }
+}

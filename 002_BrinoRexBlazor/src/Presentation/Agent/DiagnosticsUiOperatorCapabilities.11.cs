@@ -1,0 +1,105 @@
+#pragma warning disable CS1591
+
+using System.ComponentModel;
+using System.Threading;
+using System.Threading.Tasks;
+using Markdig.Helpers;
+using BrinoRex.AI.Abstractions.Capabilities;
+using BrinoRex.AI.Runtime;
+using BrinoRex.AI.Capabilities.TextUi;
+using BrinoRex.AI.Identity;
+using BrinoRex.AI.Messaging;
+using BrinoRex.AI.Messaging.Adapters.Whatsapp;
+using BrinoRex.Blazor.Presentation.Diagnostics;
+using BrinoRex.Blazor.Services;
+using BrinoRex.Core.AI;
+using BrinoRex.Core.AI.Presentation;
+using BrinoRex.Core.AI.Presentation.Diagnostics;
+using BrinoRex.Core.Infrastructure;
+using BrinoRex.Core.Infrastructure.Instructions;
+using BrinoRex.Core.Infrastructure.Queries.Contracts;
+using BrinoRex.Core.Infrastructure.TextUi;
+using BrinoRex.Core.Services.Diagnostics;
+using BrinoRex.Core.Services.Navigation;
+
+namespace BrinoRex.Blazor.Presentation.Agent;
+
+[SxAgentObject("Diagnostics UI Operator", Name = "diagnosticsUiOperator", Description = "Generic diagnostics-backed UI operation runner for the app-owned UI.")]
+public sealed partial class DiagnosticsUiOperatorCapabilities
+{
+    /// <summary>
+    /// Result of an operator navigation step; Skipped with Reason marks a navigation that was not
+    /// attempted.
+    /// </summary>
+    private sealed record OperatorNavigationResult
+    {
+        public bool Succeeded { get; init; }
+
+        public string Route { get; init; } = "";
+
+        public string CurrentRoute { get; init; } = "";
+
+        public string? Error { get; init; }
+
+        public bool Skipped { get; init; }
+
+        public string? Reason { get; init; }
+
+        public string? Method { get; init; }
+
+        public bool Visual { get; init; }
+    }
+
+    private async Task<OperatorPlanArguments> RefreshPlanFromCurrentControlsAsync(
+        OperatorPlanArguments plan,
+        string route,
+        CancellationToken cancellationToken,
+        string task,
+        InteractionMapResult currentMap)
+    {
+        // Without a completer, the incoming plan is returned unchanged and no refresh trace is
+        // recorded.
+        if (_planCompleter == null)
+        {
+            return plan;
+        }
+
+        // Agent objects are built once and shared by both planning calls, so the original and
+        // escalated requests see the same route context.
+        var agentObjects = await BuildAgentObjectsForPlanningAsync(route, cancellationToken, null).ConfigureAwait(false);
+        var completion = await _planCompleter.TryCompleteDiagnosticsUiPlanAsync(
+            task,
+            BuildCurrentControlsPlanningContext("operator-current-controls", task, route, currentMap, agentObjects, plan),
+            cancellationToken).ConfigureAwait(false);
+
+        // Escalation costs a second model call and happens only when the first completion is
+        // judged poor; both completions go to SelectPlanCompletion, so the first result can still
+        // win.
+        if (ShouldEscalatePlanCompletion(completion))
+        {
+            var escalatedPlan = EscalatePlanner(plan);
+            var qualityCompletion = await _planCompleter.TryCompleteDiagnosticsUiPlanAsync(
+                task,
+                BuildCurrentControlsPlanningContext("operator-current-controls-quality", task, route, currentMap, agentObjects, escalatedPlan),
+                cancellationToken).ConfigureAwait(false);
+            completion = SelectPlanCompletion(completion, qualityCompletion);
+        }
+
+        // Completion source is always set to the current-controls source, even when the escalated
+        // quality completion was selected, so traces do not distinguish the escalated plan by
+        // source.
+        var refreshedPlan = ApplyCompletion(plan, completion, true) with
+        {
+            CompletionSource = "operator-current-controls"
+        };
+        // The trace is written whether or not a completion came back; a null completion is
+        // recorded as a failure with its reason text.
+        AppendPostNavigationPlanRefreshTrace(
+            task,
+            route,
+            completion is not null,
+            completion is null ? "The model did not return an executable plan from current-page diagnostics controls." : null,
+            completion);
+        return refreshedPlan;
+    }
+}

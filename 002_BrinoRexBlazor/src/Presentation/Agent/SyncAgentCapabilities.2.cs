@@ -1,0 +1,65 @@
+#nullable enable
+
+using BrinoRex.AI.Abstractions;
+using BrinoRex.AI.Abstractions.Capabilities;
+using BrinoRex.AI.Runtime.Capabilities;
+using BrinoRex.Core.Sync;
+using BrinoRex.Blazor.Services;
+
+namespace BrinoRex.Blazor.Presentation.Agent;
+
+/// <summary>
+/// Capability bundle for sync state and the manual sync action, in the "sync" domain.
+/// </summary>
+[SxAgentObject("Sync", Name = "sync", Description = "Global sync status and manual-sync capability bundle.")]
+public sealed class SyncAgentCapabilities
+{
+    internal const string SyncDomain = "sync";
+
+    private readonly ISyncStatusService _sync;
+
+    public SyncAgentCapabilities(ISyncStatusService sync)
+    {
+        _sync = sync ?? throw new ArgumentNullException(nameof(sync));
+    }
+
+    /// <summary>
+    /// The text returned is the enum name of DisplayState, so renaming enum members changes what
+    /// the agent sees.
+    /// </summary>
+    [SxAgentState("Current sync status: Idle / Pending / Syncing / Error / Offline / Disabled", Name = "sync-status", Domain = SyncDomain)]
+    public string SyncStatus => _sync.DisplayState.ToString();
+
+    [SxAgentState("Whether there are local or remote changes pending sync (True = there are still unsynced changes)", Name = "sync-pending-changes", Domain = SyncDomain)]
+    public bool HasPendingChanges => _sync.HasPendingChanges;
+
+    [SxAgentState("Summary of the most recent sync result (success / failure, push and pull counts, or an error message)", Name = "last-sync-result", Domain = SyncDomain)]
+    public string LastSyncResult
+    {
+        get
+        {
+            var r = _sync.LastResult;
+            // A null LastResult means no sync has completed yet; the agent gets a readable
+            // sentence instead of null.
+            return r is null ? "No sync has run yet" : DescribeResult(r);
+        }
+    }
+
+    /// <summary>
+    /// The Risk level is ReadOnly even though this pushes and pulls, so how the confirmation policy
+    /// treats ReadOnly decides whether the user is asked first.
+    /// </summary>
+    [SxAgentAction("Trigger a manual sync immediately: push local changes and pull remote changes (network write operation, non-destructive)", Name = "sync-now", Domain = SyncDomain, Risk = BrinoRexToolRiskLevel.ReadOnly)]
+    public async Task<string> SyncNowAsync()
+    {
+        // Exceptions from ManualSyncAsync propagate to the caller; only a returned failed result
+        // is turned into text.
+        var r = await _sync.ManualSyncAsync().ConfigureAwait(false);
+        return DescribeResult(r);
+    }
+
+    private static string DescribeResult(SyncResult r)
+        => r.Success
+            ? $"Sync succeeded: pushed {r.PushedCount}, pulled {r.PulledCount}"
+            : $"Sync failed: {r.ErrorMessage ?? "unknown error"}";
+}

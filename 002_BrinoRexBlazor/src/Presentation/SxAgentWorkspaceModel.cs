@@ -1,0 +1,1100 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Runtime.InteropServices;
+using System.Security.Cryptography;
+using System.Text.Json;
+using System.Threading;
+using System.Threading.Tasks;
+using Microsoft.Extensions.Logging;
+using Microsoft.Extensions.Localization;
+using BrinoRex.AI.Abstractions;
+using BrinoRex.AI.Abstractions.Capabilities;
+using BrinoRex.AI.Runtime;
+using BrinoRex.Blazor.Components;
+using BrinoRex.Core;
+using BrinoRex.Core.Services;
+
+namespace BrinoRex.Blazor.Presentation;
+
+public sealed partial class SxAgentWorkspaceModel : SxComponentModel
+{
+    private AgentRunRequestBuildResult BuildRunRequestForPrompt(
+        string prompt,
+        IBrinoRexToolRegistry? toolSurface,
+        IReadOnlyList<BrinoRexPromptSection>? systemPromptSections,
+        string? requiredModelToolName,
+        string? preferredProviderIdOverride,
+        string? preferredModelIdOverride,
+        BrinoRexRoutePolicy? routePolicyOverride,
+        string? routeSessionIdOverride,
+        bool suppressToolApproval)
+    {
+        var turnInputResult = BuildTurnInput(
+            prompt,
+            preferredProviderIdOverride,
+            preferredModelIdOverride,
+            routePolicyOverride,
+            routeSessionIdOverride);
+
+        if (turnInputResult.ErrorMessage is not null)
+        {
+            return new AgentRunRequestBuildResult(
+                null,
+                turnInputResult.ErrorMessage,
+                turnInputResult.Backend,
+                turnInputResult.RouteDegradeReason,
+                turnInputResult.RoutePolicy);
+        }
+
+        var turnInput = turnInputResult.Value!;
+        var effectiveToolSurface = toolSurface;
+        var effectiveSystemPromptSections = systemPromptSections;
+        // Scripted diagnostics apply only when a backend factory exists but resolution picked no
+        // backend, meaning the turn falls back to the scripted path.
+        var useRunControlledScriptedDiagnostics = _backendFactory is not null && turnInputResult.Backend is null;
+
+        if (useRunControlledScriptedDiagnostics && toolSurface is not null && systemPromptSections is not null)
+        {
+            // When any primitive diagnostics section is present on the scripted path, the tool
+            // surface is dropped and those sections are filtered out. The scripted run then sees
+            // neither.
+            if (systemPromptSections.Any(IsPrimitiveDiagnosticsPromptSection))
+            {
+                effectiveToolSurface = null;
+                effectiveSystemPromptSections = systemPromptSections
+                    .Where(section => !IsPrimitiveDiagnosticsPromptSection(section))
+                    .ToArray();
+            }
+        }
+
+        if (effectiveToolSurface is not null)
+        {
+            turnInput = turnInput with
+            {
+                ToolSurface = effectiveToolSurface
+            };
+        }
+
+        // The MCP session id always mirrors the turn's session id. It is stamped only when a tool
+        // surface is attached, so turns without tools carry no MCP metadata.
+        if (effectiveToolSurface is not null)
+        {
+            turnInput = turnInput with
+            {
+                Metadata = MergeMetadata(turnInput.Metadata, "brinorex.agent.mcpSessionId", turnInput.SessionId)
+            };
+
+            // Stamp the loopback MCP endpoint into the turn, unless the metadata already
+            // carries an explicit endpoint.
+            if (ResolveDiagnosticsEndpointPort() is > 0 and var portForTurn &&
+                !TryGetMetadataString(turnInput.Metadata, "mcp.endpointUrl", out _))
+            {
+                turnInput = turnInput with
+                {
+                    Metadata = MergeMetadata(
+                        turnInput.Metadata,
+                        "mcp.endpointUrl",
+                        $"http://127.0.0.1:{portForTurn}/api/diag/agent/mcp")
+                };
+            }
+        }
+
+        if (effectiveSystemPromptSections is not null)
+        {
+            // Disabled sections and sections with blank content are dropped. Any survivors are
+            // appended after the sections the turn already carries, keeping their given order.
+            var enabledSections = effectiveSystemPromptSections
+                .Where(section => section.IsEnabled && !string.IsNullOrWhiteSpace(section.Content))
+                .ToArray();
+
+            if (enabledSections.Length > 0)
+            {
+                turnInput = turnInput with
+                {
+                    SystemPromptSections = turnInput.SystemPromptSections
+                        .Concat(enabledSections)
+                        .ToArray()
+                };
+            }
+
+            // Isolation is flagged only when a diagnostics section survives the enabled filter. A
+            // disabled diagnostics section does not restrict tools.
+            if (enabledSections.Any(IsPrimitiveDiagnosticsPromptSection))
+            {
+                turnInput = turnInput with
+                {
+                    Metadata = MergeMetadata(
+                        turnInput.Metadata,
+                        "brinorex.agent.toolIsolationPolicy",
+                        "diagnosticsOnly")
+                };
+            }
+        }
+
+        if (!string.IsNullOrWhiteSpace(requiredModelToolName))
+        {
+            turnInput = turnInput with
+            {
+                ContextOptions = turnInput.ContextOptions with
+                {
+                    RequiredModelToolName = requiredModelToolName.Trim()
+                }
+            };
+        }
+
+        // This opts the run out of tool-approval prompts for this turn only, by way of metadata.
+        // Nothing on the model is changed.
+        if (suppressToolApproval)
+        {
+            turnInput = turnInput with
+            {
+                Metadata = MergeMetadata(
+                    turnInput.Metadata,
+                    "brinorex.agent.permissionPolicy",
+                    "noPrompt")
+            };
+        }
+
+        var request = new BrinoRexAgentRunRequest(AppId, turnInput)
+        {
+            Name = RunName,
+            AgentId = RunAsAgentId,
+            AgentName = _runAsAgent?.Name
+        };
+
+        return new AgentRunRequestBuildResult(
+            request,
+            null,
+            turnInputResult.Backend,
+            turnInputResult.RouteDegradeReason,
+            turnInputResult.RoutePolicy);
+    }
+
+    private AgentTurnInputBuildResult BuildTurnInput(
+        string prompt,
+        string? preferredProviderIdOverride = null,
+        string? preferredModelIdOverride = null,
+        BrinoRexRoutePolicy? routePolicyOverride = null,
+        string? routeSessionIdOverride = null)
+    {
+        var effectiveRoutePolicy = routePolicyOverride ?? RoutePolicy;
+        var turnInput = new BrinoRexAgentTurnInput(
+            SessionId,
+            new BrinoRexAgentMessage(BrinoRexAgentRole.User, prompt))
+        {
+            AgentId = RunAsAgentId
+        };
+
+        if (_backendFactory is null)
+        {
+            return new AgentTurnInputBuildResult(
+                turnInput, null, null, null, effectiveRoutePolicy);
+        }
+
+        // An agent pin counts only when its provider id is non-blank. The pinned model id is
+        // passed as-is, even if it is null or blank.
+        var agentPreference = _runAsAgent?.PreferredProviderId is { } pinnedProvider
+            && !string.IsNullOrWhiteSpace(pinnedProvider)
+                ? new AgentBackendPreference(pinnedProvider.Trim(), _runAsAgent.PreferredModelId)
+                : null;
+
+        // A null override falls back to the workspace preference. An empty string is not null, so
+        // it is passed through unchanged.
+        var preferredProviderId = preferredProviderIdOverride ?? PreferredProviderId;
+        var preferredModelId = string.IsNullOrWhiteSpace(preferredModelIdOverride)
+            ? null
+            : preferredModelIdOverride.Trim();
+        // Routing stickiness is keyed by the override session id when given, else by the
+        // conversation's own session id.
+        var routeSessionId = string.IsNullOrWhiteSpace(routeSessionIdOverride)
+            ? SessionId
+            : routeSessionIdOverride.Trim();
+        var resolution = _backendFactory.ResolveBackendWithDiagnostics(
+            preferredProviderId,
+            effectiveRoutePolicy,
+            routeSessionId,
+            agentPreference,
+            preferredModelId);
+        // The route notice is refreshed on every resolution, including failed ones, so a stale
+        // notice is cleared before any early return.
+        UpdateRouteNotice(resolution);
+
+        var selection = resolution.Selection;
+        if (selection is not null)
+        {
+            return new AgentTurnInputBuildResult(
+                selection.ApplyTo(turnInput),
+                null,
+                selection,
+                resolution.RouteDegradeReason,
+                effectiveRoutePolicy);
+        }
+
+        // A workspace-level preferred provider that the user did not explicitly choose may
+        // silently fall back to scripted. A provider the user picked never falls back this way.
+        var preferredBackendUnavailable =
+            AllowScriptedFallbackWhenPreferredUnavailable
+            && !_preferredBackendChosenByUser
+            && !string.IsNullOrWhiteSpace(PreferredProviderId);
+
+        // Scripted fallback needs both the resolver's consent and the no-backend setting, unless
+        // the preferred-unavailable case above applies.
+        var scriptedFallbackAllowed =
+            (resolution.AllowScriptedFallback && AllowScriptedFallbackWhenNoBackend)
+            || preferredBackendUnavailable;
+
+        if (!scriptedFallbackAllowed)
+        {
+            return new AgentTurnInputBuildResult(
+                null,
+                BuildBackendUnavailableMessage(resolution),
+                null,
+                resolution.RouteDegradeReason,
+                effectiveRoutePolicy);
+        }
+
+        // Scripted fallback returns the bare turn with a null backend. The caller reads that null
+        // as the signal to use run-controlled scripted diagnostics.
+        return new AgentTurnInputBuildResult(
+            turnInput,
+            null,
+            null,
+            resolution.RouteDegradeReason,
+            effectiveRoutePolicy);
+    }
+
+    private void UpdateRouteNotice(AgentBackendResolution? resolution)
+    {
+        // A degraded route shows a notice only the first time a given provider/model pair is seen.
+        // Repeat turns on the same degraded pair clear the notice instead of re-announcing it.
+        if (resolution?.RouteDegradeReason is { } reason
+            && resolution.Selection is { } selection)
+        {
+            var routeKey = selection.ProviderId + "/" + selection.ModelId;
+            RouteNotice = StringComparer.Ordinal.Equals(_activeRouteDegradeKey, routeKey)
+                ? null
+                : new SxAgentRouteNotice(LocalizeRouteDegraded(reason));
+
+            _activeRouteDegradeKey = routeKey;
+            return;
+        }
+
+        // A recovered notice is shown once, and only when a degraded key was active and a backend
+        // was selected. A failed resolution leaves the degraded key in place.
+        if (_activeRouteDegradeKey is not null && resolution?.Selection is not null)
+        {
+            _activeRouteDegradeKey = null;
+            RouteNotice = new SxAgentRouteNotice(
+                LocalizeRouteRecovered(),
+                IsRecovered: true);
+            return;
+        }
+
+        // This covers every other case, including a null resolution or a failed one with no prior
+        // degradation: the notice is cleared.
+        RouteNotice = null;
+    }
+
+    /// <summary>
+    /// Localised wording for an <c>SxAgentWorkspace.*</c> string with positional format
+    /// arguments, falling back to <paramref name="englishBase"/> when no localizer is available.
+    /// </summary>
+    private string Localize(string key, string englishBase, params object[] args)
+    {
+        if (_localizer is not null)
+        {
+            return _localizer[key, args];
+        }
+
+        // With no arguments the English text is returned verbatim, so literal braces in it are not
+        // treated as format placeholders.
+        return args.Length == 0 ? englishBase : string.Format(englishBase, args);
+    }
+
+    private string LocalizeRouteDegraded(string reason)
+    {
+        if (_localizer is not null)
+        {
+            return _localizer["SxAgentWorkspace.RouteDegraded", reason];
+        }
+
+        return "Model fallback: " + reason;
+    }
+
+    private string LocalizeRouteRecovered()
+    {
+        if (_localizer is not null)
+        {
+            return _localizer["SxAgentWorkspace.RouteRecovered"];
+        }
+
+        return "Model routing recovered — using the configured backend again.";
+    }
+
+    private string LocalizeGatewayAttempt()
+    {
+        if (_orchestrator.Kind == BrinoRexAgentOrchestratorKind.BrinoRexHostedAgentGateway)
+        {
+            return _localizer is not null
+                ? _localizer["SxAgentWorkspace.GatewayAttemptHosted"]
+                : "Agent Gateway: runs execute in the Gateway process, but the Gateway still needs an executable local/API backend.";
+        }
+
+        if (_orchestrator.Kind == BrinoRexAgentOrchestratorKind.BrinoRexCloudAgentOrchestrator)
+        {
+            return _localizer is not null
+                ? _localizer["SxAgentWorkspace.GatewayAttemptConnected"]
+                : "Agent Gateway: this workspace already uses the Gateway orchestrator, but still needs an executable local/API backend.";
+        }
+
+        return _localizer is not null
+            ? _localizer["SxAgentWorkspace.GatewayAttemptNotConnected"]
+            : "Agent Gateway: this workspace is not connected to a Gateway orchestrator.";
+    }
+
+    public void Send(string text, BrinoRexAgentSteerMode mode)
+    {
+        // A run needs both the flag and a live handle to be steered. If the handle is missing, a
+        // new run is started instead.
+        if (IsRunning && _handle is not null)
+        {
+            AddUserSteerEvent(text);
+            _handle.Send(new BrinoRexAgentSteerMessage(text, mode));
+            NotifyChanged();
+            return;
+        }
+
+        // This is fire-and-forget, so exceptions from starting the run are not observed here.
+        _ = StartRunAsync(text);
+    }
+
+    /// <summary>
+    /// Handles a submit from the agent composer: starts a run when idle, or queues the message
+    /// as a pending composer message while a run is active.
+    /// </summary>
+    public Task HandleComposerSubmitAsync(SxAgentComposerSubmit submit)
+    {
+        ArgumentNullException.ThrowIfNull(submit);
+
+        // While a run is active, composer submits are queued rather than steered. The user can
+        // insert them later through InsertPendingComposerMessageAsync.
+        if (IsRunning && _handle is not null)
+        {
+            QueuePendingComposerMessage(submit.Text, true);
+            NotifyChanged();
+            return Task.CompletedTask;
+        }
+
+        // Any open or dismissed choice prompt belongs to the previous run, so both are cleared
+        // before a fresh run starts.
+        ActiveChoicePrompt = null;
+        DismissedChoicePrompt = null;
+        return StartRunAsync(submit.Text);
+    }
+
+    public void CancelAsync()
+    {
+        _handle?.Cancel();
+
+        try
+        {
+            // Both the handle and the local token source are cancelled, so the orchestrator side
+            // and the local awaiting code each stop.
+            _runCts?.Cancel();
+        }
+        catch (ObjectDisposedException)
+        {
+            // The token source may already be disposed once the run has completed; cancelling
+            // the handle above is sufficient in that case.
+        }
+    }
+
+    /// <summary>
+    /// Cancels the in-flight run and waits until this model observes <see cref="IsRunning"/>
+    /// false or the timeout (five seconds by default) elapses.
+    /// </summary>
+    public async Task<bool> CancelRunAndWaitForIdleAsync(
+        TimeSpan? timeout = null,
+        CancellationToken cancellationToken = default)
+    {
+        // Returning true when the model is already idle lets callers treat "nothing running" the
+        // same as "stopped in time".
+        if (!IsRunning)
+        {
+            return true;
+        }
+
+        CancelAsync();
+
+        // The loop polls every 50 ms, so the idle state is observed at most about 50 ms late. The
+        // default deadline allows roughly 100 polls.
+        var deadline = DateTimeOffset.UtcNow + (timeout ?? TimeSpan.FromSeconds(5));
+        while (IsRunning && DateTimeOffset.UtcNow < deadline)
+        {
+            // Cancelling the caller's token throws OperationCanceledException out of this method
+            // instead of returning false.
+            await Task.Delay(50, cancellationToken).ConfigureAwait(false);
+        }
+
+        return !IsRunning;
+    }
+
+    public void TogglePendingComposerMessage(string id)
+    {
+        var index = _pendingComposerMessages.FindIndex(message => string.Equals(message.Id, id, StringComparison.Ordinal));
+        if (index < 0)
+        {
+            return;
+        }
+
+        var message = _pendingComposerMessages[index];
+        _pendingComposerMessages[index] = message with { Expanded = !message.Expanded };
+        NotifyChanged();
+    }
+
+    public void RemovePendingComposerMessage(string id)
+    {
+        _pendingComposerMessages.RemoveAll(message => string.Equals(message.Id, id, StringComparison.Ordinal));
+        NotifyChanged();
+    }
+
+    public Task InsertPendingComposerMessageAsync(string id)
+    {
+        var index = _pendingComposerMessages.FindIndex(message => string.Equals(message.Id, id, StringComparison.Ordinal));
+        // Nothing happens if the message is unknown, insertion is disallowed, or the model is in
+        // the running-without-handle state. In that last state the message can neither be steered
+        // nor start a run.
+        if (index < 0 || !CanInsertPendingComposerMessage || (IsRunning && _handle is null))
+        {
+            return Task.CompletedTask;
+        }
+
+        var message = _pendingComposerMessages[index];
+        // The message is removed from the queue before it is sent or used to start a run. If
+        // starting fails, the queued text is not restored.
+        _pendingComposerMessages.RemoveAt(index);
+        NotifyChanged();
+
+        if (IsRunning && _handle is not null)
+        {
+            AddUserSteerEvent(message.Text);
+            // Inserted messages wait for the current turn to finish rather than interrupting it.
+            _handle.Send(new BrinoRexAgentSteerMessage(
+                message.Text,
+                BrinoRexAgentSteerMode.AppendAfterCurrentTurn));
+            NotifyChanged();
+            return Task.CompletedTask;
+        }
+
+        ActiveChoicePrompt = null;
+        DismissedChoicePrompt = null;
+        return StartRunAsync(message.Text);
+    }
+
+    /// <summary>
+    /// Queues a finished speech transcription as a pending composer message, prefixed with
+    /// its source name when one is given.
+    /// </summary>
+    public void QueueRecordedTranscriptionInput(
+        SpeechTranscriptionResult transcription,
+        string? sourceName = null)
+    {
+        ArgumentNullException.ThrowIfNull(transcription);
+
+        // The source name is separated from the transcript by a blank line, for example
+        // "Mic\n\nhello".
+        var text = string.IsNullOrWhiteSpace(sourceName)
+            ? transcription.Text
+            : $"{sourceName.Trim()}\n\n{transcription.Text}";
+
+        // Transcriptions are queued with the false flag, whereas composer submits pass true.
+        QueuePendingComposerMessage(text, false);
+        NotifyChanged();
+    }
+
+    public Task SubmitChoiceAsync(string choice)
+    {
+        var value = choice?.Trim();
+        if (string.IsNullOrWhiteSpace(value))
+        {
+            return Task.CompletedTask;
+        }
+
+        var prompt = ActiveChoicePrompt;
+        if (prompt is not null)
+        {
+            // An answered prompt id is recorded so that RestoreChoicePrompt can never bring that
+            // prompt back.
+            _answeredChoicePromptIds.Add(prompt.Id);
+            ActiveChoicePrompt = null;
+        }
+
+        DismissedChoicePrompt = null;
+
+        if (IsRunning && _handle is not null)
+        {
+            AddUserSteerEvent(value);
+            _handle.Send(new BrinoRexAgentSteerMessage(value, BrinoRexAgentSteerMode.AppendAfterCurrentTurn));
+            NotifyChanged();
+            return Task.CompletedTask;
+        }
+
+        return StartRunAsync(value);
+    }
+
+    public void CloseChoicePrompt()
+    {
+        var prompt = ActiveChoicePrompt;
+        if (prompt is null)
+        {
+            return;
+        }
+
+        // Closing counts as answering, so a closed prompt cannot be restored. Dismissing, by
+        // contrast, keeps the prompt restorable.
+        _answeredChoicePromptIds.Add(prompt.Id);
+        ActiveChoicePrompt = null;
+        DismissedChoicePrompt = null;
+        NotifyChanged();
+    }
+
+    public void DismissChoicePrompt()
+    {
+        var prompt = ActiveChoicePrompt;
+        if (prompt is null)
+        {
+            return;
+        }
+
+        _dismissedChoicePromptIds.Add(prompt.Id);
+        DismissedChoicePrompt = prompt;
+        ActiveChoicePrompt = null;
+        NotifyChanged();
+    }
+
+    public void RestoreChoicePrompt()
+    {
+        var prompt = DismissedChoicePrompt;
+        // A dismissed prompt is not restored if it was answered in the meantime.
+        if (prompt is null || _answeredChoicePromptIds.Contains(prompt.Id))
+        {
+            return;
+        }
+
+        _dismissedChoicePromptIds.Remove(prompt.Id);
+        ActiveChoicePrompt = prompt;
+        DismissedChoicePrompt = null;
+        NotifyChanged();
+    }
+
+    public void StartNewConversation()
+    {
+        // Starting a new conversation is ignored while a run is active, so the running turn keeps
+        // its session id and events.
+        if (IsRunning)
+        {
+            return;
+        }
+
+        // The N format gives 32 hex digits with no dashes, so the id looks like
+        // "<AppId>-session-<32 hex>".
+        SessionId = $"{AppId}-session-{Guid.NewGuid():N}";
+        _events.Clear();
+        _pendingSyntheticUserEchoKeys.Clear();
+        _pendingComposerMessages.Clear();
+        _panelizedChoiceMessageTurnIds.Clear();
+        _selectedConversationKeys.Clear();
+        _selectionAnchorKey = null;
+        SelectionMode = false;
+        ActiveChoicePrompt = null;
+        DismissedChoicePrompt = null;
+        Status = null;
+        ErrorMessage = null;
+        SelectedRun = null;
+        SelectedRunEvents = Array.Empty<BrinoRexAgentEvent>();
+        CurrentRunId = null;
+        _currentConversationLocked = false;
+        _currentConversationArchived = false;
+        ShowRawLog = false;
+        RebuildConversationLists();
+        NotifyChanged();
+    }
+
+    public async Task SelectRunAsync(string runId)
+    {
+        // The orchestrator is asked first. The local history is consulted only if it returns null.
+        var run = await _orchestrator.GetRunAsync(runId) ?? FindRunById(runId);
+        if (run is null)
+        {
+            SelectedRun = null;
+            SelectedRunEvents = Array.Empty<BrinoRexAgentEvent>();
+            NotifyChanged();
+            return;
+        }
+
+        // A run is shown as its whole conversation, not as that single run.
+        SelectedRun = ProjectConversationRepresentative(
+            BuildConversationRepresentative(GetConversationRuns(run)));
+
+        SelectedRunEvents = await ReplayConversationEventsAsync(run);
+        NotifyChanged();
+    }
+
+    public void CloseSelectedRun()
+    {
+        SelectedRun = null;
+        SelectedRunEvents = Array.Empty<BrinoRexAgentEvent>();
+        NotifyChanged();
+    }
+
+    public bool IsRunArchived(string runId)
+    {
+        return _archivedRunIds.Contains(ResolveConversationKey(runId));
+    }
+
+    public bool IsConversationPinned(string key)
+    {
+        return _pinnedRunIds.Contains(key);
+    }
+
+    public void ToggleShowArchivedRuns()
+    {
+        ShowArchivedRuns = !ShowArchivedRuns;
+        RebuildConversationLists();
+        NotifyChanged();
+    }
+
+    public void ToggleShowRunningOnly()
+    {
+        ShowRunningOnly = !ShowRunningOnly;
+        RebuildConversationLists();
+        NotifyChanged();
+    }
+
+    public void ToggleSelectionMode()
+    {
+        SelectionMode = !SelectionMode;
+        if (!SelectionMode)
+        {
+            _selectedConversationKeys.Clear();
+            _selectionAnchorKey = null;
+        }
+
+        RebuildConversationLists();
+        NotifyChanged();
+    }
+
+    public void SetSelectionMode(bool enabled)
+    {
+        if (SelectionMode == enabled)
+        {
+            return;
+        }
+
+        SelectionMode = enabled;
+        if (!SelectionMode)
+        {
+            _selectedConversationKeys.Clear();
+            _selectionAnchorKey = null;
+        }
+
+        RebuildConversationLists();
+        NotifyChanged();
+    }
+
+    public void ToggleConversationSelected(string key)
+    {
+        SelectConversationCore(key, enterSelectionMode: true, range: false, additive: true, replaceSingleSelection: false);
+    }
+
+    public void SelectConversationFromRow(string key, bool range)
+    {
+        SelectConversationCore(key, enterSelectionMode: true, range, additive: true, replaceSingleSelection: false);
+    }
+
+    public void SelectConversationFromIndex(string key, bool range, bool additive)
+    {
+        // From the index, a plain click outside selection mode replaces the selection with one
+        // item. Ctrl-style additive clicks toggle the item, and range clicks extend from the
+        // anchor.
+        SelectConversationCore(
+            key,
+            enterSelectionMode: SelectionMode,
+            range,
+            additive: additive || SelectionMode,
+            replaceSingleSelection: !additive && !range && !SelectionMode);
+    }
+
+    private void SelectConversationCore(
+        string key,
+        bool enterSelectionMode,
+        bool range,
+        bool additive,
+        bool replaceSingleSelection)
+    {
+        key = ResolveConversationKey(key);
+        if (string.IsNullOrWhiteSpace(key))
+        {
+            return;
+        }
+
+        if (enterSelectionMode)
+        {
+            SelectionMode = true;
+        }
+
+        // When the range selection cannot be applied, for example with no anchor, the click falls
+        // through to single-item handling below.
+        if (range && TrySelectConversationRange(key, replaceSingleSelection))
+        {
+            RebuildConversationLists();
+            NotifyChanged();
+            return;
+        }
+
+        if (replaceSingleSelection)
+        {
+            _selectedConversationKeys.Clear();
+            _selectedConversationKeys.Add(key);
+        }
+        else if (additive || SelectionMode)
+        {
+            // HashSet.Add returns false for a key already present, so this toggles the key.
+            if (!_selectedConversationKeys.Add(key))
+            {
+                _selectedConversationKeys.Remove(key);
+            }
+        }
+        else
+        {
+            _selectedConversationKeys.Clear();
+            _selectedConversationKeys.Add(key);
+        }
+
+        // Every non-range click moves the anchor. A successful range click leaves the anchor
+        // unchanged.
+        _selectionAnchorKey = key;
+        RebuildConversationLists();
+        NotifyChanged();
+    }
+
+    public bool IsConversationSelected(string key)
+    {
+        return _selectedConversationKeys.Contains(ResolveConversationKey(key));
+    }
+
+    public void SelectAllVisibleConversations()
+    {
+        SelectionMode = true;
+        var visible = VisibleConversationItems();
+        foreach (var item in visible)
+        {
+            _selectedConversationKeys.Add(item.Key);
+        }
+
+        // The anchor moves to the last visible item. If nothing is visible, the previous anchor is
+        // kept.
+        _selectionAnchorKey = visible.LastOrDefault()?.Key ?? _selectionAnchorKey;
+        RebuildConversationLists();
+        NotifyChanged();
+    }
+
+    public void InvertVisibleConversationSelection()
+    {
+        SelectionMode = true;
+        foreach (var item in VisibleConversationItems())
+        {
+            if (!_selectedConversationKeys.Add(item.Key))
+            {
+                _selectedConversationKeys.Remove(item.Key);
+            }
+        }
+
+        RebuildConversationLists();
+        NotifyChanged();
+    }
+
+    public void ClearConversationSelection()
+    {
+        // The early exit only avoids a redundant rebuild. Selection mode itself is left on either
+        // way.
+        if (_selectedConversationKeys.Count == 0 && !SelectionMode)
+        {
+            return;
+        }
+
+        _selectedConversationKeys.Clear();
+        _selectionAnchorKey = null;
+        RebuildConversationLists();
+        NotifyChanged();
+    }
+
+    public void RequestArchiveSelectedConversations()
+    {
+        var selected = SelectedVisibleConversationKeys();
+        if (selected.Count == 0)
+        {
+            return;
+        }
+
+        PendingBulkAction = SxAgentConversationBulkAction.Archive;
+        PendingBulkActionCount = selected.Count;
+        BulkActionDialogOpen = true;
+        NotifyChanged();
+    }
+
+    public void RequestDeleteSelectedConversations()
+    {
+        var selected = SelectedVisibleConversationKeys();
+        if (selected.Count == 0)
+        {
+            return;
+        }
+
+        PendingBulkAction = SxAgentConversationBulkAction.Delete;
+        PendingBulkActionCount = selected.Count;
+        BulkActionDialogOpen = true;
+        NotifyChanged();
+    }
+
+    public void CancelBulkConversationAction()
+    {
+        BulkActionDialogOpen = false;
+        PendingBulkAction = null;
+        PendingBulkActionCount = 0;
+        NotifyChanged();
+    }
+
+    public async Task ConfirmBulkConversationActionAsync()
+    {
+        var action = PendingBulkAction;
+        // The selection is re-read at confirm time, so the count acted on can differ from the
+        // count shown in the dialog.
+        var selected = SelectedVisibleConversationKeys();
+        if (action is null || selected.Count == 0)
+        {
+            CancelBulkConversationAction();
+            return;
+        }
+
+        // The dialog state is cleared before the awaits, so a second confirm during deletion finds
+        // no pending action and cancels.
+        BulkActionDialogOpen = false;
+        PendingBulkAction = null;
+        PendingBulkActionCount = 0;
+
+        if (action == SxAgentConversationBulkAction.Archive)
+        {
+            foreach (var key in selected)
+            {
+                ArchiveConversation(key, archived: true);
+            }
+        }
+        else
+        {
+            foreach (var key in selected)
+            {
+                await DeleteConversationCoreAsync(key);
+            }
+
+            // History is refreshed once after all deletes rather than after each one.
+            await RefreshHistoryAsync();
+        }
+
+        SelectionMode = false;
+        _selectedConversationKeys.Clear();
+        _selectionAnchorKey = null;
+        RebuildConversationLists();
+        NotifyChanged();
+    }
+
+    public void ToggleConversationPinned(string key)
+    {
+        key = ResolveConversationKey(key);
+        if (!_pinnedRunIds.Add(key))
+        {
+            _pinnedRunIds.Remove(key);
+        }
+
+        RebuildConversationLists();
+        NotifyChanged();
+    }
+
+    public void MoveConversation(string sourceKey, string? beforeKey, bool pinned)
+    {
+        sourceKey = ResolveConversationKey(sourceKey);
+        beforeKey = string.IsNullOrWhiteSpace(beforeKey) ? null : ResolveConversationKey(beforeKey);
+        if (string.IsNullOrWhiteSpace(sourceKey))
+        {
+            return;
+        }
+
+        // Dropping an item onto itself changes nothing, not even its pin state.
+        if (string.Equals(sourceKey, beforeKey, StringComparison.Ordinal))
+        {
+            return;
+        }
+
+        // Moving an item into a group also sets its pin state, so dragging across groups pins or
+        // unpins it.
+        if (pinned)
+        {
+            _pinnedRunIds.Add(sourceKey);
+        }
+        else
+        {
+            _pinnedRunIds.Remove(sourceKey);
+        }
+
+        _conversationOrder.Remove(sourceKey);
+        // A missing beforeKey falls back to the end of the target group. The clamp guards against
+        // indexes that have gone stale.
+        var insertIndex = beforeKey is null
+            ? FindAppendIndexForGroup(pinned)
+            : _conversationOrder.IndexOf(beforeKey);
+
+        if (insertIndex < 0)
+        {
+            insertIndex = FindAppendIndexForGroup(pinned);
+        }
+
+        _conversationOrder.Insert(Math.Clamp(insertIndex, 0, _conversationOrder.Count), sourceKey);
+        RebuildConversationLists();
+        NotifyChanged();
+    }
+
+    public void RequestDeleteConversation(string key)
+    {
+        var item = FindConversationItem(key);
+        if (item is null)
+        {
+            return;
+        }
+
+        PendingDeleteConversationKey = item.Key;
+        PendingDeleteConversationTitle = item.Title;
+        DeleteDialogOpen = true;
+        NotifyChanged();
+    }
+
+    public void CancelDeleteConversation()
+    {
+        DeleteDialogOpen = false;
+        PendingDeleteConversationKey = null;
+        PendingDeleteConversationTitle = null;
+        NotifyChanged();
+    }
+
+    public async Task ConfirmDeleteConversationAsync()
+    {
+        var key = PendingDeleteConversationKey;
+        if (string.IsNullOrWhiteSpace(key))
+        {
+            CancelDeleteConversation();
+            return;
+        }
+
+        await DeleteConversationCoreAsync(key);
+        DeleteDialogOpen = false;
+        PendingDeleteConversationKey = null;
+        PendingDeleteConversationTitle = null;
+        await RefreshHistoryAsync();
+        NotifyChanged();
+    }
+
+    private async Task DeleteConversationCoreAsync(string key)
+    {
+        key = ResolveConversationKey(key);
+
+        // The key is recorded as deleted before any await, so rebuilds during deletion already
+        // hide the conversation.
+        _deletedRunIds.Add(key);
+        _pinnedRunIds.Remove(key);
+        _lockedRunIds.Remove(key);
+        _archivedRunIds.Remove(key);
+        _unlockedRunIds.Remove(key);
+        _unreadConversationKeys.TryRemove(key, out _);
+        _selectedConversationKeys.Remove(key);
+        if (string.Equals(_selectionAnchorKey, key, StringComparison.Ordinal))
+        {
+            _selectionAnchorKey = null;
+        }
+
+        _conversationOrder.Remove(key);
+
+        foreach (var run in _history.AllRuns.Where(run =>
+                     string.Equals(GetConversationKey(run), key, StringComparison.Ordinal)).ToArray())
+        {
+            // Runs are removed from the orchestrator only when it supports deletion. Otherwise
+            // only local state marks them as deleted.
+            if (_orchestrator is IBrinoRexAgentRunDeletion deletion)
+            {
+                await deletion.DeleteRunAsync(run.RunId);
+            }
+        }
+
+        // When the open conversation is deleted, its live transcript and queued messages are
+        // cleared, but the session id is kept.
+        if (string.Equals(CurrentConversationKey(), key, StringComparison.Ordinal))
+        {
+            _events.Clear();
+            _pendingSyntheticUserEchoKeys.Clear();
+            _pendingComposerMessages.Clear();
+            _panelizedChoiceMessageTurnIds.Clear();
+            ActiveChoicePrompt = null;
+            DismissedChoicePrompt = null;
+            Status = null;
+            CurrentRunId = null;
+            _currentConversationLocked = false;
+            _currentConversationArchived = false;
+        }
+
+        if (SelectedRun is not null && string.Equals(GetConversationKey(SelectedRun), key, StringComparison.Ordinal))
+        {
+            SelectedRun = null;
+            SelectedRunEvents = Array.Empty<BrinoRexAgentEvent>();
+        }
+    }
+
+    private void ArchiveConversation(string key, bool archived)
+    {
+        key = ResolveConversationKey(key);
+
+        // The open conversation is tracked by its own flags rather than the key sets, and it is
+        // locked whether it is being archived or unarchived.
+        if (string.Equals(CurrentConversationKey(), key, StringComparison.Ordinal))
+        {
+            _currentConversationArchived = archived;
+            _currentConversationLocked = true;
+            return;
+        }
+
+        if (archived)
+        {
+            // Archiving hides but retains the conversation; it also locks it and clears any
+            // previous explicit unlock. Unarchiving leaves the conversation locked as well.
+            _archivedRunIds.Add(key);
+            _lockedRunIds.Add(key);
+            _unlockedRunIds.Remove(key);
+            return;
+        }
+
+        _archivedRunIds.Remove(key);
+        _lockedRunIds.Add(key);
+        _unlockedRunIds.Remove(key);
+    }
+
+    /// <summary>
+    /// A run is locked if its conversation is archived, if it is explicitly locked and not
+    /// unlocked, or if it is not running and not explicitly unlocked. Finished runs are therefore
+    /// locked by default.
+    /// </summary>
+    public bool IsRunLocked(BrinoRexAgentRun run)
+    {
+        var key = GetConversationKey(run);
+        return IsRunArchived(run.RunId)
+               || (_lockedRunIds.Contains(key) && !_unlockedRunIds.Contains(key))
+               || (run.Status != BrinoRexAgentRunStatus.Running && !_unlockedRunIds.Contains(key));
+    }
+}

@@ -1,0 +1,635 @@
+using System.Collections.Concurrent;
+using System.ComponentModel;
+using System.Runtime.CompilerServices;
+using System.Text.Json;
+using System.Text.Json.Nodes;
+using BrinoRex.AI.Abstractions;
+using BrinoRex.AI.Abstractions.Capabilities;
+using BrinoRex.AI.Abstractions.Widgets;
+using BrinoRex.AI.UI;
+using BrinoRex.AI.UI.Configuration;
+using BrinoRex.AI.Serialization;
+using BrinoRex.Core.Services.Diagnostics;
+
+namespace BrinoRex.Blazor.Services;
+
+internal static partial class PrimitiveDiagnosticsAssistantSurface
+{
+    private sealed partial class Surface : IBrinoRexToolRegistry, IBrinoRexToolExecutor, IPrimitiveDiagnosticsTaskOutcomeSource
+    {
+        private BrinoRexToolResult ListAgentTools(BrinoRexToolCall call)
+        {
+            var query = StringArgument(call.Arguments, "query");
+            // Defaults to 12 when absent and is clamped to 1..50, so 0 becomes 1 and 200 becomes
+            // 50.
+            var maxResults = Math.Clamp(IntArgument(call.Arguments, "maxResults") ?? 12, 1, 50);
+            var includeSchema = BoolArgument(call.Arguments, "includeSchema") ?? false;
+            // The last seen input is reused so the catalogue matches the current context; the
+            // fallback input is used only before any input has been recorded.
+            var tools = inner.GetTools(_lastInput ?? FallbackInput())
+                .Where(static definition => !ShouldHideFromPrimitiveModel(definition))
+                .Where(static definition => !IsSyntheticToolName(definition.Name))
+                .Where(definition => allowLiveObjectMutations || definition.IsReadOnly)
+                .Where(definition => Matches(definition, query))
+                .OrderBy(static definition => IsInitialPrimitiveToolName(definition.Name) ? 0 : 1)
+                .ThenBy(static definition => definition.Name, StringComparer.OrdinalIgnoreCase)
+                .Take(maxResults)
+                .Select(definition => CompactTool(definition, includeSchema))
+                .ToArray();
+            return new BrinoRexToolResult(call.Id, call.ToolName, true)
+            {
+                Summary = $"Returned {tools.Length} app-owned tools.",
+                Data = new JsonObject
+                {
+                    ["query"] = query,
+                    ["returnedCount"] = tools.Length,
+                    ["tools"] = new JsonArray(tools)
+                }
+            };
+        }
+
+        private async ValueTask<BrinoRexToolResult> InvokeAgentToolAsync(BrinoRexToolCall call, CancellationToken cancellationToken)
+        {
+            // The arguments are deep-cloned so removing the alias keys never alters the caller's
+            // call object.
+            var arguments = call.Arguments?.DeepClone() as JsonObject ?? new JsonObject();
+            var toolName = ReadString(arguments, "toolName")
+                ?? ReadString(arguments, "name")
+                ?? ReadString(arguments, "tool");
+            if (string.IsNullOrWhiteSpace(toolName))
+            {
+                return new BrinoRexToolResult(call.Id, call.ToolName, false)
+                {
+                    Summary = "invoke-agent-tool requires a tool name.",
+                    Error = "invoke-agent-tool requires a tool name.",
+                    ErrorCode = "inputRequired"
+                };
+            }
+
+            // All three name aliases are stripped so none leak into the inner tool's arguments;
+            // the lookup above takes the first of toolName, name, tool that is present.
+            arguments.Remove("toolName");
+            arguments.Remove("name");
+            arguments.Remove("tool");
+            // The mutation check runs before the executor check, so a blocked mutating tool
+            // reports the policy error even when no executor is available.
+            var isMutation = await RequiresPrimitiveMutationGuardAsync(toolName, cancellationToken).ConfigureAwait(false);
+            if (!allowLiveObjectMutations && isMutation)
+            {
+                return BlockedMutatingModelTool(call, toolName);
+            }
+
+            var innerCall = new BrinoRexToolCall(call.Id, toolName, arguments);
+            if (_innerExecutor is null)
+            {
+                return new BrinoRexToolResult(call.Id, call.ToolName, false)
+                {
+                    Summary = "Tool execution is unavailable.",
+                    Error = "The selected tool registry does not support execution.",
+                    ErrorCode = "ExecutionFailed"
+                };
+            }
+
+            return await _innerExecutor.ExecuteAsync(innerCall, cancellationToken).ConfigureAwait(false);
+        }
+
+        private async ValueTask<BrinoRexToolResult> TryInvokeLiveObjectToolAsync(
+            BrinoRexToolCall call,
+            string toolName,
+            JsonObject arguments,
+            CancellationToken cancellationToken)
+        {
+            if (liveObjectService is null)
+            {
+                return new BrinoRexToolResult(call.Id, call.ToolName, false)
+                {
+                    Summary = "Live-object tool was rejected.",
+                    Error = $"The app-owned tool '{toolName}' was not exposed to this agent and no live-object invoker is available.",
+                    ErrorCode = "invalidToolCall"
+                };
+            }
+
+            // The parser yields only a member name, so it is passed as ObjectName with a null
+            // MemberName; a failed parse sets Found to false and is rejected below.
+            var parsed = PrimitiveLiveObjectToolName.Parse(toolName, out var memberName)
+                ? (ObjectName: memberName, MemberName: null, Found: true)
+                : (ObjectName: string.Empty, MemberName: string.Empty, Found: false);
+            if (!parsed.Found)
+            {
+                return new BrinoRexToolResult(call.Id, call.ToolName, false)
+                {
+                    Summary = "Live-object tool was rejected.",
+                    Error = $"The app-owned tool '{toolName}' was not exposed to this agent.",
+                    ErrorCode = "invalidToolCall"
+                };
+            }
+
+            // With mutations allowed the member is run with the caller's arguments; otherwise only
+            // a read of the object's fact is attempted and the arguments are ignored.
+            var result = allowLiveObjectMutations
+                ? await liveObjectService.RunObjectToolAsync(
+                        new DiagnosticsAgentObjectToolRequest(parsed.ObjectName, parsed.MemberName, arguments),
+                        cancellationToken)
+                    .ConfigureAwait(false)
+                : await liveObjectService.ReadObjectFactAsync(parsed.ObjectName, parsed.MemberName, cancellationToken)
+                    .ConfigureAwait(false);
+
+            var resultObject = DiagnosticsAgentObjectDtoMapper.ToToolOutputObject(result);
+            return new BrinoRexToolResult(call.Id, call.ToolName, result.Succeeded)
+            {
+                Summary = result.Succeeded
+                    ? $"Invoked live object tool '{toolName}'."
+                    : $"Live object tool '{toolName}' was not invoked by the object adapter.",
+                Error = result.Error,
+                ErrorCode = result.ErrorCode,
+                Data = resultObject
+            };
+        }
+
+        private async ValueTask<BrinoRexAgentObjectMemberDescriptor?> ResolveLiveObjectMemberAsync(
+            string objectQuery,
+            string memberName,
+            CancellationToken cancellationToken)
+        {
+            if (liveObjectService is null)
+            {
+                return null;
+            }
+
+            try
+            {
+                var objects = await liveObjectService.ListObjectsAsync(cancellationToken).ConfigureAwait(false);
+                if (!objects.Succeeded)
+                {
+                    return null;
+                }
+
+                // Objects scoring 0 are dropped; the first member with a case-insensitive name
+                // match among objects in descending score order wins, with display name breaking
+                // ties.
+                return objects.Objects
+                    .Select(agentObject => new
+                    {
+                        Object = agentObject,
+                        Score = LiveObjectNameScore(agentObject, objectQuery)
+                    })
+                    .Where(candidate => candidate.Score > 0)
+                    .OrderByDescending(candidate => candidate.Score)
+                    .ThenBy(candidate => candidate.Object.DisplayName, StringComparer.OrdinalIgnoreCase)
+                    .SelectMany(candidate => candidate.Object.Members)
+                    .FirstOrDefault(member => string.Equals(member.Name, memberName, StringComparison.OrdinalIgnoreCase));
+            }
+            catch (Exception ex) when (ex is not OperationCanceledException)
+            {
+                return null;
+            }
+        }
+
+        /// <summary>
+        /// Scores a match: 4 for exact name, 3 for exact display name, 2 for display name
+        /// containing the query, 1 for name containing it, 0 otherwise.
+        /// </summary>
+        private static int LiveObjectNameScore(BrinoRexAgentObjectDescriptor agentObject, string objectQuery)
+        {
+            if (string.Equals(agentObject.Name, objectQuery, StringComparison.OrdinalIgnoreCase))
+            {
+                return 4;
+            }
+
+            if (string.Equals(agentObject.DisplayName, objectQuery, StringComparison.OrdinalIgnoreCase))
+            {
+                return 3;
+            }
+
+            if (!string.IsNullOrWhiteSpace(agentObject.DisplayName)
+                && agentObject.DisplayName.Contains(objectQuery, StringComparison.OrdinalIgnoreCase))
+            {
+                return 2;
+            }
+
+            return !string.IsNullOrWhiteSpace(agentObject.Name)
+                   && agentObject.Name.Contains(objectQuery, StringComparison.OrdinalIgnoreCase)
+                ? 1
+                : 0;
+        }
+
+        private static BrinoRexToolResult BlockedMutatingModelTool(BrinoRexToolCall call, string toolName)
+            => new(call.Id, call.ToolName, false)
+            {
+                Summary = "Primitive UI mode blocked a mutating app-owned tool.",
+                Error = $"Tool '{toolName}' is mutating. Primitive UI automation must use visible UI nodes and virtual input, or read-only diagnostics facts.",
+                ErrorCode = "PrimitiveUiModelMutationBlocked",
+                Data = new JsonObject
+                {
+                    ["succeeded"] = false,
+                    ["blockedToolName"] = toolName,
+                    ["policy"] = "primitive-ui-visible-affordance-only",
+                    ["needed"] = "Browse visible controls, geometry, drag handles, drop targets, or read-only state. Do not call model mutation tools for UI-operation benchmarks."
+                }
+            };
+
+        private static BrinoRexToolResult BlockedMutatingLiveObjectTool(
+            BrinoRexToolCall call,
+            string toolName,
+            BrinoRexAgentObjectMemberDescriptor? descriptor)
+            => new(call.Id, call.ToolName, false)
+            {
+                Summary = "Primitive UI mode blocked a mutating live-object member.",
+                Error = $"Live-object member '{toolName}' is not a read-only fact. Primitive UI automation must operate through visible UI affordances.",
+                ErrorCode = "PrimitiveUiLiveObjectMutationBlocked",
+                Data = new JsonObject
+                {
+                    ["succeeded"] = false,
+                    ["blockedToolName"] = toolName,
+                    ["memberKind"] = descriptor?.Kind,
+                    ["isReadOnly"] = descriptor?.IsReadOnly,
+                    ["policy"] = "primitive-ui-visible-affordance-only",
+                    ["needed"] = "Use visible UI controls and virtual input, or inspect read-only live-object state for facts."
+                }
+            };
+
+        private static BrinoRexToolResult BlockedMutatingLiveObjectNode(BrinoRexToolCall call, JsonObject node, string action)
+            => new(call.Id, call.ToolName, false)
+            {
+                Summary = "Primitive UI mode blocked a mutating live-object node.",
+                Error = "The selected node is a mutating live-object member. Primitive UI automation must execute visible UI actions, not hidden model mutations.",
+                ErrorCode = "PrimitiveUiLiveObjectMutationBlocked",
+                Data = new JsonObject
+                {
+                    ["succeeded"] = false,
+                    ["rejectedAction"] = action,
+                    ["node"] = node.DeepClone(),
+                    ["policy"] = "primitive-ui-visible-affordance-only",
+                    ["needed"] = "Select a visible control, drag handle, drop target, or read-only state node."
+                }
+            };
+
+        /// <summary>
+        /// Runs the same navigate call twice, once plain and once under the interactive profile,
+        /// and diffs the two results; arguments are cloned separately so the calls cannot share a
+        /// mutable object.
+        /// </summary>
+        private async ValueTask<BrinoRexToolResult> ExecutePrimitiveNavigateAsync(BrinoRexToolCall call, CancellationToken cancellationToken)
+        {
+            // This assumes an inner executor exists; the null-forgiving operator gives no fallback
+            // here.
+            var baseline = await _innerExecutor!.ExecuteAsync(
+                new BrinoRexToolCall(call.Id, BrinoRexUtilityToolNames.OperableNavigate, call.Arguments?.DeepClone() as JsonObject ?? new JsonObject()),
+                cancellationToken).ConfigureAwait(false);
+            var interactiveCall = new BrinoRexToolCall(
+                call.Id,
+                BrinoRexUtilityToolNames.OperableNavigate,
+                call.Arguments?.DeepClone() as JsonObject ?? new JsonObject(),
+                new Dictionary<string, object?> { ["toolProfile"] = PrimitiveDiagnosticsAssistantConfiguration.InteractiveProfileKey });
+            var interactive = await _innerExecutor.ExecuteAsync(interactiveCall, cancellationToken).ConfigureAwait(false);
+            // If either run failed, no diff is computed and the interactive result is returned
+            // under the operation tool name.
+            if (!baseline.Succeeded || !interactive.Succeeded)
+            {
+                return interactive with { ToolName = BrinoRexUtilityToolNames.OperationNavigate, Summary = "Navigation distinguishing evidence was incomplete." };
+            }
+
+            var baselineNodes = baseline.Data?[BrinoRexAgentWidget.NodesDataPropertyName] as JsonArray ?? [];
+            var interactiveNodes = interactive.Data?[BrinoRexAgentWidget.NodesDataPropertyName] as JsonArray ?? [];
+            var baselineObjects = baselineNodes.OfType<JsonObject>().ToList();
+            var interactiveObjects = interactiveNodes.OfType<JsonObject>().ToList();
+            // Nodes without an id are skipped, ids compare case-insensitively, and at most 24
+            // nodes are kept in each direction to bound the payload.
+            var addedNodes = interactiveObjects
+                .Where(node => TryGetNodeId(node) is { Length: > 0 } id &&
+                               baselineObjects.All(existing => !string.Equals(TryGetNodeId(existing), id, StringComparison.OrdinalIgnoreCase)))
+                .Take(24)
+                .Select(static node => node.DeepClone())
+                .ToArray();
+            var removedNodes = baselineObjects
+                .Where(node => TryGetNodeId(node) is { Length: > 0 } id &&
+                               interactiveObjects.All(existing => !string.Equals(TryGetNodeId(existing), id, StringComparison.OrdinalIgnoreCase)))
+                .Take(24)
+                .Select(static node => node.DeepClone())
+                .ToArray();
+            var baselineHash = ReadString(baseline.Data, BrinoRexAgentWidget.OperableHashDataPropertyName);
+            var interactiveHash = ReadString(interactive.Data, BrinoRexAgentWidget.OperableHashDataPropertyName);
+            // Two missing hashes compare equal, so they count as unchanged.
+            var hashChanged = !string.Equals(baselineHash, interactiveHash, StringComparison.OrdinalIgnoreCase);
+            var pristineNodeIdsUnchanged = SameNodeIdSet(baselineObjects, interactiveObjects);
+            var interactiveSnapshot = GetObject(interactive.Data, "interaction");
+            // Input counts as required when the interaction snapshot reports at least one region
+            // or at least one root.
+            var inputRequired = TryGetInt(interactiveSnapshot, "regionCount", out var regionCount) && regionCount > 0 ||
+                                TryGetInt(interactiveSnapshot, "rootCount", out var rootCount) && rootCount > 0;
+
+            return new BrinoRexToolResult(call.Id, BrinoRexUtilityToolNames.OperationNavigate, interactive.Succeeded)
+            {
+                Summary = inputRequired
+                    ? "Navigation revealed nested or interactive UI without exposing raw native handles."
+                    : "Navigation compared baseline and interactive surface semantics.",
+                Data = new JsonObject
+                {
+                    ["baseline"] = baseline.Data?.DeepClone(),
+                    ["interactive"] = interactive.Data?.DeepClone(),
+                    ["surfaceHandlePolicy"] = "stable-node-ids-only",
+                    ["pristineNodeIdsUnchanged"] = pristineNodeIdsUnchanged,
+                    ["operableHashChanged"] = hashChanged,
+                    ["inputRequired"] = inputRequired,
+                    ["addedSurfaceNodes"] = new JsonArray(addedNodes),
+                    ["removedSurfaceNodes"] = new JsonArray(removedNodes),
+                    ["distinguishingSemantics"] = new JsonArray(
+                        "interactive semantic payload returned",
+                        addedNodes.Length > 0 ? "new stable operation/input node" : "no new nodes from interactive semantic payload",
+                        hashChanged ? "operable hash changed" : "operable hash unchanged")
+                }
+            };
+        }
+
+        /// <summary>
+        /// Returns true when both lists have the same count and every id in the second appears in
+        /// the first. Nodes without an id are ignored, so lists with the same count but different
+        /// id-less nodes still compare as the same.
+        /// </summary>
+        private static bool SameNodeIdSet(List<JsonObject> first, List<JsonObject> second)
+        {
+            if (first.Count != second.Count)
+            {
+                return false;
+            }
+
+            var firstIds = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+            foreach (var node in first)
+            {
+                if (ReadString(node, "nodeId") is { } id)
+                {
+                    firstIds.Add(id);
+                }
+            }
+
+            foreach (var node in second)
+            {
+                if (ReadString(node, "nodeId") is { } id && !firstIds.Contains(id))
+                {
+                    return false;
+                }
+            }
+
+            return true;
+        }
+
+        private async ValueTask<BrinoRexToolResult> ExecutePrimitiveContextToolAsync(BrinoRexToolCall call, CancellationToken cancellationToken)
+        {
+            if (_innerExecutor is null)
+            {
+                return new BrinoRexToolResult(call.Id, call.ToolName, false)
+                {
+                    Error = "Primitive diagnostics surface cannot execute tools because the inner registry is not executable.",
+                    ErrorCode = "ExecutionFailed"
+                };
+            }
+
+            var result = await _innerExecutor.ExecuteAsync(call, cancellationToken).ConfigureAwait(false);
+            // Only the data is sanitized; a missing summary gets a default text, and success and
+            // error fields pass through unchanged.
+            return result with
+            {
+                Data = SanitizePrimitiveContextData(result.Data),
+                Summary = result.Summary ?? "Returned primitive diagnostics operating context."
+            };
+        }
+
+        private async ValueTask<BrinoRexToolResult> GetOperableOutlineAsync(BrinoRexToolCall call, CancellationToken cancellationToken)
+        {
+            var treeResult = await _innerExecutor!.ExecuteAsync(
+                new BrinoRexToolCall(call.Id, BrinoRexUtilityToolNames.OperableTree, call.Arguments?.DeepClone() as JsonObject ?? new JsonObject(), call.Context),
+                cancellationToken).ConfigureAwait(false);
+            var tree = treeResult.Data as JsonObject;
+            var nodes = tree?[BrinoRexAgentWidget.NodesDataPropertyName] as JsonArray ?? [];
+            // The outline holds at most the first 32 nodes, while the layout hints scan every
+            // node, so hint ids may name nodes beyond the outline.
+            var outline = new JsonArray(nodes.OfType<JsonObject>().Take(32).Select(CompactNode).ToArray());
+            var layoutHints = BuildAffordanceHints(nodes.OfType<JsonObject>().ToArray());
+
+            return new BrinoRexToolResult(call.Id, call.ToolName, treeResult.Succeeded)
+            {
+                Summary = treeResult.Succeeded
+                    ? "Returned an agent-operable outline compacted for model context."
+                    : treeResult.Summary ?? "Could not read the agent-operable outline.",
+                Data = new JsonObject
+                {
+                    [BrinoRexAgentWidget.FormatDataPropertyName] = BrinoRexAgentWidget.CurrentOperableFormat,
+                    ["nodeCount"] = nodes.Count,
+                    ["operableHash"] = tree?[BrinoRexAgentWidget.OperableHashDataPropertyName]?.DeepClone(),
+                    ["widgetOperableHash"] = tree?[BrinoRexAgentWidget.WidgetOperableHashDataPropertyName]?.DeepClone(),
+                    ["outline"] = outline,
+                    ["layoutHints"] = layoutHints,
+                    ["compactionNote"] = nodes.Count > outline.Count
+                        ? $"Returned the first {outline.Count} operable nodes; use query and geometry queries for focused detail."
+                        : "Returned every operable node."
+                }
+            };
+        }
+
+        private static JsonArray BuildAffordanceHints(IReadOnlyList<JsonObject> nodes)
+        {
+            var hints = new JsonArray();
+            // Hints are produced only when some node's metadata marks a desktop grid; otherwise an
+            // empty array is returned.
+            var hasDesktopLayoutGrid = nodes.Any(static node =>
+            {
+                var metadata = GetObject(node, "metadata");
+                return metadata is not null &&
+                    (string.Equals(ReadString(metadata, "desktopTargetKind"), "grid-facts", StringComparison.OrdinalIgnoreCase) ||
+                     string.Equals(ReadString(metadata, "controlKind"), "desktop-grid", StringComparison.OrdinalIgnoreCase));
+            });
+            if (!hasDesktopLayoutGrid)
+            {
+                return hints;
+            }
+
+            // Each id list drops blank ids and is capped: 4 edit controls, 8 of every other kind.
+            var editControlIds = nodes
+                .Where(IsDesktopEditModeToggleNode)
+                .Select(ReadNodeId)
+                .OfType<string>()
+                .Where(static id => !string.IsNullOrWhiteSpace(id))
+                .Take(4)
+                .ToArray();
+            var stateNodeIds = nodes
+                .Where(node =>
+                {
+                    var metadata = GetObject(node, "metadata");
+                    return IsOneOf(metadata is null ? null : ReadString(metadata, "memberName"), "edit-mode", "layout-snapshot", "available-widgets");
+                })
+                .Select(ReadNodeId)
+                .OfType<string>()
+                .Where(static id => !string.IsNullOrWhiteSpace(id))
+                .Take(8)
+                .ToArray();
+            var dragSourceNodeIds = nodes
+                .Where(node => HasArrayValue(node, "actions", "drag"))
+                .Select(ReadNodeId)
+                .OfType<string>()
+                .Where(static id => !string.IsNullOrWhiteSpace(id))
+                .Take(8)
+                .ToArray();
+            var dropTargetNodeIds = nodes
+                .Where(node =>
+                {
+                    var metadata = GetObject(node, "metadata");
+                    // A node is a drop target either by its kind or by a metadata drag role of
+                    // destination, matched case-insensitively.
+                    return IsOneOf(ReadString(node, "kind"), "drop-target", "gridcell") ||
+                           string.Equals(metadata is null ? null : ReadString(metadata, "desktopDragRole"), "destination", StringComparison.OrdinalIgnoreCase);
+                })
+                .Select(ReadNodeId)
+                .OfType<string>()
+                .Where(static id => !string.IsNullOrWhiteSpace(id))
+                .Take(8)
+                .ToArray();
+
+            hints.Add(new JsonObject
+            {
+                ["component"] = "desktop-layout",
+                ["contract"] =
+                    "Visible desktop layout changes use the component's edit/layout affordance, then draggable widget sources and gridcell/drop-target destinations. These are candidates only; the model still chooses.",
+                ["stateNodeIds"] = ToJsonArray(stateNodeIds),
+                ["editControlNodeIds"] = ToJsonArray(editControlIds),
+                ["dragSourceNodeIds"] = ToJsonArray(dragSourceNodeIds),
+                ["dropTargetNodeIds"] = ToJsonArray(dropTargetNodeIds),
+                ["candidateQueries"] = new JsonArray(
+                    "layout snapshot edit mode",
+                    "draggable widget",
+                    "layout placement drop target",
+                    "gridcell drop-target"),
+                ["executePattern"] =
+                    "execute-operable-action(nodeId=<dragSourceNodeId>, action=\"drag\", toNodeId=<dropTargetNodeId>)"
+            });
+            return hints;
+        }
+
+        private async ValueTask<BrinoRexToolResult> BrowseOperableScopeAsync(BrinoRexToolCall call, CancellationToken cancellationToken)
+        {
+            var arguments = call.Arguments?.DeepClone() as JsonObject ?? new JsonObject();
+            // The navigation intent is applied only when a query is present with neither scopeId
+            // nor operableId set, and the intent resolves.
+            if (ReadString(arguments, "query") is { Length: > 0 } query
+                && ReadString(arguments, "scopeId") is not { Length: > 0 }
+                && ReadString(arguments, "operableId") is not { Length: > 0 }
+                && PrimitiveHostNavigationIntent.TryResolve(query) is { IsSuccessful: true } navigation)
+            {
+                // The resolved scope is used only when it equals the requested scope id, which
+                // defaults to the query itself; any mismatch leaves the arguments unchanged.
+                var requestedScopeId = ReadString(arguments, "requestedScopeId") ?? query;
+                if (string.Equals(navigation.ScopeId, requestedScopeId, StringComparison.OrdinalIgnoreCase))
+                {
+                    arguments["scopeId"] = navigation.ScopeId;
+                    arguments["goalQuery"] = navigation.GoalQuery;
+                    arguments["query"] = navigation.GoalQuery;
+                    // Expansion is turned off and semantic navigation removed so the browse
+                    // follows the resolved scope and goal only.
+                    arguments["expand"] = false;
+                    arguments["source"] = "deterministic-host-navigation-intent";
+                    arguments.Remove("semanticNavigation");
+                }
+            }
+
+            var result = await _innerExecutor!.ExecuteAsync(
+                new BrinoRexToolCall(call.Id, BrinoRexUtilityToolNames.OperableBrowse, arguments, call.Context),
+                cancellationToken).ConfigureAwait(false);
+            // Metadata is attached only to object data and replaces any metadata the inner tool
+            // returned.
+            if (result.Data is JsonObject data)
+            {
+                data["source"] = BrinoRexUtilityToolNames.OperableBrowse;
+                data["metadata"] = new JsonObject
+                {
+                    ["source"] = BrinoRexUtilityToolNames.OperableBrowse,
+                    ["operationKind"] = "operable-scope-browse",
+                    [BrinoRexOperation.OperationObserved.MetadataProperty] = true,
+                    ["mutatesUiState"] = false,
+                    ["affordance"] = CreateOperationAffordance(
+                        BrinoRexUtilityToolNames.OperableBrowse,
+                        "browse-descendant-operable-scope",
+                        null,
+                        ["scopeBrowseResult"],
+                        new JsonObject
+                        {
+                            ["inputFlow"] = new JsonArray("browse returns descendant operable nodes only", "expand stable notAvailable scopes only when nested capability work is needed"),
+                            ["pathPolicy"] = "scope-local-operable-ids",
+                            ["mutatesUiState"] = false,
+                            ["doesNotCrossChildWebSurfaceRenderers"] = true,
+                            ["doesNotRunAgentModelTurns"] = true,
+                            ["allowExpandUnavailable"] = true,
+                            ["requiresWidgetSemanticOperables"] = true,
+                            ["semanticModelCommand"] = SemanticModelCommandKind.PrepareOperableScope
+                        })
+                };
+            }
+
+            return result;
+        }
+
+        private async ValueTask<BrinoRexToolResult> QueryOperableGraphAsync(BrinoRexToolCall call, CancellationToken cancellationToken)
+        {
+            var result = await _innerExecutor!.ExecuteAsync(
+                new BrinoRexToolCall(call.Id, BrinoRexUtilityToolNames.OperableQuery, call.Arguments?.DeepClone() as JsonObject ?? new JsonObject(), call.Context),
+                cancellationToken).ConfigureAwait(false);
+            // The metadata marks the result as an observed, non-mutating graph query and replaces
+            // whatever metadata was there before.
+            if (result.Data is JsonObject data)
+            {
+                data["source"] = BrinoRexUtilityToolNames.OperableQuery;
+                data["mode"] = "graph";
+                data["metadata"] = new JsonObject
+                {
+                    ["source"] = BrinoRexUtilityToolNames.OperableQuery,
+                    ["operationKind"] = "operable-graph-query",
+                    [BrinoRexOperation.OperationObserved.MetadataProperty] = true,
+                    ["mutatesUiState"] = false
+                };
+            }
+
+            return result;
+        }
+
+        private async ValueTask<BrinoRexToolResult> GetOperableNodeAsync(BrinoRexToolCall call, CancellationToken cancellationToken)
+        {
+            var result = await _innerExecutor!.ExecuteAsync(
+                new BrinoRexToolCall(call.Id, BrinoRexUtilityToolNames.OperableQuery, call.Arguments?.DeepClone() as JsonObject ?? new JsonObject(), call.Context),
+                cancellationToken).ConfigureAwait(false);
+            if (result.Data is JsonObject data)
+            {
+                // The secret check runs before any further annotation, so blocked data is never
+                // returned with the result.
+                var boundaryReason = OperabilityDataRedaction.SecretBoundaryReason(data);
+                if (boundaryReason is not null)
+                {
+                    return BlockedSecretBoundaryResult(call, boundaryReason, "Secret-bearing internal extension or property metadata was blocked before returning it to the model.");
+                }
+                var scopeBoundaryReason = OperabilityDataRedaction.ScopeBoundaryReason(data);
+                // Only the child web surface and projection scope reasons block here; any other
+                // scope reason lets the node data through.
+                if (scopeBoundaryReason == BrinoRexSecretBoundaryReasons.ChildWebSurface)
+                {
+                    return BlockedSecretBoundaryResult(call, scopeBoundaryReason, "Child web-surface internals under the requested browser-owned root were blocked before returning node operable geometry to the model.");
+                }
+                if (scopeBoundaryReason == BrinoRexSecretBoundaryReasons.ProjectionScope)
+                {
+                    return BlockedSecretBoundaryResult(call, scopeBoundaryReason, "Closed UI-Projection session scope facts were blocked before returning node operable metadata or geometry to the model.");
+                }
+
+                data["source"] = BrinoRexUtilityToolNames.OperableQuery;
+                data["mode"] = "scope";
+                // Unlike the graph query, this marks a scope-mode node inspection whose handle the
+                // model should treat as fresh.
+                data["metadata"] = new JsonObject
+                {
+                    ["source"] = BrinoRexUtilityToolNames.OperableQuery,
+                    ["operationKind"] = "operable-node-inspect",
+                    [BrinoRexOperation.OperationObserved.MetadataProperty] = true,
+                    ["mutatesUiState"] = false,
+                    ["modelContract"] = "fresh-nested-handle"
+                };
+            }
+
+            return result;
+        }
+    }
+}
