@@ -261,6 +261,7 @@ public enum IconRotation
     /// Deg0 is the default. Values run 0–3, one quarter turn each.
     /// </summary>
     Deg0,
+    None = Deg0,
     Deg90,
     Deg180,
     Deg270
@@ -295,6 +296,7 @@ public enum IconBackgroundShape
 public enum IconColorfulTone
 {
     Auto,
+    Inherit = Auto,
     Standard,
     Contrast,
     Monochrome

@@ -1,5 +1,4 @@
 using BrinoRex.Core.Icons;
-using BrinoRex.Core.Interop;
 
 namespace BrinoRex.Blazor.Services;
 
