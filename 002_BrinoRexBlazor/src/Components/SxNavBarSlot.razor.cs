@@ -154,9 +154,10 @@ public class SxNavBarSlot : ComponentBase, IDisposable
 
     private int GetEffectiveGroupIndex(NavBarSlotZone zone)
     {
-        var usesIndependentGroup = zone is NavBarSlotZone.Leading or NavBarSlotZone.LeadingAccessory or NavBarSlotZone.TrailingAccessory;
-        // Only the leading and accessory zones keep separate groups; negative indexes are clamped
-        // to 0, and every other zone always uses group 0.
+        var usesIndependentGroup = zone is NavBarSlotZone.Left or NavBarSlotZone.Right;
+        // Only the left and right zones keep separate groups (the nav bar renders each group as
+        // its own island); negative indexes are clamped to 0, and every other zone always uses
+        // group 0.
         return usesIndependentGroup ? Math.Max(0, GroupIndex) : 0;
     }
 

@@ -6,7 +6,6 @@ using System.Text.Json.Nodes;
 using System.Threading;
 using System.Threading.Tasks;
 using BrinoRex.AI.Abstractions;
-using BrinoRex.AI.Providers.Abstractions;
 using BrinoRex.Core;
 using BrinoRex.Core.Services.Diagnostics;
 
@@ -25,31 +24,6 @@ namespace BrinoRex.Blazor.Services
         SafeAreaInsets CurrentInsets { get; }
 
         bool IsEmulated { get; }
-
-        event Action? Changed;
-    }
-
-    public interface ISxDeviceEmulationController
-    {
-        bool IsEnabled { get; }
-
-        SxDeviceViewModel? View { get; }
-
-        void Enable();
-
-        void Disable();
-
-        void Toggle();
-
-        /// <summary>
-        /// The device id is nullable.
-        /// </summary>
-        void EmulateDevice(string? deviceId);
-
-        /// <summary>
-        /// The async initialization takes the presentation context.
-        /// </summary>
-        ValueTask EnsureInitializedAsync(SxPresentationModelContext context);
 
         event Action? Changed;
     }
