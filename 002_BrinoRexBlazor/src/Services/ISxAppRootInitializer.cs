@@ -3,7 +3,6 @@ using System.Threading;
 using System.Threading.Tasks;
 
 using BrinoRex.AI.Abstractions;
-using BrinoRex.AI.Providers.Abstractions;
 using BrinoRex.Blazor.FileManager;
 using BrinoRex.Blazor.Models;
 using BrinoRex.Blazor.Presentation;

@@ -1,5 +1,4 @@
 using Microsoft.JSInterop;
-using BrinoRex.Blazor.Interfaces;
 
 namespace BrinoRex.Blazor.Services;
 
