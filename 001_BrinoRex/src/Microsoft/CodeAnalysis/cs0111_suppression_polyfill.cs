@@ -61,3 +61,11 @@ namespace System.Runtime.CompilerServices
         public NullableAttribute(byte[] b) => NullableFlags = b;
     }
 }
+
+namespace System.Runtime.CompilerServices
+{
+    /// <summary>Needed on .NET Standard 2.0 for records and init-only setters.</summary>
+    internal static class IsExternalInit
+    {
+    }
+}

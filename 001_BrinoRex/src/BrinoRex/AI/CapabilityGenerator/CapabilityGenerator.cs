@@ -79,7 +79,8 @@ public sealed class CapabilityGenerator : IIncrementalGenerator
         IncrementalValueProvider<(ImmutableArray<OwnerCapture>, ImmutableArray<OwnerCapture>, ImmutableArray<OwnerCapture>)> combined =
             actionCaptures.Collect()
                 .Combine(stateCaptures.Collect())
-                .Combine(ownersWithForAction);
+                .Combine(ownersWithForAction)
+                .Select(static (t, _) => (t.Left.Left, t.Left.Right, t.Right));
 
         IncrementalValueProvider<string> assemblyNameProvider =
             context.CompilationProvider.Select(static (c, _) => c.AssemblyName ?? "Unknown");

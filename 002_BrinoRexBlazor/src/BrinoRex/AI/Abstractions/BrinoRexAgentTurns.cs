@@ -1,0 +1,109 @@
+namespace BrinoRex.AI.Abstractions;
+
+public enum BrinoRexAgentRole
+{
+    System,
+    User,
+    Assistant,
+    Tool,
+}
+
+/// <summary>One message of a conversation. A Tool message answers <see cref="ToolCallId"/>; an assistant message may carry tool calls.</summary>
+public sealed record BrinoRexAgentMessage(
+    BrinoRexAgentRole Role,
+    string Content,
+    string? ToolCallId = null,
+    IReadOnlyList<BrinoRexToolCall>? ToolCalls = null);
+
+/// <summary>How the context of a turn is assembled.</summary>
+public sealed record BrinoRexContextAssemblyOptions
+{
+    public bool IncludeToolSchemas { get; init; } = true;
+
+    /// <summary>How many earlier messages go with the turn; 0 sends only the new message.</summary>
+    public int MaxHistoryMessages { get; init; } = 20;
+}
+
+/// <summary>A user's turn as the caller hands it in.</summary>
+public sealed record BrinoRexAgentTurnInput(string SessionId, BrinoRexAgentMessage UserMessage)
+{
+    public string TurnId { get; init; } = Guid.NewGuid().ToString("N");
+    public string? AgentId { get; init; }
+    public string? ProviderId { get; init; }
+    public string? ModelId { get; init; }
+    public BrinoRexContextAssemblyOptions ContextOptions { get; init; } = new();
+    public IReadOnlyDictionary<string, string>? Metadata { get; init; }
+    public IReadOnlyList<string>? SystemPromptSections { get; init; }
+    /// <summary>Tools of this turn; null uses the harness's dispatcher.</summary>
+    public IBrinoRexToolRegistry? ToolSurface { get; init; }
+}
+
+/// <summary>A turn with its context assembled: system prompt, messages and tools, ready for a harness.</summary>
+public sealed record BrinoRexPreparedAgentTurn(
+    string TurnId,
+    BrinoRexAgentTurnInput Input,
+    string SystemPrompt,
+    IReadOnlyList<BrinoRexAgentMessage> Messages,
+    IReadOnlyList<BrinoRexToolDefinition> Tools);
+
+public sealed record BrinoRexAgentError(string Message, string? Code = null);
+
+public enum BrinoRexAgentTurnStatus
+{
+    Completed,
+    Failed,
+    Cancelled,
+}
+
+public sealed record BrinoRexAgentTurnResult(string TurnId, string SessionId, BrinoRexAgentTurnStatus Status)
+{
+    public BrinoRexAgentMessage? Message { get; init; }
+    public IReadOnlyList<BrinoRexToolResult> ToolResults { get; init; } = Array.Empty<BrinoRexToolResult>();
+}
+
+/// <summary>Something that happened during a turn, streamed by a harness.</summary>
+public abstract record BrinoRexAgentEvent(string TurnId);
+
+public sealed record BrinoRexAgentTextDeltaEvent(string TurnId, string Delta) : BrinoRexAgentEvent(TurnId);
+
+public sealed record BrinoRexAgentReasoningDeltaEvent(string TurnId, string Delta) : BrinoRexAgentEvent(TurnId);
+
+public sealed record BrinoRexAgentMessageCompletedEvent(string TurnId, BrinoRexAgentMessage Message) : BrinoRexAgentEvent(TurnId);
+
+public sealed record BrinoRexAgentToolCallStartedEvent(string TurnId, BrinoRexToolCall Call) : BrinoRexAgentEvent(TurnId);
+
+public sealed record BrinoRexAgentToolCallCompletedEvent(string TurnId, BrinoRexToolResult Result) : BrinoRexAgentEvent(TurnId);
+
+public sealed record BrinoRexAgentToolCallFailedEvent(string TurnId, string CallId, string ToolName, BrinoRexAgentError Error) : BrinoRexAgentEvent(TurnId);
+
+public sealed record BrinoRexAgentPermissionRequestedEvent(string TurnId, BrinoRexPendingApproval Approval) : BrinoRexAgentEvent(TurnId);
+
+public sealed record BrinoRexAgentTurnCompletedEvent(string TurnId, BrinoRexAgentTurnResult Result) : BrinoRexAgentEvent(TurnId);
+
+public sealed record BrinoRexAgentTurnFailedEvent(string TurnId, BrinoRexAgentError Error) : BrinoRexAgentEvent(TurnId);
+
+public sealed record BrinoRexAgentTurnCancelledEvent(string TurnId, string? Reason) : BrinoRexAgentEvent(TurnId);
+
+/// <summary>What a harness factory gets to build a harness: provider, endpoint, key, model, CLI path …</summary>
+public sealed record BrinoRexAgentHarnessContext
+{
+    public string? HarnessId { get; init; }
+    public string? ProviderId { get; init; }
+    public Uri? Endpoint { get; init; }
+    public string? ApiKey { get; init; }
+    public string? Model { get; init; }
+    public string? CommandPath { get; init; }
+    public string? WorkingDirectory { get; init; }
+    public string? McpEndpointUrl { get; init; }
+    public IBrinoRexToolDispatcher? ToolDispatcher { get; init; }
+}
+
+/// <summary>Runs prepared turns against one backend (a chat model, an agent CLI …).</summary>
+public interface IBrinoRexAgentHarness
+{
+    string Id { get; }
+
+    bool Supports(BrinoRexAgentHarnessContext context);
+
+    IAsyncEnumerable<BrinoRexAgentEvent> RunAsync(BrinoRexPreparedAgentTurn turn, CancellationToken cancellationToken = default);
+}
