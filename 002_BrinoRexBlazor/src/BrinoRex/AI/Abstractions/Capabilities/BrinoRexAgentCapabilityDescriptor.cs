@@ -10,6 +10,7 @@ public enum BrinoRexAgentCapabilityKind
     Query,
     Interactive,
     VirtualInputAction,
+    Probe,
 }
 
 /// <summary>

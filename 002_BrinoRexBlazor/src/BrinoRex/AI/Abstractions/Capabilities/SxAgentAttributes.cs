@@ -99,6 +99,8 @@ public enum BrinoRexAgentSideEffect
     ReadWrite,
     AppOwnedAutomation,
     External,
+    /// <summary>Changes only what the UI shows (an interactive surface's controls).</summary>
+    LocalUiState,
 }
 
 /// <summary>Where a capability may be exported.</summary>
