@@ -1,5 +1,3 @@
-using BrinoRex.Blazor.Components.Common;
-
 namespace BrinoRex.Blazor.Components;
 
 /// <summary>

@@ -104,12 +104,6 @@ public readonly struct SxGridItemsProviderResult<TGridItem>
         => new() { Items = items, TotalItemCount = totalItemCount };
 }
 
-public readonly struct SxSortedProperty
-{
-    public required string PropertyName { get; init; }
-    public SortDirection Direction { get; init; }
-}
-
 public sealed class SxGridSort<TGridItem> : ISxGridSort<TGridItem>
 {
     private readonly List<ISortStep> _steps = new();
