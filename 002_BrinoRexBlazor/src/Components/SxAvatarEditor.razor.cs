@@ -544,6 +544,12 @@ public partial class SxAvatarEditor : SxComponentBase, IAsyncDisposable
         }
     }
 
+    private Task CapturePhoto() =>
+        DeviceFeatures is null ? Task.CompletedTask : UpdateSourceFromNativePicker(DeviceFeatures.CapturePhotoAsync);
+
+    private Task NativePickPhoto() =>
+        DeviceFeatures is null ? Task.CompletedTask : UpdateSourceFromNativePicker(DeviceFeatures.PickPhotoAsync);
+
     private async Task UpdateSourceFromNativePicker(Func<Task<string?>> picker)
     {
         string? path;
