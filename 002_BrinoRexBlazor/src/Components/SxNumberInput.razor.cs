@@ -52,13 +52,13 @@ public class SxNumberInput<TValue> : SxComponentBase
     /// Spark visual appearance.
     /// </summary>
     [Parameter]
-    public SxInputAppearance Appearance { get; set; } = SxInputAppearance.Default;
+    public SxInputAppearance Appearance { get; set; } = SxInputAppearance.Outline;
 
     /// <summary>
     /// Spark shape.
     /// </summary>
     [Parameter]
-    public SxInputShape Shape { get; set; } = SxInputShape.Round;
+    public SxInputShape Shape { get; set; } = SxInputShape.Rounded;
 
     /// <summary>
     /// Compact mode for dense layout.

@@ -56,7 +56,7 @@ public class SxRating : SxComponentBase
             var isActive = val <= Value;
             builder.OpenComponent<SxIcon>(15);
             builder.AddComponentParameter(16, "Name", string.IsNullOrEmpty(Icon) ? "star" : Icon);
-            builder.AddComponentParameter(17, "IconStyle", isActive ? IconStyle.Filled : IconStyle.Regular);
+            builder.AddComponentParameter(17, "IconStyle", isActive ? IconStyle.Solid : IconStyle.Regular);
             builder.AddComponentParameter(18, "Class", "sx-rating-star " + (isActive ? "sx-is-active" : ""));
             // The star number is part of the colour key, so each star in a rating gets a distinct
             // key.

@@ -102,7 +102,7 @@ public class SxTimeWheelPicker : ComponentBase, IAsyncDisposable
         __builder.CloseElement();
 
         // The AM/PM column exists only in 12-hour form; JS column index 2 means this column.
-        if (TimeFormat == TimeFormat.H12)
+        if (TimeFormat == TimeFormat.TwelveHour)
         {
             __builder.OpenElement(38, "div");
             __builder.AddAttribute(39, "class", "sx-wheel-column sx-wheel-period");
@@ -149,7 +149,7 @@ public class SxTimeWheelPicker : ComponentBase, IAsyncDisposable
     /// </summary>
     protected override void OnParametersSet()
     {
-        if (TimeFormat == TimeFormat.H12)
+        if (TimeFormat == TimeFormat.TwelveHour)
         {
             _hours = Enumerable.Range(1, 12).ToArray();
             if (Hour == 0)
@@ -208,7 +208,7 @@ public class SxTimeWheelPicker : ComponentBase, IAsyncDisposable
                 // In 24-hour form this is computed but not sent.
                 var periodIdx = _selectedPeriod == "AM" ? 0 : 1;
 
-                if (TimeFormat == TimeFormat.H12)
+                if (TimeFormat == TimeFormat.TwelveHour)
                 {
                     await _jsModule.InvokeVoidAsync("scrollToValues", _wheelId, hourIdx, minuteIdx, periodIdx);
                 }
@@ -303,7 +303,7 @@ public class SxTimeWheelPicker : ComponentBase, IAsyncDisposable
     private async Task NotifySelection()
     {
         int finalHour;
-        if (TimeFormat == TimeFormat.H12)
+        if (TimeFormat == TimeFormat.TwelveHour)
         {
             finalHour = _selectedHour;
             if (_selectedPeriod == "AM")
