@@ -201,9 +201,9 @@ public class SxNumberInput<TValue> : SxComponentBase
         builder.AddAttribute(26, "type", "text");
         builder.AddAttribute(27, "id", NumberInputId);
         builder.AddAttribute(28, "class", "sx-number-field");
-        // Rendered with the current culture's ToString, while TryParse reads with the invariant
-        // culture; under a comma-decimal culture the round trip can differ.
-        builder.AddAttribute(29, "value", Value?.ToString());
+        // Rendered with the invariant culture, the same culture TryParse reads with, so the text
+        // round-trips under a comma-decimal culture too.
+        builder.AddAttribute(29, "value", FormatValue(Value));
         builder.AddAttribute(30, "placeholder", Placeholder);
         // An explicit Size wins; otherwise the width is derived from Min, Max and Step.
         builder.AddAttribute(31, "size", GetEffectiveSize());
@@ -369,6 +369,9 @@ public class SxNumberInput<TValue> : SxComponentBase
             ? value.ToString($"F{decimals}", CultureInfo.InvariantCulture)
             : value.ToString("0", CultureInfo.InvariantCulture);
 
+    private static string? FormatValue(TValue? value)
+        => value is IFormattable formattable ? formattable.ToString(null, CultureInfo.InvariantCulture) : value?.ToString();
+
     private async Task Increment()
     {
         if (IsDisabled || ReadOnly)
@@ -391,20 +394,21 @@ public class SxNumberInput<TValue> : SxComponentBase
 
     private async Task AdjustValue(int direction)
     {
-        // Unlike ComputeAutoSize, these parses use the current culture. A null or non-numeric
+        // Like ComputeAutoSize, these parses use the invariant culture. A null or non-numeric
         // Value makes stepping do nothing rather than start from zero.
-        if (double.TryParse(Value?.ToString(), out var current) && double.TryParse(Step, out var step))
+        if (double.TryParse(FormatValue(Value), NumberStyles.Any, CultureInfo.InvariantCulture, out var current)
+            && double.TryParse(Step, NumberStyles.Any, CultureInfo.InvariantCulture, out var step))
         {
             var newVal = current + (direction * step);
 
             // Clamp
-            if (double.TryParse(Min, out var min))
+            if (double.TryParse(Min, NumberStyles.Any, CultureInfo.InvariantCulture, out var min))
             {
                 // Min is applied first and Max last, so if Min exceeds Max the result is Max.
                 newVal = Math.Max(min, newVal);
             }
 
-            if (double.TryParse(Max, out var max))
+            if (double.TryParse(Max, NumberStyles.Any, CultureInfo.InvariantCulture, out var max))
             {
                 newVal = Math.Min(max, newVal);
             }

@@ -198,9 +198,9 @@ public class SxSlider<TValue> : SxComponentBase
             }
             else
             {
-                // Convert.ChangeType parses with the current culture, so a decimal separator that
-                // does not match throws. Types that do not implement IConvertible also throw.
-                Value = (TValue)Convert.ChangeType(text, typeof(TValue));
+                // A range input always reports a '.' decimal, so the text is read with the
+                // invariant culture. Types that do not implement IConvertible throw.
+                Value = (TValue)Convert.ChangeType(text, typeof(TValue), System.Globalization.CultureInfo.InvariantCulture);
             }
 
             // If conversion fails, the catch below swallows the error, so ValueChanged does not
