@@ -66,7 +66,17 @@ namespace BrinoRex.Blazor.Components
 
         Subtle,
 
-        Material
+        Material,
+
+        Bar,
+
+        Pill,
+
+        Invisible,
+
+        Edge,
+
+        Underline
     }
 
     public enum SplitterGapSides
@@ -419,7 +429,9 @@ namespace BrinoRex.Blazor.Components
 
         Warning,
 
-        Danger
+        Danger,
+
+        Default
     }
 
     public enum TileButtonShape

@@ -17,7 +17,7 @@ namespace BrinoRex.Blazor.Components
             __builder.AddAttribute(2, "class", GetClass());
             __builder.AddAttribute(3, "style", CombineStyle(System.Array.Empty<string>()));
             __builder.AddAttribute(4, "title", @Title);
-            __builder.AddMultipleAttributes(5, global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<global::System.Collections.Generic.IEnumerable<global::System.Collections.Generic.KeyValuePair<string, object>>>((object)(@AdditionalAttributes)));
+            __builder.AddMultipleAttributes(5, global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<global::System.Collections.Generic.IEnumerable<global::System.Collections.Generic.KeyValuePair<string, object>>>(@AdditionalAttributes));
             __builder.AddAttribute(6, "brinorex-blazor");
             __builder.OpenComponent<CascadingValue<SxAccordion>>(7);
             __builder.AddComponentParameter(8, "Value", this);

@@ -152,7 +152,8 @@ public enum ArtboardContentMode
 public enum AutoUpdateMode
 {
     Anchor,
-    Auto
+    Auto,
+    None
 }
 
 public enum CommandBarLayoutMode

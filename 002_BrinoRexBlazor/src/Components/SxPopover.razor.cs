@@ -2,7 +2,6 @@ using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Rendering;
 using Microsoft.AspNetCore.Components.Web;
 using Microsoft.JSInterop;
-using BrinoRex.Blazor.Localization;
 using BrinoRex.Blazor.Models;
 using System.Globalization;
 

@@ -351,7 +351,7 @@ public class SxPreviewCollectionItem : SxComponentBase
             __builder2.AddAttribute(115, "brinorex-blazor");
             __builder2.OpenComponent<SxIcon>(116);
             __builder2.AddComponentParameter(117, "Name", Selected ? "square-check" : "square");
-            __builder2.AddComponentParameter(118, "IconStyle", Selected ? IconStyle.Solid : IconStyle.Outlined);
+            __builder2.AddComponentParameter(118, "IconStyle", Selected ? IconStyle.Solid : IconStyle.Regular);
             __builder2.AddComponentParameter(119, "Size", IconSize.Size16);
             __builder2.CloseComponent();
             __builder2.CloseElement();

@@ -2,7 +2,6 @@ using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Rendering;
 using Microsoft.AspNetCore.Components.Web;
 using Microsoft.Extensions.Options;
-using BrinoRex.Core.Configuration;
 using BrinoRex.Blazor.Components;
 using Microsoft.JSInterop;
 

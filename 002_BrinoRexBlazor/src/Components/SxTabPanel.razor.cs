@@ -164,7 +164,7 @@ public class SxTabPanel : SxComponentBase, IDisposable
 
         if (IsHidden)
         {
-            Parent.RemoveTab(this, notify: false);
+            Parent.RemoveTab(this, suppressActiveChange: true);
         }
         else
         {
@@ -184,8 +184,8 @@ public class SxTabPanel : SxComponentBase, IDisposable
     /// <inheritdoc />
     public void Dispose()
     {
-        // notify is false because there is nothing to re-render for a panel that is being torn
+        // The active-tab change is suppressed because there is nothing to re-render for a panel that is being torn
         // down.
-        Parent?.RemoveTab(this, notify: false);
+        Parent?.RemoveTab(this, suppressActiveChange: true);
     }
 }

@@ -1,6 +1,5 @@
 using BrinoRex.Blazor.Models;
 using BrinoRex.Blazor.Services;
-using BrinoRex.Blazor.Services.State;
 using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Rendering;
 using Microsoft.AspNetCore.Components.Web;
