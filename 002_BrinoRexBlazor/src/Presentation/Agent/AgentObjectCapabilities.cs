@@ -102,9 +102,9 @@ public sealed class AgentObjectCapabilityRootInitializer : ISxAppRootInitializer
     public Task InitializeAsync(CancellationToken cancellationToken = default)
     {
         var activation = new BrinoRexAgentCapabilityActivation(
-            ShouldConnect: true,
-            Route: null,
-            AgentObjectType: typeof(AgentObjectCapabilities));
+            AlwaysAvailable: true,
+            RequiresRoute: null,
+            OwnerType: typeof(AgentObjectCapabilities));
         _registry.Register(new ReflectionCapabilityProvider(typeof(AgentObjectCapabilities), activation));
         return Task.CompletedTask;
     }

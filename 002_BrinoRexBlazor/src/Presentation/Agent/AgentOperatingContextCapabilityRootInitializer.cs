@@ -29,9 +29,9 @@ public sealed class AgentOperatingContextCapabilityRootInitializer : ISxAppRootI
         // Included by default and keyed only by the capabilities type, so these tools are offered
         // unless some activation rule turns them off.
         var ctxOrg = new BrinoRexAgentCapabilityActivation(
-            IncludeByDefault: true,
-            CapabilityKey: null,
-            Kind: typeof(AgentOperatingContextCapabilities));
+            AlwaysAvailable: true,
+            RequiresRoute: null,
+            OwnerType: typeof(AgentOperatingContextCapabilities));
         // The provider finds tool methods on AgentOperatingContextCapabilities by reflection.
         // Registration runs once at startup and completes synchronously.
         _registry.Register(new ReflectionCapabilityProvider(typeof(AgentOperatingContextCapabilities), ctxOrg));

@@ -9,6 +9,7 @@ using BrinoRex.AI.Harnesses.Cli.Cursor;
 using BrinoRex.AI.Harnesses.Cli.Gemini;
 using BrinoRex.AI.Harnesses.OpenClaw;
 using BrinoRex.AI.Providers;
+using BrinoRex.AI.Providers.Abstractions;
 using BrinoRex.AI.Runtime;
 using BrinoRex.AI.Runtime.Capabilities;
 using BrinoRex.AI.Runtime.Tools;

@@ -25,8 +25,8 @@ public sealed class NavigationAgentCapabilityRootInitializer : ISxAppRootInitial
     {
         // Actions are exposed without extra opt-in, and the owner is the bundle type itself.
         BrinoRexAgentCapabilityActivation activation = new(
-            AutomaticActions: true,
-            OwnerTypeName: null,
+            AlwaysAvailable: true,
+            RequiresRoute: null,
             OwnerType: typeof(NavigationAgentCapabilities));
 
         _registry.Register(new ReflectionCapabilityProvider(

@@ -133,8 +133,8 @@ public sealed class PresentationModelCapabilityProvider : IBrinoRexAgentCapabili
         return TemplateCache.GetOrAdd(modelType, static type =>
         {
             BrinoRexAgentCapabilityActivation activation = new(
-                AutomaticActions: true,
-                OwnerTypeName: null,
+                AlwaysAvailable: true,
+                RequiresRoute: null,
                 OwnerType: type);
 
             ReflectionCapabilityProvider provider = new(type, activation);

@@ -130,13 +130,13 @@ public sealed class SettableSurfaceCapabilityProvider : IBrinoRexAgentCapability
         // another user's run is active.
         if (IsForeignRunActive())
             return new BrinoRexToolResult(
-                string.Empty, name, IsSuccess: false)
+                string.Empty, name, Succeeded: false)
             { Error = "capability owner unavailable", ErrorCode = "ExecutionFailed" };
         try
         {
             var value = ReadValueArgument(args);
             await entry.SetValueAsync(value).ConfigureAwait(false);
-            return new BrinoRexToolResult(string.Empty, name, IsSuccess: true)
+            return new BrinoRexToolResult(string.Empty, name, Succeeded: true)
             {
                 Summary = entry.Label
             };
@@ -145,7 +145,7 @@ public sealed class SettableSurfaceCapabilityProvider : IBrinoRexAgentCapability
         {
             // Failures, including throws from SetValueAsync, come back as a failed result rather
             // than propagating into the agent loop.
-            return new BrinoRexToolResult(string.Empty, name, IsSuccess: false)
+            return new BrinoRexToolResult(string.Empty, name, Succeeded: false)
             {
                 Error = ex.Message,
                 ErrorCode = "ExecutionFailed"
@@ -157,20 +157,20 @@ public sealed class SettableSurfaceCapabilityProvider : IBrinoRexAgentCapability
     {
         if (IsForeignRunActive())
             return new BrinoRexToolResult(
-                string.Empty, name, IsSuccess: false)
+                string.Empty, name, Succeeded: false)
             { Error = "capability owner unavailable", ErrorCode = "ExecutionFailed" };
         try
         {
             // The current value is returned as the summary, so it appears in the tool result text.
             var value = entry.GetValue();
-            return new BrinoRexToolResult(string.Empty, name, IsSuccess: true)
+            return new BrinoRexToolResult(string.Empty, name, Succeeded: true)
             {
                 Summary = value
             };
         }
         catch (Exception ex)
         {
-            return new BrinoRexToolResult(string.Empty, name, IsSuccess: false)
+            return new BrinoRexToolResult(string.Empty, name, Succeeded: false)
             {
                 Error = ex.Message,
                 ErrorCode = "ExecutionFailed"

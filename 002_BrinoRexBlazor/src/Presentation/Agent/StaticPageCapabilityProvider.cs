@@ -84,9 +84,9 @@ public sealed class StaticPageCapabilityProvider : IBrinoRexAgentCapabilityProvi
             // Inactive with a required route and model type, so the agent must navigate before
             // these can run.
             var activation = new BrinoRexAgentCapabilityActivation(
-                IsActive: false,
-                RequiredRoute: key.Route,
-                RequiredModelType: key.ModelType);
+                AlwaysAvailable: false,
+                RequiresRoute: key.Route,
+                OwnerType: key.ModelType);
             var all = new ReflectionCapabilityProvider(key.ModelType, activation)
                 .GetCapabilities();
 

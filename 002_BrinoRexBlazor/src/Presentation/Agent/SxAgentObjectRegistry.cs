@@ -315,7 +315,7 @@ public sealed class SxAgentObjectRegistry : IBrinoRexAgentObjectRegistry, IDispo
     {
         // Lookup failures report a single "ExecutionFailed" code; callers tell them apart only by
         // the Error text.
-        return new BrinoRexToolResult(Id: string.Empty, Name: memberName, Success: false)
+        return new BrinoRexToolResult(Id: string.Empty, ToolName: memberName, Succeeded: false)
         {
             Error = error,
             ErrorCode = "ExecutionFailed"

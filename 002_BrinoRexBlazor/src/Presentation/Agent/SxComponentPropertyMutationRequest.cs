@@ -8,3 +8,27 @@ public sealed record SxComponentPropertyMutationRequest(
 	string? Route = null,
 	string? Task = null,
 	IReadOnlyDictionary<string, string>? PropertyValues = null);
+
+/// <summary>One property value to set on a live component; <see cref="PropertyId"/> is the descriptor id.</summary>
+public sealed record SxComponentPropertyMutation(string PropertyId, string? Value);
+
+/// <summary>
+/// Outcome of a mutation request: which mutations were applied, and the component's properties
+/// afterwards (its schema, when nothing was asked to change).
+/// </summary>
+public sealed record SxComponentPropertyMutationResult(
+	bool Succeeded,
+	string? Error,
+	string? ComponentName,
+	string? Route,
+	IReadOnlyList<SxComponentPropertyMutation> Applied,
+	IReadOnlyList<SxComponentPropertyMutationDescriptor> Properties)
+{
+	public static SxComponentPropertyMutationResult Failed(
+		string error,
+		string? componentName,
+		string? route,
+		IReadOnlyList<SxComponentPropertyMutationDescriptor>? properties = null) =>
+		new(false, error, componentName, route, Array.Empty<SxComponentPropertyMutation>(),
+			properties ?? Array.Empty<SxComponentPropertyMutationDescriptor>());
+}

@@ -33,3 +33,99 @@ public sealed record SxComponentPropertyMutationDescriptor(
 	public IReadOnlyDictionary<string, string> OptionDescriptions { get; init; } =
 		OptionDescriptions ?? new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
 }
+
+/// <summary>
+/// The live components that registered their properties. A request goes to the most recently
+/// registered component matching its name and route; property values are matched to descriptors
+/// by id or label, ignoring case. With no values the result only describes the properties.
+/// </summary>
+public sealed class SxComponentPropertyMutationSurface : ISxComponentPropertyMutationSurface
+{
+	private readonly object _gate = new();
+	private readonly List<SxComponentPropertyMutationEntry> _entries = new();
+
+	public event Action? Changed;
+
+	public IDisposable Register(SxComponentPropertyMutationEntry entry)
+	{
+		ArgumentNullException.ThrowIfNull(entry);
+		lock (_gate)
+			_entries.Add(entry);
+		Changed?.Invoke();
+		return new Registration(this, entry);
+	}
+
+	public IReadOnlyList<SxComponentPropertyMutationEntry> Current()
+	{
+		lock (_gate)
+			return _entries.ToArray();
+	}
+
+	public async ValueTask<SxComponentPropertyMutationResult> ApplyAsync(
+		SxComponentPropertyMutationRequest request,
+		CancellationToken cancellationToken = default)
+	{
+		ArgumentNullException.ThrowIfNull(request);
+		var entry = Current().LastOrDefault(e =>
+			(string.IsNullOrWhiteSpace(request.ComponentName) || string.Equals(e.ComponentName, request.ComponentName.Trim(), StringComparison.OrdinalIgnoreCase))
+			&& (string.IsNullOrWhiteSpace(request.Route) || string.Equals(TrimRoute(e.Route), TrimRoute(request.Route), StringComparison.OrdinalIgnoreCase)));
+		if (entry is null)
+		{
+			return SxComponentPropertyMutationResult.Failed(
+				"No live component matched the requested component or route.",
+				request.ComponentName,
+				request.Route);
+		}
+
+		var properties = entry.Describe();
+		if (request.PropertyValues is not { Count: > 0 } values)
+		{
+			return new SxComponentPropertyMutationResult(true, null, entry.ComponentName, entry.Route,
+				Array.Empty<SxComponentPropertyMutation>(), properties);
+		}
+
+		var mutations = new List<SxComponentPropertyMutation>(values.Count);
+		foreach (var (key, value) in values)
+		{
+			var property = properties.FirstOrDefault(p => string.Equals(p.Id, key, StringComparison.OrdinalIgnoreCase))
+				?? properties.FirstOrDefault(p => string.Equals(p.Label, key, StringComparison.OrdinalIgnoreCase));
+			if (property is null)
+			{
+				return SxComponentPropertyMutationResult.Failed(
+					$"'{entry.ComponentName}' has no property '{key}'.", entry.ComponentName, entry.Route, properties);
+			}
+
+			if (property.IsReadOnly || property.IsDisabled)
+			{
+				return SxComponentPropertyMutationResult.Failed(
+					$"Property '{property.Label}' of '{entry.ComponentName}' cannot be changed.", entry.ComponentName, entry.Route, properties);
+			}
+
+			mutations.Add(new SxComponentPropertyMutation(property.Id, value));
+		}
+
+		return await entry.ApplyAsync(mutations, cancellationToken).ConfigureAwait(false);
+	}
+
+	private static string TrimRoute(string? route) => (route ?? string.Empty).Trim().TrimEnd('/');
+
+	private void Remove(SxComponentPropertyMutationEntry entry)
+	{
+		bool removed;
+		lock (_gate)
+			removed = _entries.Remove(entry);
+		if (removed)
+			Changed?.Invoke();
+	}
+
+	private sealed class Registration(SxComponentPropertyMutationSurface owner, SxComponentPropertyMutationEntry entry) : IDisposable
+	{
+		private int _disposed;
+
+		public void Dispose()
+		{
+			if (Interlocked.Exchange(ref _disposed, 1) == 0)
+				owner.Remove(entry);
+		}
+	}
+}

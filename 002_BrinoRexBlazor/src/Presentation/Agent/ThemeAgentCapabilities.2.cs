@@ -13,7 +13,7 @@ namespace BrinoRex.Blazor.Presentation.Agent;
 /// domain "appearance" covers light/dark mode, font scale, density scale and design style.
 /// </summary>
 [SxAgentObject("Appearance", Name = "appearance", Description = "Global appearance and theme capability bundle.")]
-public sealed class ThemeAgentCapabilities
+public sealed partial class ThemeAgentCapabilities
 {
     internal const double MinFontScale = 0.5;
     internal const double MaxFontScale = 2.0;

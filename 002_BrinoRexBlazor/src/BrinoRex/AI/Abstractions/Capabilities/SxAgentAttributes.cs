@@ -54,6 +54,13 @@ public sealed class SxAgentIgnoreAttribute : Attribute
     public SxAgentIgnoreAttribute(string reason) => Reason = reason;
 
     public string Reason { get; }
+
+    /// <summary>Whether the type (or a base type) is kept out of the agent's view.</summary>
+    public static bool IsClassIgnored(Type type)
+    {
+        ArgumentNullException.ThrowIfNull(type);
+        return type.IsDefined(typeof(SxAgentIgnoreAttribute), inherit: true);
+    }
 }
 
 /// <summary>The page route (and display name) of a presentation model.</summary>

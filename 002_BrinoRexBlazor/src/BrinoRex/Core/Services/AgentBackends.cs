@@ -1,0 +1,187 @@
+using BrinoRex.AI.Abstractions;
+using Microsoft.Extensions.DependencyInjection;
+
+namespace BrinoRex.Core.Services;
+
+/// <summary>How a provider is reached: a chat model API, an agent CLI, or the OpenClaw gateway.</summary>
+public enum AiProviderKind
+{
+    Chat,
+    Cli,
+    OpenClaw,
+}
+
+/// <summary>One configured AI provider.</summary>
+public sealed record AiProviderSettings(string ProviderId, string DisplayName, AiProviderKind Kind = AiProviderKind.Chat)
+{
+    public bool Enabled { get; init; } = true;
+    public Uri? Endpoint { get; init; }
+    public string? ApiKey { get; init; }
+    public string? Model { get; init; }
+    /// <summary>Path of the CLI program (CLI providers).</summary>
+    public string? CommandPath { get; init; }
+    public string? WorkingDirectory { get; init; }
+}
+
+/// <summary>The app's AI provider settings; the first enabled provider is the primary one unless one is named.</summary>
+public interface IAiConfigService
+{
+    IReadOnlyList<AiProviderSettings> Providers { get; }
+
+    string? PrimaryProviderId { get; }
+}
+
+/// <summary>An AI config service that loads its settings before first use.</summary>
+public interface IInitializableAiConfigService : IAiConfigService
+{
+    Task InitializeAsync();
+}
+
+/// <summary>Which provider (and model) serves the agent.</summary>
+public sealed record AgentBackendSelection(string ProviderId, string DisplayName, AiProviderKind Kind, string? ModelId)
+{
+    public bool IsChatBackend => Kind == AiProviderKind.Chat;
+}
+
+/// <summary>One provider tried while resolving the backend, and why it was not usable.</summary>
+public sealed record AgentBackendAttempt(string ProviderId, string DisplayName, bool Succeeded, string? Reason);
+
+public sealed record AgentBackendResolution(AgentBackendSelection? Selection, IReadOnlyList<AgentBackendAttempt> Attempts);
+
+/// <summary>Resolves the configured AI backend and builds harnesses for providers.</summary>
+public interface IAgentBackendFactory
+{
+    AgentBackendResolution ResolveBackendWithDiagnostics();
+
+    IBrinoRexAgentHarness? CreateChatHarnessForProvider(string providerId, IBrinoRexToolDispatcher dispatcher, string? modelId = null);
+
+    IReadOnlyList<IBrinoRexAgentHarness> CreateChatHarnesses(IBrinoRexToolDispatcher dispatcher);
+
+    IBrinoRexAgentHarness? CreateStructuredCliHarnessForProvider(string providerId, IBrinoRexToolDispatcher? dispatcher);
+
+    IBrinoRexAgentHarness? CreateOpenClawHarnessForProvider(string providerId);
+
+    /// <summary>A harness of whatever kind the provider is, without tools.</summary>
+    IBrinoRexAgentHarness? CreateHarnessForProvider(string providerId);
+}
+
+/// <summary>
+/// Backends from <see cref="IAiConfigService"/> and the harness factories registered in the
+/// container. A provider is usable when it is enabled and a factory for its kind is registered;
+/// chat providers also need an endpoint or key unless a chat client is registered for them.
+/// </summary>
+public sealed class AgentBackendFactory : IAgentBackendFactory
+{
+    private readonly IServiceProvider _services;
+
+    public AgentBackendFactory(IServiceProvider services)
+    {
+        _services = services ?? throw new ArgumentNullException(nameof(services));
+    }
+
+    private IReadOnlyList<AiProviderSettings> Providers =>
+        _services.GetService<IAiConfigService>()?.Providers ?? Array.Empty<AiProviderSettings>();
+
+    public AgentBackendResolution ResolveBackendWithDiagnostics()
+    {
+        var config = _services.GetService<IAiConfigService>();
+        var providers = Providers;
+        var ordered = providers
+            .OrderByDescending(p => string.Equals(p.ProviderId, config?.PrimaryProviderId, StringComparison.OrdinalIgnoreCase))
+            .ToList();
+
+        var attempts = new List<AgentBackendAttempt>(ordered.Count);
+        foreach (var provider in ordered)
+        {
+            var reason = WhyUnusable(provider);
+            attempts.Add(new AgentBackendAttempt(provider.ProviderId, provider.DisplayName, reason is null, reason));
+            if (reason is null)
+            {
+                return new AgentBackendResolution(
+                    new AgentBackendSelection(provider.ProviderId, provider.DisplayName, provider.Kind, provider.Model),
+                    attempts);
+            }
+        }
+
+        return new AgentBackendResolution(null, attempts);
+    }
+
+    public IBrinoRexAgentHarness? CreateChatHarnessForProvider(string providerId, IBrinoRexToolDispatcher dispatcher, string? modelId = null)
+    {
+        ArgumentNullException.ThrowIfNull(dispatcher);
+        var provider = Find(providerId);
+        if (provider is null || provider.Kind != AiProviderKind.Chat || WhyUnusable(provider) is not null)
+            return null;
+        var factory = _services.GetService<ChatHarnessFactory>();
+        return factory?.Invoke(ContextFor(provider, modelId, dispatcher), dispatcher);
+    }
+
+    public IReadOnlyList<IBrinoRexAgentHarness> CreateChatHarnesses(IBrinoRexToolDispatcher dispatcher)
+    {
+        ArgumentNullException.ThrowIfNull(dispatcher);
+        var harnesses = new List<IBrinoRexAgentHarness>();
+        foreach (var provider in Providers.Where(p => p.Kind == AiProviderKind.Chat))
+        {
+            if (CreateChatHarnessForProvider(provider.ProviderId, dispatcher) is { } harness)
+                harnesses.Add(harness);
+        }
+
+        return harnesses;
+    }
+
+    public IBrinoRexAgentHarness? CreateStructuredCliHarnessForProvider(string providerId, IBrinoRexToolDispatcher? dispatcher)
+    {
+        var provider = Find(providerId);
+        if (provider is null || provider.Kind != AiProviderKind.Cli || WhyUnusable(provider) is not null)
+            return null;
+        return _services.GetService<StructuredCliHarnessFactory>()?.Invoke(ContextFor(provider, null, dispatcher));
+    }
+
+    public IBrinoRexAgentHarness? CreateOpenClawHarnessForProvider(string providerId)
+    {
+        var provider = Find(providerId);
+        if (provider is null || provider.Kind != AiProviderKind.OpenClaw || WhyUnusable(provider) is not null)
+            return null;
+        return _services.GetService<OpenClawHarnessFactory>()?.Invoke(ContextFor(provider, null, null));
+    }
+
+    public IBrinoRexAgentHarness? CreateHarnessForProvider(string providerId) => Find(providerId)?.Kind switch
+    {
+        AiProviderKind.Cli => CreateStructuredCliHarnessForProvider(providerId, null),
+        AiProviderKind.OpenClaw => CreateOpenClawHarnessForProvider(providerId),
+        AiProviderKind.Chat when _services.GetService<IBrinoRexToolDispatcher>() is { } dispatcher => CreateChatHarnessForProvider(providerId, dispatcher),
+        _ => null,
+    };
+
+    private AiProviderSettings? Find(string? providerId) =>
+        string.IsNullOrWhiteSpace(providerId)
+            ? null
+            : Providers.FirstOrDefault(p => string.Equals(p.ProviderId, providerId.Trim(), StringComparison.OrdinalIgnoreCase));
+
+    private string? WhyUnusable(AiProviderSettings provider)
+    {
+        if (!provider.Enabled)
+            return "disabled";
+        return provider.Kind switch
+        {
+            AiProviderKind.Chat when _services.GetService<ChatHarnessFactory>() is null => "no chat harness registered",
+            AiProviderKind.Cli when _services.GetService<StructuredCliHarnessFactory>() is null => "no CLI harness registered",
+            AiProviderKind.Cli when string.IsNullOrWhiteSpace(provider.CommandPath) => "no CLI path configured",
+            AiProviderKind.OpenClaw when _services.GetService<OpenClawHarnessFactory>() is null => "OpenClaw is not available on this host",
+            AiProviderKind.OpenClaw when provider.Endpoint is null => "no gateway endpoint configured",
+            _ => null,
+        };
+    }
+
+    private static BrinoRexAgentHarnessContext ContextFor(AiProviderSettings provider, string? modelId, IBrinoRexToolDispatcher? dispatcher) => new()
+    {
+        HarnessId = provider.ProviderId,
+        ProviderId = provider.ProviderId,
+        Endpoint = provider.Endpoint,
+        ApiKey = provider.ApiKey,
+        Model = string.IsNullOrWhiteSpace(modelId) ? provider.Model : modelId,
+        CommandPath = provider.CommandPath,
+        WorkingDirectory = provider.WorkingDirectory,
+        ToolDispatcher = dispatcher,
+    };
+}
