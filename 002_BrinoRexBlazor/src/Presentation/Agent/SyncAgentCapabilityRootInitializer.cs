@@ -27,9 +27,9 @@ public sealed class SyncAgentCapabilityRootInitializer : ISxAppRootInitializer
         // There is no Path, and the object type is given, so the bundle is activated by type
         // rather than found under a path.
         var activation = new BrinoRexAgentCapabilityActivation(
-            IsEnabled: true,
-            Path: null,
-            ObjectType: typeof(SyncAgentCapabilities));
+            true,
+            null,
+            typeof(SyncAgentCapabilities));
         _registry.Register(new ReflectionCapabilityProvider(typeof(SyncAgentCapabilities), activation));
         return Task.CompletedTask;
     }
