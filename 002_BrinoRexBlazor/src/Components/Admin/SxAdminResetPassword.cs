@@ -1,4 +1,3 @@
-using BrinoRex.Blazor.Core;
 using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Web;
 

@@ -1,6 +1,5 @@
 using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Web;
-using BrinoRex.Identity.Models;
 using System;
 using System.Collections.Generic;
 using System.Threading.Tasks;

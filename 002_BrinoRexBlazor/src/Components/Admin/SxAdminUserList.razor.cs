@@ -1,7 +1,6 @@
 using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Rendering;
 using Microsoft.AspNetCore.Components.Web;
-using BrinoRex.Blazor.Components.Core;
 
 namespace BrinoRex.Blazor.Components.Admin;
 

@@ -1,10 +1,5 @@
 using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Web;
-using BrinoRex.Blazor.Components.Button;
-using BrinoRex.Blazor.Components.Input;
-using BrinoRex.Blazor.Components.Layout;
-using BrinoRex.Blazor.Components.Theme;
-using BrinoRex.Blazor.Components.Typography;
 using BrinoRex.Identity;
 using BrinoRex.Identity.Builtin;
 using BrinoRex.Identity.Local;

@@ -1,16 +1,16 @@
 using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Rendering;
 using BrinoRex.Blazor.Components.Identity.Setup.Models;
-using ZalvaVia.Styles.UI.Blazor;
-using ZalvaVia.Styles.UI.Blazor.Core;
-using ZalvaVia.Styles.UI.Blazor.Feedback;
-using ZalvaVia.Styles.UI.Blazor.Forms;
-using ZalvaVia.Styles.UI.Blazor.Layout;
-using SxCheckbox = ZalvaVia.Styles.UI.Blazor.Forms.Checkbox;
-using SxInput = ZalvaVia.Styles.UI.Blazor.Forms.Input;
-using SxMessageBar = ZalvaVia.Styles.UI.Blazor.Feedback.MessageBar;
-using SxStack = ZalvaVia.Styles.UI.Blazor.Layout.Stack;
-using SxTypography = ZalvaVia.Styles.UI.Blazor.Core.Typography;
+using BrinoRex.Blazor;
+using BrinoRex.Blazor.Components;
+using BrinoRex.Blazor.Components;
+using BrinoRex.Blazor.Components;
+using BrinoRex.Blazor.Components;
+using SxCheckbox = BrinoRex.Blazor.Components.SxCheckbox;
+using SxInput = BrinoRex.Blazor.Components.SxInput;
+using SxMessageBar = BrinoRex.Blazor.Components.SxMessageBar;
+using SxStack = BrinoRex.Blazor.Components.SxStack;
+using SxTypography = BrinoRex.Blazor.Components.SxTypography;
 
 namespace BrinoRex.Blazor.Components.Identity.Setup;
 

@@ -2,14 +2,14 @@ using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Rendering;
 using Microsoft.AspNetCore.Components.Web;
 using BrinoRex.Blazor.Components.Identity.Setup.Models;
-using ZalvaVia.Styles.UI.Blazor;
-using ZalvaVia.Styles.UI.Blazor.Core;
-using ZalvaVia.Styles.UI.Blazor.Layout;
-using SxBadge = ZalvaVia.Styles.UI.Blazor.Core.Badge;
-using SxButton = ZalvaVia.Styles.UI.Blazor.Core.Button;
-using SxIcon = ZalvaVia.Styles.UI.Blazor.Core.Icon;
-using SxStack = ZalvaVia.Styles.UI.Blazor.Layout.Stack;
-using SxTypography = ZalvaVia.Styles.UI.Blazor.Core.Typography;
+using BrinoRex.Blazor;
+using BrinoRex.Blazor.Components;
+using BrinoRex.Blazor.Components;
+using SxBadge = BrinoRex.Blazor.Components.SxBadge;
+using SxButton = BrinoRex.Blazor.Components.SxButton;
+using SxIcon = BrinoRex.Blazor.Components.SxIcon;
+using SxStack = BrinoRex.Blazor.Components.SxStack;
+using SxTypography = BrinoRex.Blazor.Components.SxTypography;
 
 namespace BrinoRex.Blazor.Components.Identity.Setup;
 
