@@ -3,7 +3,6 @@ using System.Text.Json.Nodes;
 using BrinoRex.AI.Abstractions;
 using BrinoRex.Blazor.Components;
 using BrinoRex.Core;
-using BrinoRex.Core.Scripting;
 
 namespace BrinoRex.Blazor.Services
 {
@@ -12,11 +11,6 @@ namespace BrinoRex.Blazor.Services
         private sealed partial class Surface : IBrinoRexToolRegistry, IBrinoRexToolExecutor,
             IPrimitiveDiagnosticsTaskOutcomeSource
         {
-            private sealed partial record InnerJsonToolResult(
-                bool Succeeded,
-                string Error,
-                JsonObject Payload,
-                BrinoRexToolResult RawResult);
             /// <summary>
             /// Result of collecting the page's operable elements; Nodes holds one JsonObject per
             /// element, and Error is meaningful only when Succeeded is false.

@@ -6,7 +6,6 @@ using System.Threading.Tasks;
 using BrinoRex.AI.Abstractions;
 using BrinoRex.AI.Abstractions.Capabilities;
 using BrinoRex.Core.Services.Diagnostics;
-using BrinoRex.Core.Services.Markup;
 
 namespace BrinoRex.Blazor.Services;
 

@@ -5,7 +5,6 @@ using System.Text.Json;
 using System.Text.Json.Nodes;
 using BrinoRex.AI.Abstractions;
 using BrinoRex.AI.Runtime;
-using BrinoRex.Primitives;
 
 namespace BrinoRex.Blazor.Services;
 

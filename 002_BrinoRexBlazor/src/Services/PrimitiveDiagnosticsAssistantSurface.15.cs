@@ -2,7 +2,6 @@ using System.Diagnostics;
 using System.Runtime.CompilerServices;
 using System.Text.Json.Nodes;
 using BrinoRex.AI.Abstractions;
-using BrinoRex.Core.Models;
 using BrinoRex.Core.Services;
 using BrinoRex.Core.Services.Diagnostics;
 

@@ -4,8 +4,6 @@ using System.Text.Json.Nodes;
 using Microsoft.AspNetCore.Components;
 using Microsoft.Extensions.AI;
 using BrinoRex.AI.Abstractions;
-using BrinoRex.Core.Components.Layouts.Control;
-using BrinoRex.Core.Models;
 using BrinoRex.Core.Services.Diagnostics;
 using ToolResult = BrinoRex.AI.Abstractions.BrinoRexToolResult;
 
@@ -103,30 +101,6 @@ internal static partial class PrimitiveDiagnosticsAssistantSurface
                 : null;
         }
 
-        public async ValueTask<ToolResult> ExecuteAsync(BrinoRexToolCall call, CancellationToken cancellationToken = default)
-        {
-            // Outcome reports bypass the stall latch and the watchdog so the model can still
-            // finish with a report after dispatch has stalled.
-            if (string.Equals(call.ToolName, ReportTaskOutcomeName, StringComparison.OrdinalIgnoreCase))
-            {
-                return ReportTaskOutcome(call);
-            }
-
-            // The latch is only ever set, never cleared, so every later UI call in this surface's
-            // lifetime fails fast.
-            if (_dispatchStalled)
-            {
-                // An earlier dispatch abandoned a stalled runtime call. Keep failing fast so the
-                // model cannot retry into the stalled interaction layer and burn the run budget.
-                return StalledResult(call, alreadyStalled: true);
-            }
-
-            var result = await ExecuteWithStallWatchdogAsync(call, cancellationToken).ConfigureAwait(false);
-            // Tracking happens only after the result is known, because observation status depends
-            // on success.
-            TrackExecutedCall(call, result);
-            return result;
-        }
 
         private async ValueTask<ToolResult> ExecuteWithStallWatchdogAsync(BrinoRexToolCall call, CancellationToken cancellationToken)
         {

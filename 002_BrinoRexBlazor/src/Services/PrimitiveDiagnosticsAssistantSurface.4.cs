@@ -5,10 +5,6 @@ using System.Text.Json;
 using System.Text.Json.Nodes;
 using BrinoRex.AI.Abstractions;
 using BrinoRex.AI.Abstractions.Capabilities;
-using BrinoRex.AI.Abstractions.Widgets;
-using BrinoRex.AI.UI;
-using BrinoRex.AI.UI.Configuration;
-using BrinoRex.AI.Serialization;
 using BrinoRex.Core.Services.Diagnostics;
 
 namespace BrinoRex.Blazor.Services;
@@ -48,103 +44,7 @@ internal static partial class PrimitiveDiagnosticsAssistantSurface
             };
         }
 
-        private async ValueTask<BrinoRexToolResult> InvokeAgentToolAsync(BrinoRexToolCall call, CancellationToken cancellationToken)
-        {
-            // The arguments are deep-cloned so removing the alias keys never alters the caller's
-            // call object.
-            var arguments = call.Arguments?.DeepClone() as JsonObject ?? new JsonObject();
-            var toolName = ReadString(arguments, "toolName")
-                ?? ReadString(arguments, "name")
-                ?? ReadString(arguments, "tool");
-            if (string.IsNullOrWhiteSpace(toolName))
-            {
-                return new BrinoRexToolResult(call.Id, call.ToolName, false)
-                {
-                    Summary = "invoke-agent-tool requires a tool name.",
-                    Error = "invoke-agent-tool requires a tool name.",
-                    ErrorCode = "inputRequired"
-                };
-            }
 
-            // All three name aliases are stripped so none leak into the inner tool's arguments;
-            // the lookup above takes the first of toolName, name, tool that is present.
-            arguments.Remove("toolName");
-            arguments.Remove("name");
-            arguments.Remove("tool");
-            // The mutation check runs before the executor check, so a blocked mutating tool
-            // reports the policy error even when no executor is available.
-            var isMutation = await RequiresPrimitiveMutationGuardAsync(toolName, cancellationToken).ConfigureAwait(false);
-            if (!allowLiveObjectMutations && isMutation)
-            {
-                return BlockedMutatingModelTool(call, toolName);
-            }
-
-            var innerCall = new BrinoRexToolCall(call.Id, toolName, arguments);
-            if (_innerExecutor is null)
-            {
-                return new BrinoRexToolResult(call.Id, call.ToolName, false)
-                {
-                    Summary = "Tool execution is unavailable.",
-                    Error = "The selected tool registry does not support execution.",
-                    ErrorCode = "ExecutionFailed"
-                };
-            }
-
-            return await _innerExecutor.ExecuteAsync(innerCall, cancellationToken).ConfigureAwait(false);
-        }
-
-        private async ValueTask<BrinoRexToolResult> TryInvokeLiveObjectToolAsync(
-            BrinoRexToolCall call,
-            string toolName,
-            JsonObject arguments,
-            CancellationToken cancellationToken)
-        {
-            if (liveObjectService is null)
-            {
-                return new BrinoRexToolResult(call.Id, call.ToolName, false)
-                {
-                    Summary = "Live-object tool was rejected.",
-                    Error = $"The app-owned tool '{toolName}' was not exposed to this agent and no live-object invoker is available.",
-                    ErrorCode = "invalidToolCall"
-                };
-            }
-
-            // The parser yields only a member name, so it is passed as ObjectName with a null
-            // MemberName; a failed parse sets Found to false and is rejected below.
-            var parsed = PrimitiveLiveObjectToolName.Parse(toolName, out var memberName)
-                ? (ObjectName: memberName, MemberName: null, Found: true)
-                : (ObjectName: string.Empty, MemberName: string.Empty, Found: false);
-            if (!parsed.Found)
-            {
-                return new BrinoRexToolResult(call.Id, call.ToolName, false)
-                {
-                    Summary = "Live-object tool was rejected.",
-                    Error = $"The app-owned tool '{toolName}' was not exposed to this agent.",
-                    ErrorCode = "invalidToolCall"
-                };
-            }
-
-            // With mutations allowed the member is run with the caller's arguments; otherwise only
-            // a read of the object's fact is attempted and the arguments are ignored.
-            var result = allowLiveObjectMutations
-                ? await liveObjectService.RunObjectToolAsync(
-                        new DiagnosticsAgentObjectToolRequest(parsed.ObjectName, parsed.MemberName, arguments),
-                        cancellationToken)
-                    .ConfigureAwait(false)
-                : await liveObjectService.ReadObjectFactAsync(parsed.ObjectName, parsed.MemberName, cancellationToken)
-                    .ConfigureAwait(false);
-
-            var resultObject = DiagnosticsAgentObjectDtoMapper.ToToolOutputObject(result);
-            return new BrinoRexToolResult(call.Id, call.ToolName, result.Succeeded)
-            {
-                Summary = result.Succeeded
-                    ? $"Invoked live object tool '{toolName}'."
-                    : $"Live object tool '{toolName}' was not invoked by the object adapter.",
-                Error = result.Error,
-                ErrorCode = result.ErrorCode,
-                Data = resultObject
-            };
-        }
 
         private async ValueTask<BrinoRexAgentObjectMemberDescriptor?> ResolveLiveObjectMemberAsync(
             string objectQuery,

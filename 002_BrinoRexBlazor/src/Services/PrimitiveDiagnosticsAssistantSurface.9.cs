@@ -6,8 +6,6 @@ using System.Text.Json.Nodes;
 using System.Text.Json.Serialization;
 using BrinoRex.AI.Abstractions;
 using BrinoRex.AI.Abstractions.Capabilities;
-using BrinoRex.AI.Abstractions.Tools;
-using BrinoRex.Blazor.PrimitiveDiagnostics;
 using BrinoRex.Core.Services.Diagnostics;
 
 namespace BrinoRex.Blazor.Services;

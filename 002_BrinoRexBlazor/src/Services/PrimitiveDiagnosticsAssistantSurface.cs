@@ -22,25 +22,6 @@ internal static partial class PrimitiveDiagnosticsAssistantSurface
     private const string GetVirtualInputInteractionMapName = "get-virtual-input-interaction-map";
 
     /// <summary>
-    /// Tool parameter schemas are serialized once at type initialization with no indentation, which
-    /// keeps each schema as short as possible when it is sent to the model.
-    /// </summary>
-    private static readonly JsonSerializerOptions CompactJsonOptions = new()
-    {
-        WriteIndented = false
-    };
-
-    /// <summary>
-    /// These are the only two tools in the initial primitive set. IsInitialPrimitiveToolName
-    /// compares against this array, so adding a name here exposes that tool from the start.
-    /// </summary>
-    private static readonly string[] InitialPrimitiveToolNames =
-    [
-        ListAgentToolsName,
-        InvokeAgentToolName
-    ];
-
-    /// <summary>
     /// The name here is a literal rather than ListAgentToolsName. It matches the constant now, but
     /// a rename of the constant would not reach this definition, and lookups by name would stop
     /// finding it.
@@ -69,35 +50,6 @@ internal static partial class PrimitiveDiagnosticsAssistantSurface
                     minimum = 1,
                     maximum = PrimitiveDiagnosticsAssistantSurface.Surface.MaxToolListLimit,
                     description = $"Optional maximum number of tools to return, capped at {PrimitiveDiagnosticsAssistantSurface.Surface.MaxToolListLimit}."
-                }
-            }
-        },
-        CompactJsonOptions).Clone());
-
-    /// <summary>
-    /// The name is a literal rather than InvokeAgentToolName, so the two must be kept equal by
-    /// hand. The description points the model back at list-agent-tools so that it only calls names
-    /// it has actually been shown.
-    /// </summary>
-    private static readonly BrinoRexToolDefinition InvokeAgentToolDefinition = new(
-        Name: "invoke-agent-tool",
-        Description: "Invoke a diagnostics action discovered with list-agent-tools. Do not infer hidden tool names. Check retryHighLevel and highLevelCapability on failures.",
-        Parameters: JsonSerializer.SerializeToElement(new
-        {
-            type = "object",
-            required = new[] { "name" },
-            properties = new
-            {
-                name = new
-                {
-                    type = "string",
-                    description = "The tool name from list-agent-tools."
-                },
-                arguments = new
-                {
-                    type = "object",
-                    additionalProperties = true,
-                    description = "Arguments for the selected diagnostics action. Omit for actions with optional or no arguments."
                 }
             }
         },
@@ -256,86 +208,6 @@ internal static partial class PrimitiveDiagnosticsAssistantSurface
                     description = "Whether agent-embedded closed Blazor component UI boundaries should be included as query results."
                 }
             }
-        },
-        CompactJsonOptions).Clone());
-
-    private static readonly BrinoRexToolDefinition GetOperableNodeDefinition = new(
-        Name: GetOperableNodeName,
-        Description: "Return one primitive agent object summary with safe facets and either server-provided next actions or an explicit host assessment that none exist.",
-        Parameters: JsonSerializer.SerializeToElement(new
-        {
-            type = "object",
-            required = new[] { "objectId" },
-            properties = new
-            {
-                objectId = new
-                {
-                    type = "string",
-                    description = "Primitive agent object id previously resolved or discovered."
-                }
-            }
-        },
-        CompactJsonOptions).Clone());
-
-    /// <summary>
-    /// objectId and action are both required. The arguments object accepts any extra properties, so
-    /// its real shape depends on the descriptor of the action being called rather than on this
-    /// schema.
-    /// </summary>
-    private static readonly BrinoRexToolDefinition ExecuteOperableActionDefinition = new(
-        Name: ExecuteOperableActionName,
-        Description: "Execute a primitive next action returned by get-operable-node or browse-operable-scope. Resolve the object id before invoking unless the exact id and action came from one of those primitive responses. Confirm the exact target first and keep arguments action-supplied.",
-        Parameters: JsonSerializer.SerializeToElement(new
-        {
-            type = "object",
-            required = new[] { "objectId", "action" },
-            properties = new
-            {
-                objectId = new
-                {
-                    type = "string",
-                    description = "Primitive agent object id owning the action. Resolve it first unless it came from primitive graph or node output."
-                },
-                action = new
-                {
-                    type = "string",
-                    description = "Action id copied from the target's next actions or browse-operable-scope action presence"
-                },
-                arguments = new
-                {
-                    type = "object",
-                    additionalProperties = true,
-                    description = "Action-supplied argument names and shapes only. Copy required keys from operation descriptor requiredArguments, httpRequest, or invocationSchema.searchParams/request.query, and examples.args when present. Do not invent argument names, fabricate id prefixes, repeat unchanged schemas, or send null/empty placeholders."
-                },
-                verify = new
-                {
-                    type = "boolean",
-                    description = "Whether primitive tools should verify the resulting agent object graph. Use only when you need an immediate authoritative follow-up and not just the fresh invoke result."
-                },
-                verificationWaitMs = new
-                {
-                    type = "integer",
-                    description = "If positive and verification is enabled, wait this many milliseconds for dynamic panel discovery before reporting verification."
-                },
-                uiStateMode = new
-                {
-                    type = "string",
-                    description = "Optional UI-state treatment: automatic, not-applicable, or advisory. For graph-resolved objects such as HTTP panels without a known workflow, prefer not-applicable when no advisory/stateSynchronization appears."
-                }
-            }
-        },
-        CompactJsonOptions).Clone());
-
-    /// <summary>
-    /// This schema is an empty object, which means the tool takes no arguments.
-    /// </summary>
-    private static readonly BrinoRexToolDefinition GetOperablePathCacheDefinition = new(
-        Name: GetOperablePathCacheName,
-        Description: "Read primitive path cache hit and miss counters for the current diagnostics surface. This is diagnostics-only and does not create actions.",
-        Parameters: JsonSerializer.SerializeToElement(new
-        {
-            type = "object",
-            properties = new { }
         },
         CompactJsonOptions).Clone());
 

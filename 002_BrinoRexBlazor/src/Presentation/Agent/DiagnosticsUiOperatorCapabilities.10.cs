@@ -9,9 +9,7 @@ using Microsoft.AspNetCore.Components.Web;
 using Microsoft.Extensions.Localization;
 using Microsoft.JSInterop;
 using BrinoRex.AI.Abstractions.Capabilities;
-using BrinoRex.Core.Interactivity.Virtual;
 using BrinoRex.Core.Services.Diagnostics;
-using BrinoRex.Blazor.Runtime.Diagnostics;
 
 namespace BrinoRex.Blazor.Presentation.Agent;
 
@@ -21,10 +19,6 @@ namespace BrinoRex.Blazor.Presentation.Agent;
     Description = "Generic diagnostics-backed UI operation runner for the app-owned UI.")]
 public sealed partial class DiagnosticsUiOperatorCapabilities
 {
-    private sealed partial record StructuredPlanReplanResult(
-        OperatorPlanArguments Plan,
-        string Route,
-        OperatorNavigationResult Navigation);
 
     /// <summary>
     /// Outcome of checking a virtual input plan; ErrorCode and Error default to null, so a success

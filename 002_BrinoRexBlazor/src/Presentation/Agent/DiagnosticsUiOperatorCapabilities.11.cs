@@ -6,49 +6,14 @@ using System.Threading.Tasks;
 using Markdig.Helpers;
 using BrinoRex.AI.Abstractions.Capabilities;
 using BrinoRex.AI.Runtime;
-using BrinoRex.AI.Capabilities.TextUi;
-using BrinoRex.AI.Identity;
-using BrinoRex.AI.Messaging;
-using BrinoRex.AI.Messaging.Adapters.Whatsapp;
-using BrinoRex.Blazor.Presentation.Diagnostics;
 using BrinoRex.Blazor.Services;
-using BrinoRex.Core.AI;
-using BrinoRex.Core.AI.Presentation;
-using BrinoRex.Core.AI.Presentation.Diagnostics;
-using BrinoRex.Core.Infrastructure;
-using BrinoRex.Core.Infrastructure.Instructions;
-using BrinoRex.Core.Infrastructure.Queries.Contracts;
-using BrinoRex.Core.Infrastructure.TextUi;
 using BrinoRex.Core.Services.Diagnostics;
-using BrinoRex.Core.Services.Navigation;
 
 namespace BrinoRex.Blazor.Presentation.Agent;
 
 [SxAgentObject("Diagnostics UI Operator", Name = "diagnosticsUiOperator", Description = "Generic diagnostics-backed UI operation runner for the app-owned UI.")]
 public sealed partial class DiagnosticsUiOperatorCapabilities
 {
-    /// <summary>
-    /// Result of an operator navigation step; Skipped with Reason marks a navigation that was not
-    /// attempted.
-    /// </summary>
-    private sealed record OperatorNavigationResult
-    {
-        public bool Succeeded { get; init; }
-
-        public string Route { get; init; } = "";
-
-        public string CurrentRoute { get; init; } = "";
-
-        public string? Error { get; init; }
-
-        public bool Skipped { get; init; }
-
-        public string? Reason { get; init; }
-
-        public string? Method { get; init; }
-
-        public bool Visual { get; init; }
-    }
 
     private async Task<OperatorPlanArguments> RefreshPlanFromCurrentControlsAsync(
         OperatorPlanArguments plan,

@@ -1,6 +1,5 @@
 using System.Text.Json;
 using BrinoRex.AI.Abstractions.Capabilities;
-using BrinoRex.AI.Abstractions.Tools;
 using BrinoRex.Blazor.Services;
 using BrinoRex.Core.Services.Diagnostics;
 

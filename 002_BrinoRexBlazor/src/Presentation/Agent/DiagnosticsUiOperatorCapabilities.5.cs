@@ -3,7 +3,6 @@ using System.Text.Json.Nodes;
 using BrinoRex.AI.Abstractions;
 using BrinoRex.AI.Abstractions.Capabilities;
 using BrinoRex.Core.Services.Diagnostics;
-using BrinoRex.Identity.Services;
 
 namespace BrinoRex.Blazor.Presentation.Agent;
 

@@ -10,7 +10,6 @@ using BrinoRex.AI.Abstractions.Capabilities;
 using BrinoRex.Blazor;
 using BrinoRex.Blazor.Services;
 using BrinoRex.Core.Services.Diagnostics;
-using BrinoRex.Presentation.Chat;
 
 namespace BrinoRex.Blazor.Presentation.Agent;
 

@@ -4,7 +4,6 @@ using System.Text.Json.Nodes;
 using BrinoRex.AI.Abstractions.Capabilities;
 using BrinoRex.Blazor.Services;
 using BrinoRex.Core.Services.Diagnostics;
-using BrinoRex.Core.Services.Diagnostics.Components;
 
 namespace BrinoRex.Blazor.Presentation.Agent;
 

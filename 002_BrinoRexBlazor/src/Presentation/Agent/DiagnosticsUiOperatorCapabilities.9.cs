@@ -1,32 +1,11 @@
 using Microsoft.Extensions.AI;
 using BrinoRex.AI.Abstractions.Capabilities;
 using BrinoRex.Core.Services.Diagnostics;
-using BrinoRex.Identity.Fcl;
-using BrinoRex.InternetOfThings;
-using BrinoRex.InternetOfThings.Fcl;
-using BrinoRex.Technology.Micrologix.Fcl;
-using BrinoRex.Technology.NetworkPerformance.Fcl;
-using BrinoRex.Technology.PLC.Fcl;
-using BrinoRex.Technology.RobotOperatingSystem.Fcl;
-using BrinoRex.Technology.Typelib;
 
 namespace BrinoRex.Blazor.Presentation.Agent;
 
 public sealed partial class DiagnosticsUiOperatorCapabilities
 {
-    private sealed partial record OperatorPlanArguments(
-        string OperationKind,
-        string TargetRoute,
-        string PlanJson,
-        string PropertyJson,
-        string RequestCoverageJson,
-        double? Confidence,
-        string? PlannerProviderId,
-        string? PlannerModelId,
-        string? PlannerRoutePolicy,
-        string? PlannerRouteSessionId,
-        string DiagnosticGapsJson,
-        string CompletionSource);
 
     /// <summary>
     /// Result of completing a component property plan: the property JSON and its request coverage
