@@ -11,7 +11,6 @@ using BrinoRex.Core.Services.Diagnostics;
 
 namespace BrinoRex.Blazor.Presentation.Agent;
 
-[SxAgentObject("Diagnostics UI Operator", Name = "diagnosticsUiOperator", Description = "Generic diagnostics-backed UI operation runner for the app-owned UI.")]
 public sealed partial class DiagnosticsUiOperatorCapabilities
 {
 
