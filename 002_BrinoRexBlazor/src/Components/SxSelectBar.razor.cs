@@ -71,13 +71,13 @@ public class SxSelectBar<TValue> : SxComponentBase, IAsyncDisposable
     public SelectBarShape Shape { get; set; } = SelectBarShape.Capsule;
 
     [Parameter]
-    public SelectBarLabelDisplay LabelDisplay { get; set; } = SelectBarLabelDisplay.Named;
+    public SelectBarLabelDisplay LabelDisplay { get; set; } = SelectBarLabelDisplay.Visible;
 
     [Parameter]
     public bool AnimatedSelection { get; set; } = true;
 
     [Parameter]
-    public SelectBarPresentation Presentation { get; set; } = SelectBarPresentation.Standard;
+    public SelectBarPresentation Presentation { get; set; } = SelectBarPresentation.Expanded;
 
     [Parameter]
     public string? CollapsedPlaceholder { get; set; }
@@ -133,10 +133,10 @@ public class SxSelectBar<TValue> : SxComponentBase, IAsyncDisposable
 
     internal bool IsParentReadOnly => ReadOnly;
 
-    internal bool ShouldItemUseAdaptiveText => Presentation == SelectBarPresentation.Standard
+    internal bool ShouldItemUseAdaptiveText => Presentation == SelectBarPresentation.Expanded
                                                && (Adaptive || LabelDisplay == SelectBarLabelDisplay.Adaptive);
 
-    internal bool ShouldShowItemLabel => LabelDisplay != SelectBarLabelDisplay.None;
+    internal bool ShouldShowItemLabel => LabelDisplay != SelectBarLabelDisplay.Hidden;
 
     internal bool AllowItemTextAbbreviation => AllowTextAbbreviation;
 
@@ -169,7 +169,7 @@ public class SxSelectBar<TValue> : SxComponentBase, IAsyncDisposable
             builder.CloseElement();
         }
 
-        if (Presentation == SelectBarPresentation.Standard)
+        if (Presentation == SelectBarPresentation.Expanded)
         {
             builder.OpenElement(13, "div");
             builder.AddAttribute(14, "class", GetSurfaceClass());
@@ -344,7 +344,7 @@ public class SxSelectBar<TValue> : SxComponentBase, IAsyncDisposable
         if (!_items.Contains(item))
         {
             _items.Add(item);
-            if (Presentation != SelectBarPresentation.Standard)
+            if (Presentation != SelectBarPresentation.Expanded)
             {
                 _ = InvokeAsync(StateHasChanged);
             }
@@ -442,10 +442,10 @@ public class SxSelectBar<TValue> : SxComponentBase, IAsyncDisposable
             "sx-select-bar",
             Orientation == Orientation.Vertical ? "sx-select-bar--vertical" : "sx-select-bar--horizontal",
             "sx-select-bar--presentation-" + Presentation.ToString().ToLowerInvariant(),
-            Presentation != SelectBarPresentation.Standard ? "sx-select-bar--collapsed" : null,
+            Presentation != SelectBarPresentation.Expanded ? "sx-select-bar--collapsed" : null,
             Fluid ? "sx-select-bar--fluid" : null,
-            Presentation == SelectBarPresentation.Standard && Adaptive ? "sx-select-bar--adaptive" : null,
-            Presentation == SelectBarPresentation.Standard && AnimatedSelection ? "sx-select-bar--animated-selection" : null,
+            Presentation == SelectBarPresentation.Expanded && Adaptive ? "sx-select-bar--adaptive" : null,
+            Presentation == SelectBarPresentation.Expanded && AnimatedSelection ? "sx-select-bar--animated-selection" : null,
             UseAmbientControlContext && CommandBarControlContext is not null && !CommandBarControlContext.IsOverflowSurface ? "sx-select-bar--commandbar-context" : null,
             Multiple ? "sx-select-bar--multiple" : null,
             IsDisabled ? "sx-is-disabled" : null);
@@ -470,7 +470,7 @@ public class SxSelectBar<TValue> : SxComponentBase, IAsyncDisposable
             ? (CommandBarControlContext?.ControlSize ?? NavBarControlContext?.ControlSize ?? Size)
             : Size;
 
-        return size == ControlSize.Default ? ControlSize.Medium : size;
+        return size == ControlSize.None ? ControlSize.Medium : size;
     }
 
     private SelectBarShape GetEffectiveShape()
@@ -647,7 +647,7 @@ public class SxSelectBar<TValue> : SxComponentBase, IAsyncDisposable
 
         try
         {
-            if (Presentation == SelectBarPresentation.Standard && (AnimatedSelection || Adaptive))
+            if (Presentation == SelectBarPresentation.Expanded && (AnimatedSelection || Adaptive))
             {
                 _module ??= await JS.InvokeAsync<IJSObjectReference>(
                     "import",
