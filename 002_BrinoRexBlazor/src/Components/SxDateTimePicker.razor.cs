@@ -54,7 +54,8 @@ public partial class SxDateTimePicker : SxComponentBase
         // Read-only or disabled inputs drop change events and leave Value untouched.
         if (IsDisabled || ReadOnly) return;
         // An empty or unparsable value clears to null, and the page is notified either way.
-        if (DateTime.TryParse(e.Value?.ToString(), out var result))
+        // datetime-local reports ISO text ("2026-05-01T14:30"), read with the invariant culture.
+        if (DateTime.TryParse(e.Value?.ToString(), System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.None, out var result))
         {
             Value = result;
         }

@@ -53,9 +53,9 @@ namespace BrinoRex.Blazor.Components
             while (chars.Count < Length) chars.Add(' ');
 
             chars[index] = relevantChar;
-            // Trim drops the padding spaces at the ends. Example: Length 6, typing "7" in box 0 of
-            // an empty code gives "7".
-            Value = new string(chars.ToArray()).Trim();
+            // TrimEnd drops only the trailing padding, so a character typed into a later box keeps
+            // its position. Example: Length 6, typing "7" in box 0 of an empty code gives "7".
+            Value = new string(chars.ToArray()).TrimEnd();
 
             await ValueChanged.InvokeAsync(Value);
             

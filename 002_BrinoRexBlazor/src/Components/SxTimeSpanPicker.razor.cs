@@ -170,17 +170,27 @@ public class SxTimeSpanPicker : SxComponentBase
 
     /// <summary>
     /// Only the part passed in changes. Parts are not capped, so minutes 90 becomes 1:30:00, and
-    /// the next parameter set shows it as hours 1, minutes 30. Very large days can exceed TimeSpan
-    /// range and throw.
+    /// the next parameter set shows it as hours 1, minutes 30. A part so large that the sum exceeds
+    /// the TimeSpan range is dropped: the parts go back to Value and no change is raised.
     /// </summary>
     private Task UpdatePart(int? days = null, int? hours = null, int? minutes = null, int? seconds = null)
     {
+        TimeSpan next;
+        try
+        {
+            next = new TimeSpan(days ?? _days, hours ?? _hours, minutes ?? _minutes, seconds ?? _seconds);
+        }
+        catch (ArgumentOutOfRangeException)
+        {
+            return Task.CompletedTask;
+        }
+
         _days = days ?? _days;
         _hours = hours ?? _hours;
         _minutes = minutes ?? _minutes;
         _seconds = seconds ?? _seconds;
         // Value is set locally as well, so the new value is in place before ValueChanged runs.
-        Value = new TimeSpan(_days, _hours, _minutes, _seconds);
+        Value = next;
         return ValueChanged.InvokeAsync(Value);
     }
 }
