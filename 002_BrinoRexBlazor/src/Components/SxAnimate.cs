@@ -40,7 +40,9 @@ public enum ButtonAppearance
     Lightweight,
     Stealth,
     NeutralOutline,
-    Link
+    Link,
+    Primary,
+    Secondary
 }
 
 public enum ButtonImportance

@@ -720,8 +720,8 @@ public partial class SxDataGrid<TGridItem> : SxComponentBase, IAsyncDisposable
     private IReadOnlyList<SxDataGridGroup> BuildGroups(
         IEnumerable<TGridItem> items,
         IReadOnlyList<SxColumnBase<TGridItem>> columns,
-        int level,
-        string? parentGroupKey)
+        int level = 0,
+        string? parentGroupKey = null)
     {
         if (level >= columns.Count)
             return Array.Empty<SxDataGridGroup>();

@@ -12,12 +12,10 @@ using Microsoft.AspNetCore.Components.Web;
 using Microsoft.JSInterop;
 using BrinoRex.AI.Abstractions.Capabilities;
 using Markdig;
-using BrinoRex.DataGrid;
 
 namespace BrinoRex.Blazor.Components;
 
 /// <summary>Live data grid with tree grouping, filtering, sorting, selection, paging, and export.</summary>
-[SxAgentInteractive("Data grid")]
 public partial class SxDataGrid<TGridItem> : SxComponentBase, IAsyncDisposable
 {
     /// <summary>Returns every currently expanded group key.</summary>

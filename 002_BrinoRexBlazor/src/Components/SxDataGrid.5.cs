@@ -7,13 +7,9 @@ using Microsoft.AspNetCore.Components.Web;
 using Microsoft.AspNetCore.Components.Web.Virtualization;
 using Microsoft.AspNetCore.Localization;
 using Microsoft.JSInterop;
-using BrinoRex.Abstractions;
 using BrinoRex.AI.Abstractions;
 using System.Diagnostics.CodeAnalysis;
 using BrinoRex.AI.Abstractions.Capabilities;
-using BrinoRex.AI.Abstractions.Manifest;
-using BrinoRex.AI.Runtime;
-using BrinoRex.Blazor.Components.Stores;
 
 namespace BrinoRex.Blazor.Components;
 
@@ -100,8 +96,8 @@ _gridRef = __value;
                     // has nothing to position against. Both ids include the grid Id and
                     // column.Index, so two grids on one page do not collide.
                     __builder2.AddComponentParameter(40, "AnchorId", (string)($"sx-datagrid-header-{Id}-{column.Index}"));
-                    __builder2.AddComponentParameter(41, "Placement", Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<global::BrinoRex.MenuPlacement>(global::BrinoRex.MenuPlacement.Auto));
-                    __builder2.AddComponentParameter(42, "Alignment", Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<global::BrinoRex.MenuAlignment>(global::BrinoRex.MenuAlignment.Start));
+                    __builder2.AddComponentParameter(41, "Placement", Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<global::BrinoRex.Blazor.Components.MenuPlacement>(global::BrinoRex.Blazor.Components.MenuPlacement.Auto));
+                    __builder2.AddComponentParameter(42, "Alignment", Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<global::BrinoRex.Blazor.Components.MenuAlignment>(global::BrinoRex.Blazor.Components.MenuAlignment.Start));
                     __builder2.AddComponentParameter(43, "UseMenuService", Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<bool>(false));
                     __builder2.AddAttribute(44, "ChildContent", (Microsoft.AspNetCore.Components.RenderFragment)((__builder3) => {
                         __builder3.AddContent(45, RenderColumnMenu(column));
@@ -145,7 +141,7 @@ _gridRef = __value;
                         __builder2.AddAttribute(67, "brinorex-blazor");
                         __builder2.OpenComponent<SxIcon>(68);
                         __builder2.AddComponentParameter(69, "Name", "arrow-up-long");
-                        __builder2.AddComponentParameter(70, "Size", Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<global::BrinoRex.IconSize>(global::BrinoRex.IconSize.Size12));
+                        __builder2.AddComponentParameter(70, "Size", Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<global::BrinoRex.Blazor.Components.IconSize>(global::BrinoRex.Blazor.Components.IconSize.Size12));
                         __builder2.AddComponentParameter(71, "ColorKey", Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<string>(GetColumnIconColorKey(column, "sort")));
                         __builder2.CloseComponent();
                         __builder2.CloseElement();
@@ -159,7 +155,7 @@ _gridRef = __value;
                         // The active icon's direction follows IsSortedAscending: up for ascending,
                         // down for descending.
                         __builder2.AddComponentParameter(76, "Name", Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<string>(column.IsSortedAscending ? "arrow-up-long" : "arrow-down-long"));
-                        __builder2.AddComponentParameter(77, "Size", Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<global::BrinoRex.IconSize>(global::BrinoRex.IconSize.Size12));
+                        __builder2.AddComponentParameter(77, "Size", Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<global::BrinoRex.Blazor.Components.IconSize>(global::BrinoRex.Blazor.Components.IconSize.Size12));
                         __builder2.AddComponentParameter(78, "ColorKey", Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<string>(GetColumnIconColorKey(column, "sort")));
                         __builder2.CloseComponent();
                         __builder2.CloseElement();
@@ -175,8 +171,8 @@ _gridRef = __value;
                         __builder2.AddAttribute(82, "brinorex-blazor");
                         __builder2.OpenComponent<SxButton>(83);
                         __builder2.AddComponentParameter(84, "IconStart", "filter");
-                        __builder2.AddComponentParameter(85, "Appearance", Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<global::BrinoRex.ButtonAppearance>(IsColumnFilterEnabled(column) ? global::BrinoRex.ButtonAppearance.Secondary : global::BrinoRex.ButtonAppearance.Stealth));
-                        __builder2.AddComponentParameter(86, "Size", Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<global::BrinoRex.ControlSize>(global::BrinoRex.ControlSize.Small));
+                        __builder2.AddComponentParameter(85, "Appearance", Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<global::BrinoRex.Blazor.Components.ButtonAppearance>(IsColumnFilterEnabled(column) ? global::BrinoRex.Blazor.Components.ButtonAppearance.Secondary : global::BrinoRex.Blazor.Components.ButtonAppearance.Stealth));
+                        __builder2.AddComponentParameter(86, "Size", Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<global::BrinoRex.Blazor.Components.ControlSize>(global::BrinoRex.Blazor.Components.ControlSize.Small));
                         __builder2.AddComponentParameter(87, "Class", "sx-datagrid-filter-toggle");
                         // Title and AriaLabel flip with the filter state, so the label names the
                         // action the next click performs.
@@ -248,7 +244,7 @@ _gridRef = __value;
                         __builder2.AddAttribute(123, "brinorex-blazor");
                         __builder2.OpenComponent<SxIcon>(124);
                         __builder2.AddComponentParameter(125, "Name", "arrow-up-long");
-                        __builder2.AddComponentParameter(126, "Size", Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<global::BrinoRex.IconSize>(global::BrinoRex.IconSize.Size12));
+                        __builder2.AddComponentParameter(126, "Size", Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<global::BrinoRex.Blazor.Components.IconSize>(global::BrinoRex.Blazor.Components.IconSize.Size12));
                         __builder2.AddComponentParameter(127, "ColorKey", Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<string>(GetColumnIconColorKey(column, "sort")));
                         __builder2.CloseComponent();
                         __builder2.CloseElement();
@@ -260,7 +256,7 @@ _gridRef = __value;
                         __builder2.AddAttribute(130, "brinorex-blazor");
                         __builder2.OpenComponent<SxIcon>(131);
                         __builder2.AddComponentParameter(132, "Name", Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<string>(column.IsSortedAscending ? "arrow-up-long" : "arrow-down-long"));
-                        __builder2.AddComponentParameter(133, "Size", Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<global::BrinoRex.IconSize>(global::BrinoRex.IconSize.Size12));
+                        __builder2.AddComponentParameter(133, "Size", Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<global::BrinoRex.Blazor.Components.IconSize>(global::BrinoRex.Blazor.Components.IconSize.Size12));
                         __builder2.AddComponentParameter(134, "ColorKey", Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<string>(GetColumnIconColorKey(column, "sort")));
                         __builder2.CloseComponent();
                         __builder2.CloseElement();
@@ -283,8 +279,8 @@ _gridRef = __value;
                         {
                             __builder2.OpenComponent<SxButton>(139);
                             __builder2.AddComponentParameter(140, "IconStart", "filter");
-                            __builder2.AddComponentParameter(141, "Appearance", Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<global::BrinoRex.ButtonAppearance>(IsColumnFilterEnabled(column) ? global::BrinoRex.ButtonAppearance.Secondary : global::BrinoRex.ButtonAppearance.Stealth));
-                            __builder2.AddComponentParameter(142, "Size", Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<global::BrinoRex.ControlSize>(global::BrinoRex.ControlSize.Small));
+                            __builder2.AddComponentParameter(141, "Appearance", Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<global::BrinoRex.Blazor.Components.ButtonAppearance>(IsColumnFilterEnabled(column) ? global::BrinoRex.Blazor.Components.ButtonAppearance.Secondary : global::BrinoRex.Blazor.Components.ButtonAppearance.Stealth));
+                            __builder2.AddComponentParameter(142, "Size", Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<global::BrinoRex.Blazor.Components.ControlSize>(global::BrinoRex.Blazor.Components.ControlSize.Small));
                             __builder2.AddComponentParameter(143, "Class", "sx-datagrid-filter-toggle");
                             __builder2.AddComponentParameter(144, "Title", Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<string>(IsColumnFilterEnabled(column) ? L["DataGrid.DisableFilter"] : L["DataGrid.EnableFilter"]));
                             __builder2.AddComponentParameter(145, "AriaLabel", Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<string>(IsColumnFilterEnabled(column) ? L["DataGrid.DisableFilter"] : L["DataGrid.EnableFilter"]));
@@ -301,10 +297,10 @@ _gridRef = __value;
                         // In this mode the menu anchors to the ellipsis button, not the header
                         // cell. This AnchorId must match the Id given to the trigger button below.
                         __builder2.AddComponentParameter(152, "AnchorId", (string)($"sx-datagrid-menu-trigger-{Id}-{column.Index}"));
-                        __builder2.AddComponentParameter(153, "Placement", Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<global::BrinoRex.MenuPlacement>(global::BrinoRex.MenuPlacement.Auto));
+                        __builder2.AddComponentParameter(153, "Placement", Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<global::BrinoRex.Blazor.Components.MenuPlacement>(global::BrinoRex.Blazor.Components.MenuPlacement.Auto));
                         // The menu aligns to End here but to Start in the column-options branch,
                         // matching a trigger at the cell's end versus the whole cell.
-                        __builder2.AddComponentParameter(154, "Alignment", Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<global::BrinoRex.MenuAlignment>(global::BrinoRex.MenuAlignment.End));
+                        __builder2.AddComponentParameter(154, "Alignment", Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<global::BrinoRex.Blazor.Components.MenuAlignment>(global::BrinoRex.Blazor.Components.MenuAlignment.End));
                         __builder2.AddComponentParameter(155, "UseMenuService", Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<bool>(false));
                         __builder2.AddAttribute(156, "ChildContent", (Microsoft.AspNetCore.Components.RenderFragment)((__builder3) => {
                             __builder3.AddContent(157, RenderColumnMenu(column));
@@ -314,8 +310,8 @@ _gridRef = __value;
                         __builder2.OpenComponent<SxButton>(159);
                         __builder2.AddComponentParameter(160, "Id", (string)($"sx-datagrid-menu-trigger-{Id}-{column.Index}"));
                         __builder2.AddComponentParameter(161, "IconStart", "ellipsis-vertical");
-                        __builder2.AddComponentParameter(162, "Appearance", Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<global::BrinoRex.ButtonAppearance>(global::BrinoRex.ButtonAppearance.Stealth));
-                        __builder2.AddComponentParameter(163, "Size", Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<global::BrinoRex.ControlSize>(global::BrinoRex.ControlSize.Small));
+                        __builder2.AddComponentParameter(162, "Appearance", Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<global::BrinoRex.Blazor.Components.ButtonAppearance>(global::BrinoRex.Blazor.Components.ButtonAppearance.Stealth));
+                        __builder2.AddComponentParameter(163, "Size", Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<global::BrinoRex.Blazor.Components.ControlSize>(global::BrinoRex.Blazor.Components.ControlSize.Small));
                         __builder2.AddComponentParameter(164, "Class", "sx-datagrid-menu-trigger");
                         __builder2.AddComponentParameter(165, "AriaLabel", Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<string>(GetColumnMenuAriaLabel(column)));
                         __builder2.AddComponentParameter(166, "AgentLabel", Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<string>(GetColumnMenuAgentLabel(column)));

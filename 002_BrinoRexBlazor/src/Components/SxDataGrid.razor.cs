@@ -1,8 +1,5 @@
 using Microsoft.AspNetCore.Components;
 using BrinoRex.AI.Abstractions.Capabilities;
-using BrinoRex.Blazor.Base;
-using BrinoRex.Blazor.Components.Buttons;
-using BrinoRex.Services;
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;

@@ -320,7 +320,7 @@ internal static class CapabilityEmitter
         sb.AppendLine("        public static readonly global::System.Collections.Generic.IReadOnlyList<global::System.Type> OwnerTypes = new global::System.Type[]");
         sb.AppendLine("        {");
         foreach (var owner in owners)
-            sb.AppendLine("            typeof(" + owner.QualifiedTypeName + "),");
+            sb.AppendLine("            typeof(" + UnboundTypeName(owner.QualifiedTypeName) + "),");
         sb.AppendLine("        };");
         sb.AppendLine();
         sb.AppendLine("        /// <summary>");
@@ -335,7 +335,7 @@ internal static class CapabilityEmitter
         foreach (var owner in owners)
         {
             var provider = $"Generated_{owner.Slug}_CapabilityProvider";
-            sb.AppendLine($"            registry.Register(new {provider}(activationFactory(typeof({owner.QualifiedTypeName}))));");
+            sb.AppendLine($"            registry.Register(new {provider}(activationFactory(typeof({UnboundTypeName(owner.QualifiedTypeName)}))));");
         }
         sb.AppendLine("        }");
         sb.AppendLine();
@@ -349,7 +349,7 @@ internal static class CapabilityEmitter
         foreach (var owner in owners)
         {
             var provider = $"Generated_{owner.Slug}_CapabilityProvider";
-            sb.AppendLine($"            if (ownerType == typeof({owner.QualifiedTypeName})) return new {provider}(activation);");
+            sb.AppendLine($"            if (ownerType == typeof({UnboundTypeName(owner.QualifiedTypeName)})) return new {provider}(activation);");
         }
         sb.AppendLine("            return null;");
         sb.AppendLine("        }");
@@ -401,4 +401,32 @@ internal static class CapabilityEmitter
     // 直接生成 C# 字面量，避免依赖引用程序集中的 CSharpUtilities。
     private static string SymbolDisplay(string value) =>
         global::Microsoft.CodeAnalysis.CSharp.SymbolDisplay.FormatLiteral(value, quote: true);
+
+    // A generic owner such as SxDataGrid<TGridItem> has no closed type here, so typeof names its
+    // open form (SxDataGrid<>); its type parameters are out of scope in the generated class.
+    private static string UnboundTypeName(string qualifiedTypeName)
+    {
+        var sb = new StringBuilder(qualifiedTypeName.Length);
+        var depth = 0;
+        foreach (var c in qualifiedTypeName)
+        {
+            if (c == '<')
+            {
+                if (depth++ == 0) sb.Append('<');
+            }
+            else if (c == '>')
+            {
+                if (--depth == 0) sb.Append('>');
+            }
+            else if (depth == 0)
+            {
+                sb.Append(c);
+            }
+            else if (depth == 1 && c == ',')
+            {
+                sb.Append(',');
+            }
+        }
+        return sb.ToString();
+    }
 }
