@@ -52,8 +52,8 @@ public sealed record BrinoRexAgentPermissionSettings
 {
     public static BrinoRexAgentPermissionSettings Default { get; } = new();
 
-    /// <summary>Whether a capability that writes (is not read-only) needs the user's approval.</summary>
-    public bool ConfirmWrites { get; init; } = true;
+    /// <summary>Whether every capability that writes (is not read-only) needs the user's approval; off by default, so only sensitive ones do.</summary>
+    public bool ConfirmWrites { get; init; }
 
     public BrinoRexAgentSensitiveConfirmLevel SensitiveLevel { get; init; } = BrinoRexAgentSensitiveConfirmLevel.HighAndAbove;
 }
