@@ -57,7 +57,17 @@ namespace BrinoRex.Blazor.Models
     {
         Auto,
 
+        /// <summary>
+        /// Same as <see cref="Auto"/>: no explicit target was chosen.
+        /// </summary>
+        Default = Auto,
+
         Self,
+
+        /// <summary>
+        /// Same as <see cref="Self"/>: client-side routing in the current view.
+        /// </summary>
+        RouterLink = Self,
 
         External,
 
@@ -67,6 +77,16 @@ namespace BrinoRex.Blazor.Models
         /// Opens the target through the global page service instead of the router.
         /// </summary>
         GlobalPage,
+
+        /// <summary>
+        /// Opens the target in its own app window (a full page load).
+        /// </summary>
+        Window,
+
+        /// <summary>
+        /// Pops the target out of the shell into a separate window (a full page load).
+        /// </summary>
+        PopOut,
     }
 
     /// <summary>

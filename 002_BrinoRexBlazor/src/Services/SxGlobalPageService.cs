@@ -24,7 +24,6 @@ using System;
     using BrinoRex.Blazor.FileManager;
     using BrinoRex.Blazor.Models;
     using BrinoRex.Blazor.Presentation;
-    using BrinoRex.AI.Harnesses.Cli;
     using BrinoRex.AI.Runtime;
 
 namespace BrinoRex.Blazor.Services
