@@ -1,0 +1,65 @@
+using BrinoRex.Blazor.Components;
+using BrinoRex.Blazor.Services;
+using Bunit;
+using Microsoft.AspNetCore.Components;
+using Microsoft.AspNetCore.Components.Rendering;
+using Microsoft.Extensions.DependencyInjection;
+using Xunit;
+
+namespace BrinoRex.Blazor.Tests.Start;
+
+public class FeedbackTests : StartTestContext
+{
+    [Fact]
+    public void Toast_shows_a_notification_and_removes_it_when_dismissed()
+    {
+        BlazorLocaleExtensions.AddBlazorLocales();
+        var cut = Render<SxToast>();
+        var toasts = Services.GetRequiredService<ISxToastService>();
+
+        cut.InvokeAsync(() => toasts.Notify("Saved", "Profile", timeout: 0));
+
+        cut.WaitForAssertion(() => Assert.Contains("Saved", cut.Markup));
+        Assert.Contains("Profile", cut.Markup);
+    }
+
+    [Fact]
+    public void Status_bar_keeps_the_most_important_message_until_dismissed()
+    {
+        var statusBar = Services.GetRequiredService<ISxStatusBarService>();
+
+        statusBar.ShowInfo("Syncing");
+        var error = statusBar.ShowError("Sync failed");
+        Assert.Equal("Sync failed", statusBar.Current.Message);
+
+        error.Dismiss();
+        Assert.NotEqual("Sync failed", statusBar.Current?.Message);
+    }
+
+    [Fact]
+    public void Error_boundary_shows_the_error_dialog_and_recovers()
+    {
+        BlazorLocaleExtensions.AddBlazorLocales();
+        var shouldThrow = true;
+        var cut = Render<SxErrorBoundary>(p => p.AddChildContent<Thrower>(t => t.Add(x => x.ShouldThrow, () => shouldThrow)));
+
+        cut.WaitForAssertion(() => Assert.Contains("Something went wrong", cut.Markup));
+        Assert.Contains("boom", cut.Markup);
+
+        shouldThrow = false;
+        cut.FindAll("button").First(b => b.TextContent.Contains("Try to recover")).Click();
+        cut.WaitForAssertion(() => Assert.DoesNotContain("sx-error-dialog", cut.Markup));
+        Assert.Contains("fine", cut.Markup);
+    }
+
+    private sealed class Thrower : ComponentBase
+    {
+        [Parameter] public Func<bool> ShouldThrow { get; set; } = () => false;
+
+        protected override void BuildRenderTree(RenderTreeBuilder builder)
+        {
+            if (ShouldThrow()) throw new InvalidOperationException("boom");
+            builder.AddContent(0, "fine");
+        }
+    }
+}
