@@ -40,7 +40,9 @@ public enum ButtonAppearance
     Lightweight,
     Stealth,
     NeutralOutline,
-    Link
+    Link,
+    Primary,
+    Secondary
 }
 
 public enum ButtonImportance
@@ -152,7 +154,8 @@ public enum ArtboardContentMode
 public enum AutoUpdateMode
 {
     Anchor,
-    Auto
+    Auto,
+    None
 }
 
 public enum CommandBarLayoutMode
@@ -261,6 +264,7 @@ public enum IconRotation
     /// Deg0 is the default. Values run 0–3, one quarter turn each.
     /// </summary>
     Deg0,
+    None = Deg0,
     Deg90,
     Deg180,
     Deg270
@@ -295,6 +299,7 @@ public enum IconBackgroundShape
 public enum IconColorfulTone
 {
     Auto,
+    Inherit = Auto,
     Standard,
     Contrast,
     Monochrome
