@@ -521,7 +521,9 @@ public enum MessageIntent
     Info,
     Success,
     Warning,
-    Error
+    Error,
+    /// <summary>Same as <see cref="Error"/>; the sync dialog names failures this way.</summary>
+    Danger = Error
 }
 
 public enum EmojiSize

@@ -1,5 +1,4 @@
 using Microsoft.AspNetCore.Components;
-using BrinoRex.Blazor.Components.AppShell;
 using BrinoRex.Core;
 
 namespace BrinoRex.Blazor.Components;
@@ -14,7 +13,7 @@ public partial class SxSyncPage : IDisposable
     /// supplied directly and the raw navigation manager is used as a fallback.
     /// </summary>
     [CascadingParameter]
-    private BrinoRex.Blazor.Components.AppShell.SxAppShellNavigationContext? ShellNav { get; set; }
+    private SxAppShellNavigationContext? ShellNav { get; set; }
 
     /// <summary>Fires when the login action is triggered (caller handles navigation).</summary>
     [Parameter] public EventCallback OnLogin { get; set; }
