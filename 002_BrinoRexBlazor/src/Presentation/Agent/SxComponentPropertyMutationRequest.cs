@@ -10,7 +10,11 @@ public sealed record SxComponentPropertyMutationRequest(
 	IReadOnlyDictionary<string, string>? PropertyValues = null);
 
 /// <summary>One property value to set on a live component; <see cref="PropertyId"/> is the descriptor id.</summary>
-public sealed record SxComponentPropertyMutation(string PropertyId, string? Value);
+public sealed record SxComponentPropertyMutation(
+	string PropertyId,
+	string? Value,
+	string? RequestedProperty = null,
+	string? RequestedValue = null);
 
 /// <summary>
 /// Outcome of a mutation request: which mutations were applied, and the component's properties
@@ -21,7 +25,7 @@ public sealed record SxComponentPropertyMutationResult(
 	string? Error,
 	string? ComponentName,
 	string? Route,
-	IReadOnlyList<SxComponentPropertyMutation> Applied,
+	IReadOnlyList<SxComponentPropertyMutation> Mutations,
 	IReadOnlyList<SxComponentPropertyMutationDescriptor> Properties)
 {
 	public static SxComponentPropertyMutationResult Failed(
