@@ -1,6 +1,5 @@
 using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Rendering;
-using Microsoft.AspNetCore.Components.Web;
 
 namespace BrinoRex.Blazor.Components;
 
@@ -22,7 +21,7 @@ public class SxAvatar : SxComponentBase
     [Parameter] public IReadOnlyList<AvatarStatusItem>? Statuses { get; set; }
     [Parameter] public string? Badge { get; set; }
     [Parameter] public BadgeAppearance BadgeAppearance { get; set; } = BadgeAppearance.Accent;
-    [Parameter] public EventCallback<MouseEventArgs> OnClick { get; set; }
+    [Parameter] public EventCallback OnClick { get; set; }
 
     /// <summary>First letters of the first and last word of the name, upper case; "?" without a name.</summary>
     public static string GetInitials(string? name)

@@ -3,6 +3,8 @@ using Microsoft.AspNetCore.Components.Web;
 using BrinoRex.Blazor.Services;
 using BrinoRex.Identity.Admin.Providers;
 using BrinoRex.Identity.Admin.Services;
+// The roles here are the admin provider's; this namespace has its own AdminRole for the user dialogs.
+using ProviderAdminRole = BrinoRex.Identity.Admin.Providers.AdminRole;
 
 namespace BrinoRex.Blazor.Components.Admin;
 
@@ -42,19 +44,19 @@ public partial class SxAdminRoleListConnected : ComponentBase, IDisposable
     /// Callback invoked when a role is added.
     /// </summary>
     [Parameter]
-    public EventCallback<AdminRole> OnRoleAdded { get; set; }
+    public EventCallback<ProviderAdminRole> OnRoleAdded { get; set; }
 
     /// <summary>
     /// Callback invoked when a role is edited.
     /// </summary>
     [Parameter]
-    public EventCallback<AdminRole> OnRoleEdited { get; set; }
+    public EventCallback<ProviderAdminRole> OnRoleEdited { get; set; }
 
     /// <summary>
     /// Callback invoked when a role is deleted.
     /// </summary>
     [Parameter]
-    public EventCallback<AdminRole> OnRoleDeleted { get; set; }
+    public EventCallback<ProviderAdminRole> OnRoleDeleted { get; set; }
 
     #endregion
 
@@ -64,7 +66,7 @@ public partial class SxAdminRoleListConnected : ComponentBase, IDisposable
     /// <summary>
     /// Never null. The view reads Count to choose between the empty state and the grid.
     /// </summary>
-    private List<AdminRole> _roles = new();
+    private List<ProviderAdminRole> _roles = new();
 
     // Provider - managed here for the connected component
     private IAdminProvider? _provider;
@@ -72,13 +74,13 @@ public partial class SxAdminRoleListConnected : ComponentBase, IDisposable
     // Editor State
     private bool _editorDialogOpen;
     private bool _isNewRole;
-    private AdminRole? _editingRole;
+    private ProviderAdminRole? _editingRole;
     private string _editingRoleName = "";
     private string _editingRoleDescription = "";
 
     // Delete State
     private bool _deleteDialogOpen;
-    private AdminRole? _deletingRole;
+    private ProviderAdminRole? _deletingRole;
 
     protected override async Task OnInitializedAsync()
     {
@@ -160,7 +162,7 @@ public partial class SxAdminRoleListConnected : ComponentBase, IDisposable
         {
             ToastService.Notify($"Failed to load roles: {ex.Message}", "Error", ToastAppearance.Error);
             // On failure the list is emptied so stale roles from an earlier server are not shown.
-            _roles = new List<AdminRole>();
+            _roles = new List<ProviderAdminRole>();
         }
         finally
         {
@@ -181,7 +183,7 @@ public partial class SxAdminRoleListConnected : ComponentBase, IDisposable
         _editorDialogOpen = true;
     }
 
-    private void OpenEditRoleDialog(AdminRole role)
+    private void OpenEditRoleDialog(ProviderAdminRole role)
     {
         _isNewRole = false;
         _editingRole = role;
@@ -210,7 +212,7 @@ public partial class SxAdminRoleListConnected : ComponentBase, IDisposable
             if (_isNewRole)
             {
                 // Name and description are trimmed, so "  admin " is created as "admin".
-                var newRole = new AdminRole
+                var newRole = new ProviderAdminRole
                 {
                     Name = _editingRoleName.Trim(),
                     Description = _editingRoleDescription.Trim()
@@ -241,7 +243,7 @@ public partial class SxAdminRoleListConnected : ComponentBase, IDisposable
         }
     }
 
-    private void ConfirmDeleteRole(AdminRole role)
+    private void ConfirmDeleteRole(ProviderAdminRole role)
     {
         _deletingRole = role;
         _deleteDialogOpen = true;

@@ -423,6 +423,7 @@ public class IdentitySetupService : IIdentitySetupService
             {
                 "running" => ServiceState.Running,
                 "stopped" => ServiceState.Stopped,
+                "unhealthy" => ServiceState.Unhealthy,
                 _ => ServiceState.NotFound
             };
         }

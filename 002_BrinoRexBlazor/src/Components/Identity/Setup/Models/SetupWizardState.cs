@@ -20,5 +20,9 @@ public enum ServiceState
 {
     Running,
     Stopped,
-    NotFound
+    NotFound,
+    /// <summary>
+    /// The service answers but reports itself unhealthy.
+    /// </summary>
+    Unhealthy
 }
