@@ -40,7 +40,9 @@ public enum ButtonAppearance
     Lightweight,
     Stealth,
     NeutralOutline,
-    Link
+    Link,
+    Primary,
+    Secondary
 }
 
 public enum ButtonImportance
@@ -152,7 +154,8 @@ public enum ArtboardContentMode
 public enum AutoUpdateMode
 {
     Anchor,
-    Auto
+    Auto,
+    None
 }
 
 public enum CommandBarLayoutMode
