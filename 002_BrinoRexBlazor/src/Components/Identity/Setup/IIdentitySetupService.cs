@@ -37,5 +37,5 @@ public interface IIdentitySetupService
     /// <summary>
     /// Apply configuration and save
     /// </summary>
-    Task ApplyConfigurationAsync(OidcConfig oidcConfig, MockConfig mockConfig, CancellationToken ct = default);
+    Task ApplyConfigurationAsync(OidcConfig? oidcConfig, MockConfig? mockConfig = null, CancellationToken ct = default);
 }

@@ -355,7 +355,7 @@ public class IdentitySetupService : IIdentitySetupService
     /// <summary>
     /// Applies configuration via API.
     /// </summary>
-    public async Task ApplyConfigurationAsync(OidcConfig? oidcConfig, MockConfig? mockConfig, CancellationToken ct = default)
+    public async Task ApplyConfigurationAsync(OidcConfig? oidcConfig, MockConfig? mockConfig = null, CancellationToken ct = default)
     {
         // Mock mode is chosen whenever a mock config is supplied, even if an OIDC config is also
         // given.
@@ -424,6 +424,7 @@ public class IdentitySetupService : IIdentitySetupService
                 "running" => ServiceState.Running,
                 "stopped" => ServiceState.Stopped,
                 "unhealthy" => ServiceState.Unhealthy,
+                "notdeployed" => ServiceState.NotDeployed,
                 _ => ServiceState.NotFound
             };
         }

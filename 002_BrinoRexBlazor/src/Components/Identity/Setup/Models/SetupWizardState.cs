@@ -24,5 +24,9 @@ public enum ServiceState
     /// <summary>
     /// The service answers but reports itself unhealthy.
     /// </summary>
-    Unhealthy
+    Unhealthy,
+    /// <summary>
+    /// The service's containers exist locally but were never started.
+    /// </summary>
+    NotDeployed
 }
