@@ -10,7 +10,7 @@ public class SelectionTests : InputsTestContext
     private static readonly string[] Fruits = { "Apple", "Banana", "Cherry" };
 
     [Fact]
-    public void Select_opens_and_binds_the_clicked_option()
+    public async Task Select_opens_and_binds_the_clicked_option()
     {
         string? chosen = null;
         var cut = Render<SxSelect<string>>(p => p
@@ -19,7 +19,7 @@ public class SelectionTests : InputsTestContext
             .Add(x => x.ValueChanged, v => chosen = v));
 
         cut.Find(".sx-select-container").Click();
-        cut.FindAll("[role=option]")[1].Click();
+        await cut.FindAll("[role=option]")[1].ClickAsync(new MouseEventArgs());
 
         Assert.Equal("Banana", chosen);
         Assert.Equal("Banana", cut.Find(".sx-select-value-text").TextContent);

@@ -320,7 +320,7 @@ internal static class CapabilityEmitter
         sb.AppendLine("        public static readonly global::System.Collections.Generic.IReadOnlyList<global::System.Type> OwnerTypes = new global::System.Type[]");
         sb.AppendLine("        {");
         foreach (var owner in owners)
-            sb.AppendLine("            typeof(" + owner.QualifiedTypeName + "),");
+            sb.AppendLine("            typeof(" + TypeOfName(owner.QualifiedTypeName) + "),");
         sb.AppendLine("        };");
         sb.AppendLine();
         sb.AppendLine("        /// <summary>");
@@ -335,7 +335,7 @@ internal static class CapabilityEmitter
         foreach (var owner in owners)
         {
             var provider = $"Generated_{owner.Slug}_CapabilityProvider";
-            sb.AppendLine($"            registry.Register(new {provider}(activationFactory(typeof({owner.QualifiedTypeName}))));");
+            sb.AppendLine($"            registry.Register(new {provider}(activationFactory(typeof({TypeOfName(owner.QualifiedTypeName)}))));");
         }
         sb.AppendLine("        }");
         sb.AppendLine();
@@ -349,11 +349,44 @@ internal static class CapabilityEmitter
         foreach (var owner in owners)
         {
             var provider = $"Generated_{owner.Slug}_CapabilityProvider";
-            sb.AppendLine($"            if (ownerType == typeof({owner.QualifiedTypeName})) return new {provider}(activation);");
+            sb.AppendLine($"            if (ownerType == typeof({TypeOfName(owner.QualifiedTypeName)}) || (ownerType.IsGenericType && ownerType.GetGenericTypeDefinition() == typeof({TypeOfName(owner.QualifiedTypeName)}))) return new {provider}(activation);");
         }
         sb.AppendLine("            return null;");
         sb.AppendLine("        }");
         sb.AppendLine("    }");
+    }
+
+    /// <summary>
+    /// The typeof operand for an owner: a generic owner such as <c>SxRadio&lt;TValue&gt;</c> has no
+    /// type argument in scope here, so its unbound form <c>SxRadio&lt;&gt;</c> is used.
+    /// </summary>
+    private static string TypeOfName(string qualifiedTypeName)
+    {
+        var sb = new StringBuilder(qualifiedTypeName.Length);
+        var depth = 0;
+        foreach (var ch in qualifiedTypeName)
+        {
+            if (ch == '<')
+            {
+                if (depth == 0) sb.Append('<');
+                depth++;
+            }
+            else if (ch == '>')
+            {
+                depth--;
+                if (depth == 0) sb.Append('>');
+            }
+            else if (depth == 0)
+            {
+                sb.Append(ch);
+            }
+            else if (depth == 1 && ch == ',')
+            {
+                sb.Append(',');
+            }
+        }
+
+        return sb.ToString();
     }
 
     /// <summary>生成的注册静态类名（按程序集 slug 区分，确保同一消费方可引用多个生成程序集）。</summary>
