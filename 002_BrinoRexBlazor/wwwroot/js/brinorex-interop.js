@@ -1,0 +1,334 @@
+// Window globals the library's C# calls through IJSRuntime ("name.function"). Each part appends its block.
+
+// ---- menus-overlays: splitters, tabs, horizontal scroll ----
+(function () {
+    // StackOrientation: 0 = Horizontal (panels side by side, drag along x), 1 = Vertical.
+    const splitters = new Map();
+
+    function pointerPos(e, horizontal) { return horizontal ? e.clientX : e.clientY; }
+
+    function startDrag(onMove, onEnd) {
+        const move = (e) => onMove(e);
+        const up = (e) => {
+            document.removeEventListener("pointermove", move);
+            document.removeEventListener("pointerup", up);
+            document.body.style.userSelect = "";
+            onEnd(e);
+        };
+        document.body.style.userSelect = "none";
+        document.addEventListener("pointermove", move);
+        document.addEventListener("pointerup", up);
+        return () => up(null);
+    }
+
+    window.sx_splitter = {
+        init(id, dotNetRef, orientation, reverse) {
+            window.sx_splitter.forceCleanup(id);
+            const root = document.getElementById(id);
+            const bar = root && root.querySelector(":scope > .sx-splitter-bar");
+            if (!bar) return;
+            const horizontal = orientation === 0;
+            const state = { cancel: null };
+            const onDown = (e) => {
+                if (e.button !== 0) return;
+                e.preventDefault();
+                const rect = root.getBoundingClientRect();
+                const start = horizontal ? rect.left : rect.top;
+                const size = horizontal ? rect.width : rect.height;
+                let last = null;
+                state.cancel = startDrag((ev) => {
+                    let pct = ((pointerPos(ev, horizontal) - start) / size) * 100;
+                    if (reverse) pct = 100 - pct;
+                    last = Math.min(100, Math.max(0, Math.round(pct * 100) / 100));
+                    root.style.setProperty("--sx-splitter-pos", last + "%");
+                }, () => {
+                    state.cancel = null;
+                    if (last === null) return;
+                    const p1 = root.querySelector(":scope > .sx-splitter-panel-1");
+                    const p2 = root.querySelector(":scope > .sx-splitter-panel-2");
+                    const measure = (el) => el ? (horizontal ? el.getBoundingClientRect().width : el.getBoundingClientRect().height) : NaN;
+                    dotNetRef.invokeMethodAsync("UpdatePosition", last, measure(p1), measure(p2)).catch(() => { });
+                });
+            };
+            bar.addEventListener("pointerdown", onDown);
+            splitters.set(id, { dispose: () => { bar.removeEventListener("pointerdown", onDown); state.cancel?.(); } });
+        },
+        clearSelection() {
+            window.getSelection?.()?.removeAllRanges();
+        },
+        forceCleanup(id) {
+            splitters.get(id)?.dispose();
+            splitters.delete(id);
+            document.body.style.userSelect = "";
+        },
+        multiInit(id, dotNetRef, orientation) {
+            window.sx_splitter.multiForceCleanup(id);
+            const root = document.getElementById(id);
+            if (!root) return;
+            const horizontal = orientation === 0;
+            const panels = () => Array.from(root.querySelectorAll(":scope > [data-sx-multi-panel-index]"));
+            const bars = Array.from(root.querySelectorAll(":scope > [data-sx-multi-bar-index]"));
+            const state = { cancel: null };
+            const size = (el) => horizontal ? el.getBoundingClientRect().width : el.getBoundingClientRect().height;
+            const handlers = bars.map((bar) => {
+                const index = Number(bar.getAttribute("data-sx-multi-bar-index"));
+                const onDown = (e) => {
+                    const list = panels();
+                    const before = list[index], after = list[index + 1];
+                    if (!before || !after || before.dataset.sxResizable === "false" || after.dataset.sxResizable === "false") return;
+                    e.preventDefault();
+                    const origin = pointerPos(e, horizontal);
+                    const a0 = size(before), b0 = size(after);
+                    state.cancel = startDrag((ev) => {
+                        const delta = Math.max(-a0, Math.min(b0, pointerPos(ev, horizontal) - origin));
+                        before.style.flex = `0 0 ${a0 + delta}px`;
+                        after.style.flex = `0 0 ${b0 - delta}px`;
+                    }, () => {
+                        state.cancel = null;
+                        const all = panels();
+                        const total = all.reduce((sum, p) => sum + size(p), 0) || 1;
+                        const positions = [];
+                        let acc = 0;
+                        for (let i = 0; i < all.length - 1; i++) {
+                            acc += size(all[i]);
+                            positions.push(Math.round((acc / total) * 10000) / 100);
+                        }
+                        dotNetRef.invokeMethodAsync("UpdatePositions", positions).catch(() => { });
+                    });
+                };
+                bar.addEventListener("pointerdown", onDown);
+                return () => bar.removeEventListener("pointerdown", onDown);
+            });
+            splitters.set(id, { dispose: () => { handlers.forEach(h => h()); state.cancel?.(); } });
+        },
+        multiApplyCollapse(id) {
+            const root = document.getElementById(id);
+            if (!root) return;
+            // A collapsed panel gives its space to its neighbours: inline drag sizes on the others are dropped.
+            const list = Array.from(root.querySelectorAll(":scope > [data-sx-multi-panel-index]"));
+            if (list.some(p => p.dataset.sxCollapsed === "true")) {
+                list.filter(p => p.dataset.sxCollapsed !== "true" && !p.dataset.sxSize).forEach(p => p.style.flex = "1 1 0");
+            }
+        },
+        multiForceCleanup(id) {
+            window.sx_splitter.forceCleanup(id);
+        }
+    };
+
+    window.sx_tabs = {
+        updateLayout(tabList, activeIndicator) {
+            if (!tabList || !activeIndicator) return;
+            const indicator = tabList.querySelector(".sx-tabs__indicator");
+            const active = tabList.querySelector('[role="tab"][aria-selected="true"]');
+            if (!indicator) return;
+            if (!active) { indicator.style.width = "0px"; return; }
+            indicator.style.position = "absolute";
+            indicator.style.left = active.offsetLeft + "px";
+            indicator.style.width = active.offsetWidth + "px";
+        }
+    };
+
+    const easings = [
+        t => t,
+        t => t * t,
+        t => t * (2 - t),
+        t => t < 0.5 ? 2 * t * t : -1 + (4 - 2 * t) * t
+    ];
+
+    window.sx_layout = window.sx_layout || {};
+    window.sx_layout.scrollHorizontal = function (container, distance, speed, easing) {
+        if (!container) return;
+        const from = container.scrollLeft;
+        const to = Math.max(0, Math.min(container.scrollWidth - container.clientWidth, from + distance));
+        const duration = Math.max(0, speed | 0);
+        const ease = easings[easing] || easings[0];
+        if (duration === 0) { container.scrollLeft = to; return; }
+        const t0 = performance.now();
+        const step = (now) => {
+            const t = Math.min(1, (now - t0) / duration);
+            container.scrollLeft = from + (to - from) * ease(t);
+            if (t < 1) requestAnimationFrame(step);
+        };
+        requestAnimationFrame(step);
+    };
+})();
+// Global functions the BrinoRex.Blazor C# code calls on window. Each part appends its block.
+
+// ---- start: cookies, theme variables, icons, global error forwarding ----
+(function () {
+    window.BrinoRex = window.BrinoRex || {};
+
+    // Writes a cookie for the whole site; the ASP.NET Core host reads it on the next request.
+    window.BrinoRex.setCookie = function (name, value, days) {
+        const maxAge = Math.max(0, Math.floor(Number(days) || 0)) * 86400;
+        const secure = location.protocol === 'https:' ? '; Secure' : '';
+        document.cookie = encodeURIComponent(name) + '=' + encodeURIComponent(value) +
+            '; Max-Age=' + maxAge + '; Path=/; SameSite=Lax' + secure;
+    };
+
+    // Applies theme tokens to the document root; an empty value removes the override.
+    window.sx_theme = window.sx_theme || {};
+    window.sx_theme.setVars = function (vars, theme, style) {
+        const root = document.documentElement;
+        for (const [name, value] of Object.entries(vars || {})) {
+            if (value === null || value === undefined || value === '') root.style.removeProperty(name);
+            else root.style.setProperty(name, value);
+        }
+        if (theme) root.setAttribute('data-theme', theme);
+        if (style) root.setAttribute('data-design-style', style);
+    };
+
+    // Fills an icon host with the Lucide SVG when the lucide script is on the page.
+    window.sx_icons = window.sx_icons || {};
+    window.sx_icons.renderLucide = function (host, name) {
+        if (!host || !name) return;
+        const lucide = window.lucide;
+        if (!lucide || !lucide.icons || typeof lucide.createElement !== 'function') return;
+        const key = String(name).replace(/(^|-)([a-z0-9])/g, (_, __, c) => c.toUpperCase());
+        const icon = lucide.icons[key];
+        if (!icon) return;
+        host.replaceChildren(lucide.createElement(icon));
+    };
+
+    // Forwards uncaught errors and unhandled rejections to a .NET SxHostErrorService.
+    window.sx_layout = window.sx_layout || {};
+    const errorRegistrations = new Map();
+    let nextErrorRegistration = 1;
+    window.sx_layout.setupGlobalErrorHandling = function (dotnetRef) {
+        const onError = (e) => {
+            const stack = e.error && e.error.stack ? String(e.error.stack) : null;
+            dotnetRef.invokeMethodAsync('HandleJsError', String(e.message || ''), String(e.filename || ''),
+                e.lineno | 0, e.colno | 0, stack).catch(() => { });
+        };
+        const onRejection = (e) => {
+            const reason = e.reason;
+            const message = reason && reason.message ? String(reason.message) : String(reason);
+            const stack = reason && reason.stack ? String(reason.stack) : null;
+            dotnetRef.invokeMethodAsync('HandleUnhandledRejection', message, stack).catch(() => { });
+        };
+        window.addEventListener('error', onError);
+        window.addEventListener('unhandledrejection', onRejection);
+        const id = nextErrorRegistration++;
+        errorRegistrations.set(id, { onError, onRejection });
+        return id;
+    };
+    window.sx_layout.teardownGlobalErrorHandling = function (id) {
+        const registration = errorRegistrations.get(id);
+        if (!registration) return;
+        window.removeEventListener('error', registration.onError);
+        window.removeEventListener('unhandledrejection', registration.onRejection);
+        errorRegistrations.delete(id);
+    };
+})();
+// ---- end start ----
+
+// ---- inputs: SxAvatarEditor pan, crop and clipboard ----
+(function () {
+    // Per container: the pan offset as a fraction of the container size (normX, normY), applied
+    // through the CSS translate property so the scale transform that Blazor renders stays intact.
+    const editors = new WeakMap();
+
+    function image(container) {
+        return container ? container.querySelector(".sx-avatar-editor-image") : null;
+    }
+
+    function apply(container, state) {
+        const img = image(container);
+        if (img) {
+            img.style.translate = `${state.normX * container.clientWidth}px ${state.normY * container.clientHeight}px`;
+        }
+    }
+
+    window.sxAvatarEditorInit = function (container, dotNetRef, normX, normY) {
+        if (!container) return;
+        const state = { normX: normX || 0, normY: normY || 0, dragging: null };
+        state.down = (e) => {
+            if (!image(container) || e.button !== 0) return;
+            state.dragging = { x: e.clientX, y: e.clientY, normX: state.normX, normY: state.normY };
+            container.setPointerCapture(e.pointerId);
+        };
+        state.move = (e) => {
+            const d = state.dragging;
+            if (!d) return;
+            state.normX = d.normX + (e.clientX - d.x) / Math.max(1, container.clientWidth);
+            state.normY = d.normY + (e.clientY - d.y) / Math.max(1, container.clientHeight);
+            apply(container, state);
+        };
+        state.up = () => {
+            if (!state.dragging) return;
+            state.dragging = null;
+            dotNetRef.invokeMethodAsync("OnDragPositionChanged", state.normX, state.normY).catch(() => { });
+        };
+        container.addEventListener("pointerdown", state.down);
+        container.addEventListener("pointermove", state.move);
+        container.addEventListener("pointerup", state.up);
+        container.addEventListener("pointercancel", state.up);
+        state.observer = new MutationObserver(() => apply(container, state));
+        state.observer.observe(container, { childList: true, subtree: true });
+        editors.set(container, state);
+        apply(container, state);
+    };
+
+    window.sxAvatarEditorForceUpdate = function (container, normX, normY) {
+        const state = container ? editors.get(container) : null;
+        if (!state) return;
+        state.normX = normX;
+        state.normY = normY;
+        apply(container, state);
+    };
+
+    // Crops what the editor's circle shows (the container inset by padding px) into a size x size
+    // PNG data URL, reading the image's on-screen box so pan and scale are taken as displayed.
+    window.sxAvatarEditorCrop = async function (container, normX, normY, scale, padding, size) {
+        const img = image(container);
+        if (!img) return null;
+        if (!img.complete) {
+            await new Promise((resolve, reject) => { img.onload = resolve; img.onerror = reject; });
+        }
+        const box = container.getBoundingClientRect();
+        const shown = img.getBoundingClientRect();
+        if (!shown.width || !shown.height || !img.naturalWidth) return img.src;
+        const pad = Math.max(0, padding || 0);
+        const fx = img.naturalWidth / shown.width;
+        const fy = img.naturalHeight / shown.height;
+        const sx = (box.left + pad - shown.left) * fx;
+        const sy = (box.top + pad - shown.top) * fy;
+        const sw = (box.width - 2 * pad) * fx;
+        const sh = (box.height - 2 * pad) * fy;
+        const canvas = document.createElement("canvas");
+        canvas.width = size;
+        canvas.height = size;
+        canvas.getContext("2d").drawImage(img, sx, sy, sw, sh, 0, 0, size, size);
+        return canvas.toDataURL("image/png");
+    };
+
+    window.sxAvatarEditorPasteClipboard = async function () {
+        if (!navigator.clipboard || !navigator.clipboard.read) return null;
+        const items = await navigator.clipboard.read();
+        for (const item of items) {
+            const type = item.types.find(t => t.startsWith("image/"));
+            if (type) {
+                const blob = await item.getType(type);
+                return await new Promise((resolve, reject) => {
+                    const reader = new FileReader();
+                    reader.onload = () => resolve(reader.result);
+                    reader.onerror = () => reject(reader.error);
+                    reader.readAsDataURL(blob);
+                });
+            }
+        }
+        return null;
+    };
+
+    window.sxAvatarEditorDestroy = function (container) {
+        const state = container ? editors.get(container) : null;
+        if (!state) return;
+        container.removeEventListener("pointerdown", state.down);
+        container.removeEventListener("pointermove", state.move);
+        container.removeEventListener("pointerup", state.up);
+        container.removeEventListener("pointercancel", state.up);
+        state.observer.disconnect();
+        editors.delete(container);
+    };
+})();
+// ---- end inputs ----
