@@ -40,7 +40,7 @@ namespace BrinoRex.Blazor.Components
         [Parameter] public string? MoreLabel { get; set; }
         [Parameter] public bool ShowOverflowTrigger { get; set; } = true;
         [Parameter] public CommandBarMoreButtonMode MoreButtonMode { get; set; } = CommandBarMoreButtonMode.Auto;
-        [Parameter] public CommandBarGroupAppearance GroupAppearance { get; set; } = CommandBarGroupAppearance.Divider;
+        [Parameter] public CommandBarGroupAppearance GroupAppearance { get; set; } = CommandBarGroupAppearance.Separator;
         /// <summary>Additional content inside the overflow popover below the overflow items.</summary>
         [Parameter] public RenderFragment? MoreMenuContent { get; set; }
         /// <summary>Callback invoked when the overflow state changes.</summary>
@@ -852,7 +852,7 @@ namespace BrinoRex.Blazor.Components
                 return _overflowControlContext;
             }
 
-            _overflowControlContext = new SxCommandBarControlContext(size, shape, suppressTooltip: true);
+            _overflowControlContext = new SxCommandBarControlContext(size, shape, isOverflowSurface: true);
             _overflowControlSize = size;
             _overflowControlShape = shape;
             return _overflowControlContext;

@@ -2,7 +2,6 @@ using System.Linq;
 using System.Collections.Generic;
 using System.Globalization;
 using Microsoft.AspNetCore.Components;
-using BrinoRex.Blazor.Controls;
 
 namespace BrinoRex.Blazor.Components;
 

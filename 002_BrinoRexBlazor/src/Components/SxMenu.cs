@@ -9,7 +9,6 @@ using Microsoft.Extensions.DependencyInjection;
 using Microsoft.JSInterop;
 using BrinoRex.Blazor.Models;
 using BrinoRex.Blazor.Services;
-using BrinoRex.Blazor.JsInterop;
 using System.Globalization;
 
 namespace BrinoRex.Blazor.Components;

@@ -5,8 +5,6 @@ using Microsoft.Extensions.DependencyInjection;
 using BrinoRex.AI.Abstractions.Capabilities;
 using BrinoRex.Blazor.Models;
 using BrinoRex.Blazor.Services;
-using BrinoRex.Blazor.Utils;
-using BrinoRex.Utils;
 
 namespace BrinoRex.Blazor.Components;
 
