@@ -1,0 +1,91 @@
+using BrinoRex.Blazor.Components;
+using Bunit;
+using Microsoft.AspNetCore.Components;
+using Xunit;
+
+namespace BrinoRex.Blazor.Tests.MenusOverlays;
+
+public class NavigationTests
+{
+    [Fact]
+    public void Tabs_clicking_a_tab_switches_the_active_panel()
+    {
+        using var ctx = MenusOverlaysContext.Create();
+        string? reported = null;
+        var cut = ctx.Render<SxTabs>(p => p
+            .Add(t => t.ActiveTabIdChanged, id => reported = id)
+            .AddChildContent<SxTabPanel>(tp => tp.Add(x => x.Id, "general").Add(x => x.Label, "General")
+                .AddChildContent("General settings"))
+            .AddChildContent<SxTabPanel>(tp => tp.Add(x => x.Id, "advanced").Add(x => x.Label, "Advanced")
+                .AddChildContent("Advanced settings")));
+
+        Assert.Equal("true", cut.Find("#general-tab").GetAttribute("aria-selected"));
+        Assert.Contains("General settings", cut.Markup);
+
+        cut.Find("#advanced-tab").Click();
+
+        Assert.Equal("advanced", reported);
+        Assert.Equal("true", cut.Find("#advanced-tab").GetAttribute("aria-selected"));
+        Assert.Contains("Advanced settings", cut.Markup);
+        Assert.DoesNotContain("General settings", cut.Markup);
+    }
+
+    [Fact]
+    public void Accordion_opening_one_item_closes_the_other()
+    {
+        using var ctx = MenusOverlaysContext.Create();
+        string? active = "a";
+        var cut = ctx.Render<SxAccordion>(p => p
+            .Add(a => a.ActiveId, "a")
+            .Add(a => a.ActiveIdChanged, id => active = id)
+            .AddChildContent<SxAccordionItem>(i => i.Add(x => x.Id, "a").Add(x => x.Heading, "Shipping").AddChildContent("Ships in 2 days"))
+            .AddChildContent<SxAccordionItem>(i => i.Add(x => x.Id, "b").Add(x => x.Heading, "Returns").AddChildContent("30 day returns")));
+
+        Assert.Contains("Ships in 2 days", cut.Markup);
+
+        cut.Find("#b-header").Click();
+
+        Assert.Equal("b", active);
+        Assert.Contains("30 day returns", cut.Markup);
+        Assert.DoesNotContain("Ships in 2 days", cut.Markup);
+    }
+
+    [Fact]
+    public void Carousel_next_wraps_and_an_out_of_range_index_shows_the_last_slide()
+    {
+        using var ctx = MenusOverlaysContext.Create();
+        var slides = new[] { new SxCarouselItem { Title = "Alps" }, new SxCarouselItem { Title = "Fjords" }, new SxCarouselItem { Title = "Dunes" } };
+        var indexes = new List<int>();
+        var cut = ctx.Render<SxCarousel>(p => p
+            .Add(c => c.Items, slides)
+            .Add(c => c.ActiveIndex, 9)
+            .Add(c => c.ActiveIndexChanged, i => indexes.Add(i)));
+
+        // 9 is past the end: the last slide shows and no dot is marked active.
+        Assert.Equal("Dunes", cut.Find(".sx-carousel__item h3").TextContent);
+        Assert.Empty(cut.FindAll(".sx-carousel__dots .sx-is-active"));
+
+        cut.FindAll(".sx-carousel__dots button")[2].Click();
+        cut.FindAll(".sx-carousel__controls > button").Last().Click();
+
+        Assert.Equal(new[] { 2, 0 }, indexes);
+        Assert.Equal("Alps", cut.Find(".sx-carousel__item h3").TextContent);
+    }
+
+    [Fact]
+    public void Toc_links_nested_items_and_marks_the_active_one()
+    {
+        using var ctx = MenusOverlaysContext.Create();
+        var items = new[]
+        {
+            new SxTocItem { Id = "intro", Text = "Intro" },
+            new SxTocItem { Id = "setup", Text = "Setup", Children = new[] { new SxTocItem { Id = "cli", Text = "CLI", Href = "/docs/cli" } } }
+        };
+        var cut = ctx.Render<SxToc>(p => p.Add(t => t.Items, items).Add(t => t.ActiveId, "/docs/cli"));
+
+        var links = cut.FindAll("a.sx-toc__link");
+        Assert.Equal(new[] { "#intro", "#setup", "/docs/cli" }, links.Select(a => a.GetAttribute("href")));
+        Assert.Equal("location", links[2].GetAttribute("aria-current"));
+        Assert.Null(links[0].GetAttribute("aria-current"));
+    }
+}
