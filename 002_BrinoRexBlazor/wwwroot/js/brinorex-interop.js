@@ -154,6 +154,66 @@
 })();
 // Global functions the BrinoRex.Blazor C# code calls on window. Each part appends its block.
 
+// ---- menus-overlays: dialog portal (SxDialog) ----
+(function () {
+    const keyboard = new WeakMap();
+    const origins = new WeakMap();
+    const focusable = 'a[href], button:not([disabled]), input:not([disabled]), select:not([disabled]), textarea:not([disabled]), [tabindex]:not([tabindex="-1"])';
+
+    window.SxDialogPortal = {
+        // Moves the overlay to <body> so no transformed or clipped ancestor can hide it.
+        teleportToBody(overlay) {
+            if (!overlay || overlay.parentNode === document.body) return;
+            origins.set(overlay, { parent: overlay.parentNode, next: overlay.nextSibling });
+            document.body.appendChild(overlay);
+        },
+        restoreFromBody(overlay) {
+            const origin = overlay && origins.get(overlay);
+            if (!origin) return;
+            origins.delete(overlay);
+            if (origin.parent && origin.parent.isConnected) {
+                origin.parent.insertBefore(overlay, origin.next && origin.next.parentNode === origin.parent ? origin.next : null);
+            } else {
+                overlay.remove();
+            }
+        },
+        // The overlay lives outside Blazor's tree once teleported, so its class/style are mirrored here.
+        syncAttrs(overlay, className, style) {
+            if (!overlay) return;
+            overlay.className = className || "";
+            if (style) overlay.setAttribute("style", style); else overlay.removeAttribute("style");
+        },
+        // Escape closes (through HandleEscapeAsync); Tab cycles inside the dialog when focus is trapped.
+        syncDialogKeyboard(overlay, dotNetRef, isOpen, trapFocus, closeOnEscape) {
+            window.SxDialogPortal.releaseDialogKeyboard(overlay);
+            if (!overlay || !isOpen) return;
+            const onKey = (e) => {
+                if (e.key === "Escape" && closeOnEscape) {
+                    e.stopPropagation();
+                    dotNetRef.invokeMethodAsync("HandleEscapeAsync").catch(() => { });
+                } else if (e.key === "Tab" && trapFocus) {
+                    const items = Array.from(overlay.querySelectorAll(focusable)).filter(el => el.offsetParent !== null);
+                    if (items.length === 0) { e.preventDefault(); return; }
+                    const first = items[0], last = items[items.length - 1];
+                    if (e.shiftKey && document.activeElement === first) { e.preventDefault(); last.focus(); }
+                    else if (!e.shiftKey && document.activeElement === last) { e.preventDefault(); first.focus(); }
+                }
+            };
+            document.addEventListener("keydown", onKey, true);
+            keyboard.set(overlay, onKey);
+            if (trapFocus && !overlay.contains(document.activeElement)) {
+                overlay.querySelector(focusable)?.focus();
+            }
+        },
+        releaseDialogKeyboard(overlay) {
+            const onKey = overlay && keyboard.get(overlay);
+            if (!onKey) return;
+            document.removeEventListener("keydown", onKey, true);
+            keyboard.delete(overlay);
+        }
+    };
+})();
+
 // ---- start: cookies, theme variables, icons, global error forwarding ----
 (function () {
     window.BrinoRex = window.BrinoRex || {};
