@@ -13,7 +13,7 @@ internal static class SxGridItemComparer<TGridItem>
     /// The key selector takes priority when supplied. Without it, reference types compare by
     /// identity and value types by their default equality.
     /// </summary>
-    public static IEqualityComparer<TGridItem> Create(Func<TGridItem, object> keySelector)
+    public static IEqualityComparer<TGridItem> Create(Func<TGridItem, object>? keySelector = null)
     {
         if (keySelector is not null)
             return new KeyComparer(keySelector);

@@ -3,7 +3,6 @@ using System.Linq.Expressions;
 using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Rendering;
 using BrinoRex.AI.Abstractions.Capabilities;
-using BrinoRex.Blazor.Localization;
 using BrinoRex.Blazor.Models;
 using BrinoRex.Blazor.Presentation;
 

@@ -2,10 +2,8 @@ using System.Linq.Expressions;
 using System.Text.Json;
 using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Rendering;
-using BrinoRex.Blazor.Localization;
 using BrinoRex.Blazor.Models;
 using BrinoRex.Blazor.Presentation;
-using BrinoRex.Core.Data;
 
 namespace BrinoRex.Blazor.Components;
 

@@ -2,10 +2,8 @@ using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Rendering;
 using Microsoft.AspNetCore.Components.Web;
 using BrinoRex.AI.Abstractions.Capabilities;
-using BrinoRex.AI.Abstractions.Primitives;
 using BrinoRex.AI.Abstractions;
 using BrinoRex.Blazor.Models;
-using BrinoRex.AI.Abstractions.MetadataSchema;
 using BrinoRex.Core;
 using System.Globalization;
 
