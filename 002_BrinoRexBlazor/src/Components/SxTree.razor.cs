@@ -254,7 +254,7 @@ namespace BrinoRex.Blazor.Components
                 ShowCheckboxes,
                 CascadeCheckState,
                 isVirtualized: true,
-                renderChildrenRecursively: false,
+                renderChildren: false,
                 _activeItemId,
                 _focusRequestItemId,
                 _focusRequestVersion,
