@@ -469,7 +469,8 @@ public sealed class CapabilityGenerator : IIncrementalGenerator
     {
         // Only the containing type is passed on; OwnerCapture reduces it to strings straight away
         // so no symbols stay in the pipeline.
-        if (ctx.TargetSymbol is not IMethodSymbol method || method.ContainingType is not { } owner)
+        // An open generic owner (SxRadio<TValue>) cannot be named in typeof, so it is left to reflection.
+        if (ctx.TargetSymbol is not IMethodSymbol method || method.ContainingType is not { IsGenericType: false } owner)
             return null;
         var model = CapabilitySymbolAnalysis.TryReadAction(method);
         return model is null ? null : OwnerCapture.ForAction(owner, model);
@@ -477,7 +478,7 @@ public sealed class CapabilityGenerator : IIncrementalGenerator
 
     static OwnerCapture? CaptureState(GeneratorAttributeSyntaxContext ctx)
     {
-        if (ctx.TargetSymbol is not IPropertySymbol property || property.ContainingType is not { } owner)
+        if (ctx.TargetSymbol is not IPropertySymbol property || property.ContainingType is not { IsGenericType: false } owner)
             return null;
         var model = CapabilitySymbolAnalysis.TryReadState(property);
         return model is null ? null : OwnerCapture.ForState(owner, model);
@@ -485,7 +486,7 @@ public sealed class CapabilityGenerator : IIncrementalGenerator
 
     static OwnerCapture? CaptureInteractive(GeneratorAttributeSyntaxContext ctx)
     {
-        if (ctx.TargetSymbol is not INamedTypeSymbol type)
+        if (ctx.TargetSymbol is not INamedTypeSymbol { IsGenericType: false } type)
             return null;
         var model = CapabilitySymbolAnalysis.TryReadInteractive(type);
         return model is null ? null : OwnerCapture.ForInteractive(type, model);
