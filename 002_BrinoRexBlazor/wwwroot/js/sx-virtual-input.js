@@ -78,14 +78,16 @@ function candidates(root) {
 }
 
 function resolveTarget(target, root) {
-    const kind = (target && (target.kind || (target.objectId ? 'object' : (target.x != null && target.y != null ? 'point' : 'active')))) || 'active';
+    const kind = (target && (target.kind || (target.selector ? 'selector' : target.objectId ? 'object' : (target.x != null && target.y != null ? 'point' : 'active')))) || 'active';
     const value = target ? target.value : null;
     const scope = root || document.body;
     let el = null;
     switch (kind) {
-        case 'selector':
-            el = value ? document.querySelector(value) : null;
+        case 'selector': {
+            const selector = (target && target.selector) || value;
+            el = selector ? document.querySelector(selector) : null;
             break;
+        }
         case 'object': {
             const id = (target && target.objectId) || value;
             el = id ? document.querySelector(`[data-sx-object-id="${CSS.escape(id)}"]`) : null;
@@ -178,12 +180,12 @@ async function run(request, el) {
         case 'type': {
             if (!isEditable(el)) throw new Error(`${describe(el)} is not editable.`);
             if (typeof el.focus === 'function') el.focus();
-            const value = data.text != null ? String(data.text) : '';
+            const value = request.text != null ? String(request.text) : data.text != null ? String(data.text) : '';
             setValue(el, data.append ? (el.value || '') + value : value);
             return `Typed ${value.length} character(s) into ${describe(el)}.`;
         }
         case 'key': {
-            const key = data.key ? String(data.key) : '';
+            const key = request.key ? String(request.key) : data.key ? String(data.key) : '';
             if (!key) throw new Error('key is required.');
             const init = { key, bubbles: true, cancelable: true, ctrlKey: !!data.ctrlKey, shiftKey: !!data.shiftKey, altKey: !!data.altKey, metaKey: !!data.metaKey };
             el.dispatchEvent(new KeyboardEvent('keydown', init));
@@ -284,7 +286,8 @@ export async function executeSequence(request) {
     const actions = (request && request.actions) || [];
     const results = [];
     for (let index = 0; index < actions.length; index++) {
-        if (index > 0 && request.cooldownMs) await sleep(request.cooldownMs);
+        const delay = request.cooldownMs ?? request.defaultDelayMs;
+        if (index > 0 && delay) await sleep(delay);
         const step = await execute(actions[index]);
         results.push(step);
         if (!step.succeeded && request.stopOnFailure !== false) break;

@@ -17,8 +17,8 @@ public class VirtualInputTests
         var module = ctx.JSInterop.SetupModule("./_content/BrinoRex.Blazor/js/sx-virtual-input.js");
         var request = new VirtualInputSequenceRequest(
         [
-            new VirtualInputActionRequest("click", new VirtualInputTarget("label", "Name")),
-            new VirtualInputActionRequest("type", new VirtualInputTarget("label", "Name"), Data: new() { ["text"] = "Ada" })
+            new VirtualInputActionRequest("click", new VirtualInputTarget("label", Value: "Name")),
+            new VirtualInputActionRequest("type", new VirtualInputTarget("label", Value: "Name"), Text: "Ada")
         ]);
         module.Setup<VirtualInputSequenceResult>("executeSequence", invocation => ReferenceEquals(invocation.Arguments[0], request))
             .SetResult(new VirtualInputSequenceResult(true,

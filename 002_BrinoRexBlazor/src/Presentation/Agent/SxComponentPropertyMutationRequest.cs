@@ -9,8 +9,15 @@ public sealed record SxComponentPropertyMutationRequest(
 	string? Task = null,
 	IReadOnlyDictionary<string, string>? PropertyValues = null);
 
-/// <summary>One property value to set on a live component; <see cref="PropertyId"/> is the descriptor id.</summary>
-public sealed record SxComponentPropertyMutation(string PropertyId, string? Value);
+/// <summary>
+/// One property value to set on a live component; <see cref="PropertyId"/> is the descriptor id,
+/// RequestedProperty/RequestedValue what the caller asked for before resolution (an alias, a label).
+/// </summary>
+public sealed record SxComponentPropertyMutation(
+	string PropertyId,
+	string? Value,
+	string? RequestedProperty = null,
+	string? RequestedValue = null);
 
 /// <summary>
 /// Outcome of a mutation request: which mutations were applied, and the component's properties
@@ -21,7 +28,7 @@ public sealed record SxComponentPropertyMutationResult(
 	string? Error,
 	string? ComponentName,
 	string? Route,
-	IReadOnlyList<SxComponentPropertyMutation> Applied,
+	IReadOnlyList<SxComponentPropertyMutation> Mutations,
 	IReadOnlyList<SxComponentPropertyMutationDescriptor> Properties)
 {
 	public static SxComponentPropertyMutationResult Failed(

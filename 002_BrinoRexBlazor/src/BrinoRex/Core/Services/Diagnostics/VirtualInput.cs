@@ -2,22 +2,29 @@ namespace BrinoRex.Core.Services.Diagnostics;
 
 /// <summary>
 /// What a virtual input action aims at. <see cref="Kind"/> is one of "selector", "point", "object",
-/// "text", "label", "role" or "active"; <see cref="Value"/> holds the selector, text, label or role,
-/// <see cref="ObjectId"/> the data-sx-object-id and <see cref="X"/>/<see cref="Y"/> the point.
+/// "text", "label", "role" or "active"; <see cref="Selector"/> holds the CSS selector,
+/// <see cref="Value"/> the text, label or role, <see cref="ObjectId"/> the data-sx-object-id and
+/// <see cref="X"/>/<see cref="Y"/> the point.
 /// </summary>
 public sealed record VirtualInputTarget(
     string? Kind = null,
+    string? Selector = null,
     string? Value = null,
     string? ObjectId = null,
     double? X = null,
     double? Y = null)
 {
-    /// <summary>The kind, or the one implied by the fields set: object, point, active.</summary>
+    /// <summary>The kind, or the one implied by the fields set: selector, object, point, active.</summary>
     public string KindOrDefault()
     {
         if (!string.IsNullOrWhiteSpace(Kind))
         {
             return Kind.Trim();
+        }
+
+        if (!string.IsNullOrWhiteSpace(Selector))
+        {
+            return "selector";
         }
 
         if (!string.IsNullOrWhiteSpace(ObjectId))
@@ -29,14 +36,21 @@ public sealed record VirtualInputTarget(
     }
 }
 
-/// <summary>One virtual input action (click, type, key …) for the page.</summary>
+/// <summary>
+/// One virtual input action (click, type, key …) for the page. <see cref="Text"/> is what type,
+/// drawText and selectText use, <see cref="Key"/> what key presses; <see cref="Data"/> carries the
+/// rest (deltas, points, durations), <see cref="Mode"/> the pacing ("fast", "demo").
+/// </summary>
 public sealed record VirtualInputActionRequest(
     string? Type,
     VirtualInputTarget? Target = null,
+    string? Text = null,
+    string? Key = null,
     Dictionary<string, object?>? Data = null,
     Dictionary<string, object?>? Options = null,
     bool? Visual = null,
     int? VisualDurationMs = null,
+    string? Mode = null,
     string? ExecutionProfile = null,
     DiagnosticsOperationRequestMetadata? Operation = null)
 {
@@ -53,13 +67,18 @@ public sealed record VirtualInputActionResult(
     Dictionary<string, object>? Observation = null,
     Dictionary<string, object>? ActionTiming = null);
 
-/// <summary>Actions run in order, <see cref="CooldownMs"/> apart; with StopOnFailure the first failure ends the run.</summary>
+/// <summary>
+/// Actions run in order, <see cref="CooldownMs"/> (or <see cref="DefaultDelayMs"/>) apart; with
+/// StopOnFailure the first failure ends the run.
+/// </summary>
 public sealed record VirtualInputSequenceRequest(
     IReadOnlyList<VirtualInputActionRequest> Actions,
     int? CooldownMs = null,
     bool StopOnFailure = true,
+    int? DefaultDelayMs = null,
     bool? Visual = null,
     int? VisualDurationMs = null,
+    string? Mode = null,
     string? ExecutionProfile = null,
     DiagnosticsOperationRequestMetadata? Operation = null);
 
