@@ -86,4 +86,37 @@ public class DateTimeTests : InputsTestContext
 
         Assert.Equal(new TimeSpan?[] { new TimeSpan(2, 0, 0), new TimeSpan(3, 30, 0) }, values);
     }
+
+    [Fact]
+    public async Task DatePicker_binds_a_typed_date_clamps_to_min_and_drops_an_impossible_one()
+    {
+        var values = new List<DateTime?>();
+        var cut = Render<SxDatePicker>(p => p
+            .Add(x => x.Label, "Start")
+            .Add(x => x.Min, new DateTime(2026, 1, 1))
+            .Add(x => x.ValueChanged, v => values.Add(v)));
+
+        await cut.InvokeAsync(() => cut.Instance.HandleMaskValueChanged(2026, 5, 1));
+        await cut.InvokeAsync(() => cut.Instance.HandleMaskValueChanged(2026, 2, 30));
+        await cut.InvokeAsync(() => cut.Instance.HandleMaskValueChanged(2025, 12, 24));
+
+        Assert.Equal(new DateTime?[] { new DateTime(2026, 5, 1), new DateTime(2026, 1, 1) }, values);
+    }
+
+    [Fact]
+    public async Task DateRangePicker_binds_start_and_end_from_its_two_date_pickers()
+    {
+        DateTime? start = null, end = null;
+        var cut = Render<SxDateRangePicker>(p => p
+            .Add(x => x.Label, "Trip")
+            .Add(x => x.StartValueChanged, v => start = v)
+            .Add(x => x.EndValueChanged, v => end = v));
+
+        var pickers = cut.FindComponents<SxDatePicker>();
+        await cut.InvokeAsync(() => pickers[0].Instance.HandleMaskValueChanged(2026, 7, 1));
+        await cut.InvokeAsync(() => pickers[1].Instance.HandleMaskValueChanged(2026, 7, 14));
+
+        Assert.Equal(new DateTime(2026, 7, 1), start);
+        Assert.Equal(new DateTime(2026, 7, 14), end);
+    }
 }
