@@ -1,0 +1,95 @@
+using BrinoRex.Blazor.Components;
+using Bunit;
+using Microsoft.AspNetCore.Components;
+using Xunit;
+
+namespace BrinoRex.Blazor.Tests.GridData;
+
+public class ListTests : GridDataTestContext
+{
+    private static SxPickListItem Item(string value, bool disabled = false) =>
+        new() { Value = value, Label = value.ToUpperInvariant(), Disabled = disabled };
+
+    [Fact]
+    public void PickList_moves_the_selected_items_to_the_target()
+    {
+        IReadOnlyList<SxPickListItem>? target = null;
+        SxPickListMoveEventArgs? move = null;
+        var cut = Render<SxPickList>(p => p
+            .Add(x => x.SourceItems, new[] { Item("a"), Item("b"), Item("c", disabled: true) })
+            .Add(x => x.TargetItems, new[] { Item("b") })
+            .Add(x => x.TargetItemsChanged, items => target = items)
+            .Add(x => x.OnMove, e => move = e));
+
+        var sourceOptions = cut.FindAll(".sx-pick-list__pane")[0].QuerySelectorAll("[role=option]");
+        Assert.Equal(2, sourceOptions.Length); // b is already in the target
+        Assert.True(sourceOptions[1].HasAttribute("disabled"));
+
+        cut.FindAll(".sx-pick-list__pane")[0].QuerySelector("[role=option]")!.Click();
+        cut.Find("button[aria-label='Move to target']").Click();
+
+        Assert.Equal(new[] { "b", "a" }, target!.Select(i => i.Value));
+        Assert.Equal(SxPickListMoveDirection.ToTarget, move!.Direction);
+    }
+
+    [Fact]
+    public async Task SortableList_reorders_on_a_drop_and_ignores_an_out_of_range_index()
+    {
+        var updates = new List<SortableListEventArgs<string>>();
+        var cut = Render<SxSortableList<string>>(p => p
+            .Add(x => x.Items, new[] { "one", "two", "three" })
+            .Add(x => x.ItemKey, s => s)
+            .Add(x => x.ItemTemplate, s => b => b.AddContent(0, s))
+            .Add(x => x.OnUpdate, e => updates.Add(e)));
+
+        Assert.Equal(3, cut.FindAll(".sx-sortable-item").Count);
+        await cut.InvokeAsync(() => cut.Instance.OnJsUpdate(0, 2));
+        await cut.InvokeAsync(() => cut.Instance.OnJsUpdate(0, 5));
+
+        var update = Assert.Single(updates);
+        Assert.Equal(new[] { "two", "three", "one" }, update.NewItems);
+    }
+
+    [Fact]
+    public void InfiniteList_asks_for_more_items_unless_disabled()
+    {
+        var loads = 0;
+        var cut = Render<SxInfiniteList<string>>(p => p
+            .Add(x => x.Items, new[] { "a", "b", "c" })
+            .Add(x => x.ItemContent, s => b => b.AddContent(0, s))
+            .Add(x => x.OnLoadMore, () => loads++));
+        cut.Find(".sx-infinite-list-sentinel").MouseEnter();
+
+        var disabled = Render<SxInfiniteList<string>>(p => p
+            .Add(x => x.Items, new[] { "a" })
+            .Add(x => x.ItemContent, s => b => b.AddContent(0, s))
+            .Add(x => x.Disabled, true)
+            .Add(x => x.OnLoadMore, () => loads++));
+        disabled.Find(".sx-infinite-list-sentinel").MouseEnter();
+
+        Assert.Equal(1, loads);
+    }
+
+    [Fact]
+    public async Task VirtualCollection_renders_only_the_rows_in_view()
+    {
+        var items = Enumerable.Range(1, 500).Select(i => $"row {i}").ToArray();
+        var cut = Render<SxVirtualCollectionViewport<string>>(p => p
+            .Add(x => x.Items, items)
+            .Add(x => x.ItemKey, s => s)
+            .Add(x => x.ViewMode, SxVirtualCollectionViewMode.List)
+            .Add(x => x.ListItemSizePx, 50)
+            .Add(x => x.ListOverscanCount, 2)
+            .Add(x => x.ListItemTemplate, ctx => b => b.AddContent(0, $"{ctx.Index}:{ctx.Item}")));
+
+        await cut.InvokeAsync(() => cut.Instance.OnViewportMetricsChanged(5000, 200, 1, false));
+        var rows = cut.FindAll(".sx-virtual-collection-window > div");
+        Assert.InRange(rows.Count, 1, 20);
+        Assert.Contains("|100:row 101|", "|" + string.Join("|", rows.Select(r => r.TextContent)) + "|");
+
+        var empty = Render<SxVirtualCollectionViewport<string>>(p => p
+            .Add(x => x.Items, Array.Empty<string>())
+            .Add(x => x.EmptyContent, (RenderFragment)(b => b.AddContent(0, "nothing"))));
+        Assert.Equal("nothing", empty.Find("[data-sx-virtual-collection-viewport]").TextContent);
+    }
+}
