@@ -10,10 +10,10 @@ namespace BrinoRex.Blazor.Components;
 public sealed class SxNavMenuContext(
     NavigationManager navigationManager,
     bool reNavigate,
-    bool isCollapsed,
-    bool isDisabled,
+    bool collapsed,
+    bool disabled,
     bool showIndentLine,
-    int level,
+    int treeLevel,
     string filterText,
     EventCallback<SxNavMenuActionArgs> onAction,
     Func<bool, Task> setExpanded,
@@ -26,16 +26,16 @@ public sealed class SxNavMenuContext(
 
     public bool ReNavigate { get; } = reNavigate;
 
-    public bool IsCollapsed { get; } = isCollapsed;
+    public bool IsCollapsed { get; } = collapsed;
 
-    public bool IsDisabled { get; } = isDisabled;
+    public bool IsDisabled { get; } = disabled;
 
     public bool ShowIndentLine { get; } = showIndentLine;
 
     /// <summary>
     /// Nesting depth of the items that receive this context.
     /// </summary>
-    public int Level { get; } = level;
+    public int Level { get; } = treeLevel;
 
     public string FilterText { get; } = filterText;
 

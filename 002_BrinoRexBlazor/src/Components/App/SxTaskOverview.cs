@@ -1,6 +1,5 @@
 using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Web;
-using BrinoRex.Blazor.Interfaces;
 using BrinoRex.Core;
 using System;
 
