@@ -14,5 +14,7 @@ public abstract class InputsTestContext : BunitContext
     {
         JSInterop.Mode = JSRuntimeMode.Loose;
         Services.AddScoped<IBrinoRexLocalizer>(_ => new BrinoRexLocalizer());
+        // The library's English texts, registered process-wide as the host's registration does.
+        BlazorLocaleExtensions.AddBlazorLocales();
     }
 }
