@@ -7,7 +7,6 @@ using BrinoRex.Blazor.Components;
 using BrinoRex.Blazor.Presentation.Agent;
 using BrinoRex.Core.Discovery;
 using BrinoRex.Core.Services.Diagnostics;
-using BrinoRex.Core.Services.Localization;
 using Microsoft.JSInterop;
 using System.Reflection;
 
