@@ -154,6 +154,66 @@
 })();
 // Global functions the BrinoRex.Blazor C# code calls on window. Each part appends its block.
 
+// ---- menus-overlays: dialog portal (SxDialog) ----
+(function () {
+    const keyboard = new WeakMap();
+    const origins = new WeakMap();
+    const focusable = 'a[href], button:not([disabled]), input:not([disabled]), select:not([disabled]), textarea:not([disabled]), [tabindex]:not([tabindex="-1"])';
+
+    window.SxDialogPortal = {
+        // Moves the overlay to <body> so no transformed or clipped ancestor can hide it.
+        teleportToBody(overlay) {
+            if (!overlay || overlay.parentNode === document.body) return;
+            origins.set(overlay, { parent: overlay.parentNode, next: overlay.nextSibling });
+            document.body.appendChild(overlay);
+        },
+        restoreFromBody(overlay) {
+            const origin = overlay && origins.get(overlay);
+            if (!origin) return;
+            origins.delete(overlay);
+            if (origin.parent && origin.parent.isConnected) {
+                origin.parent.insertBefore(overlay, origin.next && origin.next.parentNode === origin.parent ? origin.next : null);
+            } else {
+                overlay.remove();
+            }
+        },
+        // The overlay lives outside Blazor's tree once teleported, so its class/style are mirrored here.
+        syncAttrs(overlay, className, style) {
+            if (!overlay) return;
+            overlay.className = className || "";
+            if (style) overlay.setAttribute("style", style); else overlay.removeAttribute("style");
+        },
+        // Escape closes (through HandleEscapeAsync); Tab cycles inside the dialog when focus is trapped.
+        syncDialogKeyboard(overlay, dotNetRef, isOpen, trapFocus, closeOnEscape) {
+            window.SxDialogPortal.releaseDialogKeyboard(overlay);
+            if (!overlay || !isOpen) return;
+            const onKey = (e) => {
+                if (e.key === "Escape" && closeOnEscape) {
+                    e.stopPropagation();
+                    dotNetRef.invokeMethodAsync("HandleEscapeAsync").catch(() => { });
+                } else if (e.key === "Tab" && trapFocus) {
+                    const items = Array.from(overlay.querySelectorAll(focusable)).filter(el => el.offsetParent !== null);
+                    if (items.length === 0) { e.preventDefault(); return; }
+                    const first = items[0], last = items[items.length - 1];
+                    if (e.shiftKey && document.activeElement === first) { e.preventDefault(); last.focus(); }
+                    else if (!e.shiftKey && document.activeElement === last) { e.preventDefault(); first.focus(); }
+                }
+            };
+            document.addEventListener("keydown", onKey, true);
+            keyboard.set(overlay, onKey);
+            if (trapFocus && !overlay.contains(document.activeElement)) {
+                overlay.querySelector(focusable)?.focus();
+            }
+        },
+        releaseDialogKeyboard(overlay) {
+            const onKey = overlay && keyboard.get(overlay);
+            if (!onKey) return;
+            document.removeEventListener("keydown", onKey, true);
+            keyboard.delete(overlay);
+        }
+    };
+})();
+
 // ---- start: cookies, theme variables, icons, global error forwarding ----
 (function () {
     window.BrinoRex = window.BrinoRex || {};
@@ -221,3 +281,114 @@
     };
 })();
 // ---- end start ----
+
+// ---- inputs: SxAvatarEditor pan, crop and clipboard ----
+(function () {
+    // Per container: the pan offset as a fraction of the container size (normX, normY), applied
+    // through the CSS translate property so the scale transform that Blazor renders stays intact.
+    const editors = new WeakMap();
+
+    function image(container) {
+        return container ? container.querySelector(".sx-avatar-editor-image") : null;
+    }
+
+    function apply(container, state) {
+        const img = image(container);
+        if (img) {
+            img.style.translate = `${state.normX * container.clientWidth}px ${state.normY * container.clientHeight}px`;
+        }
+    }
+
+    window.sxAvatarEditorInit = function (container, dotNetRef, normX, normY) {
+        if (!container) return;
+        const state = { normX: normX || 0, normY: normY || 0, dragging: null };
+        state.down = (e) => {
+            if (!image(container) || e.button !== 0) return;
+            state.dragging = { x: e.clientX, y: e.clientY, normX: state.normX, normY: state.normY };
+            container.setPointerCapture(e.pointerId);
+        };
+        state.move = (e) => {
+            const d = state.dragging;
+            if (!d) return;
+            state.normX = d.normX + (e.clientX - d.x) / Math.max(1, container.clientWidth);
+            state.normY = d.normY + (e.clientY - d.y) / Math.max(1, container.clientHeight);
+            apply(container, state);
+        };
+        state.up = () => {
+            if (!state.dragging) return;
+            state.dragging = null;
+            dotNetRef.invokeMethodAsync("OnDragPositionChanged", state.normX, state.normY).catch(() => { });
+        };
+        container.addEventListener("pointerdown", state.down);
+        container.addEventListener("pointermove", state.move);
+        container.addEventListener("pointerup", state.up);
+        container.addEventListener("pointercancel", state.up);
+        state.observer = new MutationObserver(() => apply(container, state));
+        state.observer.observe(container, { childList: true, subtree: true });
+        editors.set(container, state);
+        apply(container, state);
+    };
+
+    window.sxAvatarEditorForceUpdate = function (container, normX, normY) {
+        const state = container ? editors.get(container) : null;
+        if (!state) return;
+        state.normX = normX;
+        state.normY = normY;
+        apply(container, state);
+    };
+
+    // Crops what the editor's circle shows (the container inset by padding px) into a size x size
+    // PNG data URL, reading the image's on-screen box so pan and scale are taken as displayed.
+    window.sxAvatarEditorCrop = async function (container, normX, normY, scale, padding, size) {
+        const img = image(container);
+        if (!img) return null;
+        if (!img.complete) {
+            await new Promise((resolve, reject) => { img.onload = resolve; img.onerror = reject; });
+        }
+        const box = container.getBoundingClientRect();
+        const shown = img.getBoundingClientRect();
+        if (!shown.width || !shown.height || !img.naturalWidth) return img.src;
+        const pad = Math.max(0, padding || 0);
+        const fx = img.naturalWidth / shown.width;
+        const fy = img.naturalHeight / shown.height;
+        const sx = (box.left + pad - shown.left) * fx;
+        const sy = (box.top + pad - shown.top) * fy;
+        const sw = (box.width - 2 * pad) * fx;
+        const sh = (box.height - 2 * pad) * fy;
+        const canvas = document.createElement("canvas");
+        canvas.width = size;
+        canvas.height = size;
+        canvas.getContext("2d").drawImage(img, sx, sy, sw, sh, 0, 0, size, size);
+        return canvas.toDataURL("image/png");
+    };
+
+    window.sxAvatarEditorPasteClipboard = async function () {
+        if (!navigator.clipboard || !navigator.clipboard.read) return null;
+        const items = await navigator.clipboard.read();
+        for (const item of items) {
+            const type = item.types.find(t => t.startsWith("image/"));
+            if (type) {
+                const blob = await item.getType(type);
+                return await new Promise((resolve, reject) => {
+                    const reader = new FileReader();
+                    reader.onload = () => resolve(reader.result);
+                    reader.onerror = () => reject(reader.error);
+                    reader.readAsDataURL(blob);
+                });
+            }
+        }
+        return null;
+    };
+
+    window.sxAvatarEditorDestroy = function (container) {
+        const state = container ? editors.get(container) : null;
+        if (!state) return;
+        container.removeEventListener("pointerdown", state.down);
+        container.removeEventListener("pointermove", state.move);
+        container.removeEventListener("pointerup", state.up);
+        container.removeEventListener("pointercancel", state.up);
+        state.observer.disconnect();
+        editors.delete(container);
+    };
+})();
+// ---- end inputs ----
