@@ -18,10 +18,9 @@ public class SyncComponentTests : IDisposable
 
     public SyncComponentTests()
     {
-        BlazorLocaleExtensions.AddBlazorLocales();
         _ctx.JSInterop.Mode = JSRuntimeMode.Loose;
         _ctx.Services.AddSingleton<ILocaleState>(new LocaleState());
-        _ctx.Services.AddSingleton<IBrinoRexLocalizer>(sp => new BrinoRexLocalizer(sp.GetRequiredService<ILocaleState>()));
+        _ctx.Services.AddSingleton<IBrinoRexLocalizer>(new EnglishTexts());
         _ctx.Services.AddSingleton(_store);
         _ctx.Services.AddSingleton<ISyncServer>(_server);
     }
