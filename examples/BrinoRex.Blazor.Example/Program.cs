@@ -1,6 +1,8 @@
 using BrinoRex.Blazor.AspNetCore;
 using BrinoRex.Blazor.Components;
 using BrinoRex.Blazor.Example.Components;
+using BrinoRex.Core.Sync;
+using BrinoRex.Stubs.Sync;
 
 var builder = WebApplication.CreateBuilder(args);
 
@@ -8,6 +10,11 @@ builder.Services.AddRazorComponents()
     .AddInteractiveServerComponents();
 
 builder.Services.AddNextDesignSystemWithAspNetCore();
+
+// Sync (/sync page): the stand-in sync server from stubs/, the local copy of the synced tables, the status service.
+builder.Services.AddSingleton<ISyncServer>(_ => InMemorySyncServer.FromJsonFile(Path.Combine(AppContext.BaseDirectory, "sync-seed.json")));
+builder.Services.AddScoped<SyncLocalStore>();
+builder.Services.AddScoped<ISyncStatusService, SyncStatusService>();
 
 var app = builder.Build();
 
