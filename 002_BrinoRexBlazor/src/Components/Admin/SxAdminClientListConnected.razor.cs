@@ -190,7 +190,7 @@ public class SxAdminClientListConnected : ComponentBase, IDisposable
         }
 
         // A null CurrentServer also lands here, and the caption then prints an empty type.
-        if (ContextService.CurrentServer?.Type != Identity.Admin.Models.ServerType.Keycloak)
+        if (ContextService.CurrentServer?.Type != BrinoRex.Identity.Admin.Models.ServerType.Keycloak)
         {
             builder.OpenComponent<SxCard>(34);
             builder.AddAttribute(35, "ChildContent", (RenderFragment)(card =>
@@ -1034,7 +1034,7 @@ public class SxAdminClientListConnected : ComponentBase, IDisposable
         _error = null;
         _keycloakProvider = null;
 
-        if (ContextService.CurrentServer?.Type == Identity.Admin.Models.ServerType.Keycloak)
+        if (ContextService.CurrentServer?.Type == BrinoRex.Identity.Admin.Models.ServerType.Keycloak)
         {
             try
             {
