@@ -26,7 +26,10 @@ public class SxDatePicker : SxComponentBase, IAsyncDisposable
     // right after initializeMask by the setMaskValue call).
     private DateTime? _lastSyncedValue;
     private bool _hasSyncedValue;
-    private readonly string _maskInputId = $"sx-dp-mask-{Guid.NewGuid():N}";
+    private readonly string _generatedMaskInputId = $"sx-dp-mask-{Guid.NewGuid():N}";
+    // A given Id names the input "{Id}-input", as the other pickers do, so a caller's label (the
+    // date range picker's) can point at it.
+    private string _maskInputId => !string.IsNullOrWhiteSpace(Id) ? $"{Id}-input" : _generatedMaskInputId;
 
     // Position tracking
     private readonly string _anchorId = $"sx-dp-anchor-{Guid.NewGuid():N}";

@@ -112,6 +112,9 @@ public class DateTimeTests : InputsTestContext
             .Add(x => x.StartValueChanged, v => start = v)
             .Add(x => x.EndValueChanged, v => end = v));
 
+        var labelFor = cut.Find("label.sx-range-picker-label").GetAttribute("for");
+        Assert.Single(cut.FindAll($"input#{labelFor}"));
+
         var pickers = cut.FindComponents<SxDatePicker>();
         await cut.InvokeAsync(() => pickers[0].Instance.HandleMaskValueChanged(2026, 7, 1));
         await cut.InvokeAsync(() => pickers[1].Instance.HandleMaskValueChanged(2026, 7, 14));
