@@ -9,7 +9,10 @@ public sealed record SxComponentPropertyMutationRequest(
 	string? Task = null,
 	IReadOnlyDictionary<string, string>? PropertyValues = null);
 
-/// <summary>One property value to set on a live component; <see cref="PropertyId"/> is the descriptor id.</summary>
+/// <summary>
+/// One property value to set on a live component; <see cref="PropertyId"/> is the descriptor id,
+/// RequestedProperty/RequestedValue what the caller asked for before resolution (an alias, a label).
+/// </summary>
 public sealed record SxComponentPropertyMutation(
 	string PropertyId,
 	string? Value,
