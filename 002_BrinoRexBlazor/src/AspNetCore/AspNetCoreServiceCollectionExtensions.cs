@@ -44,6 +44,8 @@ public static class AspNetCoreServiceCollectionExtensions
         services.TryAddScoped<ISxAppShellRouteRegistry, SxAppShellRouteRegistry>();
         services.TryAddScoped<ISxNavigationService, SxNavigationService>();
         services.TryAddScoped<SxNavigationPerformanceService>();
+        // The shell (SxAppShell) injects it and opens the sync dialog or the sync sign-in when asked.
+        services.TryAddScoped<ISyncDialogCoordinator, SyncDialogCoordinator>();
         services.AddScoped<ISxToastService, SxToastService>();
         services.AddScoped<ISxStatusBarService, SxStatusBarService>();
         services.AddScoped<IMenuService, MenuService>();

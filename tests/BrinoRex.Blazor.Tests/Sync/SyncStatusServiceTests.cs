@@ -1,3 +1,4 @@
+using BrinoRex.Blazor.Components;
 using BrinoRex.Core;
 using BrinoRex.Core.Sync;
 using BrinoRex.Stubs.Sync;
@@ -105,5 +106,22 @@ public class SyncStatusServiceTests
         Assert.Equal(2, result.PushedCount);
         Assert.Empty(server.GetAll("pull-only"));
         Assert.Equal(1, service.GetEntityStatuses().Single(e => e.TableName == "pull-only").PendingCount);
+    }
+
+    [Fact]
+    public async Task Avatar_badge_follows_the_sync_state()
+    {
+        var (service, store, server) = Create();
+        Assert.Null(SyncAvatarStatusMapper.ToAvatarStatus(service));
+
+        store.Put("notes", "mine", "a");
+        server.Store("notes", [new SyncRecord("theirs", "b")]);
+        var pending = SyncAvatarStatusMapper.ToAvatarStatus(service);
+        Assert.Equal(AvatarStatus.Warning, pending?.Status);
+        Assert.Equal("Local and server changes are waiting to sync", pending?.Label);
+
+        server.IsReachable = false;
+        await service.ManualSyncAsync();
+        Assert.Equal(AvatarStatus.Offline, SyncAvatarStatusMapper.ToAvatarStatus(service)?.Status);
     }
 }
