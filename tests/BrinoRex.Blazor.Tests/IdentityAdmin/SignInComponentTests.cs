@@ -1,5 +1,6 @@
 using Bunit;
 using BrinoRex.Blazor.Components;
+using BrinoRex.Blazor.Components.App;
 using BrinoRex.Blazor.Components.Identity;
 using BrinoRex.Core;
 using BrinoRex.Core.Identity;
@@ -57,5 +58,18 @@ public class SignInComponentTests : BunitContext
 
         Assert.Single(guard.FindAll("#denied"));
         Assert.Empty(guard.FindAll("#secret"));
+    }
+
+    [Fact]
+    public void App_avatar_shows_the_user_picture_and_falls_back_to_the_initial_when_it_fails()
+    {
+        var state = new UserState();
+        state.SetUser("zoe", "/zoe.png", membershipLevel: 2);
+        var avatar = Render<SxAppAvatar>(p => p.Add(a => a.User, state));
+        Assert.Equal("/zoe.png", avatar.Find("img").GetAttribute("src"));
+
+        avatar.Find("img").TriggerEvent("onerror", new Microsoft.AspNetCore.Components.Web.ErrorEventArgs());
+
+        Assert.Equal("Z", avatar.Find(".sx-avatar-text").TextContent);
     }
 }

@@ -4,7 +4,6 @@ using System.Globalization;
 using System.Threading.Tasks;
 using System;
 using BrinoRex.Core;
-using BrinoRex.Blazor.Interfaces;
 
 namespace BrinoRex.Blazor.Components.App;
 
