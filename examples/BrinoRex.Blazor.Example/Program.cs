@@ -1,7 +1,17 @@
 using BrinoRex.Blazor.AspNetCore;
 using BrinoRex.Blazor.Components;
 using BrinoRex.Blazor.Example.Components;
+using BrinoRex.Blazor.Components.Identity.Setup;
+using BrinoRex.Core.Identity;
 using BrinoRex.Core.Sync;
+using BrinoRex.Identity;
+using BrinoRex.Identity.Admin;
+using BrinoRex.Identity.Admin.Keycloak;
+using BrinoRex.Identity.Admin.Models;
+using BrinoRex.Identity.Admin.Providers;
+using BrinoRex.Identity.Admin.Services;
+using BrinoRex.Identity.Local;
+using BrinoRex.Stubs.Identity;
 using BrinoRex.Stubs.Sync;
 
 var builder = WebApplication.CreateBuilder(args);
@@ -15,6 +25,24 @@ builder.Services.AddNextDesignSystemWithAspNetCore();
 builder.Services.AddSingleton<ISyncServer>(_ => InMemorySyncServer.FromJsonFile(Path.Combine(AppContext.BaseDirectory, "sync-seed.json")));
 builder.Services.AddScoped<SyncLocalStore>();
 builder.Services.AddScoped<ISyncStatusService, SyncStatusService>();
+
+// Identity and admin: local accounts sign in; the Keycloak server, shared-profile server and identity-setup
+// host are the stand-ins from stubs/.
+builder.Services.AddScoped<CurrentUser>();
+builder.Services.AddScoped<ICurrentUser>(sp => sp.GetRequiredService<CurrentUser>());
+builder.Services.AddSingleton<ILocalUserService, LocalUserService>();
+builder.Services.AddScoped<IIdentityService, LocalIdentityService>();
+builder.Services.AddSingleton<IKeycloakAdminClientFactory, InMemoryKeycloakClientFactory>();
+builder.Services.AddSingleton<IAdminProviderFactory, AdminProviderFactory>();
+builder.Services.AddSingleton<IAdminConfigStorage>(_ => new InMemoryAdminConfigStorage(
+    [new AdminServer { Name = "Keycloak (stand-in)", Type = ServerType.Keycloak, BaseUrl = "http://keycloak.stub", DefaultRealm = "brinorex", IsDefault = true }]));
+builder.Services.AddScoped<AdminContextService>();
+builder.Services.AddScoped<BrinoRexClientProvisioner>();
+builder.Services.AddScoped<IBrinoRexClientProvisioner>(sp => sp.GetRequiredService<BrinoRexClientProvisioner>());
+builder.Services.AddScoped<IBrinoRexNativeClientRedirectRepairService>(sp => sp.GetRequiredService<BrinoRexClientProvisioner>());
+builder.Services.AddSingleton<ISharedProfileAdminService, InMemorySharedProfileServer>();
+builder.Services.AddSingleton<InMemoryIdentitySetupHost>();
+builder.Services.AddScoped<IIdentitySetupService>(sp => new IdentitySetupService(sp.GetRequiredService<InMemoryIdentitySetupHost>().CreateClient()));
 
 var app = builder.Build();
 
