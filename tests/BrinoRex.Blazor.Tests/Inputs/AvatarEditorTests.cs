@@ -23,11 +23,11 @@ public class AvatarEditorTests : InputsTestContext
 
         await cut.FindAll(".sx-avatar-editor-gallery-item")[1].ClickAsync(new MouseEventArgs());
         Assert.Equal("data:image/png;base64,Qg==", cut.Find(".sx-avatar-editor-image").GetAttribute("src"));
-        await cut.Find("button:contains('AvatarEditor.Apply')").ClickAsync(new MouseEventArgs());
+        await cut.FindAll(".sx-avatar-editor-actions button")[1].ClickAsync(new MouseEventArgs());
 
         await cut.FindAll(".sx-avatar-editor-gallery-item")[2].ClickAsync(new MouseEventArgs());
         Assert.Empty(cut.FindAll(".sx-avatar-editor-image"));
-        await cut.Find("button:contains('AvatarEditor.Apply')").ClickAsync(new MouseEventArgs());
+        await cut.FindAll(".sx-avatar-editor-actions button")[1].ClickAsync(new MouseEventArgs());
 
         var applied = Assert.Single(results);
         Assert.Equal(1, applied.SlotIndex);
@@ -47,11 +47,11 @@ public class AvatarEditorTests : InputsTestContext
                 .Add(x => x.L, new BrinoRexLocalizer())
                 .Add(x => x.DeviceFeatures, device));
 
-            await cut.Find("button[title='AvatarEditor.Camera']").ClickAsync(new MouseEventArgs());
+            await cut.FindAll(".sx-avatar-editor-bottom-left button")[0].ClickAsync(new MouseEventArgs());
             Assert.Equal("data:image/png;base64,AQID", cut.Find(".sx-avatar-editor-image").GetAttribute("src"));
 
             device.Next = Path.Combine(Path.GetTempPath(), "no-such-photo.png");
-            await cut.Find("button[title='AvatarEditor.Gallery']").ClickAsync(new MouseEventArgs());
+            await cut.FindAll(".sx-avatar-editor-bottom-left button")[1].ClickAsync(new MouseEventArgs());
             Assert.Equal("data:image/png;base64,AQID", cut.Find(".sx-avatar-editor-image").GetAttribute("src"));
         }
         finally
