@@ -281,3 +281,114 @@
     };
 })();
 // ---- end start ----
+
+// ---- inputs: SxAvatarEditor pan, crop and clipboard ----
+(function () {
+    // Per container: the pan offset as a fraction of the container size (normX, normY), applied
+    // through the CSS translate property so the scale transform that Blazor renders stays intact.
+    const editors = new WeakMap();
+
+    function image(container) {
+        return container ? container.querySelector(".sx-avatar-editor-image") : null;
+    }
+
+    function apply(container, state) {
+        const img = image(container);
+        if (img) {
+            img.style.translate = `${state.normX * container.clientWidth}px ${state.normY * container.clientHeight}px`;
+        }
+    }
+
+    window.sxAvatarEditorInit = function (container, dotNetRef, normX, normY) {
+        if (!container) return;
+        const state = { normX: normX || 0, normY: normY || 0, dragging: null };
+        state.down = (e) => {
+            if (!image(container) || e.button !== 0) return;
+            state.dragging = { x: e.clientX, y: e.clientY, normX: state.normX, normY: state.normY };
+            container.setPointerCapture(e.pointerId);
+        };
+        state.move = (e) => {
+            const d = state.dragging;
+            if (!d) return;
+            state.normX = d.normX + (e.clientX - d.x) / Math.max(1, container.clientWidth);
+            state.normY = d.normY + (e.clientY - d.y) / Math.max(1, container.clientHeight);
+            apply(container, state);
+        };
+        state.up = () => {
+            if (!state.dragging) return;
+            state.dragging = null;
+            dotNetRef.invokeMethodAsync("OnDragPositionChanged", state.normX, state.normY).catch(() => { });
+        };
+        container.addEventListener("pointerdown", state.down);
+        container.addEventListener("pointermove", state.move);
+        container.addEventListener("pointerup", state.up);
+        container.addEventListener("pointercancel", state.up);
+        state.observer = new MutationObserver(() => apply(container, state));
+        state.observer.observe(container, { childList: true, subtree: true });
+        editors.set(container, state);
+        apply(container, state);
+    };
+
+    window.sxAvatarEditorForceUpdate = function (container, normX, normY) {
+        const state = container ? editors.get(container) : null;
+        if (!state) return;
+        state.normX = normX;
+        state.normY = normY;
+        apply(container, state);
+    };
+
+    // Crops what the editor's circle shows (the container inset by padding px) into a size x size
+    // PNG data URL, reading the image's on-screen box so pan and scale are taken as displayed.
+    window.sxAvatarEditorCrop = async function (container, normX, normY, scale, padding, size) {
+        const img = image(container);
+        if (!img) return null;
+        if (!img.complete) {
+            await new Promise((resolve, reject) => { img.onload = resolve; img.onerror = reject; });
+        }
+        const box = container.getBoundingClientRect();
+        const shown = img.getBoundingClientRect();
+        if (!shown.width || !shown.height || !img.naturalWidth) return img.src;
+        const pad = Math.max(0, padding || 0);
+        const fx = img.naturalWidth / shown.width;
+        const fy = img.naturalHeight / shown.height;
+        const sx = (box.left + pad - shown.left) * fx;
+        const sy = (box.top + pad - shown.top) * fy;
+        const sw = (box.width - 2 * pad) * fx;
+        const sh = (box.height - 2 * pad) * fy;
+        const canvas = document.createElement("canvas");
+        canvas.width = size;
+        canvas.height = size;
+        canvas.getContext("2d").drawImage(img, sx, sy, sw, sh, 0, 0, size, size);
+        return canvas.toDataURL("image/png");
+    };
+
+    window.sxAvatarEditorPasteClipboard = async function () {
+        if (!navigator.clipboard || !navigator.clipboard.read) return null;
+        const items = await navigator.clipboard.read();
+        for (const item of items) {
+            const type = item.types.find(t => t.startsWith("image/"));
+            if (type) {
+                const blob = await item.getType(type);
+                return await new Promise((resolve, reject) => {
+                    const reader = new FileReader();
+                    reader.onload = () => resolve(reader.result);
+                    reader.onerror = () => reject(reader.error);
+                    reader.readAsDataURL(blob);
+                });
+            }
+        }
+        return null;
+    };
+
+    window.sxAvatarEditorDestroy = function (container) {
+        const state = container ? editors.get(container) : null;
+        if (!state) return;
+        container.removeEventListener("pointerdown", state.down);
+        container.removeEventListener("pointermove", state.move);
+        container.removeEventListener("pointerup", state.up);
+        container.removeEventListener("pointercancel", state.up);
+        state.observer.disconnect();
+        editors.delete(container);
+    };
+})();
+// ---- end inputs ----

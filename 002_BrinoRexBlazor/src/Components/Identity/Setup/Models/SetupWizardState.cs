@@ -20,5 +20,13 @@ public enum ServiceState
 {
     Running,
     Stopped,
-    NotFound
+    NotFound,
+    /// <summary>
+    /// The service answers but reports itself unhealthy.
+    /// </summary>
+    Unhealthy,
+    /// <summary>
+    /// The service's containers exist locally but were never started.
+    /// </summary>
+    NotDeployed
 }
