@@ -564,7 +564,7 @@ public class SxTreeItem : SxComponentBase, IDisposable
             // context.
             TryRegisterAgentAffordance(
                 () => new ValueTask(InvokeAsync(HandleSelect)),
-                componentType: "sx-tree-item",
+                idPrefix: "sx-tree-item",
                 label: EffectiveAgentLabel,
                 risk: BrinoRexToolRiskLevel.Safe);
         }

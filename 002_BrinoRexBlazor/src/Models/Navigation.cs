@@ -147,5 +147,5 @@ namespace BrinoRex.Blazor.Models
 
     public enum TreeIndentMode { Normal, Flat }
 
-    public enum TreeItemActionsPlacement { AfterIcon, End }
+    public enum TreeItemActionsPlacement { AfterIcon, End, Start }
 }

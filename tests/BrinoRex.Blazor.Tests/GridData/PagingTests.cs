@@ -9,7 +9,7 @@ public class PagingTests : GridDataTestContext
     [Fact]
     public async Task Paginator_moves_through_the_pages_of_its_state()
     {
-        var state = new SxPaginationState { ItemsPerPage = 10 };
+        var state = new SxPaginationState(10);
         var cut = Render<SxPaginator>(p => p.Add(x => x.State, state));
         await cut.InvokeAsync(() => state.SetTotalItemCountAsync(25));
 
@@ -22,11 +22,13 @@ public class PagingTests : GridDataTestContext
     }
 
     [Fact]
-    public async Task Pagination_state_rejects_a_bad_page_size_and_clamps_the_page()
+    public async Task Pagination_state_keeps_a_bad_page_size_at_one_and_clamps_the_page()
     {
         var state = new SxPaginationState();
-        await Assert.ThrowsAsync<ArgumentOutOfRangeException>(() => state.SetItemsPerPageAsync(0));
+        await state.SetItemsPerPageAsync(0);
+        Assert.Equal(1, state.ItemsPerPage);
 
+        await state.SetItemsPerPageAsync(10);
         await state.SetTotalItemCountAsync(25);
         await state.SetCurrentPageIndexAsync(99);
         Assert.Equal(2, state.CurrentPageIndex);
