@@ -158,3 +158,53 @@ export function unregisterPopupDismiss(popupId) {
     window.removeEventListener("blur", h.onBlur);
     dismissHandlers.delete(popupId);
 }
+
+// SxSelect pointer reordering: dragging a reorderable option (by its handle) onto another option of
+// the same scope reports (source index, target index) — the data-sx-reorder-index values — to .NET.
+const selectReorders = new Map();
+
+function reorderOption(el) {
+    return el && el.closest ? el.closest("[data-sx-option-reorderable='true']") : null;
+}
+
+export function registerSelectReorder(popupId, dotNetRef, dropMethod) {
+    unregisterSelectReorder(popupId);
+    const popup = byId(popupId);
+    if (!popup) {
+        return;
+    }
+    let source = null;
+    const onDown = e => {
+        const handle = e.target.closest ? e.target.closest(".sx-select-reorder-handle") : null;
+        source = handle ? reorderOption(handle) : null;
+    };
+    const onUp = e => {
+        const from = source;
+        source = null;
+        if (!from) {
+            return;
+        }
+        const to = reorderOption(document.elementFromPoint(e.clientX, e.clientY));
+        if (!to || to === from || !popup.contains(to)
+            || to.getAttribute("data-sx-reorder-scope") !== from.getAttribute("data-sx-reorder-scope")) {
+            return;
+        }
+        const sourceIndex = parseInt(from.getAttribute("data-sx-reorder-index"), 10);
+        const targetIndex = parseInt(to.getAttribute("data-sx-reorder-index"), 10);
+        if (Number.isInteger(sourceIndex) && Number.isInteger(targetIndex)) {
+            dotNetRef.invokeMethodAsync(dropMethod, sourceIndex, targetIndex).catch(() => { });
+        }
+    };
+    popup.addEventListener("pointerdown", onDown, true);
+    document.addEventListener("pointerup", onUp, true);
+    selectReorders.set(popupId, { popup, onDown, onUp });
+}
+
+export function unregisterSelectReorder(popupId) {
+    const entry = selectReorders.get(popupId);
+    if (entry) {
+        entry.popup.removeEventListener("pointerdown", entry.onDown, true);
+        document.removeEventListener("pointerup", entry.onUp, true);
+        selectReorders.delete(popupId);
+    }
+}
