@@ -214,6 +214,33 @@
     };
 })();
 
+// ---- menus-overlays: menu resize watch (SxMenu) ----
+(function () {
+    const watchers = new Map();
+    window.sx_menu = window.sx_menu || {};
+    // Tells an open menu the window was resized (OnWindowResize), at most once per animation frame.
+    window.sx_menu.watchResize = function (dotNetRef, methodName, menuId) {
+        window.sx_menu.unwatchResize(menuId);
+        let pending = false;
+        const onResize = () => {
+            if (pending) return;
+            pending = true;
+            requestAnimationFrame(() => {
+                pending = false;
+                dotNetRef.invokeMethodAsync(methodName).catch(() => { });
+            });
+        };
+        window.addEventListener("resize", onResize);
+        watchers.set(menuId, onResize);
+    };
+    window.sx_menu.unwatchResize = function (menuId) {
+        const onResize = watchers.get(menuId);
+        if (!onResize) return;
+        window.removeEventListener("resize", onResize);
+        watchers.delete(menuId);
+    };
+})();
+
 // ---- start: cookies, theme variables, icons, global error forwarding ----
 (function () {
     window.BrinoRex = window.BrinoRex || {};
