@@ -241,6 +241,62 @@
     };
 })();
 
+// ---- menus-overlays: drawer portal (SxDrawer) ----
+(function () {
+    const origins = new WeakMap();
+    const observers = new WeakMap();
+
+    window.SxDrawerPortal = {
+        // Moves the drawer container to <body> so it overlays the whole app shell.
+        teleportToBody(container) {
+            if (!container || container.parentNode === document.body) return;
+            origins.set(container, { parent: container.parentNode, next: container.nextSibling });
+            document.body.appendChild(container);
+        },
+        restoreFromBody(container) {
+            const origin = container && origins.get(container);
+            if (!origin) return;
+            origins.delete(container);
+            if (origin.parent && origin.parent.isConnected) {
+                origin.parent.insertBefore(container, origin.next && origin.next.parentNode === origin.parent ? origin.next : null);
+            } else {
+                container.remove();
+            }
+        },
+        // Once teleported the container is outside Blazor's tree, so its class/style are mirrored here.
+        syncContainerAttrs(container, className, style) {
+            if (!container) return;
+            container.className = className || "";
+            if (style) container.setAttribute("style", style); else container.removeAttribute("style");
+        },
+        // A placement change must not animate from the old side: drop the transition for one frame.
+        resetPanelTransition(container) {
+            const panel = container?.querySelector("[role=dialog]");
+            if (!panel) return;
+            panel.style.transition = "none";
+            void panel.offsetWidth;
+            requestAnimationFrame(() => { panel.style.transition = ""; });
+        },
+        // Tells the drawer when the app shell's layout (header, side bars) changes size.
+        observeShellLayout(container, dotNetRef, methodName) {
+            window.SxDrawerPortal.unobserveShellLayout(container);
+            const shell = document.querySelector(".sx-app-shell") || document.body;
+            const notify = () => dotNetRef.invokeMethodAsync(methodName).catch(() => { });
+            const observer = typeof ResizeObserver !== "undefined" ? new ResizeObserver(notify) : null;
+            observer?.observe(shell);
+            window.addEventListener("resize", notify);
+            observers.set(container, { observer, notify });
+        },
+        unobserveShellLayout(container) {
+            const o = container && observers.get(container);
+            if (!o) return;
+            o.observer?.disconnect();
+            window.removeEventListener("resize", o.notify);
+            observers.delete(container);
+        }
+    };
+})();
+
 // ---- start: cookies, theme variables, icons, global error forwarding ----
 (function () {
     window.BrinoRex = window.BrinoRex || {};
