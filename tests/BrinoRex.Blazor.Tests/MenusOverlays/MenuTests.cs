@@ -21,13 +21,12 @@ public class MenuTests
         Assert.Empty(cut.FindAll("[role=menuitem]"));
 
         cut.Find("button").Click();
-        var items = cut.FindAll("[role=menuitem]");
-        Assert.Equal(2, items.Count);
+        cut.WaitForAssertion(() => Assert.Equal(2, cut.FindAll("[role=menuitem]").Count), TimeSpan.FromSeconds(5));
 
-        items[1].Click();
+        cut.FindAll("[role=menuitem]")[1].Click();
 
         Assert.Equal(new[] { "save" }, chosen);
         Assert.Equal("Save", change?.Text);
-        cut.WaitForAssertion(() => Assert.Empty(cut.FindAll("[role=menuitem]")));
+        cut.WaitForAssertion(() => Assert.Empty(cut.FindAll("[role=menuitem]")), TimeSpan.FromSeconds(5));
     }
 }

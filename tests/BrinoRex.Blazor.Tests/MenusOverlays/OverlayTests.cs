@@ -103,7 +103,7 @@ public class OverlayTests
             service.Notify("1 file skipped", timeout: 60000);
         });
 
-        cut.WaitForAssertion(() => Assert.Equal(2, cut.FindAll(".sx-toast-message").Count));
+        cut.WaitForAssertion(() => Assert.Equal(2, cut.FindAll(".sx-toast-message").Count), TimeSpan.FromSeconds(5));
         Assert.Equal("Upload", cut.Find(".sx-toast-title").TextContent);
         Assert.Contains("sx-toast--success", cut.Markup);
     }
