@@ -22,10 +22,12 @@ public class MenuTests
 
         cut.Find("button").Click();
         cut.WaitForAssertion(() => Assert.Equal(2, cut.FindAll("[role=menuitem]").Count), TimeSpan.FromSeconds(5));
+        // The menu stays hidden until it has been placed next to its trigger.
+        cut.WaitForAssertion(() => Assert.DoesNotContain("hidden", cut.Find("[role=menu]").GetAttribute("style") ?? ""), TimeSpan.FromSeconds(5));
 
         cut.FindAll("[role=menuitem]")[1].Click();
 
-        Assert.Equal(new[] { "save" }, chosen);
+        cut.WaitForAssertion(() => Assert.Equal(new[] { "save" }, chosen), TimeSpan.FromSeconds(5));
         Assert.Equal("Save", change?.Text);
         cut.WaitForAssertion(() => Assert.Empty(cut.FindAll("[role=menuitem]")), TimeSpan.FromSeconds(5));
     }
