@@ -17,10 +17,13 @@ public class FeedbackTests : StartTestContext
         var cut = Render<SxToast>();
         var toasts = Services.GetRequiredService<ISxToastService>();
 
-        cut.InvokeAsync(() => toasts.Notify("Saved", "Profile", timeout: 0));
+        cut.InvokeAsync(() => toasts.Notify("Saved", "Profile", timeout: 60_000));
 
-        cut.WaitForAssertion(() => Assert.Contains("Saved", cut.Markup));
+        cut.WaitForAssertion(() => Assert.Equal("Saved", cut.Find(".sx-toast-message").TextContent));
         Assert.Contains("Profile", cut.Markup);
+
+        cut.Find(".sx-toast-close").Click();
+        cut.WaitForAssertion(() => Assert.Empty(cut.FindAll(".sx-toast-message")), TimeSpan.FromSeconds(5));
     }
 
     [Fact]
