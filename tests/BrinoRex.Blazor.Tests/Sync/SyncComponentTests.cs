@@ -133,5 +133,25 @@ public class SyncComponentTests : IDisposable
         cut.WaitForAssertion(() => Assert.Contains("Signing in for sync is not available.", cut.Markup));
     }
 
+    [Fact]
+    public async Task Indicator_shows_pending_then_offline_and_hands_clicks_to_its_caller()
+    {
+        UseSyncService();
+        _store.Put("notes", "a", "1");
+        _store.Put("notes", "b", "2");
+        var clicks = 0;
+        var cut = _ctx.Render<SxSyncIndicator>(p => p.Add(x => x.OnClick, () => clicks++));
+
+        Assert.Contains("sx-sync-indicator--pending", cut.Markup);
+        Assert.Single(cut.FindAll(".sx-sync-pending-badge"));
+        cut.Find("button").Click();
+        Assert.Equal(1, clicks);
+
+        _server.IsReachable = false;
+        await cut.InvokeAsync(() => _ctx.Services.GetRequiredService<ISyncStatusService>().ManualSyncAsync());
+        cut.WaitForAssertion(() => Assert.Contains("sx-sync-indicator--offline", cut.Markup));
+        Assert.Empty(cut.FindAll(".sx-sync-pending-badge"));
+    }
+
     public void Dispose() => _ctx.Dispose();
 }
