@@ -6,14 +6,6 @@ namespace BrinoRex.Blazor.Presentation;
 
 public sealed partial class SxAgentWorkspaceModel : SxComponentModel
 {
-    private sealed partial record AgentTurnInputBuildResult
-    {
-        /// <summary>
-        /// Defaults to a new policy, so it is never null when not set.
-        /// </summary>
-        public BrinoRexRoutePolicy RoutePolicy { get; init; } = new();
-    }
-
     /// <summary>
     /// Each time field is null when that kind of tool never started or completed in the run.
     /// </summary>

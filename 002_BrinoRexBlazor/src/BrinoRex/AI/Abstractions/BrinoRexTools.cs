@@ -75,6 +75,24 @@ public enum BrinoRexPermissionDecisionKind
 public sealed record BrinoRexPermissionDecision(BrinoRexPermissionDecisionKind Kind, string? Reason = null)
 {
     public static BrinoRexPermissionDecision Allow { get; } = new(BrinoRexPermissionDecisionKind.Allow);
+
+    /// <summary>A human's verdict on a pending call: Deny refuses it, the others let it run.</summary>
+    public BrinoRexPermissionDecision(BrinoRexPermissionVerdict verdict)
+        : this(verdict == BrinoRexPermissionVerdict.Deny ? BrinoRexPermissionDecisionKind.Deny : BrinoRexPermissionDecisionKind.Allow)
+    {
+        Verdict = verdict;
+    }
+
+    public BrinoRexPermissionVerdict Verdict { get; init; } = Kind == BrinoRexPermissionDecisionKind.Deny ? BrinoRexPermissionVerdict.Deny : BrinoRexPermissionVerdict.Allow;
+
+    /// <summary>The pending approval this decision answers.</summary>
+    public string? RequestId { get; init; }
+
+    /// <summary>Actions the decision remembers beyond this call (for the session, always).</summary>
+    public IReadOnlyList<BrinoRexPermissionAction> PersistedActions { get; init; } = Array.Empty<BrinoRexPermissionAction>();
+
+    /// <summary>The arguments the call runs with instead of its own (ModifiedAllow).</summary>
+    public JsonObject? ModifiedArguments { get; init; }
 }
 
 /// <summary>Decides whether a tool call may run, needs the user's approval, or is refused.</summary>
@@ -84,7 +102,19 @@ public interface IBrinoRexAgentPermissionPolicy
 }
 
 /// <summary>A call held until the user approves or rejects it.</summary>
-public sealed record BrinoRexPendingApproval(string Id, BrinoRexToolCall Call, BrinoRexToolDefinition Tool, string? Reason, DateTimeOffset CreatedAt);
+public sealed record BrinoRexPendingApproval(string Id, BrinoRexToolCall Call, BrinoRexToolDefinition Tool, string? Reason, DateTimeOffset CreatedAt)
+{
+    public string ApprovalId => Id;
+    public string ToolName => Tool.Name;
+    /// <summary>The run (session) whose turn asked for the call.</summary>
+    public string? RunId => Call.Context?.SessionId;
+    public DateTimeOffset RequestedAt => CreatedAt;
+    public string? ArgumentsJson => Call.Arguments?.ToJsonString();
+    /// <summary>What the reviewer may do; empty leaves it to the UI's default (approve or deny).</summary>
+    public IReadOnlyList<BrinoRexPermissionAction> AllowedActions { get; init; } = Array.Empty<BrinoRexPermissionAction>();
+    /// <summary>Set once the approval is resolved.</summary>
+    public BrinoRexPermissionDecision? Decision { get; init; }
+}
 
 /// <summary>Calls waiting for the user's approval.</summary>
 public interface IBrinoRexPendingApprovalStore
@@ -97,4 +127,12 @@ public interface IBrinoRexPendingApprovalStore
 
     /// <summary>Removes and returns the approval, or null when none has that id.</summary>
     BrinoRexPendingApproval? Take(string approvalId);
+
+    Task<IReadOnlyList<BrinoRexPendingApproval>> ListPendingAsync(CancellationToken cancellationToken = default);
+
+    /// <summary>A pending or resolved approval (with its decision), or null when none has that id.</summary>
+    Task<BrinoRexPendingApproval?> GetAsync(string approvalId, CancellationToken cancellationToken = default);
+
+    /// <summary>Records the decision on a pending approval and takes it off the pending list.</summary>
+    Task ResolveAsync(string approvalId, BrinoRexPermissionDecision decision, CancellationToken cancellationToken = default);
 }

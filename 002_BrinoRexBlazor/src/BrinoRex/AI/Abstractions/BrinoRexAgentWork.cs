@@ -1,0 +1,158 @@
+namespace BrinoRex.AI.Abstractions;
+
+/// <summary>Where an agent run stands.</summary>
+public enum BrinoRexAgentRunStatus
+{
+    Pending,
+    Queued,
+    Ready,
+    Running,
+    Completed,
+    Failed,
+    Cancelled,
+    Interrupted,
+}
+
+/// <summary>One run of an agent: its id, the agent and where it stands.</summary>
+public sealed record BrinoRexAgentRun(string RunId, string AgentId, BrinoRexAgentRunStatus Status);
+
+/// <summary>Starts agent runs and keeps their event logs.</summary>
+public interface IBrinoRexAgentOrchestrator
+{
+    /// <summary>Raised when a run reaches Completed, Failed, Cancelled or Interrupted.</summary>
+    event Action<BrinoRexAgentRun>? RunCompleted;
+
+    Task<BrinoRexAgentRun?> GetRunAsync(string runId, CancellationToken cancellationToken = default);
+
+    /// <summary>The events the run has produced so far, in order.</summary>
+    Task<IReadOnlyList<BrinoRexAgentEvent>> ReplayAsync(string runId, CancellationToken cancellationToken = default);
+}
+
+/// <summary>Where a work item (a mission handed to an agent) stands.</summary>
+public enum BrinoRexWorkItemStatus
+{
+    Pending,
+    Queued = Pending,
+    Running,
+    Active = Running,
+    AwaitingReview,
+    Accepted,
+    Rejected,
+    Cancelled,
+}
+
+/// <summary>Which review a work item waiting for review is in.</summary>
+public enum BrinoRexWorkItemReviewStage
+{
+    None,
+    AgentReview,
+    HumanReview,
+    Human = HumanReview,
+    /// <summary>The agent review passed and the human review is next.</summary>
+    Both,
+}
+
+public enum BrinoRexWorkItemReviewAttemptKind
+{
+    AgentPrecheck,
+    AgentFinal,
+    HumanFinal,
+}
+
+/// <summary>One review verdict on a work item's output.</summary>
+public sealed record BrinoRexWorkItemReviewAttempt(
+    BrinoRexWorkItemReviewAttemptKind Kind,
+    bool Passed,
+    DateTimeOffset At,
+    string? ResolvedBy = null,
+    string? Note = null);
+
+public enum BrinoRexWorkItemInterventionKind
+{
+    Clarification,
+    Decision,
+    Review,
+    Permission,
+    FollowUpPlan,
+}
+
+public enum BrinoRexWorkItemInterventionStatus
+{
+    Open,
+    Resolved,
+    Cancelled,
+}
+
+/// <summary>A question the agent put to a human while working on an item.</summary>
+public sealed record BrinoRexWorkItemIntervention(
+    string InterventionId,
+    BrinoRexWorkItemInterventionKind Kind,
+    string Prompt,
+    DateTimeOffset RequestedAt)
+{
+    public BrinoRexWorkItemInterventionStatus Status { get; init; } = BrinoRexWorkItemInterventionStatus.Open;
+    /// <summary>Answers the human may pick from; empty for a free answer.</summary>
+    public IReadOnlyList<string> Options { get; init; } = Array.Empty<string>();
+    public string? Resolution { get; init; }
+    public string? ResolvedBy { get; init; }
+    public DateTimeOffset? ResolvedAt { get; init; }
+}
+
+/// <summary>A mission handed to an agent, with its runs, reviews and interventions.</summary>
+public sealed record BrinoRexAgentWorkItem(string WorkItemId, string AgentId, string Instructions, DateTimeOffset CreatedAt)
+{
+    public string? ExpectedOutput { get; init; }
+    public string? InitiatorId { get; init; }
+    public string? InitiatorName { get; init; }
+    public BrinoRexWorkItemStatus Status { get; init; }
+    public BrinoRexWorkItemReviewStage ReviewStage { get; init; }
+    public int ReworkRound { get; init; }
+    public string? Output { get; init; }
+    public string? ReviewNote { get; init; }
+    /// <summary>Runs started for the item, oldest first.</summary>
+    public IReadOnlyList<string> RunIds { get; init; } = Array.Empty<string>();
+    public IReadOnlyList<BrinoRexWorkItemReviewAttempt> Attempts { get; init; } = Array.Empty<BrinoRexWorkItemReviewAttempt>();
+    public IReadOnlyList<BrinoRexWorkItemIntervention> Interventions { get; init; } = Array.Empty<BrinoRexWorkItemIntervention>();
+
+    public bool HasOpenIntervention => Interventions.Any(i => i.Status == BrinoRexWorkItemInterventionStatus.Open);
+}
+
+/// <summary>The board of work items: read, judge and answer them.</summary>
+public interface IBrinoRexAgentWorkboard
+{
+    /// <summary>Raised with the item after any change to it.</summary>
+    event Action<BrinoRexAgentWorkItem>? Changed;
+
+    Task<BrinoRexAgentWorkItem?> GetAsync(string workItemId, CancellationToken cancellationToken = default);
+
+    Task<IReadOnlyList<BrinoRexAgentWorkItem>> ListAsync(BrinoRexWorkItemStatus? status = null, CancellationToken cancellationToken = default);
+
+    /// <summary>The human accepts the output of an item awaiting review.</summary>
+    Task AcceptAsync(string workItemId, string? evidence = null, CancellationToken cancellationToken = default);
+
+    /// <summary>The human rejects the output with a reason; the item goes back for rework.</summary>
+    Task RejectAsync(string workItemId, string reason, CancellationToken cancellationToken = default);
+
+    Task ResolveInterventionAsync(string workItemId, string interventionId, string resolution, CancellationToken cancellationToken = default);
+}
+
+/// <summary>The verdict a human gives on a pending tool call.</summary>
+public enum BrinoRexPermissionVerdict
+{
+    Allow,
+    Approve = Allow,
+    ModifiedAllow,
+    ApproveWithChanges = ModifiedAllow,
+    Deny,
+}
+
+/// <summary>What a human may do with a pending tool call.</summary>
+public enum BrinoRexPermissionAction
+{
+    Approve,
+    Deny,
+    ApproveForSession,
+    RememberForSession = ApproveForSession,
+    ApproveAlways,
+    AlwaysAllow = ApproveAlways,
+}
