@@ -62,7 +62,10 @@ public sealed record BrinoRexAgentTurnResult(string TurnId, string SessionId, Br
 }
 
 /// <summary>Something that happened during a turn, streamed by a harness.</summary>
-public abstract record BrinoRexAgentEvent(string TurnId);
+public abstract record BrinoRexAgentEvent(string TurnId)
+{
+    public DateTimeOffset Timestamp { get; init; } = DateTimeOffset.UtcNow;
+}
 
 public sealed record BrinoRexAgentTextDeltaEvent(string TurnId, string Delta) : BrinoRexAgentEvent(TurnId);
 
@@ -70,13 +73,22 @@ public sealed record BrinoRexAgentReasoningDeltaEvent(string TurnId, string Delt
 
 public sealed record BrinoRexAgentMessageCompletedEvent(string TurnId, BrinoRexAgentMessage Message) : BrinoRexAgentEvent(TurnId);
 
-public sealed record BrinoRexAgentToolCallStartedEvent(string TurnId, BrinoRexToolCall Call) : BrinoRexAgentEvent(TurnId);
+public sealed record BrinoRexAgentToolCallStartedEvent(string TurnId, BrinoRexToolCall Call) : BrinoRexAgentEvent(TurnId)
+{
+    public BrinoRexToolCall ToolCall => Call;
+}
 
 public sealed record BrinoRexAgentToolCallCompletedEvent(string TurnId, BrinoRexToolResult Result) : BrinoRexAgentEvent(TurnId);
 
-public sealed record BrinoRexAgentToolCallFailedEvent(string TurnId, string CallId, string ToolName, BrinoRexAgentError Error) : BrinoRexAgentEvent(TurnId);
+public sealed record BrinoRexAgentToolCallFailedEvent(string TurnId, string CallId, string ToolName, BrinoRexAgentError Error) : BrinoRexAgentEvent(TurnId)
+{
+    public string ToolCallId => CallId;
+}
 
-public sealed record BrinoRexAgentPermissionRequestedEvent(string TurnId, BrinoRexPendingApproval Approval) : BrinoRexAgentEvent(TurnId);
+public sealed record BrinoRexAgentPermissionRequestedEvent(string TurnId, BrinoRexPendingApproval Approval) : BrinoRexAgentEvent(TurnId)
+{
+    public BrinoRexPendingApproval Request => Approval;
+}
 
 public sealed record BrinoRexAgentTurnCompletedEvent(string TurnId, BrinoRexAgentTurnResult Result) : BrinoRexAgentEvent(TurnId);
 

@@ -14,13 +14,36 @@ public enum BrinoRexAgentRunStatus
 }
 
 /// <summary>One run of an agent: its id, the agent and where it stands.</summary>
-public sealed record BrinoRexAgentRun(string RunId, string AgentId, BrinoRexAgentRunStatus Status);
+public sealed record BrinoRexAgentRun(string RunId, string AgentId, BrinoRexAgentRunStatus Status)
+{
+    /// <summary>The app (workspace instance) the run belongs to.</summary>
+    public string? AppId { get; init; }
+    /// <summary>A name the user gave the run.</summary>
+    public string? Name { get; init; }
+    /// <summary>A title taken from the run's first message.</summary>
+    public string? Title { get; init; }
+}
+
+/// <summary>Something the app did on a run's behalf (a capability ran, a team phase, a compaction …), logged beside the model's events.</summary>
+public sealed record BrinoRexAgentAppActivityEvent(string TurnId, string Category, string Summary) : BrinoRexAgentEvent(TurnId)
+{
+    public string ActivityId { get; init; } = Guid.NewGuid().ToString("N");
+    /// <summary>What happened, as a machine name (e.g. "tool-isolation-blocked"); defaults to the category.</summary>
+    public string Name { get; init; } = Category;
+    public string? Detail { get; init; }
+    public string? FilePath { get; init; }
+    public System.Text.Json.Nodes.JsonNode? Data { get; init; }
+    public DateTimeOffset OccurredAtUtc => Timestamp.ToUniversalTime();
+}
 
 /// <summary>Starts agent runs and keeps their event logs.</summary>
 public interface IBrinoRexAgentOrchestrator
 {
     /// <summary>Raised when a run reaches Completed, Failed, Cancelled or Interrupted.</summary>
     event Action<BrinoRexAgentRun>? RunCompleted;
+
+    /// <summary>The runs of an app, newest first.</summary>
+    Task<IReadOnlyList<BrinoRexAgentRun>> ListRunsAsync(string appId, CancellationToken cancellationToken = default);
 
     Task<BrinoRexAgentRun?> GetRunAsync(string runId, CancellationToken cancellationToken = default);
 

@@ -35,6 +35,8 @@ public sealed record BrinoRexToolCallContext(string? SessionId = null, string? T
 /// <summary>The outcome of a tool call.</summary>
 public sealed record BrinoRexToolResult(string Id, string ToolName, bool Succeeded)
 {
+    /// <summary>The call this result answers (same as <see cref="Id"/>).</summary>
+    public string ToolCallId => Id;
     public string? Summary { get; init; }
     public JsonNode? Data { get; init; }
     public string? Error { get; init; }
@@ -106,6 +108,9 @@ public sealed record BrinoRexPendingApproval(string Id, BrinoRexToolCall Call, B
 {
     public string ApprovalId => Id;
     public string ToolName => Tool.Name;
+    /// <summary>What the reviewer reads: the tool's description, else its name.</summary>
+    public string Title => string.IsNullOrWhiteSpace(Tool.Description) ? Tool.Name : Tool.Description;
+    public BrinoRexToolRiskLevel RiskLevel => Tool.RiskLevel;
     /// <summary>The run (session) whose turn asked for the call.</summary>
     public string? RunId => Call.Context?.SessionId;
     public DateTimeOffset RequestedAt => CreatedAt;
