@@ -37,6 +37,7 @@ public static class AspNetCoreServiceCollectionExtensions
         services.TryAddEnumerable(ServiceDescriptor.Scoped<ISxAppRootInitializer, IconThemeRootInitializer>());
 
         services.AddScoped<IThemeState, ThemeState>();
+        services.TryAddScoped<IAppSettingsService, AppSettingsService>();
         services.AddScoped<ILocaleState, LocaleState>();
         services.AddScoped<IUserState, UserState>();
         services.AddScoped<INavStackService, NavStackService>();

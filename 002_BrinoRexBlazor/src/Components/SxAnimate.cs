@@ -149,6 +149,7 @@ public enum ArtboardContentMode
     VerticalFill,
     Contain,
     Cover,
+    Fit,
 }
 
 public enum AutoUpdateMode
@@ -485,6 +486,7 @@ public enum Breakpoint
 public enum ObjectFit
 {
     Cover,
+    Fit,
     Contain,
     Fill,
     None,

@@ -142,7 +142,7 @@ public partial class SxDesktop : SxComponentBase, IAsyncDisposable
         _railPlacement = RailPlacement;
         _registry = Services.GetService<ISxWidgetRegistry>();
         _model = ActivatorUtilities.CreateInstance<SxDesktopModel>(Services);
-        _model.Configure(SurfaceKey, DefaultLayout, NarrowColumns, MediumColumns, WideColumns, Profile, FitMode, initialProfileId: null, fillViewport: FillViewport, layoutMode: Mode, allowEmulation: AllowEmulation);
+        _model.Configure(SurfaceKey, DefaultLayout, NarrowColumns, MediumColumns, WideColumns, Profile, FitMode, fillViewport: FillViewport, layoutMode: Mode, allowEmulation: AllowEmulation);
         _model.Changed += OnModelChanged;
         _model.EditModeChanged += OnModelEditModeChanged;
         await _model.InitializeAsync(new SxPresentationModelContext(Services, SurfaceKey, this));

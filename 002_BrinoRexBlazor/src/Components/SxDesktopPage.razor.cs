@@ -2,7 +2,6 @@ using System.Globalization;
 using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Rendering;
 using Microsoft.JSInterop;
-using BrinoRex.Blazor.Core;
 using BrinoRex.Blazor.Desktop;
 using BrinoRex.Blazor.Services;
 using BrinoRex.Core;

@@ -1,4 +1,3 @@
-using BrinoRex.Core.Routing;
 
 namespace BrinoRex.Blazor.Services;
 

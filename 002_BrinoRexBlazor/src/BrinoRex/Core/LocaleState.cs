@@ -88,7 +88,11 @@ public sealed class LocaleState : ILocaleState
 }
 
 /// <summary>A language the UI offers, by culture name and its own name for itself.</summary>
-public sealed record LanguageOption(string CultureName, string NativeName);
+public sealed record LanguageOption(string CultureName, string NativeName)
+{
+    /// <summary>Short text badge for the language: its two-letter code in capitals ("en-US" → "EN").</summary>
+    public string TextIcon => (CultureName.Split('-', '_')[0] is { Length: > 0 } code ? code : CultureName).ToUpperInvariant();
+}
 
 /// <summary>Lists the languages a language picker offers.</summary>
 public interface ILanguageProvider
