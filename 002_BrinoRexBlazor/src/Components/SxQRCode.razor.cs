@@ -2,7 +2,6 @@ using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Rendering;
 using Microsoft.Extensions.Options;
 using Microsoft.JSInterop;
-using BrinoRex.Core.Configuration;
 using BrinoRex.Blazor.Components;
 
 

@@ -1,3 +1,6 @@
+using Microsoft.AspNetCore.Components;
+using Microsoft.AspNetCore.Components.Rendering;
+
 namespace BrinoRex.Blazor.Components;
 
 /// <summary>

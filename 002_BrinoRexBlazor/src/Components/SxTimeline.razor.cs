@@ -349,40 +349,10 @@ public class SxTimeline : SxComponentBase, IAsyncDisposable
 /// <summary>
 /// Cascading context for timeline items.
 /// </summary>
-public class SxTimelineContext
+public partial class SxTimelineContext
 {
-    /// <summary>
-    /// Creates a new instance of SxTimelineContext.
-    /// </summary>
-    public SxTimelineContext(
-        TimelineOrientation orientation,
-        TimelineLinePosition linePosition,
-        int index,
-        bool isCurrent)
-    {
-        Orientation = orientation;
-        LinePosition = linePosition;
-        Index = index;
-        IsCurrent = isCurrent;
-    }
-
-    /// <summary>
-    /// Gets the timeline orientation.
-    /// </summary>
-    public TimelineOrientation Orientation { get; }
-
-    /// <summary>
-    /// Gets the line position.
-    /// </summary>
-    public TimelineLinePosition LinePosition { get; }
-
     /// <summary>
     /// Gets the zero-based index of this item.
     /// </summary>
-    public int Index { get; }
-
-    /// <summary>
-    /// Gets whether this item is the current item.
-    /// </summary>
-    public bool IsCurrent { get; }
+    public int Index => ItemIndex;
 }

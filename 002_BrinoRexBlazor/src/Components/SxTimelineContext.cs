@@ -9,7 +9,7 @@ namespace BrinoRex.Blazor.Components;
 /// <see cref="SxTimelineItem"/>) know their orientation, line-split position,
 /// and item index without explicit parameter passing.
 /// </summary>
-public sealed class SxTimelineContext
+public sealed partial class SxTimelineContext
 {
     /// <summary>
     /// Instances are immutable; a change to any value needs a new context, and IsCurrent defaults

@@ -14,7 +14,7 @@ namespace BrinoRex.Blazor.Models
     /// </summary>
     public enum TimelineLinePosition { Start, End, Alternate }
 
-    public enum TimelineFlowMode { Single, Wrap }
+    public enum TimelineFlowMode { Single, Wrap, Auto }
 
     public enum TimelinePointAlignment
     {
@@ -28,16 +28,16 @@ namespace BrinoRex.Blazor.Models
         End,
     }
 
-    public enum TimelineItemSizing { Fixed, Content }
+    public enum TimelineItemSizing { Fixed, Content, Equal }
 
     public enum TimelineCompletionAlignment { Start, Center, End }
 
     /// <summary>
     /// Sets whether long text is cut off with an ellipsis or scrolls.
     /// </summary>
-    public enum TimelineTextOverflow { Ellipsis, Scroll }
+    public enum TimelineTextOverflow { Ellipsis, Scroll, Wrap }
 
-    public enum TimelinePointStyle { Default, Primary, Success, Warning, Danger, Info }
+    public enum TimelinePointStyle { Default, Primary, Success, Warning, Danger, Info, Pill }
 
     public enum TimelinePointSize { Small, Medium, Large, }
 
