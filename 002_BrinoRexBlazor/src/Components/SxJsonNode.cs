@@ -83,7 +83,8 @@ public class SxJsonNode
 public static class SxJsonParser
 {
     /// <summary>
-    /// Parses the text; invalid JSON gives a Null node whose KeyEditBuffer holds the error message.
+    /// Parses the text; invalid JSON gives a Null node whose KeyEditBuffer holds the error message
+    /// and StringValue the text as given.
     /// </summary>
     public static SxJsonNode Parse(string json)
     {
@@ -94,7 +95,7 @@ public static class SxJsonParser
         }
         catch (JsonException ex)
         {
-            return new SxJsonNode { Type = SxJsonNodeType.Null, KeyEditBuffer = ex.Message };
+            return new SxJsonNode { Type = SxJsonNodeType.Null, StringValue = json, KeyEditBuffer = ex.Message };
         }
     }
 

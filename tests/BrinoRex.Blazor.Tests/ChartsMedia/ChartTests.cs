@@ -1,0 +1,69 @@
+using System.Text.Json;
+using BrinoRex.Blazor.Components;
+using Bunit;
+using Xunit;
+
+namespace BrinoRex.Blazor.Tests.ChartsMedia;
+
+public class ChartTests : ChartsMediaContext
+{
+    private sealed record Sale(string Month, double Amount);
+
+    [Fact]
+    public void Bar_chart_draws_its_data_and_redraws_when_the_data_changes()
+    {
+        var sales = new object[] { new Sale("Jan", 10), new Sale("Feb", 25), new Sale("Mar", 5) };
+        var cut = Render<SxBarChart>(p => p.Add(c => c.Data, sales).Add(c => c.XField, "Month").Add(c => c.YField, "Amount").Add(c => c.ChartTitle, "Sales"));
+
+        var first = JsonDocument.Parse(ChartDraws().Single()).RootElement;
+        Assert.Equal("Sales", first.GetProperty("title").GetProperty("text").GetString());
+        Assert.Equal("axis", first.GetProperty("tooltip").GetProperty("trigger").GetString());
+        Assert.Equal(["Jan", "Feb", "Mar"], first.GetProperty("xAxis").GetProperty("data").EnumerateArray().Select(e => e.GetString()));
+        Assert.Equal([10.0, 25.0, 5.0], first.GetProperty("series")[0].GetProperty("data").EnumerateArray().Select(e => e.GetDouble()));
+        Assert.Equal("Sales", cut.Find("div.sx-chart.sx-bar-chart").GetAttribute("aria-label"));
+
+        cut.Render(p => p.Add(c => c.Data, new object[] { new Sale("Apr", 40), new Sale("May", 50) }));
+        var second = JsonDocument.Parse(ChartDraws().Last()).RootElement;
+        Assert.Equal(2, ChartDraws().Count);
+        Assert.Equal([40.0, 50.0], second.GetProperty("series")[0].GetProperty("data").EnumerateArray().Select(e => e.GetDouble()));
+
+        // A render with unchanged options does not redraw.
+        cut.Render(p => p.Add(c => c.Class, "x"));
+        Assert.Equal(2, ChartDraws().Count);
+    }
+
+    [Fact]
+    public void Each_chart_kind_sends_its_series_type_with_the_given_data()
+    {
+        Render<SxPieChart>(p => p.Add(c => c.Data, new[] { 3.0, 4.0 }).Add(c => c.Labels, new[] { "A", "B" }));
+        Render<SxGaugeChart>(p => p.Add(c => c.Value, 72));
+        Render<SxRadarChart>(p => p.Add(c => c.Indicators, new[] { new RadarIndicator { Name = "Speed", Max = 10 }, new RadarIndicator { Name = "Range", Max = 5 } }));
+        Render<SxSankeyChart>(p => p
+            .Add(c => c.Nodes, new[] { new SankeyNode { Name = "a" }, new SankeyNode { Name = "b" } })
+            .Add(c => c.Links, new[] { new SankeyLink { Source = "a", Target = "b", Value = 7 } }));
+        Render<SxGraphChart>(p => p
+            .Add(c => c.Nodes, new[] { new GraphNode { Name = "x" }, new GraphNode { Name = "y", Size = 9 } })
+            .Add(c => c.Links, new[] { new GraphLink { Source = "x", Target = "y" } }));
+        Render<SxAreaChart>(p => p.Add(c => c.Data, new[] { 1.0, 2.0 }).Add(c => c.Labels, new[] { "p", "q" }));
+
+        var draws = ChartDraws().Select(j => JsonDocument.Parse(j).RootElement).ToList();
+        var series = draws.Select(d => d.GetProperty("series")[0]).ToList();
+        Assert.Equal(["pie", "gauge", "radar", "sankey", "graph", "line"], series.Select(s => s.GetProperty("type").GetString()));
+        Assert.Equal("B", series[0].GetProperty("data")[1].GetProperty("name").GetString());
+        Assert.Equal(72, series[1].GetProperty("data")[0].GetProperty("value").GetDouble());
+        Assert.Equal("Range", draws[2].GetProperty("radar").GetProperty("indicator")[1].GetProperty("name").GetString());
+        Assert.Equal(7, series[3].GetProperty("links")[0].GetProperty("value").GetDouble());
+        Assert.Equal(9, series[4].GetProperty("data")[1].GetProperty("symbolSize").GetInt32());
+        Assert.True(series[5].TryGetProperty("areaStyle", out _));
+    }
+
+    [Fact]
+    public void Sparkline_draws_a_line_through_its_points()
+    {
+        var cut = Render<SxSparkline>(p => p.Add(c => c.Points, new[] { new SxSparklinePoint { Value = 1 }, new SxSparklinePoint { Value = 5 }, new SxSparklinePoint { Value = 3 } }));
+        Assert.Equal(3, cut.Find("polyline").GetAttribute("points")!.Split(' ', StringSplitOptions.RemoveEmptyEntries).Length);
+
+        cut.Render(p => p.Add(c => c.Points, new[] { new SxSparklinePoint { Value = 2 }, new SxSparklinePoint { Value = 4 } }));
+        Assert.Equal(2, cut.Find("polyline").GetAttribute("points")!.Split(' ', StringSplitOptions.RemoveEmptyEntries).Length);
+    }
+}

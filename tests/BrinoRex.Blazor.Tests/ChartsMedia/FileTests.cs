@@ -1,0 +1,76 @@
+using BrinoRex.Blazor.Components;
+using BrinoRex.Blazor.FileManager;
+using Bunit;
+using Xunit;
+
+namespace BrinoRex.Blazor.Tests.ChartsMedia;
+
+public class FileTests : ChartsMediaContext
+{
+    [Fact]
+    public async Task File_manager_model_lists_and_opens_folders_of_each_provider()
+    {
+        var memory = new InMemoryFileSystemProvider(InMemoryFileNode.Folder("root", null,
+            InMemoryFileNode.Folder("docs", null, InMemoryFileNode.File("a.txt", 3), InMemoryFileNode.File("b.txt", 4)),
+            InMemoryFileNode.File("readme.md", 10)));
+
+        var temp = Directory.CreateTempSubdirectory("sx-files-");
+        try
+        {
+            Directory.CreateDirectory(Path.Combine(temp.FullName, "docs"));
+            File.WriteAllText(Path.Combine(temp.FullName, "docs", "a.txt"), "abc");
+            File.WriteAllText(Path.Combine(temp.FullName, "docs", "b.txt"), "abcd");
+            var local = new LocalFileSystemProvider(temp.FullName);
+            var callback = new CallbackFileSystemProvider("cb", "Callback", (path, ct) => memory.ListAsync(path, ct));
+
+            foreach (IFileSystemDataProvider provider in new IFileSystemDataProvider[] { memory, local, callback })
+            {
+                var model = new SxFileManagerModel();
+                model.Attach(provider);
+                await model.NavigateToAsync("/");
+                Assert.Contains(model.Entries, e => e.IsDirectory && e.Name == "docs");
+
+                await model.OpenAsync("/docs");
+                Assert.Equal("/docs", model.CurrentPath);
+                Assert.Equal(["a.txt", "b.txt"], model.Entries.Select(e => e.Name).OrderBy(n => n));
+
+                await model.NavigateToAsync("/missing");
+                Assert.Equal("not-found", model.Error);
+            }
+
+            // A path climbing above the root stays at the root folder.
+            var escape = await local.ListAsync("/../..");
+            Assert.Equal(["docs"], escape.Entries.Select(e => e.Name));
+        }
+        finally
+        {
+            temp.Delete(true);
+        }
+    }
+
+    [Fact]
+    public void File_browser_shows_its_items_and_switches_to_grid()
+    {
+        var cut = Render<SxFileBrowser>(p => p.Add(c => c.CurrentItems, new[]
+        {
+            new SxFileBrowser.FileItem { Name = "photos", IsDirectory = true },
+            new SxFileBrowser.FileItem { Name = "cv.pdf" },
+        }));
+        Assert.Equal(["photos", "cv.pdf"], cut.FindAll(".sx-file-name").Select(e => e.TextContent));
+        cut.FindAll(".sx-file-browser-actions button")[1].Click();
+        Assert.Contains("sx-is-grid", cut.Find(".sx-file-browser-content").ClassName);
+    }
+
+    [Fact]
+    public void Drop_zone_reports_dragging_and_drop()
+    {
+        var dragging = new List<bool>();
+        var dropped = 0;
+        var cut = Render<SxDropZone>(p => p.Add(c => c.DraggingChanged, d => dragging.Add(d)).Add(c => c.OnDrop, _ => dropped++));
+        var zone = cut.Find(".sx-drop-zone");
+        zone.TriggerEvent("ondragenter", new Microsoft.AspNetCore.Components.Web.DragEventArgs());
+        zone.TriggerEvent("ondrop", new Microsoft.AspNetCore.Components.Web.DragEventArgs());
+        Assert.Equal(1, dropped);
+        Assert.Equal([true, false], dragging);
+    }
+}

@@ -1,0 +1,116 @@
+using BrinoRex.Blazor.Components;
+using BrinoRex.Blazor.Models;
+using Bunit;
+using Microsoft.AspNetCore.Components;
+using Xunit;
+
+namespace BrinoRex.Blazor.Tests.ChartsMedia;
+
+public class PlanningMediaTests : ChartsMediaContext
+{
+    [Fact]
+    public void Calendar_selects_a_day_and_refuses_one_outside_min_max()
+    {
+        DateTime? picked = null;
+        var cut = Render<SxCalendar>(p => p
+            .Add(c => c.Value, new DateTime(2026, 3, 10))
+            .Add(c => c.Min, new DateTime(2026, 3, 5))
+            .Add(c => c.Max, new DateTime(2026, 3, 20))
+            .Add(c => c.ValueChanged, v => picked = v));
+
+        var cells = cut.FindAll("[role=gridcell]");
+        cells.Single(c => c.GetAttribute("aria-disabled") == null && c.TextContent.Trim() == "12").Click();
+        Assert.Equal(new DateTime(2026, 3, 12), picked);
+
+        cut.FindAll("[role=gridcell]").Last(c => c.TextContent.Trim() == "25").Click();
+        Assert.Equal(new DateTime(2026, 3, 12), picked);
+    }
+
+    [Fact]
+    public async Task Gantt_lists_tasks_in_start_order_and_moves_one_keeping_its_length()
+    {
+        var tasks = new[]
+        {
+            new SxGanttTask { Id = "b", Title = "Build", Start = new DateTime(2026, 1, 5), End = new DateTime(2026, 1, 8), Progress = 40 },
+            new SxGanttTask { Id = "a", Title = "Plan", Start = new DateTime(2026, 1, 1), End = new DateTime(2026, 1, 3), Progress = 100 },
+        };
+        SxGanttTaskMoveEventArgs? moved = null;
+        var cut = Render<SxGantt>(p => p.Add(c => c.Tasks, tasks).Add(c => c.OnTaskMove, e => moved = e));
+        Assert.Equal(["Plan", "Build"], cut.FindAll(".sx-gantt__task-name").Select(e => e.TextContent.Trim()));
+
+        await cut.InvokeAsync(() => cut.Instance.MoveTaskAsync("b", new DateTime(2026, 1, 10)));
+        Assert.Equal(new DateTime(2026, 1, 13), moved!.NewEnd);
+        await Assert.ThrowsAsync<ArgumentException>(() => cut.InvokeAsync(() => cut.Instance.MoveTaskAsync("nope", DateTime.Today)));
+    }
+
+    [Fact]
+    public void Timeline_renders_an_item_per_entry_and_marks_the_current_one()
+    {
+        var cut = Render<SxTimeline>(p => p
+            .Add(c => c.CurrentIndex, 1)
+            .AddChildContent<SxTimelineItem>(i => i.Add(x => x.HeaderText, "Ordered"))
+            .AddChildContent<SxTimelineItem>(i => i.Add(x => x.HeaderText, "Shipped"))
+            .AddChildContent<SxTimelineItem>(i => i.Add(x => x.HeaderText, "Delivered")));
+        Assert.Equal(3, cut.FindComponents<SxTimelineItem>().Count);
+        Assert.Contains("Shipped", cut.Markup);
+        Assert.Equal(1, cut.FindComponents<SxTimelineItem>().Count(i => i.Instance.Current || i.Markup.Contains("current")));
+    }
+
+    [Fact]
+    public void Scheduler_move_args_carry_the_event_and_its_new_span()
+    {
+        var meeting = new SxSchedulerEvent { Title = "Review", Start = new DateTime(2026, 2, 2, 9, 0, 0), End = new DateTime(2026, 2, 2, 10, 0, 0) };
+        var args = new SxSchedulerEventMoveEventArgs(meeting, meeting.Start.AddDays(1), meeting.End.AddDays(1));
+        Assert.Same(meeting, args.Item);
+        Assert.Equal(TimeSpan.FromHours(1), args.NewEnd - args.NewStart);
+    }
+
+    [Fact]
+    public void Qr_code_is_drawn_for_its_text_and_skipped_when_empty()
+    {
+        Render<SxQRCode>(p => p.Add(c => c.Value, "https://example.com").Add(c => c.Size, 64));
+        Render<SxQRCode>(p => p.Add(c => c.Value, ""));
+        var call = JSInterop.Invocations["sx_layout.generateQRCode"].Single();
+        Assert.Equal("https://example.com", call.Arguments[1]);
+        Assert.Equal(64, call.Arguments[2]);
+    }
+
+    [Fact]
+    public void Barcode_encodes_different_text_as_different_bars()
+    {
+        var first = Render<SxBarcode>(p => p.Add(c => c.Value, "ABC-123"));
+        var second = Render<SxBarcode>(p => p.Add(c => c.Value, "XYZ-999"));
+        Assert.NotEmpty(first.FindAll("rect"));
+        Assert.NotEqual(first.Find("svg").InnerHtml, second.Find("svg").InnerHtml);
+        Assert.Equal("ABC-123", first.Find("figcaption").TextContent);
+    }
+
+    [Fact]
+    public void Image_shows_after_load_and_reports_a_failed_load()
+    {
+        var ok = Render<SxImage>(p => p.Add(c => c.Src, "/a.png").Add(c => c.Alt, "A"));
+        Assert.Contains("sx-image-hidden", ok.Find("img").ClassName);
+        ok.Find("img").TriggerEvent("onload", EventArgs.Empty);
+        Assert.DoesNotContain("sx-image-hidden", ok.Find("img").ClassName);
+
+        var bad = Render<SxImage>(p => p.Add(c => c.Src, "/missing.png"));
+        bad.Find("img").TriggerEvent("onerror", new Microsoft.AspNetCore.Components.Web.ErrorEventArgs());
+        Assert.NotEmpty(bad.FindAll(".sx-image-error"));
+    }
+
+    [Fact]
+    public void Viewer_and_players_place_their_media()
+    {
+        var viewer = Render<SxImageViewer>(p => p.Add(c => c.Source, "/b.jpg").Add(c => c.Alt, "B"));
+        Assert.Equal("/b.jpg", viewer.Find("img").GetAttribute("src"));
+        var empty = Render<SxImageViewer>(p => p.Add(c => c.Placeholder, (RenderFragment)(b => b.AddContent(0, "none"))));
+        Assert.Empty(empty.FindAll("img"));
+
+        var audio = Render<SxAudioPlayer>(p => p.Add(c => c.Source, "/s.mp3").Add(c => c.Loop, true));
+        Assert.Equal("/s.mp3", audio.Find("audio").GetAttribute("src"));
+        var video = Render<SxVideoPlayer>(p => p.Add(c => c.Source, "/v.mp4").Add(c => c.Poster, "/p.jpg"));
+        Assert.Equal("/p.jpg", video.Find("video").GetAttribute("poster"));
+        var emoji = Render<SxEmoji>(p => p.Add(c => c.Name, "🎉"));
+        Assert.Equal("🎉", emoji.Find("span").TextContent);
+    }
+}
