@@ -13,6 +13,7 @@ namespace BrinoRex.Blazor.Components;
 /// Data grid with rich column support and virtualization.
 /// </summary>
 [SxAgentInteractive("Data grid")]
+[CascadingTypeParameter(nameof(TGridItem))]
 public partial class SxDataGrid<TGridItem> : SxComponentBase, IAsyncDisposable
 {
     private SxGridContext<TGridItem> _context = default!;

@@ -19,6 +19,6 @@ public class ClientRepresentation
     public bool ImplicitFlowEnabled { get; set; }
     public bool DirectAccessGrantsEnabled { get; set; }
     public bool ServiceAccountsEnabled { get; set; }
-    public bool? AuthorizationServicesEnabled { get; set; }
+    public bool AuthorizationServicesEnabled { get; set; }
     public Dictionary<string, string>? Attributes { get; set; }
 }

@@ -1,0 +1,79 @@
+using BrinoRex.Blazor.Components;
+using Bunit;
+using Microsoft.AspNetCore.Components;
+using Xunit;
+
+namespace BrinoRex.Blazor.Tests.GridData;
+
+public class DataGridTests : GridDataTestContext
+{
+    private static RenderFragment Columns => b =>
+    {
+        b.OpenComponent<SxPropertyColumn<Product, string>>(0);
+        b.AddComponentParameter(1, "Property", (System.Linq.Expressions.Expression<Func<Product, string>>)(p => p.Name));
+        b.AddComponentParameter(2, "Title", "Name");
+        b.CloseComponent();
+        b.OpenComponent<SxPropertyColumn<Product, int>>(3);
+        b.AddComponentParameter(4, "Property", (System.Linq.Expressions.Expression<Func<Product, int>>)(p => p.Price));
+        b.AddComponentParameter(5, "Title", "Price");
+        b.CloseComponent();
+    };
+
+    private static string[] RowNames(IRenderedComponent<SxDataGrid<Product>> cut) =>
+        cut.FindAll("[role=row]").Skip(1).Select(r => r.QuerySelector("[role=gridcell]")?.TextContent.Trim() ?? "").ToArray();
+
+    [Fact]
+    public void Grid_pages_its_items_and_exports_csv()
+    {
+        var pagination = new SxPaginationState(2);
+        var cut = Render<SxDataGrid<Product>>(p => p
+            .Add(x => x.Items, Products.AsQueryable())
+            .Add(x => x.Pagination, pagination)
+            .Add(x => x.ChildContent, Columns));
+
+        Assert.Equal(new[] { "Kettle", "Kite" }, RowNames(cut));
+        cut.InvokeAsync(() => pagination.GoToNextPageAsync());
+        Assert.Equal(new[] { "Lamp", "Ladder" }, RowNames(cut));
+
+        var csv = cut.Instance.ExportCsvFile("products", Products);
+        Assert.Equal("products.csv", csv.FileName);
+        Assert.Contains("Kite,40", csv.Content);
+    }
+
+    [Fact]
+    public async Task Grid_filters_through_its_model_and_rejects_bad_filter_text()
+    {
+        var model = new SxDataGridModel<Product>();
+        var cut = Render<SxDataGrid<Product>>(p => p
+            .Add(x => x.Items, Products.AsQueryable())
+            .Add(x => x.Model, model)
+            .Add(x => x.ChildContent, Columns));
+
+        await cut.InvokeAsync(() => model.ApplyFilterAsync("Price", ">100"));
+        Assert.Equal(new[] { "Kettle", "Lamp" }, RowNames(cut));
+
+        await Assert.ThrowsAsync<ArgumentException>(() => cut.InvokeAsync(() => model.ApplyFilterAsync("Colour", "red")));
+
+        // Blank filter text clears the column's filter.
+        await cut.InvokeAsync(() => model.ApplyFilterAsync("Price", " "));
+        Assert.Equal(4, RowNames(cut).Length);
+    }
+
+    [Fact]
+    public async Task Grid_sorts_rows_from_an_items_provider()
+    {
+        var model = new SxDataGridModel<Product>();
+        var cut = Render<SxDataGrid<Product>>(p => p
+            .Add(x => x.Model, model)
+            .Add(x => x.ItemsProvider, request =>
+            {
+                var rows = request.ApplySorting(Products.AsQueryable()).ToArray();
+                return ValueTask.FromResult(SxGridItemsProviderResult<Product>.From(rows, rows.Length));
+            })
+            .Add(x => x.ChildContent, Columns));
+
+        cut.WaitForAssertion(() => Assert.Equal(4, RowNames(cut).Length));
+        await cut.InvokeAsync(() => model.SortByColumnAsync("Price", "descending"));
+        Assert.Equal("Lamp", RowNames(cut)[0]);
+    }
+}

@@ -1,0 +1,63 @@
+using Bunit;
+using BrinoRex.Blazor.Components.Admin;
+using P = BrinoRex.Identity.Admin.Providers;
+using Microsoft.AspNetCore.Components.Web;
+using Xunit;
+
+namespace BrinoRex.Blazor.Tests.IdentityAdmin;
+
+public class AdminUserTests : AdminTestContext
+{
+    [Fact]
+    public async Task Connected_user_list_pages_and_searches_the_servers_users()
+    {
+        foreach (var name in new[] { "ann", "anna", "bob" })
+            await Provider.CreateUserAsync(new P.AdminUser { Username = name, Email = $"{name}@x.test" });
+
+        var cut = Render<SxAdminUserListConnected>(p => p.Add(x => x.PageSize, 2));
+
+        cut.WaitForAssertion(() => Assert.Equal(2, cut.FindAll("[role=row]").Count - 1));
+        Assert.Contains("ann", cut.Markup);
+        Assert.DoesNotContain("bob@x.test", cut.Markup);
+        cut.FindAll(".sx-pagination button").Single(b => b.TextContent.Trim() == "2").Click();
+        cut.WaitForAssertion(() => Assert.Contains("bob@x.test", cut.Markup));
+
+        var search = cut.Find("[role=search] input");
+        search.Input("bob");
+        search.KeyDown(new KeyboardEventArgs { Key = "Enter" });
+        cut.WaitForAssertion(() => Assert.Equal(1, cut.FindAll("[role=row]").Count - 1));
+        Assert.DoesNotContain("anna@x.test", cut.Markup);
+    }
+
+    [Fact]
+    public void User_editor_creates_a_user_and_refuses_an_empty_username()
+    {
+        AdminUser? saved = null;
+        var cut = Render<SxAdminUserEditor>(p => p
+            .Add(x => x.IsNewUser, true)
+            .Add(x => x.OnSave, u => saved = u));
+
+        cut.FindAll("button").Single(b => b.TextContent.Contains("Create") || b.TextContent.Contains("Save")).Click();
+        Assert.Null(saved);
+
+        cut.FindAll("input").First().Input("carol");
+        cut.FindAll("button").Single(b => b.TextContent.Contains("Create") || b.TextContent.Contains("Save")).Click();
+        cut.WaitForAssertion(() => Assert.Equal("carol", saved?.Username));
+    }
+
+    [Fact]
+    public void User_editor_edits_an_existing_user()
+    {
+        AdminUser? saved = null;
+        var cut = Render<SxAdminUserEditor>(p => p
+            .Add(x => x.User, new AdminUser { Id = "u1", Username = "dave", Email = "dave@x.test" })
+            .Add(x => x.OnSave, u => saved = u));
+
+        var email = cut.FindAll("input").Single(i => i.GetAttribute("value") == "dave@x.test");
+        email.Input("d@y.test");
+        cut.FindAll("button").Single(b => b.TextContent.Contains("Save")).Click();
+
+        cut.WaitForAssertion(() => Assert.Equal("d@y.test", saved?.Email));
+        Assert.Equal("u1", saved!.Id);
+    }
+}
