@@ -13,7 +13,7 @@ public class AdminUser
     public DateTime? CreatedTimestamp { get; set; }
     public List<string>? RequiredActions { get; set; }
     public Dictionary<string, List<string>>? Attributes { get; set; }
-    public List<string>? RealmRoles { get; set; }
+    public List<string> RealmRoles { get; set; } = new();
     /// <summary>Role names the user holds, keyed by client id.</summary>
-    public Dictionary<string, List<string>>? ClientRoles { get; set; }
+    public Dictionary<string, List<string>> ClientRoles { get; set; } = new();
 }

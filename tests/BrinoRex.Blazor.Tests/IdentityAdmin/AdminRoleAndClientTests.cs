@@ -1,0 +1,86 @@
+using Bunit;
+using BrinoRex.Blazor.Components.Admin;
+using BrinoRex.Identity.Admin.Keycloak.Models;
+using Xunit;
+
+namespace BrinoRex.Blazor.Tests.IdentityAdmin;
+
+public class AdminRoleAndClientTests : AdminTestContext
+{
+    [Fact]
+    public void User_roles_queue_an_assigned_realm_role()
+    {
+        var cut = Render<SxAdminUserRoles>(p => p
+            .Add(x => x.User, new AdminUser { Id = "u1", Username = "gail", RealmRoles = ["viewer"] })
+            .Add(x => x.AvailableRealmRoles, [new AdminRole { Id = "r1", Name = "viewer" }, new AdminRole { Id = "r2", Name = "editor" }]));
+
+        cut.FindAll(".sx-admin-user-roles-item").Single(i => i.TextContent.Contains("editor")).Click();
+        cut.Find("button.sx-btn--outline:not([disabled])").Click(); // the move-right arrow
+
+        var update = cut.Instance.GetRolesUpdate();
+        Assert.Equal(["editor"], update!.AddRealmRoles);
+        Assert.Empty(update.RemoveRealmRoles);
+    }
+
+    [Fact]
+    public async Task Connected_role_list_shows_the_realm_roles_and_role_users_lists_a_roles_members()
+    {
+        await Server.CreateRealmRoleAsync("demo", new RoleRepresentation { Name = "auditor", Description = "Reads logs" });
+        var hana = await Server.CreateUserAsync("demo", new UserRepresentation { Username = "hana" });
+        await Server.CreateUserAsync("demo", new UserRepresentation { Username = "ivan" });
+        var auditor = (await Server.GetRealmRolesAsync("demo")).Single(r => r.Name == "auditor");
+        await Server.AddUserRealmRolesAsync("demo", hana, [auditor]);
+
+        var list = Render<SxAdminRoleListConnected>();
+        list.WaitForAssertion(() => Assert.Contains("Reads logs", list.Markup));
+
+        var users = Render<SxAdminRoleUsers>(p => p
+            .Add(x => x.Role, auditor).Add(x => x.Realm, "demo").Add(x => x.KeycloakClient, Server));
+        users.WaitForAssertion(() => Assert.Contains("hana", users.Markup));
+        Assert.DoesNotContain("ivan", users.Markup);
+    }
+
+    [Fact]
+    public void Role_editor_saves_a_named_role_and_not_a_blank_one()
+    {
+        RoleRepresentation? saved = null;
+        var cut = Render<SxAdminRoleEditor>(p => p
+            .Add(x => x.Realm, "demo").Add(x => x.KeycloakClient, Server)
+            .Add(x => x.OnSave, r => saved = r));
+
+        cut.FindAll("button").Single(b => b.TextContent.Trim() == "Save").Click();
+        Assert.Null(saved);
+        cut.FindAll("input").First().Change("reviewer");
+        cut.FindAll("button").Single(b => b.TextContent.Trim() == "Save").Click();
+        cut.WaitForAssertion(() => Assert.Equal("reviewer", saved?.Name));
+    }
+
+    [Fact]
+    public async Task Client_list_shows_the_realms_clients()
+    {
+        await Server.CreateClientAsync("demo", new ClientRepresentation { ClientId = "shop", Name = "Shop" });
+        await Server.CreateClientAsync("demo", new ClientRepresentation { ClientId = "blog", Name = "Blog" });
+
+        var cut = Render<SxAdminClientList>(p => p.Add(x => x.KeycloakClient, Server).Add(x => x.Realm, "demo"));
+
+        cut.WaitForAssertion(() => Assert.Contains("shop", cut.Markup));
+        Assert.Contains("blog", cut.Markup);
+    }
+
+    [Fact]
+    public void Client_registrar_registers_an_app_and_reports_a_taken_key()
+    {
+        var registered = new List<string>();
+        var cut = Render<SxAdminClientRegistrar>(p => p.Add(x => x.OnClientRegistered, r => registered.Add(r.ClientId)));
+
+        for (var i = 0; i < 2; i++)
+        {
+            cut.FindAll("button").Single(b => b.TextContent.Contains("注册 BrinoRex 应用")).Click();
+            cut.FindAll("input").First().Input("Demo App");
+            cut.FindAll("button").Single(b => b.TextContent.Trim() == "注册").Click();
+        }
+
+        cut.WaitForAssertion(() => Assert.Contains("already", cut.Markup, StringComparison.OrdinalIgnoreCase));
+        Assert.Equal(["demo-app"], registered);
+    }
+}
