@@ -53,6 +53,8 @@ public static class AspNetCoreServiceCollectionExtensions
         services.AddScoped<SxHostErrorService>();
         services.AddScoped<SxBrowserHostErrorBridge>();
         services.AddScoped<ThemeCssApplier>();
+        // SxFriendlyTime (run views, logs) registers with it to refresh its relative times.
+        services.TryAddScoped<SxFriendlyTimeService>();
         services.AddScoped<BrinoRexLocalizer>();
         services.AddScoped<IBrinoRexLocalizer>(sp => sp.GetRequiredService<BrinoRexLocalizer>());
         services.TryAddSingleton<ILanguageProvider, DefaultLanguageProvider>();

@@ -42,8 +42,8 @@ public interface IBrinoRexAgentOrchestrator
     /// <summary>Raised when a run reaches Completed, Failed, Cancelled or Interrupted.</summary>
     event Action<BrinoRexAgentRun>? RunCompleted;
 
-    /// <summary>The runs of an app, newest first.</summary>
-    Task<IReadOnlyList<BrinoRexAgentRun>> ListRunsAsync(string appId, CancellationToken cancellationToken = default);
+    /// <summary>The runs of an app (all runs when appId is null), newest first.</summary>
+    Task<IReadOnlyList<BrinoRexAgentRun>> ListRunsAsync(string? appId, CancellationToken cancellationToken = default);
 
     Task<BrinoRexAgentRun?> GetRunAsync(string runId, CancellationToken cancellationToken = default);
 

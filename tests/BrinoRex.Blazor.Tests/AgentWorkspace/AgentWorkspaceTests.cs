@@ -1,0 +1,199 @@
+using System.Text.Json;
+using System.Text.Json.Nodes;
+using Bunit;
+using BrinoRex.AI.Abstractions;
+using BrinoRex.AI.Runtime;
+using BrinoRex.Blazor.Components;
+using BrinoRex.Blazor.Presentation;
+using BrinoRex.Blazor.Services;
+using BrinoRex.Core;
+using Microsoft.Extensions.DependencyInjection;
+using Xunit;
+
+namespace BrinoRex.Blazor.Tests.AgentWorkspace;
+
+public class AgentWorkspaceTests
+{
+    private sealed class Orchestrator : IBrinoRexAgentOrchestrator
+    {
+        public List<BrinoRexAgentRun> Runs { get; } = new();
+        public Dictionary<string, IReadOnlyList<BrinoRexAgentEvent>> Events { get; } = new();
+        public event Action<BrinoRexAgentRun>? RunCompleted { add { } remove { } }
+        public Task<IReadOnlyList<BrinoRexAgentRun>> ListRunsAsync(string? appId, CancellationToken cancellationToken = default)
+            => Task.FromResult<IReadOnlyList<BrinoRexAgentRun>>(Runs.Where(r => appId is null || r.AppId == appId).ToList());
+        public Task<BrinoRexAgentRun?> GetRunAsync(string runId, CancellationToken cancellationToken = default)
+            => Task.FromResult(Runs.FirstOrDefault(r => r.RunId == runId));
+        public Task<IReadOnlyList<BrinoRexAgentEvent>> ReplayAsync(string runId, CancellationToken cancellationToken = default)
+            => Task.FromResult(Events.GetValueOrDefault(runId) ?? Array.Empty<BrinoRexAgentEvent>());
+    }
+
+    private sealed class Workboard : IBrinoRexAgentWorkboard
+    {
+        public BrinoRexAgentWorkItem Item { get; set; } = null!;
+        public List<string> Calls { get; } = new();
+        public event Action<BrinoRexAgentWorkItem>? Changed { add { } remove { } }
+        public Task<BrinoRexAgentWorkItem?> GetAsync(string workItemId, CancellationToken cancellationToken = default)
+            => Task.FromResult<BrinoRexAgentWorkItem?>(Item.WorkItemId == workItemId ? Item : null);
+        public Task<IReadOnlyList<BrinoRexAgentWorkItem>> ListAsync(BrinoRexWorkItemStatus? status = null, CancellationToken cancellationToken = default)
+            => Task.FromResult<IReadOnlyList<BrinoRexAgentWorkItem>>(status is null || Item.Status == status ? [Item] : []);
+        public Task AcceptAsync(string workItemId, string? evidence = null, CancellationToken cancellationToken = default)
+        {
+            Calls.Add("accept " + workItemId);
+            return Task.CompletedTask;
+        }
+        public Task RejectAsync(string workItemId, string reason, CancellationToken cancellationToken = default)
+        {
+            Calls.Add($"reject {workItemId}: {reason}");
+            return Task.CompletedTask;
+        }
+        public Task ResolveInterventionAsync(string workItemId, string interventionId, string resolution, CancellationToken cancellationToken = default)
+        {
+            Calls.Add($"resolve {interventionId}: {resolution}");
+            return Task.CompletedTask;
+        }
+    }
+
+    private static BunitContext Context()
+    {
+        var ctx = new BunitContext();
+        ctx.JSInterop.Mode = JSRuntimeMode.Loose;
+        ctx.Services.AddScoped<IBrinoRexLocalizer>(_ => new BrinoRexLocalizer());
+        ctx.Services.AddScoped<SxFriendlyTimeService>();
+        return ctx;
+    }
+
+    [Fact]
+    public void Monitor_lists_the_runs_and_shows_the_selected_runs_events()
+    {
+        using var ctx = Context();
+        var orchestrator = new Orchestrator();
+        orchestrator.Runs.Add(new BrinoRexAgentRun("run-one-0001", "writer", BrinoRexAgentRunStatus.Completed) { AppId = "app", Name = "Draft the report" });
+        orchestrator.Runs.Add(new BrinoRexAgentRun("run-two-0002", "writer", BrinoRexAgentRunStatus.Failed) { AppId = "app" });
+        orchestrator.Runs.Add(new BrinoRexAgentRun("other-app", "writer", BrinoRexAgentRunStatus.Running) { AppId = "other" });
+        orchestrator.Events["run-one-0001"] =
+        [
+            new BrinoRexAgentMessageCompletedEvent("t1", new BrinoRexAgentMessage(BrinoRexAgentRole.User, "Write the summary")),
+            new BrinoRexAgentToolCallStartedEvent("t1", new BrinoRexToolCall("c1", "read-file", new JsonObject { ["path"] = "a.txt" })),
+            new BrinoRexAgentToolCallCompletedEvent("t1", new BrinoRexToolResult("c1", "read-file", true) { Summary = "3 lines" }),
+            new BrinoRexAgentMessageCompletedEvent("t1", new BrinoRexAgentMessage(BrinoRexAgentRole.Assistant, "Here is the summary")),
+        ];
+
+        var monitor = ctx.Render<SxAgentMonitor>(p => p.Add(m => m.Orchestrator, orchestrator).Add(m => m.AppId, "app"));
+
+        var titles = monitor.FindAll(".sx-agent-monitor__item-title").Select(e => e.TextContent).ToList();
+        // A run without a name or title shows the first 8 characters of its id.
+        Assert.Equal(["Draft the report", "run-two-"], titles);
+        Assert.Empty(monitor.FindAll(".sx-agent-run"));
+
+        monitor.FindAll("button.sx-agent-monitor__item")[0].Click();
+
+        monitor.WaitForAssertion(() =>
+        {
+            var detail = monitor.Find(".sx-agent-monitor__detail").TextContent;
+            Assert.Contains("Write the summary", detail);
+            Assert.Contains("read-file", detail);
+            Assert.Contains("Here is the summary", detail);
+        });
+    }
+
+    [Fact]
+    public void Mission_header_shows_status_rework_round_and_open_question()
+    {
+        using var ctx = Context();
+        var item = new BrinoRexAgentWorkItem("w1", "writer", "Summarise the quarter", DateTimeOffset.UtcNow)
+        {
+            Status = BrinoRexWorkItemStatus.AwaitingReview,
+            ReviewStage = BrinoRexWorkItemReviewStage.HumanReview,
+            ReworkRound = 2,
+            Interventions = [new BrinoRexWorkItemIntervention("i1", BrinoRexWorkItemInterventionKind.Clarification, "Which quarter?", DateTimeOffset.UtcNow)],
+        };
+
+        var header = ctx.Render<SxAgentMissionHeader>(p => p.Add(h => h.Item, item));
+        var L = ctx.Services.GetRequiredService<IBrinoRexLocalizer>();
+
+        var text = header.Markup;
+        Assert.Contains(L["AgentMission.Status.AwaitingReview"], text);
+        Assert.Contains(L["AgentMission.Stage.HumanReview"], text);
+        Assert.Contains(L["AgentMission.Rework", 2], text);
+        Assert.Contains(L["AgentMission.NeedsInput"], text);
+        Assert.Contains("Summarise the quarter", text);
+
+        // Once the question is answered and the item accepted, neither the stage nor the open-question tag shows.
+        var done = item with
+        {
+            Status = BrinoRexWorkItemStatus.Accepted,
+            Interventions = [item.Interventions[0] with { Status = BrinoRexWorkItemInterventionStatus.Resolved, Resolution = "Q3" }],
+        };
+        header.Render(p => p.Add(h => h.Item, done));
+        Assert.DoesNotContain(L["AgentMission.NeedsInput"], header.Markup);
+        Assert.DoesNotContain(L["AgentMission.Stage.HumanReview"], header.Markup);
+    }
+
+    [Fact]
+    public async Task Mission_model_rejects_only_with_a_reason_and_answers_interventions()
+    {
+        var board = new Workboard
+        {
+            Item = new BrinoRexAgentWorkItem("w1", "writer", "Summarise", DateTimeOffset.UtcNow)
+            {
+                Status = BrinoRexWorkItemStatus.AwaitingReview,
+                ReviewStage = BrinoRexWorkItemReviewStage.Human,
+                RunIds = ["r1", "r2"],
+                Attempts = [new BrinoRexWorkItemReviewAttempt(BrinoRexWorkItemReviewAttemptKind.HumanFinal, false, DateTimeOffset.UtcNow)],
+            },
+        };
+        var services = new ServiceCollection()
+            .AddSingleton<IBrinoRexAgentOrchestrator>(new Orchestrator())
+            .AddSingleton<IBrinoRexAgentWorkboard>(board)
+            .BuildServiceProvider();
+        await using var model = new SxAgentMissionViewModel { TargetWorkItemId = "w1" };
+        await model.InitializeAsync(new SxPresentationModelContext(services));
+
+        Assert.Equal([SxAgentMissionViewModel.MissionRunKind.Initial, SxAgentMissionViewModel.MissionRunKind.Rework], model.Runs.Select(r => r.Kind));
+        Assert.Equal("r2", model.SelectedRunId);
+
+        // A blank reason is a mistake the model checks: nothing reaches the workboard.
+        model.SetRejectReason("   ");
+        Assert.False(model.CanReject);
+        await model.RejectAsync();
+        Assert.Empty(board.Calls);
+
+        model.SetRejectReason("  Cite the sources  ");
+        await model.RejectAsync();
+        model.SetInterventionDraft("i9", " yes ");
+        await model.ResolveInterventionAsync("i9");
+        Assert.Equal(["reject w1: Cite the sources", "resolve i9: yes"], board.Calls);
+    }
+
+    [Fact]
+    public async Task Review_queue_model_approves_and_denies_pending_tool_calls()
+    {
+        var store = new InMemoryBrinoRexPendingApprovalStore();
+        var tool = new BrinoRexToolDefinition("delete-file", "Delete a file", JsonDocument.Parse("{}").RootElement);
+        var first = store.Add(new BrinoRexToolCall("c1", "delete-file", new JsonObject { ["path"] = "a.txt" }, new BrinoRexToolCallContext("run-1")), tool, "changes data");
+        var second = store.Add(new BrinoRexToolCall("c2", "delete-file", new JsonObject { ["path"] = "b.txt" }, new BrinoRexToolCallContext("run-1")), tool, "changes data");
+        var services = new ServiceCollection().AddSingleton<IBrinoRexPendingApprovalStore>(store).BuildServiceProvider();
+        await using var model = new SxAgentReviewQueueModel();
+        await model.InitializeAsync(new SxPresentationModelContext(services));
+        Assert.Equal(2, model.PendingApprovals.Count);
+
+        await model.ApproveAsync(first.ApprovalId);
+
+        // Denying needs a reason; without one the approval stays pending.
+        await model.DenyAsync(second.ApprovalId);
+        Assert.Equal(second.ApprovalId, Assert.Single(model.PendingApprovals).ApprovalId);
+
+        // Edited arguments must be a JSON object.
+        model.ToggleEditArguments(second.ApprovalId);
+        model.SetArgumentsDraft(second.ApprovalId, "[1]");
+        Assert.False(model.IsArgumentsDraftValid(second.ApprovalId));
+
+        model.SetDenyReason(second.ApprovalId, " not that one ");
+        await model.DenyAsync(second.ApprovalId);
+
+        Assert.Empty(model.PendingApprovals);
+        Assert.Null(model.LastError);
+        Assert.Equal([BrinoRexPermissionVerdict.Deny, BrinoRexPermissionVerdict.Allow], model.RecentlyDecided.Select(a => a.Decision!.Verdict));
+        Assert.Equal("not that one", model.RecentlyDecided[0].Decision!.Reason);
+    }
+}
