@@ -1,6 +1,7 @@
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.DependencyInjection.Extensions;
 using BrinoRex.Blazor.Services;
+using BrinoRex.Core.Notifications;
 
 namespace BrinoRex.Blazor.Desktop;
 
@@ -12,6 +13,13 @@ public static class SxDesktopServiceCollectionExtensions
         // registry the caller added first.
         services.TryAddSingleton<ISxWidgetRegistry>(sp => new SxWidgetRegistry(sp.GetServices<SxWidgetDefinition>()));
         services.TryAddScoped<ISxDeviceEmulationController, SxDeviceEmulationController>();
+        // Notification center and the system bridge's services (SxNotificationIndicator,
+        // SxNotificationSystemBridge); the browser presenter shows them through the Notification API.
+        services.TryAddScoped<IBrinoRexNotificationCenter, BrinoRexNotificationCenter>();
+        services.TryAddScoped<IBrinoRexNotificationActivationService, BrinoRexNotificationActivationService>();
+        services.TryAddScoped<IBrinoRexNotificationPresentationCoordinator, BrinoRexNotificationPresentationCoordinator>();
+        services.TryAddScoped<IBrinoRexNotificationGlobalEntryCoordinator, BrinoRexNotificationGlobalEntryCoordinator>();
+        services.TryAddEnumerable(ServiceDescriptor.Scoped<IBrinoRexNotificationPresenter, BrowserNotificationPresenter>());
         return services;
     }
 

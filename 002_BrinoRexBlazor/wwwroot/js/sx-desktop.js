@@ -1,0 +1,137 @@
+// Desktop surface helpers: viewport size reports, page flips, the rail splitter, and the
+// widget grid's drag-to-move and FLIP animation.
+const viewports = new WeakMap();
+const pagers = new WeakMap();
+const grids = new WeakMap();
+const flips = new WeakMap();
+
+function gapOf(el) {
+    const style = getComputedStyle(el);
+    const gap = parseFloat(style.getPropertyValue('--sx-desktop-gap')) || parseFloat(style.columnGap) || 0;
+    return Number.isFinite(gap) ? gap : 0;
+}
+
+export function attachViewport(el, dotNetRef, withRoot) {
+    if (!el || viewports.has(el)) return;
+    const report = () => {
+        const rect = el.getBoundingClientRect();
+        const remPx = parseFloat(getComputedStyle(document.documentElement).fontSize) || 16;
+        const args = withRoot
+            ? [rect.width, rect.height, gapOf(el), document.documentElement.clientWidth, remPx]
+            : [rect.width, rect.height, gapOf(el)];
+        dotNetRef.invokeMethodAsync('OnViewportChanged', ...args).catch(() => { });
+    };
+    const observer = new ResizeObserver(report);
+    observer.observe(el);
+    viewports.set(el, observer);
+    report();
+}
+
+export function detachViewport(el) {
+    const observer = el && viewports.get(el);
+    if (observer) { observer.disconnect(); viewports.delete(el); }
+}
+
+export function attachPaging(el, dotNetRef) {
+    if (!el || pagers.has(el)) return;
+    let last = 0;
+    const onWheel = (e) => {
+        const delta = Math.abs(e.deltaX) > Math.abs(e.deltaY) ? e.deltaX : e.deltaY;
+        const now = Date.now();
+        if (Math.abs(delta) < 30 || now - last < 400) return;
+        last = now;
+        dotNetRef.invokeMethodAsync('OnPageFlip', delta > 0 ? 1 : -1).catch(() => { });
+    };
+    const onKey = (e) => {
+        if (e.key === 'PageDown') dotNetRef.invokeMethodAsync('OnPageFlip', 1).catch(() => { });
+        else if (e.key === 'PageUp') dotNetRef.invokeMethodAsync('OnPageFlip', -1).catch(() => { });
+    };
+    el.addEventListener('wheel', onWheel, { passive: true });
+    el.addEventListener('keydown', onKey);
+    pagers.set(el, { onWheel, onKey });
+}
+
+export function detachPaging(el) {
+    const h = el && pagers.get(el);
+    if (!h) return;
+    el.removeEventListener('wheel', h.onWheel);
+    el.removeEventListener('keydown', h.onKey);
+    pagers.delete(el);
+}
+
+export function attachSplitter(divider, root) {
+    if (!divider || !root || divider.dataset.sxSplitter) return;
+    divider.dataset.sxSplitter = '1';
+    divider.addEventListener('pointerdown', (down) => {
+        const startX = down.clientX;
+        const start = parseFloat(getComputedStyle(root).getPropertyValue('--sx-desktop-rail-width')) || 280;
+        divider.setPointerCapture(down.pointerId);
+        const move = (e) => root.style.setProperty('--sx-desktop-rail-width', Math.max(160, start + e.clientX - startX) + 'px');
+        const up = () => { divider.removeEventListener('pointermove', move); divider.removeEventListener('pointerup', up); };
+        divider.addEventListener('pointermove', move);
+        divider.addEventListener('pointerup', up);
+    });
+}
+
+// Grid: a widget carries data-sx-widget-id; dragging it (edit mode: class sx-desktop-page--editing)
+// reports the cell it lands on; a long press toggles edit mode.
+export function attachGrid(grid, dotNetRef) {
+    if (!grid || grids.has(grid)) return;
+    let pressTimer = 0;
+    const cellOf = (e) => {
+        const rect = grid.getBoundingClientRect();
+        const style = getComputedStyle(grid);
+        const columns = Math.max(1, style.gridTemplateColumns.split(' ').filter(Boolean).length);
+        const rowHeight = parseFloat(style.gridAutoRows) || rect.width / columns;
+        return [Math.max(0, Math.min(columns - 1, Math.floor((e.clientX - rect.left) / (rect.width / columns)))),
+                Math.max(0, Math.floor((e.clientY - rect.top) / rowHeight))];
+    };
+    const onDown = (e) => {
+        const item = e.target.closest('[data-sx-widget-id]');
+        clearTimeout(pressTimer);
+        pressTimer = setTimeout(() => dotNetRef.invokeMethodAsync('OnLongPress').catch(() => { }), 600);
+        if (!item || !grid.classList.contains('sx-desktop-page--editing') || e.button !== 0) return;
+        const id = item.getAttribute('data-sx-widget-id');
+        const up = (u) => {
+            clearTimeout(pressTimer);
+            grid.removeEventListener('pointerup', up);
+            const [column, row] = cellOf(u);
+            if (Math.hypot(u.clientX - e.clientX, u.clientY - e.clientY) > 6)
+                dotNetRef.invokeMethodAsync('OnWidgetMoved', id, column, row).catch(() => { });
+        };
+        grid.addEventListener('pointerup', up);
+    };
+    const cancel = () => clearTimeout(pressTimer);
+    grid.addEventListener('pointerdown', onDown);
+    grid.addEventListener('pointermove', (e) => { if (e.buttons === 0) cancel(); });
+    grid.addEventListener('pointerup', cancel);
+    grids.set(grid, { onDown, cancel });
+}
+
+export function detachGrid(grid) {
+    const h = grid && grids.get(grid);
+    if (!h) return;
+    grid.removeEventListener('pointerdown', h.onDown);
+    grid.removeEventListener('pointerup', h.cancel);
+    grids.delete(grid);
+}
+
+export function flipCapture(grid) {
+    if (!grid) return;
+    const rects = new Map();
+    grid.querySelectorAll('[data-sx-widget-id]').forEach(el => rects.set(el.getAttribute('data-sx-widget-id'), el.getBoundingClientRect()));
+    flips.set(grid, rects);
+}
+
+export function flipPlay(grid, duration) {
+    const rects = grid && flips.get(grid);
+    if (!rects) return;
+    flips.delete(grid);
+    grid.querySelectorAll('[data-sx-widget-id]').forEach(el => {
+        const before = rects.get(el.getAttribute('data-sx-widget-id'));
+        if (!before || !el.animate) return;
+        const after = el.getBoundingClientRect();
+        const dx = before.left - after.left, dy = before.top - after.top;
+        if (dx || dy) el.animate([{ transform: `translate(${dx}px, ${dy}px)` }, { transform: 'none' }], { duration, easing: 'ease-out' });
+    });
+}
