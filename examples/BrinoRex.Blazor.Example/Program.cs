@@ -2,6 +2,7 @@ using BrinoRex.Blazor.AspNetCore;
 using BrinoRex.Blazor.Components;
 using BrinoRex.Blazor.Example.Components;
 using BrinoRex.Blazor.Components.Identity.Setup;
+using BrinoRex.Blazor.Desktop;
 using BrinoRex.Core.Identity;
 using BrinoRex.Core.Sync;
 using BrinoRex.Identity;
@@ -20,6 +21,8 @@ builder.Services.AddRazorComponents()
     .AddInteractiveServerComponents();
 
 builder.Services.AddNextDesignSystemWithAspNetCore();
+// Desktop, device emulation and notifications (/desktop page).
+builder.Services.AddBrinoRexDesktop();
 
 // Sync (/sync page): the stand-in sync server from stubs/, the local copy of the synced tables, the status service.
 builder.Services.AddSingleton<ISyncServer>(_ => InMemorySyncServer.FromJsonFile(Path.Combine(AppContext.BaseDirectory, "sync-seed.json")));

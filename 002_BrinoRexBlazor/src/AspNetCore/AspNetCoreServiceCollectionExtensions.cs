@@ -38,6 +38,9 @@ public static class AspNetCoreServiceCollectionExtensions
 
         services.AddScoped<IThemeState, ThemeState>();
         services.TryAddScoped<IAppSettingsService, AppSettingsService>();
+        services.TryAddScoped<IGlobalPageService, GlobalPageService>();
+        // A browser host opens no native windows; a MAUI host registers its own first.
+        services.TryAddSingleton<ISxWindowService, NullSxWindowService>();
         services.AddScoped<ILocaleState, LocaleState>();
         services.AddScoped<IUserState, UserState>();
         services.AddScoped<INavStackService, NavStackService>();

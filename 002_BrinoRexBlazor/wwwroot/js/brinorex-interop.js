@@ -475,3 +475,34 @@
     };
 })();
 // ---- end inputs ----
+// ---- desktop-app ----
+// SxArtboard: reports the frame's size and position to UpdateFrameBounds as it changes.
+(function () {
+    const boards = new Map();
+    const report = (selector) => {
+        const state = boards.get(selector);
+        const el = document.querySelector(selector);
+        if (!state || !el) return;
+        const r = el.getBoundingClientRect();
+        state.ref.invokeMethodAsync('UpdateFrameBounds', r.width, r.height, r.left, r.top).catch(() => { });
+    };
+    window.sx_artboard = {
+        init(selector, dotNetRef) {
+            const el = document.querySelector(selector);
+            if (!el) return;
+            const observer = new ResizeObserver(() => report(selector));
+            observer.observe(el);
+            boards.set(selector, { ref: dotNetRef, observer });
+            report(selector);
+        },
+        refresh(selector, dotNetRef) {
+            const state = boards.get(selector);
+            if (state) { state.ref = dotNetRef; report(selector); }
+        },
+        dispose(selector) {
+            const state = boards.get(selector);
+            if (state) { state.observer.disconnect(); boards.delete(selector); }
+        }
+    };
+})();
+// ---- end desktop-app ----
