@@ -39,9 +39,6 @@ public abstract class SxChartBase : SxComponentBase, IAsyncDisposable
 
     [Parameter] public string? Theme { get; set; }
 
-    /// <summary>Height of the chart container when Style sets none.</summary>
-    [Parameter] public string Height { get; set; } = "300px";
-
     /// <summary>The element the chart is drawn into; set by the subclass's render tree.</summary>
     protected ElementReference ChartContainer { get; set; }
 
@@ -51,17 +48,6 @@ public abstract class SxChartBase : SxComponentBase, IAsyncDisposable
 
     /// <summary>Series and axis options of the chart, merged into the full option object.</summary>
     protected abstract object BuildSeriesOptions();
-
-    protected new string CombineStyle(params string[] styles)
-    {
-        var all = new List<string>();
-        if (string.IsNullOrWhiteSpace(Style) || !Style.Contains("height", StringComparison.OrdinalIgnoreCase))
-        {
-            all.Add($"height:{Height}");
-        }
-        all.AddRange(styles);
-        return base.CombineStyle(all.ToArray());
-    }
 
     /// <summary>The full option object: title, tooltip, legend, colours and the series options.</summary>
     protected virtual Dictionary<string, object?> BuildOptions()
