@@ -5,8 +5,6 @@ using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Web;
 using BrinoRex.Identity.Admin.Models;
 using BrinoRex.Blazor.Components;
-using BrinoRex.Blazor.Components.Layout;
-using BrinoRex.Blazor.Viewers;
 
 namespace BrinoRex.Blazor.Components.Admin;
 
@@ -93,8 +91,8 @@ public partial class SxAdminServerEditor : ComponentBase
     private static readonly List<ServerType> _serverTypes = new()
     {
         ServerType.Keycloak,
-        ServerType.SharedProfileApi,
-        ServerType.BrinoRexApplication,
+        ServerType.SharedProfile,
+        ServerType.BrinoRexApp,
         ServerType.DataServer
     };
 
@@ -228,8 +226,8 @@ public partial class SxAdminServerEditor : ComponentBase
     private static string GetServerTypeName(ServerType type) => type switch
     {
         ServerType.Keycloak => "Keycloak",
-        ServerType.SharedProfileApi => "SharedProfile API",
-        ServerType.BrinoRexApplication => "BrinoRex Application",
+        ServerType.SharedProfile => "SharedProfile API",
+        ServerType.BrinoRexApp => "BrinoRex Application",
         ServerType.DataServer => "DataServer",
         _ => "Unknown"
     };
@@ -252,8 +250,8 @@ public partial class SxAdminServerEditor : ComponentBase
     {
         ServerType.Keycloak => "http://localhost:5088",
         ServerType.DataServer => "http://localhost:5199",
-        ServerType.SharedProfileApi => "http://localhost:5199/api/shared-profiles",
-        ServerType.BrinoRexApplication => "http://localhost:5099",
+        ServerType.SharedProfile => "http://localhost:5199/api/shared-profiles",
+        ServerType.BrinoRexApp => "http://localhost:5099",
         _ => "https://example.com"
     };
 
@@ -261,8 +259,8 @@ public partial class SxAdminServerEditor : ComponentBase
     {
         ServerType.Keycloak => "Local: dotnet run in tools/BrinoRex.Keycloak, or use Deploy Local Environment in Setup Wizard",
         ServerType.DataServer => "Local: dotnet run --project tools/BrinoRex.DataServer (default port 5199)",
-        ServerType.SharedProfileApi => "Provided by DataServer at /api/shared-profiles, or as a standalone service",
-        ServerType.BrinoRexApplication => "Any application built with BrinoRex that exposes the Standard Admin API",
+        ServerType.SharedProfile => "Provided by DataServer at /api/shared-profiles, or as a standalone service",
+        ServerType.BrinoRexApp => "Any application built with BrinoRex that exposes the Standard Admin API",
         _ => "Enter the base URL of your server"
     };
 

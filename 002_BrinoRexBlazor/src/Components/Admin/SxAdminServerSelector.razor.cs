@@ -285,7 +285,7 @@ public class SxAdminServerSelector : ComponentBase
         ServerType.Keycloak => "key",
         ServerType.SharedProfile => "id-card",
         ServerType.BrinoRexApp => "globe",
-        ServerType.Data => "database",
+        ServerType.DataServer => "database",
         _ => "server"
     };
 
@@ -297,7 +297,7 @@ public class SxAdminServerSelector : ComponentBase
         ServerType.Keycloak => "Keycloak",
         ServerType.SharedProfile => "SharedProfile",
         ServerType.BrinoRexApp => "BrinoRex App",
-        ServerType.Data => "DataServer",
+        ServerType.DataServer => "DataServer",
         _ => "Unknown"
     };
 }

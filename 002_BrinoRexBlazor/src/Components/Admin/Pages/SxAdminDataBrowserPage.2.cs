@@ -3,8 +3,6 @@ using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Web.Virtualization;
 using Microsoft.AspNetCore.Localization;
 using Microsoft.Extensions.DependencyInjection;
-using BrinoRex.Blazor.Components.Admin.Navigation;
-using BrinoRex.Blazor.Components.Code;
 using BrinoRex.Core;
 using BrinoRex.Identity;
 using BrinoRex.Identity.Admin.Models;
@@ -26,11 +24,6 @@ public partial class SxAdminDataBrowserPage : LocalizedComponentBase
     }
 
     private DrawerKind _activeDrawer = DrawerKind.Tables;
-    private string? _drawerSelectionKey;
-    private int _appliedOpenFiltersRequestId;
-    private int _appliedOpenInsightsRequestId;
-    private long _gridTotalCount;
-    private bool _gridHasLoaded;
 
     [Parameter]
     public bool Loading { get; set; }

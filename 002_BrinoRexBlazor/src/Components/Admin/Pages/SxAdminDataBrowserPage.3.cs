@@ -1,4 +1,3 @@
-using BrinoRex.Blazor.Components.Admin.Layout;
 using BrinoRex.Blazor.Components.Admin.Services;
 using BrinoRex.Identity.Admin.Models;
 using BrinoRex.Identity.Admin.Services;
@@ -23,14 +22,11 @@ public partial class SxAdminDataBrowserPage : LocalizedComponentBase
     [Inject] private IStringLocalizer<AdminResources>? Localizer { get; set; }
 
     // ---- State
-    private List<NamespaceInfo> Namespaces { get; } = new();
-    private List<TableInfo> Tables { get; } = new();
     private List<QueryableFieldInfo> Fields { get; } = new();
     private List<TableUserInfo> Users { get; } = new();
     private List<DataRow> Plans { get; } = new();
 
     private string? SelectedNs { get; set; }
-    private string? SelectedTable { get; set; }
 
     /// <summary>
     /// Rows fetched per page; CurrentPage starts at 1, so 25 hits give 3 pages.
@@ -65,7 +61,6 @@ public partial class SxAdminDataBrowserPage : LocalizedComponentBase
     private IReadOnlyList<string> LastSearchTerms { get; set; } = Array.Empty<string>();
 
     // UI
-    private bool Loading { get; set; }
     private bool _showMobileSideNav;
 
     // Mobile UX: one panel at a time
@@ -97,13 +92,4 @@ public partial class SxAdminDataBrowserPage : LocalizedComponentBase
     /// </summary>
     private long _filterSuggestSeq;
 
-    private enum DrawerKind
-    {
-        /// <summary>
-        /// None is the default value, so a new page starts with every drawer closed.
-        /// </summary>
-        None = 0,
-        Filters = 1,
-        Insights = 2,
-    }
 }

@@ -11,11 +11,6 @@ using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Localization;
 using Microsoft.Extensions.Logging;
 using Microsoft.JSInterop;
-using BrinoRex.Data;
-using BrinoRex.Data.Entities;
-using BrinoRex.Data.Models;
-using BrinoRex.Entities;
-using BrinoRex.Services;
 
 namespace BrinoRex.Blazor.Components.Admin.Pages;
 
@@ -26,7 +21,6 @@ public partial class SxAdminDataBrowserPage : LocalizedComponentBase
     /// </summary>
     private const int DefaultGridRequestSize = 50;
 
-    private SxAdminDataBrowserPage.DrawerKind _activeDrawer;
     private string? _drawerSelectionKey;
     /// <summary>
     /// Stores the id of the last open-filters request already acted on, so a repeated render

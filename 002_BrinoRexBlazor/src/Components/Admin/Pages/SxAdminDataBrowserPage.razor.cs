@@ -15,15 +15,12 @@ namespace BrinoRex.Blazor.Components.Admin.Pages;
 
 public partial class SxAdminDataBrowserPage : LocalizedComponentBase
 {
-    private const int DefaultGridRequestSize = 50;
     [Inject] private IServiceProvider Services { get; set; } = default!;
 
     [Parameter] public bool VirtualizeGrid { get; set; } = true;
 
     private static readonly string[] SourceOptions = new[] { "all", "user", "app" };
     private List<DataRow> _previewRows = [];
-    private long _gridTotalCount;
-    private bool _gridHasLoaded;
     private TimeZoneInfo _displayTimeZone = TimeZoneInfo.Utc;
     private string _displayTimeZoneLabel = "UTC";
     private string _rowDetailTab = "data";
@@ -372,7 +369,7 @@ public partial class SxAdminDataBrowserPage : LocalizedComponentBase
         builder.AddAttribute(5, nameof(SxStack.ChildContent), (RenderFragment)(contentBuilder =>
         {
             contentBuilder.OpenComponent<SxProgressRing>(0);
-            contentBuilder.AddAttribute(1, nameof(SxProgressRing.Size), ControlSize.Small);
+            contentBuilder.AddAttribute(1, "Size", ControlSize.Small);
             contentBuilder.CloseComponent();
 
             contentBuilder.OpenComponent<SxTypography>(2);

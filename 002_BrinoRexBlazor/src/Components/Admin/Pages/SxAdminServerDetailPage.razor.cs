@@ -1521,8 +1521,8 @@ public class SxAdminServerDetailPage : LocalizedComponentBase
         return method switch
         {
             AuthMethod.None => L["Admin.ServerManagement.Auth.None"],
-            AuthMethod.Bearer => L["Admin.ServerManagement.Auth.Bearer"],
-            AuthMethod.Basic => L["Admin.ServerManagement.Auth.Basic"],
+            AuthMethod.BearerToken => L["Admin.ServerManagement.Auth.Bearer"],
+            AuthMethod.BasicAuth => L["Admin.ServerManagement.Auth.Basic"],
             AuthMethod.Password => L["Admin.ServerManagement.Auth.Password"],
             AuthMethod.ClientCredentials => L["Admin.ServerManagement.Auth.ClientCredentials"],
             _ => L["Admin.ServerManagement.Auth.Unknown"]

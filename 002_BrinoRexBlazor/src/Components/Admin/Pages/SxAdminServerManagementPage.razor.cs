@@ -390,7 +390,7 @@ public partial class SxAdminServerManagementPage
     {
         ServerType.Keycloak => "key",
         ServerType.SharedProfile => "id-card",
-        ServerType.BrinoRex => "globe",
+        ServerType.BrinoRexApp => "globe",
         ServerType.DataServer => "database",
         _ => "server"
     };
@@ -399,7 +399,7 @@ public partial class SxAdminServerManagementPage
     {
         ServerType.Keycloak => L["Admin.ServerManagement.ServerType.Keycloak"],
         ServerType.SharedProfile => L["Admin.ServerManagement.ServerType.SharedProfile"],
-        ServerType.BrinoRex => L["Admin.ServerManagement.ServerType.BrinoRexApp"],
+        ServerType.BrinoRexApp => L["Admin.ServerManagement.ServerType.BrinoRexApp"],
         ServerType.DataServer => "DataServer",
         _ => L["Admin.ServerManagement.ServerType.Unknown"]
     };
@@ -409,7 +409,7 @@ public partial class SxAdminServerManagementPage
         AuthMethod.None => L["Admin.ServerManagement.Auth.None"],
         AuthMethod.BearerToken => L["Admin.ServerManagement.Auth.Bearer"],
         AuthMethod.BasicAuth => L["Admin.ServerManagement.Auth.Basic"],
-        AuthMethod.UserPassword => L["Admin.ServerManagement.Auth.Password"],
+        AuthMethod.Password => L["Admin.ServerManagement.Auth.Password"],
         AuthMethod.ClientCredentials => L["Admin.ServerManagement.Auth.ClientCredentials"],
         _ => L["Admin.ServerManagement.Auth.Unknown"]
     };

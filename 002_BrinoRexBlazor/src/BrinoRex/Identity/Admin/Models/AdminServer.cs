@@ -6,7 +6,7 @@ public enum ServerType
     Unknown,
     Keycloak,
     DataServer,
-    SharedProfileApi,
+    SharedProfile,
     BrinoRexApp
 }
 
