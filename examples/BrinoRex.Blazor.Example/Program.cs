@@ -11,6 +11,8 @@ using BrinoRex.Identity.Admin.Models;
 using BrinoRex.Identity.Admin.Providers;
 using BrinoRex.Identity.Admin.Services;
 using BrinoRex.Identity.Local;
+using BrinoRex.Blazor.Components.Admin.Services;
+using BrinoRex.Stubs.DataServer;
 using BrinoRex.Stubs.Identity;
 using BrinoRex.Stubs.Sync;
 
@@ -35,7 +37,12 @@ builder.Services.AddScoped<IIdentityService, LocalIdentityService>();
 builder.Services.AddSingleton<IKeycloakAdminClientFactory, InMemoryKeycloakClientFactory>();
 builder.Services.AddSingleton<IAdminProviderFactory, AdminProviderFactory>();
 builder.Services.AddSingleton<IAdminConfigStorage>(_ => new InMemoryAdminConfigStorage(
-    [new AdminServer { Name = "Keycloak (stand-in)", Type = ServerType.Keycloak, BaseUrl = "http://keycloak.stub", DefaultRealm = "brinorex", IsDefault = true }]));
+    [new AdminServer { Name = "Keycloak (stand-in)", Type = ServerType.Keycloak, BaseUrl = "http://keycloak.stub", DefaultRealm = "brinorex", IsDefault = true },
+     new AdminServer { Name = "Data server (stand-in)", Type = ServerType.DataServer, BaseUrl = "http://dataserver.stub" }]));
+// Admin data screens: the data/sync server they administer is the in-memory stand-in from stubs/.
+builder.Services.AddSingleton<InMemoryDataServer>();
+builder.Services.AddSingleton<IDataServerAdminService>(sp => sp.GetRequiredService<InMemoryDataServer>());
+builder.Services.AddSingleton<IAdminUserService2>(sp => sp.GetRequiredService<InMemoryDataServer>());
 builder.Services.AddScoped<AdminContextService>();
 builder.Services.AddScoped<BrinoRexClientProvisioner>();
 builder.Services.AddScoped<IBrinoRexClientProvisioner>(sp => sp.GetRequiredService<BrinoRexClientProvisioner>());
