@@ -4,19 +4,14 @@ using Microsoft.AspNetCore.Components.Web;
 using Microsoft.JSInterop;
 using BrinoRex.Blazor.Models;
 using BrinoRex.Blazor.Services;
-using BrinoRex.Blazor.Services.AI;
 using BrinoRex.Core;
-using BrinoRex.Core.Models;
-using BrinoRex.Blazor.Resources;
 using BrinoRex.Identity;
 using BrinoRex.AI.Abstractions;
-using BrinoRex.AI.Models;
 using System.Reflection;
 using System.Text.Json;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
 using BrinoRex.Core.Sync;
-using BrinoRex.Core.SdkMode;
 
 namespace BrinoRex.Blazor.Components;
 
@@ -72,7 +67,7 @@ public partial class SxAppShell : SxComponentBase, IAsyncDisposable
         if (IsDisabled)
             return;
 
-        await ToggleCollapsedAsync(userInitiated: true);
+        await ToggleCollapsedAsync(isManual: true);
     }
 
     private SxDrawerOverlayMode GetDrawerOverlayMode()

@@ -2,10 +2,6 @@ using Markdig;
 using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Rendering;
 using Microsoft.AspNetCore.Components.Web;
-using BrinoRex.Blazor.Configuration;
-using BrinoRex.Blazor.Extensions;
-using BrinoRex.Blazor.Infrastructure;
-using BrinoRex.Blazor.Internal;
 using BrinoRex.Blazor.Models;
 using BrinoRex.Blazor.Services;
 using System;
@@ -16,14 +12,6 @@ namespace BrinoRex.Blazor.Components;
 
 public partial class SxAppShell
 {
-    private enum Breakpoint
-    {
-        Small,
-        Medium,
-        Large,
-        ExtraLarge
-    }
-
     /// <summary>
     /// An override counts as present if either the override callback or the plain callback is
     /// bound.
@@ -303,7 +291,7 @@ public partial class SxAppShell
                             {
                                 // The flag passed to Content is true only at the ExtraLarge
                                 // breakpoint.
-                                statusSlotBuilder.AddContent(0, Content(_currentBreakpoint >= Breakpoint.ExtraLarge));
+                                statusSlotBuilder.AddContent(0, Content(_currentBreakpoint >= Breakpoint.XL));
                             }));
                             slotBuilder.CloseComponent();
                         }));

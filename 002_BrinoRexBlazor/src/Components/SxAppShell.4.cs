@@ -53,7 +53,7 @@ public partial class SxAppShell : SxComponentBase, IAsyncDisposable
         if (string.IsNullOrWhiteSpace(request.Href))
             return;
 
-        var target = ResolveNavigationTarget(request.Target);
+        var target = ResolveNavigationTarget(request.Target ?? SxNavMenuNavigationTarget.Default);
         if (target is SxNavMenuNavigationTarget.External or SxNavMenuNavigationTarget.NewTab)
         {
             await OpenExternalAsync(request.Href, target == SxNavMenuNavigationTarget.NewTab);
@@ -87,7 +87,7 @@ public partial class SxAppShell : SxComponentBase, IAsyncDisposable
                 route,
                 SxNavigationPerformanceStage.Skipped,
                 navigationStartedAt,
-                reason: "already-active");
+                detail: "already-active");
             return;
         }
 

@@ -254,7 +254,7 @@ public partial class SxAppShell : SxComponentBase, IAsyncDisposable
     /// Keyed by route. The int is stored next to each context and is used to decide whether the
     /// cached context still applies.
     /// </summary>
-    private readonly Dictionary<string, (int, SxAppShellNavigationContext)> _routeNavigationContexts = new();
+    private readonly Dictionary<string, (int EntryIndex, SxAppShellNavigationContext Context)> _routeNavigationContexts = new();
 
     /// <summary>Creates or returns the notifier for the default content.
     /// Callbacks write the direct shell-content chrome fields and request a render.</summary>

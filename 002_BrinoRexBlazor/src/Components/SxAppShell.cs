@@ -2,7 +2,6 @@ using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Rendering;
 using Microsoft.AspNetCore.Components.Web;
 using Microsoft.AspNetCore.Localization;
-using BrinoRex.Blazor.Internal;
 using BrinoRex.Blazor.Services;
 using BrinoRex.Blazor.Models;
 using BrinoRex.Core;

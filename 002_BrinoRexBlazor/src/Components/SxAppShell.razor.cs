@@ -209,7 +209,7 @@ public partial class SxAppShell : SxComponentBase, IAsyncDisposable
 
     /// <summary>Controls how the root shell participates in host-provided sizing.</summary>
     [Parameter]
-    public SxAppShellSizingMode SizingMode { get; set; } = SxAppShellSizingMode.FillParent;
+    public SxAppShellSizingMode SizingMode { get; set; } = SxAppShellSizingMode.Viewport;
 
     /// <summary>Binds to the sidebar collapse state.</summary>
     [Parameter]
@@ -247,7 +247,7 @@ public partial class SxAppShell : SxComponentBase, IAsyncDisposable
     /// HamburgerOnly leaves the shell header visible and expands the sidebar on demand.
     /// </summary>
     [Parameter]
-    public SxAppShellCollapsedRailMode CollapsedRailMode { get; set; } = SxAppShellCollapsedRailMode.ReplaceWithDrawer;
+    public SxAppShellCollapsedRailMode CollapsedRailMode { get; set; } = SxAppShellCollapsedRailMode.Auto;
 
     /// <summary>
     /// When true, shows a bottom, non-interactive operation status bar for diagnostics recorded by the registered
@@ -263,9 +263,9 @@ public partial class SxAppShell : SxComponentBase, IAsyncDisposable
     private bool HasDiagnosticsOperationAuditService =>
         ServiceProvider.GetService<IDiagnosticsOperationAuditService>() is not null;
 
-    /// <summary>Sidebar visual style. Defaults to Regular (current behavior). Larger = between Regular and Inset.</summary>
+    /// <summary>Sidebar visual style. Defaults to Standard; Inset sets the sidebar in from the edges.</summary>
     [Parameter]
-    public SxAppShellSidebarStyle SidebarStyle { get; set; } = SxAppShellSidebarStyle.Regular;
+    public SxAppShellSidebarStyle SidebarStyle { get; set; } = SxAppShellSidebarStyle.Standard;
 
     /// <summary>Optional NavBar slot configuration used while building the top, left, or right navigation lane.</summary>
     [Parameter]
@@ -298,7 +298,7 @@ public partial class SxAppShell : SxComponentBase, IAsyncDisposable
 
     /// <summary>Hierarchical navigation behavior mode.</summary>
     [Parameter]
-    public SxAppShellNavigationMode NavigationMode { get; set; } = SxAppShellNavigationMode.Avalonia;
+    public SxAppShellNavigationMode NavigationMode { get; set; } = SxAppShellNavigationMode.Auto;
 
     /// <summary>Optional: initial route to display. If null, renders Content with empty title.</summary>
     [Parameter]
@@ -318,7 +318,7 @@ public partial class SxAppShell : SxComponentBase, IAsyncDisposable
 
     /// <summary>Optional configured retained page cache strategy.</summary>
     [Parameter]
-    public SxAppShellRouteCacheMode RouteCacheMode { get; set; } = SxAppShellRouteCacheMode.ScrollOnly;
+    public SxAppShellRouteCacheMode RouteCacheMode { get; set; } = SxAppShellRouteCacheMode.FullRoute;
 
     /// <summary>Optional: format back history entries for display. (currentTitle, backEntry) => string</summary>
     [Parameter]
