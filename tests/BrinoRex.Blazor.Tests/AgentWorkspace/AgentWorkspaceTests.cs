@@ -196,4 +196,43 @@ public class AgentWorkspaceTests
         Assert.Equal([BrinoRexPermissionVerdict.Deny, BrinoRexPermissionVerdict.Allow], model.RecentlyDecided.Select(a => a.Decision!.Verdict));
         Assert.Equal("not that one", model.RecentlyDecided[0].Decision!.Reason);
     }
+
+    private sealed class Directory : IBrinoRexAgentDirectory
+    {
+        public ValueTask<BrinoRexAgentDefinition?> GetAsync(string agentId, CancellationToken cancellationToken = default)
+            => ValueTask.FromResult<BrinoRexAgentDefinition?>(agentId == "writer" ? new BrinoRexAgentDefinition("writer", "Writer") { AvatarEmoji = "✍" } : null);
+    }
+
+    [Fact]
+    public async Task Team_model_builds_the_member_tree_and_the_team_timeline()
+    {
+        var start = DateTimeOffset.UtcNow;
+        var orchestrator = new Orchestrator();
+        orchestrator.Runs.Add(new BrinoRexAgentRun("lead", "planner", BrinoRexAgentRunStatus.Running) { StartedAt = start });
+        orchestrator.Runs.Add(new BrinoRexAgentRun("m2", "researcher", BrinoRexAgentRunStatus.Completed) { ParentRunId = "lead", StartedAt = start.AddSeconds(2) });
+        orchestrator.Runs.Add(new BrinoRexAgentRun("m1", "writer", BrinoRexAgentRunStatus.Running) { ParentRunId = "lead", StartedAt = start.AddSeconds(1) });
+        orchestrator.Events["lead"] =
+        [
+            new BrinoRexAgentAppActivityEvent("t1", "team", "member started") { Data = new JsonObject { ["phase"] = "delegated", ["agentId"] = "writer", ["round"] = 1 } },
+            new BrinoRexAgentAppActivityEvent("t1", "capability", "set-mode ran"),
+        ];
+        var services = new ServiceCollection()
+            .AddSingleton<IBrinoRexAgentOrchestrator>(orchestrator)
+            .AddSingleton<IBrinoRexAgentDirectory>(new Directory())
+            .BuildServiceProvider();
+        await using var model = new SxAgentTeamViewModel { TargetParentRunId = "lead" };
+        await model.InitializeAsync(new SxPresentationModelContext(services));
+
+        Assert.True(model.IsLive);
+        // Members are listed in the order they started, each with its agent's avatar when the directory has one.
+        Assert.Equal(["writer", "researcher"], model.Root!.Children.Select(c => c.Run.AgentId));
+        Assert.Equal(["✍", null], model.Root.Children.Select(c => c.AvatarEmoji));
+        var entry = Assert.Single(model.Timeline);
+        Assert.Equal(("delegated", "writer", 1), (entry.Phase, entry.AgentId, entry.Round));
+
+        // A run id the orchestrator does not know leaves no tree.
+        model.TargetParentRunId = "missing";
+        await model.RefreshAsync();
+        Assert.Null(model.Root);
+    }
 }

@@ -22,6 +22,24 @@ public sealed record BrinoRexAgentRun(string RunId, string AgentId, BrinoRexAgen
     public string? Name { get; init; }
     /// <summary>A title taken from the run's first message.</summary>
     public string? Title { get; init; }
+    /// <summary>The agent's display name when the run started.</summary>
+    public string? AgentName { get; init; }
+    public DateTimeOffset StartedAt { get; init; } = DateTimeOffset.UtcNow;
+    /// <summary>The run that started this one (a team member's run points at its lead's run).</summary>
+    public string? ParentRunId { get; init; }
+}
+
+/// <summary>An agent the user can run: its id, name and look.</summary>
+public sealed record BrinoRexAgentDefinition(string AgentId, string Name)
+{
+    public string? AvatarEmoji { get; init; }
+}
+
+/// <summary>The agents defined for the app.</summary>
+public interface IBrinoRexAgentDirectory
+{
+    /// <summary>The agent with that id, or null when there is none.</summary>
+    ValueTask<BrinoRexAgentDefinition?> GetAsync(string agentId, CancellationToken cancellationToken = default);
 }
 
 /// <summary>Something the app did on a run's behalf (a capability ran, a team phase, a compaction …), logged beside the model's events.</summary>
@@ -43,7 +61,7 @@ public interface IBrinoRexAgentOrchestrator
     event Action<BrinoRexAgentRun>? RunCompleted;
 
     /// <summary>The runs of an app (all runs when appId is null), newest first.</summary>
-    Task<IReadOnlyList<BrinoRexAgentRun>> ListRunsAsync(string? appId, CancellationToken cancellationToken = default);
+    Task<IReadOnlyList<BrinoRexAgentRun>> ListRunsAsync(string? appId = null, CancellationToken cancellationToken = default);
 
     Task<BrinoRexAgentRun?> GetRunAsync(string runId, CancellationToken cancellationToken = default);
 
