@@ -2,7 +2,10 @@ using System.Text.Json;
 using System.Text.Json.Nodes;
 using Bunit;
 using BrinoRex.AI.Abstractions;
+using BrinoRex.AI.Abstractions.Capabilities;
 using BrinoRex.AI.Runtime;
+using BrinoRex.AI.Runtime.Capabilities;
+using BrinoRex.Blazor.Presentation.Agent;
 using BrinoRex.Blazor.Components;
 using BrinoRex.Blazor.Presentation;
 using BrinoRex.Blazor.Services;
@@ -234,5 +237,31 @@ public class AgentWorkspaceTests
         model.TargetParentRunId = "missing";
         await model.RefreshAsync();
         Assert.Null(model.Root);
+    }
+
+    [Fact]
+    public async Task Capability_explorer_model_lists_the_registry_and_filters_by_query()
+    {
+        var services = new ServiceCollection()
+            .AddSingleton<IThemeState>(new ThemeState())
+            .AddScoped<ThemeAgentCapabilities>()
+            .AddBrinoRexAgentCapabilities()
+            .BuildServiceProvider()
+            .CreateScope().ServiceProvider;
+        services.GetRequiredService<IBrinoRexAgentCapabilityRegistry>().Register(new ReflectionCapabilityProvider(
+            typeof(ThemeAgentCapabilities), new BrinoRexAgentCapabilityActivation(true, null, typeof(ThemeAgentCapabilities))));
+        await using var model = new SxAgentCapabilityExplorerModel();
+        await model.InitializeAsync(new SxPresentationModelContext(services));
+
+        var names = model.Groups.SelectMany(g => g.Capabilities).Select(c => c.Name).ToList();
+        Assert.Contains("set-mode", names);
+        Assert.Contains("set-font-scale", names);
+
+        model.SetQuery("font");
+        Assert.Contains("set-font-scale", model.Groups.SelectMany(g => g.Capabilities).Select(c => c.Name));
+        Assert.DoesNotContain("set-mode", model.Groups.SelectMany(g => g.Capabilities).Select(c => c.Name));
+
+        model.SetQuery("no such capability");
+        Assert.Empty(model.Groups.SelectMany(g => g.Capabilities));
     }
 }
