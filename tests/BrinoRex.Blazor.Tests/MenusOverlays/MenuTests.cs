@@ -21,13 +21,14 @@ public class MenuTests
         Assert.Empty(cut.FindAll("[role=menuitem]"));
 
         cut.Find("button").Click();
-        var items = cut.FindAll("[role=menuitem]");
-        Assert.Equal(2, items.Count);
+        cut.WaitForAssertion(() => Assert.Equal(2, cut.FindAll("[role=menuitem]").Count), TimeSpan.FromSeconds(5));
+        // The menu stays hidden until it has been placed next to its trigger.
+        cut.WaitForAssertion(() => Assert.DoesNotContain("hidden", cut.Find("[role=menu]").GetAttribute("style") ?? ""), TimeSpan.FromSeconds(5));
 
-        items[1].Click();
+        cut.FindAll("[role=menuitem]")[1].Click();
 
-        Assert.Equal(new[] { "save" }, chosen);
+        cut.WaitForAssertion(() => Assert.Equal(new[] { "save" }, chosen), TimeSpan.FromSeconds(5));
         Assert.Equal("Save", change?.Text);
-        cut.WaitForAssertion(() => Assert.Empty(cut.FindAll("[role=menuitem]")));
+        cut.WaitForAssertion(() => Assert.Empty(cut.FindAll("[role=menuitem]")), TimeSpan.FromSeconds(5));
     }
 }
