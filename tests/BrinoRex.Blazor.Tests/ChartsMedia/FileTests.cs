@@ -74,3 +74,40 @@ public class FileTests : ChartsMediaContext
         Assert.Equal([true, false], dragging);
     }
 }
+
+public class UploadAndEditorTests : ChartsMediaContext
+{
+    [Fact]
+    public void File_upload_lists_picked_files_and_refuses_more_than_its_maximum()
+    {
+        var raised = 0;
+        var cut = Render<SxFileUpload>(p => p.Add(c => c.Multiple, true).Add(c => c.MaximumFileCount, 2).Add(c => c.OnFilesChanged, _ => raised++));
+        cut.FindComponent<Microsoft.AspNetCore.Components.Forms.InputFile>().UploadFiles(
+            InputFileContent.CreateFromText("a", "a.txt"), InputFileContent.CreateFromText("bb", "b.txt"));
+        Assert.Equal(1, raised);
+        Assert.Contains("a.txt", cut.Markup);
+        Assert.Contains("b.txt", cut.Markup);
+
+        // Three files where two are allowed: the pick is refused and nothing is reported.
+        try
+        {
+            cut.FindComponent<Microsoft.AspNetCore.Components.Forms.InputFile>().UploadFiles(
+                InputFileContent.CreateFromText("1", "1.txt"), InputFileContent.CreateFromText("2", "2.txt"), InputFileContent.CreateFromText("3", "3.txt"));
+        }
+        catch (InvalidOperationException)
+        {
+        }
+        Assert.Equal(1, raised);
+        Assert.DoesNotContain("3.txt", cut.Markup);
+    }
+
+    [Fact]
+    public void Markdown_editor_reports_typed_text()
+    {
+        string? text = null;
+        var cut = Render<SxMarkdownEditor>(p => p.Add(c => c.Value, "# a").Add(c => c.ValueChanged, v => text = v));
+        Assert.Equal("# a", cut.Find("textarea").GetAttribute("value") ?? cut.Find("textarea").TextContent);
+        cut.Find("textarea").Input("# b\n\ntext");
+        Assert.Equal("# b\n\ntext", text);
+    }
+}
