@@ -27,9 +27,14 @@ public class ChartTests : ChartsMediaContext
         Assert.Equal(2, ChartDraws().Count);
         Assert.Equal([40.0, 50.0], second.GetProperty("series")[0].GetProperty("data").EnumerateArray().Select(e => e.GetDouble()));
 
+        // An empty data set draws an empty series rather than the sample values.
+        cut.Render(p => p.Add(c => c.Data, Array.Empty<object>()));
+        Assert.Empty(JsonDocument.Parse(ChartDraws().Last()).RootElement.GetProperty("series")[0].GetProperty("data").EnumerateArray());
+        Assert.Equal(3, ChartDraws().Count);
+
         // A render with unchanged options does not redraw.
         cut.Render(p => p.Add(c => c.Class, "x"));
-        Assert.Equal(2, ChartDraws().Count);
+        Assert.Equal(3, ChartDraws().Count);
     }
 
     [Fact]

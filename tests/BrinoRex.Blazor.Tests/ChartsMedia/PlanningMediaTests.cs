@@ -52,8 +52,8 @@ public class PlanningMediaTests : ChartsMediaContext
             .AddChildContent<SxTimelineItem>(i => i.Add(x => x.HeaderText, "Shipped"))
             .AddChildContent<SxTimelineItem>(i => i.Add(x => x.HeaderText, "Delivered")));
         Assert.Equal(3, cut.FindComponents<SxTimelineItem>().Count);
-        Assert.Contains("Shipped", cut.Markup);
-        Assert.Equal(1, cut.FindComponents<SxTimelineItem>().Count(i => i.Instance.Current || i.Markup.Contains("current")));
+        var current = cut.Find("[aria-current=step]");
+        Assert.Contains("Shipped", current.TextContent);
     }
 
     [Fact]
