@@ -37,7 +37,7 @@ public class ServerTests : BunitContext
     private void ChooseMenuItem(IRenderedComponent<SxAdminServerManagementPage> cut, int card, string key)
     {
         cut.FindAll(".sx-card.sx-admin-server-card")[card].QuerySelector("button")!.Click();
-        cut.FindAll("[role=menuitem]").Single(i => i.TextContent.Trim() == _l[key]).Click();
+        cut.WaitForElements("[role=menuitem]").Single(i => i.TextContent.Trim() == _l[key]).Click();
     }
 
     [Fact]
@@ -109,5 +109,37 @@ public class ServerTests : BunitContext
 
         Assert.Equal("data", value?.Id);
         cut.WaitForAssertion(() => Assert.Equal("data", Services.GetRequiredService<AdminContextService>().CurrentServer?.Id));
+    }
+
+    [Fact]
+    public async Task Server_list_selects_a_server_as_current_and_deletes_one()
+    {
+        var selected = new List<string>();
+        var cut = Render<SxAdminServerList>(p => p
+            .Add(x => x.TestConnectionHandler, _dataServer.TestConnectionAsync)
+            .Add(x => x.OnServerSelected, s => selected.Add(s.Id)));
+        var cards = () => cut.FindAll(".sx-card.sx-admin-server-card");
+        // The connection tests run in the background on first render; wait until both have answered.
+        cut.WaitForAssertion(() =>
+        {
+            Assert.Contains("Connected", cards()[1].TextContent);
+            Assert.Contains("No Keycloak server answers", cards()[0].TextContent);
+        });
+        void Choose(int card, string text)
+        {
+            // A menu closes with an animation; the next one opens once the last has gone.
+            cut.WaitForAssertion(() => Assert.Empty(cut.FindAll("[role=menuitem]")), TimeSpan.FromSeconds(5));
+            cards()[card].QuerySelectorAll("button").Last().Click();
+            cut.WaitForElements("[role=menuitem]").Single(i => i.TextContent.Trim() == text).Click();
+        }
+
+        Choose(1, "Select as Current");
+        cut.WaitForAssertion(() => Assert.Equal(["data"], selected));
+        Assert.Equal("data", (await _storage.GetServersAsync()).Single(s => s.IsDefault).Id);
+
+        Choose(0, "Delete");
+        cut.FindAll("button").Last(b => b.TextContent.Trim() == "Delete").Click();
+        cut.WaitForAssertion(() => Assert.Single(cards()));
+        Assert.Equal(["data"], (await _storage.GetServersAsync()).Select(s => s.Id));
     }
 }
