@@ -1,5 +1,6 @@
 using BrinoRex.Blazor.AspNetCore;
 using BrinoRex.Blazor.Components;
+using BrinoRex.Blazor.Services;
 using BrinoRex.Blazor.Example.Components;
 using BrinoRex.Blazor.Components.Identity.Setup;
 using BrinoRex.Core.Identity;
@@ -20,6 +21,8 @@ builder.Services.AddRazorComponents()
     .AddInteractiveServerComponents();
 
 builder.Services.AddNextDesignSystemWithAspNetCore();
+// The nav links (SxNavMenuLink) look up global pages; no library registration adds this service.
+builder.Services.AddScoped<IGlobalPageService, GlobalPageService>();
 
 // Sync (/sync page): the stand-in sync server from stubs/, the local copy of the synced tables, the status service.
 builder.Services.AddSingleton<ISyncServer>(_ => InMemorySyncServer.FromJsonFile(Path.Combine(AppContext.BaseDirectory, "sync-seed.json")));
