@@ -304,9 +304,9 @@ internal static partial class PrimitiveDiagnosticsAssistantSurface
     /// constants above, because the model calls tools by the exact names it reads here.
     /// </summary>
     public static readonly BrinoRexPromptSection Prompt = new(
-        Id: "diagnostics-agent-primitives",
-        Title: "Diagnostics agent primitives",
-        Text: """
+        id: "diagnostics-agent-primitives",
+        label: "Diagnostics agent primitives",
+        content: """
 Diagnostics primitives: primary diagnostics UI/service loop.
 Use list-agent-tools for diagnostics-operator actions only. Use browse-operable-scope or query-operable-graph with active UI when available to discover diagnostics-panel scopes directly. If the catalog has an empty or sparse panel scope, tell the user that diagnostics panel discovery returned nothing. Do not escape into business read-models, pages/questions/answers, incidents, products, or proofs. Declared process tools are unknown-agent/LAN-CLI tools, not diagnostics-panel primitives; do not call or describe them unless an active diagnostics tool yields candidates.
 The host-trusted diagnostics surface is authoritative for eligible and running panels, even when the agent cannot directly select, activate, or confirm which window is visible. If such windows are missing from the catalog, report a bounded product-safe blocker instead. A missing application root usually means the diagnostics panel is not eligible for agent control; do not retry the same probes for the rest of the request.

@@ -37,3 +37,14 @@ public enum BrinoRexToolPlanningRole
     ExecuteBySemantic = 9,
     ToolProposal = 10,
 }
+
+/// <summary>Who is shown a tool: the model's tool list, the assistant's surfaces, automation; Hidden is run only by code that names it.</summary>
+[Flags]
+public enum BrinoRexToolVisibility
+{
+    Hidden = 0,
+    Model = 1,
+    Assistant = 2,
+    Automation = 4,
+    Always = Model | Assistant | Automation,
+}

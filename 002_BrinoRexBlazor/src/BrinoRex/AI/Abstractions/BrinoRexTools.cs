@@ -14,7 +14,7 @@ public sealed record BrinoRexToolDefinition(string Name, string Description, Jso
     public BrinoRexAgentCapabilityKind? CapabilityKind { get; init; }
     /// <summary>Route the agent must open before the tool runs (route-bound capabilities).</summary>
     public string? ActivationRoute { get; init; }
-    public string? Visibility { get; init; }
+    public BrinoRexToolVisibility Visibility { get; init; } = BrinoRexToolVisibility.Always;
     public IReadOnlyList<string> CapabilityDomains { get; init; } = Array.Empty<string>();
     public BrinoRexToolPlanningRole PlanningRole { get; init; }
 }
@@ -38,7 +38,7 @@ public sealed record BrinoRexToolResult(string Id, string ToolName, bool Succeed
     /// <summary>The call this result answers (same as <see cref="Id"/>).</summary>
     public string ToolCallId => Id;
     public string? Summary { get; init; }
-    public JsonNode? Data { get; init; }
+    public JsonNode? Data { get; set; }
     public string? Error { get; init; }
     /// <summary>Machine-readable failure class: NotFound, InvalidArguments, PermissionDenied, ApprovalRequired, ExecutionFailed …</summary>
     public string? ErrorCode { get; init; }
