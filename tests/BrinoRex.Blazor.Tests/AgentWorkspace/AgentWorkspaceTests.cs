@@ -264,4 +264,30 @@ public class AgentWorkspaceTests
         model.SetQuery("no such capability");
         Assert.Empty(model.Groups.SelectMany(g => g.Capabilities));
     }
+
+    [Fact]
+    public void Review_queue_approves_one_call_and_denies_another_only_with_a_reason()
+    {
+        using var ctx = Context();
+        var store = new InMemoryBrinoRexPendingApprovalStore();
+        var tool = new BrinoRexToolDefinition("delete-file", "Delete a file", JsonDocument.Parse("{}").RootElement);
+        store.Add(new BrinoRexToolCall("c1", "delete-file", new JsonObject { ["path"] = "a.txt" }, new BrinoRexToolCallContext("run-1")), tool, null);
+        store.Add(new BrinoRexToolCall("c2", "delete-file", new JsonObject { ["path"] = "b.txt" }, new BrinoRexToolCallContext("run-1")), tool, null);
+        ctx.Services.AddSingleton<IBrinoRexPendingApprovalStore>(store);
+
+        var queue = ctx.Render<SxAgentReviewQueue>(p => p.Add(q => q.ShowWorkboard, false));
+        queue.WaitForAssertion(() => Assert.Equal(2, queue.FindAll("button.sx-agent-review__approve").Count));
+
+        queue.FindAll("button.sx-agent-review__approve")[0].Click();
+        queue.WaitForAssertion(() => Assert.Single(queue.FindAll("button.sx-agent-review__approve")));
+
+        // Deny stays disabled until a reason is typed.
+        Assert.True(queue.Find("button.sx-agent-review__deny").HasAttribute("disabled"));
+        queue.Find(".sx-agent-review__reason input").Change("wrong file");
+        queue.Find("button.sx-agent-review__deny").Click();
+
+        queue.WaitForAssertion(() => Assert.Empty(queue.FindAll("button.sx-agent-review__approve")));
+        Assert.Empty(store.Pending);
+        Assert.Equal(2, queue.FindAll(".sx-agent-review__decided-item").Count);
+    }
 }

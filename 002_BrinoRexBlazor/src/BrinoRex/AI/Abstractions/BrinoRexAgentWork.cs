@@ -197,3 +197,12 @@ public enum BrinoRexPermissionAction
     ApproveAlways,
     AlwaysAllow = ApproveAlways,
 }
+
+/// <summary>How a message sent while a run is going reaches the agent.</summary>
+public enum BrinoRexAgentSteerMode
+{
+    /// <summary>Steers the current turn: the agent reads it at its next step.</summary>
+    FollowUp,
+    /// <summary>Queued as the next turn, after the current one finishes.</summary>
+    AppendAfterCurrentTurn,
+}

@@ -11,6 +11,10 @@ public enum BrinoRexAgentCapabilityKind
     Interactive,
     VirtualInputAction,
     Probe,
+    /// <summary>An agent object (a model exposed as a whole).</summary>
+    Object,
+    /// <summary>One of several alternative shapes of a capability.</summary>
+    Union,
 }
 
 /// <summary>
