@@ -53,3 +53,36 @@ public class DocumentTests : ChartsMediaContext
         Assert.Equal("<i>new</i>", edited);
     }
 }
+
+public class JsonEditorAndBrowserTests : ChartsMediaContext
+{
+    [Fact]
+    public async Task Json_editor_raw_mode_sends_valid_text_and_flags_invalid_text()
+    {
+        var sent = new List<string>();
+        var cut = Render<SxJsonEditor>(p => p.Add(c => c.Value, "{\"a\":1}").Add(c => c.ValueChanged, v => sent.Add(v)));
+        Assert.Contains("a", cut.Markup);
+
+        cut.FindAll("button").First(b => b.TextContent.Contains("Raw JSON") || b.GetAttribute("aria-label") == "Raw JSON").Click();
+        var raw = cut.FindComponent<SxTextArea>();
+        Assert.Contains("\"a\": 1", raw.Instance.Value);
+
+        await cut.InvokeAsync(() => raw.Instance.ValueChanged.InvokeAsync("{\"a\":2,\"b\":[true]}"));
+        Assert.Equal(["{\"a\":2,\"b\":[true]}"], sent);
+        Assert.Empty(cut.FindAll(".sx-json-validation-error"));
+
+        await cut.InvokeAsync(() => cut.FindComponent<SxTextArea>().Instance.ValueChanged.InvokeAsync("{\"a\":"));
+        Assert.Single(sent);
+        Assert.NotEmpty(cut.FindAll(".sx-json-validation-error"));
+    }
+
+    [Fact]
+    public void Browser_shows_its_address_in_a_frame_and_a_prompt_without_one()
+    {
+        var cut = Render<SxBrowser>(p => p.Add(c => c.Url, "https://example.org/"));
+        Assert.Equal("https://example.org/", cut.Find("iframe").GetAttribute("src"));
+        var empty = Render<SxBrowser>(p => p.Add(c => c.Url, ""));
+        Assert.Empty(empty.FindAll("iframe"));
+        Assert.NotEmpty(empty.FindAll(".sx-browser-empty"));
+    }
+}
