@@ -99,6 +99,16 @@ public class SxSelect<TValue> : SxComponentBase, IAsyncDisposable
         get => LabelSelector;
         set => LabelSelector = value;
     }
+
+    /// <summary>
+    /// Alias of LabelSelector.
+    /// </summary>
+    [Parameter]
+    public Func<TValue, string>? ItemText
+    {
+        get => LabelSelector;
+        set => LabelSelector = value;
+    }
     [Parameter] public SxInputAppearance Appearance { get; set; }
     [Parameter] public bool Compact { get; set; } = false;
     [Parameter] public bool Borderless { get; set; } = false;

@@ -1,10 +1,7 @@
 using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Web;
 using Microsoft.JSInterop;
-using BrinoRex.Blazor.Components.Layout;
-using BrinoRex.Blazor.Components.Notifications;
 using BrinoRex.Identity.Admin.Models;
-using BrinoRex.Localization;
 
 namespace BrinoRex.Blazor.Components.Admin.Pages;
 
@@ -1509,9 +1506,9 @@ public partial class SxAdminDataBrowserPage : LocalizedComponentBase
                             else
                             {
                                 __builder4.OpenComponent<SxBadge>(828);
-                                // Only the source "app" gets the filled badge. Every other value,
-                                // including null, is outlined.
-                                __builder4.AddComponentParameter(829, "Appearance", (object)Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck(context.Source == "app" ? BadgeAppearance.Filled : BadgeAppearance.Outline));
+                                // Only the source "app" gets the accent badge. Every other value,
+                                // including null, gets the lightweight one.
+                                __builder4.AddComponentParameter(829, "Appearance", (object)Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck(context.Source == "app" ? BadgeAppearance.Accent : BadgeAppearance.Lightweight));
                                 __builder4.AddAttribute(830, "ChildContent", (RenderFragment)(__builder5 =>
                                 {
                                     // A null source is labelled as "all".
