@@ -1,6 +1,5 @@
 using BrinoRex.Blazor.AspNetCore;
 using BrinoRex.Blazor.Components;
-using BrinoRex.Blazor.Services;
 using BrinoRex.Blazor.Example.Components;
 using BrinoRex.Blazor.Components.Identity.Setup;
 using BrinoRex.Blazor.Desktop;

@@ -1,5 +1,4 @@
 using BrinoRex.Blazor.Components;
-using BrinoRex.Blazor.Services;
 using Bunit;
 using Microsoft.AspNetCore.Components;
 using Microsoft.Extensions.DependencyInjection;
@@ -12,14 +11,18 @@ public class NavigationTests : StartTestContext
     [Fact]
     public void Choosing_a_nav_link_navigates_to_its_page_and_marks_it_current()
     {
-        Services.AddScoped<IGlobalPageService, GlobalPageService>();
         var nav = Services.GetRequiredService<NavigationManager>();
-        var cut = Render<SxNavMenuLink>(p => p.Add(x => x.Text, "Sync").Add(x => x.Href, "sync"));
+        var cut = Render<SxNavMenu>(p => p.AddChildContent(b =>
+        {
+            b.OpenComponent<SxNavMenuLink>(0); b.AddComponentParameter(1, "Text", "Home"); b.AddComponentParameter(2, "Href", "/"); b.CloseComponent();
+            b.OpenComponent<SxNavMenuLink>(3); b.AddComponentParameter(4, "Text", "Sync"); b.AddComponentParameter(5, "Href", "sync"); b.CloseComponent();
+        }));
 
-        cut.Find("a.sx-nav-menu-item-link").Click();
+        cut.Find("a[href='sync']").Click();
 
         Assert.Equal(nav.ToAbsoluteUri("sync").ToString(), nav.Uri);
         cut.Render();
-        Assert.Equal("page", cut.Find("a.sx-nav-menu-item-link").GetAttribute("aria-current"));
+        cut.WaitForAssertion(() => Assert.Equal("page", cut.Find("a[href='sync']").GetAttribute("aria-current")));
+        Assert.Null(cut.Find("a[href='/']").GetAttribute("aria-current"));
     }
 }
