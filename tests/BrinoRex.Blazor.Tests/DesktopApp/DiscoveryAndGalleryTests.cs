@@ -43,4 +43,26 @@ public class DiscoveryAndGalleryTests : DesktopAppTestContext
         cut.FindAll(".sx-discovery-tile")[1].Click();
         Assert.Equal("/notes", navigated);
     }
+
+    private static SxTaskOverviewTask Task(string id, params string[] routes) => new(
+        id, id.ToUpperInvariant(), null, "window", routes.LastOrDefault(), routes.Length - 1, DateTime.UtcNow,
+        routes.Select((r, i) => new SxTaskOverviewEntry(id + i, i, r, r, "", "window", i == routes.Length - 1, false)).ToArray());
+
+    [Fact]
+    public void Task_overview_shows_a_card_per_task_and_activates_the_clicked_one()
+    {
+        string? activated = null;
+        var cut = Render<SxTaskOverview>(p => p
+            .Add(x => x.Tasks, [Task("mail", "/mail"), Task("docs", "/docs", "/docs/a", "/docs/b")])
+            .Add(x => x.OnActivateTask, id => activated = id));
+
+        Assert.Equal(2, cut.FindAll(".sx-task-card").Count);
+        // Only a task with history beneath its current page offers its stack.
+        Assert.Single(cut.FindAll(".sx-task-card__stack-button"));
+        cut.FindAll(".sx-task-card")[1].Click();
+        Assert.Equal("docs", activated);
+
+        var empty = Render<SxTaskOverview>();
+        Assert.Single(empty.FindAll(".sx-task-overview__empty"));
+    }
 }
