@@ -49,6 +49,19 @@ public class FileTests : ChartsMediaContext
     }
 
     [Fact]
+    public void File_manager_lists_a_provider_folder_and_opens_a_subfolder()
+    {
+        var provider = new InMemoryFileSystemProvider(InMemoryFileNode.Folder("root", null,
+            InMemoryFileNode.Folder("docs", null, InMemoryFileNode.File("a.txt", 3)),
+            InMemoryFileNode.File("readme.md", 10)));
+        var cut = Render<SxFileManager>(p => p.Add(c => c.Provider, provider));
+        cut.WaitForAssertion(() => Assert.Equal(["docs", "readme.md"], cut.FindAll(".sx-file-manager__row-name").Select(e => e.TextContent.Trim()).OrderBy(n => n)));
+
+        var missing = Render<SxFileManager>(p => p.Add(c => c.Provider, provider).Add(c => c.InitialPath, "/nope"));
+        missing.WaitForAssertion(() => Assert.Empty(missing.FindAll(".sx-file-manager__row-name")));
+    }
+
+    [Fact]
     public void File_browser_shows_its_items_and_switches_to_grid()
     {
         var cut = Render<SxFileBrowser>(p => p.Add(c => c.CurrentItems, new[]

@@ -57,12 +57,22 @@ public class PlanningMediaTests : ChartsMediaContext
     }
 
     [Fact]
-    public void Scheduler_move_args_carry_the_event_and_its_new_span()
+    public async Task Scheduler_shows_its_events_and_moves_one_keeping_its_length()
     {
-        var meeting = new SxSchedulerEvent { Title = "Review", Start = new DateTime(2026, 2, 2, 9, 0, 0), End = new DateTime(2026, 2, 2, 10, 0, 0) };
-        var args = new SxSchedulerEventMoveEventArgs(meeting, meeting.Start.AddDays(1), meeting.End.AddDays(1));
-        Assert.Same(meeting, args.Item);
-        Assert.Equal(TimeSpan.FromHours(1), args.NewEnd - args.NewStart);
+        var review = new SxSchedulerEvent { Id = "r", Title = "Review", Start = new DateTime(2026, 2, 2, 9, 0, 0), End = new DateTime(2026, 2, 2, 10, 0, 0) };
+        var standup = new SxSchedulerEvent { Id = "s", Title = "Standup", Start = new DateTime(2026, 2, 3, 8, 0, 0), End = new DateTime(2026, 2, 3, 8, 15, 0) };
+        SxSchedulerEventMoveEventArgs? moved = null;
+        var cut = Render<SxScheduler>(p => p
+            .Add(c => c.Events, new[] { review, standup })
+            .Add(c => c.CurrentDate, new DateTime(2026, 2, 2))
+            .Add(c => c.View, SxSchedulerView.Week)
+            .Add(c => c.OnEventMove, e => moved = e));
+        Assert.Equal(["Review", "Standup"], cut.FindAll(".sx-scheduler__event-title").Select(e => e.TextContent.Trim()));
+
+        await cut.InvokeAsync(() => cut.Instance.MoveEventAsync("r", new DateTime(2026, 2, 4, 14, 0, 0)));
+        Assert.Same(review, moved!.Item);
+        Assert.Equal(new DateTime(2026, 2, 4, 15, 0, 0), moved.NewEnd);
+        await Assert.ThrowsAsync<ArgumentException>(() => cut.InvokeAsync(() => cut.Instance.MoveEventAsync("missing", DateTime.Today)));
     }
 
     [Fact]
