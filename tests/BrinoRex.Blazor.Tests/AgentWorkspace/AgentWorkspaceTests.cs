@@ -2,7 +2,10 @@ using System.Text.Json;
 using System.Text.Json.Nodes;
 using Bunit;
 using BrinoRex.AI.Abstractions;
+using BrinoRex.AI.Abstractions.Capabilities;
 using BrinoRex.AI.Runtime;
+using BrinoRex.AI.Runtime.Capabilities;
+using BrinoRex.Blazor.Presentation.Agent;
 using BrinoRex.Blazor.Components;
 using BrinoRex.Blazor.Presentation;
 using BrinoRex.Blazor.Services;
@@ -195,5 +198,96 @@ public class AgentWorkspaceTests
         Assert.Null(model.LastError);
         Assert.Equal([BrinoRexPermissionVerdict.Deny, BrinoRexPermissionVerdict.Allow], model.RecentlyDecided.Select(a => a.Decision!.Verdict));
         Assert.Equal("not that one", model.RecentlyDecided[0].Decision!.Reason);
+    }
+
+    private sealed class Directory : IBrinoRexAgentDirectory
+    {
+        public ValueTask<BrinoRexAgentDefinition?> GetAsync(string agentId, CancellationToken cancellationToken = default)
+            => ValueTask.FromResult<BrinoRexAgentDefinition?>(agentId == "writer" ? new BrinoRexAgentDefinition("writer", "Writer") { AvatarEmoji = "✍" } : null);
+    }
+
+    [Fact]
+    public async Task Team_model_builds_the_member_tree_and_the_team_timeline()
+    {
+        var start = DateTimeOffset.UtcNow;
+        var orchestrator = new Orchestrator();
+        orchestrator.Runs.Add(new BrinoRexAgentRun("lead", "planner", BrinoRexAgentRunStatus.Running) { StartedAt = start });
+        orchestrator.Runs.Add(new BrinoRexAgentRun("m2", "researcher", BrinoRexAgentRunStatus.Completed) { ParentRunId = "lead", StartedAt = start.AddSeconds(2) });
+        orchestrator.Runs.Add(new BrinoRexAgentRun("m1", "writer", BrinoRexAgentRunStatus.Running) { ParentRunId = "lead", StartedAt = start.AddSeconds(1) });
+        orchestrator.Events["lead"] =
+        [
+            new BrinoRexAgentAppActivityEvent("t1", "team", "member started") { Data = new JsonObject { ["phase"] = "delegated", ["agentId"] = "writer", ["round"] = 1 } },
+            new BrinoRexAgentAppActivityEvent("t1", "capability", "set-mode ran"),
+        ];
+        var services = new ServiceCollection()
+            .AddSingleton<IBrinoRexAgentOrchestrator>(orchestrator)
+            .AddSingleton<IBrinoRexAgentDirectory>(new Directory())
+            .BuildServiceProvider();
+        await using var model = new SxAgentTeamViewModel { TargetParentRunId = "lead" };
+        await model.InitializeAsync(new SxPresentationModelContext(services));
+
+        Assert.True(model.IsLive);
+        // Members are listed in the order they started, each with its agent's avatar when the directory has one.
+        Assert.Equal(["writer", "researcher"], model.Root!.Children.Select(c => c.Run.AgentId));
+        Assert.Equal(["✍", null], model.Root.Children.Select(c => c.AvatarEmoji));
+        var entry = Assert.Single(model.Timeline);
+        Assert.Equal(("delegated", "writer", 1), (entry.Phase, entry.AgentId, entry.Round));
+
+        // A run id the orchestrator does not know leaves no tree.
+        model.TargetParentRunId = "missing";
+        await model.RefreshAsync();
+        Assert.Null(model.Root);
+    }
+
+    [Fact]
+    public async Task Capability_explorer_model_lists_the_registry_and_filters_by_query()
+    {
+        var services = new ServiceCollection()
+            .AddSingleton<IThemeState>(new ThemeState())
+            .AddScoped<ThemeAgentCapabilities>()
+            .AddBrinoRexAgentCapabilities()
+            .BuildServiceProvider()
+            .CreateScope().ServiceProvider;
+        services.GetRequiredService<IBrinoRexAgentCapabilityRegistry>().Register(new ReflectionCapabilityProvider(
+            typeof(ThemeAgentCapabilities), new BrinoRexAgentCapabilityActivation(true, null, typeof(ThemeAgentCapabilities))));
+        await using var model = new SxAgentCapabilityExplorerModel();
+        await model.InitializeAsync(new SxPresentationModelContext(services));
+
+        var names = model.Groups.SelectMany(g => g.Capabilities).Select(c => c.Name).ToList();
+        Assert.Contains("set-mode", names);
+        Assert.Contains("set-font-scale", names);
+
+        model.SetQuery("font");
+        Assert.Contains("set-font-scale", model.Groups.SelectMany(g => g.Capabilities).Select(c => c.Name));
+        Assert.DoesNotContain("set-mode", model.Groups.SelectMany(g => g.Capabilities).Select(c => c.Name));
+
+        model.SetQuery("no such capability");
+        Assert.Empty(model.Groups.SelectMany(g => g.Capabilities));
+    }
+
+    [Fact]
+    public void Review_queue_approves_one_call_and_denies_another_only_with_a_reason()
+    {
+        using var ctx = Context();
+        var store = new InMemoryBrinoRexPendingApprovalStore();
+        var tool = new BrinoRexToolDefinition("delete-file", "Delete a file", JsonDocument.Parse("{}").RootElement);
+        store.Add(new BrinoRexToolCall("c1", "delete-file", new JsonObject { ["path"] = "a.txt" }, new BrinoRexToolCallContext("run-1")), tool, null);
+        store.Add(new BrinoRexToolCall("c2", "delete-file", new JsonObject { ["path"] = "b.txt" }, new BrinoRexToolCallContext("run-1")), tool, null);
+        ctx.Services.AddSingleton<IBrinoRexPendingApprovalStore>(store);
+
+        var queue = ctx.Render<SxAgentReviewQueue>(p => p.Add(q => q.ShowWorkboard, false));
+        queue.WaitForAssertion(() => Assert.Equal(2, queue.FindAll("button.sx-agent-review__approve").Count));
+
+        queue.FindAll("button.sx-agent-review__approve")[0].Click();
+        queue.WaitForAssertion(() => Assert.Single(queue.FindAll("button.sx-agent-review__approve")));
+
+        // Deny stays disabled until a reason is typed.
+        Assert.True(queue.Find("button.sx-agent-review__deny").HasAttribute("disabled"));
+        queue.Find(".sx-agent-review__reason input").Change("wrong file");
+        queue.Find("button.sx-agent-review__deny").Click();
+
+        queue.WaitForAssertion(() => Assert.Empty(queue.FindAll("button.sx-agent-review__approve")));
+        Assert.Empty(store.Pending);
+        Assert.Equal(2, queue.FindAll(".sx-agent-review__decided-item").Count);
     }
 }
