@@ -627,3 +627,144 @@
     };
 })();
 // ---- end charts-media ----
+
+// ---- start: app shell (sx_layout breakpoints, sidebar drag, bar heights, collapsed state) and nav bar (sx_navbar) ----
+(function () {
+    window.sx_layout = window.sx_layout || {};
+    const shells = new Map();
+    const shellOf = id => { if (!shells.has(id)) shells.set(id, {}); return shells.get(id); };
+    const root = id => document.getElementById(id);
+    // Minimum widths (px) of each breakpoint; a config value ("640" or "640px") replaces the default.
+    const defaults = { sm: 576, md: 768, lg: 992, xl: 1200 };
+
+    function resolveBreakpoint(width, config) {
+        const min = k => { const v = parseFloat(config && config[k]); return isNaN(v) ? defaults[k] : v; };
+        if (width >= min('xl')) return 'XL';
+        if (width >= min('lg')) return 'LG';
+        if (width >= min('md')) return 'MD';
+        if (width >= min('sm')) return 'SM';
+        return 'XS';
+    }
+
+    window.sx_layout.observeBreakpoints = function (shellId, dotnetRef, config, useContainer) {
+        window.sx_layout.unobserveBreakpoints(shellId);
+        const el = root(shellId);
+        const state = shellOf(shellId);
+        let last = null;
+        const measure = () => {
+            const target = useContainer && el && el.parentElement ? el.parentElement : null;
+            const width = target ? target.getBoundingClientRect().width : window.innerWidth;
+            const bp = resolveBreakpoint(width, config);
+            if (bp !== last) { last = bp; dotnetRef.invokeMethodAsync('OnBreakpointChanged', bp).catch(() => { }); }
+        };
+        if (useContainer && el && el.parentElement && window.ResizeObserver) {
+            state.bpObserver = new ResizeObserver(measure);
+            state.bpObserver.observe(el.parentElement);
+        } else {
+            state.bpListener = measure;
+            window.addEventListener('resize', measure);
+        }
+        measure();
+    };
+
+    window.sx_layout.unobserveBreakpoints = function (shellId) {
+        const state = shells.get(shellId);
+        if (!state) return;
+        if (state.bpObserver) { state.bpObserver.disconnect(); state.bpObserver = null; }
+        if (state.bpListener) { window.removeEventListener('resize', state.bpListener); state.bpListener = null; }
+    };
+
+    // Dragging the splitter sets the sidebar width on the shell; the final width goes back to .NET on release.
+    window.sx_layout.initShellDragging = function (shellId, width, minWidth, maxWidth, dotnetRef) {
+        const el = root(shellId);
+        const splitter = el && el.querySelector('.sx-shell-splitter');
+        if (!splitter || splitter.dataset.sxDragInit) return;
+        splitter.dataset.sxDragInit = '1';
+        let current = width;
+        splitter.addEventListener('pointerdown', down => {
+            down.preventDefault();
+            const startX = down.clientX, startWidth = current;
+            const move = e => {
+                current = Math.max(minWidth, Math.min(maxWidth, startWidth + e.clientX - startX));
+                el.style.setProperty('--sx-shell-sidebar-width', current + 'px');
+            };
+            const up = () => {
+                window.removeEventListener('pointermove', move);
+                window.removeEventListener('pointerup', up);
+                if (dotnetRef) dotnetRef.invokeMethodAsync('OnSidebarWidthChanged', current).catch(() => { });
+            };
+            window.addEventListener('pointermove', move);
+            window.addEventListener('pointerup', up);
+        });
+    };
+
+    // The header (nav bar) and status bar heights are kept as CSS variables on the shell.
+    function syncHeight(shellId, selector, variable) {
+        const el = root(shellId);
+        const bar = el && el.querySelector(selector);
+        if (el) el.style.setProperty(variable, (bar ? bar.getBoundingClientRect().height : 0) + 'px');
+    }
+    function observeHeight(shellId, key, selector, variable) {
+        const el = root(shellId);
+        const bar = el && el.querySelector(selector);
+        const state = shellOf(shellId);
+        if (state[key]) state[key].disconnect();
+        state[key] = null;
+        if (bar && window.ResizeObserver) {
+            state[key] = new ResizeObserver(() => syncHeight(shellId, selector, variable));
+            state[key].observe(bar);
+        }
+        syncHeight(shellId, selector, variable);
+    }
+    function unobserveHeight(shellId, key) {
+        const state = shells.get(shellId);
+        if (state && state[key]) { state[key].disconnect(); state[key] = null; }
+    }
+    window.sx_layout.observeNavbarHeight = id => observeHeight(id, 'navbar', '.sx-shell-header', '--sx-shell-navbar-height');
+    window.sx_layout.unobserveNavbarHeight = id => unobserveHeight(id, 'navbar');
+    window.sx_layout.syncNavbarHeight = id => syncHeight(id, '.sx-shell-header', '--sx-shell-navbar-height');
+    window.sx_layout.observeStatusBarHeight = id => observeHeight(id, 'status', '.sx-shell-status-host', '--sx-shell-status-bar-height');
+    window.sx_layout.unobserveStatusBarHeight = id => unobserveHeight(id, 'status');
+    window.sx_layout.syncStatusBarHeight = id => syncHeight(id, '.sx-shell-status-host', '--sx-shell-status-bar-height');
+
+    // Sets the collapsed class at once, ahead of the render that follows.
+    window.sx_layout.applyShellCollapsedState = function (shellId, collapsed) {
+        const el = root(shellId);
+        if (el) el.classList.toggle('sx-is-collapsed', !!collapsed);
+    };
+
+    // Nav bar: measures its wings and tells .NET how many trailing quick actions fit.
+    window.sx_navbar = window.sx_navbar || {};
+    const bars = new Map();
+    function measureBar(el, dotnetRef) {
+        const width = sel => { const w = el.querySelector(sel); return w ? w.getBoundingClientRect().width : 0; };
+        const total = el.getBoundingClientRect().width;
+        const items = Array.from(el.querySelectorAll('[data-sx-navbar-qa="1"]'));
+        const minVisible = parseInt(el.dataset.sxNavbarQaMin || '0', 10) || 0;
+        const left = width('.sx-navbar-wing--left');
+        let right = width('.sx-navbar-wing--right');
+        let visible = items.length;
+        // Hidden items take no room; count them at the width of a shown one.
+        const itemWidth = items.reduce((m, i) => Math.max(m, i.getBoundingClientRect().width), 0) || 32;
+        right += items.filter(i => i.classList.contains('sx-navbar-qa-hidden')).length * itemWidth;
+        while (visible > minVisible && left + right > total) { right -= itemWidth; visible--; }
+        dotnetRef.invokeMethodAsync('OnLayoutUpdated', left, right, total, visible, items.length).catch(() => { });
+    }
+    window.sx_navbar.init = function (el, dotnetRef) {
+        if (!el) return;
+        const observer = window.ResizeObserver ? new ResizeObserver(() => measureBar(el, dotnetRef)) : null;
+        if (observer) observer.observe(el);
+        bars.set(el, { dotnetRef, observer });
+        measureBar(el, dotnetRef);
+    };
+    window.sx_navbar.triggerUpdate = function (el) {
+        const bar = el && bars.get(el);
+        if (bar) measureBar(el, bar.dotnetRef);
+    };
+    window.sx_navbar.dispose = function (el) {
+        const bar = el && bars.get(el);
+        if (bar && bar.observer) bar.observer.disconnect();
+        if (el) bars.delete(el);
+    };
+})();
+// ---- end start ----
