@@ -617,6 +617,9 @@ public class SxAdminSyncSchemaDialog : LocalizedComponentBase, IAsyncDisposable
         try
         {
             var result = await DataServerAdmin.InstallSyncSchemaAsync(BaseUrl, request).ConfigureAwait(false);
+            // ReloadAsync clears both messages when it starts, so it runs before the success
+            // message is set.
+            await ReloadAsync().ConfigureAwait(false);
             // AlreadyCurrent is checked first. Upgraded picks the upgrade text. Anything else
             // counts as a fresh install.
             _successMessage = result.AlreadyCurrent
@@ -630,9 +633,6 @@ public class SxAdminSyncSchemaDialog : LocalizedComponentBase, IAsyncDisposable
             if (isCustom)
                 _customManifestJson = null;
 
-            // ReloadAsync clears _successMessage when it starts, so the message set above no
-            // longer shows after a successful reload.
-            await ReloadAsync().ConfigureAwait(false);
         }
         catch (Exception ex)
         {
