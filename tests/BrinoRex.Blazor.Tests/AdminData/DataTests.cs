@@ -18,6 +18,7 @@ public class DataTests : BunitContext
     {
         JSInterop.Mode = JSRuntimeMode.Loose;
         Services.AddSingleton<IBrinoRexLocalizer>(_l);
+        Services.AddSingleton<BrinoRex.Identity.Admin.Services.IDataServerAdminService>(_server);
     }
 
     private async Task CreateTableAsync(string ns, string table)
@@ -57,5 +58,29 @@ public class DataTests : BunitContext
     {
         var cut = Render<SxAdminUserDataSummaryPage>();
         Assert.Contains(_l["Admin.UserDataSummary.NotFound"], cut.Markup);
+    }
+
+    [Fact]
+    public async Task Server_detail_page_shows_the_connection_and_opens_a_namespace_to_its_tables()
+    {
+        await CreateTableAsync("notes", "pages");
+        await CreateTableAsync("shop", "orders");
+        var server = new AdminServer { Name = "Data", Type = ServerType.DataServer, BaseUrl = Url };
+        var connection = await _server.TestConnectionAsync(server);
+        var namespaces = await _server.GetNamespacesAsync(Url);
+        var cut = Render<SxAdminServerDetailPage>(p => p
+            .Add(x => x.Server, server)
+            .Add(x => x.ConnectionResult, connection)
+            .Add(x => x.DataServerOverview, new DataServerOverview { TotalNamespaces = namespaces.Count, TotalTables = 2 })
+            .Add(x => x.Namespaces, namespaces)
+            .Add(x => x.LoadTablesHandler, ns => _server.GetTablesAsync(Url, ns)));
+
+        Assert.Contains(_l["Admin.ServerDetail.Connected"], cut.Markup);
+        Assert.DoesNotContain("orders", cut.Markup);
+
+        cut.FindAll("[blazor\\:onclick]").First(e => e.TextContent.Contains("shop")).Click();
+
+        cut.WaitForAssertion(() => Assert.Contains("orders", cut.Markup));
+        Assert.DoesNotContain("pages", cut.Markup);
     }
 }
