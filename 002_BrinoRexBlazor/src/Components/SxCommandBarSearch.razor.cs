@@ -214,7 +214,7 @@ public partial class SxCommandBarSearch
         get
         {
             var button = GetControlSize();
-            return button is ControlSize.Xxs or ControlSize.Xs or ControlSize.Small;
+            return button is ControlSize.XSmall or ControlSize.Small;
         }
     }
 
