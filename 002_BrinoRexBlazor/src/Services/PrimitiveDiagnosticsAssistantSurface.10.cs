@@ -35,7 +35,10 @@ namespace BrinoRex.Blazor.Services
                 JsonObject Target,
                 JsonObject Node,
                 BrinoRexToolResult Failure);
-            private sealed record NodeScore(JsonObject Node, int Score, JsonArray Evidence);
+            private sealed record NodeScore(JsonObject Node, int Score, JsonArray Evidence)
+            {
+                public NodeScore(JsonObject node, int score) : this(node, score, new JsonArray()) { }
+            }
         }
     }
 }

@@ -33,8 +33,8 @@ internal static partial class PrimitiveDiagnosticsAssistantSurface
                 return BrinoRexToolResult.FromError("Mutable graph tools are unavailable in this primitive diagnostics task.");
             }
 
-            // Tool names are matched exactly and case-sensitively after trimming; the error
-            // message echoes the untrimmed name. For the source readers, pathFilter takes priority
+            // Tool names are matched exactly and case-sensitively after trimming; every other name
+            // goes to the surface's own tools. For the source readers, pathFilter takes priority
             // over filePattern, and excerptMode over mode.
             return name switch
             {
@@ -73,7 +73,7 @@ internal static partial class PrimitiveDiagnosticsAssistantSurface
                 "get_runtime_source_file" => BrinoRexToolResult.FromJson(await ReadSourceAsync(StringArg(arguments, "pathFilter") ?? StringArg(arguments, "filePattern") ?? "*", StringArg(arguments, "pathFilter") ?? StringArg(arguments, "filePattern") ?? "*", BoolArg(arguments, "changedOnly", false), 0, 1, IntArg(arguments, "maxChars", 200_000), IntArg(arguments, "contextLines", 40), StringArg(arguments, "excerptMode") ?? StringArg(arguments, "mode"), StringArg(arguments, "query"), cancellationToken)),
                 "find_graph_recipes_for_task" => BrinoRexToolResult.FromJson(ApplyList(await FindGraphRecipesForTaskAsync(StringArg(arguments, "task") ?? StringArg(arguments, "goal") ?? StringArg(arguments, "query"), StringArg(arguments, "screenId"), BoolArg(arguments, "includeFailed", false), IntArg(arguments, "skip", 0), IntArg(arguments, "limit", 20), cancellationToken))),
                 "get_graph_text" => BrinoRexToolResult.FromJson(await GetCompactGraphTextAsync(StringArg(arguments, "scope"), IntArg(arguments, "maxDepth", 2), BoolArg(arguments, "includeProperties", false), IntArg(arguments, "propertyMaxChars", 180), IntArg(arguments, "maxChars", 24_000), IntArg(arguments, "skip", 0), IntArg(arguments, "limit", 1), cancellationToken)),
-                _ => BrinoRexToolResult.FromError($"Unknown diagnostics assistant tool '{call.Name}'."),
+                _ => await ExecuteTrackedAsync(call, cancellationToken),
             };
         }
 

@@ -240,10 +240,10 @@ internal static partial class PrimitiveDiagnosticsAssistantSurface
                 };
             }
 
-            // After a discovery that was not comprehensive, only nodes that
+            // Unless the run allows live-object mutations, only nodes that
             // CanExecuteLiveObjectNode accepts may run. Any other node is reported as blocked and
             // not invoked.
-            if (!lastDiscoveryWasComprehensive &&
+            if (!allowLiveObjectMutations &&
                 !CanExecuteLiveObjectNode(node))
             {
                 return BlockedMutatingLiveObjectNode(

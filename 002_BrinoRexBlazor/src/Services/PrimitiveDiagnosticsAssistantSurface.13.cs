@@ -10,7 +10,7 @@ namespace BrinoRex.Blazor.Services;
 
 internal static partial class PrimitiveDiagnosticsAssistantSurface
 {
-    private sealed partial class Surface(IPrimitiveDiagnosticsTaskOutcomeSource? taskOutcomeSource, bool enableLiveObjectMutations, bool enableRouteNavigation)
+    private sealed partial class Surface
         : IBrinoRexToolRegistry, IBrinoRexToolExecutor, IPrimitiveDiagnosticsTaskOutcomeSource
     {
         /// <summary>
@@ -189,7 +189,7 @@ internal static partial class PrimitiveDiagnosticsAssistantSurface
             var target = BuildVirtualInputTarget(node);
             if (target is null)
             {
-                return new BrinoRexToolResult(call.Id, call.ToolName, succeeded: false)
+                return new BrinoRexToolResult(call.Id, call.ToolName, Succeeded: false)
                 {
                     Error = $"Node '{requestedNodeId}' has no executable route, objectId, or selector.",
                     ErrorCode = "ExecutionFailed",
@@ -235,7 +235,7 @@ internal static partial class PrimitiveDiagnosticsAssistantSurface
                     return RecoverableDragDestinationFailure(
                         call,
                         node,
-                        target: null,
+                        destinationNode: null,
                         "Drag destination was not found in current diagnostics facts.",
                         "The requested toNodeId is not cached and could not be rebound from refreshed diagnostics facts.");
                 }
@@ -275,7 +275,7 @@ internal static partial class PrimitiveDiagnosticsAssistantSurface
                 // excluded because its operation carries "from" and "to" rather than "target", so
                 // swapping the target alone would not rebind it.
                 var rebindStarted = Stopwatch.GetTimestamp();
-                var freshResolution = await ResolveOperableNodeAsync(requestedNodeId, cancellationToken, forceRefresh: true).ConfigureAwait(false);
+                var freshResolution = await ResolveOperableNodeAsync(requestedNodeId, cancellationToken, preferFresh: true).ConfigureAwait(false);
                 // A rebound node that no longer advertises the requested action is discarded, so
                 // the retry never runs an action the fresh facts do not offer.
                 if (freshResolution is not null
@@ -333,7 +333,7 @@ internal static partial class PrimitiveDiagnosticsAssistantSurface
                     ["verificationMs"] = verification.DurationMs,
                     ["totalMs"] = RoundMs(executionMs + verification.DurationMs),
                 }),
-                targetRecovery: rebind);
+                internalRetry: rebind);
         }
     }
 }

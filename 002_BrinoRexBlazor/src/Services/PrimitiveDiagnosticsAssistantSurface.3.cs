@@ -184,27 +184,27 @@ internal static partial class PrimitiveDiagnosticsAssistantSurface
 
             if (string.Equals(call.ToolName, "navigate-to-page", StringComparison.OrdinalIgnoreCase))
             {
-                return await ExecutePrimitiveNavigateAsync(call, cancellationToken).ConfigureAwait(false);
+                return await ExecuteNavigationWithWarmOutlineAsync(call, cancellationToken).ConfigureAwait(false);
             }
 
             if (string.Equals(call.ToolName, GetOperableOutlineName, StringComparison.OrdinalIgnoreCase))
             {
-                return await GetOperableOutlineAsync(call, cancellationToken).ConfigureAwait(false);
+                return await ExecuteGetOperableOutlineAsync(call, cancellationToken).ConfigureAwait(false);
             }
 
             if (string.Equals(call.ToolName, BrowseOperableScopeName, StringComparison.OrdinalIgnoreCase))
             {
-                return await BrowseOperableScopeAsync(call, cancellationToken).ConfigureAwait(false);
+                return await BrowseGraphAsync(call, cancellationToken).ConfigureAwait(false);
             }
 
             if (string.Equals(call.ToolName, QueryOperableGraphName, StringComparison.OrdinalIgnoreCase))
             {
-                return await QueryOperableGraphAsync(call, cancellationToken).ConfigureAwait(false);
+                return await FindUiNodesAsync(call, cancellationToken).ConfigureAwait(false);
             }
 
             if (string.Equals(call.ToolName, GetOperableNodeName, StringComparison.OrdinalIgnoreCase))
             {
-                return await GetOperableNodeAsync(call, cancellationToken).ConfigureAwait(false);
+                return await ExecuteGetOperableNodeAsync(call, cancellationToken).ConfigureAwait(false);
             }
 
             if (string.Equals(call.ToolName, ExecuteOperableActionName, StringComparison.OrdinalIgnoreCase))
@@ -600,33 +600,28 @@ internal static partial class PrimitiveDiagnosticsAssistantSurface
             try
             {
                 advisoryLog.Append(new DiagnosticsAdvisoryAppendRequest(
-                    LogFilePath: null,
-                    Source: "primitive-diagnostics-surface",
-                    PlanId: null,
                     RunId: null,
-                    UserPrompt: taskMetadata?.PromptSummary ?? ResolveUserGoal(),
-                    AgentReply: null,
-                    Observation: null,
-                    Entries:
+                    Source: "primitive-diagnostics-surface",
+                    UserRequest: taskMetadata?.PromptSummary ?? ResolveUserGoal(),
+                    Advisories:
                     [
                         new DiagnosticsAdvisoryEntry(
-                            LogFilePath: null,
-                            CreatedUtc: null,
-                            Code: code,
+                            EntryId: null,
+                            CapturedAtUtc: null,
+                            Kind: code,
                             Severity: severity,
                             Category: category,
-                            Scope: "run",
-                            Route: null,
-                            LineNumber: null,
-                            FailureKind: null,
-                            SourceToolName: null,
-                            RecoveryStrategy: null,
+                            ScopeType: "run",
+                            ScopeId: null,
+                            ScopeIndex: null,
+                            SourcePath: null,
+                            ComponentKind: null,
+                            ElementId: null,
                             Title: title,
-                            Need: need,
-                            Recommendation: recommendation,
-                            Why: null,
-                            Evidence: evidence,
-                            Extensions: null)
+                            Outcome: need,
+                            SuggestedAction: recommendation,
+                            StateSummary: null,
+                            FactData: evidence)
                     ]));
             }
             catch (Exception)

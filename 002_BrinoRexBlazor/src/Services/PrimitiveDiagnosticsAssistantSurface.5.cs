@@ -336,7 +336,7 @@ internal static partial class PrimitiveDiagnosticsAssistantSurface
             // Live object nodes are added only on a successful listing; a listing that returned an
             // error still reports liveObjectError in the timings.
             if (liveObjects?.Succeeded == true)
-                AddNodesFromAgentObjects(nodes, liveObjects.Objects, page is null ? null : ReadString(page, "route"), _enableArchitectureObjects);
+                AddNodesFromAgentObjects(nodes, liveObjects.Objects, page is null ? null : ReadString(page, "route"), allowLiveObjectMutations);
 
             // Nodes without a nodeId are keyed by a hash of their compact JSON, so identical
             // anonymous nodes collapse while distinct ones survive. Grouping is case-insensitive

@@ -44,7 +44,7 @@ internal static partial class PrimitiveDiagnosticsAssistantSurface
                     ["memberKind"] = member.Kind,
                     ["memberDescription"] = Truncate(member.Description, 400),
                     ["domain"] = member.Domain,
-                    ["risk"] = member.Risk,
+                    ["risk"] = member.Risk.ToString(),
                     ["requiresPermission"] = member.RequiresPermission,
                     ["isReadOnly"] = member.IsReadOnly,
                     ["parametersSchema"] = member.ParametersSchema?.DeepClone(),

@@ -7,6 +7,11 @@ namespace BrinoRex.AI.Abstractions;
 /// <summary>A tool as the model sees it: name, description and JSON schema of its arguments.</summary>
 public sealed record BrinoRexToolDefinition(string Name, string Description, JsonElement Parameters)
 {
+    /// <summary>A tool whose argument schema is set as a JSON object through <see cref="ParametersSchema"/>.</summary>
+    public BrinoRexToolDefinition(string name, string description) : this(name, description, JsonSerializer.SerializeToElement(new { type = "object" })) { }
+
+    /// <summary>The argument schema as a JSON object (the same schema as <see cref="Parameters"/>).</summary>
+    public JsonObject? ParametersSchema { get => JsonNode.Parse(Parameters.GetRawText()) as JsonObject; init => Parameters = JsonSerializer.SerializeToElement(value ?? new JsonObject()); }
     public bool IsReadOnly { get; init; }
     public BrinoRexToolRiskLevel RiskLevel { get; init; }
     public bool RequiresPermission { get; init; }
@@ -24,6 +29,8 @@ public sealed record BrinoRexToolCall(string Id, string ToolName, JsonObject? Ar
 {
     /// <summary>Who asked (harness id, "mcp", a UI surface …).</summary>
     public string? RequestedBy { get; init; }
+
+    public string Name => ToolName;
 }
 
 /// <summary>Where a call comes from: the session and turn it belongs to.</summary>
@@ -42,6 +49,11 @@ public sealed record BrinoRexToolResult(string Id, string ToolName, bool Succeed
     public string? Error { get; init; }
     /// <summary>Machine-readable failure class: NotFound, InvalidArguments, PermissionDenied, ApprovalRequired, ExecutionFailed …</summary>
     public string? ErrorCode { get; init; }
+
+    /// <summary>A result carrying a JSON payload; it failed when the payload says "succeeded": false.</summary>
+    public static BrinoRexToolResult FromJson(JsonObject payload) => new(string.Empty, string.Empty, payload["succeeded"]?.GetValueKind() != JsonValueKind.False) { Data = payload };
+
+    public static BrinoRexToolResult FromError(string error) => new(string.Empty, string.Empty, false) { Error = error, ErrorCode = "ExecutionFailed" };
 }
 
 /// <summary>The tools offered for a turn.</summary>

@@ -26,6 +26,13 @@ public sealed record BrinoRexAgentObjectMemberDescriptor(
             capability.ParametersSchema,
             capability.Domain);
     }
+
+    public IReadOnlyList<string>? RequiresCapabilities { get; init; }
+    public string? PromptRisk { get; init; }
+    public bool AttendedOnly { get; init; }
+    public bool FakeAvailable { get; init; }
+    public string? ProviderKind { get; init; }
+    public object? CapabilityDiagnostics { get; init; }
 }
 
 /// <summary>A live object (a mounted page or presentation model) the agent can address by name.</summary>
@@ -37,7 +44,11 @@ public sealed record BrinoRexAgentObjectDescriptor(
     string ClrType,
     string? Route,
     IReadOnlyList<BrinoRexAgentObjectMemberDescriptor> Members,
-    string? AgentContextKey);
+    string? AgentContextKey)
+{
+    /// <summary>The scope the object lives in (its agent context key).</summary>
+    public string? ScopeKey => AgentContextKey;
+}
 
 /// <summary>The live agent objects of the foreground surface, and calls on their members.</summary>
 public interface IBrinoRexAgentObjectRegistry
