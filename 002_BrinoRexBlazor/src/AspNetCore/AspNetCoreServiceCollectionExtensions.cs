@@ -5,6 +5,8 @@ using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.DependencyInjection.Extensions;
 using Microsoft.Extensions.Options;
 using BrinoRex.Core;
+using BrinoRex.Core.Services;
+using BrinoRex.Blazor.JsInterop;
 using BrinoRex.Blazor.Services;
 using BrinoRex.Core.Icons;
 
@@ -41,6 +43,9 @@ public static class AspNetCoreServiceCollectionExtensions
         services.TryAddScoped<IGlobalPageService, GlobalPageService>();
         // A browser host opens no native windows; a MAUI host registers its own first.
         services.TryAddSingleton<ISxWindowService, NullSxWindowService>();
+        // Dictation (SxSpeechToTextButton, SxAiMarkdownInput) through the browser's speech API; a
+        // MAUI host registers its native engine first.
+        services.TryAddScoped<IDictationService, BrowserDictationService>();
         services.AddScoped<ILocaleState, LocaleState>();
         services.AddScoped<IUserState, UserState>();
         services.AddScoped<INavStackService, NavStackService>();

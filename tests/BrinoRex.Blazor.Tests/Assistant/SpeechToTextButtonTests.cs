@@ -1,3 +1,4 @@
+using BrinoRex.Blazor.AspNetCore;
 using BrinoRex.Blazor.Components;
 using BrinoRex.Blazor.JsInterop;
 using BrinoRex.Core.Services;
@@ -15,7 +16,8 @@ public class SpeechToTextButtonTests : AssistantTestContext
     [Fact]
     public async Task Button_dictates_through_the_browser_speech_module()
     {
-        Services.AddScoped<IDictationService, BrowserDictationService>();
+        // The library's browser-host registration supplies the dictation service.
+        Services.AddNextDesignSystemWithAspNetCore();
         var module = JSInterop.SetupModule(ModulePath);
         module.Setup<bool>("isPlatformDictationSupported").SetResult(true);
         var start = module.Setup<string>("startPlatformDictation", _ => true);
