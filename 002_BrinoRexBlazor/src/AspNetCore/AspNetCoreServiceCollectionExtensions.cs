@@ -3,12 +3,14 @@ using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Localization;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.DependencyInjection.Extensions;
+using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Options;
 using BrinoRex.Core;
 using BrinoRex.Core.Services;
 using BrinoRex.Blazor.JsInterop;
 using BrinoRex.Blazor.Services;
 using BrinoRex.Core.Icons;
+using BrinoRex.Core.Services.Diagnostics;
 
 namespace BrinoRex.Blazor.AspNetCore;
 
@@ -64,6 +66,16 @@ public static class AspNetCoreServiceCollectionExtensions
         services.AddScoped<ThemeCssApplier>();
         // SxFriendlyTime (run views, logs) registers with it to refresh its relative times.
         services.TryAddScoped<SxFriendlyTimeService>();
+        // Diagnostics: the collected logs, the operation audit (SxAppShell shows its message bar) and the
+        // advisory log, and the page's virtual input, interaction map and navigation, which the agent
+        // capability modules look up.
+        services.TryAddSingleton<ILogCollectorService>(_ => new LogCollectorService());
+        services.TryAddEnumerable(ServiceDescriptor.Singleton<ILoggerProvider, SxLogCollectorLoggerProvider>());
+        services.TryAddScoped<IDiagnosticsOperationAuditService>(_ => new DiagnosticsOperationAuditService());
+        services.TryAddSingleton<IDiagnosticsAdvisoryLogService>(_ => new DiagnosticsAdvisoryLogService());
+        services.TryAddScoped<IVirtualInputService, SxVirtualInputService>();
+        services.TryAddScoped<IInteractionMapService, SxInteractionMapService>();
+        services.TryAddScoped<IDiagnosticsNavigationService, SxDiagnosticsNavigationService>();
         services.AddScoped<BrinoRexLocalizer>();
         services.AddScoped<IBrinoRexLocalizer>(sp => sp.GetRequiredService<BrinoRexLocalizer>());
         services.TryAddSingleton<ILanguageProvider, DefaultLanguageProvider>();

@@ -2,6 +2,8 @@ using Xunit;
 using BrinoRex.Blazor.Services;
 using BrinoRex.Core.Services.Diagnostics;
 using Microsoft.Extensions.Logging;
+using Microsoft.Extensions.DependencyInjection;
+using BrinoRex.Blazor.AspNetCore;
 
 namespace BrinoRex.Blazor.Tests.Diagnostics;
 
@@ -10,9 +12,10 @@ public class LogCollectionTests
     [Fact]
     public void Logger_provider_collects_warnings_and_errors_that_the_collector_lists()
     {
-        var collector = new LogCollectorService();
-        using var factory = LoggerFactory.Create(builder => builder.AddProvider(new SxLogCollectorLoggerProvider(collector)));
-        var logger = factory.CreateLogger("Orders");
+        // The host registration joins the collector and its logger provider to the host's logging.
+        using var services = new ServiceCollection().AddLogging().AddNextDesignSystemWithAspNetCore().BuildServiceProvider();
+        var collector = services.GetRequiredService<ILogCollectorService>();
+        var logger = services.GetRequiredService<ILoggerFactory>().CreateLogger("Orders");
 
         logger.LogInformation("loaded");
         logger.LogWarning("slow query");

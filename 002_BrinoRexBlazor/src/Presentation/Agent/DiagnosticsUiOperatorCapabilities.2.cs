@@ -404,12 +404,12 @@ namespace BrinoRex.Blazor.Presentation.Agent
             {
                 _advisoryLog.Append(new DiagnosticsAdvisoryAppendRequest(
                     null,
-                    Domain: DiagnosticsUiOperatorDomain,
-                    Category: "component-property-plan-review",
-                    WorkItemId: null,
-                    Task: Truncate(task, 240),
-                    Route: route,
-                    Evidence: new JsonObject
+                    Source: DiagnosticsUiOperatorDomain,
+                    AppId: "component-property-plan-review",
+                    SessionId: null,
+                    UserRequest: Truncate(task, 240),
+                    ToolCallId: route,
+                    FactData: new JsonObject
                     {
                         ["route"] = route,
                         ["componentName"] = schema.ComponentName,
@@ -417,7 +417,7 @@ namespace BrinoRex.Blazor.Presentation.Agent
                         ["acceptedByLocalValidation"] = accepted,
                         ["propertyCount"] = schema.Properties.Count
                     },
-                    Entries: new[]
+                    Advisories: new[]
                     {
                         new DiagnosticsAdvisoryEntry(
                             null,
@@ -426,22 +426,22 @@ namespace BrinoRex.Blazor.Presentation.Agent
                                 ? "diagnostics-property-plan-review.skipped-local-validation"
                                 : "diagnostics-property-plan-review.model-required",
                             Severity: skipped ? "info" : "warning",
-                            Source: "diagnostics-planning",
-                            Surface: "assistant-submit",
+                            Category: "diagnostics-planning",
+                            ScopeType: "assistant-submit",
                             null,
                             null,
-                            Route: route,
-                            OperationKind: "propertyMutation",
-                            Status: "operator-property-plan-review",
-                            Summary: skipped
+                            SourcePath: route,
+                            ComponentKind: "propertyMutation",
+                            ElementId: "operator-property-plan-review",
+                            Title: skipped
                                 ? "Diagnostics UI operator skipped model review after strict local validation"
                                 : "Diagnostics UI operator requires model review for the property plan",
                             "Component property plans should avoid an extra model round when live schema and request coverage can be validated deterministically.",
-                            Recommendation: skipped
+                            SuggestedAction: skipped
                                 ? "Use this trace to confirm the speed-up came from generic schema validation, not a page-specific rule."
                                 : "Inspect the reason before tuning metadata or model routing; do not add page-specific shortcuts.",
                             null,
-                            Evidence: new JsonObject
+                            FactData: new JsonObject
                             {
                                 ["route"] = route,
                                 ["componentName"] = schema.ComponentName,
@@ -449,7 +449,7 @@ namespace BrinoRex.Blazor.Presentation.Agent
                                 ["acceptedByLocalValidation"] = accepted,
                                 ["reason"] = reason
                             },
-                            Metadata: new Dictionary<string, string>
+                            Tags: new Dictionary<string, string>
                             {
                                 ["operator"] = "diagnostics-ui",
                                 ["planningSource"] = "operator-property-plan-review"
@@ -665,12 +665,12 @@ namespace BrinoRex.Blazor.Presentation.Agent
             {
                 _advisoryLog.Append(new DiagnosticsAdvisoryAppendRequest(
                     null,
-                    Domain: DiagnosticsUiOperatorDomain,
-                    Category: "post-navigation-plan-refresh",
-                    WorkItemId: null,
-                    Task: Truncate(task, 240),
-                    Route: NormalizeRoute(route),
-                    Evidence: new JsonObject
+                    Source: DiagnosticsUiOperatorDomain,
+                    AppId: "post-navigation-plan-refresh",
+                    SessionId: null,
+                    UserRequest: Truncate(task, 240),
+                    ToolCallId: NormalizeRoute(route),
+                    FactData: new JsonObject
                     {
                         ["route"] = NormalizeRoute(route),
                         ["accepted"] = accepted,
@@ -680,7 +680,7 @@ namespace BrinoRex.Blazor.Presentation.Agent
                         ["confidence"] = completion?.Confidence,
                         ["error"] = Truncate(error, 400)
                     },
-                    Entries: new[]
+                    Advisories: new[]
                     {
                         new DiagnosticsAdvisoryEntry(
                             null,
@@ -689,22 +689,22 @@ namespace BrinoRex.Blazor.Presentation.Agent
                                 ? "diagnostics-plan-refresh.accepted"
                                 : "diagnostics-plan-refresh.missing",
                             Severity: accepted ? "info" : "warning",
-                            Source: "diagnostics-planning",
-                            Surface: "assistant-submit",
+                            Category: "diagnostics-planning",
+                            ScopeType: "assistant-submit",
                             null,
                             null,
-                            Route: NormalizeRoute(route),
-                            OperationKind: completion?.OperationKind,
-                            Status: "operator-current-page-controls",
-                            Summary: accepted
+                            SourcePath: NormalizeRoute(route),
+                            ComponentKind: completion?.OperationKind,
+                            ElementId: "operator-current-page-controls",
+                            Title: accepted
                                 ? "Diagnostics UI operator refreshed the executable plan after navigation"
                                 : "Diagnostics UI operator could not refresh the executable plan after navigation",
                             "Tasks that require opening a page before seeing controls need a scoped diagnostics planning pass using current-page descriptors.",
-                            Recommendation: accepted
+                            SuggestedAction: accepted
                                 ? "Keep using current-page controls as model evidence and execute only schema-validated planJson/propertyJson."
                                 : "Expose objectId, selector, typed actions, state, or component property descriptors on the target page instead of adding phrase-map routing rules.",
                             null,
-                            Evidence: new JsonObject
+                            FactData: new JsonObject
                             {
                                 ["route"] = NormalizeRoute(route),
                                 ["operationKind"] = NormalizeBlank(completion?.OperationKind),
@@ -713,7 +713,7 @@ namespace BrinoRex.Blazor.Presentation.Agent
                                 ["notes"] = Truncate(completion?.Notes, 500),
                                 ["error"] = Truncate(error, 500)
                             },
-                            Metadata: new Dictionary<string, string>
+                            Tags: new Dictionary<string, string>
                             {
                                 ["operator"] = "diagnostics-ui",
                                 ["planningSource"] = "operator-current-page-controls"

@@ -32,11 +32,10 @@ public sealed partial class DiagnosticsUiOperatorCapabilities
             // A null map counts as zero controls, so the metadata always carries a number.
             var currentControlCount = currentControls is null ? 0 : FlattenControls(currentControls).Count;
             _advisoryLog.Append(new DiagnosticsAdvisoryAppendRequest(
-                Domain: DiagnosticsUiOperatorDomain,
+                AppId: DiagnosticsUiOperatorDomain,
                 Source: DiagnosticsUiOperatorDomain,
-                Task: Truncate(task, 240),
-                Route: targetRoute,
-                Metadata: new JsonObject
+                UserRequest: Truncate(task, 240),
+                FactData: new JsonObject
                 {
                     ["operationKind"] = NormalizeBlank(plan.OperationKind),
                     ["targetRoute"] = targetRoute,
@@ -50,23 +49,23 @@ public sealed partial class DiagnosticsUiOperatorCapabilities
                     ["currentControlCount"] = currentControlCount,
                     ["propertySchemaAvailable"] = (propertySchema?.Properties.Count ?? 0) > 0
                 },
-                Entries: new[]
+                Advisories: new[]
                 {
                     new DiagnosticsAdvisoryEntry(
                         null,
                         null,
                         Kind: "diagnostics-structured-plan." + errorCode,
                         Severity: "warning",
-                        Scope: "diagnostics-planning",
-                        OperationName: "assistant-submit",
+                        Category: "diagnostics-planning",
+                        ScopeType: "assistant-submit",
                         null,
                         null,
-                        Route: targetRoute,
-                        Area: NormalizeBlank(plan.OperationKind),
-                        Source: "operator-structured-plan-guard",
+                        SourcePath: targetRoute,
+                        ComponentKind: NormalizeBlank(plan.OperationKind),
+                        ElementId: "operator-structured-plan-guard",
                         Title: "Diagnostics UI operator could not execute without a model-provided structured plan",
-                        Problem: "The operator needs the model to produce exact propertyJson or virtual input planJson from live descriptors before execution.",
-                        SuggestedFix: "Inspect modelDiagnosticGaps and currentControls. Add missing descriptors, stable objectId/selector/state/action metadata, or typed diagnostics actions; do not add natural-language phrase maps or benchmark-specific routes.",
+                        Outcome: "The operator needs the model to produce exact propertyJson or virtual input planJson from live descriptors before execution.",
+                        SuggestedAction: "Inspect modelDiagnosticGaps and currentControls. Add missing descriptors, stable objectId/selector/state/action metadata, or typed diagnostics actions; do not add natural-language phrase maps or benchmark-specific routes.",
                         new JsonObject
                         {
                             ["virtualInputTargets"] = new JsonObject
@@ -100,7 +99,7 @@ public sealed partial class DiagnosticsUiOperatorCapabilities
                                     "add widget at grid position")
                             }
                         },
-                        Evidence: new JsonObject
+                        FactData: new JsonObject
                         {
                             ["errorCode"] = errorCode,
                             ["error"] = Truncate(error, 400),
@@ -121,7 +120,7 @@ public sealed partial class DiagnosticsUiOperatorCapabilities
                                     properties = CompactPropertyDescriptors(propertySchema.Properties)
                                 }, JsonOptions)
                         },
-                        ResolutionEvidence: new Dictionary<string, string>
+                        Tags: new Dictionary<string, string>
                         {
                             ["operator"] = "diagnostics-ui",
                             ["planningSource"] = "structured-plan-guard"
@@ -155,11 +154,10 @@ public sealed partial class DiagnosticsUiOperatorCapabilities
             var targetRoute = NormalizeRoute(route) ?? NormalizeRoute(plan.TargetRoute) ?? currentMap.Page?.Route;
             var planTargets = CollectPlanTargetReferences(plan.PlanJson);
             _advisoryLog.Append(new DiagnosticsAdvisoryAppendRequest(
-                Domain: DiagnosticsUiOperatorDomain,
+                AppId: DiagnosticsUiOperatorDomain,
                 Source: DiagnosticsUiOperatorDomain,
-                Task: Truncate(task, 240),
-                Route: targetRoute,
-                Metadata: new JsonObject
+                UserRequest: Truncate(task, 240),
+                FactData: new JsonObject
                 {
                     ["operationKind"] = NormalizeBlank(plan.OperationKind),
                     ["targetRoute"] = targetRoute,
@@ -169,7 +167,7 @@ public sealed partial class DiagnosticsUiOperatorCapabilities
                     ["targetRefCount"] = planTargets.Count,
                     ["currentControlCount"] = FlattenControls(currentMap).Count
                 },
-                Entries: new[]
+                Advisories: new[]
                 {
                     new DiagnosticsAdvisoryEntry(
                         Kind: repaired == true
@@ -178,19 +176,19 @@ public sealed partial class DiagnosticsUiOperatorCapabilities
                                 ? "diagnostics-virtual-input-plan.dead-end-unresolved"
                                 : "diagnostics-virtual-input-plan.dead-end",
                         Severity: repaired == true ? "info" : "warning",
-                        Scope: "diagnostics-planning",
-                        OperationName: "assistant-submit",
-                        Route: targetRoute,
-                        Area: NormalizeBlank(plan.OperationKind),
-                        Source: "operator-virtual-input-dead-end",
+                        Category: "diagnostics-planning",
+                        ScopeType: "assistant-submit",
+                        SourcePath: targetRoute,
+                        ComponentKind: NormalizeBlank(plan.OperationKind),
+                        ElementId: "operator-virtual-input-dead-end",
                         Title: repaired == true
                             ? "Diagnostics UI operator recovered from an ambiguous virtual-input branch"
                             : "Diagnostics UI operator found a virtual-input branch that cannot execute",
-                        Problem: "Ambiguous UI requests may have more than one plausible route/action branch. The operator should retry a different branch before failing, but only before any UI side effect has happened.",
-                        SuggestedFix: repaired == true
+                        Outcome: "Ambiguous UI requests may have more than one plausible route/action branch. The operator should retry a different branch before failing, but only before any UI side effect has happened.",
+                        SuggestedAction: repaired == true
                             ? "Keep this as a generic branch-recovery trace; do not replace it with page-specific routing rules."
                             : "Inspect current controls and model diagnostic gaps. Add stable objectId/selector/state/action metadata or a typed diagnostics action instead of adding phrase maps.",
-                        Evidence: new JsonObject
+                        FactData: new JsonObject
                         {
                             ["errorCode"] = validation.ErrorCode,
                             ["error"] = Truncate(validation.Error, 400),
@@ -202,7 +200,7 @@ public sealed partial class DiagnosticsUiOperatorCapabilities
                             ["diagnosticGaps"] = TryParseJsonNode(plan.DiagnosticGapsJson),
                             ["requestCoverage"] = TryParseJsonNode(plan.RequestCoverageJson)
                         },
-                        ResolutionEvidence: new Dictionary<string, string>
+                        Tags: new Dictionary<string, string>
                         {
                             ["operator"] = "diagnostics-ui",
                             ["planningSource"] = "virtual-input-dead-end"

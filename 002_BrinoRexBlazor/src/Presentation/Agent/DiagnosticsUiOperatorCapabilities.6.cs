@@ -394,16 +394,15 @@ public sealed partial class DiagnosticsUiOperatorCapabilities
         try
         {
             _advisoryLog.Append(new DiagnosticsAdvisoryAppendRequest(
-                Domain: DiagnosticsUiOperatorDomain,
-                EventType: "visible-feedback",
-                Route: NormalizeRoute(route),
-                Payload: new JsonObject
+                AppId: DiagnosticsUiOperatorDomain,
+                Source: "visible-feedback",
+                FactData: new JsonObject
                 {
                     ["route"] = NormalizeRoute(route),
                     ["succeeded"] = succeeded,
                     ["code"] = code
                 },
-                Entries:
+                Advisories:
                 [
                     new DiagnosticsAdvisoryEntry(
                         null,

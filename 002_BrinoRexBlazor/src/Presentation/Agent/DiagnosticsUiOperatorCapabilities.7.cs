@@ -448,41 +448,40 @@ public sealed partial class DiagnosticsUiOperatorCapabilities
         try
         {
             _advisoryLog.Append(new DiagnosticsAdvisoryAppendRequest(
-                Service: DiagnosticsUiOperatorDomain,
-                ComponentName: DiagnosticsUiOperatorDomain,
-                Fingerprint: Truncate(task, 240),
-                TargetRoute: NormalizeRoute(plan.TargetRoute),
-                ExtraDetails: new JsonObject
+                Source: DiagnosticsUiOperatorDomain,
+                AppId: DiagnosticsUiOperatorDomain,
+                UserRequest: Truncate(task, 240),
+                FactData: new JsonObject
                 {
                     ["operationKind"] = NormalizeBlank(plan.OperationKind),
                     ["targetRoute"] = NormalizeRoute(plan.TargetRoute),
                     ["hasPropertyJson"] = !string.IsNullOrWhiteSpace(plan.PropertyJson),
                     ["hasRequestCoverage"] = !string.IsNullOrWhiteSpace(plan.RequestCoverageJson)
                 },
-                Entries:
+                Advisories:
                 [
                     new DiagnosticsAdvisoryEntry(
-                        Code: "diagnostics-property-route-schema.missing",
+                        Kind: "diagnostics-property-route-schema.missing",
                         Severity: "warning",
                         Category: "diagnostics-planning",
-                        Source: "assistant-submit",
-                        Component: null,
-                        Line: null,
-                        TargetRoute: NormalizeRoute(plan.TargetRoute),
-                        OperationKind: NormalizeBlank(plan.OperationKind),
-                        Outcome: "property-route-repair",
-                        Message: "Diagnostics UI operator could not find live property schema for selected route",
-                        Cause: "Property mutations need a route with live component property descriptors before the operator can validate ids, options, and coverage.",
-                        NextAction: "Re-plan against the live route catalog and target-page schema; do not add localized phrase-specific route aliases in code.",
-                        Expected: null,
-                        Actual: new JsonObject
+                        ScopeType: "assistant-submit",
+                        ScopeId: null,
+                        ScopeIndex: null,
+                        SourcePath: NormalizeRoute(plan.TargetRoute),
+                        ComponentKind: NormalizeBlank(plan.OperationKind),
+                        ElementId: "property-route-repair",
+                        Title: "Diagnostics UI operator could not find live property schema for selected route",
+                        Outcome: "Property mutations need a route with live component property descriptors before the operator can validate ids, options, and coverage.",
+                        SuggestedAction: "Re-plan against the live route catalog and target-page schema; do not add localized phrase-specific route aliases in code.",
+                        StateSummary: null,
+                        FactData: new JsonObject
                         {
                             ["operationKind"] = NormalizeBlank(plan.OperationKind),
                             ["targetRoute"] = NormalizeRoute(plan.TargetRoute),
                             ["propertyJson"] = Truncate(plan.PropertyJson, 900),
                             ["requestCoverage"] = TryParseJsonNode(plan.RequestCoverageJson)
                         },
-                        Metadata: new Dictionary<string, string>
+                        Tags: new Dictionary<string, string>
                         {
                             ["operator"] = "diagnostics-ui",
                             ["planningSource"] = "property-route-repair"
