@@ -68,7 +68,7 @@ public sealed partial class DiagnosticsUiOperatorCapabilities
             completion = selected;
         }
 
-        var completed = ApplyCompletion(plan, completion, allowModelClassification: !HasAnyStructuredPlan(plan));
+        var completed = ApplyCompletion(plan, completion, overwrite: !HasAnyStructuredPlan(plan));
         // The source is stamped only when a completion came back. A null completion leaves the
         // plan's existing source untouched.
         return completion is null ? completed : completed with { CompletionSource = completionSource };
@@ -119,8 +119,8 @@ public sealed partial class DiagnosticsUiOperatorCapabilities
                 task,
                 normalizedRoute,
                 schema,
-                autoAccepted: false,
-                strictModelReview: false,
+                skipped: false,
+                accepted: false,
                 reason: $"property schema planner returned operationKind '{NormalizeBlank(completion?.OperationKind) ?? "null"}' instead of propertyMutation");
             return new ComponentPropertyPlanCompletion(null, NormalizeBlank(completion?.RequestCoverageJson), schema, completion?.Confidence);
         }
@@ -129,7 +129,7 @@ public sealed partial class DiagnosticsUiOperatorCapabilities
         // below 0.45.
         if (TryRepairPropertyCompletionFromCoverage(completion, schema, task, out var coverageRepair))
         {
-            AppendPropertyPlanReviewTrace(task, normalizedRoute, schema, autoAccepted: true, strictModelReview: true, reason: coverageRepair.Reason);
+            AppendPropertyPlanReviewTrace(task, normalizedRoute, schema, skipped: true, accepted: true, reason: coverageRepair.Reason);
             return new ComponentPropertyPlanCompletion(coverageRepair.PropertyJson, coverageRepair.RequestCoverageJson, schema, completion?.Confidence);
         }
 
@@ -148,7 +148,7 @@ public sealed partial class DiagnosticsUiOperatorCapabilities
         {
             if (!forceModelReview)
             {
-                AppendPropertyPlanReviewTrace(task, normalizedRoute, schema, autoAccepted: true, strictModelReview: true, reason: autoReason);
+                AppendPropertyPlanReviewTrace(task, normalizedRoute, schema, skipped: true, accepted: true, reason: autoReason);
                 return new ComponentPropertyPlanCompletion(propertyJson, requestCoverageJson, schema, completion!.Confidence);
             }
 
@@ -168,7 +168,7 @@ public sealed partial class DiagnosticsUiOperatorCapabilities
             {
                 if (!forceModelReview)
                 {
-                    AppendPropertyPlanReviewTrace(task, normalizedRoute, schema, autoAccepted: true, strictModelReview: true, reason: repairReason);
+                    AppendPropertyPlanReviewTrace(task, normalizedRoute, schema, skipped: true, accepted: true, reason: repairReason);
                     return new ComponentPropertyPlanCompletion(repairedPropertyJson, repairedCoverage, schema, repairedCompletion.Confidence);
                 }
 
@@ -178,10 +178,10 @@ public sealed partial class DiagnosticsUiOperatorCapabilities
                 autoReason = "forced model review after descriptor semantic repair";
             }
 
-            AppendPropertyPlanReviewTrace(task, normalizedRoute, schema, autoAccepted: false, strictModelReview: false, reason: repairedAutoReason);
+            AppendPropertyPlanReviewTrace(task, normalizedRoute, schema, skipped: false, accepted: false, reason: repairedAutoReason);
         }
 
-        AppendPropertyPlanReviewTrace(task, normalizedRoute, schema, autoAccepted: false, strictModelReview: false, reason: autoReason);
+        AppendPropertyPlanReviewTrace(task, normalizedRoute, schema, skipped: false, accepted: false, reason: autoReason);
         var review = await _planCompleter
             .TryCompleteDiagnosticsUiPlanAsync(task, BuildPropertyPlanReviewContext("operator-property-plan-review", task, normalizedRoute, schema, completion, plan), cancellationToken)
             .ConfigureAwait(false);
@@ -194,7 +194,7 @@ public sealed partial class DiagnosticsUiOperatorCapabilities
             var reviewCoverage = NormalizeBlank(review.RequestCoverageJson) ?? requestCoverageJson;
             if (!ShouldAcceptPropertyPlanWithoutModelReview(review, reviewPropertyJson, reviewCoverage, schema, task, out var reviewAutoReason))
             {
-                AppendPropertyPlanReviewTrace(task, normalizedRoute, schema, autoAccepted: false, strictModelReview: false, reason: reviewAutoReason);
+                AppendPropertyPlanReviewTrace(task, normalizedRoute, schema, skipped: false, accepted: false, reason: reviewAutoReason);
                 return new ComponentPropertyPlanCompletion(null, reviewCoverage, schema, review.Confidence);
             }
 

@@ -146,7 +146,7 @@ namespace BrinoRex.Blazor.Presentation.Agent
             var validation = ValidatePropertyCoverage(
                 normalizedCoverageJson,
                 properties,
-                requireSchema: true,
+                requireCoverage: true,
                 schema,
                 task);
             if (!validation.Succeeded)
@@ -303,7 +303,7 @@ namespace BrinoRex.Blazor.Presentation.Agent
             var validation = ValidatePropertyCoverage(
                 requestCoverage,
                 properties,
-                requireSchema: true,
+                requireCoverage: true,
                 schema,
                 task);
             if (!validation.Succeeded)
@@ -654,7 +654,7 @@ namespace BrinoRex.Blazor.Presentation.Agent
             string? route,
             bool accepted,
             string? error,
-            DiagnosticsUiPlanCompletion? completion)
+            DiagnosticsUiPlanCompletion? completion = null)
         {
             if (_advisoryLog is null)
             {

@@ -130,7 +130,7 @@ public sealed partial class DiagnosticsUiOperatorCapabilities
             routeCatalog = new
             {
                 page = routeMap.Page,
-                pages = CompactRoutePages(routeMap.StaticPages, 80, includeAggregateFacets: true),
+                pages = CompactRoutePages(routeMap.StaticPages, 80, includeAliases: true),
                 navigation = (routeMap.Navigation ?? Array.Empty<InteractionNavigationItem>())
                     .Take(80)
                     .Select(item => new

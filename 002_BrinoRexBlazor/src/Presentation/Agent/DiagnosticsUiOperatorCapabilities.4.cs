@@ -31,7 +31,7 @@ public sealed partial class DiagnosticsUiOperatorCapabilities
             var targetRoute = NormalizeRoute(plan.TargetRoute) ?? navigation.Route ?? navigation.CurrentRoute;
             // A null map counts as zero controls, so the metadata always carries a number.
             var currentControlCount = currentControls is null ? 0 : FlattenControls(currentControls).Count;
-            _advisoryLog.Append(new DiagnosticsAdvisoryAppendRequest(
+            _advisoryLog.Append(new DiagnosticsAdvisoryAppendRequest(RunId: null,
                 AppId: DiagnosticsUiOperatorDomain,
                 Source: DiagnosticsUiOperatorDomain,
                 UserRequest: Truncate(task, 240),
@@ -153,7 +153,7 @@ public sealed partial class DiagnosticsUiOperatorCapabilities
             // captured on.
             var targetRoute = NormalizeRoute(route) ?? NormalizeRoute(plan.TargetRoute) ?? currentMap.Page?.Route;
             var planTargets = CollectPlanTargetReferences(plan.PlanJson);
-            _advisoryLog.Append(new DiagnosticsAdvisoryAppendRequest(
+            _advisoryLog.Append(new DiagnosticsAdvisoryAppendRequest(RunId: null,
                 AppId: DiagnosticsUiOperatorDomain,
                 Source: DiagnosticsUiOperatorDomain,
                 UserRequest: Truncate(task, 240),
@@ -169,7 +169,7 @@ public sealed partial class DiagnosticsUiOperatorCapabilities
                 },
                 Advisories: new[]
                 {
-                    new DiagnosticsAdvisoryEntry(
+                    new DiagnosticsAdvisoryEntry(EntryId: null, CapturedAtUtc: null,
                         Kind: repaired == true
                             ? "diagnostics-virtual-input-plan.dead-end-replanned"
                             : repaired == false
@@ -178,6 +178,8 @@ public sealed partial class DiagnosticsUiOperatorCapabilities
                         Severity: repaired == true ? "info" : "warning",
                         Category: "diagnostics-planning",
                         ScopeType: "assistant-submit",
+                        ScopeId: null,
+                        ScopeIndex: null,
                         SourcePath: targetRoute,
                         ComponentKind: NormalizeBlank(plan.OperationKind),
                         ElementId: "operator-virtual-input-dead-end",
@@ -188,6 +190,7 @@ public sealed partial class DiagnosticsUiOperatorCapabilities
                         SuggestedAction: repaired == true
                             ? "Keep this as a generic branch-recovery trace; do not replace it with page-specific routing rules."
                             : "Inspect current controls and model diagnostic gaps. Add stable objectId/selector/state/action metadata or a typed diagnostics action instead of adding phrase maps.",
+                        StateSummary: null,
                         FactData: new JsonObject
                         {
                             ["errorCode"] = validation.ErrorCode,

@@ -472,7 +472,7 @@ public sealed partial class DiagnosticsUiOperatorCapabilities
                     item.Result.Result?.Summary,
                     item.Result.Result?.Data
                 }, JsonOptions),
-                ToolCallId: "agent://diagnostics-ui-operator/agent-object-action"))
+                Endpoint: "agent://diagnostics-ui-operator/agent-object-action"))
             .ToArray();
 
         await _operationAudit.CompleteAsync(
@@ -521,7 +521,7 @@ public sealed partial class DiagnosticsUiOperatorCapabilities
 
         return (objectIds, selectors);
 
-        void Add(VirtualInputPointerTarget? target)
+        void Add(VirtualInputTarget? target)
         {
             var objectId = NormalizeBlank(target?.ObjectId);
             if (objectId is not null)

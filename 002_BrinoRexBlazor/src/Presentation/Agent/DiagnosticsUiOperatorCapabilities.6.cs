@@ -198,9 +198,9 @@ public sealed partial class DiagnosticsUiOperatorCapabilities
         {
             latest = await ReadInteractionMapAsync(
                 targetRoute,
-                includeHidden: true,
+                includeControls: true,
                 maxControls: maxControls,
-                skipTarget: null,
+                query: null,
                 cancellationToken: cancellationToken).ConfigureAwait(false);
             if (!latest.Succeeded)
                 return latest;
@@ -251,18 +251,17 @@ public sealed partial class DiagnosticsUiOperatorCapabilities
             return new OperatorNavigationResult(false, route, null, capabilities.Reason ?? "Virtual input diagnostics are not available.", false, "virtual-input-unavailable", "virtual-input", true);
 
         var navigationMap = await _interactionMap.GetMapAsync(new InteractionMapRequest(
-            null,
-            false,
-            0,
-            false,
-            route,
-            null,
-            80,
-            0,
-            0,
-            null,
-            1800,
-            null), cancellationToken).ConfigureAwait(false);
+            RootSelector: null,
+            IncludeHidden: false,
+            MaxControls: 0,
+            IncludeStaticPages: false,
+            TargetRoute: route,
+            Query: null,
+            MaxNavigation: 80,
+            MaxDialogs: 0,
+            MaxStaticPages: 0,
+            Projection: null,
+            MaxScanElements: 1800), cancellationToken).ConfigureAwait(false);
         var target = FindVisibleNavigationTarget(route, navigationMap);
         var descriptor = target is null ? null : NavigationTarget(target);
         if (descriptor is null)
@@ -279,14 +278,14 @@ public sealed partial class DiagnosticsUiOperatorCapabilities
                     Visual: true,
                     VisualDurationMs: visualDuration,
                     ExecutionProfile: "fast",
-                    OperationRequest: operation)
+                    Operation: operation)
             ],
             CooldownMs: Math.Clamp(defaultDelayMs, 0, 2000),
             StopOnFailure: true,
             Visual: true,
             VisualDurationMs: visualDuration,
             ExecutionProfile: "fast",
-            OperationRequest: operation), cancellationToken).ConfigureAwait(false);
+            Operation: operation), cancellationToken).ConfigureAwait(false);
 
         if (!result.Succeeded)
             return new OperatorNavigationResult(false, route, navigationMap.Page?.Route, result.Error ?? "Visible navigation click failed.", false, "visible-navigation-click-failed", "virtual-input", true);
@@ -347,14 +346,14 @@ public sealed partial class DiagnosticsUiOperatorCapabilities
                     Visual: true,
                     VisualDurationMs: visualDuration,
                     ExecutionProfile: "fast",
-                    OperationRequest: operation)
+                    Operation: operation)
             ],
             CooldownMs: Math.Clamp(defaultDelayMs, 0, 2000),
             StopOnFailure: true,
             Visual: true,
             VisualDurationMs: visualDuration,
             ExecutionProfile: "fast",
-            OperationRequest: operation), cancellationToken).ConfigureAwait(false);
+            Operation: operation), cancellationToken).ConfigureAwait(false);
 
         // Every outcome that reaches this point is traced, whether it succeeded or failed.
         AppendVisibleFeedbackTrace(route, result.Succeeded, result.Error, result.Succeeded ? "visible-feedback-cue" : "visible-feedback-failed");
@@ -393,7 +392,7 @@ public sealed partial class DiagnosticsUiOperatorCapabilities
 
         try
         {
-            _advisoryLog.Append(new DiagnosticsAdvisoryAppendRequest(
+            _advisoryLog.Append(new DiagnosticsAdvisoryAppendRequest(RunId: null,
                 AppId: DiagnosticsUiOperatorDomain,
                 Source: "visible-feedback",
                 FactData: new JsonObject

@@ -68,7 +68,7 @@ public sealed partial class DiagnosticsUiOperatorCapabilities
         var coverageValidation = ValidatePropertyCoverage(
             completion.RequestCoverageJson,
             repairedValues,
-            actionExecution: true,
+            requireCoverage: true,
             completion.Schema ?? schemaHint);
         if (!coverageValidation.Succeeded)
         {
@@ -130,8 +130,7 @@ public sealed partial class DiagnosticsUiOperatorCapabilities
             recoverySeed,
             maxControls,
             cancellationToken,
-            forceIfCurrentPageBeatsSeed: true,
-            forceCurrentPageDescriptors: true).ConfigureAwait(false);
+            forceRefresh: true).ConfigureAwait(false);
 
         // ReferenceEquals detects that the current-page completion returned the seed unchanged,
         // meaning no new plan was produced; an empty plan and property JSON also count as no
@@ -202,28 +201,17 @@ public sealed partial class DiagnosticsUiOperatorCapabilities
         }
 
         // Navigation must finish before the live schema is read, because property descriptors come
-        // from the page now rendered. MaxAttempts of 1 keeps this repair from retrying navigation
-        // on its own.
+        // from the page now rendered.
         var navigation = await NavigateIfNeededAsync(
             repairedRoute,
             routeMap,
-            includeRoutes: true,
-            visualHoldMs: DefaultVisualDurationMs,
-            visualFadeMs: 70,
+            visual: true,
+            visualDurationMs: DefaultVisualDurationMs,
+            defaultDelayMs: 70,
             new DiagnosticsOperationRequestMetadata(
-                Chapter: null,
-                Title: null,
-                Planner: "ai",
-                Task: task,
-                RouteOverride: repairedRoute,
-                ConfidenceOverride: null,
-                VisualDurationMs: null,
-                VisualFadeMs: null,
-                Delay: null,
-                Iterations: null,
-                MaxControls: null,
-                Speed: null,
-                MaxAttempts: 1),
+                Source: "ai",
+                PromptSummary: task,
+                TargetRoute: repairedRoute),
             cancellationToken).ConfigureAwait(false);
         if (!navigation.Succeeded)
         {
@@ -255,7 +243,7 @@ public sealed partial class DiagnosticsUiOperatorCapabilities
         var coverageValidation = ValidatePropertyCoverage(
             repairedCoverageJson,
             repairedValues,
-            actionExecution: true,
+            requireCoverage: true,
             completion.Schema);
         if (!coverageValidation.Succeeded)
         {
@@ -447,7 +435,7 @@ public sealed partial class DiagnosticsUiOperatorCapabilities
 
         try
         {
-            _advisoryLog.Append(new DiagnosticsAdvisoryAppendRequest(
+            _advisoryLog.Append(new DiagnosticsAdvisoryAppendRequest(RunId: null,
                 Source: DiagnosticsUiOperatorDomain,
                 AppId: DiagnosticsUiOperatorDomain,
                 UserRequest: Truncate(task, 240),
@@ -460,7 +448,7 @@ public sealed partial class DiagnosticsUiOperatorCapabilities
                 },
                 Advisories:
                 [
-                    new DiagnosticsAdvisoryEntry(
+                    new DiagnosticsAdvisoryEntry(EntryId: null, CapturedAtUtc: null,
                         Kind: "diagnostics-property-route-schema.missing",
                         Severity: "warning",
                         Category: "diagnostics-planning",

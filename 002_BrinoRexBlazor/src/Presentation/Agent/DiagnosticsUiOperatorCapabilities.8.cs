@@ -238,7 +238,7 @@ public sealed partial class DiagnosticsUiOperatorCapabilities
             operationRun,
             new DiagnosticsOperationCompleteRequest(
                 Status: navigation.Succeeded ? "succeeded" : "failed",
-                Message: navigation.Succeeded
+                Summary: navigation.Succeeded
                     ? resolvedRoute is null
                         ? "Diagnostics UI task completed without virtual input."
                         : $"Opened diagnostics route '{resolvedRoute}'."
@@ -247,16 +247,16 @@ public sealed partial class DiagnosticsUiOperatorCapabilities
                 Steps:
                 [
                     new DiagnosticsOperationAuditStep(
-                        OperationId: "navigation-1",
-                        Index: 0,
+                        StepId: "navigation-1",
+                        OrderIndex: 0,
                         ActionType: navigation.Visual ? "click" : "navigate",
                         TargetKind: navigation.Visual ? "object" : "route",
-                        TargetValue: resolvedRoute,
+                        Summary: resolvedRoute,
                         Succeeded: navigation.Succeeded,
                         Error: navigation.Error,
-                        ArgumentsJson: null,
-                        OutputSummaryJson: null,
-                        Boundary: navigation.Visual ? "agent://diagnostics/input/sequence" : "agent://diagnostics/navigation/open")
+                        Observation: null,
+                        Timing: null,
+                        Endpoint: navigation.Visual ? "agent://diagnostics/input/sequence" : "agent://diagnostics/navigation/open")
                 ]),
             cancellationToken).ConfigureAwait(false);
     }

@@ -15,7 +15,7 @@ public sealed partial class DiagnosticsUiOperatorCapabilities
     private sealed record ComponentPropertyPlanCompletion(
         string PropertyJson,
         string RequestCoverageJson,
-        SxComponentPropertyMutationResult Schema,
+        SxComponentPropertyMutationResult? Schema = null,
         double? Confidence = null);
 
     /// <summary>
@@ -42,7 +42,7 @@ public sealed partial class DiagnosticsUiOperatorCapabilities
     /// Repaired virtual input plan, holding the input sequence and the interaction map current for
     /// that route and navigation.
     /// </summary>
-    private sealed record VirtualInputPlanRepairResult(
+    private sealed partial record VirtualInputPlanRepairResult(
         OperatorPlanArguments Plan,
         string Route,
         OperatorNavigationResult Navigation,

@@ -175,7 +175,7 @@ public sealed partial class DiagnosticsUiOperatorCapabilities
 
         bool hasLowRiskAction = agentObject.Members.Any(member =>
             string.Equals(member.Kind, "action", StringComparison.Ordinal) &&
-            string.Equals(member.Risk, "Low", StringComparison.Ordinal) &&
+            string.Equals(member.Risk.ToString(), "Low", StringComparison.Ordinal) &&
             !member.RequiresPermission);
 
         // A routeless object needs at least one low-risk action that needs no permission, and must
@@ -207,7 +207,7 @@ public sealed partial class DiagnosticsUiOperatorCapabilities
             if (_agentObjects is not null &&
                 member.IsReadOnly &&
                 !member.RequiresPermission &&
-                string.Equals(member.Risk, "Low", StringComparison.Ordinal))
+                string.Equals(member.Risk.ToString(), "Low", StringComparison.Ordinal))
             {
                 try
                 {

@@ -55,6 +55,31 @@ public sealed class SxComponentPropertyMutationSurface : ISxComponentPropertyMut
 		return new Registration(this, entry);
 	}
 
+	/// <summary>
+	/// Reads a model's propertyJson: an object of property id to value, or an array of
+	/// { "id"|"propertyId"|"name", "value" } items. Values become text; anything else gives no entries.
+	/// </summary>
+	public static IReadOnlyDictionary<string, string> ParsePropertyValuesJson(string? propertyJson)
+	{
+		var values = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+		System.Text.Json.Nodes.JsonNode? root;
+		try { root = string.IsNullOrWhiteSpace(propertyJson) ? null : System.Text.Json.Nodes.JsonNode.Parse(propertyJson); }
+		catch (System.Text.Json.JsonException) { return values; }
+		var pairs = root switch
+		{
+			System.Text.Json.Nodes.JsonObject obj => obj.Select(p => (Id: (string?)p.Key, Value: p.Value)),
+			System.Text.Json.Nodes.JsonArray array => array.OfType<System.Text.Json.Nodes.JsonObject>()
+				.Select(item => (Id: (item["id"] ?? item["propertyId"] ?? item["name"])?.ToString(), Value: item["value"])),
+			_ => [],
+		};
+		foreach (var (id, value) in pairs)
+		{
+			if (!string.IsNullOrWhiteSpace(id) && value is not null)
+				values[id.Trim()] = value is System.Text.Json.Nodes.JsonValue v && v.TryGetValue<string>(out var text) ? text : value.ToJsonString();
+		}
+		return values;
+	}
+
 	public IReadOnlyList<SxComponentPropertyMutationEntry> Current()
 	{
 		lock (_gate)

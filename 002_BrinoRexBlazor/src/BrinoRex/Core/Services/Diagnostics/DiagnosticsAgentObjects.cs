@@ -15,7 +15,10 @@ public sealed record DiagnosticsAgentObjectInvokeRequest(
     JsonObject? Arguments = null,
     string? ScopeKey = null);
 
-public sealed record DiagnosticsAgentObjectInvokeResult(bool Succeeded, string? Error, BrinoRexToolResult? Result);
+public sealed record DiagnosticsAgentObjectInvokeResult(bool Succeeded, string? Error, BrinoRexToolResult? Result)
+{
+    public static DiagnosticsAgentObjectInvokeResult Failed(string error) => new(false, error, null);
+}
 
 public sealed record DiagnosticsAgentObjectsResult(
     bool Succeeded,

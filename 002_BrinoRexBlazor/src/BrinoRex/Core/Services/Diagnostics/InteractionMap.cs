@@ -17,7 +17,22 @@ public sealed record InteractionMapRequest(
     int? MaxDialogs = null,
     int? MaxControls = null,
     int? MaxScanElements = null,
-    int? MaxPayloadBytes = null);
+    int? MaxPayloadBytes = null,
+    bool IncludeNavigation = true,
+    int? QueryMaxControls = null,
+    int? QueryMaxDepth = null,
+    int? MaxRoutePages = null,
+    string? MapDetailPolicy = null,
+    int? MaxDomTargets = null,
+    int? MaxInterestingElements = null)
+{
+    // The detail policy names the projection, route pages cap the static pages, DOM targets cap
+    // the scan, and a map without navigation lists none.
+    public string? Projection { get; init; } = Projection ?? MapDetailPolicy;
+    public int? MaxStaticPages { get; init; } = MaxStaticPages ?? MaxRoutePages;
+    public int? MaxScanElements { get; init; } = MaxScanElements ?? MaxDomTargets;
+    public int? MaxNavigation { get; init; } = IncludeNavigation ? MaxNavigation : 0;
+}
 
 /// <summary>The page the map was taken on.</summary>
 public sealed record InteractionPageInfo(string? Route = null, string? Title = null, string? Url = null);
@@ -67,7 +82,18 @@ public sealed record InteractionControlInfo(
     InteractionControlState? State = null,
     InteractionRect? Rect = null,
     bool Visible = true,
-    bool Disabled = false);
+    bool Disabled = false)
+{
+    /// <summary>How well the control describes itself for an agent (0–100), and what it lacks.</summary>
+    public int? QualityScore { get; init; }
+    public IReadOnlyList<string>? QualityWarnings { get; init; }
+    public string? Risk { get; init; }
+    public IReadOnlyList<string>? RequiresCapabilities { get; init; }
+    public string? PromptRisk { get; init; }
+    public bool AttendedOnly { get; init; }
+    public bool FakeAvailable { get; init; }
+    public string? ProviderKind { get; init; }
+}
 
 public sealed record InteractionFormInfo(
     string? Name,

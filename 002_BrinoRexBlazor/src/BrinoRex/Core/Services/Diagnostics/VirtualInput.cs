@@ -56,6 +56,10 @@ public sealed record VirtualInputActionRequest(
 {
     /// <summary>The trimmed action type, "click" when none is given.</summary>
     public string TypeOrDefault() => string.IsNullOrWhiteSpace(Type) ? "click" : Type.Trim();
+
+    /// <summary>Where a drag starts and ends.</summary>
+    public VirtualInputTarget? From { get; init; }
+    public VirtualInputTarget? To { get; init; }
 }
 
 public sealed record VirtualInputActionResult(
@@ -85,7 +89,10 @@ public sealed record VirtualInputSequenceRequest(
 public sealed record VirtualInputSequenceResult(
     bool Succeeded,
     IReadOnlyList<VirtualInputActionResult> Results,
-    string? Error = null);
+    string? Error = null)
+{
+    public static VirtualInputSequenceResult Failed(string error) => new(false, [], error);
+}
 
 public sealed record VirtualInputActionInfo(string Type, string DisplayName, string Description);
 
@@ -95,7 +102,13 @@ public sealed record VirtualInputCapabilities(
     IReadOnlyList<string> SupportedSelectors,
     bool IsExperimental,
     string? Notes = null,
-    bool RequiresConfirmation = false);
+    bool RequiresConfirmation = false)
+{
+    public bool IsSupported => IsAvailable;
+
+    /// <summary>Why virtual input is not available (the notes).</summary>
+    public string? Reason => Notes;
+}
 
 /// <summary>Asks for the elements virtual input can aim at, optionally filtered by text.</summary>
 public sealed record VirtualInputTargetsRequest(
