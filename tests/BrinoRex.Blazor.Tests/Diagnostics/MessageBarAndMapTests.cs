@@ -53,4 +53,19 @@ public class MessageBarAndMapTests
         Assert.Equal("/orders", Assert.Single(sales.StaticPages!).Route);
         Assert.Empty(none.StaticPages!);
     }
+    [Fact]
+    public async Task Current_page_controls_are_ranked_by_the_query_and_a_map_for_another_route_drops_them()
+    {
+        using var ctx = new BunitContext();
+        var module = ctx.JSInterop.SetupModule("./_content/BrinoRex.Blazor/js/sx-virtual-input.js");
+        module.Setup<InteractionMapResult>("getInteractionMap", _ => true).SetResult(new InteractionMapResult(true, new InteractionPageInfo("/orders"), [], [], [],
+            [new InteractionControlInfo("Customer", Role: "textbox", Selector: "#customer"), new InteractionControlInfo("Save order", Role: "button", Selector: "#save")], []));
+        var service = new SxInteractionMapService(ctx.Services.GetRequiredService<IJSRuntime>(), ctx.Services);
+
+        var save = await service.GetMapAsync(new InteractionMapRequest(Query: "save", Projection: "currentPageControls"));
+        var elsewhere = await service.GetMapAsync(new InteractionMapRequest(TargetRoute: "/customers", Projection: "currentPageControls"));
+
+        Assert.Equal("#save", Assert.Single(save.Controls!).Selector);
+        Assert.Empty(elsewhere.Controls!);
+    }
 }
