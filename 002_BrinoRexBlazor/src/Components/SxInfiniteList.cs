@@ -6,11 +6,18 @@ using System.Threading.Tasks;
 using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Web.Virtualization;
 using Microsoft.AspNetCore.Components.Web;
+using Microsoft.JSInterop;
 
 namespace BrinoRex.Blazor.Components;
 
-public partial class SxInfiniteList<TItem> : SxComponentBase
+public partial class SxInfiniteList<TItem> : SxComponentBase, IAsyncDisposable
 {
+    private ElementReference _sentinel;
+    private IJSObjectReference? _module;
+    private DotNetObjectReference<SxInfiniteList<TItem>>? _selfRef;
+
+    [Inject] private IJSRuntime JS { get; set; } = default!;
+
     [Parameter] public IEnumerable<TItem> Items { get; set; } = Enumerable.Empty<TItem>();
     [Parameter] public RenderFragment<TItem> ItemContent { get; set; }
     [Parameter] public float ItemHeight { get; set; } = 3;
@@ -35,8 +42,36 @@ public partial class SxInfiniteList<TItem> : SxComponentBase
         await OnLoadMore.InvokeAsync();
     }
 
-    private async Task HandleScroll(EventArgs e)
+    /// <summary>
+    /// The sentinel below the items scrolled into view (sx-infinite-list.js watches it).
+    /// </summary>
+    [JSInvokable]
+    public async Task HandleScroll(EventArgs e)
     {
-        await Task.CompletedTask;
+        await HandleLoadMoreTrigger();
+    }
+
+    protected override async Task OnAfterRenderAsync(bool firstRender)
+    {
+        if (!firstRender) return;
+        _selfRef = DotNetObjectReference.Create(this);
+        _module = await JS.InvokeAsync<IJSObjectReference>("import", "./_content/BrinoRex.Blazor/js/sx-infinite-list.js");
+        await _module.InvokeVoidAsync("observe", _sentinel, _selfRef);
+    }
+
+    public async ValueTask DisposeAsync()
+    {
+        if (_module is not null)
+        {
+            try
+            {
+                await _module.InvokeVoidAsync("unobserve", _sentinel);
+                await _module.DisposeAsync();
+            }
+            catch (JSDisconnectedException)
+            {
+            }
+        }
+        _selfRef?.Dispose();
     }
 }

@@ -51,21 +51,24 @@ public class ListTests : GridDataTestContext
     }
 
     [Fact]
-    public void InfiniteList_asks_for_more_items_unless_disabled()
+    public async Task InfiniteList_asks_for_more_items_when_its_sentinel_scrolls_into_view_unless_disabled()
     {
+        var module = JSInterop.SetupModule("./_content/BrinoRex.Blazor/js/sx-infinite-list.js");
         var loads = 0;
         var cut = Render<SxInfiniteList<string>>(p => p
             .Add(x => x.Items, new[] { "a", "b", "c" })
             .Add(x => x.ItemContent, s => b => b.AddContent(0, s))
             .Add(x => x.OnLoadMore, () => loads++));
-        cut.Find(".sx-infinite-list-sentinel").MouseEnter();
+        // The module watches the sentinel and calls HandleScroll when it comes into view.
+        module.VerifyInvoke("observe");
+        await cut.InvokeAsync(() => cut.Instance.HandleScroll(EventArgs.Empty));
 
         var disabled = Render<SxInfiniteList<string>>(p => p
             .Add(x => x.Items, new[] { "a" })
             .Add(x => x.ItemContent, s => b => b.AddContent(0, s))
             .Add(x => x.Disabled, true)
             .Add(x => x.OnLoadMore, () => loads++));
-        disabled.Find(".sx-infinite-list-sentinel").MouseEnter();
+        await disabled.InvokeAsync(() => disabled.Instance.HandleScroll(EventArgs.Empty));
 
         Assert.Equal(1, loads);
     }

@@ -1,6 +1,8 @@
 using BrinoRex.Blazor.Components;
 using BrinoRex.Core;
+using BrinoRex.Core.Identity;
 using BrinoRex.Core.Sync;
+using BrinoRex.Identity.Local;
 using BrinoRex.Stubs.Sync;
 using Xunit;
 
@@ -49,12 +51,25 @@ public class SyncStatusServiceTests
     }
 
     [Fact]
-    public void A_guest_user_cannot_sync()
+    public async Task A_guest_cannot_sync_until_a_local_account_signs_in()
     {
-        var service = new SyncStatusService(new SyncLocalStore(), new InMemorySyncServer(), new UserState());
-
+        var user = new CurrentUser();
+        var accounts = new LocalUserService();
+        var service = new SyncStatusService(new SyncLocalStore(), new InMemorySyncServer(), user);
+        var changes = 0;
+        service.StateChanged += () => changes++;
         Assert.Equal(SyncPrecheckIssue.GuestUser, service.CheckPreconditions().Issue);
-        Assert.False(service.CheckPreconditions().CanSync);
+
+        // The local guest account is still a guest.
+        var identity = new LocalIdentityService(user, accounts);
+        await identity.LoginAsync();
+        Assert.Equal(SyncPrecheckIssue.GuestUser, service.CheckPreconditions().Issue);
+
+        // The login panel's path: the local identity service signs the account in.
+        var ann = await accounts.CreateUserAsync("Ann");
+        await identity.LoginAsync(ann.UserId);
+        Assert.True(service.CheckPreconditions().CanSync);
+        Assert.Equal(2, changes);
     }
 
     [Fact]

@@ -1,3 +1,5 @@
+using BrinoRex.Core.Identity;
+
 namespace BrinoRex.Core.Sync;
 
 /// <summary>
@@ -20,14 +22,14 @@ public sealed class SyncStatusService : ISyncStatusService, IDisposable
 
     private readonly SyncLocalStore _store;
     private readonly ISyncServer? _server;
-    private readonly IUserState? _user;
+    private readonly ICurrentUser? _user;
     private readonly object _gate = new();
     private readonly Dictionary<string, TableState> _tables = new(StringComparer.Ordinal);
     private readonly List<SyncLogEntry> _log = new();
     private Task<SyncResult>? _running;
     private bool _offline;
 
-    public SyncStatusService(SyncLocalStore store, ISyncServer? server = null, IUserState? user = null)
+    public SyncStatusService(SyncLocalStore store, ISyncServer? server = null, ICurrentUser? user = null)
     {
         _store = store ?? throw new ArgumentNullException(nameof(store));
         _server = server;
@@ -35,6 +37,8 @@ public sealed class SyncStatusService : ISyncStatusService, IDisposable
         _store.Changed += RaiseStateChanged;
         if (_server is not null)
             _server.TableChanged += OnRemoteTableChanged;
+        if (_user is not null)
+            _user.Changed += RaiseStateChanged;
     }
 
     public event Action? StateChanged;
@@ -85,7 +89,8 @@ public sealed class SyncStatusService : ISyncStatusService, IDisposable
     {
         if (_server is null)
             return SyncPrecheck.Blocked(SyncPrecheckIssue.NoServer);
-        if (_user is { IsGuest: true })
+        // Signed out, or signed in as the local guest account (role "guest"), is a guest.
+        if (_user is { IsAuthenticated: false } || _user?.IsInRole("guest") == true)
             return SyncPrecheck.Blocked(SyncPrecheckIssue.GuestUser);
         return SyncPrecheck.Ok;
     }
@@ -272,5 +277,7 @@ public sealed class SyncStatusService : ISyncStatusService, IDisposable
         _store.Changed -= RaiseStateChanged;
         if (_server is not null)
             _server.TableChanged -= OnRemoteTableChanged;
+        if (_user is not null)
+            _user.Changed -= RaiseStateChanged;
     }
 }
