@@ -1,5 +1,6 @@
 using Microsoft.AspNetCore.Components;
 using BrinoRex.Core;
+using Microsoft.JSInterop;
 
 namespace BrinoRex.Blazor.Components;
 
@@ -23,6 +24,9 @@ public partial class SxIconGallery : ComponentBase
 
     [Inject]
     private IBrinoRexLocalizer L { get; set; } = null!;
+
+    [Inject]
+    private IJSRuntime JS { get; set; } = null!;
 
     private record Vendor(string Id, string Name, string Icon, string Set = "fa");
     private record Category(string Id, string LocalizationKey, string Icon);
@@ -148,7 +152,8 @@ public partial class SxIconGallery : ComponentBase
     /// </summary>
     private int GetTotalCount() => _iconPool.Values.Sum(v => v.Count);
 
-    private void CopyIconName(string icon)
+    private async Task CopyIconName(string icon)
     {
+        await JS.InvokeVoidAsync("navigator.clipboard.writeText", icon);
     }
 }

@@ -476,22 +476,57 @@
 })();
 // ---- end inputs ----
 // ---- desktop-app ----
-// SxArtboard: reports the frame's size and position to UpdateFrameBounds as it changes.
+// SxArtboard: sizes the frame to its default, lets its handles resize it (not below its minimum)
+// and reports the frame's size and position to UpdateFrameBounds when they change.
 (function () {
     const boards = new Map();
+    let dragging = false;
+    const frameOf = (el) => el.querySelector('[data-artboard-frame]') || el;
     const report = (selector) => {
         const state = boards.get(selector);
         const el = document.querySelector(selector);
-        if (!state || !el) return;
-        const r = el.getBoundingClientRect();
+        if (!state || !el || dragging) return;
+        const r = frameOf(el).getBoundingClientRect();
+        // Unchanged bounds are not sent again, so a re-render after OnResize does not report anew.
+        const key = [r.width, r.height, r.left, r.top].join();
+        if (key === state.last) return;
+        state.last = key;
         state.ref.invokeMethodAsync('UpdateFrameBounds', r.width, r.height, r.left, r.top).catch(() => { });
+    };
+    const startDrag = (e) => {
+        const dir = e.target.closest('[data-artboard-resize]')?.dataset.artboardResize;
+        if (!dir) return;
+        const board = e.currentTarget, frame = frameOf(board), d = frame.dataset, r = frame.getBoundingClientRect();
+        const x0 = e.clientX, y0 = e.clientY;
+        const move = (m) => {
+            const dx = m.clientX - x0, dy = m.clientY - y0;
+            if (dir.includes('left') || dir.includes('right'))
+                frame.style.width = Math.max(+d.minWidth || 0, r.width + (dir.includes('left') ? -dx : dx)) + 'px';
+            if (dir.includes('top') || dir.includes('bottom'))
+                frame.style.height = Math.max(+d.minHeight || 0, r.height + (dir.includes('top') ? -dy : dy)) + 'px';
+        };
+        // The size is reported once, when the drag ends.
+        const up = () => {
+            window.removeEventListener('pointermove', move);
+            window.removeEventListener('pointerup', up);
+            dragging = false;
+            report('#' + board.id);
+        };
+        window.addEventListener('pointermove', move);
+        window.addEventListener('pointerup', up);
+        dragging = true;
+        e.preventDefault();
     };
     window.sx_artboard = {
         init(selector, dotNetRef) {
             const el = document.querySelector(selector);
             if (!el) return;
+            const frame = frameOf(el);
+            frame.style.width = (+frame.dataset.defaultWidth || 0) + 'px';
+            frame.style.height = (+frame.dataset.defaultHeight || 0) + 'px';
+            el.addEventListener('pointerdown', startDrag);
             const observer = new ResizeObserver(() => report(selector));
-            observer.observe(el);
+            observer.observe(frame);
             boards.set(selector, { ref: dotNetRef, observer });
             report(selector);
         },
