@@ -1,5 +1,8 @@
 using BrinoRex.Blazor.Components;
 using BrinoRex.Blazor.FileManager;
+using BrinoRex.Core;
+using Microsoft.Extensions.DependencyInjection;
+using AngleSharp.Dom;
 using Bunit;
 using Xunit;
 
@@ -59,6 +62,29 @@ public class FileTests : ChartsMediaContext
 
         var missing = Render<SxFileManager>(p => p.Add(c => c.Provider, provider).Add(c => c.InitialPath, "/nope"));
         missing.WaitForAssertion(() => Assert.Empty(missing.FindAll(".sx-file-manager__row-name")));
+    }
+
+    [Fact]
+    public void File_manager_hands_the_selected_entries_to_the_hosts_cut_handler_and_asks_it_to_paste()
+    {
+        var provider = new InMemoryFileSystemProvider(InMemoryFileNode.Folder("root", null,
+            InMemoryFileNode.File("a.txt", 3), InMemoryFileNode.File("b.txt", 4)));
+        IReadOnlyList<FileSystemEntry>? cut = null;
+        var pastes = 0;
+        var manager = Render<SxFileManager>(p => p.Add(c => c.Provider, provider)
+            .Add(c => c.OnCutRequested, e => cut = e).Add(c => c.OnPasteRequested, () => pastes++));
+        manager.WaitForAssertion(() => Assert.Equal(2, manager.FindAll(".sx-file-manager__row-name").Count));
+        var L = Services.GetRequiredService<IBrinoRexLocalizer>();
+        IElement Command(string key) => manager.FindAll("button").Single(b => b.GetAttribute("aria-label") == L[key]);
+
+        // Nothing selected: cut is off; paste needs only the handler.
+        Assert.True(Command("FileManager.Cut").HasAttribute("disabled"));
+        manager.FindAll(".sx-file-manager__row-name")[1].Click();
+        Command("FileManager.Cut").Click();
+        Command("FileManager.Paste").Click();
+
+        Assert.Equal(["b.txt"], cut!.Select(e => e.Name));
+        Assert.Equal(1, pastes);
     }
 
     [Fact]
