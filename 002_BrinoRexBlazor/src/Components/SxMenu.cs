@@ -1079,7 +1079,9 @@ public class SxMenu : SxComponentBase, IAsyncDisposable, IMenuController
         _isDisposed = true;
         CancelPositioningUpdate();
 
-        if (_useService)
+        // Only a menu that looked the service up can have registered; looking it up here would
+        // throw once the service container is gone (prerender teardown).
+        if (UseMenuService && _menuService != null)
         {
             // Unregistered before browser cleanup so the coordinator stops addressing this menu
             // even if the calls below fail.

@@ -145,9 +145,9 @@ public class SxSplitButton : SxComponentBase
         // The menu receives the local _isOpen, not Open, so a toggle shows immediately even if the
         // parent ignores OpenChanged.
         builder.AddComponentParameter(45, "IsOpen", _isOpen);
-        // Closing from inside the menu updates only the local flag; OpenChanged is not raised
-        // here, so a bound Open in the parent is not told about a menu-side close.
-        builder.AddComponentParameter(46, "IsOpenChanged", EventCallback.Factory.Create<bool>(this, value => { _isOpen = value; }));
+        // A close from inside the menu (an item chosen, outside click) is mirrored into Open and
+        // reported, so the parent's next render does not reopen the menu.
+        builder.AddComponentParameter(46, "IsOpenChanged", EventCallback.Factory.Create<bool>(this, value => { _isOpen = Open = value; return OpenChanged.InvokeAsync(value); }));
         builder.AddAttribute(47, "ChildContent", (RenderFragment)(content =>
         {
             content.AddContent(48, MenuContent);

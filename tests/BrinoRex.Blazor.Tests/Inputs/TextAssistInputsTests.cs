@@ -47,6 +47,10 @@ public class TextAssistInputsTests : InputsTestContext
 
         cut.Find("input").Input("ap");
         Assert.Equal(["Apple", "Grape"], cut.FindAll(".sx-autocomplete-option").Select(o => o.TextContent.Trim()));
+        // The list is placed by a render that follows in the background; clicking before it lands could
+        // hit event handlers that render replaces.
+        cut.WaitForAssertion(() => Assert.Contains("visibility: visible", cut.Find(".sx-autocomplete-dropdown").GetAttribute("style") ?? ""),
+            TimeSpan.FromSeconds(30));
 
         cut.FindAll(".sx-autocomplete-option")[1].Click();
         Assert.Equal("Grape", value);

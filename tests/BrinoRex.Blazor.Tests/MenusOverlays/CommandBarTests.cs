@@ -37,4 +37,33 @@ public class CommandBarTests
         cut.FindAll("button").First(b => b.TextContent.Contains("New")).Click();
         Assert.Equal(new[] { "new" }, clicked);
     }
+
+    [Fact]
+    public async Task CommandBarSearch_searches_inline_and_when_narrow_from_a_popover_that_closes_after_the_search()
+    {
+        using var ctx = MenusOverlaysContext.Create();
+        var searches = new List<string>();
+        var cut = ctx.Render<SxCommandBarSearch>(p => p
+            .Add(s => s.Placeholder, "Find files")
+            .Add(s => s.OnSearch, q => searches.Add(q)));
+
+        cut.Find(".sx-commandbar-search__presentation--inline input").Input("budget");
+        cut.Find(".sx-commandbar-search__presentation--inline input").KeyDown("Enter");
+
+        // Inline there is no popover to open.
+        await cut.InvokeAsync(() => cut.Instance.OpenAsync());
+        Assert.DoesNotContain("sx-commandbar-search--open", cut.Find(".sx-commandbar-search").ClassList);
+
+        // The command bar moves the item to its compact (button) presentation when narrow.
+        await cut.InvokeAsync(() => cut.Instance.ApplyAdaptiveState(1, visible: true));
+        cut.Find(".sx-commandbar-search__presentation--compact button").Click();
+        cut.WaitForAssertion(() => Assert.Contains("sx-commandbar-search--open", cut.Find(".sx-commandbar-search").ClassList), MenusOverlaysContext.Wait);
+        Assert.Equal("true", cut.Find(".sx-commandbar-search__presentation--compact button").GetAttribute("aria-expanded"));
+
+        cut.Find(".sx-commandbar-search__popover-content input").Input("invoices");
+        cut.Find(".sx-commandbar-search__popover-content input").KeyDown("Enter");
+
+        Assert.Equal(new[] { "budget", "invoices" }, searches);
+        cut.WaitForAssertion(() => Assert.DoesNotContain("sx-commandbar-search--open", cut.Find(".sx-commandbar-search").ClassList), MenusOverlaysContext.Wait);
+    }
 }

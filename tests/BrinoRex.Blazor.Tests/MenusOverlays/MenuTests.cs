@@ -1,6 +1,8 @@
 using BrinoRex.Blazor.Components;
 using Bunit;
+using Microsoft.AspNetCore.Components;
 using Xunit;
+using static BrinoRex.Blazor.Tests.MenusOverlays.MenusOverlaysContext;
 
 namespace BrinoRex.Blazor.Tests.MenusOverlays;
 
@@ -9,7 +11,7 @@ public class MenuTests
     [Fact]
     public void MenuButton_opens_and_choosing_an_item_fires_its_callback_and_closes()
     {
-        using var ctx = MenusOverlaysContext.Create();
+        using var ctx = Create();
         var chosen = new List<string>();
         MenuChangeEventArgs? change = null;
         var cut = ctx.Render<SxMenuButton>(p => p
@@ -21,14 +23,86 @@ public class MenuTests
         Assert.Empty(cut.FindAll("[role=menuitem]"));
 
         cut.Find("button").Click();
-        cut.WaitForAssertion(() => Assert.Equal(2, cut.FindAll("[role=menuitem]").Count), TimeSpan.FromSeconds(5));
         // The menu stays hidden until it has been placed next to its trigger.
-        cut.WaitForAssertion(() => Assert.DoesNotContain("hidden", cut.Find("[role=menu]").GetAttribute("style") ?? ""), TimeSpan.FromSeconds(5));
+        cut.WaitForPlacedMenuItems(2)[1].Click();
 
-        cut.FindAll("[role=menuitem]")[1].Click();
+        cut.WaitForAssertion(() =>
+        {
+            Assert.Equal(new[] { "save" }, chosen);
+            Assert.Equal("Save", change?.Text);
+            Assert.Empty(cut.FindAll("[role=menuitem]"));
+        }, Wait);
+    }
 
-        cut.WaitForAssertion(() => Assert.Equal(new[] { "save" }, chosen), TimeSpan.FromSeconds(5));
-        Assert.Equal("Save", change?.Text);
-        cut.WaitForAssertion(() => Assert.Empty(cut.FindAll("[role=menuitem]")), TimeSpan.FromSeconds(5));
+    [Fact]
+    public async Task ContextMenu_opens_from_its_trigger_script_and_closes_on_a_choice()
+    {
+        using var ctx = Create();
+        var log = new List<string>();
+        var cut = ctx.Render<SxContextMenu>(p => p
+            .Add(c => c.TriggerId, "row-7")
+            .Add(c => c.OnOpen, () => log.Add("open"))
+            .Add(c => c.OnClose, () => log.Add("close"))
+            .AddChildContent<SxMenuItem>(i => i.Add(x => x.Text, "Copy").Add(x => x.OnClick, () => log.Add("copy")))
+            .AddChildContent<SxMenuItem>(i => i.Add(x => x.Text, "Delete").Add(x => x.OnClick, () => log.Add("delete"))));
+
+        Assert.Contains(ctx.JSInterop.Invocations, i => i.Identifier == "registerContextMenu" && (string?)i.Arguments[0] == "row-7");
+        Assert.Empty(cut.FindAll("[role=menuitem]"));
+
+        // What the script calls on a right click over the trigger.
+        await cut.InvokeAsync(() => cut.Instance.OpenAtPosition(40, 80));
+        cut.WaitForPlacedMenuItems(2)[0].Click();
+
+        cut.WaitForAssertion(() => Assert.Empty(cut.FindAll("[role=menuitem]")), Wait);
+        Assert.Equal(new[] { "open", "copy", "close" }, log);
+    }
+
+    [Fact]
+    public void ContextMenu_without_a_trigger_registers_no_script()
+    {
+        using var ctx = Create();
+        ctx.Render<SxContextMenu>(p => p.AddChildContent<SxMenuItem>(i => i.Add(x => x.Text, "Copy")));
+        Assert.DoesNotContain(ctx.JSInterop.Invocations, i => i.Identifier == "registerContextMenu");
+    }
+
+    [Fact]
+    public void SplitButton_main_part_acts_and_the_arrow_opens_the_menu_unless_disabled()
+    {
+        using var ctx = Create();
+        var log = new List<string>();
+        var cut = ctx.Render<SxSplitButton>(p => p
+            .Add(s => s.Text, "Send")
+            .Add(s => s.OnClick, () => log.Add("send"))
+            .Add(s => s.OpenChanged, open => log.Add(open ? "opened" : "closed"))
+            .Add(s => s.OnMenuChanged, e => log.Add("menu:" + e.Text))
+            .Add(s => s.MenuContent, (RenderFragment)(b =>
+            {
+                b.OpenComponent<SxMenuItem>(0); b.AddComponentParameter(1, "Text", "Send later"); b.CloseComponent();
+                b.OpenComponent<SxMenuItem>(2); b.AddComponentParameter(3, "Text", "Save draft"); b.CloseComponent();
+            })));
+
+        cut.Find("button.sx-split-main").Click();
+        cut.Find("button.sx-split-arrow").Click();
+        cut.WaitForPlacedMenuItems(2)[1].Click();
+
+        cut.WaitForAssertion(() => Assert.Empty(cut.FindAll("[role=menuitem]")), Wait);
+        Assert.Equal(new[] { "send", "opened", "menu:Save draft", "closed" }, log);
+
+        cut.Render(p => p.Add(s => s.Disabled, true));
+        cut.Find("button.sx-split-main").Click();
+        cut.Find("button.sx-split-arrow").Click();
+        Assert.Equal(4, log.Count);
+        Assert.Empty(cut.FindAll("[role=menuitem]"));
+    }
+
+    [Fact]
+    public async Task Menu_disposed_after_its_service_container_does_not_throw()
+    {
+        // As at the end of a prerender: the scope's services go first, the menu is disposed after.
+        var ctx = Create();
+        var menu = ctx.Render<SxMenu>(p => p.AddChildContent<SxMenuItem>(i => i.Add(x => x.Text, "Open"))).Instance;
+        await ctx.Services.DisposeAsync();
+
+        Assert.Null(await Record.ExceptionAsync(() => menu.DisposeAsync().AsTask()));
     }
 }

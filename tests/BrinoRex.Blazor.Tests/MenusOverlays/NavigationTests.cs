@@ -1,4 +1,5 @@
 using BrinoRex.Blazor.Components;
+using BrinoRex.Blazor.Models;
 using Bunit;
 using Microsoft.AspNetCore.Components;
 using Xunit;
@@ -87,5 +88,51 @@ public class NavigationTests
         Assert.Equal(new[] { "#intro", "#setup", "/docs/cli" }, links.Select(a => a.GetAttribute("href")));
         Assert.Equal("location", links[2].GetAttribute("aria-current"));
         Assert.Null(links[0].GetAttribute("aria-current"));
+    }
+
+    [Fact]
+    public void Breadcrumb_links_the_trail_marks_the_current_page_and_leaves_disabled_steps_unlinked()
+    {
+        using var ctx = MenusOverlaysContext.Create();
+        var clicked = new List<string>();
+        var cut = ctx.Render<SxBreadcrumb>(p => p
+            .Add(b => b.Items, new[]
+            {
+                new BreadcrumbItem { Text = "Home", Href = "/" },
+                new BreadcrumbItem { Text = "Archive", Href = "/archive", IsDisabled = true },
+                new BreadcrumbItem { Text = "2025", Href = "/archive/2025" }
+            })
+            .Add(b => b.OnItemClick, i => clicked.Add(i.Text)));
+
+        Assert.Equal(new[] { "/" }, cut.FindAll("a.sx-breadcrumb-link").Select(a => a.GetAttribute("href")));
+        Assert.Equal(2, cut.FindAll(".sx-breadcrumb-separator").Count);
+        Assert.Equal("page", cut.Find(".sx-is-last .sx-breadcrumb-text").GetAttribute("aria-current"));
+
+        cut.Find("a.sx-breadcrumb-link").Click();
+        Assert.Equal(new[] { "Home" }, clicked);
+    }
+
+    [Fact]
+    public void Anchor_goes_through_the_app_shell_when_there_is_one_and_otherwise_reports_the_click()
+    {
+        using var ctx = MenusOverlaysContext.Create();
+        var clicks = 0;
+        var anchor = ctx.Render<SxAnchor>(p => p.Add(a => a.Href, "#pricing").Add(a => a.OnClick, () => clicks++).AddChildContent("Pricing"));
+        anchor.Find("a").Click();
+        Assert.Equal(1, clicks);
+
+        anchor.Render(p => p.Add(a => a.Disabled, true));
+        anchor.Find("a").Click();
+        Assert.Equal(1, clicks);
+
+        var requests = new List<SxAppShellNavigateRequest>();
+        var shell = new SxAppShellNavigationContext("/", r => { requests.Add(r); return Task.CompletedTask; });
+        var inShell = ctx.Render<CascadingValue<SxAppShellNavigationContext>>(p => p
+            .Add(c => c.Value, shell)
+            .AddChildContent<SxAnchor>(a => a.Add(x => x.Href, "/docs/setup").Add(x => x.TabKey, "docs").Add(x => x.OnClick, () => clicks++)));
+        inShell.Find("a").Click();
+
+        Assert.Equal(("/docs/setup", "docs"), (requests.Single().Href, requests.Single().TabKey));
+        Assert.Equal(1, clicks);
     }
 }

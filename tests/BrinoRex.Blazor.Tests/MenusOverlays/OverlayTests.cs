@@ -1,4 +1,5 @@
 using BrinoRex.Blazor.Components;
+using BrinoRex.Blazor.Models;
 using BrinoRex.Blazor.Services;
 using Bunit;
 using Microsoft.Extensions.DependencyInjection;
@@ -90,21 +91,139 @@ public class OverlayTests
     }
 
     [Fact]
-    public void Toast_shows_each_notification_from_the_service()
+    public async Task Toast_shows_each_notification_from_the_service()
     {
         using var ctx = MenusOverlaysContext.Create();
         var service = new SxToastService();
         ctx.Services.AddSingleton<ISxToastService>(service);
         var cut = ctx.Render<SxToast>();
 
-        cut.InvokeAsync(() =>
+        // Raised on the renderer, so both toasts are rendered once the call returns.
+        await cut.InvokeAsync(() =>
         {
             service.Notify("Saved 3 files", "Upload", ToastAppearance.Success, timeout: 60000);
             service.Notify("1 file skipped", timeout: 60000);
         });
 
-        cut.WaitForAssertion(() => Assert.Equal(2, cut.FindAll(".sx-toast-message").Count), TimeSpan.FromSeconds(5));
+        cut.WaitForAssertion(() => Assert.Equal(2, cut.FindAll(".sx-toast-message").Count), MenusOverlaysContext.Wait);
         Assert.Equal("Upload", cut.Find(".sx-toast-title").TextContent);
         Assert.Contains("sx-toast--success", cut.Markup);
+    }
+
+    [Fact]
+    public void Drawer_closes_from_its_overlay_and_its_close_button_but_not_while_disabled()
+    {
+        using var ctx = MenusOverlaysContext.Create();
+        var changes = new List<bool>();
+        var cut = ctx.Render<SxDrawer>(p => p
+            .Add(d => d.IsOpen, true)
+            .Add(d => d.HeaderText, "Filters")
+            .Add(d => d.Position, DrawerPlacement.Left)
+            .Add(d => d.Width, "280px")
+            .Add(d => d.OverlayMode, SxDrawerOverlayMode.Default)
+            .Add(d => d.IsOpenChanged, v => changes.Add(v))
+            .AddChildContent("<label>Only unread</label><label>Starred</label>"));
+
+        var container = cut.Find(".sx-drawer-container");
+        Assert.Contains("sx-drawer--left", container.ClassList);
+        Assert.Contains("sx-is-open", container.ClassList);
+        Assert.Contains("width: 280px", cut.Find(".sx-drawer-panel").GetAttribute("style"));
+        Assert.Equal(2, cut.FindAll(".sx-drawer-body label").Count);
+
+        cut.Find(".sx-drawer-overlay").Click();
+        Assert.DoesNotContain("sx-is-open", cut.Find(".sx-drawer-container").ClassList);
+
+        cut.Render(p => p.Add(d => d.IsOpen, true));
+        cut.Find(".sx-drawer-header button").Click();
+        Assert.Equal(new[] { false, false }, changes);
+
+        cut.Render(p => p.Add(d => d.IsOpen, true).Add(d => d.Disabled, true));
+        cut.Find(".sx-drawer-overlay").Click();
+        Assert.Equal(2, changes.Count);
+        Assert.Contains("sx-is-open", cut.Find(".sx-drawer-container").ClassList);
+    }
+
+    [Fact]
+    public void Tooltip_shows_on_hover_is_placed_by_its_script_and_escape_dismisses_it()
+    {
+        using var ctx = MenusOverlaysContext.Create();
+        var cut = ctx.Render<SxTooltip>(p => p
+            .Add(t => t.Content, "Copy link")
+            .Add(t => t.Delay, 0)
+            .Add(t => t.Position, TooltipPosition.Top)
+            .AddChildContent("<button>Share</button>"));
+
+        var trigger = cut.Find(".sx-tooltip-trigger");
+        trigger.MouseEnter();
+        Assert.Equal("Copy link", cut.Find("[role=tooltip]").TextContent);
+        cut.WaitForAssertion(() => Assert.Contains(ctx.JSInterop.Invocations,
+            i => i.Identifier == "positionTooltip" && (string?)i.Arguments[2] == "top"), MenusOverlaysContext.Wait);
+
+        cut.Find(".sx-tooltip-trigger").KeyDown("Escape");
+        Assert.Empty(cut.FindAll("[role=tooltip]"));
+        // Dismissed: hovering again does not reopen it until the pointer has left.
+        cut.Find(".sx-tooltip-trigger").MouseEnter();
+        Assert.Empty(cut.FindAll("[role=tooltip]"));
+    }
+
+    [Fact]
+    public void Tooltip_with_blank_content_never_opens()
+    {
+        using var ctx = MenusOverlaysContext.Create();
+        var cut = ctx.Render<SxTooltip>(p => p.Add(t => t.Content, "   ").Add(t => t.Delay, 0).AddChildContent("<button>Share</button>"));
+        cut.Find(".sx-tooltip-trigger").Click();
+        Assert.Empty(cut.FindAll("[role=tooltip]"));
+    }
+
+    [Fact]
+    public async Task TeachingBubble_points_at_its_target_and_closes_from_a_button_or_escape()
+    {
+        using var ctx = MenusOverlaysContext.Create();
+        var visible = new List<bool>();
+        var dismissed = 0;
+        var cut = ctx.Render<SxTeachingBubble>(p => p
+            .Add(b => b.Visible, true)
+            .Add(b => b.TargetId, "share-button")
+            .Add(b => b.Headline, "Share your board")
+            .Add(b => b.PrimaryButtonText, "Got it")
+            .Add(b => b.SecondaryButtonText, "Later")
+            .Add(b => b.VisibleChanged, v => visible.Add(v))
+            .Add(b => b.OnDismiss, () => dismissed++)
+            .AddChildContent("Invite people by link."));
+
+        Assert.Equal("Share your board", cut.Find(".sx-teaching-bubble-headline").TextContent);
+        Assert.Contains(ctx.JSInterop.Invocations, i => i.Identifier == "calculateMenuPosition" && (string?)i.Arguments[0] == "share-button");
+        var buttons = cut.FindAll(".sx-teaching-bubble-footer button");
+        Assert.Equal(new[] { "Later", "Got it" }, buttons.Select(b => b.TextContent.Trim()));
+
+        buttons[1].Click();
+        Assert.Equal(new[] { false }, visible);
+        Assert.Equal(1, dismissed);
+
+        cut.Render(p => p.Add(b => b.Visible, true));
+        await cut.InvokeAsync(() => cut.FindComponent<SxPopover>().Instance.HandleEscapeKey());
+        Assert.Equal(new[] { false, false }, visible);
+    }
+
+    [Fact]
+    public void AnchoredRegion_asks_for_a_place_next_to_its_anchor_and_without_one_stays_unplaced()
+    {
+        using var ctx = MenusOverlaysContext.Create();
+        var cut = ctx.Render<SxAnchoredRegion>(p => p
+            .Add(r => r.AnchorId, "avatar")
+            .Add(r => r.Position, TooltipPosition.Right)
+            .Add(r => r.FixedPlacement, true)
+            .AddChildContent("<p>Signed in as Ada</p>"));
+
+        var call = ctx.JSInterop.Invocations.Single(i => i.Identifier == "calculateMenuPosition");
+        Assert.Equal("avatar", call.Arguments[0]);
+        Assert.Equal(cut.Find(".sx-anchored-region").Id, call.Arguments[1]);
+        Assert.Equal("right", ((IDictionary<string, object?>)call.Arguments[2]!)["preferredPlacement"]);
+        Assert.Contains("position: fixed", cut.Find(".sx-anchored-region").GetAttribute("style"));
+
+        using var ctx2 = MenusOverlaysContext.Create();
+        var bare = ctx2.Render<SxAnchoredRegion>(p => p.AddChildContent("<p>Signed in as Ada</p>"));
+        Assert.DoesNotContain(ctx2.JSInterop.Invocations, i => i.Identifier == "calculateMenuPosition");
+        Assert.DoesNotContain("position:", bare.Find(".sx-anchored-region").GetAttribute("style") ?? "");
     }
 }
