@@ -52,11 +52,12 @@ public class TextAssistInputsTests : InputsTestContext
         cut.WaitForAssertion(() => Assert.Contains("visibility: visible", cut.Find(".sx-autocomplete-dropdown").GetAttribute("style") ?? ""),
             TimeSpan.FromSeconds(30));
 
+        // A click is handled once the renderer is free, which its background placing work can delay.
         cut.FindAll(".sx-autocomplete-option")[1].Click();
-        Assert.Equal("Grape", value);
+        cut.WaitForAssertion(() => Assert.Equal("Grape", value), TimeSpan.FromSeconds(30));
 
         cut.Find("input").Input("kiwi");
-        Assert.Empty(cut.FindAll(".sx-autocomplete-dropdown"));
+        cut.WaitForAssertion(() => Assert.Empty(cut.FindAll(".sx-autocomplete-dropdown")), TimeSpan.FromSeconds(30));
     }
 
     [Fact]
