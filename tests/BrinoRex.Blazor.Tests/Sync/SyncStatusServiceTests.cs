@@ -2,7 +2,9 @@ using BrinoRex.Blazor.Components;
 using BrinoRex.Core;
 using BrinoRex.Core.Identity;
 using BrinoRex.Core.Sync;
+using BrinoRex.Identity;
 using BrinoRex.Identity.Local;
+using Microsoft.Extensions.DependencyInjection;
 using BrinoRex.Stubs.Sync;
 using Xunit;
 
@@ -53,20 +55,28 @@ public class SyncStatusServiceTests
     [Fact]
     public async Task A_guest_cannot_sync_until_a_local_account_signs_in()
     {
-        var user = new CurrentUser();
-        var accounts = new LocalUserService();
-        var service = new SyncStatusService(new SyncLocalStore(), new InMemorySyncServer(), user);
+        // Registered as the example host registers them.
+        var services = new ServiceCollection();
+        services.AddScoped<CurrentUser>();
+        services.AddScoped<ICurrentUser>(sp => sp.GetRequiredService<CurrentUser>());
+        services.AddSingleton<ILocalUserService, LocalUserService>();
+        services.AddScoped<IIdentityService, LocalIdentityService>();
+        services.AddSingleton<ISyncServer, InMemorySyncServer>();
+        services.AddScoped<SyncLocalStore>();
+        services.AddScoped<ISyncStatusService, SyncStatusService>();
+        using var scope = services.BuildServiceProvider().CreateScope();
+        var service = scope.ServiceProvider.GetRequiredService<ISyncStatusService>();
+        var identity = scope.ServiceProvider.GetRequiredService<IIdentityService>();
         var changes = 0;
         service.StateChanged += () => changes++;
         Assert.Equal(SyncPrecheckIssue.GuestUser, service.CheckPreconditions().Issue);
 
         // The local guest account is still a guest.
-        var identity = new LocalIdentityService(user, accounts);
         await identity.LoginAsync();
         Assert.Equal(SyncPrecheckIssue.GuestUser, service.CheckPreconditions().Issue);
 
         // The login panel's path: the local identity service signs the account in.
-        var ann = await accounts.CreateUserAsync("Ann");
+        var ann = await scope.ServiceProvider.GetRequiredService<ILocalUserService>().CreateUserAsync("Ann");
         await identity.LoginAsync(ann.UserId);
         Assert.True(service.CheckPreconditions().CanSync);
         Assert.Equal(2, changes);
