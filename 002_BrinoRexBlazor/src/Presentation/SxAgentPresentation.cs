@@ -4,7 +4,7 @@ namespace BrinoRex.Blazor.Presentation;
 public sealed record SxAgentBackendChoice(string Id, string DisplayName, bool IsAgent);
 
 /// <summary>An informational route notice.</summary>
-public sealed record SxAgentRouteNotice(string Message, bool IsRecovery);
+public sealed record SxAgentRouteNotice(string Message, bool IsRecovery = false);
 
 /// <summary>
 /// A numbered user-choice prompt the model ended its turn with. Surfaces as tappable suggestions.

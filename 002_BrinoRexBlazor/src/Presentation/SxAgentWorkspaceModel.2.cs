@@ -352,11 +352,11 @@ public sealed partial class SxAgentWorkspaceModel : SxComponentModel
                 CurrentRunId,
                 Status,
                 ErrorMessage,
-                selectedBackend: null,
+                backend: null,
                 routeDegradeReason: null,
                 routePolicy: routePolicy,
-                request: null,
-                emittedEvents: _events);
+                runInput: null,
+                events: _events);
             RebuildConversationLists();
             NotifyChanged();
         }

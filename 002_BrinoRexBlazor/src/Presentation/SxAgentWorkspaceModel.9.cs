@@ -46,7 +46,7 @@ public sealed partial class SxAgentWorkspaceModel : SxComponentModel
             AgentId = RunAsAgentId,
             AgentName = _runAsAgent?.Name,
             ExperienceMode = BrinoRexAgentExperienceMode.OneShot
-        }, startOnHost: true, backend: buildResult.Backend, routePolicy: buildResult.RoutePolicy);
+        }, backend: buildResult.Backend, routePolicy: buildResult.RoutePolicy);
     }
 
     /// <summary>
@@ -85,6 +85,6 @@ public sealed partial class SxAgentWorkspaceModel : SxComponentModel
             AgentName = _runAsAgent?.Name,
             PriorRunId = runId,
             ExperienceMode = BrinoRexAgentExperienceMode.Conversation
-        }, startOnHost: true, backend: buildResult.Backend, routePolicy: buildResult.RoutePolicy);
+        }, backend: buildResult.Backend, routePolicy: buildResult.RoutePolicy);
     }
 }

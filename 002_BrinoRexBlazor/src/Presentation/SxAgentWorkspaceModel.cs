@@ -1,9 +1,12 @@
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Linq;
 using System.Runtime.InteropServices;
 using System.Security.Cryptography;
 using System.Text.Json;
+using System.Text.Json.Nodes;
+using System.Text.RegularExpressions;
 using System.Threading;
 using System.Threading.Tasks;
 using Microsoft.Extensions.Logging;
@@ -11,14 +14,551 @@ using Microsoft.Extensions.Localization;
 using BrinoRex.AI.Abstractions;
 using BrinoRex.AI.Abstractions.Capabilities;
 using BrinoRex.AI.Runtime;
+using BrinoRex.AI.Runtime.Tools;
 using BrinoRex.Blazor.Components;
+using BrinoRex.Blazor.Presentation.Speech;
 using BrinoRex.Core;
 using BrinoRex.Core.Services;
+using BrinoRex.Core.Services.Diagnostics;
+using BrinoRex.Core.Services.Execution;
 
 namespace BrinoRex.Blazor.Presentation;
 
 public sealed partial class SxAgentWorkspaceModel : SxComponentModel
 {
+    private readonly IBrinoRexAgentOrchestrator _orchestrator;
+    private readonly IAgentBackendFactory? _backendFactory;
+    private readonly IBrinoRexLocalizer? _localizer;
+    private readonly IBrinoRexModelRouter? _modelRouter;
+    private readonly IBrinoRexAgentDirectory? _agentDirectory;
+    private readonly IBrinoRexAgentCapabilityRegistry? _capabilities;
+    private readonly IBrinoRexAgentCapabilityActivator? _activator;
+    private readonly IBrinoRexMcpSessionScopeRegistry? _mcpSessionScopes;
+    private readonly IDiagnosticsAdvisoryLogService? _diagnosticsAdvisoryLog;
+    private readonly IDiagnosticsAgentRunTelemetryService? _diagnosticsRunTelemetry;
+    private readonly IDiagnosticsOperationAuditService? _diagnosticsOperationAudit;
+    private readonly List<BrinoRexAgentEvent> _events = new();
+    private readonly List<string> _pendingSyntheticUserEchoKeys = new();
+    private readonly List<SxAgentPendingComposerMessage> _pendingComposerMessages = new();
+    private readonly HashSet<string> _panelizedChoiceMessageTurnIds = new(StringComparer.Ordinal);
+    private readonly HashSet<string> _answeredChoicePromptIds = new(StringComparer.Ordinal);
+    private readonly HashSet<string> _dismissedChoicePromptIds = new(StringComparer.Ordinal);
+    private readonly HashSet<string> _selectedConversationKeys = new(StringComparer.Ordinal);
+    private readonly HashSet<string> _pinnedRunIds = new(StringComparer.Ordinal);
+    private readonly HashSet<string> _lockedRunIds = new(StringComparer.Ordinal);
+    private readonly HashSet<string> _unlockedRunIds = new(StringComparer.Ordinal);
+    private readonly HashSet<string> _archivedRunIds = new(StringComparer.Ordinal);
+    private readonly HashSet<string> _deletedRunIds = new(StringComparer.Ordinal);
+    private readonly ConcurrentDictionary<string, byte> _unreadConversationKeys = new(StringComparer.Ordinal);
+    private readonly List<string> _conversationOrder = new();
+    private HistorySnapshot _history = HistorySnapshot.Empty;
+    private IReadOnlyList<SxAgentConversationListItem> _allConversationItems = Array.Empty<SxAgentConversationListItem>();
+    private IBrinoRexAgentRunHandle? _handle;
+    private CancellationTokenSource? _runCts;
+    private IServiceProvider? _renderScope;
+    private BrinoRexAgentDefinition? _runAsAgent;
+    private string? _errorMessage;
+    private string? _activeRouteDegradeKey;
+    private string? _selectionAnchorKey;
+    private bool _preferredBackendChosenByUser;
+    private bool _currentConversationLocked;
+    private bool _currentConversationArchived;
+
+    public SxAgentWorkspaceModel(
+        IBrinoRexAgentOrchestrator? orchestrator = null,
+        IAgentBackendFactory? backendFactory = null,
+        IBrinoRexToolDispatcher? toolDispatcher = null,
+        IBrinoRexLocalizer? localizer = null,
+        IBrinoRexModelRouter? modelRouter = null,
+        IBrinoRexAgentDirectory? agentDirectory = null,
+        IBrinoRexAgentCapabilityRegistry? capabilities = null,
+        IBrinoRexAgentCapabilityActivator? activator = null,
+        IBrinoRexMcpSessionScopeRegistry? mcpSessionScopes = null,
+        IDiagnosticsAdvisoryLogService? diagnosticsAdvisoryLog = null,
+        IDiagnosticsAgentRunTelemetryService? diagnosticsRunTelemetry = null,
+        IDiagnosticsOperationAuditService? diagnosticsOperationAudit = null,
+        IAiConfigService? aiConfig = null)
+    {
+        // Without a registered orchestrator the workspace runs its agents in this process.
+        _orchestrator = orchestrator ?? new LocalAgentOrchestrator(backendFactory, toolDispatcher);
+        _backendFactory = backendFactory;
+        _localizer = localizer;
+        _modelRouter = modelRouter;
+        _agentDirectory = agentDirectory;
+        _capabilities = capabilities;
+        _activator = activator;
+        _mcpSessionScopes = mcpSessionScopes;
+        _diagnosticsAdvisoryLog = diagnosticsAdvisoryLog;
+        _diagnosticsRunTelemetry = diagnosticsRunTelemetry;
+        _diagnosticsOperationAudit = diagnosticsOperationAudit;
+        BackendChoices = (aiConfig?.Providers ?? Array.Empty<AiProviderSettings>())
+            .Where(provider => provider.Enabled)
+            .Select(provider => new SxAgentBackendChoice(provider.ProviderId, provider.DisplayName, provider.Kind != AiProviderKind.Chat))
+            .ToArray();
+        SessionId = $"{AppId}-session-{Guid.NewGuid():N}";
+        _orchestrator.RunCompleted += OnRunCompleted;
+        OnDispose(() => _orchestrator.RunCompleted -= OnRunCompleted);
+    }
+
+    public string AppId { get; set; } = "agent-workspace";
+    public string SessionId { get; set; }
+    /// <summary>The provider the user picked; null or "auto" leaves the choice to routing.</summary>
+    public string? PreferredProviderId { get; set; }
+    public bool AllowScriptedFallbackWhenPreferredUnavailable { get; set; }
+    public bool AllowScriptedFallbackWhenNoBackend { get; set; }
+    public BrinoRexRoutePolicy RoutePolicy { get; private set; } = BrinoRexRoutePolicy.Balanced;
+    /// <summary>The name new runs are given; null names them by their first message.</summary>
+    public string? RunName { get; set; }
+    public string? RunAsAgentId { get; private set; }
+    public BrinoRexAgentDefinition? RunAsAgent => _runAsAgent;
+    public IReadOnlyList<BrinoRexAgentDefinition> AgentChoices { get; private set; } = Array.Empty<BrinoRexAgentDefinition>();
+    public IReadOnlyList<SxAgentBackendChoice> BackendChoices { get; }
+    public bool IsAutoBackend => string.Equals(PreferredProviderId, "auto", StringComparison.OrdinalIgnoreCase);
+    public bool IsDefaultBackend => string.IsNullOrWhiteSpace(PreferredProviderId);
+    public bool IsRunning { get; private set; }
+    public bool HasActiveRunningWork => IsRunning || _pendingComposerMessages.Any(message => message.AutoStartAfterRun);
+    public BrinoRexAgentRunStatus? Status { get; private set; }
+    public string? ErrorMessage { get => _errorMessage; private set => _errorMessage = value; }
+    public string? CurrentRunId { get; private set; }
+    public IReadOnlyList<BrinoRexAgentEvent> Events => _events;
+    public IReadOnlyList<SxAgentPendingComposerMessage> PendingComposerMessages => _pendingComposerMessages;
+    public bool CanInsertPendingComposerMessage => !IsRunning || _handle is not null;
+    public IReadOnlyCollection<string> PanelizedChoiceMessageTurnIds => _panelizedChoiceMessageTurnIds;
+    public SxAgentChoicePrompt? ActiveChoicePrompt { get; private set; }
+    public SxAgentChoicePrompt? DismissedChoicePrompt { get; private set; }
+    public SxAgentRouteNotice? RouteNotice { get; private set; }
+    public BrinoRexAgentRun? SelectedRun { get; private set; }
+    public IReadOnlyList<BrinoRexAgentEvent> SelectedRunEvents { get; private set; } = Array.Empty<BrinoRexAgentEvent>();
+    public bool ShowRawLog { get; private set; }
+    public bool ShowArchivedRuns { get; private set; }
+    public bool ShowRunningOnly { get; private set; }
+    public bool SelectionMode { get; private set; }
+    public bool CurrentConversationLocked => _currentConversationLocked;
+    public bool CurrentConversationArchived => _currentConversationArchived;
+    public IReadOnlyList<SxAgentConversationListItem> PinnedConversations { get; private set; } = Array.Empty<SxAgentConversationListItem>();
+    public IReadOnlyList<SxAgentConversationListItem> Conversations { get; private set; } = Array.Empty<SxAgentConversationListItem>();
+    public int VisibleConversationCount => PinnedConversations.Count + Conversations.Count;
+    public int SelectedConversationCount => _selectedConversationKeys.Count;
+    public int SelectedVisibleConversationCount => SelectedVisibleConversationKeys().Count;
+    public bool BulkActionDialogOpen { get; private set; }
+    public SxAgentConversationBulkAction? PendingBulkAction { get; private set; }
+    public int PendingBulkActionCount { get; private set; }
+    public bool DeleteDialogOpen { get; private set; }
+    public string? PendingDeleteConversationKey { get; private set; }
+    public string? PendingDeleteConversationTitle { get; private set; }
+    public bool RawLogDialogOpen { get; private set; }
+    public string? RawLogDialogTitle { get; private set; }
+    public IReadOnlyList<BrinoRexAgentEvent> RawLogDialogEvents { get; private set; } = Array.Empty<BrinoRexAgentEvent>();
+
+    /// <summary>Tokens the current conversation used, summed over its turns; null before any were reported.</summary>
+    public string? SessionUsageText
+    {
+        get
+        {
+            var usages = _events.OfType<BrinoRexAgentTurnCompletedEvent>().Select(e => e.Usage).OfType<BrinoRexAgentUsage>().ToArray();
+            if (usages.Length == 0)
+                return null;
+            var input = usages.Sum(u => u.InputTokens ?? 0);
+            var output = usages.Sum(u => u.OutputTokens ?? 0);
+            return Localize("SxAgentWorkspace.SessionUsageTokens", "{0} in · {1} out", input, output);
+        }
+    }
+
+    /// <summary>The services of the page the workspace is shown on: capabilities run in them.</summary>
+    public void BindRenderScope(IServiceProvider services) => _renderScope = services;
+
+    protected override async ValueTask OnInitializeAsync(SxPresentationModelContext context, CancellationToken cancellationToken)
+    {
+        _renderScope ??= context.Services;
+        if (_agentDirectory is not null)
+            AgentChoices = await _agentDirectory.ListAsync(cancellationToken);
+        await RefreshHistoryAsync(cancellationToken);
+    }
+
+    public void SelectBackend(string? providerId)
+    {
+        PreferredProviderId = string.IsNullOrWhiteSpace(providerId) ? null : providerId.Trim();
+        _preferredBackendChosenByUser = PreferredProviderId is not null;
+        NotifyChanged();
+    }
+
+    public void SetRoutePolicy(BrinoRexRoutePolicy policy)
+    {
+        RoutePolicy = policy;
+        NotifyChanged();
+    }
+
+    public void DismissRouteNotice()
+    {
+        RouteNotice = null;
+        NotifyChanged();
+    }
+
+    /// <summary>Runs the next messages as the given agent; null runs them as the plain assistant.</summary>
+    public async Task SelectRunAsAgentAsync(string? agentId)
+    {
+        _runAsAgent = string.IsNullOrWhiteSpace(agentId) || _agentDirectory is null
+            ? null
+            : await _agentDirectory.GetAsync(agentId);
+        RunAsAgentId = _runAsAgent?.AgentId;
+        NotifyChanged();
+    }
+
+    public Task StartRunAsync(string prompt) =>
+        StartRunAsync(prompt, null, null, null, null, null, null, null, false);
+
+    /// <summary>
+    /// Starts a run of <paramref name="prompt"/> in the current conversation, with the tools and
+    /// prompt sections a caller brings and the backend overrides it names. An empty prompt is refused.
+    /// </summary>
+    public async Task StartRunAsync(
+        string prompt,
+        IBrinoRexToolRegistry? toolSurface,
+        IReadOnlyList<BrinoRexPromptSection>? systemPromptSections,
+        string? requiredModelToolName,
+        string? preferredProviderIdOverride,
+        string? preferredModelIdOverride,
+        BrinoRexRoutePolicy? routePolicyOverride,
+        string? routeSessionIdOverride,
+        bool suppressToolApproval)
+    {
+        if (string.IsNullOrWhiteSpace(prompt))
+        {
+            ErrorMessage = Localize("SxAgentWorkspace.EmptyPrompt", "Type a message to send.");
+            NotifyChanged();
+            return;
+        }
+
+        if (IsRunning)
+            return;
+
+        prompt = prompt.Trim();
+        var startedMs = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
+        if (toolSurface is not null && ShouldRunDiagnosticsOperatorDirectly(toolSurface, requiredModelToolName))
+        {
+            await StartDirectDiagnosticsOperatorRunAsync(prompt, toolSurface, requiredModelToolName!, startedMs, routePolicyOverride ?? RoutePolicy);
+            return;
+        }
+
+        var build = BuildRunRequestForPrompt(prompt, toolSurface, systemPromptSections, requiredModelToolName,
+            preferredProviderIdOverride, preferredModelIdOverride, routePolicyOverride, routeSessionIdOverride, suppressToolApproval);
+        if (build.ErrorMessage is not null)
+        {
+            await ShowStartupFailureAsync(build.ErrorMessage);
+            return;
+        }
+
+        var result = await StartRunCoreAsync(build.Request!, clearEvents: CurrentRunId is null, build.Backend, startedMs, prompt,
+            build.RouteDegradeReason, build.RoutePolicy);
+        // A routed provider that was unavailable before any tool ran is tried once more on another provider.
+        if (ShouldRetryRoutedProviderFailure(result, build.Backend, build.RoutePolicy))
+        {
+            var retry = BuildRunRequestForPrompt(prompt, toolSurface, systemPromptSections, requiredModelToolName,
+                preferredProviderIdOverride, preferredModelIdOverride, routePolicyOverride, routeSessionIdOverride, suppressToolApproval);
+            if (retry.Request is not null && retry.Backend is not null && !IsSameProviderSelection(retry.Backend, build.Backend!))
+            {
+                await StartRunCoreAsync(retry.Request, clearEvents: false, retry.Backend, startedMs, prompt,
+                    retry.RouteDegradeReason, retry.RoutePolicy);
+            }
+        }
+    }
+
+    public Task RerunFreshAsync(string runId) => RerunConversationAsync(runId);
+
+    public Task RerunWithExperienceAsync(string runId) => ResumeConversationAsync(runId);
+
+    private Task ShowStartupFailureAsync(string message)
+    {
+        Status = BrinoRexAgentRunStatus.Failed;
+        ErrorMessage = message;
+        RebuildConversationLists();
+        NotifyChanged();
+        return Task.CompletedTask;
+    }
+
+    private string BuildBackendUnavailableMessage(AgentBackendResolution resolution)
+    {
+        var tried = resolution.Attempts
+            .Where(attempt => !attempt.Succeeded)
+            .Select(attempt => $"{attempt.DisplayName}: {attempt.Reason}")
+            .ToArray();
+        var message = tried.Length == 0
+            ? Localize("SxAgentWorkspace.NoBackendConfigured", "No AI backend is configured.")
+            : Localize("SxAgentWorkspace.NoBackendUsable", "No AI backend is usable ({0}).", string.Join("; ", tried));
+        return message + " " + LocalizeGatewayAttempt();
+    }
+
+    private string FriendlyRuntimeErrorMessage(string message) =>
+        BrinoRexModelFailureClassification.Classify(message) == BrinoRexModelFailureKind.Unavailable
+            ? Localize("SxAgentWorkspace.BackendUnreachable", "The AI backend could not be reached: {0}", message)
+            : message;
+
+    /// <summary>Time from the submit to the model's first visible step (a tool call or text).</summary>
+    private static TimeSpan? EstimateModelPlanningLatency(long? firstRecordedActionStartMs, IReadOnlyList<BrinoRexAgentEvent> events)
+    {
+        if (firstRecordedActionStartMs is not { } startMs)
+            return null;
+        var start = DateTimeOffset.FromUnixTimeMilliseconds(startMs);
+        var first = events
+            .Where(e => e is BrinoRexAgentToolCallStartedEvent or BrinoRexAgentTextDeltaEvent
+                || e is BrinoRexAgentMessageCompletedEvent { Message.Role: BrinoRexAgentRole.Assistant })
+            .Where(e => e.Timestamp >= start)
+            .Select(e => (DateTimeOffset?)e.Timestamp)
+            .Min();
+        return first is null ? null : first.Value - start;
+    }
+
+    // -----------------------------------------------------------------------
+    // Transcript
+    // -----------------------------------------------------------------------
+
+    private static BrinoRexAgentMessageCompletedEvent CreateSubmittedUserEvent(BrinoRexAgentRunRequest request) =>
+        new(request.Input.TurnId, request.Input.UserMessage);
+
+    private static string UserMessageEchoKey(BrinoRexAgentMessageCompletedEvent agentEvent) =>
+        agentEvent.TurnId + "\n" + agentEvent.Message.Content.Trim();
+
+    /// <summary>Shows the user's message at once; the orchestrator's echo of it is then not shown twice.</summary>
+    private void AddSyntheticUserMessageEvent(BrinoRexAgentMessageCompletedEvent agentEvent)
+    {
+        _pendingSyntheticUserEchoKeys.Add(UserMessageEchoKey(agentEvent));
+        _events.Add(agentEvent);
+    }
+
+    private void AddUserSteerEvent(string text) =>
+        AddSyntheticUserMessageEvent(new BrinoRexAgentMessageCompletedEvent(
+            "steer-" + Guid.NewGuid().ToString("N"),
+            new BrinoRexAgentMessage(BrinoRexAgentRole.User, text)));
+
+    private void AddAgentEvent(BrinoRexAgentEvent agentEvent)
+    {
+        if (agentEvent is BrinoRexAgentMessageCompletedEvent { Message.Role: BrinoRexAgentRole.User } echo
+            && RemovePendingSyntheticUserEcho(echo))
+        {
+            return;
+        }
+
+        _events.Add(agentEvent);
+        if (agentEvent is BrinoRexAgentTurnCompletedEvent completed)
+            OfferChoicePrompt(completed.TurnId);
+    }
+
+    /// <summary>
+    /// When the turn's last answer ends with a numbered list of two or more options, the options
+    /// are offered as quick replies and the message is shown in the choice panel instead.
+    /// </summary>
+    private void OfferChoicePrompt(string turnId)
+    {
+        if (_answeredChoicePromptIds.Contains(turnId) || _dismissedChoicePromptIds.Contains(turnId))
+            return;
+        var answer = _events.OfType<BrinoRexAgentMessageCompletedEvent>()
+            .LastOrDefault(e => e.TurnId == turnId && e.Message.Role == BrinoRexAgentRole.Assistant);
+        if (answer is null || ParseChoicePrompt(answer.Message.Content) is not { } parsed)
+            return;
+        ActiveChoicePrompt = new SxAgentChoicePrompt(turnId, answer.Message.Content, parsed.Prompt, parsed.Options, parsed.Kind);
+        DismissedChoicePrompt = null;
+        _panelizedChoiceMessageTurnIds.Add(turnId);
+    }
+
+    private static StructuredChoicePrompt? ParseChoicePrompt(string text)
+    {
+        var lines = text.Replace("\r", string.Empty).Split('\n').Select(line => line.Trim()).Where(line => line.Length > 0).ToList();
+        var options = new List<SxAgentChoiceOption>();
+        var index = lines.Count - 1;
+        for (; index >= 0; index--)
+        {
+            var match = Regex.Match(lines[index], @"^(\d+)[.)]\s+(.+)$");
+            if (!match.Success)
+                break;
+            options.Insert(0, new SxAgentChoiceOption(match.Groups[2].Value.Trim()));
+        }
+
+        if (options.Count < 2)
+            return null;
+        var prompt = index >= 0 ? lines[index] : string.Empty;
+        return new StructuredChoicePrompt(prompt, options);
+    }
+
+    private void QueuePendingComposerMessage(string text, bool autoStartAfterRun)
+    {
+        if (string.IsNullOrWhiteSpace(text))
+            return;
+        _pendingComposerMessages.Add(new SxAgentPendingComposerMessage(
+            Guid.NewGuid().ToString("N"), text.Trim(), DateTimeOffset.UtcNow, autoStartAfterRun));
+    }
+
+    /// <summary>The text of the first queued message that starts by itself after a run, taken off the queue.</summary>
+    private string? TryDequeuePendingComposerMessage()
+    {
+        var index = _pendingComposerMessages.FindIndex(message => message.AutoStartAfterRun);
+        if (index < 0)
+            return null;
+        var message = _pendingComposerMessages[index];
+        _pendingComposerMessages.RemoveAt(index);
+        NotifyChanged();
+        return message.Text;
+    }
+
+    // -----------------------------------------------------------------------
+    // Conversations
+    // -----------------------------------------------------------------------
+
+    private static string GetConversationKey(BrinoRexAgentRun run) =>
+        string.IsNullOrWhiteSpace(run.SessionId) ? run.RunId : run.SessionId;
+
+    private string CurrentConversationKey() => SessionId;
+
+    /// <summary>The conversation key of a run id, or the key itself.</summary>
+    private string ResolveConversationKey(string keyOrRunId)
+    {
+        if (string.IsNullOrWhiteSpace(keyOrRunId))
+            return string.Empty;
+        return FindRunById(keyOrRunId) is { } run ? GetConversationKey(run) : keyOrRunId;
+    }
+
+    private BrinoRexAgentRun? FindRunById(string runId) =>
+        _history.AllRuns.FirstOrDefault(run => string.Equals(run.RunId, runId, StringComparison.Ordinal));
+
+    private IReadOnlyList<BrinoRexAgentRun> GetConversationRuns(BrinoRexAgentRun run)
+    {
+        var key = GetConversationKey(run);
+        var runs = _history.AllRuns
+            .Where(candidate => string.Equals(GetConversationKey(candidate), key, StringComparison.Ordinal))
+            .OrderBy(candidate => candidate.StartedAt)
+            .ToArray();
+        return runs.Length == 0 ? [run] : runs;
+    }
+
+    /// <summary>The conversation as one run: the latest run, titled by the first.</summary>
+    private static BrinoRexAgentRun BuildConversationRepresentative(IReadOnlyList<BrinoRexAgentRun> runs) =>
+        runs[^1] with { Title = runs[0].Title ?? runs[^1].Title, Name = runs[0].Name ?? runs[^1].Name };
+
+    private BrinoRexAgentRun ProjectConversationRepresentative(BrinoRexAgentRun run) =>
+        _history.EffectiveStatuses.TryGetValue(GetConversationKey(run), out var status) ? run with { Status = status } : run;
+
+    private async Task<IReadOnlyList<BrinoRexAgentEvent>> ReplayConversationEventsAsync(BrinoRexAgentRun run)
+    {
+        var events = new List<BrinoRexAgentEvent>();
+        foreach (var conversationRun in GetConversationRuns(run))
+            events.AddRange(await _orchestrator.ReplayAsync(conversationRun.RunId));
+        return events;
+    }
+
+    private static string BuildRunTitle(BrinoRexAgentRun run) =>
+        !string.IsNullOrWhiteSpace(run.Name) ? run.Name!
+        : !string.IsNullOrWhiteSpace(run.Title) ? run.Title!
+        : run.RunId;
+
+    private async Task RefreshHistoryAsync(CancellationToken cancellationToken = default)
+    {
+        var runs = await _orchestrator.ListRunsAsync(AppId, cancellationToken);
+        var history = runs.Where(run => !_deletedRunIds.Contains(GetConversationKey(run))).ToArray();
+        // A conversation stands where its latest run stands.
+        var statuses = history
+            .GroupBy(GetConversationKey, StringComparer.Ordinal)
+            .ToDictionary(group => group.Key, group => group.OrderBy(run => run.StartedAt).Last().Status, StringComparer.Ordinal);
+        _history = new HistorySnapshot(runs, history, statuses);
+        RebuildConversationLists();
+    }
+
+    private void RebuildConversationLists()
+    {
+        var currentKey = CurrentConversationKey();
+        var items = new List<SxAgentConversationListItem>();
+        foreach (var group in _history.History.GroupBy(GetConversationKey, StringComparer.Ordinal))
+        {
+            var runs = group.OrderBy(run => run.StartedAt).ToArray();
+            var representative = ProjectConversationRepresentative(BuildConversationRepresentative(runs));
+            var isCurrent = string.Equals(group.Key, currentKey, StringComparison.Ordinal);
+            var status = isCurrent && IsRunning ? BrinoRexAgentRunStatus.Running : representative.Status;
+            items.Add(new SxAgentConversationListItem(
+                group.Key,
+                representative.RunId,
+                BuildRunTitle(representative),
+                status,
+                _pinnedRunIds.Contains(group.Key),
+                isCurrent,
+                isCurrent ? _currentConversationArchived : _archivedRunIds.Contains(group.Key),
+                isCurrent ? _currentConversationLocked : IsRunLocked(representative with { Status = status }),
+                true,
+                !isCurrent && _unreadConversationKeys.ContainsKey(group.Key)));
+        }
+
+        // The open conversation is listed before the orchestrator has recorded it.
+        if (!items.Any(item => item.IsCurrent) && (IsRunning || _events.Count > 0) && !_deletedRunIds.Contains(currentKey))
+        {
+            var firstUser = _events.OfType<BrinoRexAgentMessageCompletedEvent>()
+                .FirstOrDefault(e => e.Message.Role == BrinoRexAgentRole.User)?.Message.Content;
+            items.Add(new SxAgentConversationListItem(
+                currentKey,
+                CurrentRunId ?? string.Empty,
+                RunName ?? firstUser?.Trim() ?? currentKey,
+                IsRunning ? BrinoRexAgentRunStatus.Running : Status ?? BrinoRexAgentRunStatus.Pending,
+                _pinnedRunIds.Contains(currentKey),
+                true,
+                _currentConversationArchived,
+                _currentConversationLocked,
+                CurrentRunId is not null,
+                false));
+        }
+
+        // New conversations come first; moved ones keep the place the user gave them.
+        var latest = _history.History
+            .GroupBy(GetConversationKey, StringComparer.Ordinal)
+            .ToDictionary(group => group.Key, group => group.Max(run => run.StartedAt), StringComparer.Ordinal);
+        foreach (var item in items
+                     .Where(item => !_conversationOrder.Contains(item.Key))
+                     .OrderBy(item => latest.TryGetValue(item.Key, out var at) ? at : DateTimeOffset.MaxValue))
+        {
+            _conversationOrder.Insert(0, item.Key);
+        }
+
+        _allConversationItems = items.OrderBy(item => _conversationOrder.IndexOf(item.Key)).ToArray();
+        var visible = _allConversationItems
+            .Where(item => ShowArchivedRuns || !item.IsArchived)
+            .Where(item => !ShowRunningOnly || item.Status == BrinoRexAgentRunStatus.Running)
+            .ToArray();
+        PinnedConversations = visible.Where(item => item.IsPinned).ToArray();
+        Conversations = visible.Where(item => !item.IsPinned).ToArray();
+    }
+
+    private IReadOnlyList<SxAgentConversationListItem> VisibleConversationItems() =>
+        PinnedConversations.Concat(Conversations).ToArray();
+
+    private IReadOnlyList<string> SelectedVisibleConversationKeys() =>
+        VisibleConversationItems().Select(item => item.Key).Where(_selectedConversationKeys.Contains).ToArray();
+
+    private SxAgentConversationListItem? FindConversationItem(string key)
+    {
+        key = ResolveConversationKey(key);
+        return _allConversationItems.FirstOrDefault(item => string.Equals(item.Key, key, StringComparison.Ordinal));
+    }
+
+    /// <summary>Selects the visible rows from the anchor to <paramref name="key"/>; false without a visible anchor.</summary>
+    private bool TrySelectConversationRange(string key, bool replaceSelection)
+    {
+        var keys = VisibleConversationItems().Select(item => item.Key).ToList();
+        var from = _selectionAnchorKey is null ? -1 : keys.IndexOf(_selectionAnchorKey);
+        var to = keys.IndexOf(key);
+        if (from < 0 || to < 0)
+            return false;
+        if (replaceSelection)
+            _selectedConversationKeys.Clear();
+        foreach (var rangeKey in keys.GetRange(Math.Min(from, to), Math.Abs(to - from) + 1))
+            _selectedConversationKeys.Add(rangeKey);
+        return true;
+    }
+
+    /// <summary>The order index after the last conversation of the group (pinned or not).</summary>
+    private int FindAppendIndexForGroup(bool pinned)
+    {
+        var last = _conversationOrder.FindLastIndex(key => _pinnedRunIds.Contains(key) == pinned);
+        if (last >= 0)
+            return last + 1;
+        return pinned ? 0 : _conversationOrder.Count;
+    }
+
+
     private AgentRunRequestBuildResult BuildRunRequestForPrompt(
         string prompt,
         IBrinoRexToolRegistry? toolSurface,
@@ -287,7 +827,7 @@ public sealed partial class SxAgentWorkspaceModel : SxComponentModel
             _activeRouteDegradeKey = null;
             RouteNotice = new SxAgentRouteNotice(
                 LocalizeRouteRecovered(),
-                IsRecovered: true);
+                IsRecovery: true);
             return;
         }
 

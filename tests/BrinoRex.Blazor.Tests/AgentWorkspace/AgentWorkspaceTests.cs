@@ -28,6 +28,10 @@ public class AgentWorkspaceTests
             => Task.FromResult(Runs.FirstOrDefault(r => r.RunId == runId));
         public Task<IReadOnlyList<BrinoRexAgentEvent>> ReplayAsync(string runId, CancellationToken cancellationToken = default)
             => Task.FromResult(Events.GetValueOrDefault(runId) ?? Array.Empty<BrinoRexAgentEvent>());
+        public Task<IBrinoRexAgentRunHandle> StartRunAsync(BrinoRexAgentRunRequest request, CancellationToken cancellationToken = default)
+            => throw new NotSupportedException("These tests only read runs.");
+        public Task RecordAppActivityAsync(string runId, BrinoRexAgentAppActivityEvent activity, CancellationToken cancellationToken = default)
+            => Task.CompletedTask;
     }
 
     private sealed class Workboard : IBrinoRexAgentWorkboard
@@ -204,6 +208,8 @@ public class AgentWorkspaceTests
     {
         public ValueTask<BrinoRexAgentDefinition?> GetAsync(string agentId, CancellationToken cancellationToken = default)
             => ValueTask.FromResult<BrinoRexAgentDefinition?>(agentId == "writer" ? new BrinoRexAgentDefinition("writer", "Writer") { AvatarEmoji = "✍" } : null);
+        public ValueTask<IReadOnlyList<BrinoRexAgentDefinition>> ListAsync(CancellationToken cancellationToken = default)
+            => ValueTask.FromResult<IReadOnlyList<BrinoRexAgentDefinition>>([new BrinoRexAgentDefinition("writer", "Writer") { AvatarEmoji = "✍" }]);
     }
 
     [Fact]

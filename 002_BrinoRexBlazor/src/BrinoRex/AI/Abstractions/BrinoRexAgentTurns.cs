@@ -1,3 +1,5 @@
+using System.Text.Json.Nodes;
+
 namespace BrinoRex.AI.Abstractions;
 
 public enum BrinoRexAgentRole
@@ -22,6 +24,19 @@ public sealed record BrinoRexContextAssemblyOptions
 
     /// <summary>How many earlier messages go with the turn; 0 sends only the new message.</summary>
     public int MaxHistoryMessages { get; init; } = 20;
+
+    public bool IncludeAttachmentSummaries { get; init; } = true;
+
+    /// <summary>Whether the tool schemas are also written into the system prompt; null lets the harness decide.</summary>
+    public bool? IncludeToolSchemasInPrompt { get; init; }
+
+    public int? MaxInputTokensOverride { get; init; }
+
+    /// <summary>At most this many tools are offered to the model; null offers all.</summary>
+    public int? MaxModelTools { get; init; }
+
+    /// <summary>A tool the model must call in this turn; it is offered first.</summary>
+    public string? RequiredModelToolName { get; init; }
 }
 
 /// <summary>A user's turn as the caller hands it in.</summary>
@@ -29,11 +44,13 @@ public sealed record BrinoRexAgentTurnInput(string SessionId, BrinoRexAgentMessa
 {
     public string TurnId { get; init; } = Guid.NewGuid().ToString("N");
     public string? AgentId { get; init; }
+    public string? HarnessId { get; init; }
     public string? ProviderId { get; init; }
     public string? ModelId { get; init; }
     public BrinoRexContextAssemblyOptions ContextOptions { get; init; } = new();
-    public IReadOnlyDictionary<string, string>? Metadata { get; init; }
-    public IReadOnlyList<string>? SystemPromptSections { get; init; }
+    public IReadOnlyDictionary<string, JsonNode?> Metadata { get; init; } = new Dictionary<string, JsonNode?>(StringComparer.Ordinal);
+    /// <summary>Blocks of system prompt the turn carries, placed by their order.</summary>
+    public IReadOnlyList<BrinoRexPromptSection> SystemPromptSections { get; init; } = Array.Empty<BrinoRexPromptSection>();
     /// <summary>Tools of this turn; null uses the harness's dispatcher.</summary>
     public IBrinoRexToolRegistry? ToolSurface { get; init; }
 }
@@ -46,7 +63,17 @@ public sealed record BrinoRexPreparedAgentTurn(
     IReadOnlyList<BrinoRexAgentMessage> Messages,
     IReadOnlyList<BrinoRexToolDefinition> Tools);
 
-public sealed record BrinoRexAgentError(string Message, string? Code = null);
+public sealed record BrinoRexAgentError(string Message, string? Code = null)
+{
+    public string? Details { get; init; }
+}
+
+/// <summary>Tokens (and cost, when known) a turn used.</summary>
+public sealed record BrinoRexAgentUsage(long? InputTokens, long? OutputTokens)
+{
+    public long? ReasoningTokens { get; init; }
+    public decimal? EstimatedCostUsd { get; init; }
+}
 
 public enum BrinoRexAgentTurnStatus
 {
@@ -59,12 +86,15 @@ public sealed record BrinoRexAgentTurnResult(string TurnId, string SessionId, Br
 {
     public BrinoRexAgentMessage? Message { get; init; }
     public IReadOnlyList<BrinoRexToolResult> ToolResults { get; init; } = Array.Empty<BrinoRexToolResult>();
+    public BrinoRexAgentError? Error { get; init; }
+    public BrinoRexAgentUsage? Usage { get; init; }
 }
 
 /// <summary>Something that happened during a turn, streamed by a harness.</summary>
 public abstract record BrinoRexAgentEvent(string TurnId)
 {
     public DateTimeOffset Timestamp { get; init; } = DateTimeOffset.UtcNow;
+    public DateTimeOffset OccurredAtUtc => Timestamp.ToUniversalTime();
 }
 
 public sealed record BrinoRexAgentTextDeltaEvent(string TurnId, string Delta) : BrinoRexAgentEvent(TurnId);
@@ -76,21 +106,37 @@ public sealed record BrinoRexAgentMessageCompletedEvent(string TurnId, BrinoRexA
 public sealed record BrinoRexAgentToolCallStartedEvent(string TurnId, BrinoRexToolCall Call) : BrinoRexAgentEvent(TurnId)
 {
     public BrinoRexToolCall ToolCall => Call;
+    public string ToolName => Call.ToolName;
 }
 
-public sealed record BrinoRexAgentToolCallCompletedEvent(string TurnId, BrinoRexToolResult Result) : BrinoRexAgentEvent(TurnId);
+public sealed record BrinoRexAgentToolCallCompletedEvent(string TurnId, BrinoRexToolResult Result) : BrinoRexAgentEvent(TurnId)
+{
+    public bool Success => Result.Succeeded;
+    public string ToolName => Result.ToolName;
+    public string ToolCallId => Result.ToolCallId;
+    /// <summary>The error of a failed call, else its summary.</summary>
+    public string? Message => Result.Succeeded ? Result.Summary : Result.Error ?? Result.Summary;
+}
 
 public sealed record BrinoRexAgentToolCallFailedEvent(string TurnId, string CallId, string ToolName, BrinoRexAgentError Error) : BrinoRexAgentEvent(TurnId)
 {
     public string ToolCallId => CallId;
+    public string Message => Error.Message;
 }
 
 public sealed record BrinoRexAgentPermissionRequestedEvent(string TurnId, BrinoRexPendingApproval Approval) : BrinoRexAgentEvent(TurnId)
 {
     public BrinoRexPendingApproval Request => Approval;
+    public string PermissionRequestId => Approval.Id;
+    /// <summary>What the call would do: the side effect of the tool asking.</summary>
+    public Capabilities.BrinoRexAgentSideEffect PermissionKind => Approval.Tool.SideEffect;
+    public string Prompt => string.IsNullOrWhiteSpace(Approval.Reason) ? Approval.Title : $"{Approval.Title}: {Approval.Reason}";
 }
 
-public sealed record BrinoRexAgentTurnCompletedEvent(string TurnId, BrinoRexAgentTurnResult Result) : BrinoRexAgentEvent(TurnId);
+public sealed record BrinoRexAgentTurnCompletedEvent(string TurnId, BrinoRexAgentTurnResult Result) : BrinoRexAgentEvent(TurnId)
+{
+    public BrinoRexAgentUsage? Usage => Result.Usage;
+}
 
 public sealed record BrinoRexAgentTurnFailedEvent(string TurnId, BrinoRexAgentError Error) : BrinoRexAgentEvent(TurnId);
 

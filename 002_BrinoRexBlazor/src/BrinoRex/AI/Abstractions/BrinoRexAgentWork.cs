@@ -27,12 +27,19 @@ public sealed record BrinoRexAgentRun(string RunId, string AgentId, BrinoRexAgen
     public DateTimeOffset StartedAt { get; init; } = DateTimeOffset.UtcNow;
     /// <summary>The run that started this one (a team member's run points at its lead's run).</summary>
     public string? ParentRunId { get; init; }
+    /// <summary>The conversation (session) the run's turns belong to.</summary>
+    public string? SessionId { get; init; }
+    public DateTimeOffset? CompletedAt { get; init; }
 }
 
 /// <summary>An agent the user can run: its id, name and look.</summary>
 public sealed record BrinoRexAgentDefinition(string AgentId, string Name)
 {
     public string? AvatarEmoji { get; init; }
+    /// <summary>Provider the agent runs on; null lets the orchestrator choose.</summary>
+    public string? PreferredProviderId { get; init; }
+    /// <summary>Model under <see cref="PreferredProviderId"/>; null lets the orchestrator choose.</summary>
+    public string? PreferredModelId { get; init; }
 }
 
 /// <summary>The agents defined for the app.</summary>
@@ -40,6 +47,8 @@ public interface IBrinoRexAgentDirectory
 {
     /// <summary>The agent with that id, or null when there is none.</summary>
     ValueTask<BrinoRexAgentDefinition?> GetAsync(string agentId, CancellationToken cancellationToken = default);
+
+    ValueTask<IReadOnlyList<BrinoRexAgentDefinition>> ListAsync(CancellationToken cancellationToken = default);
 }
 
 /// <summary>Something the app did on a run's behalf (a capability ran, a team phase, a compaction …), logged beside the model's events.</summary>
@@ -51,7 +60,6 @@ public sealed record BrinoRexAgentAppActivityEvent(string TurnId, string Categor
     public string? Detail { get; init; }
     public string? FilePath { get; init; }
     public System.Text.Json.Nodes.JsonNode? Data { get; init; }
-    public DateTimeOffset OccurredAtUtc => Timestamp.ToUniversalTime();
 }
 
 /// <summary>Starts agent runs and keeps their event logs.</summary>
@@ -67,6 +75,72 @@ public interface IBrinoRexAgentOrchestrator
 
     /// <summary>The events the run has produced so far, in order.</summary>
     Task<IReadOnlyList<BrinoRexAgentEvent>> ReplayAsync(string runId, CancellationToken cancellationToken = default);
+
+    /// <summary>Where runs execute: in this process, or behind an agent gateway.</summary>
+    BrinoRexAgentOrchestratorKind Kind => BrinoRexAgentOrchestratorKind.Local;
+
+    /// <summary>Starts a run of the request's turn; the handle streams its events.</summary>
+    Task<IBrinoRexAgentRunHandle> StartRunAsync(BrinoRexAgentRunRequest request, CancellationToken cancellationToken = default);
+
+    /// <summary>Logs something the app did on the run's behalf beside the run's events.</summary>
+    Task RecordAppActivityAsync(string runId, BrinoRexAgentAppActivityEvent activity, CancellationToken cancellationToken = default);
+}
+
+/// <summary>An orchestrator whose runs can be deleted with their event logs.</summary>
+public interface IBrinoRexAgentRunDeletion
+{
+    Task DeleteRunAsync(string runId, CancellationToken cancellationToken = default);
+}
+
+/// <summary>Where an orchestrator runs the agents.</summary>
+public enum BrinoRexAgentOrchestratorKind
+{
+    /// <summary>In this process, through the app's harnesses.</summary>
+    Local,
+    /// <summary>In an agent gateway process this host started.</summary>
+    BrinoRexHostedAgentGateway,
+    /// <summary>In a remote agent gateway.</summary>
+    BrinoRexCloudAgentOrchestrator,
+}
+
+/// <summary>Whether a run is a conversation the user continues or a single answer.</summary>
+public enum BrinoRexAgentExperienceMode
+{
+    Conversation,
+    OneShot,
+}
+
+/// <summary>What to run: the app, the first turn and how the run is named.</summary>
+public sealed record BrinoRexAgentRunRequest(string AppId, BrinoRexAgentTurnInput Input)
+{
+    public string? Name { get; init; }
+    public string? AgentId { get; init; }
+    public string? AgentName { get; init; }
+    /// <summary>An earlier run this one continues.</summary>
+    public string? PriorRunId { get; init; }
+    public BrinoRexAgentExperienceMode ExperienceMode { get; init; } = BrinoRexAgentExperienceMode.Conversation;
+}
+
+/// <summary>A message sent into a running run.</summary>
+public sealed record BrinoRexAgentSteerMessage(string Text, BrinoRexAgentSteerMode Mode);
+
+/// <summary>A started run: its events as they come, its end, and the controls to steer or stop it.</summary>
+public interface IBrinoRexAgentRunHandle
+{
+    string RunId { get; }
+
+    /// <summary>The run as it stands now.</summary>
+    BrinoRexAgentRun Run { get; }
+
+    /// <summary>The run's events from its start; the stream ends when the run ends.</summary>
+    IAsyncEnumerable<BrinoRexAgentEvent> Events { get; }
+
+    /// <summary>Completes when the run has ended.</summary>
+    Task Completion { get; }
+
+    void Send(BrinoRexAgentSteerMessage message);
+
+    void Cancel();
 }
 
 /// <summary>Where a work item (a mission handed to an agent) stands.</summary>

@@ -7,6 +7,11 @@ namespace BrinoRex.AI.Abstractions;
 /// <summary>A tool as the model sees it: name, description and JSON schema of its arguments.</summary>
 public sealed record BrinoRexToolDefinition(string Name, string Description, JsonElement Parameters)
 {
+    /// <summary>A tool whose argument schema is set as a JSON object through <see cref="ParametersSchema"/>.</summary>
+    public BrinoRexToolDefinition(string name, string description) : this(name, description, JsonSerializer.SerializeToElement(new { type = "object" })) { }
+
+    /// <summary>The argument schema as a JSON object (the same schema as <see cref="Parameters"/>).</summary>
+    public JsonObject? ParametersSchema { get => JsonNode.Parse(Parameters.GetRawText()) as JsonObject; init => Parameters = JsonSerializer.SerializeToElement(value ?? new JsonObject()); }
     public bool IsReadOnly { get; init; }
     public BrinoRexToolRiskLevel RiskLevel { get; init; }
     public bool RequiresPermission { get; init; }

@@ -41,17 +41,59 @@ public interface IInitializableAiConfigService : IAiConfigService
 public sealed record AgentBackendSelection(string ProviderId, string DisplayName, AiProviderKind Kind, string? ModelId)
 {
     public bool IsChatBackend => Kind == AiProviderKind.Chat;
+
+    /// <summary>The harness id the turn runs on: the engine prefix and the provider id.</summary>
+    public string HarnessId => Kind switch
+    {
+        AiProviderKind.Cli => "brinorex.cli2:" + ProviderId,
+        AiProviderKind.OpenClaw => "brinorex.openclaw:" + ProviderId,
+        _ => "brinorex.chat:" + ProviderId,
+    };
+
+    /// <summary>The candidate the router picked; null when the user or the agent named the provider.</summary>
+    public BrinoRexModelCandidate? RoutedCandidate { get; init; }
+
+    /// <summary>The routing request this selection answers.</summary>
+    public BrinoRexModelRouteRequest? RouteRequest { get; init; }
+
+    /// <summary>The turn aimed at this backend.</summary>
+    public BrinoRexAgentTurnInput ApplyTo(BrinoRexAgentTurnInput input)
+    {
+        ArgumentNullException.ThrowIfNull(input);
+        return input with { ProviderId = ProviderId, ModelId = ModelId ?? input.ModelId, HarnessId = HarnessId };
+    }
 }
+
+/// <summary>The provider (and model) an agent definition pins.</summary>
+public sealed record AgentBackendPreference(string ProviderId, string? ModelId);
 
 /// <summary>One provider tried while resolving the backend, and why it was not usable.</summary>
 public sealed record AgentBackendAttempt(string ProviderId, string DisplayName, bool Succeeded, string? Reason);
 
-public sealed record AgentBackendResolution(AgentBackendSelection? Selection, IReadOnlyList<AgentBackendAttempt> Attempts);
+public sealed record AgentBackendResolution(AgentBackendSelection? Selection, IReadOnlyList<AgentBackendAttempt> Attempts)
+{
+    /// <summary>Why the backend asked for was not the one selected; null when it was.</summary>
+    public string? RouteDegradeReason { get; init; }
+
+    /// <summary>True when no provider is configured at all, so a caller may run without one.</summary>
+    public bool AllowScriptedFallback => Selection is null && Attempts.Count == 0;
+}
 
 /// <summary>Resolves the configured AI backend and builds harnesses for providers.</summary>
 public interface IAgentBackendFactory
 {
     AgentBackendResolution ResolveBackendWithDiagnostics();
+
+    /// <summary>
+    /// Resolves the backend for a turn: the preferred provider when it is usable, else the agent's
+    /// pinned provider, else the configured order; a skipped choice is named in the degrade reason.
+    /// </summary>
+    AgentBackendResolution ResolveBackendWithDiagnostics(
+        string? preferredProviderId,
+        BrinoRexRoutePolicy routePolicy,
+        string? routeSessionId,
+        AgentBackendPreference? agentPreference = null,
+        string? preferredModelId = null);
 
     IBrinoRexAgentHarness? CreateChatHarnessForProvider(string providerId, IBrinoRexToolDispatcher dispatcher, string? modelId = null);
 
@@ -85,10 +127,7 @@ public sealed class AgentBackendFactory : IAgentBackendFactory
     public AgentBackendResolution ResolveBackendWithDiagnostics()
     {
         var config = _services.GetService<IAiConfigService>();
-        var providers = Providers;
-        var ordered = providers
-            .OrderByDescending(p => string.Equals(p.ProviderId, config?.PrimaryProviderId, StringComparison.OrdinalIgnoreCase))
-            .ToList();
+        var ordered = Ordered(config?.PrimaryProviderId);
 
         var attempts = new List<AgentBackendAttempt>(ordered.Count);
         foreach (var provider in ordered)
@@ -105,6 +144,55 @@ public sealed class AgentBackendFactory : IAgentBackendFactory
 
         return new AgentBackendResolution(null, attempts);
     }
+
+    public AgentBackendResolution ResolveBackendWithDiagnostics(
+        string? preferredProviderId,
+        BrinoRexRoutePolicy routePolicy,
+        string? routeSessionId,
+        AgentBackendPreference? agentPreference = null,
+        string? preferredModelId = null)
+    {
+        // "auto" (or nothing) leaves the choice to the agent's pin, then to the configured order.
+        var explicitProvider = string.IsNullOrWhiteSpace(preferredProviderId)
+            || string.Equals(preferredProviderId.Trim(), "auto", StringComparison.OrdinalIgnoreCase)
+            ? null
+            : preferredProviderId.Trim();
+        var wanted = explicitProvider ?? agentPreference?.ProviderId;
+        var wantedModel = preferredModelId ?? (explicitProvider is null ? agentPreference?.ModelId : null);
+        var routeRequest = new BrinoRexModelRouteRequest(routeSessionId ?? string.Empty, routePolicy);
+
+        var attempts = new List<AgentBackendAttempt>();
+        foreach (var provider in Ordered(wanted ?? _services.GetService<IAiConfigService>()?.PrimaryProviderId))
+        {
+            var reason = WhyUnusable(provider);
+            attempts.Add(new AgentBackendAttempt(provider.ProviderId, provider.DisplayName, reason is null, reason));
+            if (reason is not null)
+                continue;
+
+            var isWanted = wanted is not null && string.Equals(provider.ProviderId, wanted, StringComparison.OrdinalIgnoreCase);
+            var model = isWanted && !string.IsNullOrWhiteSpace(wantedModel) ? wantedModel : provider.Model;
+            var selection = new AgentBackendSelection(provider.ProviderId, provider.DisplayName, provider.Kind, model)
+            {
+                RouteRequest = routeRequest,
+                RoutedCandidate = wanted is null ? new BrinoRexModelCandidate(provider.ProviderId, model) : null,
+            };
+            string? degrade = null;
+            if (wanted is not null && !isWanted)
+            {
+                var missed = attempts.FirstOrDefault(a => string.Equals(a.ProviderId, wanted, StringComparison.OrdinalIgnoreCase));
+                degrade = $"{missed?.DisplayName ?? wanted} is {missed?.Reason ?? "not configured"}; using {provider.DisplayName}";
+            }
+
+            return new AgentBackendResolution(selection, attempts) { RouteDegradeReason = degrade };
+        }
+
+        return new AgentBackendResolution(null, attempts);
+    }
+
+    private List<AiProviderSettings> Ordered(string? firstProviderId) =>
+        Providers
+            .OrderByDescending(p => string.Equals(p.ProviderId, firstProviderId, StringComparison.OrdinalIgnoreCase))
+            .ToList();
 
     public IBrinoRexAgentHarness? CreateChatHarnessForProvider(string providerId, IBrinoRexToolDispatcher dispatcher, string? modelId = null)
     {

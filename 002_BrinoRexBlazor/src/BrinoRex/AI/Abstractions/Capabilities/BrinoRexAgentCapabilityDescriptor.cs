@@ -15,6 +15,8 @@ public enum BrinoRexAgentCapabilityKind
     Object,
     /// <summary>One of several alternative shapes of a capability.</summary>
     Union,
+    /// <summary>An action of the app itself (navigation, shell commands) rather than of a page or model.</summary>
+    AppAction,
 }
 
 /// <summary>

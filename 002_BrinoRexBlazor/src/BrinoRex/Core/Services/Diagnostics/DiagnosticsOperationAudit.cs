@@ -104,7 +104,16 @@ public sealed record DiagnosticsOperationAuditRecord(
     double DurationMs,
     IReadOnlyList<DiagnosticsOperationAuditStep> Steps,
     bool IsRead,
-    bool IsDismissed);
+    bool IsDismissed)
+{
+    public string OperationId => Id;
+
+    /// <summary>The capability (task) the operation ran.</summary>
+    public string CapabilityId => TaskId;
+
+    /// <summary>The action type of the step that failed, when one did.</summary>
+    public string? ErrorCode => Steps.LastOrDefault(step => !step.Succeeded && !step.Skipped)?.ActionType;
+}
 
 /// <summary>
 /// The newest records (newest first), the record the message bar shows (the newest one not
