@@ -110,8 +110,9 @@ public sealed partial class SxAgentWorkspaceModel : SxComponentModel
     /// <summary>The name new runs are given; null names them by their first message.</summary>
     public string? RunName { get; set; }
     public string? RunAsAgentId { get; private set; }
-    public BrinoRexAgentDefinition? RunAsAgent => _runAsAgent;
-    public IReadOnlyList<BrinoRexAgentDefinition> AgentChoices { get; private set; } = Array.Empty<BrinoRexAgentDefinition>();
+    public SxAgentIdentityChoice? RunAsAgent => _runAsAgent is null ? null : ToIdentityChoice(_runAsAgent);
+    /// <summary>The agents of the directory the next messages can run as.</summary>
+    public IReadOnlyList<SxAgentIdentityChoice> AgentChoices { get; private set; } = Array.Empty<SxAgentIdentityChoice>();
     public IReadOnlyList<SxAgentBackendChoice> BackendChoices { get; }
     public bool IsAutoBackend => string.Equals(PreferredProviderId, "auto", StringComparison.OrdinalIgnoreCase);
     public bool IsDefaultBackend => string.IsNullOrWhiteSpace(PreferredProviderId);
@@ -171,8 +172,21 @@ public sealed partial class SxAgentWorkspaceModel : SxComponentModel
     {
         _renderScope ??= context.Services;
         if (_agentDirectory is not null)
-            AgentChoices = await _agentDirectory.ListAsync(cancellationToken);
+            AgentChoices = (await _agentDirectory.ListAsync(cancellationToken)).Select(ToIdentityChoice).ToArray();
         await RefreshHistoryAsync(cancellationToken);
+    }
+
+    private static SxAgentIdentityChoice ToIdentityChoice(BrinoRexAgentDefinition agent) =>
+        new(agent.AgentId, agent.Name, agent.AvatarEmoji);
+
+    /// <summary>The conversation was seen: its unread mark goes.</summary>
+    public void MarkConversationRead(string key)
+    {
+        if (_unreadConversationKeys.TryRemove(ResolveConversationKey(key), out _))
+        {
+            RebuildConversationLists();
+            NotifyChanged();
+        }
     }
 
     public void SelectBackend(string? providerId)

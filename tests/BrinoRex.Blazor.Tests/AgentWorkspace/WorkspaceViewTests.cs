@@ -1,0 +1,90 @@
+using BrinoRex.AI.Abstractions;
+using BrinoRex.AI.Providers;
+using BrinoRex.AI.Runtime;
+using BrinoRex.Blazor.Components;
+using BrinoRex.Core;
+using BrinoRex.Core.Services;
+using BrinoRex.Core.Services.Execution;
+using BrinoRex.Stubs.Model;
+using Bunit;
+using Microsoft.Extensions.DependencyInjection;
+using Xunit;
+
+namespace BrinoRex.Blazor.Tests.AgentWorkspace;
+
+/// <summary>SxAgentWorkspace over the in-process orchestrator and the model stand-in.</summary>
+public class WorkspaceViewTests
+{
+    private sealed class StandInConfig : IAiConfigService
+    {
+        public IReadOnlyList<AiProviderSettings> Providers { get; } = [new("stand-in", "Model stand-in")];
+        public string? PrimaryProviderId => "stand-in";
+    }
+
+    private sealed class Directory : IBrinoRexAgentDirectory
+    {
+        private readonly BrinoRexAgentDefinition[] _agents =
+        [
+            new("writer", "Writer") { AvatarEmoji = "✍" },
+            new("researcher", "Researcher"),
+        ];
+
+        public ValueTask<BrinoRexAgentDefinition?> GetAsync(string agentId, CancellationToken cancellationToken = default)
+            => ValueTask.FromResult(_agents.FirstOrDefault(a => a.AgentId == agentId));
+
+        public ValueTask<IReadOnlyList<BrinoRexAgentDefinition>> ListAsync(CancellationToken cancellationToken = default)
+            => ValueTask.FromResult<IReadOnlyList<BrinoRexAgentDefinition>>(_agents);
+    }
+
+    private static BunitContext Context()
+    {
+        var ctx = new BunitContext();
+        ctx.JSInterop.Mode = JSRuntimeMode.Loose;
+        ctx.Services.AddScoped<IBrinoRexLocalizer>(_ => new BrinoRexLocalizer());
+        ctx.Services.AddSingleton<IAiConfigService>(new StandInConfig());
+        ctx.Services.AddSingleton<ChatHarnessFactory>((context, dispatcher) =>
+            new MeaiChatHarness(context.ProviderId!, new ToolCallingChatClient(), dispatcher, context.Model, context.HarnessId));
+        ctx.Services.AddScoped<IAgentBackendFactory, AgentBackendFactory>();
+        var registry = new BrinoRexToolRegistry();
+        ctx.Services.AddSingleton<IBrinoRexToolDispatcher>(new DefaultBrinoRexToolDispatcher(registry, toolExecutor: registry));
+        ctx.Services.AddScoped<IBrinoRexAgentOrchestrator, LocalAgentOrchestrator>();
+        ctx.Services.AddSingleton<IBrinoRexAgentDirectory, Directory>();
+        return ctx;
+    }
+
+    private static async Task RunAsync(IBrinoRexAgentOrchestrator orchestrator, string session, string text, string appId = "tests")
+    {
+        var handle = await orchestrator.StartRunAsync(new BrinoRexAgentRunRequest(appId,
+            new BrinoRexAgentTurnInput(session, new BrinoRexAgentMessage(BrinoRexAgentRole.User, text))));
+        await handle.Completion;
+    }
+
+    [Fact]
+    public async Task The_workspace_lists_the_apps_conversations_and_the_agents_to_run_as()
+    {
+        await using var ctx = Context();
+        var orchestrator = ctx.Services.GetRequiredService<IBrinoRexAgentOrchestrator>();
+        await RunAsync(orchestrator, "s1", "Plan the garden");
+        await RunAsync(orchestrator, "s1", "Add tomatoes");
+        await RunAsync(orchestrator, "s2", "Fix the fence");
+        await RunAsync(orchestrator, "s3", "Not this app's", appId: "other");
+
+        var cut = ctx.Render<SxAgentWorkspace>(p => p.Add(x => x.AppId, "tests"));
+
+        cut.WaitForAssertion(() =>
+        {
+            // One row per conversation (two runs of s1 are one), titled by its first message.
+            Assert.Contains("Plan the garden", cut.Markup);
+            Assert.Contains("Fix the fence", cut.Markup);
+        });
+        Assert.DoesNotContain("Add tomatoes", cut.Find(".sx-agent-workspace__sidebar").TextContent);
+        Assert.DoesNotContain("Not this app", cut.Markup);
+
+        cut.Find(".sx-agent-workspace__run-as-trigger").Click();
+        cut.WaitForAssertion(() =>
+        {
+            Assert.Contains("✍ Writer", cut.Markup);
+            Assert.Contains("Researcher", cut.Markup);
+        });
+    }
+}
