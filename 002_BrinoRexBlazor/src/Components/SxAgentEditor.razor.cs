@@ -4,7 +4,6 @@ using Microsoft.AspNetCore.Components.Web;
 using Microsoft.Extensions.DependencyInjection;
 using BrinoRex.AI.Personae;
 using BrinoRex.Blazor.Presentation;
-using BrinoRex.Infrastructure.Localization;
 
 namespace BrinoRex.Blazor.Components;
 

@@ -4,6 +4,7 @@ using Bunit;
 using BrinoRex.AI.Abstractions;
 using BrinoRex.AI.Abstractions.Capabilities;
 using BrinoRex.AI.Runtime;
+using BrinoRex.AI.Runtime.Agents;
 using BrinoRex.AI.Runtime.Capabilities;
 using BrinoRex.Blazor.Presentation.Agent;
 using BrinoRex.Blazor.Components;
@@ -200,12 +201,6 @@ public class AgentWorkspaceTests
         Assert.Equal("not that one", model.RecentlyDecided[0].Decision!.Reason);
     }
 
-    private sealed class Directory : IBrinoRexAgentDirectory
-    {
-        public ValueTask<BrinoRexAgentDefinition?> GetAsync(string agentId, CancellationToken cancellationToken = default)
-            => ValueTask.FromResult<BrinoRexAgentDefinition?>(agentId == "writer" ? new BrinoRexAgentDefinition("writer", "Writer") { AvatarEmoji = "✍" } : null);
-    }
-
     [Fact]
     public async Task Team_model_builds_the_member_tree_and_the_team_timeline()
     {
@@ -219,9 +214,11 @@ public class AgentWorkspaceTests
             new BrinoRexAgentAppActivityEvent("t1", "team", "member started") { Data = new JsonObject { ["phase"] = "delegated", ["agentId"] = "writer", ["round"] = 1 } },
             new BrinoRexAgentAppActivityEvent("t1", "capability", "set-mode ran"),
         ];
+        var directory = new InMemoryBrinoRexAgentDirectory();
+        await directory.SaveAsync(new BrinoRexAgentDefinition { AgentId = "writer", Name = "Writer", AvatarEmoji = "✍" });
         var services = new ServiceCollection()
             .AddSingleton<IBrinoRexAgentOrchestrator>(orchestrator)
-            .AddSingleton<IBrinoRexAgentDirectory>(new Directory())
+            .AddSingleton<IBrinoRexAgentDirectory>(directory)
             .BuildServiceProvider();
         await using var model = new SxAgentTeamViewModel { TargetParentRunId = "lead" };
         await model.InitializeAsync(new SxPresentationModelContext(services));

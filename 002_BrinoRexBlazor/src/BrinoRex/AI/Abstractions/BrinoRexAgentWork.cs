@@ -29,19 +29,6 @@ public sealed record BrinoRexAgentRun(string RunId, string AgentId, BrinoRexAgen
     public string? ParentRunId { get; init; }
 }
 
-/// <summary>An agent the user can run: its id, name and look.</summary>
-public sealed record BrinoRexAgentDefinition(string AgentId, string Name)
-{
-    public string? AvatarEmoji { get; init; }
-}
-
-/// <summary>The agents defined for the app.</summary>
-public interface IBrinoRexAgentDirectory
-{
-    /// <summary>The agent with that id, or null when there is none.</summary>
-    ValueTask<BrinoRexAgentDefinition?> GetAsync(string agentId, CancellationToken cancellationToken = default);
-}
-
 /// <summary>Something the app did on a run's behalf (a capability ran, a team phase, a compaction …), logged beside the model's events.</summary>
 public sealed record BrinoRexAgentAppActivityEvent(string TurnId, string Category, string Summary) : BrinoRexAgentEvent(TurnId)
 {
