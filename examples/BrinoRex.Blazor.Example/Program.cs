@@ -1,3 +1,5 @@
+using BrinoRex.AI.Abstractions;
+using BrinoRex.AI.Runtime.Agents;
 using BrinoRex.Blazor.AspNetCore;
 using BrinoRex.Blazor.Components;
 using BrinoRex.Blazor.Example.Components;
@@ -53,6 +55,9 @@ builder.Services.AddScoped<IBrinoRexNativeClientRedirectRepairService>(sp => sp.
 builder.Services.AddSingleton<ISharedProfileAdminService, InMemorySharedProfileServer>();
 builder.Services.AddSingleton<InMemoryIdentitySetupHost>();
 builder.Services.AddScoped<IIdentitySetupService>(sp => new IdentitySetupService(sp.GetRequiredService<InMemoryIdentitySetupHost>().CreateClient()));
+
+// Agent definitions (/agents/directory): kept in memory for the app's lifetime.
+builder.Services.AddSingleton<IBrinoRexAgentDirectory, InMemoryBrinoRexAgentDirectory>();
 
 var app = builder.Build();
 
