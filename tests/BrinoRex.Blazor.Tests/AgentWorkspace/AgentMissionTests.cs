@@ -19,6 +19,8 @@ public class AgentMissionTests
         public Task<BrinoRexAgentRun?> GetRunAsync(string runId, CancellationToken cancellationToken = default) => Task.FromResult(All.FirstOrDefault(r => r.RunId == runId));
         public Task<IReadOnlyList<BrinoRexAgentEvent>> ReplayAsync(string runId, CancellationToken cancellationToken = default)
             => Task.FromResult<IReadOnlyList<BrinoRexAgentEvent>>([new BrinoRexAgentMessageCompletedEvent("t", new BrinoRexAgentMessage(BrinoRexAgentRole.Assistant, "output of " + runId))]);
+        public Task<IBrinoRexAgentRunHandle> StartRunAsync(BrinoRexAgentRunRequest request, CancellationToken cancellationToken = default) => throw new NotSupportedException();
+        public Task RecordAppActivityAsync(string runId, BrinoRexAgentAppActivityEvent activity, CancellationToken cancellationToken = default) => Task.CompletedTask;
     }
 
     /// <summary>A workboard whose accept and answer change the item, as a real board does.</summary>

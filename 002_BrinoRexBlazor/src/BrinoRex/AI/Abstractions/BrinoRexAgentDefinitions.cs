@@ -65,10 +65,7 @@ public interface IBrinoRexAgentDirectory
     ValueTask DeleteAsync(string agentId, CancellationToken cancellationToken = default);
 }
 
-/// <summary>A provider/model pair the app can run an agent on.</summary>
-public sealed record BrinoRexModelCandidate(string ProviderId, string ModelId);
-
-/// <summary>The provider/model pairs configured for the app.</summary>
+/// <summary>The provider/model pairs (<see cref="BrinoRexModelCandidate"/>) configured for the app.</summary>
 public interface IBrinoRexModelCatalog
 {
     event Action? Changed;
