@@ -1,6 +1,7 @@
 using BrinoRex.AI.Abstractions;
 using BrinoRex.AI.Providers;
 using BrinoRex.AI.Runtime;
+using BrinoRex.AI.Runtime.Agents;
 using BrinoRex.Blazor.Components;
 using BrinoRex.Core;
 using BrinoRex.Core.Services;
@@ -21,21 +22,6 @@ public class WorkspaceViewTests
         public string? PrimaryProviderId => "stand-in";
     }
 
-    private sealed class Directory : IBrinoRexAgentDirectory
-    {
-        private readonly BrinoRexAgentDefinition[] _agents =
-        [
-            new("writer", "Writer") { AvatarEmoji = "✍" },
-            new("researcher", "Researcher"),
-        ];
-
-        public ValueTask<BrinoRexAgentDefinition?> GetAsync(string agentId, CancellationToken cancellationToken = default)
-            => ValueTask.FromResult(_agents.FirstOrDefault(a => a.AgentId == agentId));
-
-        public ValueTask<IReadOnlyList<BrinoRexAgentDefinition>> ListAsync(CancellationToken cancellationToken = default)
-            => ValueTask.FromResult<IReadOnlyList<BrinoRexAgentDefinition>>(_agents);
-    }
-
     private static BunitContext Context()
     {
         var ctx = new BunitContext();
@@ -48,7 +34,10 @@ public class WorkspaceViewTests
         var registry = new BrinoRexToolRegistry();
         ctx.Services.AddSingleton<IBrinoRexToolDispatcher>(new DefaultBrinoRexToolDispatcher(registry, toolExecutor: registry));
         ctx.Services.AddScoped<IBrinoRexAgentOrchestrator, LocalAgentOrchestrator>();
-        ctx.Services.AddSingleton<IBrinoRexAgentDirectory, Directory>();
+        var directory = new InMemoryBrinoRexAgentDirectory();
+        directory.SaveAsync(new BrinoRexAgentDefinition { AgentId = "writer", Name = "Writer", AvatarEmoji = "✍" });
+        directory.SaveAsync(new BrinoRexAgentDefinition { AgentId = "researcher", Name = "Researcher" });
+        ctx.Services.AddSingleton<IBrinoRexAgentDirectory>(directory);
         return ctx;
     }
 
