@@ -430,10 +430,11 @@ Use confidence below 0.55 when unsure.
             var elapsedMs = Math.Max(0L, (long)Math.Round((DateTimeOffset.UtcNow - started).TotalMilliseconds));
             var shouldUseDiagnosticsOperator = ShouldUseDiagnosticsOperator(decision);
             _advisoryLog.Append(new DiagnosticsAdvisoryAppendRequest(
+                RunId: null,
                 Source: "diagnostics-ui-intent-classifier",
                 SessionId: "diagnostics-ui-operator",
-                Request: Truncate(task, 240),
-                RequestData: new JsonObject
+                UserRequest: Truncate(task, 240),
+                FactData: new JsonObject
                 {
                     ["routePolicy"] = routePolicy.ToString(),
                     ["attempt"] = attempt,
@@ -447,25 +448,31 @@ Use confidence below 0.55 when unsure.
                     ["confidence"] = decision?.Confidence,
                     ["shouldUseDiagnosticsOperator"] = shouldUseDiagnosticsOperator
                 },
-                Entries:
+                Advisories:
                 [
                     new DiagnosticsAdvisoryEntry(
-                        Category: shouldUseDiagnosticsOperator
+                        EntryId: null,
+                        CapturedAtUtc: null,
+                        Kind: shouldUseDiagnosticsOperator
                             ? "diagnostics-ui-intent.route-diagnostics"
                             : "diagnostics-ui-intent.route-normal",
                         Severity: decision is null ? "warning" : "info",
-                        Phase: "model-routing",
-                        Surface: "assistant-submit",
-                        OperationKind: "intent-classification",
-                        Checkpoint: "pre-submit",
-                        Symptom: shouldUseDiagnosticsOperator
+                        Category: "model-routing",
+                        ScopeType: "assistant-submit",
+                        ScopeId: null,
+                        ScopeIndex: null,
+                        SourcePath: null,
+                        ComponentKind: "intent-classification",
+                        ElementId: "pre-submit",
+                        Title: shouldUseDiagnosticsOperator
                             ? "Diagnostics UI intent classifier routed prompt to diagnostics operator"
                             : "Diagnostics UI intent classifier routed prompt to normal assistant",
-                        WhyItMatters: "The assistant needs semantic UI-operation routing to be observable so missed UI operations and false positives can be debugged without adding keyword rules.",
+                        Outcome: "The assistant needs semantic UI-operation routing to be observable so missed UI operations and false positives can be debugged without adding keyword rules.",
                         SuggestedAction: shouldUseDiagnosticsOperator
                             ? "If this was not a UI operation, inspect the classifier reason and main-model behavior before adding broad routing constraints."
                             : "If this was a UI operation, inspect the classifier raw response, model choice, confidence, and prompt before adding page-specific rules.",
-                        Data: new JsonObject
+                        StateSummary: null,
+                        FactData: new JsonObject
                         {
                             ["routePolicy"] = routePolicy.ToString(),
                             ["attempt"] = attempt,
