@@ -18,7 +18,7 @@ namespace BrinoRex.Blazor.Tests.Diagnostics;
 public class OperatorSurfaceTests
 {
     /// <summary>
-    /// Plays the run-diagnostics-ui-task tool (its capability class is not built yet): it runs a
+    /// Records what the surface lets through to the run-diagnostics-ui-task tool, and runs a
     /// click-and-type sequence on the route it is sent through the real virtual-input capability.
     /// </summary>
     private sealed class OperatorTool(VirtualInputAgentCapabilities virtualInput) : IBrinoRexToolRegistry, IBrinoRexToolExecutor
