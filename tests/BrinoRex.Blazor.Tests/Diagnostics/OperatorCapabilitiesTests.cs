@@ -10,6 +10,9 @@ using BrinoRex.Blazor.Services;
 using BrinoRex.Core;
 using BrinoRex.Core.Services.Diagnostics;
 using Microsoft.Extensions.DependencyInjection;
+using BrinoRex.AI.Providers;
+using BrinoRex.Core.Services;
+using BrinoRex.Stubs.Model;
 
 namespace BrinoRex.Blazor.Tests.Diagnostics;
 
@@ -103,5 +106,33 @@ public class OperatorCapabilitiesTests
         Assert.Equal("target-not-on-page", result.Data["errorCode"]!.GetValue<string>());
         Assert.Empty(screen.Actions);
         Assert.Equal("failed", Assert.Single(audit.GetSnapshot().Records).Status);
+    }
+    private sealed class PlannerConfig : IAiConfigService
+    {
+        public IReadOnlyList<AiProviderSettings> Providers { get; } = [new AiProviderSettings("planner", "Planner stand-in")];
+
+        public string? PrimaryProviderId => "planner";
+    }
+
+    [Fact]
+    public async Task Without_a_plan_the_model_plans_from_the_page_controls_and_the_input_runs()
+    {
+        var services = new ServiceCollection()
+            .AddSingleton<IAiConfigService, PlannerConfig>()
+            .AddSingleton<ChatHarnessFactory>((context, dispatcher) => new MeaiChatHarness(context.ProviderId!, new UiPlannerChatClient(), dispatcher, context.Model, context.HarnessId))
+            .AddScoped<IAgentBackendFactory, AgentBackendFactory>()
+            .BuildServiceProvider().CreateScope().ServiceProvider;
+        var screen = new Screen();
+        var audit = new DiagnosticsOperationAuditService();
+        var planner = new ModelDiagnosticsUiPlanCompleter(services.GetRequiredService<IAgentBackendFactory>(), routePolicy: BrinoRexRoutePolicy.Adjusting);
+        var operatorCapabilities = new DiagnosticsUiOperatorCapabilities(screen, screen, null, null, audit, null, planner);
+
+        var result = await operatorCapabilities.RunDiagnosticsUiTaskAsync("Type \"Ada\" as the orders customer", operationKind: "virtualInput");
+
+        Assert.True(result["succeeded"]!.GetValue<bool>(), result.ToJsonString());
+        Assert.Equal("/orders", result["targetRoute"]!.GetValue<string>());
+        var typed = Assert.Single(screen.Actions);
+        Assert.Equal(("type", "#customer", "Ada"), (typed.TypeOrDefault(), typed.Target!.Selector, typed.Text));
+        Assert.Equal("succeeded", Assert.Single(audit.GetSnapshot().Records).Status);
     }
 }

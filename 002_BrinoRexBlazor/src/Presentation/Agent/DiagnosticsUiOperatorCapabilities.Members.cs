@@ -61,7 +61,7 @@ public sealed partial class DiagnosticsUiOperatorCapabilities
             plan = await CompletePlanWithRouteCatalogAsync(task, plan, routeMap, routeIndexMap, cancellationToken).ConfigureAwait(false);
         }
 
-        if (!HasAnyStructuredPlan(plan))
+        if (!HasAnyStructuredPlan(plan) && plan.TargetRoute is null)
         {
             const string missingPlan = "The model did not provide an executable plan (targetRoute with planJson or propertyJson).";
             var notNavigated = new OperatorNavigationResult(false, plan.TargetRoute, routeMap.Page?.Route, missingPlan, true, "no-structured-plan");
@@ -72,13 +72,26 @@ public sealed partial class DiagnosticsUiOperatorCapabilities
         var operation = new DiagnosticsOperationRequestMetadata(Source: "ai", PromptSummary: Truncate(task, 240), TargetRoute: plan.TargetRoute);
         var run = AgentDiagnosticsOperationAudit.Start(_operationAudit, operation, Truncate(task, 240), plan.TargetRoute);
         var navigation = await NavigateIfNeededAsync(plan.TargetRoute, routeMap, visual, visualDurationMs, defaultDelayMs, operation, cancellationToken).ConfigureAwait(false);
-        if (!navigation.Succeeded || IsExplicitNavigationOnly(plan.OperationKind) || (plan.PlanJson is null && plan.PropertyJson is null))
+        var route = navigation.CurrentRoute ?? plan.TargetRoute;
+        if (navigation.Succeeded && route is not null && !IsExplicitNavigationOnly(plan.OperationKind) && plan.PlanJson is null && plan.PropertyJson is null)
+        {
+            // The page is open now: the model plans the input from the controls it shows.
+            plan = await CompletePlanFromCurrentPageIfNeededAsync(task, route, plan, maxControls, cancellationToken, allowPropertyMutation: true).ConfigureAwait(false);
+        }
+
+        if (!navigation.Succeeded || IsExplicitNavigationOnly(plan.OperationKind))
         {
             await CompleteNavigationOnlyAsync(run, navigation, navigation.CurrentRoute ?? navigation.Route, cancellationToken).ConfigureAwait(false);
             return TaskResult(navigation.Succeeded, plan, navigation, navigation.CurrentRoute, navigation.Error, navigation.Succeeded ? null : navigation.Reason);
         }
 
-        var route = navigation.CurrentRoute ?? plan.TargetRoute;
+        if (plan.PlanJson is null && plan.PropertyJson is null)
+        {
+            const string noPlan = "The route is open, but no executable plan (planJson or propertyJson) was planned for its controls.";
+            await AgentDiagnosticsOperationAudit.CompleteFailureAsync(_operationAudit, run, "No executable plan for the page.", noPlan, cancellationToken).ConfigureAwait(false);
+            return TaskResult(false, plan, navigation, route, noPlan, MissingStructuredPlanErrorCode(plan.OperationKind));
+        }
+
         if (IsPropertyMutation(plan.OperationKind) || (plan.PlanJson is null && plan.PropertyJson is not null))
         {
             var values = SxComponentPropertyMutationSurface.ParsePropertyValuesJson(plan.PropertyJson);
