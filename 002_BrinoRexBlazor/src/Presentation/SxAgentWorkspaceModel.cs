@@ -52,6 +52,8 @@ public sealed partial class SxAgentWorkspaceModel : SxComponentModel
     private readonly ConcurrentDictionary<string, byte> _unreadConversationKeys = new(StringComparer.Ordinal);
     private readonly List<string> _conversationOrder = new();
     private HistorySnapshot _history = HistorySnapshot.Empty;
+    // Run completions refresh the lists from the orchestrator's thread while the UI works on them.
+    private readonly object _listsGate = new();
     private IReadOnlyList<SxAgentConversationListItem> _allConversationItems = Array.Empty<SxAgentConversationListItem>();
     private IBrinoRexAgentRunHandle? _handle;
     private CancellationTokenSource? _runCts;
@@ -471,11 +473,20 @@ public sealed partial class SxAgentWorkspaceModel : SxComponentModel
         var statuses = history
             .GroupBy(GetConversationKey, StringComparer.Ordinal)
             .ToDictionary(group => group.Key, group => group.OrderBy(run => run.StartedAt).Last().Status, StringComparer.Ordinal);
-        _history = new HistorySnapshot(runs, history, statuses);
-        RebuildConversationLists();
+        lock (_listsGate)
+        {
+            _history = new HistorySnapshot(runs, history, statuses);
+            RebuildConversationLists();
+        }
     }
 
     private void RebuildConversationLists()
+    {
+        lock (_listsGate)
+            RebuildConversationListsCore();
+    }
+
+    private void RebuildConversationListsCore()
     {
         var currentKey = CurrentConversationKey();
         var items = new List<SxAgentConversationListItem>();

@@ -3,6 +3,7 @@ using BrinoRex.AI.Providers;
 using BrinoRex.AI.Runtime;
 using BrinoRex.AI.Runtime.Agents;
 using BrinoRex.Blazor.Components;
+using BrinoRex.Blazor.Services;
 using BrinoRex.Core;
 using BrinoRex.Core.Services;
 using BrinoRex.Core.Services.Execution;
@@ -27,6 +28,7 @@ public class WorkspaceViewTests
         var ctx = new BunitContext();
         ctx.JSInterop.Mode = JSRuntimeMode.Loose;
         ctx.Services.AddScoped<IBrinoRexLocalizer>(_ => new BrinoRexLocalizer());
+        ctx.Services.AddScoped<SxFriendlyTimeService>();
         ctx.Services.AddSingleton<IAiConfigService>(new StandInConfig());
         ctx.Services.AddSingleton<ChatHarnessFactory>((context, dispatcher) =>
             new MeaiChatHarness(context.ProviderId!, new ToolCallingChatClient(), dispatcher, context.Model, context.HarnessId));
@@ -75,5 +77,21 @@ public class WorkspaceViewTests
             Assert.Contains("✍ Writer", cut.Markup);
             Assert.Contains("Researcher", cut.Markup);
         });
+    }
+
+    [Fact]
+    public async Task A_message_typed_in_the_composer_is_answered_in_the_transcript_and_listed()
+    {
+        await using var ctx = Context();
+        var cut = ctx.Render<SxAgentWorkspace>(p => p.Add(x => x.AppId, "tests"));
+        cut.WaitForElement(".sx-agent-workspace textarea");
+
+        cut.Find(".sx-agent-workspace textarea").Input("Water the roses");
+        cut.Find("button.sx-ai-markdown-input__submit").Click();
+
+        cut.WaitForAssertion(() => Assert.Contains("You wrote 3 words", cut.Markup));
+        Assert.Contains("Water the roses", cut.Find(".sx-agent-workspace__sidebar").TextContent);
+        var runs = await ctx.Services.GetRequiredService<IBrinoRexAgentOrchestrator>().ListRunsAsync("tests");
+        Assert.Equal(BrinoRexAgentRunStatus.Completed, Assert.Single(runs).Status);
     }
 }
