@@ -70,6 +70,10 @@ public sealed partial class SxAgentWorkspaceModel : SxComponentModel
         IBrinoRexAgentOrchestrator? orchestrator = null,
         IAgentBackendFactory? backendFactory = null,
         IBrinoRexToolDispatcher? toolDispatcher = null,
+        IBrinoRexToolRegistry? toolRegistry = null,
+        IBrinoRexToolExecutor? toolExecutor = null,
+        IBrinoRexAgentPermissionPolicy? permissionPolicy = null,
+        IBrinoRexPendingApprovalStore? pendingApprovals = null,
         IBrinoRexLocalizer? localizer = null,
         IBrinoRexModelRouter? modelRouter = null,
         IBrinoRexAgentDirectory? agentDirectory = null,
@@ -81,7 +85,11 @@ public sealed partial class SxAgentWorkspaceModel : SxComponentModel
         IDiagnosticsOperationAuditService? diagnosticsOperationAudit = null,
         IAiConfigService? aiConfig = null)
     {
-        // Without a registered orchestrator the workspace runs its agents in this process.
+        // Without a registered orchestrator the workspace runs its agents in this process, with
+        // the app's tools behind its permission policy.
+        toolDispatcher ??= toolRegistry is not null && toolExecutor is not null
+            ? new DefaultBrinoRexToolDispatcher(toolRegistry, toolExecutor, permissionPolicy: permissionPolicy, pendingApprovalStore: pendingApprovals)
+            : null;
         _orchestrator = orchestrator ?? new LocalAgentOrchestrator(backendFactory, toolDispatcher);
         _backendFactory = backendFactory;
         _localizer = localizer;

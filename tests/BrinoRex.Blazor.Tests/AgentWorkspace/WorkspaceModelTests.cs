@@ -1,3 +1,4 @@
+using System.Text.Json;
 using BrinoRex.AI.Abstractions;
 using BrinoRex.AI.Providers;
 using BrinoRex.AI.Runtime;
@@ -42,15 +43,19 @@ public class WorkspaceModelTests
         }
     }
 
-    private static SxAgentWorkspaceModel Model(IChatClient? client, params AiProviderSettings[] providers)
+    private static SxAgentWorkspaceModel Model(IChatClient? client, params AiProviderSettings[] providers) =>
+        Model(client, new BrinoRexToolRegistry(), providers);
+
+    private static SxAgentWorkspaceModel Model(IChatClient? client, BrinoRexToolRegistry registry, params AiProviderSettings[] providers)
     {
         var services = new ServiceCollection();
         services.AddSingleton<IAiConfigService>(new StandInConfig(providers));
         services.AddSingleton<ChatHarnessFactory>((context, dispatcher) =>
             new MeaiChatHarness(context.ProviderId!, client ?? new ToolCallingChatClient(), dispatcher, context.Model, context.HarnessId));
         services.AddScoped<IAgentBackendFactory, AgentBackendFactory>();
-        var registry = new BrinoRexToolRegistry();
-        services.AddSingleton<IBrinoRexToolDispatcher>(new DefaultBrinoRexToolDispatcher(registry, toolExecutor: registry));
+        // The app's tools as AddBrinoRexAgentCapabilities registers them: a registry and its executor.
+        services.AddSingleton<IBrinoRexToolRegistry>(registry);
+        services.AddSingleton<IBrinoRexToolExecutor>(registry);
         var model = ActivatorUtilities.CreateInstance<SxAgentWorkspaceModel>(services.BuildServiceProvider().CreateScope().ServiceProvider);
         model.AppId = "tests";
         return model;
@@ -77,6 +82,32 @@ public class WorkspaceModelTests
         var conversation = Assert.Single(model.Conversations);
         Assert.Equal("Compare apples and pears", conversation.Title);
         Assert.True(conversation.IsCurrent);
+    }
+
+    [Fact]
+    public async Task A_message_naming_an_app_tool_runs_the_tool_and_its_call_shows_in_the_transcript()
+    {
+        var registry = new BrinoRexToolRegistry();
+        var modes = new List<string?>();
+        registry.Register(
+            new BrinoRexToolDefinition("set-mode", "Switch the theme mode", JsonSerializer.SerializeToElement(new
+            {
+                type = "object",
+                properties = new { mode = new { type = "string" } },
+            })),
+            (call, _) =>
+            {
+                modes.Add(call.Arguments?["mode"]?.GetValue<string>());
+                return ValueTask.FromResult(new BrinoRexToolResult(call.Id, call.ToolName, true) { Summary = "mode set" });
+            });
+        await using var model = Model(null, registry, new AiProviderSettings("stand-in", "Model stand-in"));
+
+        await model.StartRunAsync("use set-mode mode=Dark");
+
+        Assert.Equal(["Dark"], modes);
+        Assert.Equal("set-mode", Assert.Single(model.Events.OfType<BrinoRexAgentToolCallStartedEvent>()).ToolName);
+        Assert.True(Assert.Single(model.Events.OfType<BrinoRexAgentToolCallCompletedEvent>()).Success);
+        Assert.Equal(["set-mode returned: mode set"], Texts(model, BrinoRexAgentRole.Assistant));
     }
 
     [Fact]

@@ -34,7 +34,9 @@ public class WorkspaceViewTests
             new MeaiChatHarness(context.ProviderId!, new ToolCallingChatClient(), dispatcher, context.Model, context.HarnessId));
         ctx.Services.AddScoped<IAgentBackendFactory, AgentBackendFactory>();
         var registry = new BrinoRexToolRegistry();
-        ctx.Services.AddSingleton<IBrinoRexToolDispatcher>(new DefaultBrinoRexToolDispatcher(registry, toolExecutor: registry));
+        // The app's tools as AddBrinoRexAgentCapabilities registers them: a registry and its executor.
+        ctx.Services.AddSingleton<IBrinoRexToolRegistry>(registry);
+        ctx.Services.AddSingleton<IBrinoRexToolExecutor>(registry);
         ctx.Services.AddScoped<IBrinoRexAgentOrchestrator, LocalAgentOrchestrator>();
         var directory = new InMemoryBrinoRexAgentDirectory();
         directory.SaveAsync(new BrinoRexAgentDefinition { AgentId = "writer", Name = "Writer", AvatarEmoji = "✍" });

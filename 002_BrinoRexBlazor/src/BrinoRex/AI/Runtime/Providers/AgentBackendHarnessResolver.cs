@@ -35,9 +35,18 @@ public static class AgentBackendHarnessResolver
         {
             AiProviderKind.Cli => factory.CreateStructuredCliHarnessForProvider(providerId, dispatcher),
             AiProviderKind.OpenClaw => factory.CreateOpenClawHarnessForProvider(providerId),
-            AiProviderKind.Chat when dispatcher is not null => factory.CreateChatHarnessForProvider(providerId, dispatcher, modelId),
+            // A chat turn without the app's tools still runs, offering none.
+            AiProviderKind.Chat => factory.CreateChatHarnessForProvider(providerId, dispatcher ?? NoTools, modelId),
             _ => factory.CreateHarnessForProvider(providerId),
         };
+    }
+
+    private static readonly IBrinoRexToolDispatcher NoTools = NoToolsDispatcher();
+
+    private static IBrinoRexToolDispatcher NoToolsDispatcher()
+    {
+        var registry = new BrinoRexToolRegistry();
+        return new DefaultBrinoRexToolDispatcher(registry, registry);
     }
 
     private static AiProviderKind? KindOf(string? harnessId) => harnessId switch
