@@ -8,6 +8,7 @@
 //   - otherwise (Gemini CLI): stream-json lines of type init/message/tool_use/tool_result/result.
 // In the print modes the prompt comes on stdin; a tool named there ("use NAME …") is reported as a
 // tool call that fails, as the stand-in has no MCP client to run it. An empty prompt is an error.
+//   - "gateway": the OpenClaw gateway (see OpenClawGateway.cs).
 
 using System.Text.Json.Nodes;
 using System.Text.RegularExpressions;
@@ -15,6 +16,8 @@ using System.Text.RegularExpressions;
 var arguments = args.ToList();
 if (arguments.FirstOrDefault() == "app-server")
     return AppServer();
+if (arguments.FirstOrDefault() == "gateway")
+    return await OpenClawGateway.RunAsync(arguments);
 
 var prompt = Console.In.ReadToEnd().Trim();
 var claudeDialect = arguments.Contains("-p");

@@ -108,6 +108,13 @@ public sealed record BrinoRexAgentHarnessContext
     public string? WorkingDirectory { get; init; }
     public string? McpEndpointUrl { get; init; }
     public IBrinoRexToolDispatcher? ToolDispatcher { get; init; }
+    /// <summary>Gateway token (OpenClaw).</summary>
+    public string? Token { get; init; }
+    /// <summary>Agent the gateway runs the turn on (OpenClaw).</summary>
+    public string? AgentId { get; init; }
+    /// <summary>Lets the OpenClaw harness reach a gateway that is not on this machine.</summary>
+    public bool DangerouslyAllowRemote { get; init; }
+    public BrinoRex.Core.Services.AiAgentPermissionMode PermissionMode { get; init; }
 }
 
 /// <summary>Runs prepared turns against one backend (a chat model, an agent CLI …).</summary>

@@ -21,6 +21,18 @@ public sealed record AiProviderSettings(string ProviderId, string DisplayName, A
     /// <summary>Path of the CLI program (CLI providers).</summary>
     public string? CommandPath { get; init; }
     public string? WorkingDirectory { get; init; }
+    /// <summary>Agent on the gateway (OpenClaw providers); the gateway's default agent when empty.</summary>
+    public string? AgentId { get; init; }
+    /// <summary>Allows an OpenClaw gateway that is not on this machine.</summary>
+    public bool DangerouslyAllowRemote { get; init; }
+    public AiAgentPermissionMode PermissionMode { get; init; }
+}
+
+/// <summary>How freely an agent CLI may act: <see cref="Default"/> leaves its own approval rules in force.</summary>
+public enum AiAgentPermissionMode
+{
+    Default,
+    Unrestricted,
 }
 
 /// <summary>The app's AI provider settings; the first enabled provider is the primary one unless one is named.</summary>
@@ -167,6 +179,7 @@ public sealed class AgentBackendFactory : IAgentBackendFactory
             AiProviderKind.Chat when _services.GetService<ChatHarnessFactory>() is null => "no chat harness registered",
             AiProviderKind.Cli when _services.GetService<StructuredCliHarnessFactory>() is null => "no CLI harness registered",
             AiProviderKind.Cli when string.IsNullOrWhiteSpace(provider.CommandPath) => "no CLI path configured",
+            AiProviderKind.Cli when _services.GetService<IAgentProcessLaunchPolicy>()?.GetRefusal(provider.CommandPath!) is { } refusal => refusal,
             AiProviderKind.OpenClaw when _services.GetService<OpenClawHarnessFactory>() is null => "OpenClaw is not available on this host",
             AiProviderKind.OpenClaw when provider.Endpoint is null => "no gateway endpoint configured",
             _ => null,
@@ -183,5 +196,9 @@ public sealed class AgentBackendFactory : IAgentBackendFactory
         CommandPath = provider.CommandPath,
         WorkingDirectory = provider.WorkingDirectory,
         ToolDispatcher = dispatcher,
+        Token = provider.Kind == AiProviderKind.OpenClaw ? provider.ApiKey : null,
+        AgentId = provider.AgentId,
+        DangerouslyAllowRemote = provider.DangerouslyAllowRemote,
+        PermissionMode = provider.PermissionMode,
     };
 }
