@@ -29,6 +29,8 @@ public sealed record BrinoRexToolCall(string Id, string ToolName, JsonObject? Ar
 {
     /// <summary>Who asked (harness id, "mcp", a UI surface …).</summary>
     public string? RequestedBy { get; init; }
+
+    public string Name => ToolName;
 }
 
 /// <summary>Where a call comes from: the session and turn it belongs to.</summary>
@@ -47,6 +49,11 @@ public sealed record BrinoRexToolResult(string Id, string ToolName, bool Succeed
     public string? Error { get; init; }
     /// <summary>Machine-readable failure class: NotFound, InvalidArguments, PermissionDenied, ApprovalRequired, ExecutionFailed …</summary>
     public string? ErrorCode { get; init; }
+
+    /// <summary>A result carrying a JSON payload; it failed when the payload says "succeeded": false.</summary>
+    public static BrinoRexToolResult FromJson(JsonObject payload) => new(string.Empty, string.Empty, payload["succeeded"]?.GetValueKind() != JsonValueKind.False) { Data = payload };
+
+    public static BrinoRexToolResult FromError(string error) => new(string.Empty, string.Empty, false) { Error = error, ErrorCode = "ExecutionFailed" };
 }
 
 /// <summary>The tools offered for a turn.</summary>
