@@ -52,7 +52,7 @@ public sealed class SxAssistantController : ISxAssistantController, IAsyncDispos
             0,
             _options.DefaultWidth,
             _options.DefaultHeight,
-            positioned: false);
+            Positioned: false);
         DockPlacement = _options.DefaultDockPlacement;
         DockSize = _options.DefaultDockWidth;
         LoadPersistedState();

@@ -245,7 +245,7 @@ public class SxAssistantDock : SxComponentBase, IAsyncDisposable
             builder.AddComponentParameter(8, "Icon", GetAssistantDockPlacementIcon(dockPlacement));
             // A placement is checked only in Dock mode. Floating or page mode leaves all four
             // placements unchecked.
-            builder.AddComponentParameter(9, "Checked", (bool?)(Controller.Mode == SxAssistantPresentation.Dock && Controller.DockPlacement == dockPlacement));
+            builder.AddComponentParameter(9, "Checked", (bool?)(Controller.Mode == SxAssistantPresentation.Docked && Controller.DockPlacement == dockPlacement));
             builder.AddComponentParameter(10, "CheckPlacement", SxMenuItemCheckPlacement.End);
             builder.AddComponentParameter(11, "CloseOnClick", (bool?)true);
             builder.AddComponentParameter(12, "OnClick", EventCallback.Factory.Create(this, () => Controller.Dock(dockPlacement)));
