@@ -5,6 +5,8 @@ using BrinoRex.Blazor.Components;
 using BrinoRex.Blazor.Example.Components;
 using BrinoRex.Blazor.Components.Identity.Setup;
 using BrinoRex.Blazor.Desktop;
+using BrinoRex.Blazor.Presentation.Agent;
+using BrinoRex.Core.Services;
 using BrinoRex.Core.Identity;
 using BrinoRex.Core.Sync;
 using BrinoRex.Identity;
@@ -17,7 +19,9 @@ using BrinoRex.Identity.Local;
 using BrinoRex.Blazor.Components.Admin.Services;
 using BrinoRex.Stubs.DataServer;
 using BrinoRex.Stubs.Identity;
+using BrinoRex.Stubs.Model;
 using BrinoRex.Stubs.Sync;
+using Microsoft.Extensions.AI;
 
 var builder = WebApplication.CreateBuilder(args);
 
@@ -58,6 +62,12 @@ builder.Services.AddScoped<IIdentitySetupService>(sp => new IdentitySetupService
 
 // Agent definitions (/agents/directory): kept in memory for the app's lifetime.
 builder.Services.AddSingleton<IBrinoRexAgentDirectory, InMemoryBrinoRexAgentDirectory>();
+
+// Agent workspace and assistant, answered by the language-model stand-in from stubs/.
+builder.Services.AddSingleton<IChatClient, ToolCallingChatClient>();
+builder.Services.AddSingleton<IAiConfigService, StandInModelSettings>();
+builder.Services.AddBrinoRexAgentWorkspace();
+builder.Services.AddBrinoRexAssistant();
 
 var app = builder.Build();
 

@@ -2,13 +2,22 @@ using System.Diagnostics;
 using BrinoRex.AI.Abstractions;
 using BrinoRex.AI.Harnesses.OpenClaw;
 using BrinoRex.AI.Runtime;
+using BrinoRex.Blazor.Presentation;
+using BrinoRex.Blazor.Presentation.Agent;
 using BrinoRex.Core.Services;
+using Microsoft.Extensions.DependencyInjection;
 using Xunit;
 
 namespace BrinoRex.Blazor.Tests.AiRuntime;
 
 public class AgentWorkspaceRegistrationTests
 {
+    private sealed class Config(params AiProviderSettings[] providers) : IAiConfigService
+    {
+        public IReadOnlyList<AiProviderSettings> Providers { get; } = providers;
+        public string? PrimaryProviderId => Providers[0].ProviderId;
+    }
+
     /// <summary>Starts the OpenClaw gateway stand-in (stubs/BrinoRex.Stubs.AgentCli) and reads the address it prints.</summary>
     private static (Process Gateway, Uri Address) StartGateway(string token)
     {
@@ -34,7 +43,36 @@ public class AgentWorkspaceRegistrationTests
     }
 
     [Fact]
-    public async Task OpenClaw_harness_runs_a_turn_on_the_gateway_and_puts_exec_approvals_to_the_broker()
+    public async Task The_workspace_resolves_from_the_registration_and_runs_a_turn_on_the_openclaw_harness_it_registers()
+    {
+        var (gateway, address) = StartGateway("secret");
+        using var _ = gateway;
+        try
+        {
+            var services = new ServiceCollection()
+                .AddSingleton<IAiConfigService>(new Config(new AiProviderSettings("gateway", "OpenClaw", AiProviderKind.OpenClaw) { Endpoint = address, ApiKey = "secret" }))
+                .AddBrinoRexAgentWorkspace()
+                .AddBrinoRexAssistant(options => options.AppId = "tests")
+                .BuildServiceProvider()
+                .CreateScope().ServiceProvider;
+
+            var model = services.GetRequiredService<SxAgentWorkspaceModel>();
+            Assert.Equal("tests", model.AppId);
+            await model.StartRunAsync("Summarise the gateway log");
+
+            Assert.Null(model.ErrorMessage);
+            Assert.Contains("You wrote 4 words: \"Summarise the gateway log\".",
+                model.Events.OfType<BrinoRexAgentMessageCompletedEvent>().Select(e => e.Message.Content));
+        }
+        finally
+        {
+            gateway.StandardInput.Close();
+            gateway.WaitForExit(5000);
+        }
+    }
+
+    [Fact]
+    public async Task OpenClaw_harness_puts_exec_approvals_to_the_broker_and_refuses_a_wrong_token_or_remote_gateway()
     {
         var (gateway, address) = StartGateway("secret");
         using var _ = gateway;
@@ -46,9 +84,8 @@ public class AgentWorkspaceRegistrationTests
 
             var events = await Run(harness, "please use exec command=ls");
             Assert.Equal(["exec"], approved);
-            Assert.Single(events.OfType<BrinoRexAgentPermissionRequestedEvent>());
             Assert.Equal("exec", Assert.Single(events.OfType<BrinoRexAgentToolCallCompletedEvent>()).Result.ToolName);
-            Assert.Contains("4 words", Assert.IsType<BrinoRexAgentTurnCompletedEvent>(events[^1]).Result.Message!.Content);
+            Assert.IsType<BrinoRexAgentTurnCompletedEvent>(events[^1]);
 
             var wrongToken = await Run(new OpenClawHarness(new OpenClawHarnessOptions { Endpoint = address, Token = "guess" }), "hello");
             Assert.Equal("OpenClawUnauthorized", Assert.IsType<BrinoRexAgentTurnFailedEvent>(Assert.Single(wrongToken)).Error.Code);

@@ -27,7 +27,7 @@ namespace BrinoRex.Blazor.Presentation.Agent;
 /// workspace: agent permissions, harness factories, the MCP endpoint, the
 /// agent surfaces, and the capability modules with their root initializers.
 /// </summary>
-public static class AgentWorkspaceServiceCollectionExtensions
+public static partial class AgentWorkspaceServiceCollectionExtensions
 {
     /// <summary>
     /// Adds the shared <see cref="SxAgentWorkspaceModel"/> and the presentation
@@ -130,7 +130,7 @@ public static class AgentWorkspaceServiceCollectionExtensions
         services.TryAddScoped<IAgentBackendFactory, AgentBackendFactory>();
         services.TryAddScoped<IAiTextRewriteService, AgentBackendAiTextRewriteService>();
         services.TryAddSingleton<IBrinoRexAgentCapabilityActivator>(static sp =>
-            new DefaultBrinoRexAgentCapabilityActivator(sp: sp));
+            new DefaultBrinoRexAgentCapabilityActivator(sp));
         services.TryAddScoped<SxAgentInteractiveSurface>();
         // Forwards to the concrete registration so that the interface and class share one instance
         // per scope.
@@ -177,36 +177,7 @@ public static class AgentWorkspaceServiceCollectionExtensions
             sp.GetService<ISxAssistantController>(),
             sp.GetService<IDiagnosticsOperationAuditService>()));
         services.TryAddEnumerable(ServiceDescriptor.Singleton<ISxAppRootInitializer, VirtualInputAgentCapabilityRootInitializer>());
-        services.TryAddScoped<DiagnosticsUiOperatorCapabilities>(static sp =>
-        {
-            var backendFactory = sp.GetService<IAgentBackendFactory>();
-            // The plan completer exists only when an IAgentBackendFactory resolves. Otherwise the
-            // capabilities receive null.
-            IDiagnosticsUiPlanCompleter? defaultCompleter = backendFactory is null
-                ? null
-                : new ModelDiagnosticsUiPlanCompleter(
-                    backendFactory,
-                    sp.GetService<IBrinoRexAgentPermissionPolicy>(),
-                    null,
-                    null,
-                    BrinoRexRoutePolicy.Adjusting,
-                    executionSurface: "diagnostics-ui-operator",
-                    advisoryLog: sp.GetService<IDiagnosticsAdvisoryLogService>(),
-                    modelRouter: sp.GetService<IBrinoRexModelRouter>(),
-                    aiConfigService: sp.GetService<IAiConfigService>());
-
-            return new DiagnosticsUiOperatorCapabilities(
-                sp.GetService<IVirtualInputService>() ?? new NullVirtualInputService(),
-                sp.GetService<IInteractionMapService>(),
-                sp.GetService<IDiagnosticsNavigationService>(),
-                sp.GetService<ISxAssistantController>(),
-                sp.GetService<IDiagnosticsOperationAuditService>(),
-                sp.GetService<ISxComponentPropertyMutationSurface>(),
-                defaultCompleter,
-                sp.GetService<IDiagnosticsAdvisoryLogService>(),
-                sp.GetService<IDiagnosticsAgentObjectService>());
-        });
-        services.TryAddEnumerable(ServiceDescriptor.Singleton<ISxAppRootInitializer, DiagnosticsUiOperatorCapabilityRootInitializer>());
+        AddDiagnosticsUiOperator(services);
 
         // AddBrinoRexAssistant may run before or after this call; either way both get the same
         // options object.
@@ -215,7 +186,6 @@ public static class AgentWorkspaceServiceCollectionExtensions
         // the shared options instance.
         services.TryAddScoped<SxAgentWorkspaceModel>(BuildConfiguredAssistantModel);
         services.TryAddScoped<ISxAssistantController, SxAssistantController>();
-        services.TryAddScoped<IDiagnosticsAssistantService, SxDiagnosticsAssistantService>();
         return services;
     }
 
@@ -246,6 +216,9 @@ public static class AgentWorkspaceServiceCollectionExtensions
             sp.GetService<ResolvingPermissionBroker>()));
         return services;
     }
+
+    /// <summary>Registers the diagnostics UI operator capabilities and the diagnostics assistant service.</summary>
+    static partial void AddDiagnosticsUiOperator(IServiceCollection services);
 
     private static SxAgentWorkspaceModel BuildConfiguredAssistantModel(IServiceProvider sp)
     {

@@ -1,6 +1,7 @@
 using System.Text.Json;
 using BrinoRex.AI.Abstractions;
 using BrinoRex.AI.Abstractions.Capabilities;
+using BrinoRex.Blazor.Services;
 using BrinoRex.Core.Services.Diagnostics;
 
 namespace BrinoRex.Blazor.Presentation.Agent;
@@ -23,17 +24,20 @@ public sealed class VirtualInputAgentCapabilities
     private readonly IVirtualInputSequenceStore _sequences;
     private readonly IInteractionMapService _interactionMap;
     private readonly IDiagnosticsOperationAuditService? _operationAudit;
+    private readonly ISxAssistantController? _assistant;
 
     public VirtualInputAgentCapabilities(
         IVirtualInputService virtualInput,
         IVirtualInputSequenceStore sequences,
         IInteractionMapService? interactionMap = null,
+        ISxAssistantController? assistant = null,
         IDiagnosticsOperationAuditService? operationAudit = null)
     {
         _virtualInput = virtualInput ?? throw new ArgumentNullException(nameof(virtualInput));
         _sequences = sequences ?? throw new ArgumentNullException(nameof(sequences));
         _interactionMap = interactionMap ?? NullInteractionMapService.Instance;
         _operationAudit = operationAudit;
+        _assistant = assistant;
     }
 
     [SxAgentAction("List visible WebView targets for virtual input. Use this before acting when a user names a visible button, input, list, canvas, drag row, or gesture area. rootSelector can restrict search. The result includes selectors, roles, names, positions and disabled state.",
@@ -87,6 +91,7 @@ public sealed class VirtualInputAgentCapabilities
             VisualDurationMs = parsed.VisualDurationMs ?? ClampDuration(visualDurationMs)
         };
         var run = AgentDiagnosticsOperationAudit.Start(_operationAudit, request.Operation, $"AI virtual input action '{request.TypeOrDefault()}'.");
+        await DismissAssistantAsync().ConfigureAwait(false);
         var result = await _virtualInput.ExecuteAsync(request, cancellationToken).ConfigureAwait(false);
         await AgentDiagnosticsOperationAudit.CompleteActionAsync(_operationAudit, run, request, result, ActionEndpoint, cancellationToken).ConfigureAwait(false);
         return result;
@@ -125,9 +130,19 @@ public sealed class VirtualInputAgentCapabilities
             Mode = mode
         };
         var run = AgentDiagnosticsOperationAudit.Start(_operationAudit, request.Operation, $"AI virtual input sequence of {request.Actions.Count} action(s).");
+        await DismissAssistantAsync().ConfigureAwait(false);
         var result = await _virtualInput.ExecuteSequenceAsync(request, cancellationToken).ConfigureAwait(false);
         await AgentDiagnosticsOperationAudit.CompleteSequenceAsync(_operationAudit, run, request, result, SequenceEndpoint, cancellationToken).ConfigureAwait(false);
         return result;
+    }
+
+    /// <summary>An open assistant is closed first, so the input reaches the page beneath it.</summary>
+    private async Task DismissAssistantAsync()
+    {
+        if (_assistant?.IsOpen != true)
+            return;
+        _assistant.Close();
+        await Task.Yield();
     }
 
     /// <summary>
