@@ -52,6 +52,8 @@ public sealed partial class SxAgentWorkspaceModel : SxComponentModel
     private readonly ConcurrentDictionary<string, byte> _unreadConversationKeys = new(StringComparer.Ordinal);
     private readonly List<string> _conversationOrder = new();
     private HistorySnapshot _history = HistorySnapshot.Empty;
+    // Run completions refresh the lists from the orchestrator's thread while the UI works on them.
+    private readonly object _listsGate = new();
     private IReadOnlyList<SxAgentConversationListItem> _allConversationItems = Array.Empty<SxAgentConversationListItem>();
     private IBrinoRexAgentRunHandle? _handle;
     private CancellationTokenSource? _runCts;
@@ -68,6 +70,10 @@ public sealed partial class SxAgentWorkspaceModel : SxComponentModel
         IBrinoRexAgentOrchestrator? orchestrator = null,
         IAgentBackendFactory? backendFactory = null,
         IBrinoRexToolDispatcher? toolDispatcher = null,
+        IBrinoRexToolRegistry? toolRegistry = null,
+        IBrinoRexToolExecutor? toolExecutor = null,
+        IBrinoRexAgentPermissionPolicy? permissionPolicy = null,
+        IBrinoRexPendingApprovalStore? pendingApprovals = null,
         IBrinoRexLocalizer? localizer = null,
         IBrinoRexModelRouter? modelRouter = null,
         IBrinoRexAgentDirectory? agentDirectory = null,
@@ -79,7 +85,11 @@ public sealed partial class SxAgentWorkspaceModel : SxComponentModel
         IDiagnosticsOperationAuditService? diagnosticsOperationAudit = null,
         IAiConfigService? aiConfig = null)
     {
-        // Without a registered orchestrator the workspace runs its agents in this process.
+        // Without a registered orchestrator the workspace runs its agents in this process, with
+        // the app's tools behind its permission policy.
+        toolDispatcher ??= toolRegistry is not null && toolExecutor is not null
+            ? new DefaultBrinoRexToolDispatcher(toolRegistry, toolExecutor, permissionPolicy: permissionPolicy, pendingApprovalStore: pendingApprovals)
+            : null;
         _orchestrator = orchestrator ?? new LocalAgentOrchestrator(backendFactory, toolDispatcher);
         _backendFactory = backendFactory;
         _localizer = localizer;
@@ -471,11 +481,20 @@ public sealed partial class SxAgentWorkspaceModel : SxComponentModel
         var statuses = history
             .GroupBy(GetConversationKey, StringComparer.Ordinal)
             .ToDictionary(group => group.Key, group => group.OrderBy(run => run.StartedAt).Last().Status, StringComparer.Ordinal);
-        _history = new HistorySnapshot(runs, history, statuses);
-        RebuildConversationLists();
+        lock (_listsGate)
+        {
+            _history = new HistorySnapshot(runs, history, statuses);
+            RebuildConversationLists();
+        }
     }
 
     private void RebuildConversationLists()
+    {
+        lock (_listsGate)
+            RebuildConversationListsCore();
+    }
+
+    private void RebuildConversationListsCore()
     {
         var currentKey = CurrentConversationKey();
         var items = new List<SxAgentConversationListItem>();
