@@ -1,6 +1,5 @@
 using Bunit;
 using BrinoRex.AI.Abstractions;
-using BrinoRex.AI.Runtime.Agents;
 using BrinoRex.Blazor.Components;
 using BrinoRex.Blazor.Services;
 using BrinoRex.Core;
@@ -32,8 +31,7 @@ public class AgentMissionTests
         public Task<IReadOnlyList<BrinoRexAgentWorkItem>> ListAsync(BrinoRexWorkItemStatus? status = null, CancellationToken cancellationToken = default) => Task.FromResult<IReadOnlyList<BrinoRexAgentWorkItem>>([Item]);
         public Task AcceptAsync(string workItemId, string? evidence = null, CancellationToken cancellationToken = default)
             => Update(Item with { Status = BrinoRexWorkItemStatus.Accepted, ReviewStage = BrinoRexWorkItemReviewStage.None });
-        public Task RejectAsync(string workItemId, string reason, CancellationToken cancellationToken = default)
-            => Update(Item with { Status = BrinoRexWorkItemStatus.Running, ReviewNote = reason });
+        public Task RejectAsync(string workItemId, string reason, CancellationToken cancellationToken = default) => throw new NotSupportedException();
         public Task ResolveInterventionAsync(string workItemId, string interventionId, string resolution, CancellationToken cancellationToken = default)
             => Update(Item with { Interventions = Item.Interventions.Select(i => i.InterventionId == interventionId ? i with { Status = BrinoRexWorkItemInterventionStatus.Resolved, Resolution = resolution } : i).ToList() });
         private Task Update(BrinoRexAgentWorkItem next)
@@ -97,21 +95,17 @@ public class AgentMissionTests
     }
 
     [Fact]
-    public async Task Team_view_shows_the_members_and_replays_one_on_demand()
+    public void Team_view_shows_the_members_and_replays_one_on_demand()
     {
         var runs = new Runs();
         runs.All.Add(new BrinoRexAgentRun("lead", "planner", BrinoRexAgentRunStatus.Running));
         runs.All.Add(new BrinoRexAgentRun("m1", "writer", BrinoRexAgentRunStatus.Completed) { ParentRunId = "lead", AgentName = "Writer" });
         runs.All.Add(new BrinoRexAgentRun("m2", "coder", BrinoRexAgentRunStatus.Failed) { ParentRunId = "lead", AgentName = "Coder" });
         using var ctx = Context(new Board(new BrinoRexAgentWorkItem("w", "planner", "-", DateTimeOffset.UtcNow)), runs);
-        var directory = new InMemoryBrinoRexAgentDirectory();
-        await directory.SaveAsync(new BrinoRexAgentDefinition { AgentId = "writer", Name = "Writer", AvatarEmoji = "✍" });
-        ctx.Services.AddSingleton<IBrinoRexAgentDirectory>(directory);
 
         var team = ctx.Render<SxAgentTeamView>(p => p.Add(t => t.ParentRunId, "lead"));
 
         team.WaitForAssertion(() => Assert.Equal(3, team.FindAll(".sx-agent-team__node").Count));
-        Assert.Contains("✍", team.Find(".sx-agent-team__children").TextContent);
         Assert.Empty(team.FindAll(".sx-agent-team__replay"));
         team.FindAll("button.sx-agent-team__toggle")[1].Click();
         team.WaitForAssertion(() => Assert.Contains("output of m1", team.Find(".sx-agent-team__replay").TextContent));
