@@ -2,9 +2,14 @@ using AngleSharp.Dom;
 using Bunit;
 using BrinoRex.AI.Abstractions;
 using BrinoRex.AI.Abstractions.Capabilities;
+using BrinoRex.AI.Providers;
+using BrinoRex.AI.Runtime;
 using BrinoRex.AI.Runtime.Agents;
 using BrinoRex.Blazor.Components;
 using BrinoRex.Core;
+using BrinoRex.Core.Services;
+using BrinoRex.Core.Services.Execution;
+using Microsoft.Extensions.AI;
 using Microsoft.Extensions.DependencyInjection;
 using Xunit;
 
@@ -104,5 +109,43 @@ public class AgentEditorTests
         panel.WaitForAssertion(() => panel.Find("button.sx-agent-editor__delete").Click());
         panel.WaitForAssertion(() => Assert.Empty(panel.FindAll(".sx-agent-directory__name")));
         Assert.Empty(await directory.ListAsync());
+    }
+
+    private sealed class Config : IAiConfigService
+    {
+        public IReadOnlyList<AiProviderSettings> Providers { get; } = [new("test", "Test model")];
+        public string? PrimaryProviderId => "test";
+    }
+
+    /// <summary>A model that answers every prompt with the same decorated reply.</summary>
+    private sealed class Replies(string reply) : IChatClient
+    {
+        public Task<ChatResponse> GetResponseAsync(IEnumerable<ChatMessage> messages, ChatOptions? options = null, CancellationToken cancellationToken = default)
+            => Task.FromResult(new ChatResponse(new ChatMessage(ChatRole.Assistant, reply)));
+        public IAsyncEnumerable<ChatResponseUpdate> GetStreamingResponseAsync(IEnumerable<ChatMessage> messages, ChatOptions? options = null, CancellationToken cancellationToken = default) => throw new NotSupportedException();
+        public object? GetService(Type serviceType, object? serviceKey = null) => null;
+        public void Dispose() { }
+    }
+
+    [Theory]
+    [InlineData("**Nova**!\nHope that helps", "Nova")]
+    [InlineData(" ... ", null)]
+    public void Name_itself_asks_the_model_through_the_orchestrator(string reply, string? expected)
+    {
+        var (ctx, _) = Context();
+        using var __ = ctx;
+        ctx.Services.AddSingleton<IAiConfigService, Config>();
+        ctx.Services.AddSingleton<ChatHarnessFactory>((context, dispatcher) => new MeaiChatHarness(context.ProviderId!, new Replies(reply), dispatcher, context.Model, context.HarnessId));
+        ctx.Services.AddScoped<IAgentBackendFactory, AgentBackendFactory>();
+        var registry = new BrinoRexToolRegistry();
+        ctx.Services.AddSingleton<IBrinoRexToolDispatcher>(new DefaultBrinoRexToolDispatcher(registry, toolExecutor: registry));
+        ctx.Services.AddScoped<IBrinoRexAgentOrchestrator, LocalAgentOrchestrator>();
+        var editor = ctx.Render<SxAgentEditor>();
+
+        editor.WaitForAssertion(() => editor.Find("button.sx-agent-editor__name-itself").Click());
+
+        // A reply with no usable name leaves the name empty and says so.
+        editor.WaitForAssertion(() => Assert.Equal(expected is null, editor.FindAll(".sx-agent-editor__naming-failed").Count == 1));
+        editor.WaitForAssertion(() => Assert.Equal(expected ?? "", editor.Find(".sx-agent-editor__name input").GetAttribute("value") ?? ""));
     }
 }
