@@ -219,7 +219,7 @@ public class SxGlobalPageHost : ComponentBase, IDisposable
             builder2.AddComponentParameter(37, "ShowShellNavBar", true);
             builder2.AddComponentParameter(38, "NavBarAppearance", SxNavBar.NavBarAppearance.Transparent);
             builder2.AddComponentParameter(39, "Collapsed", def.Navigation is null);
-            builder2.AddComponentParameter(40, "CollapsedRailMode", def.Navigation is null ? SxAppShellCollapsedRailMode.Floating : SxAppShellCollapsedRailMode.Embedded);
+            builder2.AddComponentParameter(40, "CollapsedRailMode", def.Navigation is null ? SxAppShellCollapsedRailMode.Hidden : SxAppShellCollapsedRailMode.Auto);
             builder2.AddComponentParameter(41, "ShowNavBarAssistantTrigger", def.ShowAssistantTrigger);
             // Inside a floating surface the shell's own home, close, float, back and menu controls
             // are hidden. The surface supplies expand and close buttons through
