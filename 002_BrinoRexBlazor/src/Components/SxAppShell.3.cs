@@ -177,6 +177,7 @@ public partial class SxAppShell : SxComponentBase, IAsyncDisposable
         }
 
         _registeredPrimaryNavigation = NavigationContext;
+        _primaryNavigationRegistry = registry;
         registry.SetPrimaryNavigation(_registeredPrimaryNavigation);
     }
 
@@ -188,9 +189,9 @@ public partial class SxAppShell : SxComponentBase, IAsyncDisposable
         }
 
         // Only the context this shell registered is cleared, so another shell's registration is
-        // passed over by identity.
-        ServiceProvider.GetService<ISxAppShellRouteRegistry>()
-            ?.ClearPrimaryNavigation(_registeredPrimaryNavigation);
+        // passed over by identity. The registry it registered with is used, because a shell
+        // disposed with its scope can no longer resolve services.
+        _primaryNavigationRegistry?.ClearPrimaryNavigation(_registeredPrimaryNavigation);
         _registeredPrimaryNavigation = null;
     }
 

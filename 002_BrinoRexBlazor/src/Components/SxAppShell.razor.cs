@@ -115,6 +115,7 @@ public partial class SxAppShell : SxComponentBase, IAsyncDisposable
     private SxAppShellNavigationContext? _navigationContext;
     private SxAppShellNavigationContext? _navigationChromeContext;
     private SxAppShellNavigationContext? _registeredPrimaryNavigation;
+    private ISxAppShellRouteRegistry? _primaryNavigationRegistry;
     private SxAppShellRouteRegistrationContext? _routeRegistrationContext;
     private bool? _routeRegistrationIsPrimary;
     private string? _cachedNavigationRoute;

@@ -1079,11 +1079,13 @@ public class SxMenu : SxComponentBase, IAsyncDisposable, IMenuController
         _isDisposed = true;
         CancelPositioningUpdate();
 
-        if (_useService)
+        // Only a menu that reached the service (which caches it) can be registered; a prerendered
+        // menu never did, and its scope may already be gone when it is disposed.
+        if (UseMenuService && _menuService != null)
         {
             // Unregistered before browser cleanup so the coordinator stops addressing this menu
             // even if the calls below fail.
-            MenuService.UnregisterMenu(_menuId);
+            _menuService.UnregisterMenu(_menuId);
         }
 
         // Every browser cleanup is attempted independently; a failure in one does not skip the
