@@ -1079,13 +1079,13 @@ public class SxMenu : SxComponentBase, IAsyncDisposable, IMenuController
         _isDisposed = true;
         CancelPositioningUpdate();
 
-        // Only a menu that reached the service (which caches it) can be registered; a prerendered
-        // menu never did, and its scope may already be gone when it is disposed.
+        // Only a menu that looked the service up can have registered; looking it up here would
+        // throw once the service container is gone (prerender teardown).
         if (UseMenuService && _menuService != null)
         {
             // Unregistered before browser cleanup so the coordinator stops addressing this menu
             // even if the calls below fail.
-            _menuService.UnregisterMenu(_menuId);
+            MenuService.UnregisterMenu(_menuId);
         }
 
         // Every browser cleanup is attempted independently; a failure in one does not skip the

@@ -47,12 +47,17 @@ public class TextAssistInputsTests : InputsTestContext
 
         cut.Find("input").Input("ap");
         Assert.Equal(["Apple", "Grape"], cut.FindAll(".sx-autocomplete-option").Select(o => o.TextContent.Trim()));
+        // The list is placed by a render that follows in the background; clicking before it lands could
+        // hit event handlers that render replaces.
+        cut.WaitForAssertion(() => Assert.Contains("visibility: visible", cut.Find(".sx-autocomplete-dropdown").GetAttribute("style") ?? ""),
+            TimeSpan.FromSeconds(30));
 
+        // A click is handled once the renderer is free, which its background placing work can delay.
         cut.FindAll(".sx-autocomplete-option")[1].Click();
-        Assert.Equal("Grape", value);
+        cut.WaitForAssertion(() => Assert.Equal("Grape", value), TimeSpan.FromSeconds(30));
 
         cut.Find("input").Input("kiwi");
-        Assert.Empty(cut.FindAll(".sx-autocomplete-dropdown"));
+        cut.WaitForAssertion(() => Assert.Empty(cut.FindAll(".sx-autocomplete-dropdown")), TimeSpan.FromSeconds(30));
     }
 
     [Fact]
