@@ -68,7 +68,7 @@ public sealed partial class DiagnosticsUiOperatorCapabilities
         var coverageValidation = ValidatePropertyCoverage(
             completion.RequestCoverageJson,
             repairedValues,
-            actionExecution: true,
+            requireCoverage: true,
             completion.Schema ?? schemaHint);
         if (!coverageValidation.Succeeded)
         {
@@ -130,8 +130,7 @@ public sealed partial class DiagnosticsUiOperatorCapabilities
             recoverySeed,
             maxControls,
             cancellationToken,
-            forceIfCurrentPageBeatsSeed: true,
-            forceCurrentPageDescriptors: true).ConfigureAwait(false);
+            forceRefresh: true).ConfigureAwait(false);
 
         // ReferenceEquals detects that the current-page completion returned the seed unchanged,
         // meaning no new plan was produced; an empty plan and property JSON also count as no
@@ -202,28 +201,17 @@ public sealed partial class DiagnosticsUiOperatorCapabilities
         }
 
         // Navigation must finish before the live schema is read, because property descriptors come
-        // from the page now rendered. MaxAttempts of 1 keeps this repair from retrying navigation
-        // on its own.
+        // from the page now rendered.
         var navigation = await NavigateIfNeededAsync(
             repairedRoute,
             routeMap,
-            includeRoutes: true,
-            visualHoldMs: DefaultVisualDurationMs,
-            visualFadeMs: 70,
+            visual: true,
+            visualDurationMs: DefaultVisualDurationMs,
+            defaultDelayMs: 70,
             new DiagnosticsOperationRequestMetadata(
-                Chapter: null,
-                Title: null,
-                Planner: "ai",
-                Task: task,
-                RouteOverride: repairedRoute,
-                ConfidenceOverride: null,
-                VisualDurationMs: null,
-                VisualFadeMs: null,
-                Delay: null,
-                Iterations: null,
-                MaxControls: null,
-                Speed: null,
-                MaxAttempts: 1),
+                Source: "ai",
+                PromptSummary: task,
+                TargetRoute: repairedRoute),
             cancellationToken).ConfigureAwait(false);
         if (!navigation.Succeeded)
         {
@@ -255,7 +243,7 @@ public sealed partial class DiagnosticsUiOperatorCapabilities
         var coverageValidation = ValidatePropertyCoverage(
             repairedCoverageJson,
             repairedValues,
-            actionExecution: true,
+            requireCoverage: true,
             completion.Schema);
         if (!coverageValidation.Succeeded)
         {
@@ -447,42 +435,41 @@ public sealed partial class DiagnosticsUiOperatorCapabilities
 
         try
         {
-            _advisoryLog.Append(new DiagnosticsAdvisoryAppendRequest(
-                Service: DiagnosticsUiOperatorDomain,
-                ComponentName: DiagnosticsUiOperatorDomain,
-                Fingerprint: Truncate(task, 240),
-                TargetRoute: NormalizeRoute(plan.TargetRoute),
-                ExtraDetails: new JsonObject
+            _advisoryLog.Append(new DiagnosticsAdvisoryAppendRequest(RunId: null,
+                Source: DiagnosticsUiOperatorDomain,
+                AppId: DiagnosticsUiOperatorDomain,
+                UserRequest: Truncate(task, 240),
+                FactData: new JsonObject
                 {
                     ["operationKind"] = NormalizeBlank(plan.OperationKind),
                     ["targetRoute"] = NormalizeRoute(plan.TargetRoute),
                     ["hasPropertyJson"] = !string.IsNullOrWhiteSpace(plan.PropertyJson),
                     ["hasRequestCoverage"] = !string.IsNullOrWhiteSpace(plan.RequestCoverageJson)
                 },
-                Entries:
+                Advisories:
                 [
-                    new DiagnosticsAdvisoryEntry(
-                        Code: "diagnostics-property-route-schema.missing",
+                    new DiagnosticsAdvisoryEntry(EntryId: null, CapturedAtUtc: null,
+                        Kind: "diagnostics-property-route-schema.missing",
                         Severity: "warning",
                         Category: "diagnostics-planning",
-                        Source: "assistant-submit",
-                        Component: null,
-                        Line: null,
-                        TargetRoute: NormalizeRoute(plan.TargetRoute),
-                        OperationKind: NormalizeBlank(plan.OperationKind),
-                        Outcome: "property-route-repair",
-                        Message: "Diagnostics UI operator could not find live property schema for selected route",
-                        Cause: "Property mutations need a route with live component property descriptors before the operator can validate ids, options, and coverage.",
-                        NextAction: "Re-plan against the live route catalog and target-page schema; do not add localized phrase-specific route aliases in code.",
-                        Expected: null,
-                        Actual: new JsonObject
+                        ScopeType: "assistant-submit",
+                        ScopeId: null,
+                        ScopeIndex: null,
+                        SourcePath: NormalizeRoute(plan.TargetRoute),
+                        ComponentKind: NormalizeBlank(plan.OperationKind),
+                        ElementId: "property-route-repair",
+                        Title: "Diagnostics UI operator could not find live property schema for selected route",
+                        Outcome: "Property mutations need a route with live component property descriptors before the operator can validate ids, options, and coverage.",
+                        SuggestedAction: "Re-plan against the live route catalog and target-page schema; do not add localized phrase-specific route aliases in code.",
+                        StateSummary: null,
+                        FactData: new JsonObject
                         {
                             ["operationKind"] = NormalizeBlank(plan.OperationKind),
                             ["targetRoute"] = NormalizeRoute(plan.TargetRoute),
                             ["propertyJson"] = Truncate(plan.PropertyJson, 900),
                             ["requestCoverage"] = TryParseJsonNode(plan.RequestCoverageJson)
                         },
-                        Metadata: new Dictionary<string, string>
+                        Tags: new Dictionary<string, string>
                         {
                             ["operator"] = "diagnostics-ui",
                             ["planningSource"] = "property-route-repair"
