@@ -14,11 +14,6 @@ public sealed class BrinoRexAgentEventLog
     private TaskCompletionSource _changed = new(TaskCreationOptions.RunContinuationsAsynchronously);
     private bool _completed;
 
-    public bool IsCompleted
-    {
-        get { lock (_gate) return _completed; }
-    }
-
     public IReadOnlyList<BrinoRexAgentEvent> Snapshot()
     {
         lock (_gate) return _events.ToArray();
@@ -26,18 +21,26 @@ public sealed class BrinoRexAgentEventLog
 
     public void Append(BrinoRexAgentEvent agentEvent)
     {
+        if (!TryAppend(agentEvent))
+            throw new InvalidOperationException("The run's event log is already completed.");
+    }
+
+    /// <summary>Appends the event unless the log is completed; false when it was.</summary>
+    public bool TryAppend(BrinoRexAgentEvent agentEvent)
+    {
         ArgumentNullException.ThrowIfNull(agentEvent);
         TaskCompletionSource changed;
         lock (_gate)
         {
             if (_completed)
-                throw new InvalidOperationException("The run's event log is already completed.");
+                return false;
             _events.Add(agentEvent);
             changed = _changed;
             _changed = new(TaskCreationOptions.RunContinuationsAsynchronously);
         }
 
         changed.TrySetResult();
+        return true;
     }
 
     public void Complete()

@@ -50,8 +50,8 @@ public sealed class LocalAgentOrchestrator : IBrinoRexAgentOrchestrator, IBrinoR
     {
         ArgumentNullException.ThrowIfNull(activity);
         // A finished run's log is closed; the activity is then kept only by the caller.
-        if (_runs.TryGetValue(runId, out var state) && !state.Log.IsCompleted)
-            state.Log.Append(activity);
+        if (_runs.TryGetValue(runId, out var state))
+            state.Log.TryAppend(activity);
         return Task.CompletedTask;
     }
 
@@ -306,6 +306,7 @@ public sealed class LocalAgentOrchestrator : IBrinoRexAgentOrchestrator, IBrinoR
         {
             Volatile.Write(ref _run, _run with { Status = status, CompletedAt = DateTimeOffset.UtcNow });
             Log.Complete();
+            _cts.Dispose();
         }
     }
 }
