@@ -13,6 +13,7 @@ using Microsoft.Extensions.DependencyInjection;
 using BrinoRex.AI.Providers;
 using BrinoRex.Core.Services;
 using BrinoRex.Stubs.Model;
+using BrinoRex.Blazor.AspNetCore;
 
 namespace BrinoRex.Blazor.Tests.Diagnostics;
 
@@ -134,5 +135,18 @@ public class OperatorCapabilitiesTests
         var typed = Assert.Single(screen.Actions);
         Assert.Equal(("type", "#customer", "Ada"), (typed.TypeOrDefault(), typed.Target!.Selector, typed.Text));
         Assert.Equal("succeeded", Assert.Single(audit.GetSnapshot().Records).Status);
+    }
+    [Fact]
+    public async Task The_workspace_registration_offers_the_operator_and_the_diagnostics_assistant_refuses_a_blank_task()
+    {
+        using var ctx = new BunitContext();
+        ctx.Services.AddNextDesignSystemWithAspNetCore().AddBrinoRexAgentWorkspace().AddBrinoRexAssistant();
+        foreach (var initializer in ctx.Services.GetServices<ISxAppRootInitializer>())
+            await initializer.InitializeAsync();
+
+        Assert.NotNull(ctx.Services.GetRequiredService<IBrinoRexToolRegistry>().Find(DiagnosticsUiOperatorAssistantSurface.ToolName));
+        var refused = await ctx.Services.GetRequiredService<IDiagnosticsAssistantService>().RunUiTaskAsync(" ");
+        Assert.False(refused.Submitted);
+        Assert.Equal("A task is required.", refused.Error);
     }
 }
