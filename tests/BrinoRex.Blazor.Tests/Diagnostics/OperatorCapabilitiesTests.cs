@@ -19,43 +19,10 @@ namespace BrinoRex.Blazor.Tests.Diagnostics;
 
 public class OperatorCapabilitiesTests
 {
-    private sealed class Screen : IInteractionMapService, IVirtualInputService
-    {
-        public List<VirtualInputActionRequest> Actions { get; } = [];
-
-        public Task<InteractionMapResult> GetMapAsync(InteractionMapRequest request, CancellationToken cancellationToken = default)
-            => Task.FromResult(new InteractionMapResult(true, new InteractionPageInfo("/orders", "Orders"), [], [], [],
-                [
-                    new InteractionControlInfo("Save order", Role: "button", Selector: "#save"),
-                    new InteractionControlInfo("Customer", Role: "textbox", Selector: "#customer"),
-                ],
-                [new InteractionStaticPageInfo("/orders", "Orders")]));
-
-        public Task<VirtualInputCapabilities> GetCapabilitiesAsync(CancellationToken cancellationToken = default)
-            => Task.FromResult(new VirtualInputCapabilities(true, [], ["selector"], false));
-
-        public Task<VirtualInputActionResult> ExecuteAsync(VirtualInputActionRequest request, CancellationToken cancellationToken = default)
-        {
-            Actions.Add(request);
-            return Task.FromResult(new VirtualInputActionResult(true, request.TypeOrDefault(), request.Target?.KindOrDefault()));
-        }
-
-        public async Task<VirtualInputSequenceResult> ExecuteSequenceAsync(VirtualInputSequenceRequest request, CancellationToken cancellationToken = default)
-        {
-            var results = new List<VirtualInputActionResult>();
-            foreach (var action in request.Actions)
-                results.Add(await ExecuteAsync(action, cancellationToken));
-            return new VirtualInputSequenceResult(true, results);
-        }
-
-        public Task<VirtualInputTargetsResult> ListTargetsAsync(VirtualInputTargetsRequest request, CancellationToken cancellationToken = default)
-            => Task.FromResult(new VirtualInputTargetsResult(true, []));
-    }
-
     /// <summary>The operator as the library joins it: its capability module in the registry, seen through the operator surface.</summary>
-    private static (IBrinoRexToolExecutor Surface, Screen Screen) Operator(BunitContext ctx, DiagnosticsOperationAuditService audit, string task)
+    private static (IBrinoRexToolExecutor Surface, OrdersScreen Screen) Operator(BunitContext ctx, DiagnosticsOperationAuditService audit, string task)
     {
-        var screen = new Screen();
+        var screen = new OrdersScreen();
         ctx.Services.AddSingleton<IDiagnosticsOperationAuditService>(audit);
         ctx.Services.AddScoped(_ => new DiagnosticsUiOperatorCapabilities(screen, screen, operationAudit: audit));
         ctx.Services.AddBrinoRexAgentCapabilities();
@@ -123,7 +90,7 @@ public class OperatorCapabilitiesTests
             .AddSingleton<ChatHarnessFactory>((context, dispatcher) => new MeaiChatHarness(context.ProviderId!, new UiPlannerChatClient(), dispatcher, context.Model, context.HarnessId))
             .AddScoped<IAgentBackendFactory, AgentBackendFactory>()
             .BuildServiceProvider().CreateScope().ServiceProvider;
-        var screen = new Screen();
+        var screen = new OrdersScreen();
         var audit = new DiagnosticsOperationAuditService();
         var planner = new ModelDiagnosticsUiPlanCompleter(services.GetRequiredService<IAgentBackendFactory>(), routePolicy: BrinoRexRoutePolicy.Adjusting);
         var operatorCapabilities = new DiagnosticsUiOperatorCapabilities(screen, screen, null, null, audit, null, planner);

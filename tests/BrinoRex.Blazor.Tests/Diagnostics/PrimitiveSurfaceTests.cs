@@ -12,37 +12,10 @@ namespace BrinoRex.Blazor.Tests.Diagnostics;
 
 public class PrimitiveSurfaceTests
 {
-    private sealed class Screen : IInteractionMapService, IVirtualInputService
-    {
-        public List<VirtualInputActionRequest> Actions { get; } = [];
-
-        public Task<InteractionMapResult> GetMapAsync(InteractionMapRequest request, CancellationToken cancellationToken = default)
-            => Task.FromResult(new InteractionMapResult(true, new InteractionPageInfo("/orders", "Orders"), [], [], [],
-                [
-                    new InteractionControlInfo("Save order", Role: "button", Kind: "button", Selector: "#save"),
-                    new InteractionControlInfo("Customer", Role: "textbox", Kind: "input", Selector: "#customer", Actions: ["type"]),
-                ], []));
-
-        public Task<VirtualInputCapabilities> GetCapabilitiesAsync(CancellationToken cancellationToken = default)
-            => new NullVirtualInputService().GetCapabilitiesAsync(cancellationToken);
-
-        public Task<VirtualInputActionResult> ExecuteAsync(VirtualInputActionRequest request, CancellationToken cancellationToken = default)
-        {
-            Actions.Add(request);
-            return Task.FromResult(new VirtualInputActionResult(true, request.TypeOrDefault(), request.Target?.KindOrDefault()));
-        }
-
-        public Task<VirtualInputSequenceResult> ExecuteSequenceAsync(VirtualInputSequenceRequest request, CancellationToken cancellationToken = default)
-            => throw new NotSupportedException();
-
-        public Task<VirtualInputTargetsResult> ListTargetsAsync(VirtualInputTargetsRequest request, CancellationToken cancellationToken = default)
-            => Task.FromResult(new VirtualInputTargetsResult(true, []));
-    }
-
     /// <summary>The host as the library joins it: the virtual-input capability module in the capability registry.</summary>
-    private static (IBrinoRexToolRegistry Tools, Screen Screen, DiagnosticsOperationAuditService Audit) Host()
+    private static (IBrinoRexToolRegistry Tools, OrdersScreen Screen, DiagnosticsOperationAuditService Audit) Host()
     {
-        var screen = new Screen();
+        var screen = new OrdersScreen();
         var audit = new DiagnosticsOperationAuditService();
         var services = new ServiceCollection()
             .AddScoped(_ => new VirtualInputAgentCapabilities(screen, new VirtualInputSequenceStore(), screen, operationAudit: audit))
