@@ -490,10 +490,12 @@ internal static partial class PrimitiveDiagnosticsAssistantSurface
         private ToolResult ReportTaskOutcome(BrinoRexToolCall call)
         {
             // Status is lower-cased before validation, so "Completed" is accepted and stored as
-            // "completed".
-            var status = NormalizeBlank(StringArgument(call.Arguments, "status"))?.ToLowerInvariant();
+            // "completed". The tool's schema names it outcome (with "success" for completed) and the
+            // evidence analysis, so those are read too.
+            var status = NormalizeBlank(StringArgument(call.Arguments, "status") ?? StringArgument(call.Arguments, "outcome"))?.ToLowerInvariant();
+            status = status == "success" ? PrimitiveDiagnosticsTaskOutcomeStatuses.Completed : status;
             var summary = NormalizeBlank(StringArgument(call.Arguments, "summary"));
-            var evidence = NormalizeBlank(StringArgument(call.Arguments, "evidence"));
+            var evidence = NormalizeBlank(StringArgument(call.Arguments, "evidence") ?? StringArgument(call.Arguments, "analysis"));
             var remainingWork = NormalizeBlank(StringArgument(call.Arguments, "remainingWork"));
 
             if (status is null || !PrimitiveDiagnosticsTaskOutcomeStatuses.IsKnown(status))

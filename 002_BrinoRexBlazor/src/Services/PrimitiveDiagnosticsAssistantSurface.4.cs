@@ -15,10 +15,11 @@ internal static partial class PrimitiveDiagnosticsAssistantSurface
     {
         private BrinoRexToolResult ListAgentTools(BrinoRexToolCall call)
         {
-            var query = StringArgument(call.Arguments, "query");
+            // The tool's schema names these search and limit.
+            var query = StringArgument(call.Arguments, "query") ?? StringArgument(call.Arguments, "search");
             // Defaults to 12 when absent and is clamped to 1..50, so 0 becomes 1 and 200 becomes
             // 50.
-            var maxResults = Math.Clamp(IntArgument(call.Arguments, "maxResults") ?? 12, 1, 50);
+            var maxResults = Math.Clamp(IntArgument(call.Arguments, "maxResults") ?? IntArgument(call.Arguments, "limit") ?? 12, 1, MaxToolListLimit);
             var includeSchema = BoolArgument(call.Arguments, "includeSchema") ?? false;
             // The last seen input is reused so the catalogue matches the current context; the
             // fallback input is used only before any input has been recorded.

@@ -42,7 +42,7 @@ public class PrimitiveSurfaceTests
         Assert.True(clicked.Succeeded, clicked.Error);
         Assert.Equal("#save", Assert.Single(screen.Actions).Target!.Selector);
 
-        var claim = await executor.ExecuteAsync(new BrinoRexToolCall("3", "report-task-outcome", new JsonObject { ["status"] = "completed", ["summary"] = "Saved", ["evidence"] = "The order shows saved." }));
+        var claim = await executor.ExecuteAsync(new BrinoRexToolCall("3", "report-task-outcome", new JsonObject { ["outcome"] = "success", ["summary"] = "Saved", ["analysis"] = "The order shows saved." }));
         Assert.True(claim.Succeeded, claim.Error);
         await outcome.FinalizeTaskOutcomeAsync();
 
