@@ -209,7 +209,10 @@ async function run(request, el) {
         case 'touch':
         case 'drawText': {
             const start = center(el);
-            const points = Array.isArray(data.points) && data.points.length ? data.points
+            // A drag to a destination target ends on its centre.
+            const destination = request.to ? resolveTarget(request.to).el : null;
+            const points = destination ? [center(destination)]
+                : Array.isArray(data.points) && data.points.length ? data.points
                 : [{ x: start.x + (Number(data.deltaX) || 0), y: start.y + (Number(data.deltaY) || 0) }];
             pointer(el, 'pointerdown', start, { pointerType: type === 'touch' ? 'touch' : 'mouse' });
             for (const point of points) pointer(el, 'pointermove', { x: Number(point.x), y: Number(point.y) });
@@ -265,7 +268,8 @@ export async function execute(request) {
         if (actionType === 'waitUntil') {
             return result(true, await waitUntil(request), null, null);
         }
-        const { kind, el } = resolveTarget(request.target);
+        // A drag names its source as target or as from.
+        const { kind, el } = resolveTarget(request.target || request.from);
         if (!el) return result(false, null, `No element matches the ${kind} target.`, null);
         if (isDisabled(el) && !['scroll', 'wheel'].includes(actionType)) {
             return result(false, null, `${describe(el)} is disabled.`, null);
