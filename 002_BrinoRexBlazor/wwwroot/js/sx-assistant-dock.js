@@ -76,8 +76,9 @@ export function attach(root, dotNetRef) {
             const dy = move.clientY - y0;
             let { left, top, width, height } = start;
             if (!grip) {
-                left += dx;
-                top += dy;
+                // A dragged panel stays inside the viewport, so its header can always be reached.
+                left = Math.min(Math.max(0, left + dx), window.innerWidth - width);
+                top = Math.min(Math.max(0, top + dy), window.innerHeight - height);
             } else {
                 if (direction.includes("e")) width = Math.max(MIN_WIDTH, start.width + dx);
                 if (direction.includes("s")) height = Math.max(MIN_HEIGHT, start.height + dy);
