@@ -86,7 +86,7 @@ public class AssistantDockTests : AssistantTestContext
     }
 
     [Fact]
-    public void Moving_resizing_and_docking_change_the_geometry()
+    public async Task Moving_resizing_and_docking_change_the_geometry()
     {
         var controller = AddAssistant();
         var cut = Render<SxAssistantDock>();
@@ -94,7 +94,7 @@ public class AssistantDockTests : AssistantTestContext
         cut.WaitForAssertion(() => Assert.Contains("sx-assistant-dock--anchored", cut.Find(".sx-assistant-dock").ClassName));
 
         // The dock script reports a drag or resize of the floating panel.
-        cut.InvokeAsync(() => cut.Instance.OnGeometryChanged(40, 30.5, 500, 480));
+        await cut.InvokeAsync(() => cut.Instance.OnGeometryChanged(40, 30.5, 500, 480));
 
         Assert.Equal(new SxAssistantGeometry(40, 30.5, 500, 480, true), controller.Geometry);
         // The script already placed the panel; the next render keeps it there.
@@ -104,7 +104,7 @@ public class AssistantDockTests : AssistantTestContext
             cut.Find(".sx-assistant-dock").GetAttribute("style")));
 
         // Docking hands the panel to the shell's docked layout: the floating overlay hides.
-        cut.InvokeAsync(() => controller.Dock(SxAssistantDockPlacement.Left));
+        await cut.InvokeAsync(() => controller.Dock(SxAssistantDockPlacement.Left));
         Assert.Equal(SxAssistantPresentation.Docked, controller.Mode);
         Assert.Equal(SxAssistantDockPlacement.Left, controller.DockPlacement);
         Assert.True(controller.IsOpen);
