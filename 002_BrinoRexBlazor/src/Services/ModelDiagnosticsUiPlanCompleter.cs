@@ -10,17 +10,13 @@ using BrinoRex.Core.Services.Diagnostics;
 namespace BrinoRex.Blazor.Services;
 
 /// <summary>
-/// Completes a diagnostics UI plan with a chat model: the user's task and the operator's planning
-/// context (routes, live schema, earlier gaps) go to the routed chat backend as one message without
-/// history or tools; its single JSON object answer becomes a <see cref="DiagnosticsUiPlanCompletion"/>.
-/// The outcome is reported to the model router and traced in the advisory log.
+/// Asks a chat model for the diagnostics UI operator's plan: it is sent the task and the planning
+/// context (route catalog, current-page controls, property schema …) and answers one JSON object
+/// with the operation kind, target route and the planJson/propertyJson to execute.
 /// </summary>
 internal sealed class ModelDiagnosticsUiPlanCompleter : IDiagnosticsUiPlanCompleter
 {
-    private const string ParseFailure = "The model did not return a parseable diagnostics UI plan.";
-    private static readonly JsonSerializerOptions JsonOptions = new(JsonSerializerDefaults.Web);
-
-    private readonly IAgentBackendFactory? _backendFactory;
+    private readonly IAgentBackendFactory _backendFactory;
     private readonly IBrinoRexAgentPermissionPolicy? _permissionPolicy;
     private readonly string? _preferredProviderId;
     private readonly string? _preferredModelId;
@@ -31,7 +27,7 @@ internal sealed class ModelDiagnosticsUiPlanCompleter : IDiagnosticsUiPlanComple
     private readonly IAiConfigService? _aiConfigService;
 
     public ModelDiagnosticsUiPlanCompleter(
-        IAgentBackendFactory? backendFactory,
+        IAgentBackendFactory backendFactory,
         IBrinoRexAgentPermissionPolicy? permissionPolicy = null,
         string? preferredProviderId = null,
         string? preferredModelId = null,
@@ -41,163 +37,152 @@ internal sealed class ModelDiagnosticsUiPlanCompleter : IDiagnosticsUiPlanComple
         IBrinoRexModelRouter? modelRouter = null,
         IAiConfigService? aiConfigService = null)
     {
-        _backendFactory = backendFactory;
+        _backendFactory = backendFactory ?? throw new ArgumentNullException(nameof(backendFactory));
         _permissionPolicy = permissionPolicy;
-        _preferredProviderId = string.IsNullOrWhiteSpace(preferredProviderId) ? null : preferredProviderId.Trim();
-        _preferredModelId = string.IsNullOrWhiteSpace(preferredModelId) ? null : preferredModelId.Trim();
+        _preferredProviderId = Blank(preferredProviderId);
+        _preferredModelId = Blank(preferredModelId);
         _routePolicy = routePolicy;
-        _executionSurface = string.IsNullOrWhiteSpace(executionSurface) ? "diagnostics-ui-operator" : executionSurface.Trim();
+        _executionSurface = Blank(executionSurface) ?? DiagnosticsUiOperatorAssistantSurface.RouteSessionId;
         _advisoryLog = advisoryLog;
         _modelRouter = modelRouter;
         _aiConfigService = aiConfigService;
     }
 
-    public async Task<DiagnosticsUiPlanCompletion?> TryCompleteDiagnosticsUiPlanAsync(
-        string task,
-        JsonObject planningContext,
-        CancellationToken cancellationToken = default)
+    public async Task<DiagnosticsUiPlanCompletion?> TryCompleteDiagnosticsUiPlanAsync(string task, JsonObject planningContext, CancellationToken cancellationToken = default)
     {
-        if (_backendFactory is null || string.IsNullOrWhiteSpace(task))
+        if (string.IsNullOrWhiteSpace(task))
+        {
             return null;
+        }
 
-        // Provider settings that load on first use are loaded before the backend is resolved.
-        if (_aiConfigService is IInitializableAiConfigService initializable)
-            await initializable.InitializeAsync().ConfigureAwait(false);
+        // The operator's planner override (the model the user asked for) wins over the defaults.
+        var plannerOverride = planningContext["plannerOverride"] as JsonObject;
+        var providerId = Read(plannerOverride, "providerId") ?? _preferredProviderId ?? _aiConfigService?.PrimaryProviderId;
+        var modelId = Read(plannerOverride, "modelId") ?? _preferredModelId;
+        var routePolicy = Enum.TryParse<BrinoRexRoutePolicy>(Read(plannerOverride, "routePolicy"), ignoreCase: true, out var requested) ? requested : _routePolicy;
+        var routeSessionId = Read(plannerOverride, "routeSessionId") ?? _executionSurface;
 
-        var startedTimestamp = Stopwatch.GetTimestamp();
-        AgentBackendResolution? resolution = null;
-        string? rawResponse = null;
+        var tools = new BrinoRexToolRegistry();
+        var dispatcher = new DefaultBrinoRexToolDispatcher(tools, tools, permissionBroker: null, permissionPolicy: _permissionPolicy);
+        var resolution = _backendFactory.ResolveBackendWithDiagnostics(providerId, routePolicy, routeSessionId, preferredModelId: modelId);
+        var selection = resolution.Selection;
+        var harness = selection is { IsChatBackend: true } ? _backendFactory.CreateChatHarnessForProvider(selection.ProviderId, dispatcher, selection.ModelId) : null;
+        if (harness is null)
+        {
+            Trace(task, planningContext, null, "No chat backend is available for diagnostics UI planning.");
+            return null;
+        }
+
+        var started = Stopwatch.GetTimestamp();
         try
         {
-            resolution = _backendFactory.ResolveBackendWithDiagnostics(_preferredProviderId, _routePolicy, _executionSurface, preferredModelId: _preferredModelId);
-            var selection = resolution.Selection;
-            var registry = new BrinoRexToolRegistry();
-            var dispatcher = new DefaultBrinoRexToolDispatcher(registry, registry, permissionBroker: null, permissionPolicy: _permissionPolicy);
-            var harness = selection is { IsChatBackend: true }
-                ? _backendFactory.CreateChatHarnessForProvider(selection.ProviderId, dispatcher, selection.ModelId)
-                : null;
-            if (harness is null)
-            {
-                Trace(task, planningContext, resolution, null, null, "No chat backend is available for diagnostics UI planning.");
-                return null;
-            }
-
-            var turnId = "diagnostics-ui-plan-" + Guid.NewGuid().ToString("N");
-            var userMessage = new BrinoRexAgentMessage(
-                BrinoRexAgentRole.User,
-                JsonSerializer.Serialize(new JsonObject { ["task"] = task, ["planningContext"] = planningContext.DeepClone() }, JsonOptions));
-            var input = new BrinoRexAgentTurnInput(_executionSurface, userMessage)
-            {
-                TurnId = turnId,
-                ContextOptions = new BrinoRexContextAssemblyOptions { IncludeToolSchemas = false, MaxHistoryMessages = 0 },
-            };
-            if (selection is not null)
-                input = selection.ApplyTo(input);
-
+            var message = new BrinoRexAgentMessage(BrinoRexAgentRole.User, $"Task: {task.Trim()}\nPlanning context:\n{planningContext.ToJsonString()}");
+            var input = selection!.ApplyTo(new BrinoRexAgentTurnInput(_executionSurface, message));
+            var turn = new BrinoRexPreparedAgentTurn(input.TurnId, input, SystemPrompt, [message], []);
             var deltas = new StringBuilder();
             string? completed = null;
-            await foreach (var evt in harness.RunAsync(new BrinoRexPreparedAgentTurn(turnId, input, SystemPrompt, [userMessage], []), cancellationToken).ConfigureAwait(false))
+            await foreach (var evt in harness.RunAsync(turn, cancellationToken).WithCancellation(cancellationToken))
             {
                 if (evt is BrinoRexAgentTextDeltaEvent delta)
                     deltas.Append(delta.Delta);
-                else if (evt is BrinoRexAgentMessageCompletedEvent { Message.Content: { Length: > 0 } content } && !string.IsNullOrWhiteSpace(content))
-                    completed = content;
+                else if (evt is BrinoRexAgentMessageCompletedEvent done && !string.IsNullOrWhiteSpace(done.Message.Content))
+                    completed = done.Message.Content;
             }
 
-            rawResponse = completed ?? deltas.ToString();
-            var completion = Parse(rawResponse);
+            var raw = string.IsNullOrWhiteSpace(completed) ? deltas.ToString() : completed;
+            var completion = Parse(raw);
             if (completion is null)
-                await DiagnosticsUiPlannerModelRouting.ReportFailureAsync(_modelRouter, selection, ParseFailure, rawResponse).ConfigureAwait(false);
+            {
+                await DiagnosticsUiPlannerModelRouting.ReportFailureAsync(_modelRouter, selection, "The model did not return a parseable diagnostics UI plan.", raw).ConfigureAwait(false);
+            }
             else
-                DiagnosticsUiPlannerModelRouting.ReportSuccess(_modelRouter, selection, (long)Stopwatch.GetElapsedTime(startedTimestamp).TotalMilliseconds);
-            Trace(task, planningContext, resolution, completion, rawResponse, completion is null ? ParseFailure : null);
+            {
+                DiagnosticsUiPlannerModelRouting.ReportSuccess(_modelRouter, selection, (long)Stopwatch.GetElapsedTime(started).TotalMilliseconds);
+            }
+
+            Trace(task, planningContext, completion, completion is null ? "The model did not return a parseable diagnostics UI plan." : null);
             return completion;
         }
         catch (Exception ex) when (ex is not OperationCanceledException)
         {
-            await DiagnosticsUiPlannerModelRouting.ReportFailureAsync(_modelRouter, resolution?.Selection, ex.Message, ex.GetType().Name).ConfigureAwait(false);
-            Trace(task, planningContext, resolution, null, rawResponse, ex.Message);
+            await DiagnosticsUiPlannerModelRouting.ReportFailureAsync(_modelRouter, selection, ex.Message, ex.GetType().Name).ConfigureAwait(false);
+            Trace(task, planningContext, null, ex.Message);
             return null;
         }
     }
 
-    private const string SystemPrompt =
-"""
-You complete plans for an app-owned UI operator. The user message is JSON: the user's task and a planningContext built from live diagnostics (routes, interaction maps, component property schemas, agent objects, earlier gaps and the channels it allows).
-Use only routes, descriptor ids, option values, object ids and selectors that appear in planningContext; never invent them, and never choose a channel planningContext forbids.
-Return only one JSON object, with no Markdown:
-{"operationKind":"navigate|virtualInput|propertyMutation|agentObjectAction|none","targetRoute":"/route or null","propertyJson":{},"planJson":{},"requestCoverage":[{"request":"part of the task","covered":true,"by":"descriptor id, action or route"}],"confidence":0.0,"notes":"short","diagnosticGaps":[]}
-propertyJson maps descriptor ids to values (propertyMutation); planJson is a virtual input sequence or agent object action (virtualInput, agentObjectAction). Leave out what the operation does not use, list what the context lacks in diagnosticGaps, and use confidence below 0.55 when unsure.
+    private const string SystemPrompt = """
+You plan one operation of an app-owned UI operator. You are sent the user's task and a planning context: the route
+catalog, the current page's controls (objectId, selector, role, name, actions), component property schemas and live
+agent objects. Answer with exactly one JSON object and nothing else:
+{"operationKind":"navigate|virtualInput|propertyMutation|agentObjectAction","targetRoute":"/route","planJson":"…","propertyJson":"…","requestCoverage":"…","confidence":0.0,"notes":"…","diagnosticGaps":"…"}
+planJson is a virtual input sequence {"actions":[{"type":"click|type|key|…","target":{"selector":"…"} or {"objectId":"…"},"text":"…"}]}
+or, for agentObjectAction, {"actions":[{"objectQuery":"…","memberName":"…","arguments":{}}]}; propertyJson maps property ids to values.
+Use only routes, selectors, objectIds, property ids and options that the context lists. Give confidence below 0.45 when unsure.
 """;
 
-    /// <summary>The JSON object of the answer (inside prose or fences too); null when there is none or it names no operation kind.</summary>
-    internal static DiagnosticsUiPlanCompletion? Parse(string? text)
+    /// <summary>The first JSON object in the reply; the plan parts may come as JSON text or as JSON.</summary>
+    private static DiagnosticsUiPlanCompletion? Parse(string? raw)
     {
-        var start = text?.IndexOf('{') ?? -1;
-        var end = text?.LastIndexOf('}') ?? -1;
+        var start = raw?.IndexOf('{') ?? -1;
+        var end = raw?.LastIndexOf('}') ?? -1;
         if (start < 0 || end <= start)
             return null;
-        JsonObject? answer;
-        try
-        {
-            answer = JsonNode.Parse(text![start..(end + 1)]) as JsonObject;
-        }
-        catch (JsonException)
-        {
-            return null;
-        }
 
-        if (Text(answer?["operationKind"]) is not { } operationKind)
+        JsonObject? reply;
+        try { reply = JsonNode.Parse(raw![start..(end + 1)]) as JsonObject; }
+        catch (JsonException) { return null; }
+        if (reply is null)
             return null;
-        return new DiagnosticsUiPlanCompletion(
-            OperationKind: operationKind,
-            TargetRoute: Text(answer!["targetRoute"]),
-            PropertyJson: Json(answer["propertyJson"]),
-            PlanJson: Json(answer["planJson"]),
-            RequestCoverageJson: Json(answer["requestCoverage"] ?? answer["requestCoverageJson"]),
-            Confidence: answer["confidence"] is JsonValue value && value.TryGetValue<double>(out var confidence) ? confidence : null,
-            Notes: Text(answer["notes"]),
-            DiagnosticGapsJson: Json(answer["diagnosticGaps"] ?? answer["diagnosticGapsJson"]));
+
+        var completion = new DiagnosticsUiPlanCompletion(
+            Text(reply, "operationKind"),
+            Text(reply, "targetRoute"),
+            Text(reply, "propertyJson"),
+            Text(reply, "planJson"),
+            Text(reply, "requestCoverage") ?? Text(reply, "requestCoverageJson"),
+            reply["confidence"] is JsonValue value && value.TryGetValue<double>(out var confidence) ? confidence : null,
+            Text(reply, "notes"),
+            Text(reply, "diagnosticGaps") ?? Text(reply, "diagnosticGapsJson"));
+        return completion.OperationKind is null && completion.TargetRoute is null && completion.PlanJson is null && completion.PropertyJson is null
+            ? null
+            : completion;
     }
 
-    private static string? Text(JsonNode? node) =>
-        node is JsonValue value && value.TryGetValue<string>(out var text) && !string.IsNullOrWhiteSpace(text) && text != "null" ? text.Trim() : null;
-
-    /// <summary>The JSON members are kept as text: an object or array as written, a string when it holds JSON.</summary>
-    private static string? Json(JsonNode? node) => node switch
+    private static string? Text(JsonObject reply, string name) => reply[name] switch
     {
-        JsonObject { Count: 0 } or JsonArray { Count: 0 } => null,
-        JsonObject or JsonArray => node.ToJsonString(JsonOptions),
-        _ => Text(node),
+        null => null,
+        JsonValue value when value.TryGetValue<string>(out var text) => Blank(text),
+        JsonNode node => node.ToJsonString(),
     };
 
-    private void Trace(string task, JsonObject planningContext, AgentBackendResolution? resolution, DiagnosticsUiPlanCompletion? completion, string? rawResponse, string? error)
+    private static string? Read(JsonObject? source, string name) => source?[name] is JsonValue value && value.TryGetValue<string>(out var text) ? Blank(text) : null;
+
+    private static string? Blank(string? value) => string.IsNullOrWhiteSpace(value) ? null : value.Trim();
+
+    private void Trace(string task, JsonObject planningContext, DiagnosticsUiPlanCompletion? completion, string? error)
     {
-        if (_advisoryLog is null)
-            return;
         try
         {
-            _advisoryLog.Append(new DiagnosticsAdvisoryAppendRequest(
+            _advisoryLog?.Append(new DiagnosticsAdvisoryAppendRequest(
                 RunId: null,
                 Source: "diagnostics-ui-plan-completer",
                 SessionId: _executionSurface,
                 UserRequest: task.Length > 240 ? task[..240] : task,
                 FactData: new JsonObject
                 {
-                    ["planningSource"] = Text(planningContext["source"]),
-                    ["routePolicy"] = _routePolicy.ToString(),
-                    ["selectedProviderId"] = resolution?.Selection?.ProviderId,
-                    ["selectedModelId"] = resolution?.Selection?.ModelId,
+                    ["planningSource"] = Read(planningContext, "source"),
                     ["operationKind"] = completion?.OperationKind,
                     ["targetRoute"] = completion?.TargetRoute,
+                    ["hasPlanJson"] = completion?.PlanJson is not null,
+                    ["hasPropertyJson"] = completion?.PropertyJson is not null,
                     ["confidence"] = completion?.Confidence,
-                    ["rawResponse"] = rawResponse is { Length: > 900 } ? rawResponse[..900] : rawResponse,
                     ["error"] = error,
                 }));
         }
         catch (Exception)
         {
-            // Tracing must never affect the operator's task.
+            // Planning traces must never change the operator's decision.
         }
     }
 }
