@@ -70,9 +70,15 @@ public sealed class OpenClawHarness : IBrinoRexAgentHarness
         {
             await socket.ConnectAsync(address, cancellationToken).ConfigureAwait(false);
         }
-        catch (Exception ex) when (ex is WebSocketException or HttpRequestException or IOException)
+        catch (Exception ex) when (ex is WebSocketException or HttpRequestException or IOException or OperationCanceledException)
         {
             connectError = ex.Message;
+        }
+
+        if (cancellationToken.IsCancellationRequested)
+        {
+            yield return new BrinoRexAgentTurnCancelledEvent(turn.TurnId, "Stopped by the user.");
+            yield break;
         }
 
         if (connectError is not null)
