@@ -177,7 +177,36 @@ public static partial class AgentWorkspaceServiceCollectionExtensions
             sp.GetService<ISxAssistantController>(),
             sp.GetService<IDiagnosticsOperationAuditService>()));
         services.TryAddEnumerable(ServiceDescriptor.Singleton<ISxAppRootInitializer, VirtualInputAgentCapabilityRootInitializer>());
-        AddDiagnosticsUiOperator(services);
+        services.TryAddScoped<DiagnosticsUiOperatorCapabilities>(static sp =>
+        {
+            var backendFactory = sp.GetService<IAgentBackendFactory>();
+            // The plan completer exists only when an IAgentBackendFactory resolves. Otherwise the
+            // capabilities receive null.
+            IDiagnosticsUiPlanCompleter? defaultCompleter = backendFactory is null
+                ? null
+                : new ModelDiagnosticsUiPlanCompleter(
+                    backendFactory,
+                    sp.GetService<IBrinoRexAgentPermissionPolicy>(),
+                    null,
+                    null,
+                    BrinoRexRoutePolicy.Adjusting,
+                    executionSurface: "diagnostics-ui-operator",
+                    advisoryLog: sp.GetService<IDiagnosticsAdvisoryLogService>(),
+                    modelRouter: sp.GetService<IBrinoRexModelRouter>(),
+                    aiConfigService: sp.GetService<IAiConfigService>());
+
+            return new DiagnosticsUiOperatorCapabilities(
+                sp.GetService<IVirtualInputService>() ?? new NullVirtualInputService(),
+                sp.GetService<IInteractionMapService>(),
+                sp.GetService<IDiagnosticsNavigationService>(),
+                sp.GetService<ISxAssistantController>(),
+                sp.GetService<IDiagnosticsOperationAuditService>(),
+                sp.GetService<ISxComponentPropertyMutationSurface>(),
+                defaultCompleter,
+                sp.GetService<IDiagnosticsAdvisoryLogService>(),
+                sp.GetService<IDiagnosticsAgentObjectService>());
+        });
+        services.TryAddEnumerable(ServiceDescriptor.Singleton<ISxAppRootInitializer, DiagnosticsUiOperatorCapabilityRootInitializer>());
 
         // AddBrinoRexAssistant may run before or after this call; either way both get the same
         // options object.
@@ -186,6 +215,7 @@ public static partial class AgentWorkspaceServiceCollectionExtensions
         // the shared options instance.
         services.TryAddScoped<SxAgentWorkspaceModel>(BuildConfiguredAssistantModel);
         services.TryAddScoped<ISxAssistantController, SxAssistantController>();
+        AddDiagnosticsAssistant(services);
         return services;
     }
 
@@ -217,8 +247,8 @@ public static partial class AgentWorkspaceServiceCollectionExtensions
         return services;
     }
 
-    /// <summary>Registers the diagnostics UI operator capabilities and the diagnostics assistant service.</summary>
-    static partial void AddDiagnosticsUiOperator(IServiceCollection services);
+    /// <summary>Registers the diagnostics assistant service.</summary>
+    static partial void AddDiagnosticsAssistant(IServiceCollection services);
 
     private static SxAgentWorkspaceModel BuildConfiguredAssistantModel(IServiceProvider sp)
     {
