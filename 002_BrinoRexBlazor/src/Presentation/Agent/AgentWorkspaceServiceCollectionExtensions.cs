@@ -27,7 +27,7 @@ namespace BrinoRex.Blazor.Presentation.Agent;
 /// workspace: agent permissions, harness factories, the MCP endpoint, the
 /// agent surfaces, and the capability modules with their root initializers.
 /// </summary>
-public static partial class AgentWorkspaceServiceCollectionExtensions
+public static class AgentWorkspaceServiceCollectionExtensions
 {
     /// <summary>
     /// Adds the shared <see cref="SxAgentWorkspaceModel"/> and the presentation
@@ -215,7 +215,7 @@ public static partial class AgentWorkspaceServiceCollectionExtensions
         // the shared options instance.
         services.TryAddScoped<SxAgentWorkspaceModel>(BuildConfiguredAssistantModel);
         services.TryAddScoped<ISxAssistantController, SxAssistantController>();
-        AddDiagnosticsAssistant(services);
+        services.TryAddScoped<IDiagnosticsAssistantService, SxDiagnosticsAssistantService>();
         return services;
     }
 
@@ -246,9 +246,6 @@ public static partial class AgentWorkspaceServiceCollectionExtensions
             sp.GetService<ResolvingPermissionBroker>()));
         return services;
     }
-
-    /// <summary>Registers the diagnostics assistant service.</summary>
-    static partial void AddDiagnosticsAssistant(IServiceCollection services);
 
     private static SxAgentWorkspaceModel BuildConfiguredAssistantModel(IServiceProvider sp)
     {
