@@ -36,7 +36,7 @@ internal static partial class PrimitiveDiagnosticsAssistantSurface
             // Tool names are matched exactly and case-sensitively after trimming; every other name
             // goes to the surface's own tools. For the source readers, pathFilter takes priority
             // over filePattern, and excerptMode over mode.
-            return name switch
+            var result = name switch
             {
                 "list_available_ui_tools" => BrinoRexToolResult.FromJson(ApplyList(await ListToolsAsync(
                     StringArg(arguments, "query"),
@@ -75,6 +75,8 @@ internal static partial class PrimitiveDiagnosticsAssistantSurface
                 "get_graph_text" => BrinoRexToolResult.FromJson(await GetCompactGraphTextAsync(StringArg(arguments, "scope"), IntArg(arguments, "maxDepth", 2), BoolArg(arguments, "includeProperties", false), IntArg(arguments, "propertyMaxChars", 180), IntArg(arguments, "maxChars", 24_000), IntArg(arguments, "skip", 0), IntArg(arguments, "limit", 1), cancellationToken)),
                 _ => await ExecuteTrackedAsync(call, cancellationToken),
             };
+            // The JSON-built results answer this call.
+            return result.Id.Length == 0 ? result with { Id = call.Id, ToolName = call.ToolName } : result;
         }
 
         private async Task<JsonObject> FindGraphRecipesForTaskAsync(string? task, string? screenId, bool includeFailed, int skip, int limit, CancellationToken cancellationToken)
