@@ -1,6 +1,9 @@
+using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
+using BrinoRex.Blazor.Services;
 using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Rendering;
+using Microsoft.Extensions.DependencyInjection;
 using Microsoft.JSInterop;
 using BrinoRex.Core;
 
@@ -29,6 +32,10 @@ public class SxThemeProvider : SxComponentBase, IAsyncDisposable
     private IJSObjectReference? _themeRuntimeModule;
     private bool _isDisposed;
     private IDisposable? _localeSyncActivator; // AspNetCore locale JS activator
+
+    // Root initializers that already ran: a singleton one is shared by every root and runs once,
+    // a scoped one is new in each root's scope and runs once there.
+    private static readonly ConditionalWeakTable<ISxAppRootInitializer, object> RanRootInitializers = new();
 
     /// <inheritdoc />
     protected override void BuildRenderTree(RenderTreeBuilder __builder)
@@ -61,6 +68,19 @@ public class SxThemeProvider : SxComponentBase, IAsyncDisposable
         catch
         {
             // Silently skip if activator not available
+        }
+    }
+
+    /// <summary>
+    /// Runs the registered root initializers (saved icon theme, agent capability registrations …)
+    /// as the root starts; placed ahead of the shell, their synchronous work is done before it renders.
+    /// </summary>
+    protected override async Task OnInitializedAsync()
+    {
+        foreach (var initializer in ServiceProvider.GetServices<ISxAppRootInitializer>())
+        {
+            if (RanRootInitializers.TryAdd(initializer, initializer))
+                await initializer.InitializeAsync();
         }
     }
 

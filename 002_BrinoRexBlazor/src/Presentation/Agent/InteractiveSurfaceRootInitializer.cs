@@ -18,6 +18,8 @@ public sealed class InteractiveSurfaceRootInitializer : ISxAppRootInitializer, I
     private readonly ISxAgentInteractiveSurface _surface;
     private readonly IServiceProvider _scope;
     private Action? _onSurfaceChanged;
+    // The provider reads this scope's surface, so it leaves the shared registry when the scope ends.
+    private IDisposable? _registration;
 
     public InteractiveSurfaceRootInitializer(
         IBrinoRexAgentCapabilityRegistry registry,
@@ -33,7 +35,7 @@ public sealed class InteractiveSurfaceRootInitializer : ISxAppRootInitializer, I
     {
         // Passing our scope makes the provider hide its tools while a run owned by another scope
         // is active.
-        _registry.Register(new InteractiveSurfaceCapabilityProvider(_surface, _scope));
+        _registration = _registry.Register(new InteractiveSurfaceCapabilityProvider(_surface, _scope));
 
         // Forward surface changes to the registry's change notification.
         if (_registry is DefaultBrinoRexAgentCapabilityRegistry concrete)
@@ -50,6 +52,7 @@ public sealed class InteractiveSurfaceRootInitializer : ISxAppRootInitializer, I
 
     public void Dispose()
     {
+        _registration?.Dispose();
         // Safe to call twice or before initialization: the handler is detached once and then
         // cleared.
         if (_onSurfaceChanged is not null)

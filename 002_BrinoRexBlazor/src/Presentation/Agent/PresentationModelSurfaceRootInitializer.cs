@@ -17,6 +17,8 @@ public sealed class PresentationModelSurfaceRootInitializer : ISxAppRootInitiali
     private readonly ISxPresentationModelSurface _surface;
     private readonly IServiceProvider _scope;
     private Action? _onSurfaceChanged;
+    // The provider reads this scope's surface, so it leaves the shared registry when the scope ends.
+    private IDisposable? _registration;
 
     public PresentationModelSurfaceRootInitializer(
         IBrinoRexAgentCapabilityRegistry registry,
@@ -32,7 +34,7 @@ public sealed class PresentationModelSurfaceRootInitializer : ISxAppRootInitiali
     {
         // The provider is bound to this initializer's scope, so runs from other scopes see no
         // presentation model capabilities.
-        _registry.Register(new PresentationModelCapabilityProvider(_surface, _scope));
+        _registration = _registry.Register(new PresentationModelCapabilityProvider(_surface, _scope));
 
         // Change notification is wired only for the default registry. With any other registry,
         // surface changes are not pushed, and projections still come from calls to
@@ -49,6 +51,7 @@ public sealed class PresentationModelSurfaceRootInitializer : ISxAppRootInitiali
 
     public void Dispose()
     {
+        _registration?.Dispose();
         // Dispose is safe to call more than once or before initialization; it unsubscribes only if
         // a handler was attached.
         if (_onSurfaceChanged is not null)

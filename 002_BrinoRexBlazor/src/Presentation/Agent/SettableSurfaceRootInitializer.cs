@@ -19,6 +19,8 @@ public sealed class SettableSurfaceRootInitializer : ISxAppRootInitializer, IDis
     private readonly ISxAgentSettableSurface _surface;
     private readonly IServiceProvider _scope;
     private Action? _onSurfaceChanged;
+    // The provider reads this scope's surface, so it leaves the shared registry when the scope ends.
+    private IDisposable? _registration;
 
     public SettableSurfaceRootInitializer(
         IBrinoRexAgentCapabilityRegistry registry,
@@ -34,7 +36,7 @@ public sealed class SettableSurfaceRootInitializer : ISxAppRootInitializer, IDis
     {
         // The provider is tied to this scope so its values are hidden during runs started from
         // other scopes.
-        _registry.Register(new SettableSurfaceCapabilityProvider(_surface, _scope));
+        _registration = _registry.Register(new SettableSurfaceCapabilityProvider(_surface, _scope));
 
         // Change relay works only with the default registry; any other registry gets the provider
         // but no refresh on surface changes.
@@ -49,6 +51,7 @@ public sealed class SettableSurfaceRootInitializer : ISxAppRootInitializer, IDis
 
     public void Dispose()
     {
+        _registration?.Dispose();
         if (_onSurfaceChanged is not null)
         {
             _surface.Changed -= _onSurfaceChanged;

@@ -12,11 +12,12 @@ namespace BrinoRex.Blazor.Presentation.Agent;
 /// ever sees registered capability providers. The provider closes over the page catalog
 /// and the live presentation surface of the hosting ServiceProvider.
 /// </summary>
-public sealed class StaticPageCapabilityRootInitializer : ISxAppRootInitializer
+public sealed class StaticPageCapabilityRootInitializer : ISxAppRootInitializer, IDisposable
 {
     private readonly IBrinoRexAgentCapabilityRegistry _registry;
     private readonly ISxAgentPageCatalog _catalog;
     private readonly ISxPresentationModelSurface _liveSurface;
+    private IDisposable? _registration;
 
     public StaticPageCapabilityRootInitializer(
         IBrinoRexAgentCapabilityRegistry registry,
@@ -32,7 +33,10 @@ public sealed class StaticPageCapabilityRootInitializer : ISxAppRootInitializer
     {
         // The provider reads the catalog and live surface on every call, so pages added or mounted
         // later show up without re-registering.
-        _registry.Register(new StaticPageCapabilityProvider(_catalog, _liveSurface));
+        _registration = _registry.Register(new StaticPageCapabilityProvider(_catalog, _liveSurface));
         return Task.CompletedTask;
     }
+
+    /// <summary>The provider reads this scope's live surface, so it leaves the shared registry when the scope ends.</summary>
+    public void Dispose() => _registration?.Dispose();
 }
