@@ -3,6 +3,7 @@ using BrinoRex.AI.Abstractions;
 using BrinoRex.AI.Runtime;
 using BrinoRex.Blazor.AspNetCore;
 using BrinoRex.Blazor.Components.App;
+using BrinoRex.Blazor.Presentation.Agent;
 using BrinoRex.Blazor.Services;
 using BrinoRex.Core.Services.Execution;
 using Bunit;
@@ -12,9 +13,9 @@ using Xunit;
 namespace BrinoRex.Blazor.Tests.Assistant;
 
 /// <summary>
-/// The assistant dock in a browser host (the library's ASP.NET Core registration) over its controller
-/// as AddBrinoRexAgentWorkspace registers it (scoped controller, shared options), the in-process
-/// orchestrator and the model stand-in, with one tool.
+/// The assistant dock in a browser host registered through the library (AddNextDesignSystemWithAspNetCore,
+/// AddBrinoRexAgentWorkspace, AddBrinoRexAssistant) over the model stand-in. The library registers no
+/// orchestrator and no tool dispatcher: the test adds the in-process orchestrator and one tool.
 /// </summary>
 public class AssistantDockTests : AssistantTestContext
 {
@@ -22,8 +23,11 @@ public class AssistantDockTests : AssistantTestContext
 
     private ISxAssistantController AddAssistant()
     {
-        Services.AddNextDesignSystemWithAspNetCore();
         AddModelStandIn();
+        Services.AddNextDesignSystemWithAspNetCore();
+        Services.AddBrinoRexAgentWorkspace();
+        Services.AddBrinoRexAssistant(options => options.AppId = "assistant-tests");
+        Services.AddScoped<IBrinoRexAgentOrchestrator, LocalAgentOrchestrator>();
         var registry = new BrinoRexToolRegistry();
         registry.Register(
             new BrinoRexToolDefinition("set-mode", "Switches the colour mode.",
@@ -35,9 +39,6 @@ public class AssistantDockTests : AssistantTestContext
                 return ValueTask.FromResult(new BrinoRexToolResult(call.Id, call.ToolName, true) { Summary = "mode is " + mode });
             });
         Services.AddSingleton<IBrinoRexToolDispatcher>(new DefaultBrinoRexToolDispatcher(registry, toolExecutor: registry));
-        Services.AddScoped<IBrinoRexAgentOrchestrator, LocalAgentOrchestrator>();
-        Services.AddSingleton(new SxAssistantOptions { AppId = "assistant-tests" });
-        Services.AddScoped<ISxAssistantController, SxAssistantController>();
         return Services.GetRequiredService<ISxAssistantController>();
     }
 
