@@ -17,6 +17,7 @@ using BrinoRex.Blazor.Services;
 using BrinoRex.Core;
 using BrinoRex.Core.Services;
 using BrinoRex.Core.Services.Diagnostics;
+using BrinoRex.Core.Services.Execution;
 using BrinoRex.Core.Sync;
 
 namespace BrinoRex.Blazor.Presentation.Agent;
@@ -128,6 +129,8 @@ public static class AgentWorkspaceServiceCollectionExtensions
         AddBrinoRexOpenClawHarness(services);
         services.TryAddSingleton<IAgentProcessLaunchPolicy, DefaultAgentProcessLaunchPolicy>();
         services.TryAddScoped<IAgentBackendFactory, AgentBackendFactory>();
+        // One orchestrator per scope, so the workspace, assistant, monitor and mission views share its runs.
+        services.TryAddScoped<IBrinoRexAgentOrchestrator, LocalAgentOrchestrator>();
         services.TryAddScoped<IAiTextRewriteService, AgentBackendAiTextRewriteService>();
         services.TryAddSingleton<IBrinoRexAgentCapabilityActivator>(static sp =>
             new DefaultBrinoRexAgentCapabilityActivator(sp));
