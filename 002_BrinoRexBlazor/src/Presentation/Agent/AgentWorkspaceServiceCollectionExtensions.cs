@@ -129,8 +129,15 @@ public static class AgentWorkspaceServiceCollectionExtensions
         AddBrinoRexOpenClawHarness(services);
         services.TryAddSingleton<IAgentProcessLaunchPolicy, DefaultAgentProcessLaunchPolicy>();
         services.TryAddScoped<IAgentBackendFactory, AgentBackendFactory>();
-        // One orchestrator per scope, so the workspace, assistant, monitor and mission views share its runs.
-        services.TryAddScoped<IBrinoRexAgentOrchestrator, LocalAgentOrchestrator>();
+        // One orchestrator per scope, so the workspace, assistant, monitor and mission views share its
+        // runs; its turns reach the app's tools behind the permission policy.
+        services.TryAddScoped<IBrinoRexAgentOrchestrator>(static sp => new LocalAgentOrchestrator(
+            sp.GetService<IAgentBackendFactory>(),
+            new DefaultBrinoRexToolDispatcher(
+                sp.GetRequiredService<IBrinoRexToolRegistry>(),
+                sp.GetRequiredService<IBrinoRexToolExecutor>(),
+                permissionPolicy: sp.GetService<IBrinoRexAgentPermissionPolicy>(),
+                pendingApprovalStore: sp.GetService<IBrinoRexPendingApprovalStore>())));
         services.TryAddScoped<IAiTextRewriteService, AgentBackendAiTextRewriteService>();
         services.TryAddSingleton<IBrinoRexAgentCapabilityActivator>(static sp =>
             new DefaultBrinoRexAgentCapabilityActivator(sp));
