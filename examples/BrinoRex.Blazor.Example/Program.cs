@@ -68,6 +68,13 @@ builder.Services.AddSingleton<IChatClient, ToolCallingChatClient>();
 builder.Services.AddSingleton<IAiConfigService, StandInModelSettings>();
 builder.Services.AddBrinoRexAgentWorkspace();
 builder.Services.AddBrinoRexAssistant();
+// The pages the agent may open (navigate-to-page, available-pages).
+builder.Services.AddBrinoRexAgentNavigablePage("/", "Home")
+    .AddBrinoRexAgentNavigablePage("/desktop", "Desktop")
+    .AddBrinoRexAgentNavigablePage("/theme", "Theme")
+    .AddBrinoRexAgentNavigablePage("/sync", "Sync")
+    .AddBrinoRexAgentNavigablePage("/agents", "Agents")
+    .AddBrinoRexAgentNavigablePage("/admin/servers", "Admin servers");
 
 var app = builder.Build();
 
