@@ -1,3 +1,4 @@
+using BrinoRex.AI.Runtime.Tools;
 using BrinoRex.AI.Abstractions;
 using BrinoRex.AI.Runtime.Agents;
 using BrinoRex.Blazor.AspNetCore;
@@ -87,6 +88,8 @@ app.UseBrinoRexRequestLocalization();
 app.UseAntiforgery();
 
 app.MapStaticAssets();
+// The MCP endpoint the workspace hands to agent CLIs (http://127.0.0.1:{port}/api/diag/agent/mcp).
+app.MapPost("/api/diag/agent/mcp", (HttpContext context, IBrinoRexMcpHttpEndpoint endpoint) => endpoint.HandleAsync(context));
 app.MapRazorComponents<App>()
     .AddInteractiveServerRenderMode()
     .AddAdditionalAssemblies(typeof(SxComponentBase).Assembly);
