@@ -25,7 +25,7 @@ public class SettingsArtboardAndIconTests : DesktopAppTestContext
     }
 
     [Fact]
-    public void Settings_container_shows_all_groups_then_only_the_selected_one()
+    public async Task Settings_container_shows_all_groups_then_only_the_selected_one()
     {
         var cut = Render<SxSettingsContainer>(p => p.AddChildContent(b =>
         {
@@ -40,10 +40,12 @@ public class SettingsArtboardAndIconTests : DesktopAppTestContext
         }));
         Assert.Equal(2, cut.FindAll(".sx-settings-group").Count);
 
-        cut.InvokeAsync(() => cut.Instance.SelectGroup("lang"));
-        cut.WaitForAssertion(() => Assert.Equal("group-lang", cut.Find(".sx-settings-group").Id));
-        Assert.Single(cut.FindAll(".sx-settings-group"));
-        Assert.Contains("section=lang", Services.GetRequiredService<NavigationManager>().Uri);
+        await cut.InvokeAsync(() => cut.Instance.SelectGroup("lang"));
+        cut.WaitForAssertion(() =>
+        {
+            Assert.Equal("group-lang", Assert.Single(cut.FindAll(".sx-settings-group")).Id);
+            Assert.Contains("section=lang", Services.GetRequiredService<NavigationManager>().Uri);
+        });
     }
 
     [Fact]
