@@ -21,6 +21,8 @@ public static class AspNetCoreServiceCollectionExtensions
         Action<BrinoRexAspNetCoreOptions>? configure = null)
     {
         BlazorLocaleExtensions.AddBlazorLocales();
+        // The texts the library registers in code, for each of its cultures.
+        BrinoRexResources.Initialize();
 
         // Wrapped so that a null configure still registers the options with their defaults.
         services.Configure<BrinoRexAspNetCoreOptions>(options =>
