@@ -5,7 +5,6 @@ using BrinoRex.Blazor.AspNetCore;
 using BrinoRex.Blazor.Components.App;
 using BrinoRex.Blazor.Presentation.Agent;
 using BrinoRex.Blazor.Services;
-using BrinoRex.Core.Services.Execution;
 using Bunit;
 using Microsoft.Extensions.DependencyInjection;
 using Xunit;
@@ -14,8 +13,7 @@ namespace BrinoRex.Blazor.Tests.Assistant;
 
 /// <summary>
 /// The assistant dock in a browser host registered through the library (AddNextDesignSystemWithAspNetCore,
-/// AddBrinoRexAgentWorkspace, AddBrinoRexAssistant) over the model stand-in. The library registers no
-/// orchestrator and no tool dispatcher: the test adds the in-process orchestrator and one tool.
+/// AddBrinoRexAgentWorkspace, AddBrinoRexAssistant) over the model stand-in; the app's tools are one test tool.
 /// </summary>
 public class AssistantDockTests : AssistantTestContext
 {
@@ -27,7 +25,6 @@ public class AssistantDockTests : AssistantTestContext
         Services.AddNextDesignSystemWithAspNetCore();
         Services.AddBrinoRexAgentWorkspace();
         Services.AddBrinoRexAssistant(options => options.AppId = "assistant-tests");
-        Services.AddScoped<IBrinoRexAgentOrchestrator, LocalAgentOrchestrator>();
         var registry = new BrinoRexToolRegistry();
         registry.Register(
             new BrinoRexToolDefinition("set-mode", "Switches the colour mode.",
@@ -38,7 +35,8 @@ public class AssistantDockTests : AssistantTestContext
                 _toolRuns.Add(mode ?? "");
                 return ValueTask.FromResult(new BrinoRexToolResult(call.Id, call.ToolName, true) { Summary = "mode is " + mode });
             });
-        Services.AddSingleton<IBrinoRexToolDispatcher>(new DefaultBrinoRexToolDispatcher(registry, toolExecutor: registry));
+        Services.AddSingleton<IBrinoRexToolRegistry>(registry);
+        Services.AddSingleton<IBrinoRexToolExecutor>(registry);
         return Services.GetRequiredService<ISxAssistantController>();
     }
 
