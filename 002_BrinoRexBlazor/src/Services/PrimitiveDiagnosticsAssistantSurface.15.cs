@@ -137,9 +137,9 @@ internal static partial class PrimitiveDiagnosticsAssistantSurface
             var graphTotalMs = Stopwatch.GetTimestamp();
             var matchedNodes = graph.Nodes
                 .Where(node =>
-                    (string.IsNullOrWhiteSpace(scope) || NodeMatchesScope(node, scope)) &&
-                    (string.IsNullOrWhiteSpace(role) || NodeMatchesRole(node, role)) &&
-                    (string.IsNullOrWhiteSpace(kind) || NodeMatchesKind(node, kind)) &&
+                    (string.IsNullOrWhiteSpace(scope) || MatchesNodeScope(node, scope)) &&
+                    (string.IsNullOrWhiteSpace(role) || MatchesNodeRole(node, role)) &&
+                    (string.IsNullOrWhiteSpace(kind) || MatchesNodeKind(node, kind)) &&
                     (includeDisabled || !NodeIsExplicitlyDisabled(node)))
                 .ToArray();
             // Only positive scores count as matches. Ties are ordered by sourceKind, then by name

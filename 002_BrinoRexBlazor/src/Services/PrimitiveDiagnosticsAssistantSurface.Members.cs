@@ -64,12 +64,6 @@ internal static partial class PrimitiveDiagnosticsAssistantSurface
         private static bool NodePassesFilters(JsonObject node, string? scope, string? role, string? kind)
             => MatchesNodeFilter(node, scope, role, kind, includeDisabled: true);
 
-        private static bool NodeMatchesScope(JsonObject node, string? scope) => MatchesNodeScope(node, scope);
-
-        private static bool NodeMatchesRole(JsonObject node, string? role) => MatchesNodeRole(node, role);
-
-        private static bool NodeMatchesKind(JsonObject node, string? kind) => MatchesNodeKind(node, kind);
-
         private static bool NodeIsExplicitlyDisabled(JsonObject node) => ReadBool(node, "disabled") == true;
 
         private static int ScoreNode(JsonObject node, string? query, string? scope, string? role, string? kind, bool includeDisabled)
