@@ -61,6 +61,7 @@ public static class AspNetCoreServiceCollectionExtensions
         services.TryAddScoped<ISyncDialogCoordinator, SyncDialogCoordinator>();
         services.AddScoped<ISxToastService, SxToastService>();
         services.AddScoped<ISxStatusBarService, SxStatusBarService>();
+        services.AddScoped<IOverlayService, OverlayService>();
         services.AddScoped<IMenuService, MenuService>();
         services.AddScoped<SxErrorService>();
         services.AddScoped<SxHostErrorService>();
@@ -80,7 +81,9 @@ public static class AspNetCoreServiceCollectionExtensions
         services.TryAddScoped<IDiagnosticsNavigationService, SxDiagnosticsNavigationService>();
         services.AddScoped<BrinoRexLocalizer>();
         services.AddScoped<IBrinoRexLocalizer>(sp => sp.GetRequiredService<BrinoRexLocalizer>());
-        services.TryAddSingleton<ILanguageProvider, DefaultLanguageProvider>();
+        // The language list offers the cultures the request localization accepts.
+        services.TryAddSingleton<ILanguageProvider>(sp => new DefaultLanguageProvider(
+            sp.GetRequiredService<IOptions<BrinoRexAspNetCoreOptions>>().Value.SupportedCultures));
 
         // Resolving LocaleSyncActivator builds the sync, and the sync's constructor subscribes to
         // culture changes.

@@ -36,18 +36,18 @@ namespace BrinoRex.Blazor.Components
         private string GetCharAt(int index)
         {
             if (Value.Length <= index) return "";
-            return Value[index].ToString();
+            // An erased box holds a space in the value and shows empty.
+            return Value[index].ToString().Trim();
         }
 
         private async Task HandleInput(int index, ChangeEventArgs e)
         {
             if (IsDisabled) return;
             var newVal = e.Value?.ToString() ?? "";
-            if (string.IsNullOrEmpty(newVal)) return;
 
             // Only the last character is kept, since a box may briefly hold its old character plus
-            // the new one.
-            var relevantChar = newVal.Last();
+            // the new one. An erased box becomes a space, so the value follows what the boxes show.
+            var relevantChar = string.IsNullOrEmpty(newVal) ? ' ' : newVal.Last();
             // Padding to Length keeps every box index valid while earlier boxes are still empty.
             var chars = Value.ToCharArray().ToList();
             while (chars.Count < Length) chars.Add(' ');
@@ -58,6 +58,7 @@ namespace BrinoRex.Blazor.Components
             Value = new string(chars.ToArray()).TrimEnd();
 
             await ValueChanged.InvokeAsync(Value);
+            if (relevantChar == ' ') return;
             
             // Completion needs every box filled, with no space left for an unfilled box in the
             // middle.

@@ -12,6 +12,9 @@ public class SxToc : SxComponentBase
     [Inject]
     private IBrinoRexLocalizer L { get; set; } = default!;
 
+    [Inject]
+    private NavigationManager Navigation { get; set; } = default!;
+
     /// <summary>目录项。</summary>
     [Parameter]
     public IReadOnlyList<SxTocItem>? Items { get; set; }
@@ -112,8 +115,12 @@ public class SxToc : SxComponentBase
         };
     }
 
-    private static string GetHref(SxTocItem item)
-        => string.IsNullOrWhiteSpace(item.Href) ? "#" + item.Id : item.Href!;
+    /// <summary>
+    /// An item without Href links to its id on the current page's path, since a bare "#id" would
+    /// resolve against the document's base href.
+    /// </summary>
+    private string GetHref(SxTocItem item)
+        => string.IsNullOrWhiteSpace(item.Href) ? new Uri(Navigation.Uri).PathAndQuery + "#" + item.Id : item.Href!;
 
     private bool IsActive(SxTocItem item)
     {

@@ -12,6 +12,8 @@ export function positionTooltip(trigger, tooltip, position, withArrow) {
     const t = resolve(trigger);
     if (!t || !tooltip || !t.isConnected) return;
     const gap = withArrow ? 10 : 6;
+    // Fixed before measuring, so the bubble is measured at its own width, not its container's.
+    tooltip.style.position = "fixed";
     const a = t.getBoundingClientRect();
     const b = tooltip.getBoundingClientRect();
     const vw = window.innerWidth, vh = window.innerHeight;
@@ -31,7 +33,6 @@ export function positionTooltip(trigger, tooltip, position, withArrow) {
     }
     left = Math.min(Math.max(left, 4), Math.max(4, vw - b.width - 4));
     top = Math.min(Math.max(top, 4), Math.max(4, vh - b.height - 4));
-    tooltip.style.position = "fixed";
     tooltip.style.top = top + "px";
     tooltip.style.left = left + "px";
     tooltip.setAttribute("data-placement", side);
@@ -80,6 +81,13 @@ export function unbindExternalAnchor(tooltipId) {
     for (const [type, fn] of Object.entries(binding.handlers)) binding.anchor.removeEventListener(type, fn);
     if (binding.anchor.getAttribute("aria-describedby") === tooltipId) binding.anchor.removeAttribute("aria-describedby");
     anchorBindings.delete(tooltipId);
+}
+
+export function setExternalAnchorDescribedBy(tooltipId, describedBy) {
+    const binding = anchorBindings.get(tooltipId);
+    if (!binding) return;
+    if (describedBy) binding.anchor.setAttribute("aria-describedby", describedBy);
+    else binding.anchor.removeAttribute("aria-describedby");
 }
 
 export function isExternalAnchorBindingCurrent(tooltipId, anchorId) {

@@ -26,7 +26,7 @@ public class OtherInputsTests : InputsTestContext
     }
 
     [Fact]
-    public void SecurityCode_completes_when_every_box_is_filled_and_keeps_box_positions()
+    public void SecurityCode_completes_when_every_box_is_filled_keeps_box_positions_and_drops_an_erased_digit()
     {
         string? value = null, completed = null;
         var cut = Render<SxSecurityCode>(p => p
@@ -44,6 +44,10 @@ public class OtherInputsTests : InputsTestContext
         }
 
         Assert.Equal("1274", completed);
+
+        cut.FindAll("input.sx-code-char")[1].Input("");
+        Assert.Equal("1 74", value);
+        Assert.Equal("", cut.FindAll("input.sx-code-char")[1].GetAttribute("value"));
     }
 
     [Fact]

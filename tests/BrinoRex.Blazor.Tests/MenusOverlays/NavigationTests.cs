@@ -2,6 +2,7 @@ using BrinoRex.Blazor.Components;
 using BrinoRex.Blazor.Models;
 using Bunit;
 using Microsoft.AspNetCore.Components;
+using Microsoft.Extensions.DependencyInjection;
 using Xunit;
 
 namespace BrinoRex.Blazor.Tests.MenusOverlays;
@@ -82,10 +83,12 @@ public class NavigationTests
             new SxTocItem { Id = "intro", Text = "Intro" },
             new SxTocItem { Id = "setup", Text = "Setup", Children = new[] { new SxTocItem { Id = "cli", Text = "CLI", Href = "/docs/cli" } } }
         };
+        // The links carry the current page's path, so the host's <base href="/"> does not send them to "/".
+        ctx.Services.GetRequiredService<NavigationManager>().NavigateTo("/docs/guide");
         var cut = ctx.Render<SxToc>(p => p.Add(t => t.Items, items).Add(t => t.ActiveId, "/docs/cli"));
 
         var links = cut.FindAll("a.sx-toc__link");
-        Assert.Equal(new[] { "#intro", "#setup", "/docs/cli" }, links.Select(a => a.GetAttribute("href")));
+        Assert.Equal(new[] { "/docs/guide#intro", "/docs/guide#setup", "/docs/cli" }, links.Select(a => a.GetAttribute("href")));
         Assert.Equal("location", links[2].GetAttribute("aria-current"));
         Assert.Null(links[0].GetAttribute("aria-current"));
     }

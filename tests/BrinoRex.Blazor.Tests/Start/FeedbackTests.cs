@@ -40,6 +40,23 @@ public class FeedbackTests : StartTestContext
     }
 
     [Fact]
+    public async Task Overlay_provider_shows_what_the_overlay_service_opens()
+    {
+        var cut = Render<SxOverlayProvider>();
+        var overlays = Services.GetRequiredService<IOverlayService>();
+
+        var id = await cut.InvokeAsync(() => overlays.ShowOverlay(new OverlayRequest
+        {
+            Id = "rename",
+            Content = b => b.AddMarkupContent(0, "<p class=\"rename\">New name?</p>"),
+        }));
+        cut.WaitForAssertion(() => Assert.Equal("New name?", cut.Find("p.rename").TextContent));
+
+        await cut.InvokeAsync(() => overlays.DismissOverlay(id));
+        cut.WaitForAssertion(() => Assert.Empty(cut.FindAll("p.rename")));
+    }
+
+    [Fact]
     public void Error_boundary_shows_the_error_dialog_and_recovers()
     {
         BlazorLocaleExtensions.AddBlazorLocales();

@@ -120,6 +120,13 @@ public class LocaleSwitchTests : StartTestContext
     }
 
     [Fact]
+    public void Language_list_offers_the_cultures_the_options_support()
+    {
+        var languages = Services.GetRequiredService<ILanguageProvider>().GetSupportedLanguages();
+        Assert.Equal(new[] { "en-US", "zh-CN" }, languages.Select(l => l.CultureName));
+    }
+
+    [Fact]
     public void Unknown_culture_is_refused()
     {
         var locale = Services.GetRequiredService<ILocaleState>();

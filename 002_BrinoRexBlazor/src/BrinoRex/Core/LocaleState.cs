@@ -101,10 +101,20 @@ public interface ILanguageProvider
 }
 
 /// <summary>
-/// Offers the cultures the built-in texts are written for.
+/// Offers the given cultures (by default the ones the built-in texts are written for), each by its own name.
 /// </summary>
 public sealed class DefaultLanguageProvider : ILanguageProvider
 {
+    private readonly IReadOnlyList<LanguageOption> _languages;
+
+    public DefaultLanguageProvider(IEnumerable<string>? cultureNames = null)
+    {
+        _languages = cultureNames is null ? DefaultLanguages : cultureNames
+            .Select(name => DefaultLanguages.FirstOrDefault(l => string.Equals(l.CultureName, name, StringComparison.OrdinalIgnoreCase))
+                ?? new LanguageOption(name, CultureInfo.GetCultureInfo(name).NativeName))
+            .ToList();
+    }
+
     public static IReadOnlyList<LanguageOption> DefaultLanguages { get; } =
     [
         new("en-US", "English"),
@@ -114,5 +124,5 @@ public sealed class DefaultLanguageProvider : ILanguageProvider
         new("ar", "العربية"),
     ];
 
-    public IReadOnlyList<LanguageOption> GetSupportedLanguages() => DefaultLanguages;
+    public IReadOnlyList<LanguageOption> GetSupportedLanguages() => _languages;
 }
