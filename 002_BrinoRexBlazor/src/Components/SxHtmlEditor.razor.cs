@@ -12,6 +12,7 @@ namespace BrinoRex.Blazor.Components;
 public class SxHtmlEditor : SxComponentBase, IAsyncDisposable
 {
     private ElementReference _editorContainer;
+    private string? _markup, _typed;
 
     [Inject] private IJSRuntime JSRuntime { get; set; } = default!;
 
@@ -31,7 +32,7 @@ public class SxHtmlEditor : SxComponentBase, IAsyncDisposable
         __builder.AddAttribute(11, "oninput", EventCallback.Factory.Create<ChangeEventArgs>(this, HandleInput));
         __builder.AddAttribute(12, "brinorex-blazor");
         __builder.AddElementReferenceCapture(13, __value => _editorContainer = __value);
-        __builder.AddContent(14, (MarkupString)(Value ?? ""));
+        __builder.AddContent(14, (MarkupString)(_markup ?? ""));
         __builder.CloseElement();
         __builder.CloseElement();
     }
@@ -56,8 +57,17 @@ public class SxHtmlEditor : SxComponentBase, IAsyncDisposable
         if (IsDisabled)
             return;
 
-        Value = e.Value?.ToString();
+        // The editor's HTML is read from the element (less Blazor's markup marker comments); what is
+        // typed is not rendered back over it.
+        Value = _typed = (await JSRuntime.InvokeAsync<string>("Reflect.get", _editorContainer, "innerHTML"))?.Replace("<!--!-->", "");
         await ValueChanged.InvokeAsync(Value);
+    }
+
+    protected override void OnParametersSet()
+    {
+        base.OnParametersSet();
+        if (Value != _typed)
+            _markup = Value;
     }
 
     public async ValueTask DisposeAsync()

@@ -86,8 +86,8 @@ public class SxMapChart : SxChartBase
     /// <inheritdoc />
     protected override object BuildSeriesOptions()
     {
-        // The map name has to be registered with the chart library, with GeoJson or by other
-        // means, before names in the data can match regions.
+        // The map name has to be registered with the chart library before names in the data can
+        // match regions: a given GeoJson is sent as geoJson, which the chart script registers under MapName.
         var mapData = ExtractMapData();
 
         var series = new Dictionary<string, object?>
@@ -120,6 +120,11 @@ public class SxMapChart : SxChartBase
             },
             ["series"] = new[] { series }
         };
+
+        if (GeoJson != null)
+        {
+            options["geoJson"] = GeoJson;
+        }
 
         // visualMap is a top-level option, which is why options is returned as a dictionary rather
         // than only a series.

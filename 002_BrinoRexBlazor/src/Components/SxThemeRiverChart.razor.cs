@@ -93,7 +93,7 @@ public class SxThemeRiverChart : SxChartBase
                     }
                 }
             },
-            xAxis = new
+            singleAxis = new
             {
                 type = UseTimeAxis ? "time" : "category",
                 axisLine = new { },

@@ -542,123 +542,24 @@
 })();
 // ---- end desktop-app ----
 // ---- charts-media ----
-// sx_layout.generateQRCode: encodes text as a QR code (byte mode, error correction level M,
-// versions 1-10, mask 0) and draws it as SVG into the container.
+// sx_layout.generateQRCode: encodes text as a QR code with the npm package `qrcode-generator` (byte mode,
+// UTF-8, error correction level M, the smallest version that holds it) and draws it as SVG into the container.
 (function () {
     window.sx_layout = window.sx_layout || {};
-    // [ecc codewords per block, [blocks, data codewords]...] for level M, versions 1-10.
-    const BLOCKS = [null, [10, [1, 16]], [16, [1, 28]], [26, [1, 44]], [18, [2, 32]], [24, [2, 43]], [16, [4, 27]],
-        [18, [4, 31]], [22, [2, 38], [2, 39]], [22, [3, 36], [2, 37]], [26, [4, 43], [1, 44]]];
-    const ALIGN = [null, [], [6, 18], [6, 22], [6, 26], [6, 30], [6, 34], [6, 22, 38], [6, 24, 42], [6, 26, 46], [6, 28, 50]];
+    const lib = new URL('../lib/qrcode.mjs', document.currentScript.src).href;
+    let loading;
 
-    function gfMul(x, y) {
-        let z = 0;
-        for (let i = 7; i >= 0; i--) { z = (z << 1) ^ ((z >>> 7) * 0x11D); z ^= ((y >>> i) & 1) * x; }
-        return z;
-    }
-    function rsDivisor(degree) {
-        const result = new Array(degree).fill(0); result[degree - 1] = 1;
-        let root = 1;
-        for (let i = 0; i < degree; i++) {
-            for (let j = 0; j < degree; j++) { result[j] = gfMul(result[j], root); if (j + 1 < degree) result[j] ^= result[j + 1]; }
-            root = gfMul(root, 2);
-        }
-        return result;
-    }
-    function rsRemainder(data, divisor) {
-        const result = divisor.map(() => 0);
-        for (const b of data) {
-            const factor = b ^ result.shift(); result.push(0);
-            divisor.forEach((c, i) => { result[i] ^= gfMul(c, factor); });
-        }
-        return result;
-    }
-
-    function encode(text) {
-        const bytes = Array.from(new TextEncoder().encode(text));
-        let version = 0, dataCount = 0;
-        for (let v = 1; v <= 10; v++) {
-            const spec = BLOCKS[v];
-            dataCount = spec.slice(1).reduce((a, [n, d]) => a + n * d, 0);
-            if (4 + (v < 10 ? 8 : 16) + bytes.length * 8 <= dataCount * 8) { version = v; break; }
-        }
-        if (!version) throw new Error('Text too long for a QR code');
-        const bits = [];
-        const put = (val, len) => { for (let i = len - 1; i >= 0; i--) bits.push((val >>> i) & 1); };
-        put(4, 4); put(bytes.length, version < 10 ? 8 : 16); bytes.forEach(b => put(b, 8));
-        put(0, Math.min(4, dataCount * 8 - bits.length));
-        while (bits.length % 8) bits.push(0);
-        const data = [];
-        for (let i = 0; i < bits.length; i += 8) data.push(parseInt(bits.slice(i, i + 8).join(''), 2));
-        for (let pad = 0xEC; data.length < dataCount; pad ^= 0xEC ^ 0x11) data.push(pad);
-        const spec = BLOCKS[version], ecLen = spec[0], divisor = rsDivisor(ecLen);
-        const blocks = []; let k = 0;
-        for (const [n, d] of spec.slice(1)) for (let b = 0; b < n; b++) { const block = data.slice(k, k + d); k += d; blocks.push([block, rsRemainder(block, divisor)]); }
-        const codewords = [];
-        const maxData = Math.max(...blocks.map(b => b[0].length));
-        for (let i = 0; i < maxData; i++) blocks.forEach(b => { if (i < b[0].length) codewords.push(b[0][i]); });
-        for (let i = 0; i < ecLen; i++) blocks.forEach(b => codewords.push(b[1][i]));
-
-        const size = version * 4 + 17;
-        const modules = Array.from({ length: size }, () => new Array(size).fill(false));
-        const isFn = Array.from({ length: size }, () => new Array(size).fill(false));
-        const set = (x, y, dark) => { modules[y][x] = dark; isFn[y][x] = true; };
-        for (let i = 0; i < size; i++) { set(6, i, i % 2 === 0); set(i, 6, i % 2 === 0); }
-        for (const [cx, cy] of [[3, 3], [size - 4, 3], [3, size - 4]]) {
-            for (let dy = -4; dy <= 4; dy++) for (let dx = -4; dx <= 4; dx++) {
-                const x = cx + dx, y = cy + dy, dist = Math.max(Math.abs(dx), Math.abs(dy));
-                if (x >= 0 && x < size && y >= 0 && y < size) set(x, y, dist !== 2 && dist !== 4);
-            }
-        }
-        const align = ALIGN[version], last = align.length - 1;
-        align.forEach((ay, i) => align.forEach((ax, j) => {
-            if ((i === 0 && j === 0) || (i === 0 && j === last) || (i === last && j === 0)) return;
-            for (let dy = -2; dy <= 2; dy++) for (let dx = -2; dx <= 2; dx++) set(ax + dx, ay + dy, Math.max(Math.abs(dx), Math.abs(dy)) !== 1);
-        }));
-        const mask = 0;
-        let rem = mask;
-        for (let i = 0; i < 10; i++) rem = (rem << 1) ^ ((rem >>> 9) * 0x537);
-        const fmt = ((mask << 10) | rem) ^ 0x5412;
-        const fb = i => ((fmt >>> i) & 1) === 1;
-        for (let i = 0; i <= 5; i++) set(8, i, fb(i));
-        set(8, 7, fb(6)); set(8, 8, fb(7)); set(7, 8, fb(8));
-        for (let i = 9; i < 15; i++) set(14 - i, 8, fb(i));
-        for (let i = 0; i < 8; i++) set(size - 1 - i, 8, fb(i));
-        for (let i = 8; i < 15; i++) set(8, size - 15 + i, fb(i));
-        set(8, size - 8, true);
-        if (version >= 7) {
-            let r = version;
-            for (let i = 0; i < 12; i++) r = (r << 1) ^ ((r >>> 11) * 0x1F25);
-            const vbits = (version << 12) | r;
-            for (let i = 0; i < 18; i++) {
-                const bit = ((vbits >>> i) & 1) === 1, a = size - 11 + i % 3, b = Math.floor(i / 3);
-                set(a, b, bit); set(b, a, bit);
-            }
-        }
-        let i = 0;
-        for (let right = size - 1; right >= 1; right -= 2) {
-            if (right === 6) right = 5;
-            for (let vert = 0; vert < size; vert++) for (let j = 0; j < 2; j++) {
-                const x = right - j, upward = ((right + 1) & 2) === 0, y = upward ? size - 1 - vert : vert;
-                if (!isFn[y][x]) {
-                    const bit = i < codewords.length * 8 ? ((codewords[i >>> 3] >>> (7 - (i & 7))) & 1) === 1 : false;
-                    modules[y][x] = bit !== ((x + y) % 2 === 0);
-                    i++;
-                }
-            }
-        }
-        return modules;
-    }
-
-    window.sx_layout.generateQRCode = function (container, text, size, foreground, background) {
+    window.sx_layout.generateQRCode = async function (container, text, size, foreground, background) {
         if (!container) return;
-        const modules = encode(String(text ?? ''));
-        const n = modules.length + 8;
+        loading ??= import(lib).then(m => Object.assign(m.default, { stringToBytes: s => Array.from(new TextEncoder().encode(s)) }));
+        const qr = (await loading)(0, 'M');
+        qr.addData(String(text ?? ''));
+        qr.make();
+        const count = qr.getModuleCount(), n = count + 8;
         let path = '';
-        modules.forEach((row, y) => row.forEach((dark, x) => { if (dark) path += `M${x + 4},${y + 4}h1v1h-1z`; }));
+        for (let y = 0; y < count; y++) for (let x = 0; x < count; x++) if (qr.isDark(y, x)) path += `M${x + 4},${y + 4}h1v1h-1z`;
         container.innerHTML = `<svg xmlns="http://www.w3.org/2000/svg" width="${size}" height="${size}" viewBox="0 0 ${n} ${n}" shape-rendering="crispEdges">` +
             `<rect width="${n}" height="${n}" fill="${background || '#fff'}"/><path d="${path}" fill="${foreground || '#000'}"/></svg>`;
-        container.dataset.sxQrModules = String(modules.length);
     };
 })();
 // ---- end charts-media ----

@@ -63,6 +63,15 @@ public class ChartTests : ChartsMediaContext
     }
 
     [Fact]
+    public void Map_chart_sends_its_geojson_for_the_script_to_register_under_the_map_name()
+    {
+        Render<SxMapChart>(p => p.Add(c => c.MapName, "islands").Add(c => c.GeoJson, new { type = "FeatureCollection", features = Array.Empty<object>() }));
+        var options = JsonDocument.Parse(ChartDraws().Single()).RootElement;
+        Assert.Equal("islands", options.GetProperty("series")[0].GetProperty("map").GetString());
+        Assert.Equal("FeatureCollection", options.GetProperty("geoJson").GetProperty("type").GetString());
+    }
+
+    [Fact]
     public void Sparkline_draws_a_line_through_its_points()
     {
         var cut = Render<SxSparkline>(p => p.Add(c => c.Points, new[] { new SxSparklinePoint { Value = 1 }, new SxSparklinePoint { Value = 5 }, new SxSparklinePoint { Value = 3 } }));

@@ -47,10 +47,14 @@ public class DocumentTests : ChartsMediaContext
         Assert.Equal(["red", "red"], highlighter.FindAll("mark").Select(m => m.TextContent));
 
         string? edited = null;
+        JSInterop.Setup<string>("Reflect.get", _ => true).SetResult("<b>hi</b> there");
         var editor = Render<SxHtmlEditor>(p => p.Add(c => c.Value, "<b>hi</b>").Add(c => c.ValueChanged, v => edited = v));
         Assert.Equal("hi", editor.Find("[contenteditable] b").TextContent);
-        editor.Find("[contenteditable]").Input("<i>new</i>");
-        Assert.Equal("<i>new</i>", edited);
+        editor.Find("[contenteditable]").Input("");
+        Assert.Equal("<b>hi</b> there", edited);
+        // The bound value coming back is not rendered over what the user typed.
+        editor.Render(p => p.Add(c => c.Value, edited));
+        Assert.Equal("<b>hi</b>", editor.Find("[contenteditable]").InnerHtml);
     }
 }
 
