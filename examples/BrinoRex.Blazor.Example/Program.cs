@@ -66,7 +66,11 @@ builder.Services.AddSingleton<IBrinoRexAgentDirectory, InMemoryBrinoRexAgentDire
 
 // Agent workspace and assistant, answered by the language-model stand-in from stubs/.
 builder.Services.AddSingleton<IChatClient, ToolCallingChatClient>();
-builder.Services.AddSingleton<IAiConfigService, StandInModelSettings>();
+// Its CLI providers (Codex, Claude Code, Gemini CLI, Cursor) start the agent-CLI stand-in, built with the host, at
+// the path "AgentCliStub" names (relative to the content root).
+builder.Services.AddSingleton<IAiConfigService>(new StandInModelSettings(builder.Configuration["AgentCliStub"] is { } agentCliStub
+    ? Path.GetFullPath(agentCliStub, builder.Environment.ContentRootPath)
+    : null));
 builder.Services.AddBrinoRexAgentWorkspace();
 builder.Services.AddBrinoRexAssistant();
 // The pages the agent may open (navigate-to-page, available-pages).

@@ -1025,7 +1025,8 @@ public class SxAgentWorkspace : SxComponentBase, IAsyncDisposable
             if (!string.IsNullOrWhiteSpace(m.CurrentRunId))
             {
                 __builder.OpenComponent<SxAgentReviewQueue>(539);
-                __builder.AddComponentParameter(540, "RunIdFilter", m.CurrentRunId);
+                // A pending approval carries the session id of the conversation whose turn asked for it.
+                __builder.AddComponentParameter(540, "RunIdFilter", m.SessionId);
                 __builder.AddComponentParameter(541, "ShowWorkboard", false);
                 __builder.AddComponentParameter(542, "ShowEmptyState", false);
                 __builder.AddComponentParameter(543, "Compact", true);

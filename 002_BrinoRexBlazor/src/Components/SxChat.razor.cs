@@ -153,6 +153,9 @@ namespace BrinoRex.Blazor.Components
             builder.AddComponentParameter(57, "Disabled", IsDisabled);
             builder.AddComponentParameter(58, "AiAssistEnabled", false);
             builder.AddComponentParameter(59, "Rows", (int?)2);
+            // The draft follows each keystroke, so Send is enabled by the time the user clicks it.
+            builder.AddComponentParameter(68, "Immediate", true);
+            builder.AddComponentParameter(69, "ImmediateDelay", 0);
             builder.CloseComponent();
             builder.AddMarkupContent(60, "\n            ");
 

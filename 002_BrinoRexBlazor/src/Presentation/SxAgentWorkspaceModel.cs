@@ -649,15 +649,15 @@ public sealed partial class SxAgentWorkspaceModel : SxComponentModel
             };
         }
 
-        // The MCP session id always mirrors the turn's session id. It is stamped only when a tool
-        // surface is attached, so turns without tools carry no MCP metadata.
+        // The MCP session id always mirrors the turn's session id. Every turn reaches tools (its
+        // surface, else the app's through the orchestrator), so every run binds its session.
+        turnInput = turnInput with
+        {
+            Metadata = MergeMetadata(turnInput.Metadata, "brinorex.agent.mcpSessionId", turnInput.SessionId)
+        };
+
         if (effectiveToolSurface is not null)
         {
-            turnInput = turnInput with
-            {
-                Metadata = MergeMetadata(turnInput.Metadata, "brinorex.agent.mcpSessionId", turnInput.SessionId)
-            };
-
             // Stamp the loopback MCP endpoint into the turn, unless the metadata already
             // carries an explicit endpoint.
             if (ResolveDiagnosticsEndpointPort() is > 0 and var portForTurn &&

@@ -31,7 +31,8 @@ public class AgentMissionTests
         public Task<IReadOnlyList<BrinoRexAgentWorkItem>> ListAsync(BrinoRexWorkItemStatus? status = null, CancellationToken cancellationToken = default) => Task.FromResult<IReadOnlyList<BrinoRexAgentWorkItem>>([Item]);
         public Task AcceptAsync(string workItemId, string? evidence = null, CancellationToken cancellationToken = default)
             => Update(Item with { Status = BrinoRexWorkItemStatus.Accepted, ReviewStage = BrinoRexWorkItemReviewStage.None });
-        public Task RejectAsync(string workItemId, string reason, CancellationToken cancellationToken = default) => throw new NotSupportedException();
+        public Task RejectAsync(string workItemId, string reason, CancellationToken cancellationToken = default)
+            => Update(Item with { Status = BrinoRexWorkItemStatus.Rejected, ReviewNote = reason });
         public Task ResolveInterventionAsync(string workItemId, string interventionId, string resolution, CancellationToken cancellationToken = default)
             => Update(Item with { Interventions = Item.Interventions.Select(i => i.InterventionId == interventionId ? i with { Status = BrinoRexWorkItemInterventionStatus.Resolved, Resolution = resolution } : i).ToList() });
         private Task Update(BrinoRexAgentWorkItem next)
@@ -92,6 +93,28 @@ public class AgentMissionTests
         view.Find("button.sx-agent-mission-review__accept").Click();
         view.WaitForAssertion(() => Assert.Empty(view.FindAll("button.sx-agent-mission-review__accept")));
         Assert.Equal(BrinoRexWorkItemStatus.Accepted, board.Item.Status);
+    }
+
+    [Fact]
+    public void Mission_view_sends_the_reject_reason_as_typed()
+    {
+        var board = new Board(new BrinoRexAgentWorkItem("w1", "writer", "Summarise the quarter", DateTimeOffset.UtcNow)
+        {
+            Status = BrinoRexWorkItemStatus.AwaitingReview,
+            ReviewStage = BrinoRexWorkItemReviewStage.HumanReview,
+        });
+        using var ctx = Context(board, new Runs());
+        var view = ctx.Render<SxAgentMissionView>(p => p.Add(v => v.WorkItemId, "w1"));
+
+        // The reason box starts empty and shows what is typed.
+        var reason = view.WaitForElement(".sx-agent-mission-review__reason textarea");
+        Assert.Equal("", reason.GetAttribute("value") ?? "");
+        reason.Input("Cite the sources");
+        view.WaitForAssertion(() => Assert.False(view.Find("button.sx-agent-mission-review__reject").HasAttribute("disabled")));
+        Assert.Equal("Cite the sources", view.Find(".sx-agent-mission-review__reason textarea").GetAttribute("value"));
+        view.Find("button.sx-agent-mission-review__reject").Click();
+
+        view.WaitForAssertion(() => Assert.Equal("Cite the sources", board.Item.ReviewNote));
     }
 
     [Fact]

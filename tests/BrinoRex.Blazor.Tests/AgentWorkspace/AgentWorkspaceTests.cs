@@ -284,7 +284,7 @@ public class AgentWorkspaceTests
 
         // Deny stays disabled until a reason is typed.
         Assert.True(queue.Find("button.sx-agent-review__deny").HasAttribute("disabled"));
-        queue.Find(".sx-agent-review__reason input").Change("wrong file");
+        queue.Find(".sx-agent-review__reason input").Input("wrong file");
         queue.Find("button.sx-agent-review__deny").Click();
 
         queue.WaitForAssertion(() => Assert.Empty(queue.FindAll("button.sx-agent-review__approve")));

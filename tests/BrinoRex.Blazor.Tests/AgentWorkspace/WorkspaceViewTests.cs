@@ -1,8 +1,11 @@
+using System.Text.Json;
 using BrinoRex.AI.Abstractions;
 using BrinoRex.AI.Providers;
 using BrinoRex.AI.Runtime;
 using BrinoRex.AI.Runtime.Agents;
+using BrinoRex.Blazor.AspNetCore;
 using BrinoRex.Blazor.Components;
+using BrinoRex.Blazor.Presentation.Agent;
 using BrinoRex.Blazor.Services;
 using BrinoRex.Core;
 using BrinoRex.Core.Services;
@@ -95,5 +98,34 @@ public class WorkspaceViewTests
         Assert.Contains("Water the roses", cut.Find(".sx-agent-workspace__sidebar").TextContent);
         var runs = await ctx.Services.GetRequiredService<IBrinoRexAgentOrchestrator>().ListRunsAsync("tests");
         Assert.Equal(BrinoRexAgentRunStatus.Completed, Assert.Single(runs).Status);
+    }
+
+    [Fact]
+    public async Task A_high_risk_tool_call_waits_in_the_workspace_for_approval_and_runs_when_approved()
+    {
+        await using var ctx = new BunitContext();
+        ctx.JSInterop.Mode = JSRuntimeMode.Loose;
+        ctx.Services.AddScoped<IBrinoRexLocalizer>(_ => new BrinoRexLocalizer());
+        ctx.Services.AddSingleton<IAiConfigService>(new StandInConfig());
+        ctx.Services.AddSingleton<ChatHarnessFactory>((context, dispatcher) =>
+            new MeaiChatHarness(context.ProviderId!, new ToolCallingChatClient(), dispatcher, context.Model, context.HarnessId));
+        ctx.Services.AddNextDesignSystemWithAspNetCore();
+        ctx.Services.AddBrinoRexAgentWorkspace();
+        var published = new List<string>();
+        var registry = new BrinoRexToolRegistry();
+        registry.Register(
+            new BrinoRexToolDefinition("publish", "Publish the page", JsonSerializer.SerializeToElement(new { type = "object" })) { RiskLevel = BrinoRexToolRiskLevel.High },
+            (call, _) => { published.Add(call.ToolName); return ValueTask.FromResult(new BrinoRexToolResult(call.Id, call.ToolName, true) { Summary = "page is live" }); });
+        ctx.Services.AddSingleton<IBrinoRexToolRegistry>(registry);
+        ctx.Services.AddSingleton<IBrinoRexToolExecutor>(registry);
+        var cut = ctx.Render<SxAgentWorkspace>(p => p.Add(x => x.AppId, "tests"));
+        cut.WaitForElement(".sx-agent-workspace textarea");
+
+        cut.Find(".sx-agent-workspace textarea").Input("please use publish");
+        cut.Find("button.sx-ai-markdown-input__submit").Click();
+
+        cut.WaitForElement(".sx-agent-workspace button.sx-agent-review__approve").Click();
+        cut.WaitForAssertion(() => Assert.Contains("publish returned: page is live", cut.Markup));
+        Assert.Equal(["publish"], published);
     }
 }

@@ -7,6 +7,7 @@ using BrinoRex.AI.Providers;
 using BrinoRex.AI.Runtime;
 using BrinoRex.AI.Runtime.Capabilities;
 using BrinoRex.AI.Runtime.Tools;
+using BrinoRex.Blazor.Presentation;
 using BrinoRex.Blazor.Presentation.Agent;
 using BrinoRex.Core;
 using BrinoRex.Stubs.Model;
@@ -63,7 +64,7 @@ public class AgentRuntimeTests
     }
 
     [Fact]
-    public async Task Permission_policy_refuses_critical_calls_and_parks_risky_ones_for_approval()
+    public async Task Permission_policy_refuses_critical_calls_and_holds_risky_ones_until_the_user_decides()
     {
         var registry = new BrinoRexToolRegistry();
         var runs = new List<string>();
@@ -71,24 +72,57 @@ public class AgentRuntimeTests
         {
             registry.Register(
                 new BrinoRexToolDefinition(name, name, JsonSerializer.SerializeToElement(new { type = "object" })) { RiskLevel = risk },
-                (call, _) => { runs.Add(call.ToolName); return ValueTask.FromResult(new BrinoRexToolResult(call.Id, call.ToolName, true)); });
+                (call, _) => { runs.Add($"{call.ToolName} {call.Arguments?["to"]}".Trim()); return ValueTask.FromResult(new BrinoRexToolResult(call.Id, call.ToolName, true)); });
         }
 
         var store = new InMemoryBrinoRexPendingApprovalStore();
         var dispatcher = new DefaultBrinoRexToolDispatcher(registry, registry, permissionPolicy: new DefaultBrinoRexAgentPermissionPolicy(), pendingApprovalStore: store);
+        await using var queue = new SxAgentReviewQueueModel();
+        await queue.InitializeAsync(new SxPresentationModelContext(new ServiceCollection().AddSingleton<IBrinoRexPendingApprovalStore>(store).BuildServiceProvider()));
 
         var refused = await dispatcher.DispatchAsync(new BrinoRexToolCall("a", "wipe"));
         Assert.Equal("PermissionDenied", refused.ErrorCode);
 
-        var parked = await dispatcher.DispatchAsync(new BrinoRexToolCall("b", "publish"));
-        Assert.Equal("ApprovalRequired", parked.ErrorCode);
-        Assert.Empty(runs);
-
+        // The risky call waits in the review queue; approving it with changed arguments runs it with them.
+        var held = dispatcher.DispatchAsync(new BrinoRexToolCall("b", "publish", new JsonObject { ["to"] = "draft" })).AsTask();
         Assert.True((await dispatcher.DispatchAsync(new BrinoRexToolCall("c", "rename"))).Succeeded);
-        var approved = await dispatcher.ApproveAsync(Assert.Single(store.Pending).Id);
-        Assert.True(approved!.Succeeded);
-        Assert.Equal(new[] { "rename", "publish" }, runs);
+        Assert.False(held.IsCompleted);
+        var approval = Assert.Single(queue.PendingApprovals).ApprovalId;
+        queue.SetArgumentsDraft(approval, """{"to":"live"}""");
+        await queue.ApproveWithChangesAsync(approval);
+        Assert.True((await held.WaitAsync(TimeSpan.FromSeconds(10))).Succeeded);
+        Assert.Equal(new[] { "rename", "publish live" }, runs);
+
+        // A denial answers the held call with the user's reason.
+        var denied = dispatcher.DispatchAsync(new BrinoRexToolCall("d", "publish")).AsTask();
+        approval = Assert.Single(queue.PendingApprovals).ApprovalId;
+        queue.SetDenyReason(approval, "not before Monday");
+        await queue.DenyAsync(approval);
+        var refusal = await denied.WaitAsync(TimeSpan.FromSeconds(10));
+        Assert.Equal("PermissionDenied", refusal.ErrorCode);
+        Assert.Contains("not before Monday", refusal.Error);
+        Assert.Equal(2, runs.Count);
         Assert.Empty(store.Pending);
+    }
+
+    [Fact]
+    public async Task Mcp_tools_call_in_a_bound_session_runs_the_capability_in_that_sessions_scope()
+    {
+        var root = new ServiceCollection()
+            .AddScoped<IThemeState, ThemeState>()
+            .AddBrinoRexAgentWorkspace()
+            .BuildServiceProvider(validateScopes: true);
+        root.GetRequiredService<IBrinoRexAgentCapabilityRegistry>().Register(new ReflectionCapabilityProvider(
+            typeof(ThemeAgentCapabilities), new BrinoRexAgentCapabilityActivation(true, null, typeof(ThemeAgentCapabilities))));
+        // The page a run's session is bound to, and an MCP request in its own scope.
+        var page = root.CreateScope().ServiceProvider;
+        using var binding = root.GetRequiredService<IBrinoRexMcpSessionScopeRegistry>().Bind("session-1", page, null);
+        var endpoint = root.CreateScope().ServiceProvider.GetRequiredService<BrinoRexMcpHttpEndpoint>();
+
+        var (_, reply, _) = await endpoint.HandleJsonAsync("""{"jsonrpc":"2.0","id":1,"method":"tools/call","params":{"name":"set-mode","arguments":{"mode":"Dark"}}}""", "session-1");
+
+        Assert.False(JsonNode.Parse(reply!)!["result"]!["isError"]!.GetValue<bool>(), reply);
+        Assert.Equal(ThemeMode.Dark, page.GetRequiredService<IThemeState>().Mode);
     }
 
     [Fact]

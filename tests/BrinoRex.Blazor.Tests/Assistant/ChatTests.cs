@@ -26,7 +26,7 @@ public class ChatTests : AssistantTestContext
 
         foreach (var text in new[] { "  When is the release?  ", "   ", "And the notes?" })
         {
-            cut.Find(".sx-chat__composer textarea").Change(text);
+            cut.Find(".sx-chat__composer textarea").Input(text);
             cut.Render(p => p.Add(x => x.Draft, draft));
             cut.Find(".sx-chat__composer button").Click();
         }

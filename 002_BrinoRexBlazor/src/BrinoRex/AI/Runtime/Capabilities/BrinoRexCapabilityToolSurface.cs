@@ -8,7 +8,7 @@ namespace BrinoRex.AI.Runtime.Capabilities;
 /// <summary>
 /// The capability registry seen as tools: every capability becomes a tool of the same name, and a
 /// tool call runs the capability on its owner (the bound owner, the one the activator resolves, or
-/// the service of the owner type).
+/// the service of the owner type, from the run's scope when one is pushed).
 /// </summary>
 public sealed class BrinoRexCapabilityToolSurface : IBrinoRexToolRegistry, IBrinoRexToolExecutor, IBrinoRexAgentCapabilityExporter
 {
@@ -49,7 +49,7 @@ public sealed class BrinoRexCapabilityToolSurface : IBrinoRexToolRegistry, IBrin
         {
             owner = _activator is not null
                 ? await _activator.ResolveOwnerAsync(descriptor, cancellationToken).ConfigureAwait(false)
-                : _services?.GetService(descriptor.Activation.OwnerType);
+                : (BrinoRexAgentRunScope.Current ?? _services)?.GetService(descriptor.Activation.OwnerType);
         }
 
         if (owner is null && !IsStaticOwner(descriptor))

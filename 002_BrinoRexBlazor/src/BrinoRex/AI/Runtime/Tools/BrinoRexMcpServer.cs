@@ -158,6 +158,8 @@ public sealed class BrinoRexMcpServer
 
         BrinoRexToolResult result;
         var scope = _sessionScopeRegistry?.Find(sessionId);
+        // A bound session's call runs in the scope of the run that owns it, so owners resolve there.
+        using var runScope = scope is null ? null : BrinoRexAgentRunScope.Push(scope.Services);
         if (scope?.ToolSurface is IBrinoRexToolExecutor executor && scope.ToolSurface.Find(name!) is not null)
             result = await executor.ExecuteAsync(call, cancellationToken).ConfigureAwait(false);
         else
