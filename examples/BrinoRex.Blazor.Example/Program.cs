@@ -50,7 +50,7 @@ builder.Services.AddSingleton<IAdminConfigStorage>(_ => new InMemoryAdminConfigS
     [new AdminServer { Name = "Keycloak (stand-in)", Type = ServerType.Keycloak, BaseUrl = "http://keycloak.stub", DefaultRealm = "brinorex", IsDefault = true },
      new AdminServer { Name = "Data server (stand-in)", Type = ServerType.DataServer, BaseUrl = "http://dataserver.stub" }]));
 // Admin data screens: the data/sync server they administer is the in-memory stand-in from stubs/.
-builder.Services.AddSingleton<InMemoryDataServer>();
+builder.Services.AddSingleton(_ => InMemoryDataServer.FromJsonFile("http://dataserver.stub", Path.Combine(AppContext.BaseDirectory, "data-seed.json")));
 builder.Services.AddSingleton<IDataServerAdminService>(sp => sp.GetRequiredService<InMemoryDataServer>());
 builder.Services.AddSingleton<IAdminUserService2>(sp => sp.GetRequiredService<InMemoryDataServer>());
 builder.Services.AddScoped<AdminContextService>();

@@ -13,5 +13,9 @@ internal static class TestAssemblySetup
         BunitContext.DefaultWaitTimeout = TimeSpan.FromSeconds(30);
         ThreadPool.GetMinThreads(out var workers, out var io);
         ThreadPool.SetMinThreads(Math.Max(workers, Environment.ProcessorCount * 4), io);
+        // The library's texts, which AddNextDesignSystemWithAspNetCore registers process-wide: registered
+        // before any test, so a class calling the registration can't change texts under another's render.
+        BrinoRex.Blazor.BlazorLocaleExtensions.AddBlazorLocales();
+        BrinoRex.Blazor.BrinoRexResources.Initialize();
     }
 }

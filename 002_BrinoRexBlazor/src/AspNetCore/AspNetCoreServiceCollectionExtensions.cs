@@ -78,6 +78,8 @@ public static class AspNetCoreServiceCollectionExtensions
         services.TryAddScoped<IVirtualInputService, SxVirtualInputService>();
         services.TryAddScoped<IInteractionMapService, SxInteractionMapService>();
         services.TryAddScoped<IDiagnosticsNavigationService, SxDiagnosticsNavigationService>();
+        // IStringLocalizer<T>, which admin pages (the data browser) inject.
+        services.AddLocalization();
         services.AddScoped<BrinoRexLocalizer>();
         services.AddScoped<IBrinoRexLocalizer>(sp => sp.GetRequiredService<BrinoRexLocalizer>());
         services.TryAddSingleton<ILanguageProvider, DefaultLanguageProvider>();

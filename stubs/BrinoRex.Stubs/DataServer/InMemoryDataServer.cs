@@ -29,6 +29,25 @@ public sealed class InMemoryDataServer : IDataServerAdminService, IAdminUserServ
     /// <summary>A manifest: the tables it creates in its namespace.</summary>
     public sealed record SyncSchemaManifest(string ManifestId, string Namespace, string Version, IReadOnlyList<string> Tables, string? DisplayName = null, string? Description = null);
 
+    /// <summary>
+    /// A server whose tables and rows at <paramref name="baseUrl"/> come from a JSON file:
+    /// {"namespace": {"table": [{"rowId", "userId", "data": {...}}]}}.
+    /// </summary>
+    public static InMemoryDataServer FromJsonFile(string baseUrl, string path)
+    {
+        var server = new InMemoryDataServer();
+        using var document = JsonDocument.Parse(File.ReadAllText(path));
+        foreach (var ns in document.RootElement.EnumerateObject())
+            foreach (var table in ns.Value.EnumerateObject())
+            {
+                server.UpsertManagedTableAsync(baseUrl, new ManagedTableUpsertRequest(ns.Name, table.Name, "user", "private", null, null,
+                    "last_write_wins", true, true, null, null, null, null, true, null, null, "off", [], [], null)).GetAwaiter().GetResult();
+                foreach (var row in table.Value.EnumerateArray())
+                    server.PutRow(baseUrl, ns.Name, table.Name, row.GetProperty("rowId").GetString()!, row.GetProperty("userId").GetString()!, row.GetProperty("data"));
+            }
+        return server;
+    }
+
     private ServerState State(string baseUrl)
     {
         if (string.IsNullOrWhiteSpace(baseUrl)) throw new ArgumentException("A base URL is required.", nameof(baseUrl));
@@ -101,6 +120,23 @@ public sealed class InMemoryDataServer : IDataServerAdminService, IAdminUserServ
             };
             rows.Add(row);
             return row;
+        }
+    }
+
+    /// <summary>The server's totals: namespaces, tables, user rows and the bytes of stored row data.</summary>
+    public Task<DataServerOverview> GetOverviewAsync(string baseUrl)
+    {
+        var state = State(baseUrl);
+        lock (state.Gate)
+        {
+            var rows = state.Rows.Values.SelectMany(r => r).ToList();
+            return Task.FromResult(new DataServerOverview
+            {
+                TotalNamespaces = state.Tables.Keys.Select(k => k.Ns).Distinct().Count(),
+                TotalTables = state.Tables.Count,
+                TotalUserDataRows = rows.Count(r => r.Source == "user"),
+                DbSizeBytes = rows.Sum(r => (long)System.Text.Encoding.UTF8.GetByteCount(r.DataJson))
+            });
         }
     }
 

@@ -1,4 +1,5 @@
 using Bunit;
+using BrinoRex.Blazor.AspNetCore;
 using BrinoRex.Blazor.Components.Admin.Pages;
 using BrinoRex.Blazor.Components.Admin.Services;
 using BrinoRex.Core;
@@ -9,7 +10,7 @@ using Xunit;
 
 namespace BrinoRex.Blazor.Tests.AdminData;
 
-public class DataBrowserTests : BunitContext
+public class DataBrowserTests : BunitContext, IAsyncLifetime
 {
     private const string Url = "http://data.test";
     private readonly BrinoRexLocalizer _l = new();
@@ -20,8 +21,14 @@ public class DataBrowserTests : BunitContext
         JSInterop.Mode = JSRuntimeMode.Loose;
         Services.AddSingleton<IBrinoRexLocalizer>(_l);
         Services.AddSingleton<IAdminUserService2>(_server);
-        Services.AddLocalization();
+        // The host's registration (it registers the localization the page injects).
+        Services.AddNextDesignSystemWithAspNetCore();
     }
+
+    public Task InitializeAsync() => Task.CompletedTask;
+
+    // Some registered services only implement IAsyncDisposable.
+    Task IAsyncLifetime.DisposeAsync() => base.DisposeAsync().AsTask();
 
     private async Task SeedAsync()
     {

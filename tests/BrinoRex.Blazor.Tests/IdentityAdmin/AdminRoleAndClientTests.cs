@@ -81,6 +81,6 @@ public class AdminRoleAndClientTests : AdminTestContext
         }
 
         cut.WaitForAssertion(() => Assert.Contains("already", cut.Markup, StringComparison.OrdinalIgnoreCase));
-        Assert.Equal(["demo-app"], registered);
+        Assert.Equal(["demo-app.nativeclients"], registered);
     }
 }

@@ -92,20 +92,20 @@ public class AdminServicesTests
         var provisioner = new BrinoRexClientProvisioner(context, clients);
 
         var result = await provisioner.RegisterAsync(" Demo App ", null, null, BrinoRexClientAppType.Native);
-        Assert.Equal("demo-app", result.ClientId);
-        Assert.Contains("demo-app://callback", result.RedirectUris);
-        await Assert.ThrowsAsync<InvalidOperationException>(() => provisioner.RegisterAsync("demo-app", null, null, BrinoRexClientAppType.Web));
+        Assert.Equal("demo-app.nativeclients", result.ClientId);
+        Assert.Contains("demo-app.nativeclients://callback", result.RedirectUris);
+        await Assert.ThrowsAsync<InvalidOperationException>(() => provisioner.RegisterAsync("demo-app", null, null, BrinoRexClientAppType.Native));
         await Assert.ThrowsAsync<ArgumentException>(() => provisioner.RegisterAsync("  ", null, null, BrinoRexClientAppType.Web));
 
         var server = clients.GetServer(Keycloak.BaseUrl);
         var client = (await server.GetClientsAsync("demo")).Single();
-        client.RedirectUris = ["demo-app://callback"];
+        client.RedirectUris = ["demo-app.nativeclients://callback"];
         await server.UpdateClientAsync("demo", client.Id, client);
-        await provisioner.RegisterAsync("site", "Site", null, BrinoRexClientAppType.Web);
+        Assert.Equal("brinorex-site", (await provisioner.RegisterAsync("site", "Site", null, BrinoRexClientAppType.Web)).ClientId);
 
         var repair = await provisioner.RepairAsync();
         Assert.Equal(1, repair.CheckedCount);
-        Assert.Equal(["demo-app"], repair.UpdatedClientIds);
+        Assert.Equal(["demo-app.nativeclients"], repair.UpdatedClientIds);
         Assert.Equal(0, (await provisioner.RepairAsync()).UpdatedCount);
     }
 }

@@ -1,5 +1,6 @@
 using Bunit;
 using BrinoRex.Blazor.Components.Admin;
+using BrinoRex.Identity.Admin.Keycloak.Models;
 using P = BrinoRex.Identity.Admin.Providers;
 using Microsoft.AspNetCore.Components.Web;
 using Xunit;
@@ -36,6 +37,7 @@ public class AdminUserTests : AdminTestContext
         var cut = Render<SxAdminUserEditor>(p => p
             .Add(x => x.IsNewUser, true)
             .Add(x => x.OnSave, u => saved = u));
+        Assert.All(cut.FindAll("input[type=password]"), i => Assert.Equal("", i.GetAttribute("value") ?? ""));
 
         cut.FindAll("button").Single(b => b.TextContent.Contains("Create") || b.TextContent.Contains("Save")).Click();
         Assert.Null(saved);
@@ -43,6 +45,27 @@ public class AdminUserTests : AdminTestContext
         cut.FindAll("input").First().Input("carol");
         cut.FindAll("button").Single(b => b.TextContent.Contains("Create") || b.TextContent.Contains("Save")).Click();
         cut.WaitForAssertion(() => Assert.Equal("carol", saved?.Username));
+    }
+
+    [Fact]
+    public async Task User_dialogs_keep_what_is_typed_and_save_roles_to_the_server()
+    {
+        await Server.CreateRealmRoleAsync("demo", new RoleRepresentation { Name = "editor" });
+        var id = await Server.CreateUserAsync("demo", new UserRepresentation { Username = "gail", Email = "gail@x.test" });
+        var cut = Render<SxAdminUserListConnected>();
+        cut.WaitForAssertion(() => Assert.Contains("gail@x.test", cut.Markup));
+
+        // Each click in a dialog re-renders it, passing the same user again.
+        cut.Find("button[title='Reset Password']").Click();
+        cut.Find(".sx-admin-reset-password input[type=password]").Change("s3cret");
+        cut.Find(".sx-admin-reset-password").Click();
+        Assert.Equal("s3cret", cut.Find(".sx-admin-reset-password input[type=password]").GetAttribute("value"));
+
+        await cut.Find("button[title='Manage Roles']").ClickAsync(new());
+        cut.WaitForElements(".sx-admin-user-roles-item").Single(i => i.TextContent.Contains("editor")).Click();
+        cut.Find(".sx-admin-user-roles button.sx-btn--outline:not([disabled])").Click();
+        cut.FindAll("button").Single(b => b.TextContent.Contains("Save Roles")).Click();
+        cut.WaitForAssertion(() => Assert.Contains("editor", Server.GetUserRealmRolesAsync("demo", id).Result.Select(r => r.Name)));
     }
 
     [Fact]

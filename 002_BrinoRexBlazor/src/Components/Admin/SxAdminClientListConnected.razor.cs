@@ -1070,7 +1070,8 @@ public class SxAdminClientListConnected : ComponentBase, IDisposable
         await RefreshClients();
     }
 
-    private async Task RefreshClients()
+    /// <summary>Reloads the realm's clients (e.g. after a client was registered elsewhere on the page).</summary>
+    public async Task RefreshClients()
     {
         // Without a provider there is nothing to load. Loading is cleared so the spinner does not
         // stay up forever, and the client list is left unchanged.

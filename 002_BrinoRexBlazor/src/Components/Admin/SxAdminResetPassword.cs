@@ -16,6 +16,7 @@ public class SxAdminResetPassword : ComponentBase
     /// </summary>
     private bool _temporary = true;
     private string? _validationError;
+    private AdminUser? _previousUser;
 
     /// <summary>
     /// Gets or sets the user getting password reset.
@@ -54,12 +55,13 @@ public class SxAdminResetPassword : ComponentBase
     public string? Style { get; set; }
 
     /// <summary>
-    /// Runs on first render and again whenever the parent supplies parameters. Each time it wipes
-    /// both typed passwords, the error and the temporary flag, so a parent re-render mid-entry
-    /// clears the form.
+    /// Clears both typed passwords, the error and the temporary flag only when a different User
+    /// arrives, so a parent re-render mid-entry (a dialog passing the same User again) keeps the form.
     /// </summary>
     protected override void OnParametersSet()
     {
+        if (User == _previousUser) return;
+        _previousUser = User;
         _password = "";
         _confirmPassword = "";
         _temporary = true;

@@ -45,6 +45,9 @@ public class SxAdminUserRoles : ComponentBase
     private Dictionary<string, List<AdminRole>> _addedClientRoles = [];
     private Dictionary<string, List<AdminRole>> _removedClientRoles = [];
 
+    private AdminUser? _previousUser;
+    private List<AdminRole>? _previousRealmRoles;
+
     /// <summary>
     /// Per-client dictionaries can keep a key with an empty list after changes cancel out, so each
     /// value is checked rather than the dictionary count.
@@ -105,12 +108,15 @@ public class SxAdminUserRoles : ComponentBase
     }
 
     /// <summary>
-    /// Rebuilds the assigned lists from User and clears every pending add and remove, so any
-    /// re-render of the parent that sets parameters again discards unsaved moves. Selection sets
-    /// and search text are kept across calls.
+    /// Rebuilds the assigned lists from User and clears every pending add and remove only when a
+    /// different User (or a newly loaded role list) arrives, so a parent re-render that passes the
+    /// same ones again keeps unsaved moves. Selection sets and search text are kept across calls.
     /// </summary>
     protected override void OnParametersSet()
     {
+        if (User == _previousUser && AvailableRealmRoles == _previousRealmRoles) return;
+        _previousUser = User;
+        _previousRealmRoles = AvailableRealmRoles;
         if (User != null)
         {
             // Each role name is matched by Name against AvailableRealmRoles; a name with no match

@@ -17,7 +17,7 @@ public partial class SxAdminDataBrowserPage : LocalizedComponentBase
     // ---- Dependencies
     [Inject] private IAdminUserService2 Svc { get; set; } = null!;
     /// <summary>
-    /// Nullable, so text lookups must allow for no localizer being injected.
+    /// Registered by AddNextDesignSystemWithAspNetCore (AddLocalization).
     /// </summary>
     [Inject] private IStringLocalizer<AdminResources>? Localizer { get; set; }
 

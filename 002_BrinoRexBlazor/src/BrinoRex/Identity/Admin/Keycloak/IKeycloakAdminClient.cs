@@ -49,3 +49,23 @@ public interface IKeycloakAdminClientFactory
 {
     IKeycloakAdminClient Create(AdminServer server);
 }
+
+/// <summary>Connection test of an admin server entry that points at a Keycloak server.</summary>
+public static class KeycloakAdminClientFactoryExtensions
+{
+    /// <summary>Reads the realm roles of the entry's realm (its default realm, else its auth realm); a failure is a failed result.</summary>
+    public static async Task<ConnectionTestResult> TestConnectionAsync(this IKeycloakAdminClientFactory factory, AdminServer server)
+    {
+        var watch = System.Diagnostics.Stopwatch.StartNew();
+        var realm = !string.IsNullOrWhiteSpace(server.DefaultRealm) ? server.DefaultRealm : server.Auth.Realm ?? "";
+        try
+        {
+            var roles = await factory.Create(server).GetRealmRolesAsync(realm);
+            return ConnectionTestResult.Succeeded(watch.ElapsedMilliseconds, info: new() { ["realm"] = realm, ["realm roles"] = roles.Count.ToString() });
+        }
+        catch (Exception ex)
+        {
+            return ConnectionTestResult.Failed(ex.Message);
+        }
+    }
+}

@@ -74,8 +74,9 @@ public sealed class BrinoRexClientProvisioner : IBrinoRexClientProvisioner, IBri
 
     public async Task<BrinoRexClientProvisioningResult> RegisterAsync(string appKey, string? displayName, string? description, BrinoRexClientAppType appType)
     {
-        var clientId = NormalizeAppKey(appKey ?? "");
-        if (clientId.Length == 0) throw new ArgumentException("The app key needs at least one letter or digit.", nameof(appKey));
+        var key = NormalizeAppKey(appKey ?? "");
+        if (key.Length == 0) throw new ArgumentException("The app key needs at least one letter or digit.", nameof(appKey));
+        var clientId = appType == BrinoRexClientAppType.Native ? $"{key}.nativeclients" : $"brinorex-{key}";
         var (client, realm) = await ConnectAsync();
 
         var existing = await client.GetClientsAsync(realm);
