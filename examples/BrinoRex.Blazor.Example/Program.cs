@@ -30,8 +30,10 @@ builder.Services.AddRazorComponents()
     .AddInteractiveServerComponents();
 
 builder.Services.AddNextDesignSystemWithAspNetCore();
-// Desktop, device emulation and notifications (/desktop page).
-builder.Services.AddBrinoRexDesktop();
+// Desktop, device emulation and notifications (/desktop page), with widgets made of the library's own components.
+builder.Services.AddBrinoRexDesktop()
+    .AddBrinoRexWidget(new SxWidgetDefinition { Id = "calendar", DisplayName = "Calendar", Icon = "calendar", DefaultSize = WidgetSize.Large, Render = SxWidgetRender.Surface<SxCalendar>() })
+    .AddBrinoRexWidget(new SxWidgetDefinition { Id = "sync-status", DisplayName = "Sync status", Icon = "arrows-rotate", DefaultSize = WidgetSize.Wide, Render = SxWidgetRender.Surface<SxSyncStatusPanel>() });
 
 // Sync (/sync page): the stand-in sync server from stubs/, the local copy of the synced tables, the status service.
 builder.Services.AddSingleton<ISyncServer>(_ => InMemorySyncServer.FromJsonFile(Path.Combine(AppContext.BaseDirectory, "sync-seed.json")));
@@ -66,9 +68,11 @@ builder.Services.AddSingleton<IBrinoRexAgentDirectory, InMemoryBrinoRexAgentDire
 
 // Agent workspace and assistant, answered by the language-model stand-in from stubs/.
 builder.Services.AddSingleton<IChatClient, ToolCallingChatClient>();
+// The diagnostics UI operator plans with its own provider, served by the planning stand-in.
+builder.Services.AddKeyedSingleton<IChatClient, UiPlannerChatClient>(StandInModelSettings.UiPlannerProviderId);
 builder.Services.AddSingleton<IAiConfigService, StandInModelSettings>();
 builder.Services.AddBrinoRexAgentWorkspace();
-builder.Services.AddBrinoRexAssistant();
+builder.Services.AddBrinoRexAssistant(options => options.DiagnosticsPlannerProviderId = StandInModelSettings.UiPlannerProviderId);
 // The pages the agent may open (navigate-to-page, available-pages).
 builder.Services.AddBrinoRexAgentNavigablePage("/", "Home")
     .AddBrinoRexAgentNavigablePage("/desktop", "Desktop")

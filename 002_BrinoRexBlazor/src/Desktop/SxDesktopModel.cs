@@ -196,7 +196,7 @@ public sealed class SxDesktopModel : SxComponentModel, ISxDeviceView
         _currentColumns = ActiveProfile.IsResponsive ? _mediumColumns : ActiveProfile.Columns;
     }
 
-    protected override ValueTask OnInitializeAsync(
+    protected override async ValueTask OnInitializeAsync(
         SxPresentationModelContext context,
         CancellationToken cancellationToken)
     {
@@ -213,6 +213,14 @@ public sealed class SxDesktopModel : SxComponentModel, ISxDeviceView
                 _preferenceNotifier.PreferenceChanged -= HandlePreferenceChanged);
         }
 
+        // The synchronous reads below see only what the store holds in memory; a browser store
+        // keeps these keys in localStorage, so they are read into it first.
+        if (_preferences is IAsyncUserPreferences asyncPreferences)
+        {
+            await asyncPreferences.GetAsync(ViewKey(), string.Empty, cancellationToken);
+            await asyncPreferences.GetAsync(LayoutKey(_activeProfileId), string.Empty, cancellationToken);
+        }
+
         // View settings are loaded before the orientation is clamped and the layout is activated,
         // because both read the restored orientation, fit mode and layout mode.
         LoadView();
@@ -220,7 +228,6 @@ public sealed class SxDesktopModel : SxComponentModel, ISxDeviceView
             ActiveProfile,
             _orientations.GetValueOrDefault(_activeProfileId));
         ActivateProfileLayout();
-        return ValueTask.CompletedTask;
     }
 
     public IReadOnlyList<DesktopPageState> Pages => CurrentLayout.Pages;

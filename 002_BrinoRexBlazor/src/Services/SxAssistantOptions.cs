@@ -13,6 +13,9 @@ public sealed class SxAssistantOptions
     /// <summary>Provider id used to pick the assistant backend (e.g. cli, ollama-primary).</summary>
     public string? PreferredProviderId { get; set; }
 
+    /// <summary>Provider id of the model that plans the diagnostics UI operator's work; the primary provider when unset.</summary>
+    public string? DiagnosticsPlannerProviderId { get; set; }
+
     /// <summary>
     /// When a preferred backend id is set but its <c>ChatSession</c> is not constructible,
     /// allow scripted-only chat instead of failing resolution.

@@ -426,8 +426,12 @@ export function getInteractionMap(request) {
         visible: isVisible(f)
     }));
 
+    // The open page's own controls (inside <main>) come before the shell's, so the budget cuts
+    // the shell's chrome rather than the page.
+    const main = root.querySelector('main');
+    const pageFirst = main ? [...scanned.filter(el => main.contains(el)), ...scanned.filter(el => !main.contains(el))] : scanned;
     const controls = fitToBudget(
-        scanned.filter(visibleOnly).slice(0, request.maxControls ?? 80).map(controlInfo),
+        pageFirst.filter(visibleOnly).slice(0, request.maxControls ?? 80).map(controlInfo),
         request.maxPayloadBytes ? Math.floor(request.maxPayloadBytes / 2) : 0).items;
 
     const staticPages = request.includeStaticPages === false ? [] : navigation

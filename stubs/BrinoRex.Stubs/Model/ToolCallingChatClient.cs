@@ -74,7 +74,7 @@ public sealed class ToolCallingChatClient : IChatClient
     {
     }
 
-    /// <summary>Arguments written as <c>name=value</c> (or <c>name="two words"</c>) for the tool's declared properties.</summary>
+    /// <summary>Arguments written as <c>name=value</c> (or <c>name="two words"</c>, <c>name='with "quotes"'</c>) for the tool's declared properties.</summary>
     private static Dictionary<string, object?> ParseArguments(string text, AIFunctionDeclaration tool)
     {
         var arguments = new Dictionary<string, object?>(StringComparer.Ordinal);
@@ -83,7 +83,7 @@ public sealed class ToolCallingChatClient : IChatClient
 
         foreach (var property in properties.EnumerateObject())
         {
-            var match = Regex.Match(text, $@"(?<![\w-]){Regex.Escape(property.Name)}\s*[=:]\s*(?:""(?<v>[^""]*)""|(?<v>[^\s,;]+))", RegexOptions.IgnoreCase);
+            var match = Regex.Match(text, $@"(?<![\w-]){Regex.Escape(property.Name)}\s*[=:]\s*(?:""(?<v>[^""]*)""|'(?<v>[^']*)'|(?<v>[^\s,;]+))", RegexOptions.IgnoreCase);
             if (!match.Success)
                 continue;
             var raw = match.Groups["v"].Value;

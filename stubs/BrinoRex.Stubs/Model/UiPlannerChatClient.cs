@@ -19,9 +19,12 @@ public sealed class UiPlannerChatClient : IChatClient
         var start = text.IndexOf('{');
         var context = start < 0 ? null : JsonNode.Parse(text[start..]) as JsonObject;
         var words = Words(task);
+        var quoted = Regex.Match(task, "\"([^\"]+)\"");
 
+        // Quoted text is typed, so only a control that takes typing can receive it.
         var control = Objects(context, "controls")
             .Where(c => c["selector"] is not null || c["objectId"] is not null)
+            .Where(c => !quoted.Success || c["actions"] is not JsonArray actions || actions.Any(a => a?.ToString() == "type"))
             .Select(c => (Control: c, Score: Words(c["name"]?.ToString()).Count(words.Contains)))
             .Where(c => c.Score > 0)
             .OrderByDescending(c => c.Score)
@@ -37,7 +40,6 @@ public sealed class UiPlannerChatClient : IChatClient
         var reply = new JsonObject { ["operationKind"] = "virtualInput", ["targetRoute"] = page, ["confidence"] = control is null && page is null ? 0.2 : 0.8 };
         if (control is not null)
         {
-            var quoted = Regex.Match(task, "\"([^\"]+)\"");
             var target = control["objectId"] is { } id ? new JsonObject { ["objectId"] = id.ToString() } : new JsonObject { ["selector"] = control["selector"]!.ToString() };
             var action = quoted.Success
                 ? new JsonObject { ["type"] = "type", ["target"] = target, ["text"] = quoted.Groups[1].Value }

@@ -51,6 +51,19 @@ public class DesktopTests : DesktopAppTestContext
     }
 
     [Fact]
+    public void A_layout_saved_in_the_browser_comes_back_after_a_reload()
+    {
+        // What an earlier visit saved: the browser store keeps the desktop's layout in localStorage.
+        JSInterop.Setup<string?>("localStorage.getItem", "sx.desktop.t-reload.native.layout").SetResult(
+            """{"Version":1,"Pages":[{"PageId":"p1","Widgets":[{"InstanceId":"w1","DefinitionId":"notes","Size":"Wide","Column":1,"Row":0}]}]}""");
+
+        var (cut, model) = RenderDesktop("t-reload");
+
+        cut.WaitForAssertion(() => Assert.Contains("Notes:w1", cut.Markup));
+        Assert.Equal(1, model.WidgetCount);
+    }
+
+    [Fact]
     public void Each_profile_keeps_its_own_layout()
     {
         var (cut, model) = RenderDesktop("t-profiles", emulation: true);

@@ -84,6 +84,39 @@ public class NotificationTests : DesktopAppTestContext
     }
 
     [Fact]
+    public async Task Three_quick_notifications_all_reach_the_companion_state_file()
+    {
+        var directory = Path.Combine(Path.GetTempPath(), "brinorex-quick-" + Guid.NewGuid().ToString("N"));
+        try
+        {
+            // Another global entry (a taskbar badge, say) takes its time with the first change.
+            Services.AddScoped<IBrinoRexNotificationGlobalEntryPresenter, SlowFirstEntry>();
+            Services.AddScoped<IBrinoRexNotificationGlobalEntryPresenter>(_ => new CompanionNotificationSnapshotPresenter("demo.quick", directory));
+            var center = Services.GetRequiredService<IBrinoRexNotificationCenter>();
+            await Services.GetRequiredService<IBrinoRexNotificationGlobalEntryCoordinator>().StartAsync();
+
+            foreach (var title in new[] { "One", "Two", "Three" })
+                center.Publish(Item(title));
+
+            await Task.Delay(1000);
+            var state = await BrinoRexNotificationGlobalEntryStateFile.ReadAsync("demo.quick", directory);
+            Assert.Equal((3, "Three"), (state!.ActiveCount, state.LatestTitle));
+        }
+        finally
+        {
+            if (Directory.Exists(directory)) Directory.Delete(directory, true);
+        }
+    }
+
+    private sealed class SlowFirstEntry : IBrinoRexNotificationGlobalEntryPresenter
+    {
+        public string EntryId => "slow";
+
+        public Task UpdateAsync(BrinoRexNotificationGlobalEntryState state, CancellationToken cancellationToken = default)
+            => Task.Delay(state.ActiveCount == 1 ? 300 : 0, cancellationToken);
+    }
+
+    [Fact]
     public async Task Companion_snapshot_presenter_writes_the_summary_the_companion_reads()
     {
         var directory = Path.Combine(Path.GetTempPath(), "brinorex-companion-" + Guid.NewGuid().ToString("N"));

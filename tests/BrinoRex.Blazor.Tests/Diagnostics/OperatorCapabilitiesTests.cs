@@ -14,6 +14,7 @@ using BrinoRex.AI.Providers;
 using BrinoRex.Core.Services;
 using BrinoRex.Stubs.Model;
 using BrinoRex.Blazor.AspNetCore;
+using Microsoft.Extensions.AI;
 
 namespace BrinoRex.Blazor.Tests.Diagnostics;
 
@@ -75,33 +76,31 @@ public class OperatorCapabilitiesTests
         Assert.Empty(screen.Actions);
         Assert.Equal("failed", Assert.Single(audit.GetSnapshot().Records).Status);
     }
-    private sealed class PlannerConfig : IAiConfigService
-    {
-        public IReadOnlyList<AiProviderSettings> Providers { get; } = [new AiProviderSettings("planner", "Planner stand-in")];
-
-        public string? PrimaryProviderId => "planner";
-    }
-
     [Fact]
-    public async Task Without_a_plan_the_model_plans_from_the_page_controls_and_the_input_runs()
+    public async Task Without_a_plan_the_planner_the_host_joins_picks_the_page_from_the_route_catalog_and_types_into_its_field()
     {
-        var services = new ServiceCollection()
-            .AddSingleton<IAiConfigService, PlannerConfig>()
-            .AddSingleton<ChatHarnessFactory>((context, dispatcher) => new MeaiChatHarness(context.ProviderId!, new UiPlannerChatClient(), dispatcher, context.Model, context.HarnessId))
-            .AddScoped<IAgentBackendFactory, AgentBackendFactory>()
-            .BuildServiceProvider().CreateScope().ServiceProvider;
-        var screen = new OrdersScreen();
-        var audit = new DiagnosticsOperationAuditService();
-        var planner = new ModelDiagnosticsUiPlanCompleter(services.GetRequiredService<IAgentBackendFactory>(), routePolicy: BrinoRexRoutePolicy.Adjusting);
-        var operatorCapabilities = new DiagnosticsUiOperatorCapabilities(screen, screen, null, null, audit, null, planner);
+        // Registered as the example host does: the assistant's model, and the planning stand-in as the operator's planner.
+        await using var ctx = new BunitContext();
+        ctx.Services.AddNextDesignSystemWithAspNetCore()
+            .AddSingleton<IChatClient, ToolCallingChatClient>()
+            .AddKeyedSingleton<IChatClient, UiPlannerChatClient>(StandInModelSettings.UiPlannerProviderId)
+            .AddSingleton<IAiConfigService, StandInModelSettings>()
+            .AddBrinoRexAgentWorkspace()
+            .AddBrinoRexAssistant(options => options.DiagnosticsPlannerProviderId = StandInModelSettings.UiPlannerProviderId)
+            .AddBrinoRexAgentNavigablePage("/orders", "Orders");
+        // The open /orders page as the browser module reads it, and the input it plays.
+        var page = ctx.JSInterop.SetupModule("./_content/BrinoRex.Blazor/js/sx-virtual-input.js");
+        page.Setup<InteractionMapResult>("getInteractionMap", _ => true).SetResult(new InteractionMapResult(true, new InteractionPageInfo("/orders"), [], [], [],
+            [new InteractionControlInfo("Customer", Role: "textbox", Selector: "#customer", Actions: ["type", "click"])], []));
+        page.Setup<VirtualInputSequenceResult>("executeSequence", _ => true).SetResult(new VirtualInputSequenceResult(true, []));
 
-        var result = await operatorCapabilities.RunDiagnosticsUiTaskAsync("Type \"Ada\" as the orders customer", operationKind: "virtualInput");
+        var result = await ctx.Services.GetRequiredService<DiagnosticsUiOperatorCapabilities>().RunDiagnosticsUiTaskAsync("Type \"Ada\" as the orders customer");
 
         Assert.True(result["succeeded"]!.GetValue<bool>(), result.ToJsonString());
         Assert.Equal("/orders", result["targetRoute"]!.GetValue<string>());
-        var typed = Assert.Single(screen.Actions);
+        var typed = Assert.Single(((VirtualInputSequenceRequest)page.VerifyInvoke("executeSequence").Arguments[0]!).Actions);
         Assert.Equal(("type", "#customer", "Ada"), (typed.TypeOrDefault(), typed.Target!.Selector, typed.Text));
-        Assert.Equal("succeeded", Assert.Single(audit.GetSnapshot().Records).Status);
+        Assert.Equal("succeeded", Assert.Single(ctx.Services.GetRequiredService<IDiagnosticsOperationAuditService>().GetSnapshot().Records).Status);
     }
     [Fact]
     public async Task The_workspace_registration_offers_the_operator_and_the_diagnostics_assistant_refuses_a_blank_task()

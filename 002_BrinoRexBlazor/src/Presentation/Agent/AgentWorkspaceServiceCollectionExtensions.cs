@@ -197,7 +197,7 @@ public static class AgentWorkspaceServiceCollectionExtensions
                 : new ModelDiagnosticsUiPlanCompleter(
                     backendFactory,
                     sp.GetService<IBrinoRexAgentPermissionPolicy>(),
-                    null,
+                    sp.GetService<SxAssistantOptions>()?.DiagnosticsPlannerProviderId,
                     null,
                     BrinoRexRoutePolicy.Adjusting,
                     executionSurface: "diagnostics-ui-operator",

@@ -248,13 +248,15 @@ public sealed class BrinoRexNotificationPresentationCoordinator(
 
 /// <summary>
 /// While started, sends the center's summary (counts, latest notification) to every global entry
-/// presenter, once at start and again on each change.
+/// presenter, once at start and again on each change. Updates run one at a time, each built when
+/// its turn comes, so the last one holds the current state.
 /// </summary>
 public sealed class BrinoRexNotificationGlobalEntryCoordinator(
     IBrinoRexNotificationCenter center,
     IEnumerable<IBrinoRexNotificationGlobalEntryPresenter> presenters) : IBrinoRexNotificationGlobalEntryCoordinator
 {
     private readonly IBrinoRexNotificationGlobalEntryPresenter[] _presenters = presenters.ToArray();
+    private readonly SemaphoreSlim _updateGate = new(1, 1);
     private bool _started;
 
     public async Task StartAsync(CancellationToken cancellationToken = default)
@@ -295,16 +297,24 @@ public sealed class BrinoRexNotificationGlobalEntryCoordinator(
 
     private async Task UpdateAsync(CancellationToken cancellationToken)
     {
-        var state = BuildState(center.Current);
-        foreach (var presenter in _presenters)
+        await _updateGate.WaitAsync(cancellationToken).ConfigureAwait(false);
+        try
         {
-            try
+            var state = BuildState(center.Current);
+            foreach (var presenter in _presenters)
             {
-                await presenter.UpdateAsync(state, cancellationToken).ConfigureAwait(false);
+                try
+                {
+                    await presenter.UpdateAsync(state, cancellationToken).ConfigureAwait(false);
+                }
+                catch (Exception exception) when (exception is IOException or UnauthorizedAccessException or InvalidOperationException)
+                {
+                }
             }
-            catch (Exception exception) when (exception is IOException or UnauthorizedAccessException or InvalidOperationException)
-            {
-            }
+        }
+        finally
+        {
+            _updateGate.Release();
         }
     }
 }

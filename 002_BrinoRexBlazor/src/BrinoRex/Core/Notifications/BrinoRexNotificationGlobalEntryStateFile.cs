@@ -32,13 +32,13 @@ public static class BrinoRexNotificationGlobalEntryStateFile
     public static Task<string> WriteAsync(BrinoRexNotificationGlobalEntryState state, string appId, CancellationToken cancellationToken = default)
         => WriteAsync(state, appId, GetDefaultDirectoryPath(), cancellationToken);
 
-    /// <summary>Writes the state (through a temp file, so a reader never sees half a file) and returns the path.</summary>
+    /// <summary>Writes the state (through a temp file of its own, so a reader never sees half a file) and returns the path.</summary>
     public static async Task<string> WriteAsync(BrinoRexNotificationGlobalEntryState state, string appId, string directoryPath, CancellationToken cancellationToken = default)
     {
         ArgumentNullException.ThrowIfNull(state);
         var path = GetFilePath(appId, directoryPath);
         Directory.CreateDirectory(Path.GetDirectoryName(path)!);
-        var temp = path + ".tmp";
+        var temp = path + "." + Guid.NewGuid().ToString("N") + ".tmp";
         await File.WriteAllTextAsync(temp, JsonSerializer.Serialize(state, JsonOptions), cancellationToken).ConfigureAwait(false);
         File.Move(temp, path, overwrite: true);
         return path;

@@ -26,10 +26,10 @@ public sealed record InteractionMapRequest(
     int? MaxDomTargets = null,
     int? MaxInterestingElements = null)
 {
-    // The detail policy names the projection, route pages cap the static pages, DOM targets cap
-    // the scan, and a map without navigation lists none.
+    // The detail policy names the projection, DOM targets cap the scan, and a map without
+    // navigation lists none. Route pages do not cap the static pages: the operator's route
+    // catalog read asks for 0 of them, which would leave its catalog empty.
     public string? Projection { get; init; } = Projection ?? MapDetailPolicy;
-    public int? MaxStaticPages { get; init; } = MaxStaticPages ?? MaxRoutePages;
     public int? MaxScanElements { get; init; } = MaxScanElements ?? MaxDomTargets;
     public int? MaxNavigation { get; init; } = IncludeNavigation ? MaxNavigation : 0;
 }
