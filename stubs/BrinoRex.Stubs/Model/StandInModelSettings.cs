@@ -1,7 +1,8 @@
 // Stands in for: the app's stored AI provider settings (the provider list a user configures, with
-// endpoints and keys), which the example host does not have. It names one chat provider, served
-// by the model stand-in registered as the host's IChatClient (ToolCallingChatClient), and, given the
-// path of the agent-CLI stand-in (stubs/BrinoRex.Stubs.AgentCli), the CLI providers that start it.
+// endpoints and keys), which the example host does not have. It names two chat providers: the primary one, served
+// by the model stand-in registered as the host's IChatClient (ToolCallingChatClient), and the diagnostics UI
+// operator's planner, served by UiPlannerChatClient (keyed under its provider id); and, given the path of the
+// agent-CLI stand-in (stubs/BrinoRex.Stubs.AgentCli), the CLI providers that start it.
 
 using BrinoRex.Core.Services;
 
@@ -9,8 +10,11 @@ namespace BrinoRex.Stubs.Model;
 
 public sealed class StandInModelSettings(string? agentCliPath = null) : IAiConfigService
 {
+    public const string UiPlannerProviderId = "ui-planner";
+
     public IReadOnlyList<AiProviderSettings> Providers { get; } =
-        [new AiProviderSettings("model-stand-in", "Model stand-in") { Model = "stand-in" }, .. CliProviders(agentCliPath)];
+        [new AiProviderSettings("model-stand-in", "Model stand-in") { Model = "stand-in" },
+         new AiProviderSettings(UiPlannerProviderId, "UI planner stand-in"), .. CliProviders(agentCliPath)];
 
     public string? PrimaryProviderId => Providers[0].ProviderId;
 
