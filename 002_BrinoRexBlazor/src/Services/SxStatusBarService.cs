@@ -277,8 +277,10 @@ namespace BrinoRex.Blazor.Services
             }
 
             // The flag is set before clearing so Show and Update throw from here on, while Dismiss
-            // and Clear still work.
+            // and Clear still work. Subscribers live in the scope being disposed, so they are no
+            // longer told (a render there would resolve services from the disposed scope).
             _disposed = true;
+            Changed = null;
             Clear();
         }
 

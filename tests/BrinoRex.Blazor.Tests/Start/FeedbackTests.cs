@@ -37,6 +37,12 @@ public class FeedbackTests : StartTestContext
 
         error.Dismiss();
         Assert.NotEqual("Sync failed", statusBar.Current?.Message);
+
+        // Disposed with its scope (end of a prerender), it no longer tells the shell to render there.
+        var told = false;
+        statusBar.Changed += () => told = true;
+        ((IDisposable)statusBar).Dispose();
+        Assert.False(told);
     }
 
     [Fact]
