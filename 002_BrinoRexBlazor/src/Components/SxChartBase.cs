@@ -9,7 +9,8 @@ namespace BrinoRex.Blazor.Components;
 /// <summary>
 /// Base of the option-driven charts: a subclass renders the container, captures it in
 /// <see cref="ChartContainer"/> and builds its series options; the base adds title, tooltip and
-/// legend and hands the options to the chart script after each render where they changed.
+/// legend and hands the options to the chart script after each render where they or the theme
+/// changed.
 /// </summary>
 public abstract class SxChartBase : SxComponentBase, IAsyncDisposable
 {
@@ -23,7 +24,7 @@ public abstract class SxChartBase : SxComponentBase, IAsyncDisposable
     [Inject] private IJSRuntime JS { get; set; } = null!;
 
     private IJSObjectReference? _module;
-    private string? _renderedOptions;
+    private string? _renderedOptions, _renderedTheme;
 
     /// <summary>Title drawn above the chart; also the accessible name when AriaLabel is unset.</summary>
     [Parameter] public string? ChartTitle { get; set; }
@@ -79,11 +80,12 @@ public abstract class SxChartBase : SxComponentBase, IAsyncDisposable
     protected override async Task OnAfterRenderAsync(bool firstRender)
     {
         var json = GetOptionsJson();
-        if (!firstRender && json == _renderedOptions)
+        if (!firstRender && json == _renderedOptions && Theme == _renderedTheme)
         {
             return;
         }
         _renderedOptions = json;
+        _renderedTheme = Theme;
         try
         {
             _module ??= await JS.InvokeAsync<IJSObjectReference>("import", ModulePath);

@@ -13,6 +13,7 @@ public class SxHtmlEditor : SxComponentBase, IAsyncDisposable
 {
     private ElementReference _editorContainer;
     private string? _markup, _typed;
+    private int _content;
 
     [Inject] private IJSRuntime JSRuntime { get; set; } = default!;
 
@@ -26,13 +27,18 @@ public class SxHtmlEditor : SxComponentBase, IAsyncDisposable
         __builder.AddMultipleAttributes(5, AdditionalAttributes);
         __builder.AddAttribute(6, "brinorex-blazor");
         __builder.OpenElement(7, "div");
+        // A new key for each host-set value: the editable element is made anew, so what the
+        // browser added while the user typed (new paragraphs) goes with the old one.
+        __builder.SetKey(_content);
         __builder.AddAttribute(8, "class", "sx-editor-content");
         __builder.AddAttribute(9, "contenteditable", !IsDisabled);
         __builder.AddAttribute(10, "data-placeholder", Placeholder);
         __builder.AddAttribute(11, "oninput", EventCallback.Factory.Create<ChangeEventArgs>(this, HandleInput));
         __builder.AddAttribute(12, "brinorex-blazor");
         __builder.AddElementReferenceCapture(13, __value => _editorContainer = __value);
-        __builder.AddContent(14, (MarkupString)(_markup ?? ""));
+        // Blazor draws empty markup as a space, which would be sent back as content.
+        if (!string.IsNullOrEmpty(_markup))
+            __builder.AddContent(14, (MarkupString)_markup);
         __builder.CloseElement();
         __builder.CloseElement();
     }
@@ -66,8 +72,11 @@ public class SxHtmlEditor : SxComponentBase, IAsyncDisposable
     protected override void OnParametersSet()
     {
         base.OnParametersSet();
-        if (Value != _typed)
+        if (Value != _typed && Value != _markup)
+        {
             _markup = Value;
+            _content++;
+        }
     }
 
     public async ValueTask DisposeAsync()

@@ -38,6 +38,14 @@ public class ChartTests : ChartsMediaContext
     }
 
     [Fact]
+    public void A_theme_change_alone_redraws_the_chart_in_the_new_theme()
+    {
+        var cut = Render<SxPieChart>(p => p.Add(c => c.Data, new[] { 3.0, 4.0 }).Add(c => c.Theme, "dark"));
+        cut.Render(p => p.Add(c => c.Theme, ""));
+        Assert.Equal(["dark", ""], JSInterop.Invocations["renderChart"].Select(i => (string?)i.Arguments[2]));
+    }
+
+    [Fact]
     public void Each_chart_kind_sends_its_series_type_with_the_given_data()
     {
         Render<SxPieChart>(p => p.Add(c => c.Data, new[] { 3.0, 4.0 }).Add(c => c.Labels, new[] { "A", "B" }));

@@ -1,5 +1,6 @@
 using BrinoRex.Blazor.Components;
 using Bunit;
+using Microsoft.AspNetCore.Components;
 using Xunit;
 
 namespace BrinoRex.Blazor.Tests.ChartsMedia;
@@ -55,6 +56,20 @@ public class DocumentTests : ChartsMediaContext
         // The bound value coming back is not rendered over what the user typed.
         editor.Render(p => p.Add(c => c.Value, edited));
         Assert.Equal("<b>hi</b>", editor.Find("[contenteditable]").InnerHtml);
+    }
+
+    [Fact]
+    public void Html_editor_reads_a_host_set_value_from_a_new_editable_element_after_typing()
+    {
+        JSInterop.Setup<string>("Reflect.get", _ => true).SetResult("<i>a</i><div>b</div>");
+        var editor = Render<SxHtmlEditor>(p => p.Add(c => c.Value, "<i>a</i>"));
+        editor.Find("[contenteditable]").Input("");
+        // The browser's <div> is not in the rendered markup, so only a new element leaves it behind.
+        editor.Render(p => p.Add(c => c.Value, "<b>host</b>"));
+        Assert.Equal("<b>host</b>", editor.Find("[contenteditable]").InnerHtml);
+        editor.Find("[contenteditable]").Input("");
+        var read = JSInterop.Invocations["Reflect.get"].Select(i => ((ElementReference)i.Arguments[0]!).Id).ToList();
+        Assert.NotEqual(read[0], read[1]);
     }
 }
 
