@@ -75,6 +75,7 @@ namespace BrinoRex.Blazor
             AddTranslation("QuickSettings.Light", "Light", "浅色", "淺色", "ライト", "فاتح");
             AddTranslation("QuickSettings.Dark", "Dark", "深色", "深色", "ダーク", "داكن");
             AddTranslation("QuickSettings.System", "System", "跟随系统", "跟隨系統", "システム", "النظام");
+            AddTranslation("QuickSettings.Style", "Style", "风格", "風格", "スタイル", "النمط");
             AddTranslation("QuickSettings.Language", "Language", "语言", "語言", "言語", "اللغة");
             AddTranslation("IconGallery.IconSet", "Icon Set", "图标集", "圖示集", "アイコンセット", "مجموعة الأيقونات");
             AddTranslation("IconGallery.Style", "Style", "风格", "風格", "スタイル", "النمط");

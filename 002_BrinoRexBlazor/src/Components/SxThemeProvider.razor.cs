@@ -101,8 +101,9 @@ public class SxThemeProvider : SxComponentBase, IAsyncDisposable
                 // Initialize theme runtime
                 await _themeRuntimeModule.InvokeVoidAsync("ThemeRuntime.init");
 
-                // Sync initial theme to CSS
+                // Sync initial theme and locale (a locale choice reloads the page) to CSS
                 await SyncToCSS();
+                await SyncLocaleToCSS();
 
                 // Push the density scale once so it's in sync from first paint.
                 if (ThemeState is not null)

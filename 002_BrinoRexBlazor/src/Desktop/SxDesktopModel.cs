@@ -214,11 +214,15 @@ public sealed class SxDesktopModel : SxComponentModel, ISxDeviceView
         }
 
         // The synchronous reads below see only what the store holds in memory; a browser store
-        // keeps these keys in localStorage, so they are read into it first.
+        // keeps these keys in localStorage, so they are read into it first, every profile's
+        // layout too, because a profile switch reads its layout synchronously.
         if (_preferences is IAsyncUserPreferences asyncPreferences)
         {
             await asyncPreferences.GetAsync(ViewKey(), string.Empty, cancellationToken);
-            await asyncPreferences.GetAsync(LayoutKey(_activeProfileId), string.Empty, cancellationToken);
+            foreach (var profile in _profiles)
+            {
+                await asyncPreferences.GetAsync(LayoutKey(profile.Id), string.Empty, cancellationToken);
+            }
         }
 
         // View settings are loaded before the orientation is clamped and the layout is activated,

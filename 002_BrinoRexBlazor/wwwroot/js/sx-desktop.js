@@ -77,34 +77,44 @@ export function attachSplitter(divider, root) {
 // reports the cell it lands on; a long press toggles edit mode.
 export function attachGrid(grid, dotNetRef) {
     if (!grid || grids.has(grid)) return;
-    let pressTimer = 0;
+    let pressTimer = 0, pressAt = null;
     const cellOf = (e) => {
         const rect = grid.getBoundingClientRect();
         const style = getComputedStyle(grid);
         const columns = Math.max(1, style.gridTemplateColumns.split(' ').filter(Boolean).length);
-        const rowHeight = parseFloat(style.gridAutoRows) || rect.width / columns;
+        // The desktop may draw the grid under transform: scale, so the row height is scaled to screen pixels like rect.
+        const rowHeight = parseFloat(style.gridAutoRows) * (rect.width / (grid.offsetWidth || rect.width)) || rect.width / columns;
         return [Math.max(0, Math.min(columns - 1, Math.floor((e.clientX - rect.left) / (rect.width / columns)))),
                 Math.max(0, Math.floor((e.clientY - rect.top) / rowHeight))];
     };
     const onDown = (e) => {
         const item = e.target.closest('[data-sx-widget-id]');
         clearTimeout(pressTimer);
+        pressAt = e;
         pressTimer = setTimeout(() => dotNetRef.invokeMethodAsync('OnLongPress').catch(() => { }), 600);
         if (!item || !grid.classList.contains('sx-desktop-page--editing') || e.button !== 0) return;
+        // No text selection or native drag, whose pointercancel would end the drag without a pointerup.
+        e.preventDefault();
         const id = item.getAttribute('data-sx-widget-id');
         const up = (u) => {
             clearTimeout(pressTimer);
             grid.removeEventListener('pointerup', up);
+            grid.removeEventListener('pointercancel', up);
             const [column, row] = cellOf(u);
-            if (Math.hypot(u.clientX - e.clientX, u.clientY - e.clientY) > 6)
+            if (u.type === 'pointerup' && Math.hypot(u.clientX - e.clientX, u.clientY - e.clientY) > 6)
                 dotNetRef.invokeMethodAsync('OnWidgetMoved', id, column, row).catch(() => { });
         };
         grid.addEventListener('pointerup', up);
+        grid.addEventListener('pointercancel', up);
     };
+    // A press that is released, cancelled or moved into a drag is no long press.
     const cancel = () => clearTimeout(pressTimer);
     grid.addEventListener('pointerdown', onDown);
-    grid.addEventListener('pointermove', (e) => { if (e.buttons === 0) cancel(); });
+    grid.addEventListener('pointermove', (e) => {
+        if (e.buttons === 0 || (pressAt && Math.hypot(e.clientX - pressAt.clientX, e.clientY - pressAt.clientY) > 6)) cancel();
+    });
     grid.addEventListener('pointerup', cancel);
+    grid.addEventListener('pointercancel', cancel);
     grids.set(grid, { onDown, cancel });
 }
 
@@ -113,6 +123,7 @@ export function detachGrid(grid) {
     if (!h) return;
     grid.removeEventListener('pointerdown', h.onDown);
     grid.removeEventListener('pointerup', h.cancel);
+    grid.removeEventListener('pointercancel', h.cancel);
     grids.delete(grid);
 }
 

@@ -85,6 +85,21 @@ public class DesktopTests : DesktopAppTestContext
     }
 
     [Fact]
+    public void Another_profiles_layout_saved_in_the_browser_is_there_after_a_reload()
+    {
+        // What an earlier visit saved for a profile that is not the one the desktop opens on.
+        JSInterop.Setup<string?>("localStorage.getItem", "sx.desktop.t-profile-reload.iphone-16-pro.layout").SetResult(
+            """{"Version":1,"Pages":[{"PageId":"p1","Widgets":[{"InstanceId":"w1","DefinitionId":"notes","Size":"Wide","Column":1,"Row":0}]}]}""");
+
+        var (cut, model) = RenderDesktop("t-profile-reload", emulation: true);
+        Assert.NotEqual("iphone-16-pro", model.ActiveProfileId);
+
+        Assert.True(cut.InvokeAsync(() => model.SwitchProfile("iphone-16-pro")).Result);
+        Assert.Equal(1, model.WidgetCount);
+        cut.WaitForAssertion(() => Assert.Contains("Notes:w1", cut.Markup));
+    }
+
+    [Fact]
     public void Widget_sizes_map_to_spans_and_rotate()
     {
         Assert.Equal(new WidgetSpan(3, 2), WidgetSize.WideLarge.ToSpan());

@@ -1,6 +1,7 @@
 using System.Globalization;
 using System.Text.Json;
 using BrinoRex.Blazor.AspNetCore;
+using BrinoRex.Blazor.Components;
 using BrinoRex.Blazor.Services;
 using BrinoRex.Core;
 using Bunit;
@@ -117,6 +118,18 @@ public class LocaleSwitchTests : StartTestContext
             CultureInfo.CurrentUICulture = previous;
             CultureInfo.CurrentCulture = previous;
         }
+    }
+
+    [Fact]
+    public void After_the_reload_the_theme_provider_gives_the_page_the_chosen_language()
+    {
+        // The request carries the culture cookie that choosing 简体中文 wrote before the reload.
+        var runtime = JSInterop.SetupModule("/_content/BrinoRex.Blazor/js/theme-runtime.js?v=4");
+        runtime.Mode = JSRuntimeMode.Loose;
+
+        Render<SxThemeProvider>();
+
+        Assert.Contains(runtime.Invocations["ThemeRuntime.setLocale"], i => (string?)i.Arguments[0] == "zh-CN");
     }
 
     [Fact]
