@@ -31,7 +31,7 @@ public sealed class InMemoryDataServer : IDataServerAdminService, IAdminUserServ
 
     /// <summary>
     /// A server whose tables and rows at <paramref name="baseUrl"/> come from a JSON file:
-    /// {"namespace": {"table": [{"rowId", "userId", "data": {...}}]}}.
+    /// {"namespace": {"table": [{"rowId", "userId", "data": {...}}]}}. A table's columns are the fields its rows hold.
     /// </summary>
     public static InMemoryDataServer FromJsonFile(string baseUrl, string path)
     {
@@ -40,8 +40,16 @@ public sealed class InMemoryDataServer : IDataServerAdminService, IAdminUserServ
         foreach (var ns in document.RootElement.EnumerateObject())
             foreach (var table in ns.Value.EnumerateObject())
             {
+                var columns = table.Value.EnumerateArray().SelectMany(row => row.GetProperty("data").EnumerateObject()).DistinctBy(field => field.Name)
+                    .Select(field => new TableColumnInfo(field.Name, field.Name, field.Value.ValueKind switch
+                    {
+                        JsonValueKind.True or JsonValueKind.False => "boolean",
+                        JsonValueKind.Number => "double precision",
+                        JsonValueKind.Object or JsonValueKind.Array => "jsonb",
+                        _ => "text"
+                    }, false, false)).ToList();
                 server.UpsertManagedTableAsync(baseUrl, new ManagedTableUpsertRequest(ns.Name, table.Name, "user", "private", null, null,
-                    "last_write_wins", true, true, null, null, null, null, true, null, null, "off", [], [], null)).GetAwaiter().GetResult();
+                    "last_write_wins", true, true, null, null, null, null, true, null, null, "off", columns, [], null)).GetAwaiter().GetResult();
                 foreach (var row in table.Value.EnumerateArray())
                     server.PutRow(baseUrl, ns.Name, table.Name, row.GetProperty("rowId").GetString()!, row.GetProperty("userId").GetString()!, row.GetProperty("data"));
             }

@@ -41,6 +41,22 @@ public class AdminRoleAndClientTests : AdminTestContext
     }
 
     [Fact]
+    public async Task Connected_role_list_creates_a_typed_role_on_the_first_click_of_Create()
+    {
+        var list = Render<SxAdminRoleListConnected>();
+        list.WaitForAssertion(() => list.FindAll("button").Single(b => b.TextContent.Trim() == "Add Role").Click());
+
+        // Typing alone must enable Create; otherwise only the blur that the first click causes commits the name.
+        list.Find("input[placeholder='Enter role name']").Input("auditor");
+        var create = list.FindAll("button").Single(b => b.TextContent.Trim() == "Create");
+        Assert.False(create.HasAttribute("disabled"));
+        create.Click();
+
+        list.WaitForAssertion(() => Assert.Contains("auditor", list.Markup));
+        Assert.Contains(await Server.GetRealmRolesAsync("demo"), r => r.Name == "auditor");
+    }
+
+    [Fact]
     public void Role_editor_saves_a_named_role_and_not_a_blank_one()
     {
         RoleRepresentation? saved = null;

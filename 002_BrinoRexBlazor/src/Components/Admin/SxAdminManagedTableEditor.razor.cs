@@ -145,12 +145,14 @@ public class SxAdminManagedTableEditor : LocalizedComponentBase
     }
 
     /// <summary>
-    /// Stores the error as well as returning the result, so a following render shows the message
-    /// bar. An empty result counts as valid.
+    /// Stores the error as well as returning the result, and renders so the message bar shows it
+    /// (a parent's save button calls this without changing the editor's parameters, which would
+    /// otherwise not render it again). An empty result counts as valid.
     /// </summary>
     public bool Validate()
     {
         _validationError = ValidateCore();
+        _ = InvokeAsync(StateHasChanged);
         return string.IsNullOrWhiteSpace(_validationError);
     }
 
