@@ -3,19 +3,25 @@
 // installed on this machine. It speaks each one's structured output and answers from its input:
 //   - "app-server" as first argument: Codex's JSON-RPC over stdio. A prompt that names one of the
 //     dynamic tools offered with turn/start ("use set-mode mode=dark") becomes an item/tool/call
-//     request with name=value arguments; the client's answer is reported back in the reply.
+//     request with name=value arguments; the client's answer is reported back in the reply. Another
+//     tool named there ("use NAME …") is called on the MCP server given with
+//     -c mcp_servers.NAME.url=… (and .http_headers={…}), if any.
 //   - "-p" (Claude Code, Cursor): stream-json lines of type system/assistant/user/result.
 //   - otherwise (Gemini CLI): stream-json lines of type init/message/tool_use/tool_result/result.
 // In the print modes the prompt comes on stdin; a tool named there ("use NAME …") is reported as a
-// tool call that fails, as the stand-in has no MCP client to run it. An empty prompt is an error.
+// tool call, run on the MCP server given with --mcp-config (Claude Code: initialize, then tools/call
+// in the session it answers with), whose answer is reported; with no MCP server the call fails. An
+// empty prompt is an error.
 //   - "gateway": the OpenClaw gateway (see OpenClawGateway.cs).
 
+using System.Text;
 using System.Text.Json.Nodes;
 using System.Text.RegularExpressions;
 
 var arguments = args.ToList();
+var mcp = McpServer(arguments);
 if (arguments.FirstOrDefault() == "app-server")
-    return AppServer();
+    return AppServer(mcp);
 if (arguments.FirstOrDefault() == "gateway")
     return await OpenClawGateway.RunAsync(arguments);
 
@@ -40,8 +46,9 @@ if (claudeDialect)
     {
         var tool = toolRequest.Groups["tool"].Value;
         Write(new JsonObject { ["type"] = "assistant", ["message"] = new JsonObject { ["content"] = new JsonArray(new JsonObject { ["type"] = "tool_use", ["id"] = "toolu_1", ["name"] = tool, ["input"] = ParseArguments(prompt) }) } });
-        Write(new JsonObject { ["type"] = "user", ["message"] = new JsonObject { ["content"] = new JsonArray(new JsonObject { ["type"] = "tool_result", ["tool_use_id"] = "toolu_1", ["is_error"] = true, ["content"] = $"{tool} is not available: no MCP server is connected." }) } });
-        answer = $"I could not run {tool}. " + answer;
+        var (ok, output) = mcp is { } server ? CallMcpTool(server, tool, ParseArguments(prompt)) : (false, $"{tool} is not available: no MCP server is connected.");
+        Write(new JsonObject { ["type"] = "user", ["message"] = new JsonObject { ["content"] = new JsonArray(new JsonObject { ["type"] = "tool_result", ["tool_use_id"] = "toolu_1", ["is_error"] = !ok, ["content"] = output }) } });
+        answer = mcp is null ? $"I could not run {tool}. " + answer : $"{tool} {(ok ? "returned" : "failed")}: {output}";
     }
 
     foreach (var chunk in Chunks(answer))
@@ -65,7 +72,7 @@ foreach (var chunk in Chunks(answer))
 Write(new JsonObject { ["type"] = "result", ["status"] = "success" });
 return 0;
 
-static int AppServer()
+static int AppServer((string Url, JsonObject Headers)? mcp)
 {
     var nextId = 100;
     while (Console.ReadLine() is { } line)
@@ -100,6 +107,11 @@ static int AppServer()
                         ? $"{tool} {(answer["success"]?.GetValue<bool>() == true ? "returned" : "failed")}: {(answer["contentItems"] as JsonArray)?.OfType<JsonObject>().Select(c => c["text"]?.GetValue<string>()).FirstOrDefault()}"
                         : $"{tool} got no answer.";
                 }
+                else if (mcp is { } server && Regex.Match(text, @"\buse\s+(?<tool>[\w-]+)", RegexOptions.IgnoreCase) is { Success: true } named)
+                {
+                    var (ok, output) = CallMcpTool(server, named.Groups["tool"].Value, ParseArguments(text));
+                    reply = $"{named.Groups["tool"].Value} {(ok ? "returned" : "failed")}: {output}";
+                }
 
                 foreach (var chunk in Chunks(reply))
                     Write(new JsonObject { ["method"] = "item/agentMessage/delta", ["params"] = new JsonObject { ["turnId"] = turnId, ["delta"] = chunk } });
@@ -127,17 +139,81 @@ static JsonObject? AwaitAnswer(int requestId)
     return null;
 }
 
+/// <summary>
+/// The MCP server the CLI was given: the first of Claude Code's --mcp-config servers, or Codex's
+/// -c mcp_servers.NAME.url="…" with its -c mcp_servers.NAME.http_headers={"Header"="value"}.
+/// </summary>
+static (string Url, JsonObject Headers)? McpServer(List<string> arguments)
+{
+    var config = arguments.IndexOf("--mcp-config") is var at and >= 0 && at + 1 < arguments.Count ? arguments[at + 1] : null;
+    if (config is not null && (JsonNode.Parse(config)?["mcpServers"] as JsonObject)?.FirstOrDefault().Value is JsonObject server && server["url"]?.GetValue<string>() is { } url)
+        return (url, server["headers"] as JsonObject ?? new JsonObject());
+
+    var settings = arguments.Where((_, index) => index > 0 && arguments[index - 1] == "-c").ToList();
+    var codexUrl = settings.Select(setting => Regex.Match(setting, @"^mcp_servers\.[\w-]+\.url=""(?<url>[^""]+)""$")).FirstOrDefault(match => match.Success);
+    if (codexUrl is null)
+        return null;
+    var headers = new JsonObject();
+    foreach (var setting in settings.Where(setting => Regex.IsMatch(setting, @"^mcp_servers\.[\w-]+\.http_headers=")))
+    {
+        foreach (Match header in Regex.Matches(setting, @"""(?<k>[^""]+)""\s*=\s*""(?<v>[^""]*)"""))
+            headers[header.Groups["k"].Value] = header.Groups["v"].Value;
+    }
+
+    return (codexUrl.Groups["url"].Value, headers);
+}
+
+/// <summary>
+/// Runs the tool on the MCP server as an MCP client does: initialize (with the configured headers),
+/// then tools/call in the session the server answered with. Whether it succeeded, and its text.
+/// </summary>
+static (bool Ok, string Output) CallMcpTool((string Url, JsonObject Headers) server, string tool, JsonObject arguments)
+{
+    // A call the app holds for the user's approval is answered when the user decides.
+    using var http = new HttpClient { Timeout = Timeout.InfiniteTimeSpan };
+    static bool IsSessionHeader(string name) => name.Equals("Mcp-Session-Id", StringComparison.OrdinalIgnoreCase);
+    var session = server.Headers.FirstOrDefault(header => IsSessionHeader(header.Key)).Value?.GetValue<string>();
+    JsonObject? Post(JsonObject message)
+    {
+        using var request = new HttpRequestMessage(HttpMethod.Post, server.Url) { Content = new StringContent(message.ToJsonString(), Encoding.UTF8, "application/json") };
+        foreach (var (name, value) in server.Headers.Where(header => !IsSessionHeader(header.Key)))
+            request.Headers.TryAddWithoutValidation(name, value?.GetValue<string>());
+        if (session is not null)
+            request.Headers.TryAddWithoutValidation("Mcp-Session-Id", session);
+        using var response = http.Send(request);
+        if (response.Headers.TryGetValues("Mcp-Session-Id", out var ids))
+            session = ids.First();
+        return JsonNode.Parse(response.Content.ReadAsStream()) as JsonObject;
+    }
+
+    try
+    {
+        var init = Post(new JsonObject { ["jsonrpc"] = "2.0", ["id"] = 1, ["method"] = "initialize", ["params"] = new JsonObject { ["protocolVersion"] = "2025-06-18", ["capabilities"] = new JsonObject(), ["clientInfo"] = new JsonObject { ["name"] = "agent-cli-stand-in" } } });
+        if (init?["error"]?["message"]?.GetValue<string>() is { } initError)
+            return (false, initError);
+        var reply = Post(new JsonObject { ["jsonrpc"] = "2.0", ["id"] = 2, ["method"] = "tools/call", ["params"] = new JsonObject { ["name"] = tool, ["arguments"] = arguments } });
+        if (reply?["result"] is not JsonObject result)
+            return (false, reply?["error"]?["message"]?.GetValue<string>() ?? "The MCP server sent no answer.");
+        var text = string.Join("\n", (result["content"] as JsonArray ?? []).OfType<JsonObject>().Select(c => c["text"]?.GetValue<string>()).OfType<string>());
+        return (result["isError"]?.GetValue<bool>() != true, text);
+    }
+    catch (Exception ex) when (ex is HttpRequestException or System.Text.Json.JsonException)
+    {
+        return (false, $"The MCP server at {server.Url} could not be reached: {ex.Message}");
+    }
+}
+
 static string Digest(string text)
 {
     var words = text.Split((char[]?)null, StringSplitOptions.RemoveEmptyEntries);
     return $"You wrote {words.Length} word{(words.Length == 1 ? string.Empty : "s")}: \"{text}\".";
 }
 
-/// <summary>Arguments written as name=value (or name="two words").</summary>
+/// <summary>Arguments written as name=value (or name="two words", name='with "quotes"').</summary>
 static JsonObject ParseArguments(string text)
 {
     var result = new JsonObject();
-    foreach (Match match in Regex.Matches(text, @"(?<k>[\w-]+)\s*=\s*(?:""(?<v>[^""]*)""|(?<v>[^\s,;]+))"))
+    foreach (Match match in Regex.Matches(text, @"(?<k>[\w-]+)\s*=\s*(?:""(?<v>[^""]*)""|'(?<v>[^']*)'|(?<v>[^\s,;]+))"))
         result[match.Groups["k"].Value] = match.Groups["v"].Value;
     return result;
 }

@@ -79,6 +79,8 @@ public static class AspNetCoreServiceCollectionExtensions
         services.TryAddScoped<IVirtualInputService, SxVirtualInputService>();
         services.TryAddScoped<IInteractionMapService, SxInteractionMapService>();
         services.TryAddScoped<IDiagnosticsNavigationService, SxDiagnosticsNavigationService>();
+        // The port the host listens on, where the agent workspace points agent CLIs at its MCP endpoint.
+        services.TryAddSingleton<IDiagnosticsEndpointService>(sp => new ServerAddressesDiagnosticsEndpointService(sp.GetService<Microsoft.AspNetCore.Hosting.Server.IServer>()));
         // IStringLocalizer<T>, which admin pages (the data browser) inject.
         services.AddLocalization();
         services.AddScoped<BrinoRexLocalizer>();

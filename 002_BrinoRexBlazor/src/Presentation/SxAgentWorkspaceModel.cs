@@ -362,6 +362,10 @@ public sealed partial class SxAgentWorkspaceModel : SxComponentModel
             return;
         }
 
+        // An app activity this workspace recorded (and added) comes back through the run's live log.
+        if (agentEvent is BrinoRexAgentAppActivityEvent && _events.Contains(agentEvent))
+            return;
+
         _events.Add(agentEvent);
         if (agentEvent is BrinoRexAgentTurnCompletedEvent completed)
             OfferChoicePrompt(completed.TurnId);

@@ -6,8 +6,16 @@ using BrinoRex.AI.Harnesses.Cli.Codex;
 using BrinoRex.AI.Harnesses.Cli.Gemini;
 using BrinoRex.AI.Runtime;
 using BrinoRex.AI.Runtime.Capabilities;
+using BrinoRex.AI.Runtime.Tools;
+using BrinoRex.Blazor.AspNetCore;
+using BrinoRex.Blazor.Presentation;
 using BrinoRex.Blazor.Presentation.Agent;
 using BrinoRex.Core;
+using BrinoRex.Core.Services;
+using BrinoRex.Stubs.Model;
+using Microsoft.AspNetCore.Builder;
+using Microsoft.AspNetCore.Hosting;
+using Microsoft.AspNetCore.Http;
 using Microsoft.Extensions.DependencyInjection;
 using Xunit;
 
@@ -80,6 +88,32 @@ public class AgentCliHarnessTests
         Assert.Equal("set-mode", Assert.Single(events.OfType<BrinoRexAgentToolCallCompletedEvent>()).Result.ToolName);
         var done = Assert.IsType<BrinoRexAgentTurnCompletedEvent>(events[^1]);
         Assert.StartsWith("set-mode returned", done.Result.Message!.Content);
+    }
+
+    [Fact]
+    public async Task A_claude_run_calls_the_named_tool_through_the_apps_mcp_endpoint_on_the_runs_page()
+    {
+        // The host as the example joins it, listening on a port of its own, with the CLI providers on the stand-in.
+        var builder = WebApplication.CreateSlimBuilder();
+        builder.WebHost.UseUrls("http://127.0.0.1:0");
+        builder.Services.AddRazorComponents();
+        builder.Services.AddNextDesignSystemWithAspNetCore();
+        builder.Services.AddSingleton<IAiConfigService>(new StandInModelSettings(StandIn()));
+        builder.Services.AddBrinoRexAgentWorkspace();
+        await using var app = builder.Build();
+        app.MapPost("/api/diag/agent/mcp", (HttpContext context, IBrinoRexMcpHttpEndpoint endpoint) => endpoint.HandleAsync(context));
+        await app.StartAsync();
+        app.Services.GetRequiredService<IBrinoRexAgentCapabilityRegistry>().Register(new ReflectionCapabilityProvider(
+            typeof(ThemeAgentCapabilities), new BrinoRexAgentCapabilityActivation(true, null, typeof(ThemeAgentCapabilities))));
+        var page = app.Services.CreateScope().ServiceProvider;
+        await using var model = page.GetRequiredService<SxAgentWorkspaceModel>();
+        model.BindRenderScope(page);
+        model.PreferredProviderId = "claude-code";
+
+        await model.StartRunAsync("use set-mode mode=Dark");
+
+        Assert.Equal(ThemeMode.Dark, page.GetRequiredService<IThemeState>().Mode);
+        Assert.StartsWith("set-mode returned", model.Events.OfType<BrinoRexAgentMessageCompletedEvent>().Last().Message.Content);
     }
 
     [Fact]

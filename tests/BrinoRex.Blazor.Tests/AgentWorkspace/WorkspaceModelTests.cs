@@ -1,8 +1,12 @@
 using System.Text.Json;
 using BrinoRex.AI.Abstractions;
+using BrinoRex.AI.Abstractions.Capabilities;
 using BrinoRex.AI.Providers;
 using BrinoRex.AI.Runtime;
+using BrinoRex.AI.Runtime.Capabilities;
 using BrinoRex.Blazor.Presentation;
+using BrinoRex.Blazor.Presentation.Agent;
+using BrinoRex.Core;
 using BrinoRex.Core.Services;
 using BrinoRex.Stubs.Model;
 using Microsoft.Extensions.AI;
@@ -40,6 +44,17 @@ public class WorkspaceModelTests
 
         public void Dispose()
         {
+        }
+    }
+
+    /// <summary>The model stand-in, whose answer to a tool result waits until the test lets it.</summary>
+    private sealed class AnswerAfterToolWaits(SemaphoreSlim gate) : DelegatingChatClient(new ToolCallingChatClient())
+    {
+        public override async Task<ChatResponse> GetResponseAsync(IEnumerable<ChatMessage> messages, ChatOptions? options = null, CancellationToken cancellationToken = default)
+        {
+            if (messages.Last().Contents.OfType<FunctionResultContent>().Any())
+                await gate.WaitAsync(cancellationToken);
+            return await base.GetResponseAsync(messages, options, cancellationToken);
         }
     }
 
@@ -139,6 +154,38 @@ public class WorkspaceModelTests
         Assert.Equal(["Write a plan", "Add a budget"], Texts(model, BrinoRexAgentRole.User));
         Assert.Equal(["reply to Write a plan"], Texts(model, BrinoRexAgentRole.Assistant));
         Assert.True(await model.CancelRunAndWaitForIdleAsync());
+    }
+
+    [Fact]
+    public async Task A_capability_call_shows_one_app_activity_line()
+    {
+        var gate = new SemaphoreSlim(0);
+        var root = new ServiceCollection()
+            .AddScoped<IThemeState, ThemeState>()
+            .AddSingleton<IAiConfigService>(new StandInConfig(new AiProviderSettings("stand-in", "Model stand-in")))
+            .AddSingleton<IChatClient>(new AnswerAfterToolWaits(gate))
+            .AddBrinoRexAgentWorkspace()
+            .BuildServiceProvider();
+        root.GetRequiredService<IBrinoRexAgentCapabilityRegistry>().Register(new ReflectionCapabilityProvider(
+            typeof(ThemeAgentCapabilities), new BrinoRexAgentCapabilityActivation(true, null, typeof(ThemeAgentCapabilities))));
+        var page = root.CreateScope().ServiceProvider;
+        await using var model = page.GetRequiredService<SxAgentWorkspaceModel>();
+        model.BindRenderScope(page);
+        var recorded = new TaskCompletionSource();
+        model.Changed += () =>
+        {
+            if (model.Events.OfType<BrinoRexAgentAppActivityEvent>().Any())
+                recorded.TrySetResult();
+        };
+
+        // The activity is recorded while the run still goes, so the run's live log brings it back.
+        var run = model.StartRunAsync("use set-mode mode=Dark");
+        await recorded.Task.WaitAsync(TimeSpan.FromSeconds(10));
+        gate.Release();
+        await run.WaitAsync(TimeSpan.FromSeconds(10));
+
+        Assert.StartsWith("set-mode returned", Texts(model, BrinoRexAgentRole.Assistant).Single());
+        Assert.Single(model.Events.OfType<BrinoRexAgentAppActivityEvent>());
     }
 
     [Fact]

@@ -126,6 +126,30 @@ public class AgentRuntimeTests
     }
 
     [Fact]
+    public async Task Mcp_tools_call_in_a_bound_session_waits_in_that_runs_review_queue_until_the_user_decides()
+    {
+        var root = new ServiceCollection().AddBrinoRexAgentWorkspace().BuildServiceProvider(validateScopes: true);
+        await new VirtualInputAgentCapabilityRootInitializer(root.GetRequiredService<IBrinoRexAgentCapabilityRegistry>()).InitializeAsync();
+        var page = root.CreateScope().ServiceProvider;
+        using var binding = root.GetRequiredService<IBrinoRexMcpSessionScopeRegistry>().Bind("session-1", page, null);
+        var endpoint = root.CreateScope().ServiceProvider.GetRequiredService<BrinoRexMcpHttpEndpoint>();
+        await using var queue = new SxAgentReviewQueueModel();
+        await queue.InitializeAsync(new SxPresentationModelContext(page));
+
+        var call = endpoint.HandleJsonAsync("""{"jsonrpc":"2.0","id":1,"method":"tools/call","params":{"name":"execute-virtual-input-action","arguments":{"json":"{\"type\":\"wait\"}"}}}""", "session-1");
+
+        // The high-risk call waits in the run's review queue; the user's denial refuses it with the reason.
+        var held = Assert.Single(queue.PendingApprovals);
+        Assert.Equal("session-1", held.RunId);
+        Assert.False(call.IsCompleted);
+        queue.SetDenyReason(held.ApprovalId, "not on this page");
+        await queue.DenyAsync(held.ApprovalId);
+        var result = JsonNode.Parse((await call.WaitAsync(TimeSpan.FromSeconds(10))).Reply!)!["result"]!;
+        Assert.True(result["isError"]!.GetValue<bool>());
+        Assert.Contains("not on this page", result["content"]![0]!["text"]!.GetValue<string>());
+    }
+
+    [Fact]
     public async Task Mcp_http_endpoint_lists_and_calls_tools()
     {
         var (services, theme) = Host();

@@ -274,7 +274,7 @@ public sealed class AgentBackendFactory : IAgentBackendFactory
         };
     }
 
-    private static BrinoRexAgentHarnessContext ContextFor(AiProviderSettings provider, string? modelId, IBrinoRexToolDispatcher? dispatcher) => new()
+    private BrinoRexAgentHarnessContext ContextFor(AiProviderSettings provider, string? modelId, IBrinoRexToolDispatcher? dispatcher) => new()
     {
         HarnessId = provider.ProviderId,
         ProviderId = provider.ProviderId,
@@ -283,6 +283,10 @@ public sealed class AgentBackendFactory : IAgentBackendFactory
         Model = string.IsNullOrWhiteSpace(modelId) ? provider.Model : modelId,
         CommandPath = provider.CommandPath,
         WorkingDirectory = provider.WorkingDirectory,
+        // The app's MCP endpoint on the port the host listens on, which the CLI harnesses hand their CLI.
+        McpEndpointUrl = _services.GetService<Diagnostics.IDiagnosticsEndpointService>()?.CurrentPort is > 0 and var port
+            ? $"http://127.0.0.1:{port}/api/diag/agent/mcp"
+            : null,
         ToolDispatcher = dispatcher,
         Token = provider.Kind == AiProviderKind.OpenClaw ? provider.ApiKey : null,
         AgentId = provider.AgentId,

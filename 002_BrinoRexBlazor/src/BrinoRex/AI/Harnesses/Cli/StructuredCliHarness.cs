@@ -55,6 +55,13 @@ public abstract class StructuredCliHarness : IBrinoRexAgentHarness
     protected static string BuildPrompt(BrinoRexPreparedAgentTurn turn) =>
         turn.Messages.LastOrDefault(m => m.Role == BrinoRexAgentRole.User)?.Content ?? turn.Input.UserMessage.Content;
 
+    /// <summary>
+    /// The MCP session the run bound to its page ("brinorex.agent.mcpSessionId"); the CLI names it on
+    /// its calls to the app's MCP endpoint, so they act on that page.
+    /// </summary>
+    protected static string? McpSessionId(BrinoRexPreparedAgentTurn turn) =>
+        Text(turn.Input.Metadata.GetValueOrDefault("brinorex.agent.mcpSessionId"))?.Trim() is { Length: > 0 } id ? id : null;
+
     public async IAsyncEnumerable<BrinoRexAgentEvent> RunAsync(
         BrinoRexPreparedAgentTurn turn,
         [EnumeratorCancellation] CancellationToken cancellationToken = default)

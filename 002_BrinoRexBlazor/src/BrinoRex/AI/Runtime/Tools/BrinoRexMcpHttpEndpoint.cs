@@ -13,7 +13,8 @@ public interface IBrinoRexMcpHttpEndpoint
 
 /// <summary>
 /// Serves <see cref="BrinoRexMcpServer"/> over HTTP POST. The session id travels in the
-/// <c>Mcp-Session-Id</c> header; <c>initialize</c> hands out a new one.
+/// <c>Mcp-Session-Id</c> header; <c>initialize</c> keeps the one the client names (an agent CLI
+/// names its run's session), else hands out a new one.
 /// </summary>
 public sealed class BrinoRexMcpHttpEndpoint : IBrinoRexMcpHttpEndpoint
 {
@@ -74,7 +75,7 @@ public sealed class BrinoRexMcpHttpEndpoint : IBrinoRexMcpHttpEndpoint
         {
             case JsonObject single:
                 if (IsInitialize(single))
-                    sessionId = newSession = Guid.NewGuid().ToString("N");
+                    sessionId = newSession = sessionId ?? Guid.NewGuid().ToString("N");
                 var reply = await _server.HandleAsync(single, sessionId, cancellationToken).ConfigureAwait(false);
                 return reply is null
                     ? (StatusCodes.Status202Accepted, null, newSession)
@@ -91,7 +92,7 @@ public sealed class BrinoRexMcpHttpEndpoint : IBrinoRexMcpHttpEndpoint
                     }
 
                     if (IsInitialize(message))
-                        sessionId = newSession = Guid.NewGuid().ToString("N");
+                        sessionId = newSession = sessionId ?? Guid.NewGuid().ToString("N");
                     if (await _server.HandleAsync(message, sessionId, cancellationToken).ConfigureAwait(false) is { } r)
                         replies.Add(r);
                 }

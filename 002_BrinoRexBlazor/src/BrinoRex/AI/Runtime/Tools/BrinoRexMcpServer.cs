@@ -2,6 +2,7 @@ using System.Text.Json;
 using System.Text.Json.Nodes;
 using BrinoRex.AI.Abstractions;
 using BrinoRex.AI.Abstractions.Capabilities;
+using Microsoft.Extensions.DependencyInjection;
 
 namespace BrinoRex.AI.Runtime.Tools;
 
@@ -42,7 +43,8 @@ public sealed class InMemoryBrinoRexMcpSessionScopeRegistry : IBrinoRexMcpSessio
 /// <summary>
 /// MCP server (JSON-RPC 2.0, protocol 2025-06-18) over the app's tools: <c>initialize</c>,
 /// <c>ping</c>, <c>tools/list</c> (the exported capabilities) and <c>tools/call</c> (through the
-/// dispatcher, so the permission policy applies).
+/// dispatcher, so the permission policy applies; in a bound session, the approval rule of the run
+/// that owns it).
 /// </summary>
 public sealed class BrinoRexMcpServer
 {
@@ -156,14 +158,10 @@ public sealed class BrinoRexMcpServer
             RequestedBy = "mcp",
         };
 
-        BrinoRexToolResult result;
         var scope = _sessionScopeRegistry?.Find(sessionId);
         // A bound session's call runs in the scope of the run that owns it, so owners resolve there.
         using var runScope = scope is null ? null : BrinoRexAgentRunScope.Push(scope.Services);
-        if (scope?.ToolSurface is IBrinoRexToolExecutor executor && scope.ToolSurface.Find(name!) is not null)
-            result = await executor.ExecuteAsync(call, cancellationToken).ConfigureAwait(false);
-        else
-            result = await _dispatcher.DispatchAsync(call, cancellationToken).ConfigureAwait(false);
+        var result = await (scope is null ? _dispatcher : RunDispatcher(scope, name!)).DispatchAsync(call, cancellationToken).ConfigureAwait(false);
 
         var text = result.Succeeded
             ? result.Summary ?? result.Data?.ToJsonString() ?? "ok"
@@ -176,6 +174,20 @@ public sealed class BrinoRexMcpServer
         if (result.Data is JsonObject data)
             reply["structuredContent"] = data.DeepClone();
         return reply;
+    }
+
+    /// <summary>
+    /// The run's own approval rule: its page's permission policy, with held calls waiting in that
+    /// page's review queue, over the run's tool surface when that offers the tool, else the page's tools.
+    /// </summary>
+    private static DefaultBrinoRexToolDispatcher RunDispatcher(BrinoRexMcpSessionScope scope, string toolName)
+    {
+        var surface = scope.ToolSurface is IBrinoRexToolExecutor && scope.ToolSurface.Find(toolName) is not null ? scope.ToolSurface : null;
+        return new DefaultBrinoRexToolDispatcher(
+            surface ?? scope.Services.GetRequiredService<IBrinoRexToolRegistry>(),
+            surface as IBrinoRexToolExecutor ?? scope.Services.GetRequiredService<IBrinoRexToolExecutor>(),
+            permissionPolicy: scope.Services.GetService<IBrinoRexAgentPermissionPolicy>(),
+            pendingApprovalStore: scope.Services.GetService<IBrinoRexPendingApprovalStore>());
     }
 
     private static JsonObject Error(JsonNode? id, int code, string message) => new()

@@ -1,5 +1,6 @@
 using System.Text.Json.Nodes;
 using BrinoRex.AI.Abstractions;
+using BrinoRex.AI.Runtime.Tools;
 
 namespace BrinoRex.AI.Harnesses.Cli.Claude;
 
@@ -28,12 +29,12 @@ public sealed class ClaudeStreamJsonHarness : StructuredCliHarness
 
         if (!string.IsNullOrWhiteSpace(_mcpEndpointUrl))
         {
-            // The app's tools reach Claude Code through the BrinoRex MCP endpoint.
+            // The app's tools reach Claude Code through the BrinoRex MCP endpoint, in the run's session.
+            var server = new JsonObject { ["type"] = "http", ["url"] = _mcpEndpointUrl };
+            if (McpSessionId(turn) is { } session)
+                server["headers"] = new JsonObject { [BrinoRexMcpHttpEndpoint.SessionHeader] = session };
             yield return "--mcp-config";
-            yield return new JsonObject
-            {
-                ["mcpServers"] = new JsonObject { ["brinorex"] = new JsonObject { ["type"] = "http", ["url"] = _mcpEndpointUrl } },
-            }.ToJsonString();
+            yield return new JsonObject { ["mcpServers"] = new JsonObject { ["brinorex"] = server } }.ToJsonString();
         }
     }
 

@@ -4,6 +4,7 @@ using System.Text.Json;
 using System.Text.Json.Nodes;
 using BrinoRex.AI.Abstractions;
 using BrinoRex.AI.Runtime;
+using BrinoRex.AI.Runtime.Tools;
 
 namespace BrinoRex.AI.Harnesses.Cli.Codex;
 
@@ -41,6 +42,12 @@ public sealed class CodexAppServerHarness : StructuredCliHarness
         {
             yield return "-c";
             yield return $"mcp_servers.brinorex.url=\"{_mcpEndpointUrl}\"";
+            if (McpSessionId(turn) is { } session)
+            {
+                // Its calls name the run's session, so they act on the run's page.
+                yield return "-c";
+                yield return $"mcp_servers.brinorex.http_headers={{\"{BrinoRexMcpHttpEndpoint.SessionHeader}\"=\"{session}\"}}";
+            }
         }
     }
 
