@@ -173,7 +173,7 @@ public class SxThemeProvider : SxComponentBase, IAsyncDisposable
 
     /// <summary>
     /// Handles background color changes by applying the custom color through the
-    /// theme runtime when the theme mode is System.
+    /// theme runtime when the theme mode is System or Custom.
     /// </summary>
     private void OnBackgroundColorChanged(string? hex)
     {
@@ -185,9 +185,9 @@ public class SxThemeProvider : SxComponentBase, IAsyncDisposable
         {
             try
             {
-                // A custom background applies only in System mode; in Light or Dark mode the hex
-                // is ignored.
-                if (ThemeState?.Mode == ThemeMode.System && hex is not null)
+                // A background applies in System and Custom mode (null clears it); in Light or
+                // Dark mode the hex is ignored.
+                if (ThemeState?.Mode is ThemeMode.System or ThemeMode.Custom)
                 {
                     await _themeRuntimeModule.InvokeVoidAsync(
                         "ThemeRuntime.setBackgroundColor",
@@ -236,9 +236,9 @@ public class SxThemeProvider : SxComponentBase, IAsyncDisposable
                     mode,
                     false);
 
-                // When mode is System, apply the custom background color
-                // so OS theme switching uses the custom background tones
-                if (ThemeState.Mode == ThemeMode.System && ThemeState.BackgroundSeedHex is not null)
+                // In System mode the background colour tints the page for either OS setting; in
+                // Custom mode it is the page (null clears it)
+                if (ThemeState.Mode is ThemeMode.System or ThemeMode.Custom)
                 {
                     await _themeRuntimeModule.InvokeVoidAsync(
                         "ThemeRuntime.setBackgroundColor",

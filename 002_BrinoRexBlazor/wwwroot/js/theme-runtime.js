@@ -8,7 +8,8 @@ let media = null;
 
 function resolvedMode() {
     if (mode === 'light' || mode === 'dark') return mode;
-    if (mode === 'custom') return backgroundHex && isLight(backgroundHex) ? 'light' : 'dark';
+    // Custom resolves by the background's lightness, light with no background (as ThemeState.ResolvedMode)
+    if (mode === 'custom') return backgroundHex && !isLight(backgroundHex) ? 'dark' : 'light';
     return media && media.matches ? 'dark' : 'light';
 }
 
@@ -46,6 +47,12 @@ function applyBackground() {
         return;
     }
     const dark = resolvedMode() === 'dark';
+    if (mode === 'custom') {
+        // Custom: the page is the chosen colour itself, surfaces a small step toward the text colour
+        style.setProperty('--color-bg-page', backgroundHex);
+        style.setProperty('--color-bg-surface', mix(dark ? '#ffffff' : '#000000', backgroundHex, 0.04));
+        return;
+    }
     style.setProperty('--color-bg-page', mix(dark ? '#000000' : '#ffffff', backgroundHex, dark ? 0.88 : 0.92));
     style.setProperty('--color-bg-surface', mix(dark ? '#000000' : '#ffffff', backgroundHex, dark ? 0.80 : 0.96));
 }
@@ -62,6 +69,7 @@ export const ThemeRuntime = {
         if (!parseHex(hex)) return;
         root().style.setProperty('--sx-primary-seed', hex);
         root().style.setProperty('--sx-primary-500', hex);
+        root().style.setProperty('--sx-color-on-brand', isLight(hex) ? '#000000' : '#FFFFFF');
     },
     setFontScale(scale) {
         root().style.setProperty('--sx-font-scale', String(scale));
@@ -76,7 +84,8 @@ export const ThemeRuntime = {
     },
     setBackgroundColor(hex) {
         backgroundHex = parseHex(hex) ? hex : null;
-        applyBackground();
+        // Custom mode resolves light or dark from the background, so the mode is applied again
+        applyMode();
     },
     setDesignStyle(style) {
         root().setAttribute('data-design-style', String(style || '').toLowerCase());

@@ -57,6 +57,28 @@ public class ThemeFromCookieTests : StartTestContext
     }
 }
 
+public class CustomBackgroundTests : StartTestContext
+{
+    // The theme cookie the browser sent: Custom mode with the Peach background.
+    public CustomBackgroundTests() : base("BrinoRex.Theme=" + Uri.EscapeDataString("{\"mode\":3,\"background\":\"#FFDAB9\"}"))
+    {
+    }
+
+    [Fact]
+    public void Theme_provider_hands_the_custom_background_to_the_page()
+    {
+        var runtime = JSInterop.SetupModule("/_content/BrinoRex.Blazor/js/theme-runtime.js?v=4");
+        runtime.Mode = JSRuntimeMode.Loose;
+        var theme = Services.GetRequiredService<IThemeState>();
+
+        Render<SxThemeProvider>();
+        Assert.Equal("#FFDAB9", runtime.Invocations["ThemeRuntime.setBackgroundColor"].Last().Arguments[0]);
+
+        theme.SetBackgroundSeedHex("#1A1A2E");
+        Assert.Equal("#1A1A2E", runtime.Invocations["ThemeRuntime.setBackgroundColor"].Last().Arguments[0]);
+    }
+}
+
 public class ThemeRulesTests
 {
     [Fact]
