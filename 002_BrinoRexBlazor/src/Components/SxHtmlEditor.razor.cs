@@ -72,9 +72,10 @@ public class SxHtmlEditor : SxComponentBase, IAsyncDisposable
     protected override void OnParametersSet()
     {
         base.OnParametersSet();
-        if (Value != _typed && Value != _markup)
+        // _typed is what the editor holds (typed, or the last host value shown): any other host value is shown anew.
+        if (Value != _typed)
         {
-            _markup = Value;
+            _markup = _typed = Value;
             _content++;
         }
     }

@@ -96,16 +96,18 @@ export function attachGrid(grid, dotNetRef) {
         // No text selection or native drag, whose pointercancel would end the drag without a pointerup.
         e.preventDefault();
         const id = item.getAttribute('data-sx-widget-id');
+        // The drag ends on a release anywhere (window); a release outside the grid moves nothing.
         const up = (u) => {
             clearTimeout(pressTimer);
-            grid.removeEventListener('pointerup', up);
-            grid.removeEventListener('pointercancel', up);
-            const [column, row] = cellOf(u);
-            if (u.type === 'pointerup' && Math.hypot(u.clientX - e.clientX, u.clientY - e.clientY) > 6)
+            window.removeEventListener('pointerup', up);
+            window.removeEventListener('pointercancel', up);
+            const [column, row] = cellOf(u), rect = grid.getBoundingClientRect();
+            const inside = u.clientX >= rect.left && u.clientX < rect.right && u.clientY >= rect.top && u.clientY < rect.bottom;
+            if (u.type === 'pointerup' && inside && Math.hypot(u.clientX - e.clientX, u.clientY - e.clientY) > 6)
                 dotNetRef.invokeMethodAsync('OnWidgetMoved', id, column, row).catch(() => { });
         };
-        grid.addEventListener('pointerup', up);
-        grid.addEventListener('pointercancel', up);
+        window.addEventListener('pointerup', up);
+        window.addEventListener('pointercancel', up);
     };
     // A press that is released, cancelled or moved into a drag is no long press.
     const cancel = () => clearTimeout(pressTimer);

@@ -71,6 +71,21 @@ public class DocumentTests : ChartsMediaContext
         var read = JSInterop.Invocations["Reflect.get"].Select(i => ((ElementReference)i.Arguments[0]!).Id).ToList();
         Assert.NotEqual(read[0], read[1]);
     }
+
+    [Fact]
+    public void Html_editor_shows_the_host_value_again_after_typing_over_it()
+    {
+        JSInterop.Setup<string>("Reflect.get", _ => true).SetResult("<p>A</p><p>typed</p>");
+        var editor = Render<SxHtmlEditor>(p => p.Add(c => c.Value, "<p>A</p>"));
+        editor.Find("[contenteditable]").Input("");
+        editor.Render(p => p.Add(c => c.Value, "<p>A</p><p>typed</p>"));
+        // A Reset to the value the host gave before makes the editable element anew with exactly that value.
+        editor.Render(p => p.Add(c => c.Value, "<p>A</p>"));
+        Assert.Equal("<p>A</p>", editor.Find("[contenteditable]").InnerHtml);
+        editor.Find("[contenteditable]").Input("");
+        var read = JSInterop.Invocations["Reflect.get"].Select(i => ((ElementReference)i.Arguments[0]!).Id).ToList();
+        Assert.NotEqual(read[0], read[1]);
+    }
 }
 
 public class JsonEditorAndBrowserTests : ChartsMediaContext
