@@ -14,7 +14,8 @@ public class SxMenuButton : SxComponentBase
     [Parameter] public string? TriggerText { get; set; }
     [Parameter] public string? TriggerIcon { get; set; }
     [Parameter] public string? TriggerIconEnd { get; set; }
-    [Parameter] public IconStyle TriggerIconStyle { get; set; } = IconStyle.Regular;
+    /// <summary>Unset, the trigger's icons take SxIcon's default style.</summary>
+    [Parameter] public IconStyle? TriggerIconStyle { get; set; }
     [Parameter] public ControlSize TriggerSize { get; set; } = ControlSize.Medium;
     [Parameter] public bool TriggerIconOnly { get; set; }
     [Parameter] public string? TriggerClass { get; set; }
@@ -174,7 +175,7 @@ public class SxMenuButton : SxComponentBase
         builder.AddComponentParameter(sequence + 5, "UseAmbientControlContext", TriggerUseAmbientControlContext);
         builder.AddComponentParameter(sequence + 6, "IconStart", TriggerIcon);
         builder.AddComponentParameter(sequence + 7, "IconEnd", TriggerIconEnd);
-        builder.AddComponentParameter(sequence + 8, "IconStyle", TriggerIconStyle);
+        if (TriggerIconStyle is { } triggerIconStyle) builder.AddComponentParameter(sequence + 8, "IconStyle", triggerIconStyle);
         builder.AddComponentParameter(sequence + 9, "IconOnly", TriggerIconOnly);
         builder.AddComponentParameter(sequence + 10, "Fluid", TriggerFluid);
         builder.AddComponentParameter(sequence + 11, "Adaptive", TriggerAdaptive);

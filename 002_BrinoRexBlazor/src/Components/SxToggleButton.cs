@@ -20,6 +20,7 @@ public class SxToggleButton : SxComponentBase, IAsyncDisposable
     private IJSObjectReference? _buttonModule;
     private bool _adaptiveInitialized;
     private bool _disposed;
+    private bool _hasExplicitIconStyle;
 
     [Parameter]
     public RenderFragment? ChildContent { get; set; }
@@ -42,7 +43,7 @@ public class SxToggleButton : SxComponentBase, IAsyncDisposable
     [Parameter]
     public string? IconEnd { get; set; }
 
-    /// <summary>Optional; style of the start and end icons. Default <see cref="IconStyle.Regular"/>.</summary>
+    /// <summary>Optional; style of the start and end icons. Unset, the icons take SxIcon's default style.</summary>
     [Parameter]
     public IconStyle IconStyle { get; set; } = IconStyle.Regular;
 
@@ -159,6 +160,13 @@ public class SxToggleButton : SxComponentBase, IAsyncDisposable
         EffectiveAdaptive && HasText
         && (AllowTextAbbreviation || !HasAnyIcon);
 
+    public override Task SetParametersAsync(ParameterView parameters)
+    {
+        // As in SxButton: IconStyle is forwarded to SxIcon only when the caller set it.
+        _hasExplicitIconStyle = parameters.TryGetValue<IconStyle>(nameof(IconStyle), out _);
+        return base.SetParametersAsync(parameters);
+    }
+
     protected override void BuildRenderTree(RenderTreeBuilder builder)
     {
         builder.OpenElement(0, "button");
@@ -198,7 +206,7 @@ public class SxToggleButton : SxComponentBase, IAsyncDisposable
                 {
                     content.OpenComponent<SxIcon>(26);
                     content.AddComponentParameter(27, "Name", IconStart);
-                    content.AddComponentParameter(28, "IconStyle", IconStyle);
+                    if (_hasExplicitIconStyle) content.AddComponentParameter(28, "IconStyle", IconStyle);
                     content.AddComponentParameter(29, "Class", "sx-toggle-btn-icon-start");
                     content.CloseComponent();
                 }
@@ -232,7 +240,7 @@ public class SxToggleButton : SxComponentBase, IAsyncDisposable
                 {
                     content.OpenComponent<SxIcon>(39);
                     content.AddComponentParameter(40, "Name", IconEnd);
-                    content.AddComponentParameter(41, "IconStyle", IconStyle);
+                    if (_hasExplicitIconStyle) content.AddComponentParameter(41, "IconStyle", IconStyle);
                     content.AddComponentParameter(42, "Class", "sx-toggle-btn-icon-end");
                     content.CloseComponent();
                 }

@@ -69,7 +69,8 @@ public sealed class IconProviderRegistry : IIconProviderRegistry
     public IconProviderRegistry(bool registerBuiltIns)
     {
         if (!registerBuiltIns) return;
-        Register(new FontClassIconProvider("fontawesome", (name, style) => $"fa-{style ?? "regular"} fa-{name}"));
+        // No style: solid, the free package's set that holds every icon (its regular set holds only some).
+        Register(new FontClassIconProvider("fontawesome", (name, style) => $"fa-{style ?? "solid"} fa-{name}"));
         Register(new FontClassIconProvider("bootstrap", (name, _) => $"bi bi-{name}"));
         Register(new LucideIconProvider());
     }
