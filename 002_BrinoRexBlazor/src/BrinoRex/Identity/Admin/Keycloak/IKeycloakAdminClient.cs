@@ -57,7 +57,7 @@ public static class KeycloakAdminClientFactoryExtensions
     public static async Task<ConnectionTestResult> TestConnectionAsync(this IKeycloakAdminClientFactory factory, AdminServer server)
     {
         var watch = System.Diagnostics.Stopwatch.StartNew();
-        var realm = !string.IsNullOrWhiteSpace(server.DefaultRealm) ? server.DefaultRealm : server.Auth.Realm ?? "";
+        var realm = server.ManagedRealm() ?? "";
         try
         {
             var roles = await factory.Create(server).GetRealmRolesAsync(realm);

@@ -47,4 +47,7 @@ public class AdminServer
     public DateTime AddedAt { get; set; } = DateTime.UtcNow;
     public DateTime? LastConnectedAt { get; set; }
     public Dictionary<string, string> Metadata { get; set; } = new();
+
+    /// <summary>The realm to manage (Keycloak): the default realm, else the auth realm.</summary>
+    public string? ManagedRealm() => !string.IsNullOrWhiteSpace(DefaultRealm) ? DefaultRealm : Auth.Realm;
 }

@@ -21,8 +21,7 @@ public sealed class AdminProviderFactory : IAdminProviderFactory
             throw new NotSupportedException($"Server type '{server.Type}' has no user administration.");
         if (string.IsNullOrWhiteSpace(server.BaseUrl))
             throw new InvalidOperationException($"Server '{server.Name}' has no base URL.");
-        var realm = !string.IsNullOrWhiteSpace(server.DefaultRealm) ? server.DefaultRealm!
-            : !string.IsNullOrWhiteSpace(server.Auth.Realm) ? server.Auth.Realm! : "master";
+        var realm = server.ManagedRealm() is { } managed && !string.IsNullOrWhiteSpace(managed) ? managed : "master";
         return new KeycloakAdminProvider(_keycloakClients.Create(server), realm);
     }
 }

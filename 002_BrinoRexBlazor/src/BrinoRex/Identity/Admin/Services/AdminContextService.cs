@@ -21,10 +21,7 @@ public sealed class AdminContextService
     public bool HasServer => CurrentServer is not null;
 
     /// <summary>The realm to manage: the current server's default realm, else its auth realm.</summary>
-    public string? CurrentRealm =>
-        CurrentServer is null ? null
-        : !string.IsNullOrWhiteSpace(CurrentServer.DefaultRealm) ? CurrentServer.DefaultRealm
-        : CurrentServer.Auth.Realm;
+    public string? CurrentRealm => CurrentServer?.ManagedRealm();
 
     public event Action? ContextChanged;
 
