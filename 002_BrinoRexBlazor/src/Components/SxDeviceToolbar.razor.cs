@@ -351,7 +351,7 @@ public class SxDeviceToolbar : SxComponentBase, IDisposable
         builder.AddComponentParameter(1, "Appearance", ToggleAppearance(View.ShowDeviceFrame));
         builder.AddComponentParameter(2, "Shape", ButtonShape.Rounded);
         builder.AddComponentParameter(3, "Size", ControlSize.Small);
-        builder.AddComponentParameter(4, "IconStart", "square-dashed");
+        builder.AddComponentParameter(4, "IconStart", "square");
         builder.AddComponentParameter(5, "Disabled", !CanvasControls);
         builder.AddComponentParameter(6, "IconOnly", true);
         builder.AddComponentParameter(7, "AriaLabel", L["SxDesktop.DeviceFrame"]);
@@ -443,7 +443,7 @@ public class SxDeviceToolbar : SxComponentBase, IDisposable
         builder.AddComponentParameter(1, "Appearance", ToggleAppearance(View.FitMode == SxDesktopFitMode.Fit));
         builder.AddComponentParameter(2, "Shape", ButtonShape.Rounded);
         builder.AddComponentParameter(3, "Size", ControlSize.Small);
-        builder.AddComponentParameter(4, "IconStart", "vector-square");
+        builder.AddComponentParameter(4, "IconStart", "vector-polygon");
         builder.AddComponentParameter(5, "IconOnly", true);
         // The fit presets, like zoom, apply only in modes that scale.
         builder.AddComponentParameter(6, "Disabled", !ScaleControls);

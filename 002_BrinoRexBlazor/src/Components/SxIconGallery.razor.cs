@@ -61,7 +61,7 @@ public partial class SxIconGallery : ComponentBase
         { "brand",  new() { "brands fa-github", "brands fa-microsoft", "brands fa-apple", "brands fa-google", "brands fa-facebook", "brands fa-twitter", "brands fa-linkedin", "brands fa-weixin", "brands fa-alipay" } },
         { "commerce", new() { "cart-shopping", "bag-shopping", "credit-card", "money-bill", "coins", "wallet", "store", "shop", "tag", "barcode", "qrcode" } },
         { "communication", new() { "comment", "comments", "envelope", "phone", "at", "paper-plane", "share-nodes", "bullhorn", "bell" } },
-        { "design", new() { "pen-nib", "pen", "palette", "eye-dropper", "swatchbook", "layer-group", "crop", "vector-square", "bezier-curve" } },
+        { "design", new() { "pen-nib", "pen", "palette", "eye-dropper", "swatchbook", "layer-group", "crop", "vector-polygon", "bezier-curve" } },
         { "files", new() { "file", "file-lines", "file-pdf", "file-excel", "file-word", "folder", "folder-open", "folder-tree", "clipboard", "copy" } },
         { "media", new() { "play", "pause", "stop", "forward", "backward", "music", "video", "image", "camera", "microphone", "headphones" } },
         { "status", new() { "circle-info", "circle-check", "circle-exclamation", "circle-xmark", "triangle-exclamation", "shield-halved", "lock", "unlock", "check", "xmark" } },

@@ -80,4 +80,11 @@ public class SettingsArtboardAndIconTests : DesktopAppTestContext
         cut.Find("input").Change("no-such-icon");
         Assert.NotEmpty(cut.FindAll(".sx-empty-state"));
     }
+
+    [Fact]
+    public void Icon_gallery_search_box_opens_empty()
+    {
+        var cut = Render<SxIconGallery>();
+        Assert.Empty(cut.Find("input").GetAttribute("value") ?? "");
+    }
 }

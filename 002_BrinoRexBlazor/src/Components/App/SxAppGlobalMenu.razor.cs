@@ -264,7 +264,7 @@ public class SxAppGlobalMenu : SxComponentBase, IDisposable
         builder.AddAttribute(60, "class", "sx-theme-section-title");
         builder.AddAttribute(61, CssScope);
         builder.OpenComponent<SxIcon>(62);
-        builder.AddComponentParameter(63, "Name", "moon-stars");
+        builder.AddComponentParameter(63, "Name", "moon");
         builder.AddComponentParameter(64, "ColorKey", "app-menu.theme-mode");
         builder.CloseComponent();
         builder.AddMarkupContent(65, "\n            ");
