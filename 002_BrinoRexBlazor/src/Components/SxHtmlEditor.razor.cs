@@ -12,7 +12,7 @@ namespace BrinoRex.Blazor.Components;
 public class SxHtmlEditor : SxComponentBase, IAsyncDisposable
 {
     private ElementReference _editorContainer;
-    private string? _markup, _typed;
+    private string? _markup, _typed, _hosted;
     private int _content;
 
     [Inject] private IJSRuntime JSRuntime { get; set; } = default!;
@@ -72,11 +72,16 @@ public class SxHtmlEditor : SxComponentBase, IAsyncDisposable
     protected override void OnParametersSet()
     {
         base.OnParametersSet();
-        // _typed is what the editor holds (typed, or the last host value shown): any other host value is shown anew.
-        if (Value != _typed)
+        // _hosted is the last value the host gave, _typed what the editor holds (typed, or the last host value
+        // shown): a host value is shown anew only when the host gives a new one the editor doesn't already hold.
+        if (Value != _hosted)
         {
-            _markup = _typed = Value;
-            _content++;
+            _hosted = Value;
+            if (Value != _typed)
+            {
+                _markup = _typed = Value;
+                _content++;
+            }
         }
     }
 

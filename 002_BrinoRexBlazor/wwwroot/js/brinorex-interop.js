@@ -183,12 +183,14 @@
             overlay.className = className || "";
             if (style) overlay.setAttribute("style", style); else overlay.removeAttribute("style");
         },
-        // Escape closes (through HandleEscapeAsync); Tab cycles inside the dialog when focus is trapped.
+        // Escape closes (through HandleEscapeAsync) unless a popup in the dialog is open (it closes only that);
+        // Tab cycles inside the dialog when focus is trapped.
         syncDialogKeyboard(overlay, dotNetRef, isOpen, trapFocus, closeOnEscape) {
             window.SxDialogPortal.releaseDialogKeyboard(overlay);
             if (!overlay || !isOpen) return;
             const onKey = (e) => {
                 if (e.key === "Escape" && closeOnEscape) {
+                    if (overlay.querySelector("[data-sx-popup-open]")) return;
                     e.stopPropagation();
                     dotNetRef.invokeMethodAsync("HandleEscapeAsync").catch(() => { });
                 } else if (e.key === "Tab" && trapFocus) {

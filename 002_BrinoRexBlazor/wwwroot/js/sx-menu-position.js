@@ -147,7 +147,10 @@ export function registerPopupDismiss(popupId, anchorId, dotNetRef, clickOutsideM
     document.addEventListener("pointerdown", onPointer, true);
     document.addEventListener("keydown", onKey, true);
     if (options?.closeOnWindowBlur) window.addEventListener("blur", onBlur);
-    dismissHandlers.set(popupId, { onPointer, onKey, onBlur });
+    // The anchor is marked while its popup is open, so a dialog around it leaves this Escape to the popup.
+    const anchor = byId(anchorId);
+    anchor?.setAttribute("data-sx-popup-open", "");
+    dismissHandlers.set(popupId, { onPointer, onKey, onBlur, anchor });
 }
 
 export function unregisterPopupDismiss(popupId) {
@@ -156,6 +159,7 @@ export function unregisterPopupDismiss(popupId) {
     document.removeEventListener("pointerdown", h.onPointer, true);
     document.removeEventListener("keydown", h.onKey, true);
     window.removeEventListener("blur", h.onBlur);
+    h.anchor?.removeAttribute("data-sx-popup-open");
     dismissHandlers.delete(popupId);
 }
 

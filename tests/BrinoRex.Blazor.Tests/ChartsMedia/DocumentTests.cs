@@ -58,34 +58,35 @@ public class DocumentTests : ChartsMediaContext
         Assert.Equal("<b>hi</b>", editor.Find("[contenteditable]").InnerHtml);
     }
 
-    [Fact]
-    public void Html_editor_reads_a_host_set_value_from_a_new_editable_element_after_typing()
+    // The host gives host[0], the user types (the editor reads `typed`), the host hands in the rest, the user types
+    // again: the editor's markup before the second key, and whether that key was read from a new editable element.
+    private (string Html, bool Rebuilt) TypeWhileHostGives(string typed, params string[] host)
     {
-        JSInterop.Setup<string>("Reflect.get", _ => true).SetResult("<i>a</i><div>b</div>");
-        var editor = Render<SxHtmlEditor>(p => p.Add(c => c.Value, "<i>a</i>"));
+        JSInterop.Setup<string>("Reflect.get", _ => true).SetResult(typed);
+        var editor = Render<SxHtmlEditor>(p => p.Add(c => c.Value, host[0]));
         editor.Find("[contenteditable]").Input("");
-        // The browser's <div> is not in the rendered markup, so only a new element leaves it behind.
-        editor.Render(p => p.Add(c => c.Value, "<b>host</b>"));
-        Assert.Equal("<b>host</b>", editor.Find("[contenteditable]").InnerHtml);
+        foreach (var value in host[1..])
+            editor.Render(p => p.Add(c => c.Value, value).Add(c => c.ValueChanged, _ => { }));
+        var html = editor.Find("[contenteditable]").InnerHtml;
         editor.Find("[contenteditable]").Input("");
         var read = JSInterop.Invocations["Reflect.get"].Select(i => ((ElementReference)i.Arguments[0]!).Id).ToList();
-        Assert.NotEqual(read[0], read[1]);
+        return (html, read[0] != read[1]);
     }
 
+    // The browser's <div> is not in the rendered markup, so only a new element leaves it behind.
+    [Fact]
+    public void Html_editor_reads_a_host_set_value_from_a_new_editable_element_after_typing()
+        => Assert.Equal(("<b>host</b>", true), TypeWhileHostGives("<i>a</i><div>b</div>", "<i>a</i>", "<b>host</b>"));
+
+    // A Reset to the value the host gave before makes the editable element anew with exactly that value.
     [Fact]
     public void Html_editor_shows_the_host_value_again_after_typing_over_it()
-    {
-        JSInterop.Setup<string>("Reflect.get", _ => true).SetResult("<p>A</p><p>typed</p>");
-        var editor = Render<SxHtmlEditor>(p => p.Add(c => c.Value, "<p>A</p>"));
-        editor.Find("[contenteditable]").Input("");
-        editor.Render(p => p.Add(c => c.Value, "<p>A</p><p>typed</p>"));
-        // A Reset to the value the host gave before makes the editable element anew with exactly that value.
-        editor.Render(p => p.Add(c => c.Value, "<p>A</p>"));
-        Assert.Equal("<p>A</p>", editor.Find("[contenteditable]").InnerHtml);
-        editor.Find("[contenteditable]").Input("");
-        var read = JSInterop.Invocations["Reflect.get"].Select(i => ((ElementReference)i.Arguments[0]!).Id).ToList();
-        Assert.NotEqual(read[0], read[1]);
-    }
+        => Assert.Equal(("<p>A</p>", true), TypeWhileHostGives("<p>A</p><p>typed</p>", "<p>A</p>", "<p>A</p><p>typed</p>", "<p>A</p>"));
+
+    // A host that saves the text elsewhere hands its first value in again after each key: the typing goes on in the same element.
+    [Fact]
+    public void Html_editor_under_a_one_way_host_keeps_what_is_typed()
+        => Assert.False(TypeWhileHostGives("<p>A</p><p>typed</p>", "<p>A</p>", "<p>A</p>", "<p>A</p>").Rebuilt);
 }
 
 public class JsonEditorAndBrowserTests : ChartsMediaContext

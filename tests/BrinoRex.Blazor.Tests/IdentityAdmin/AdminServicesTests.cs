@@ -85,6 +85,18 @@ public class AdminServicesTests
     }
 
     [Fact]
+    public async Task An_entry_whose_auth_realm_was_cleared_adds_clients_to_master()
+    {
+        var cleared = new AdminServer { Name = "Cleared", Type = ServerType.Keycloak, BaseUrl = "http://kc3.test", Auth = new() { Realm = "" } };
+        var clients = new InMemoryKeycloakClientFactory();
+        var context = new AdminContextService(new InMemoryAdminConfigStorage([cleared]));
+
+        await new BrinoRexClientProvisioner(context, clients).RegisterAsync("shop", null, null, BrinoRexClientAppType.Web);
+        Assert.Null(context.CurrentRealm);
+        Assert.Single(await clients.GetServer(cleared.BaseUrl).GetClientsAsync("master"));
+    }
+
+    [Fact]
     public async Task Provisioner_registers_by_convention_and_repair_adds_missing_redirects()
     {
         var clients = new InMemoryKeycloakClientFactory();

@@ -48,6 +48,6 @@ public class AdminServer
     public DateTime? LastConnectedAt { get; set; }
     public Dictionary<string, string> Metadata { get; set; } = new();
 
-    /// <summary>The realm to manage (Keycloak): the default realm, else the auth realm.</summary>
-    public string? ManagedRealm() => !string.IsNullOrWhiteSpace(DefaultRealm) ? DefaultRealm : Auth.Realm;
+    /// <summary>The realm to manage (Keycloak): the default realm, else the auth realm; none when both are blank.</summary>
+    public string? ManagedRealm() => !string.IsNullOrWhiteSpace(DefaultRealm) ? DefaultRealm : !string.IsNullOrWhiteSpace(Auth.Realm) ? Auth.Realm : null;
 }
