@@ -21,7 +21,7 @@ public sealed class AdminProviderFactory : IAdminProviderFactory
             throw new NotSupportedException($"Server type '{server.Type}' has no user administration.");
         if (string.IsNullOrWhiteSpace(server.BaseUrl))
             throw new InvalidOperationException($"Server '{server.Name}' has no base URL.");
-        var realm = server.ManagedRealm() is { } managed && !string.IsNullOrWhiteSpace(managed) ? managed : "master";
+        var realm = server.ManagedRealm() ?? "master";
         return new KeycloakAdminProvider(_keycloakClients.Create(server), realm);
     }
 }
