@@ -1094,7 +1094,7 @@ public class SxNavMenuGroup : SxComponentBase, IAsyncDisposable
     /// <summary>
     /// An empty or whitespace filter matches everything. Otherwise this is a case-insensitive
     /// substring match against the trimmed query over Text, Title, Href, Value and the aliases. The
-    /// result only sets data-filter-match; it does not hide the item here.
+    /// result only sets data-filter-match; brinorex.css hides a non-matching item while the menu filters.
     /// </summary>
     private bool IsMatch()
     {
