@@ -149,6 +149,7 @@ namespace BrinoRex.Blazor.Components
         // Internal state
         private List<TValue> _filteredItems = new();
         private string? _lastCommittedValue;
+        private bool _openBeforeParameters;
 
         protected override void BuildRenderTree(RenderTreeBuilder builder)
         {
@@ -281,6 +282,14 @@ namespace BrinoRex.Blazor.Components
             builder.CloseElement();
         }
 
+        public override Task SetParametersAsync(ParameterView parameters)
+        {
+            // Kept so OnParametersSet can tell the parent opening the popup from a parent render
+            // while the list is already open (e.g. after a keystroke through @bind-Value).
+            _openBeforeParameters = Open;
+            return base.SetParametersAsync(parameters);
+        }
+
         protected override void OnParametersSet()
         {
             // Sync _lastCommittedValue with external Value parameter changes
@@ -288,8 +297,9 @@ namespace BrinoRex.Blazor.Components
             _lastCommittedValue = Value;
 
             // Fills the list when the parent opens the popup through the Open parameter; without
-            // this, Open would be true with no items and nothing would render.
-            if (Open && Items is not null && !_filteredItems.Any())
+            // this, Open would be true with no items and nothing would render. Only on that
+            // opening: while the list is open, an empty list is typed text matching no item.
+            if (Open && !_openBeforeParameters && Items is not null && !_filteredItems.Any())
             {
                 FilterItems();
             }

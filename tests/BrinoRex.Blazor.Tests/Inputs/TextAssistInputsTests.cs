@@ -1,5 +1,7 @@
 using BrinoRex.Blazor.Components;
 using Bunit;
+using Microsoft.AspNetCore.Components;
+using Microsoft.AspNetCore.Components.Rendering;
 using Xunit;
 
 namespace BrinoRex.Blazor.Tests.Inputs;
@@ -75,6 +77,33 @@ public class TextAssistInputsTests : InputsTestContext
         cut.FindAll(".sx-combobox-item")[1].Click();
         Assert.Equal(["ber", "Bern"], values);
         Assert.Empty(cut.FindAll(".sx-combobox-list"));
+    }
+
+    [Fact]
+    public void Combobox_under_bind_value_lists_nothing_for_text_matching_no_item_while_open()
+    {
+        var cut = Render<BoundCombobox>();
+
+        cut.Find("input").Input("ch");
+        Assert.Equal(["Cherry"], cut.FindAll(".sx-combobox-item-text").Select(o => o.TextContent.Trim()));
+
+        cut.Find("input").Input("zzz");
+        Assert.Empty(cut.FindAll(".sx-combobox-item"));
+    }
+
+    // What @bind-Value compiles to: the host stores the typed text and renders again.
+    private sealed class BoundCombobox : ComponentBase
+    {
+        private string? _value;
+
+        protected override void BuildRenderTree(RenderTreeBuilder builder)
+        {
+            builder.OpenComponent<SxCombobox<string>>(0);
+            builder.AddComponentParameter(1, nameof(SxCombobox<string>.Items), new[] { "Apple", "Banana", "Cherry", "Date" });
+            builder.AddComponentParameter(2, nameof(SxCombobox<string>.Value), _value);
+            builder.AddComponentParameter(3, nameof(SxCombobox<string>.ValueChanged), EventCallback.Factory.Create<string?>(this, v => _value = v));
+            builder.CloseComponent();
+        }
     }
 
     [Fact]
