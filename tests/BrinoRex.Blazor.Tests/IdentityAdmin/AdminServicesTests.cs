@@ -1,3 +1,4 @@
+using BrinoRex.Identity.Admin.Keycloak;
 using BrinoRex.Identity.Admin.Keycloak.Models;
 using BrinoRex.Identity.Admin.Keycloak.Operations;
 using BrinoRex.Identity.Admin.Models;
@@ -94,6 +95,16 @@ public class AdminServicesTests
         await new BrinoRexClientProvisioner(context, clients).RegisterAsync("shop", null, null, BrinoRexClientAppType.Web);
         Assert.Null(context.CurrentRealm);
         Assert.Single(await clients.GetServer(cleared.BaseUrl).GetClientsAsync("master"));
+    }
+
+    [Fact]
+    public async Task An_entry_with_both_realms_blank_tests_its_connection_on_master()
+    {
+        var blank = new AdminServer { Name = "Blank", Type = ServerType.Keycloak, BaseUrl = "http://kc4.test" };
+
+        var result = await new InMemoryKeycloakClientFactory().TestConnectionAsync(blank);
+        Assert.True(result.Success, result.ErrorMessage);
+        Assert.Equal("master", result.Info["realm"]);
     }
 
     [Fact]

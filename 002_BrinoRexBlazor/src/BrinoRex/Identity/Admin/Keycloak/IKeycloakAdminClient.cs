@@ -53,11 +53,11 @@ public interface IKeycloakAdminClientFactory
 /// <summary>Connection test of an admin server entry that points at a Keycloak server.</summary>
 public static class KeycloakAdminClientFactoryExtensions
 {
-    /// <summary>Reads the realm roles of the entry's realm (its default realm, else its auth realm); a failure is a failed result.</summary>
+    /// <summary>Reads the realm roles of the entry's realm (its default realm, else its auth realm, else master); a failure is a failed result.</summary>
     public static async Task<ConnectionTestResult> TestConnectionAsync(this IKeycloakAdminClientFactory factory, AdminServer server)
     {
         var watch = System.Diagnostics.Stopwatch.StartNew();
-        var realm = server.ManagedRealm() ?? "";
+        var realm = server.ManagedRealm() ?? "master";
         try
         {
             var roles = await factory.Create(server).GetRealmRolesAsync(realm);
