@@ -95,10 +95,11 @@ public class SxStagePreview : SxComponentBase
     /// <summary>
     /// The scaler keeps the full canvas size and only the transform shrinks it: a 1600px canvas in
     /// a 180px thumb scales by 0.1125. Four decimals keep the fitted edge from drifting by a pixel.
+    /// It scales from its top-left corner, so the miniature starts at the thumb's corner.
     /// </summary>
     private string ScalerStyle() =>
         $"width:{Px(Model.CanvasWidth)}px;height:{Px(Model.CanvasHeight)}px;" +
-        $"transform:scale({Scale.ToString("0.####", CultureInfo.InvariantCulture)});";
+        $"transform:scale({Scale.ToString("0.####", CultureInfo.InvariantCulture)});transform-origin:top left;";
 
     /// <summary>
     /// Adds the unread count in parentheses so screen readers hear it, since the badge itself is

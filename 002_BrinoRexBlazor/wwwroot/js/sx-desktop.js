@@ -63,10 +63,16 @@ export function attachSplitter(divider, root) {
     if (!divider || !root || divider.dataset.sxSplitter) return;
     divider.dataset.sxSplitter = '1';
     divider.addEventListener('pointerdown', (down) => {
-        const startX = down.clientX;
-        const start = parseFloat(getComputedStyle(root).getPropertyValue('--sx-desktop-rail-width')) || 280;
+        // data-side is read per drag (a rail moved from left to top keeps this element): a left or right
+        // rail takes its width from the pointer's x, a top or bottom one its height from its y; the rail
+        // grows as the divider moves away from it.
+        const side = divider.dataset.side, across = side === 'top' || side === 'bottom';
+        const name = across ? '--sx-desktop-rail-height' : '--sx-desktop-rail-width';
+        const sign = side === 'right' || side === 'bottom' ? -1 : 1;
+        const at = (e) => across ? e.clientY : e.clientX;
+        const start = parseFloat(getComputedStyle(root).getPropertyValue(name)) || (across ? 160 : 280);
         divider.setPointerCapture(down.pointerId);
-        const move = (e) => root.style.setProperty('--sx-desktop-rail-width', Math.max(160, start + e.clientX - startX) + 'px');
+        const move = (e) => root.style.setProperty(name, Math.max(across ? 80 : 160, start + sign * (at(e) - at(down))) + 'px');
         const up = () => { divider.removeEventListener('pointermove', move); divider.removeEventListener('pointerup', up); };
         divider.addEventListener('pointermove', move);
         divider.addEventListener('pointerup', up);
