@@ -244,9 +244,10 @@ public class SxTreeItem : SxComponentBase, IDisposable
                 childBuilder.OpenElement(64, "div");
                 childBuilder.AddAttribute(65, "class", CombineClass("sx-tree-item__children", IsFlat ? "sx-flat-hierarchy-children" : null));
                 childBuilder.AddAttribute(66, "role", "group");
-                // Stops child clicks bubbling to this row, which would select every ancestor in
-                // turn.
+                // Stops child clicks and keys bubbling to this row, which would select (or move
+                // focus from) every ancestor in turn.
                 childBuilder.AddEventStopPropagationAttribute(67, "onclick", true);
+                childBuilder.AddEventStopPropagationAttribute(108, "onkeydown", true);
                 childBuilder.AddAttribute(68, ScopeAttribute);
                 foreach (var child in Item.Children.Where(IsChildVisible))
                 {

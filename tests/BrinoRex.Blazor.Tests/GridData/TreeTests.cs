@@ -37,4 +37,25 @@ public class TreeTests : GridDataTestContext
         cut.WaitForAssertion(() => Assert.Equal("0",
             cut.FindAll("[role=treeitem]").Single(e => e.QuerySelector(".sx-tree-item__text")!.TextContent.Contains("Apple")).GetAttribute("tabindex")));
     }
+
+    [Fact]
+    public void Enter_on_a_child_selects_that_child_and_not_its_parents()
+    {
+        var selected = new List<string>();
+        var items = new[]
+        {
+            new SxTreeItemData
+            {
+                Id = "docs", Text = "Documents", IsExpanded = true,
+                Children = [new() { Id = "pics", Text = "Pictures", IsExpanded = true, Children = [new() { Id = "cat", Text = "cat.png" }] }]
+            },
+        };
+        var cut = Render<SxTree>(p => p
+            .Add(x => x.Items, items)
+            .Add(x => x.OnSelectedChange, i => selected.Add(i.Id)));
+
+        cut.FindAll("[role=treeitem]").Single(e => e.QuerySelector(".sx-tree-item__text")!.TextContent == "cat.png").KeyDown("Enter");
+
+        Assert.Equal(new[] { "cat" }, selected);
+    }
 }
