@@ -155,7 +155,7 @@ public class SxTreeItem : SxComponentBase, IDisposable
 
         // Chevron / Expand button
         builder.OpenElement(23, "span");
-        builder.AddAttribute(24, "class", $"sx-tree-item__chevron {(Item.IsExpanded ? "sx-is-expanded" : "")} {(HasCustomIconPair ? "sx-has-icon-pair" : "")}");
+        builder.AddAttribute(24, "class", $"sx-tree-item__chevron {(IsExpandedForRender ? "sx-is-expanded" : "")} {(HasCustomIconPair ? "sx-has-icon-pair" : "")}");
         builder.AddAttribute(25, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, HandleToggle));
         // Stops the chevron click from also reaching the row's onclick and selecting the item.
         builder.AddEventStopPropagationAttribute(26, "onclick", true);
@@ -164,7 +164,7 @@ public class SxTreeItem : SxComponentBase, IDisposable
         {
             if (HasCustomIconPair)
             {
-                var iconName = Item.IsExpanded ? ExpandIconName : CollapseIconName;
+                var iconName = IsExpandedForRender ? ExpandIconName : CollapseIconName;
                 builder.OpenComponent<SxIcon>(28);
                 builder.AddComponentParameter(29, "Name", iconName);
                 builder.AddComponentParameter(30, "Size", IconSize.Size12);
