@@ -149,7 +149,7 @@ namespace BrinoRex.Blazor.Components
         // Internal state
         private List<TValue> _filteredItems = new();
         private string? _lastCommittedValue;
-        private bool _openBeforeParameters;
+        private bool _openWithItemsBeforeParameters;
 
         protected override void BuildRenderTree(RenderTreeBuilder builder)
         {
@@ -284,9 +284,10 @@ namespace BrinoRex.Blazor.Components
 
         public override Task SetParametersAsync(ParameterView parameters)
         {
-            // Kept so OnParametersSet can tell the parent opening the popup from a parent render
-            // while the list is already open (e.g. after a keystroke through @bind-Value).
-            _openBeforeParameters = Open;
+            // Kept so OnParametersSet can tell the parent opening the popup, or items arriving while
+            // it is open, from a parent render while the list is already open with items (e.g.
+            // after a keystroke through @bind-Value).
+            _openWithItemsBeforeParameters = Open && Items?.Any() == true;
             return base.SetParametersAsync(parameters);
         }
 
@@ -298,8 +299,9 @@ namespace BrinoRex.Blazor.Components
 
             // Fills the list when the parent opens the popup through the Open parameter; without
             // this, Open would be true with no items and nothing would render. Only on that
-            // opening: while the list is open, an empty list is typed text matching no item.
-            if (Open && !_openBeforeParameters && Items is not null && !_filteredItems.Any())
+            // opening or when the items arrive later: while the list is open with items, an empty
+            // list is typed text matching no item.
+            if (Open && !_openWithItemsBeforeParameters && Items is not null && !_filteredItems.Any())
             {
                 FilterItems();
             }

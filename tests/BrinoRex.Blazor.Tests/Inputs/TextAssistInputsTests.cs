@@ -80,6 +80,16 @@ public class TextAssistInputsTests : InputsTestContext
     }
 
     [Fact]
+    public void Combobox_opened_before_its_items_arrive_lists_them_when_they_do()
+    {
+        var cut = Render<SxCombobox<string>>(p => p.Add(x => x.Open, true));
+        Assert.Empty(cut.FindAll(".sx-combobox-item"));
+
+        cut.Render(p => p.Add(x => x.Items, new[] { "Oslo", "Bern" }));
+        Assert.Equal(["Oslo", "Bern"], cut.FindAll(".sx-combobox-item-text").Select(o => o.TextContent.Trim()));
+    }
+
+    [Fact]
     public void Combobox_under_bind_value_lists_nothing_for_text_matching_no_item_while_open()
     {
         var cut = Render<BoundCombobox>();
