@@ -6,7 +6,7 @@ export function attach(frame, title, dotnetRef) {
     if (!frame || frames.has(frame)) return;
     const onDown = e => {
         const handle = e.target.closest('[data-resize-dir]');
-        const dir = handle && frame.contains(handle) ? handle.dataset.resizeDir : null;
+        const dir = handle && handle.parentElement === frame ? handle.dataset.resizeDir : null;
         if (!dir && !(title && title.contains(e.target))) return;
         if (!dir && e.target.closest('button')) return;
         e.preventDefault();
