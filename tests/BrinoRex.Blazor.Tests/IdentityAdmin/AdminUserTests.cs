@@ -48,6 +48,23 @@ public class AdminUserTests : AdminTestContext
     }
 
     [Fact]
+    public void User_created_with_enabled_unticked_and_email_verified_ticked_is_stored_so()
+    {
+        var cut = Render<SxAdminUserListConnected>();
+        cut.WaitForElements("button").Single(b => b.TextContent.Contains("Add User")).Click();
+        cut.Find(".sx-admin-user-editor input").Input("erin");
+        var box = (string label) => cut.FindAll(".sx-checkbox-wrapper").Single(w => w.TextContent.Contains(label)).QuerySelector("input")!;
+        box("Enabled").Change(false);
+        box("Email Verified").Change(true);
+        cut.FindAll("button").Single(b => b.TextContent.Contains("Create User")).Click();
+
+        cut.WaitForAssertion(() => Assert.Contains("erin", Server.GetUsersAsync("demo").Result.Select(u => u.Username)));
+        var stored = Server.GetUsersAsync("demo").Result.Single(u => u.Username == "erin");
+        Assert.False(stored.Enabled);
+        Assert.True(stored.EmailVerified);
+    }
+
+    [Fact]
     public async Task User_dialogs_keep_what_is_typed_and_save_roles_to_the_server()
     {
         await Server.CreateRealmRoleAsync("demo", new RoleRepresentation { Name = "editor" });

@@ -166,8 +166,8 @@ public class SxAdminResetPassword : ComponentBase
             {
                 __builder3.OpenComponent<SxCheckbox>(50);
                 __builder3.AddComponentParameter(51, "Label", "Temporary Password");
-                __builder3.AddComponentParameter(52, "Checked", _temporary);
-                __builder3.AddComponentParameter(53, "CheckedChanged", Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.CreateInferredEventCallback(this, __value => _temporary = __value, _temporary));
+                __builder3.AddComponentParameter(52, "Value", _temporary);
+                __builder3.AddComponentParameter(53, "ValueChanged", Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.CreateInferredEventCallback(this, __value => _temporary = __value, _temporary));
                 __builder3.AddAttribute(54, "Description", (RenderFragment)((__builder4) =>
                 {
                     __builder4.AddContent(55, "User must change password on next login");

@@ -637,7 +637,7 @@ public class SxAdminUserRoles : ComponentBase
                     list.AddAttribute(21, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, () => toggleSelection(role, assigned)));
 
                     list.OpenComponent<SxCheckbox>(22);
-                    list.AddComponentParameter(23, "Checked", selected);
+                    list.AddComponentParameter(23, "Value", selected);
                     list.CloseComponent();
 
                     list.OpenComponent<SxStack>(24);

@@ -195,9 +195,7 @@ public class ModeSelectionStepContent : ComponentBase
                                 warning.OpenComponent<SxButton>(86);
                                 warning.AddComponentParameter(87, "Appearance", ButtonAppearance.Lightweight);
                                 warning.AddComponentParameter(88, "Size", ControlSize.Small);
-                                // IsLoading receives a literal string value here, not the
-                                // IsRefreshing property.
-                                warning.AddComponentParameter(89, "IsLoading", "IsRefreshing");
+                                warning.AddComponentParameter(89, "Loading", IsRefreshing);
                                 warning.AddComponentParameter(90, "OnClick",
                                     EventCallback.Factory.Create<MouseEventArgs>(this, HandleRefresh));
                                 warning.AddAttribute(91, "ChildContent", (RenderFragment)(text =>
