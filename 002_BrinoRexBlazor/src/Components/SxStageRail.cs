@@ -17,15 +17,13 @@ namespace BrinoRex.Blazor.Components;
 /// <remarks>
 /// The thumb size is derived from what the rail measured rather than fixed:
 /// a vertical rail uses the measured width, a horizontal one derives the
-/// width from the measured height (a little is reserved for each thumb's
-/// name). Until a measurement arrives <see cref="PreviewSize"/> holds. This
-/// rail only reports its viewport to the script.
+/// width from the measured height of its track (the rail keeps the room
+/// for each thumb's name row below the track). Until a measurement arrives
+/// <see cref="PreviewSize"/> holds. This rail only reports its viewport to
+/// the script.
 /// </remarks>
 public class SxStageRail : SxComponentBase, IAsyncDisposable
 {
-    // Room kept under a horizontal thumb for its name label.
-    private const double LabelReserve = 24;
-
     private ElementReference _trackRef;
     private IJSObjectReference? _module;
     private DotNetObjectReference<SxStageRail>? _dotNetRef;
@@ -65,8 +63,8 @@ public class SxStageRail : SxComponentBase, IAsyncDisposable
         Placement is SxRailPlacement.Left or SxRailPlacement.Right;
 
     // Vertical: the thumb is as wide as the measured rail. Horizontal: the
-    // thumb is as tall as the measured rail less the label room, and as wide
-    // as the canvas proportions make it.
+    // thumb is as tall as the measured track, and as wide as the canvas
+    // proportions make it.
     // Measurement is a request, not a demand — until it arrives the parameter
     // value holds, so automated tests that never measure still render.
     private double EffectivePreviewWidth
@@ -84,10 +82,9 @@ public class SxStageRail : SxComponentBase, IAsyncDisposable
             // them the parameter value holds.
             if (_measuredHeight > 40 && Model.CanvasWidth > 0 && Model.CanvasHeight > 0)
             {
-                // The thumb height excludes the label room and stays at least 40px: a 160px rail
-                // gives a 136px thumb, which becomes 217.6px wide on a 1600×1000 canvas.
-                var thumbHeight = Math.Max(40, _measuredHeight - LabelReserve);
-                return Math.Max(40, thumbHeight * Model.CanvasWidth / Model.CanvasHeight);
+                // The track leaves out the label room: a 160px rail at 16px a rem gives a 124px
+                // track and thumb, which becomes 198.4px wide on a 1600×1000 canvas.
+                return Math.Max(40, _measuredHeight * Model.CanvasWidth / Model.CanvasHeight);
             }
 
             return PreviewSize;
