@@ -1195,7 +1195,7 @@ public class SxAgentWorkspace : SxComponentBase, IAsyncDisposable
         __builder.OpenComponent<SxButton>(640);
         __builder.AddComponentParameter(641, "Appearance", ButtonAppearance.Stealth);
         __builder.AddComponentParameter(642, "Size", ControlSize.Small);
-        __builder.AddComponentParameter(643, "IconStart", "list-checks");
+        __builder.AddComponentParameter(643, "IconStart", "list-check");
         __builder.AddComponentParameter(644, "OnClick", EventCallback.Factory.Create<MouseEventArgs>(this, () => m.RestoreChoicePrompt()));
         __builder.AddComponentParameter(645, "ChildContent", new RenderFragment(__builder2 =>
             __builder2.AddContent(646, L["SxAgentWorkspace.ChoiceShow"])));
@@ -1276,7 +1276,7 @@ public class SxAgentWorkspace : SxComponentBase, IAsyncDisposable
             __builder.OpenComponent<SxButton>(668);
             __builder.AddComponentParameter(669, "Appearance", ButtonAppearance.Stealth);
             __builder.AddComponentParameter(670, "Size", ControlSize.Small);
-            __builder.AddComponentParameter(671, "IconStart", "turn-down-left");
+            __builder.AddComponentParameter(671, "IconStart", "turn-down");
             __builder.AddComponentParameter(672, "Disabled", !m.CanInsertPendingComposerMessage);
             __builder.AddComponentParameter(673, "OnClick", EventCallback.Factory.Create<MouseEventArgs>(this, () => m.InsertPendingComposerMessageAsync(pending.Id)));
             __builder.AddComponentParameter(674, "ChildContent", new RenderFragment(__builder2 =>
@@ -1574,7 +1574,7 @@ public class SxAgentWorkspace : SxComponentBase, IAsyncDisposable
         {
             __builder2.OpenComponent<SxMenuItem>(782);
             __builder2.AddComponentParameter(783, "Text", item.IsPinned ? L["SxAgentWorkspace.Unpin"] : L["SxAgentWorkspace.Pin"]);
-            __builder2.AddComponentParameter(784, "Icon", item.IsPinned ? "pin-off" : "pin");
+            __builder2.AddComponentParameter(784, "Icon", item.IsPinned ? "thumbtack-slash" : "thumbtack");
             __builder2.AddComponentParameter(785, "OnClick", EventCallback.Factory.Create(this, () => m.ToggleConversationPinned(item.Key)));
             __builder2.CloseComponent();
             __builder2.OpenComponent<SxMenuItem>(787);

@@ -141,7 +141,7 @@ public class SxAiMarkdownInput : SxComponentBase, IAsyncDisposable
     public bool ShowSubmitButton { get; set; } = true;
 
     [Parameter]
-    public string SubmitIcon { get; set; } = "turn-down-left";
+    public string SubmitIcon { get; set; } = "turn-down";
 
     [Parameter]
     public ButtonAppearance SubmitAppearance { get; set; } = ButtonAppearance.Accent;

@@ -90,7 +90,7 @@ public class SxFileBrowser : ComponentBase
 
         builder.OpenComponent<SxButton>(30);
         builder.AddComponentParameter(31, "Appearance", ButtonAppearance.Stealth);
-        builder.AddComponentParameter(32, "IconStart", "grid-large");
+        builder.AddComponentParameter(32, "IconStart", "table-cells-large");
         builder.AddComponentParameter(33, "Action", "file-browser.grid-view");
         // An EventCallback bound to this re-renders the component after it runs, so the content
         // class updates right after the flag changes.
