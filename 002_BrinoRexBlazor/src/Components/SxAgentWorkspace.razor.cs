@@ -1748,9 +1748,9 @@ public class SxAgentWorkspace : SxComponentBase, IAsyncDisposable
 
     private static void ToggleConversationLock(SxAgentWorkspaceModel m, SxAgentConversationListItem item)
     {
-        // An unpersisted current conversation has no RunId to act on, so lock and archive go
-        // through the current-conversation toggles instead.
-        if (item.IsCurrent && !item.HasPersistentRun)
+        // The current conversation's row and the composer read its own lock flag, so its lock goes
+        // through the current-conversation toggle, as archive does while it has no RunId to act on.
+        if (item.IsCurrent)
             m.ToggleCurrentConversationLocked();
         else
             m.ToggleRunLocked(item.RunId);

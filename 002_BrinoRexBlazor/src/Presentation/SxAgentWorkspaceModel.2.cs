@@ -26,6 +26,9 @@ public sealed partial class SxAgentWorkspaceModel : SxComponentModel
             _currentConversationLocked = !_currentConversationLocked;
         }
 
+        // Its key sets follow the flag, so the lock stays once another conversation is current.
+        (_currentConversationLocked ? _unlockedRunIds : _lockedRunIds).Remove(CurrentConversationKey());
+        (_currentConversationLocked ? _lockedRunIds : _unlockedRunIds).Add(CurrentConversationKey());
         RebuildConversationLists();
         NotifyChanged();
     }

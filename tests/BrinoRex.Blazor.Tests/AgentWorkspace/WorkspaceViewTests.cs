@@ -101,6 +101,34 @@ public class WorkspaceViewTests
     }
 
     [Fact]
+    public async Task Lock_and_Unlock_on_the_current_conversations_row_lock_it_and_the_composer_and_outlast_a_new_conversation()
+    {
+        await using var ctx = Context();
+        var cut = ctx.Render<SxAgentWorkspace>(p => p.Add(x => x.AppId, "tests"));
+        cut.WaitForElement(".sx-agent-workspace textarea").Input("Water the roses");
+        cut.Find("button.sx-ai-markdown-input__submit").Click();
+        cut.WaitForAssertion(() => Assert.Contains("You wrote 3 words", cut.Markup));
+        void RowMenu(string item)
+        {
+            cut.Find(".sx-agent-workspace__history-menu button").Click();
+            cut.WaitForAssertion(() => Assert.Contains("visibility: visible", cut.Find("[role=menu]").GetAttribute("style") ?? ""));
+            cut.FindAll("[role=menuitem]").Single(i => i.TextContent.Trim() == item).Click();
+        }
+
+        RowMenu("Lock conversation");
+        cut.WaitForAssertion(() => Assert.Contains("sx-is-locked", cut.Find(".sx-agent-workspace__history-row").ClassName));
+        Assert.True(cut.Find(".sx-agent-workspace textarea").HasAttribute("disabled"));
+        RowMenu("Unlock conversation");
+        cut.WaitForAssertion(() => Assert.False(cut.Find(".sx-agent-workspace textarea").HasAttribute("disabled")));
+        Assert.DoesNotContain("sx-is-locked", cut.Find(".sx-agent-workspace__history-row").ClassName);
+
+        // Once another conversation is current, the row keeps the unlock (a finished one is locked by default).
+        cut.FindAll("button").First(b => b.GetAttribute("aria-label") == "New conversation").Click();
+        cut.WaitForAssertion(() => Assert.DoesNotContain("sx-is-current", cut.Find(".sx-agent-workspace__history-row").ClassName));
+        Assert.DoesNotContain("sx-is-locked", cut.Find(".sx-agent-workspace__history-row").ClassName);
+    }
+
+    [Fact]
     public async Task A_high_risk_tool_call_waits_in_the_workspace_for_approval_and_runs_when_approved()
     {
         await using var ctx = new BunitContext();
