@@ -86,6 +86,24 @@ public class AdminUserTests : AdminTestContext
     }
 
     [Fact]
+    public async Task Manage_roles_reopens_after_saving_with_the_stored_roles()
+    {
+        await Server.CreateRealmRoleAsync("demo", new RoleRepresentation { Name = "editor" });
+        await Server.CreateUserAsync("demo", new UserRepresentation { Username = "hank" });
+        var cut = Render<SxAdminUserListConnected>();
+        var assigned = () => cut.FindAll(".sx-admin-user-roles-list").First(l => l.TextContent.Contains("Assigned Roles")).TextContent;
+
+        await cut.WaitForElement("button[title='Manage Roles']").ClickAsync(new());
+        cut.WaitForElements(".sx-admin-user-roles-item").Single(i => i.TextContent.Contains("editor")).Click();
+        cut.Find(".sx-admin-user-roles button.sx-btn--outline:not([disabled])").Click();
+        cut.FindAll("button").Single(b => b.TextContent.Contains("Save Roles")).Click();
+
+        await cut.Find("button[title='Manage Roles']").ClickAsync(new());
+        cut.WaitForAssertion(() => Assert.Contains("editor", assigned()));
+        Assert.Contains("default-roles-demo", assigned());
+    }
+
+    [Fact]
     public void User_editor_edits_an_existing_user()
     {
         AdminUser? saved = null;

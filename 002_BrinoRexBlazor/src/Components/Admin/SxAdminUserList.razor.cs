@@ -980,11 +980,12 @@ public class SxAdminUserList : ComponentBase
         if (updateRequest == null)
             return;
 
-        // The roles change goes to the host together with the user it belongs to. As with password
-        // reset, the list is not reloaded.
+        // The roles change goes to the host together with the user it belongs to. The list then
+        // reloads, so the rows, and the dialog when reopened, show the stored roles.
         await OnRolesChanged.InvokeAsync((_rolesUser, updateRequest));
         _rolesDialogOpen = false;
         _rolesUser = null;
+        await LoadUsers();
     }
 
     private static string GetUserDisplayName(AdminUser user)

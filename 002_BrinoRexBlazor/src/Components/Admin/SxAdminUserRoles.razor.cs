@@ -625,19 +625,21 @@ public class SxAdminUserRoles : ComponentBase
 
                 list.OpenElement(17, "div");
                 list.AddAttribute(18, "class", "sx-admin-user-roles-items");
-                // Every item reuses sequences 19 to 37 inside the loop, which Blazor accepts for
-                // repeated content; no @key is set, so items are matched by position.
+                // Every item reuses sequences 19 to 37, 43 and 44 inside the loop, which Blazor
+                // accepts for repeated content; no @key is set, so items are matched by position.
                 foreach (var role in roles)
                 {
                     var selected = isSelected(role, assigned);
                     list.OpenElement(19, "div");
                     list.AddAttribute(20, "class", "sx-admin-user-roles-item " + (selected ? "sx-is-selected" : ""));
-                    // Clicking anywhere on the row toggles selection; the checkbox only reflects
-                    // the state.
+                    // Clicking anywhere on the row toggles selection once: a click on the checkbox
+                    // stops at its label and toggles through the checkbox's own change.
                     list.AddAttribute(21, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, () => toggleSelection(role, assigned)));
 
                     list.OpenComponent<SxCheckbox>(22);
                     list.AddComponentParameter(23, "Value", selected);
+                    list.AddComponentParameter(43, "ValueChanged", EventCallback.Factory.Create<bool>(this, () => toggleSelection(role, assigned)));
+                    list.AddEventStopPropagationAttribute(44, "onclick", true);
                     list.CloseComponent();
 
                     list.OpenComponent<SxStack>(24);
