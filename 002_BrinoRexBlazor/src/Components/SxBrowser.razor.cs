@@ -111,7 +111,8 @@ public class SxBrowser : ComponentBase
             builder.AddAttribute(50, ScopeAttribute);
             builder.OpenComponent<SxIcon>(51);
             builder.AddComponentParameter(52, "Name", "globe");
-            builder.AddComponentParameter(53, "IconStyle", IconStyle.Light);
+            // Regular: Font Awesome Free has no Light style, so a Light icon drew nothing.
+            builder.AddComponentParameter(53, "IconStyle", IconStyle.Regular);
             // Url is always null or empty here, so the key varies only in that way.
             builder.AddComponentParameter(54, "ColorKey", SxIconColorKey.From(new object?[] { Url, "browser.empty" }));
             builder.CloseComponent();
