@@ -43,15 +43,21 @@ public sealed class SxDeviceViewModel : SxComponentModel, ISxDeviceView
             ?? _profiles[0].Id;
     }
 
-    protected override ValueTask OnInitializeAsync(SxPresentationModelContext context, CancellationToken cancellationToken)
+    protected override async ValueTask OnInitializeAsync(SxPresentationModelContext context, CancellationToken cancellationToken)
     {
+        // The synchronous read in LoadState sees only what the store holds in memory; a browser
+        // store keeps this key in localStorage, so it is read into it first.
+        if (_preferences is IAsyncUserPreferences asyncPreferences)
+        {
+            await asyncPreferences.GetAsync(PrefKey, string.Empty, cancellationToken);
+        }
+
         // State must load before the orientation clamp, since the remembered device and per-device
         // orientations come from preferences.
         LoadState();
         _orientation = DeviceGeometry.ClampOrientation(
             ActiveProfile, _orientations.GetValueOrDefault(_activeProfileId));
         Recompute();
-        return ValueTask.CompletedTask;
     }
 
     // ---------------------------------------------------------------- state

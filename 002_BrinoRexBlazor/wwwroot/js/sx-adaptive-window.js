@@ -19,10 +19,10 @@ export function attach(frame, title, dotnetRef) {
             g = { ...start };
             if (!dir) { g.x = start.x + dx * scale; g.y = start.y + dy * scale; }
             else {
-                if (dir.includes('e')) g.w = Math.max(120, start.w + dx);
-                if (dir.includes('s')) g.h = Math.max(80, start.h + dy);
-                if (dir.includes('w')) { g.w = Math.max(120, start.w - dx); g.x = start.x + (start.w - g.w) * scale; }
-                if (dir.includes('n')) { g.h = Math.max(80, start.h - dy); g.y = start.y + (start.h - g.h) * scale; }
+                if (dir.includes('e')) g.w = Math.max(240, start.w + dx);
+                if (dir.includes('s')) g.h = Math.max(240, start.h + dy);
+                if (dir.includes('w')) { g.w = Math.max(240, start.w - dx); g.x = start.x + (start.w - g.w) * scale; }
+                if (dir.includes('n')) { g.h = Math.max(240, start.h - dy); g.y = start.y + (start.h - g.h) * scale; }
             }
             frame.style.left = g.x + 'px'; frame.style.top = g.y + 'px'; frame.style.width = g.w + 'px';
             if (body) body.style.height = g.h + 'px';

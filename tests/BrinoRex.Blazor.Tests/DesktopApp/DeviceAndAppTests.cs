@@ -30,6 +30,19 @@ public class DeviceAndAppTests : DesktopAppTestContext
     }
 
     [Fact]
+    public void Emulation_host_restores_emulation_kept_only_in_local_storage()
+    {
+        JSInterop.Setup<string?>("localStorage.getItem", "sx.device-emulation")
+            .SetResult("""{"Enabled":true,"DeviceId":"pixel-9","WindowX":10,"WindowY":20,"WindowWidth":500,"WindowHeight":400}""");
+        var controller = Services.GetRequiredService<ISxDeviceEmulationController>();
+        var cut = Render<SxDeviceEmulationHost>(p => p.AddChildContent("<p id='app'>app</p>"));
+
+        cut.WaitForAssertion(() => Assert.NotEmpty(cut.FindAll(".sx-device-toolbar")));
+        Assert.Equal("pixel-9", controller.View.ActiveProfile.Id);
+        Assert.Equal((10d, 20d, 500d, 400d), (controller.View.WindowX, controller.View.WindowY, controller.View.WindowWidth, controller.View.WindowHeight));
+    }
+
+    [Fact]
     public void Global_page_service_opens_and_closes_pages_but_keeps_main()
     {
         var pages = Services.GetRequiredService<IGlobalPageService>();
