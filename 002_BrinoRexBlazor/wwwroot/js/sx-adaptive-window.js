@@ -1,6 +1,8 @@
 // SxAdaptiveFrame: drag the frame by its title bar, resize it by its edge/corner handles
 // (data-resize-dir), and report the new geometry (unscaled px) to OnWindowGeometryChanged.
 const frames = new WeakMap();
+// The smallest window on each axis: the MinWindow of the models that own it (SxDesktopModel, SxDeviceViewModel).
+const MinWindow = 240;
 
 export function attach(frame, title, dotnetRef) {
     if (!frame || frames.has(frame)) return;
@@ -19,10 +21,10 @@ export function attach(frame, title, dotnetRef) {
             g = { ...start };
             if (!dir) { g.x = start.x + dx * scale; g.y = start.y + dy * scale; }
             else {
-                if (dir.includes('e')) g.w = Math.max(240, start.w + dx);
-                if (dir.includes('s')) g.h = Math.max(240, start.h + dy);
-                if (dir.includes('w')) { g.w = Math.max(240, start.w - dx); g.x = start.x + (start.w - g.w) * scale; }
-                if (dir.includes('n')) { g.h = Math.max(240, start.h - dy); g.y = start.y + (start.h - g.h) * scale; }
+                if (dir.includes('e')) g.w = Math.max(MinWindow, start.w + dx);
+                if (dir.includes('s')) g.h = Math.max(MinWindow, start.h + dy);
+                if (dir.includes('w')) { g.w = Math.max(MinWindow, start.w - dx); g.x = start.x + (start.w - g.w) * scale; }
+                if (dir.includes('n')) { g.h = Math.max(MinWindow, start.h - dy); g.y = start.y + (start.h - g.h) * scale; }
             }
             frame.style.left = g.x + 'px'; frame.style.top = g.y + 'px'; frame.style.width = g.w + 'px';
             if (body) body.style.height = g.h + 'px';
