@@ -51,6 +51,8 @@ public sealed partial class SxAgentWorkspaceModel : SxComponentModel
             _currentConversationLocked = true;
         }
 
+        // Its key sets follow the flag, so the archive stays once another conversation is current.
+        ArchiveConversation(CurrentConversationKey(), _currentConversationArchived);
         RebuildConversationLists();
         NotifyChanged();
     }
@@ -58,6 +60,13 @@ public sealed partial class SxAgentWorkspaceModel : SxComponentModel
     public void ToggleRunLocked(string runId)
     {
         var conversationKey = ResolveConversationKey(runId);
+        // The current conversation's row and the composer read its own lock flag.
+        if (string.Equals(CurrentConversationKey(), conversationKey, StringComparison.Ordinal))
+        {
+            ToggleCurrentConversationLocked();
+            return;
+        }
+
         // Archived conversations become locked on toggle, explicitly unlocked ones become locked,
         // and all others become explicitly unlocked; the three sets are keyed by conversation key,
         // not by run id.

@@ -1638,13 +1638,13 @@ public sealed partial class SxAgentWorkspaceModel : SxComponentModel
     {
         key = ResolveConversationKey(key);
 
-        // The open conversation is tracked by its own flags rather than the key sets, and it is
-        // locked whether it is being archived or unarchived.
+        // The open conversation's row reads its own flags, and it is locked whether it is being
+        // archived or unarchived; its key sets are written too, so the archive stays once another
+        // conversation is current.
         if (string.Equals(CurrentConversationKey(), key, StringComparison.Ordinal))
         {
             _currentConversationArchived = archived;
             _currentConversationLocked = true;
-            return;
         }
 
         if (archived)
@@ -1665,11 +1665,13 @@ public sealed partial class SxAgentWorkspaceModel : SxComponentModel
     /// <summary>
     /// A run is locked if its conversation is archived, if it is explicitly locked and not
     /// unlocked, or if it is not running and not explicitly unlocked. Finished runs are therefore
-    /// locked by default.
+    /// locked by default. The current conversation's run reads its own flag, as its row does.
     /// </summary>
     public bool IsRunLocked(BrinoRexAgentRun run)
     {
         var key = GetConversationKey(run);
+        if (string.Equals(CurrentConversationKey(), key, StringComparison.Ordinal))
+            return _currentConversationLocked;
         return IsRunArchived(run.RunId)
                || (_lockedRunIds.Contains(key) && !_unlockedRunIds.Contains(key))
                || (run.Status != BrinoRexAgentRunStatus.Running && !_unlockedRunIds.Contains(key));

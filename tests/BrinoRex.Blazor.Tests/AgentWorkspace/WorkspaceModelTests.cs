@@ -100,6 +100,40 @@ public class WorkspaceModelTests
     }
 
     [Fact]
+    public async Task Archive_and_lock_on_the_current_conversation_outlast_another_becoming_current_and_undo()
+    {
+        await using var model = Model(null, new AiProviderSettings("stand-in", "Model stand-in"));
+        model.ToggleShowArchivedRuns();
+        SxAgentConversationListItem Row(string title) => model.Conversations.Single(c => c.Title == title);
+
+        await model.StartRunAsync("Alpha one");
+        var alpha = model.CurrentRunId!;
+        // Its row menu archives and unarchives it; the footer archives it again.
+        model.ToggleRunArchived(alpha);
+        Assert.True(Row("Alpha one").IsArchived);
+        model.ToggleRunArchived(alpha);
+        Assert.False(Row("Alpha one").IsArchived);
+        model.ToggleCurrentConversationArchived();
+        model.StartNewConversation();
+        Assert.True(Row("Alpha one").IsArchived);
+
+        await model.StartRunAsync("Beta two");
+        var beta = model.CurrentRunId!;
+        // The footer Lock on its own tab locks the current conversation, and a second click unlocks it.
+        await model.SelectRunAsync(beta);
+        Assert.False(model.IsRunLocked(model.SelectedRun!));
+        model.ToggleRunLocked(beta);
+        Assert.True(model.IsRunLocked(model.SelectedRun!));
+        Assert.True(Row("Beta two").IsLocked);
+        model.ToggleRunLocked(beta);
+        Assert.False(Row("Beta two").IsLocked);
+        // The unlock outlasts the tab and another conversation (a finished one is locked by default).
+        model.CloseSelectedRun();
+        model.StartNewConversation();
+        Assert.False(Row("Beta two").IsLocked);
+    }
+
+    [Fact]
     public async Task A_message_naming_an_app_tool_runs_the_tool_and_its_call_shows_in_the_transcript()
     {
         var registry = new BrinoRexToolRegistry();
