@@ -458,11 +458,11 @@ public partial class SxDesktop : SxComponentBase, IAsyncDisposable
         var edge = model.InSurfaceDotsEdge;
         // Each side is the base spacing plus its safe inset. Only the dots edge also gets the
         // band: with SafeBottom 20, band 24 and edge "bottom", the bottom is
-        // calc(var(--sx-spacing-md) + 44px).
-        var top = $"calc(var(--sx-spacing-md) + {Px(model.SafeTop + (edge == "top" ? band : 0))}px)";
-        var right = $"calc(var(--sx-spacing-md) + {Px(model.SafeRight + (edge == "right" ? band : 0))}px)";
-        var bottom = $"calc(var(--sx-spacing-md) + {Px(model.SafeBottom + (edge == "bottom" ? band : 0))}px)";
-        var left = $"calc(var(--sx-spacing-md) + {Px(model.SafeLeft + (edge == "left" ? band : 0))}px)";
+        // calc(var(--sx-spacing-md, 0px) + 44px).
+        var top = $"calc(var(--sx-spacing-md, 0px) + {Px(model.SafeTop + (edge == "top" ? band : 0))}px)";
+        var right = $"calc(var(--sx-spacing-md, 0px) + {Px(model.SafeRight + (edge == "right" ? band : 0))}px)";
+        var bottom = $"calc(var(--sx-spacing-md, 0px) + {Px(model.SafeBottom + (edge == "bottom" ? band : 0))}px)";
+        var left = $"calc(var(--sx-spacing-md, 0px) + {Px(model.SafeLeft + (edge == "left" ? band : 0))}px)";
         // The box keeps its logical canvas size and is scaled visually from the top-left corner.
         // ScaleBoxStyle reserves the scaled footprint in layout.
         return $"width:{Px(model.CanvasWidth)}px;height:{Px(model.CanvasHeight)}px;transform:scale({scale});transform-origin:top left;" +
