@@ -39,20 +39,9 @@ public sealed partial class SxAgentWorkspaceModel : SxComponentModel
     /// </summary>
     public void ToggleCurrentConversationArchived()
     {
-        // Both branches lock the current conversation, so archiving and unarchiving each leave it
-        // locked.
-        _currentConversationArchived = !_currentConversationArchived;
-        if (!_currentConversationArchived)
-        {
-            _currentConversationLocked = true;
-        }
-        else
-        {
-            _currentConversationLocked = true;
-        }
-
-        // Its key sets follow the flag, so the archive stays once another conversation is current.
-        ArchiveConversation(CurrentConversationKey(), _currentConversationArchived);
+        // Archiving and unarchiving each leave it locked, and its key sets follow its flags, so the
+        // archive stays once another conversation is current.
+        ArchiveConversation(CurrentConversationKey(), !_currentConversationArchived);
         RebuildConversationLists();
         NotifyChanged();
     }
