@@ -196,11 +196,11 @@ public partial class SxMenuItem : SxComponentBase, IDisposable
         && (CloseOnClick ?? EffectiveSelectionMode != SxMenuSelectionMode.Multiple);
 
     /// <summary>
-    /// An explicit SelectionMode wins, then the cascading group's mode. Otherwise a non-null
-    /// Checked implies Multiple, and None applies when nothing is set.
+    /// An explicit SelectionMode (any but the default Auto) wins, then the cascading group's mode.
+    /// Otherwise a non-null Checked implies Multiple, and None applies when nothing is set.
     /// </summary>
     private SxMenuSelectionMode EffectiveSelectionMode =>
-        SelectionMode != SxMenuSelectionMode.None
+        SelectionMode != SxMenuSelectionMode.Auto
             ? SelectionMode
             : SelectionGroup?.EffectiveMode
                 ?? (Checked is not null ? SxMenuSelectionMode.Multiple : SxMenuSelectionMode.None);

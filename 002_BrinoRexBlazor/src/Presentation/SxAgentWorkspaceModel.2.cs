@@ -14,11 +14,12 @@ public sealed partial class SxAgentWorkspaceModel : SxComponentModel
     /// </summary>
     public void ToggleCurrentConversationLocked()
     {
-        // Locking an archived current conversation also unarchives it, so the lock button always
-        // leaves it unarchived and locked.
+        // Locking an archived current conversation also unarchives it, its key included, so the lock
+        // button always leaves it unarchived and locked.
         if (_currentConversationArchived)
         {
             _currentConversationArchived = false;
+            _archivedRunIds.Remove(CurrentConversationKey());
             _currentConversationLocked = true;
         }
         else

@@ -131,6 +131,17 @@ public class WorkspaceModelTests
         model.CloseSelectedRun();
         model.StartNewConversation();
         Assert.False(Row("Beta two").IsLocked);
+
+        // The lock button on the archived current conversation unarchives it for good, and its row's Archive archives it.
+        await model.StartRunAsync("Gamma three");
+        var gamma = model.CurrentRunId!;
+        model.ToggleRunArchived(gamma);
+        model.ToggleCurrentConversationLocked();
+        model.StartNewConversation();
+        Assert.False(Row("Gamma three").IsArchived);
+        Assert.True(Row("Gamma three").IsLocked);
+        model.ToggleRunArchived(gamma);
+        Assert.True(Row("Gamma three").IsArchived);
     }
 
     [Fact]

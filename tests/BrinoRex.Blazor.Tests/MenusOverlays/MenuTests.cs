@@ -35,6 +35,30 @@ public class MenuTests
     }
 
     [Fact]
+    public void Items_given_only_Checked_or_a_single_mode_group_render_as_checked_items_and_a_click_toggles_once()
+    {
+        using var ctx = Create();
+        var showArchived = true;
+        var cut = ctx.Render<SxMenuButton>(p => p
+            .Add(m => m.TriggerText, "View")
+            .AddChildContent<SxMenuItem>(i => i.Add(x => x.Text, "Show archived").Add(x => x.Checked, showArchived).Add(x => x.OnClick, () => showArchived = !showArchived))
+            .AddChildContent<SxMenuSelectionGroup>(g => g
+                .AddChildContent<SxMenuItem>(i => i.Add(x => x.Text, "Left").Add(x => x.Checked, false))
+                .AddChildContent<SxMenuItem>(i => i.Add(x => x.Text, "Right").Add(x => x.Checked, true))));
+
+        cut.Find("button").Click();
+        cut.WaitForAssertion(() => Assert.Contains("visibility: visible", cut.Find("[role=menu]").GetAttribute("style") ?? ""), Wait);
+
+        var check = cut.Find("[role=menuitemcheckbox]");
+        Assert.Equal("true", check.GetAttribute("aria-checked"));
+        Assert.Contains("sx-is-checked", check.ClassList);
+        Assert.Equal(new[] { "false", "true" }, cut.FindAll("[role=menuitemradio]").Select(r => r.GetAttribute("aria-checked")));
+
+        check.Click();
+        Assert.False(showArchived);
+    }
+
+    [Fact]
     public async Task ContextMenu_opens_from_its_trigger_script_and_closes_on_a_choice()
     {
         using var ctx = Create();
