@@ -88,10 +88,12 @@ export function attachGrid(grid, dotNetRef) {
         const rect = grid.getBoundingClientRect();
         const style = getComputedStyle(grid);
         const columns = Math.max(1, style.gridTemplateColumns.split(' ').filter(Boolean).length);
-        // The desktop may draw the grid under transform: scale, so the row height is scaled to screen pixels like rect.
-        const rowHeight = parseFloat(style.gridAutoRows) * (rect.width / (grid.offsetWidth || rect.width)) || rect.width / columns;
-        return [Math.max(0, Math.min(columns - 1, Math.floor((e.clientX - rect.left) / (rect.width / columns)))),
-                Math.max(0, Math.floor((e.clientY - rect.top) / rowHeight))];
+        // The desktop may draw the grid under transform: scale, so sizes are scaled by k to screen pixels like rect; a
+        // device's scroll layout scrolls the grid in itself, so its scrolled-off part and whole width count too.
+        const k = rect.width / (grid.offsetWidth || rect.width);
+        const rowHeight = parseFloat(style.gridAutoRows) * k || grid.scrollWidth * k / columns;
+        return [Math.max(0, Math.min(columns - 1, Math.floor((e.clientX - rect.left + grid.scrollLeft * k) / (grid.scrollWidth * k / columns)))),
+                Math.max(0, Math.floor((e.clientY - rect.top + grid.scrollTop * k) / rowHeight))];
     };
     const onDown = (e) => {
         const item = e.target.closest('[data-sx-widget-id]');
