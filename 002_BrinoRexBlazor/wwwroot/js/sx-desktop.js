@@ -91,8 +91,9 @@ export function attachGrid(grid, dotNetRef) {
         // The desktop may draw the grid under transform: scale, so sizes are scaled by k to screen pixels like rect; a
         // device's scroll layout scrolls the grid in itself, so its scrolled-off part and whole width count too.
         const k = rect.width / (grid.offsetWidth || rect.width);
-        const rowHeight = parseFloat(style.gridAutoRows) * k || grid.scrollWidth * k / columns;
-        return [Math.max(0, Math.min(columns - 1, Math.floor((e.clientX - rect.left + grid.scrollLeft * k) / (grid.scrollWidth * k / columns)))),
+        const columnWidth = grid.scrollWidth * k / columns;
+        const rowHeight = parseFloat(style.gridAutoRows) * k || columnWidth;
+        return [Math.max(0, Math.min(columns - 1, Math.floor((e.clientX - rect.left + grid.scrollLeft * k) / columnWidth))),
                 Math.max(0, Math.floor((e.clientY - rect.top + grid.scrollTop * k) / rowHeight))];
     };
     const onDown = (e) => {
