@@ -14,11 +14,11 @@ function gapOf(el) {
 export function attachViewport(el, dotNetRef, withRoot) {
     if (!el || viewports.has(el)) return;
     const report = () => {
-        const rect = el.getBoundingClientRect();
+        // the layout size in the element's own CSS pixels, which an emulation stage's scale() leaves as it is
         const remPx = parseFloat(getComputedStyle(document.documentElement).fontSize) || 16;
         const args = withRoot
-            ? [rect.width, rect.height, gapOf(el), document.documentElement.clientWidth, remPx]
-            : [rect.width, rect.height, gapOf(el)];
+            ? [el.offsetWidth, el.offsetHeight, gapOf(el), document.documentElement.clientWidth, remPx]
+            : [el.offsetWidth, el.offsetHeight, gapOf(el)];
         dotNetRef.invokeMethodAsync('OnViewportChanged', ...args).catch(() => { });
     };
     const observer = new ResizeObserver(report);
