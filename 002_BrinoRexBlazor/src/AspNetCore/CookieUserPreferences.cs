@@ -120,7 +120,7 @@ public sealed class CookieUserPreferences : IUserPreferences, IAsyncUserPreferen
             if (root.TryGetProperty("densityScale", out var densityScaleProp))
                 _cache["theme_density_scale"] = densityScaleProp.GetDouble().ToString(System.Globalization.CultureInfo.InvariantCulture);
         }
-        catch (JsonException)
+        catch (Exception ex) when (ex is JsonException or InvalidOperationException or FormatException)
         {
             // Malformed cookie - use defaults, will be overwritten on next save
         }

@@ -57,6 +57,22 @@ public class ThemeFromCookieTests : StartTestContext
     }
 }
 
+public class WrongTypedThemeCookieTests : StartTestContext
+{
+    // A theme cookie that is valid JSON but holds the mode as text.
+    public WrongTypedThemeCookieTests() : base("BrinoRex.Theme=" + Uri.EscapeDataString("{\"mode\":\"dark\"}"))
+    {
+    }
+
+    [Fact]
+    public void A_theme_cookie_with_a_wrongly_typed_value_leaves_the_default_theme()
+    {
+        var theme = Services.GetRequiredService<IThemeState>();
+        Assert.Equal(ThemeMode.System, theme.Mode);
+        Assert.Equal(ThemeState.DefaultPrimaryHex, theme.PrimarySeedHex);
+    }
+}
+
 public class CustomBackgroundTests : StartTestContext
 {
     // The theme cookie the browser sent: Custom mode with the Peach background.
