@@ -191,6 +191,13 @@ public class SxAdaptiveView<TModel> : SxComponentBase, IAsyncDisposable
             ["Variant"] = variant
         };
 
+        foreach (var stale in _parameterCache.Keys
+                     .Where(key => !Variants.Contains(key, DefinitionReferenceComparer.Instance))
+                     .ToList())
+        {
+            _parameterCache.Remove(stale);
+        }
+
         _parameterCache[variant] = new CachedParameters(Model, environment, parameters);
         return parameters;
     }
