@@ -66,7 +66,7 @@ public class SxAdminUserDataSummaryPage : LocalizedComponentBase
         builder.AddAttribute(4, "ChildContent", (RenderFragment)(content =>
         {
             content.OpenComponent<SxProgressRing>(0);
-            content.AddComponentParameter(1, "Size", "ControlSize.Small");
+            content.AddComponentParameter(1, "Size", ControlSize.Small);
             content.CloseComponent();
             content.AddMarkupContent(2, " ");
             AddTypography(content, 3, null, null, L["Admin.UserDataSummary.Loading"]);
