@@ -154,7 +154,7 @@ public partial class SxAdminDataBrowserPage : LocalizedComponentBase
                 // The offset-aware parse runs first so a string carrying an explicit offset keeps
                 // its instant. The plain parse after it is only reached when that fails, and it
                 // reads the text as UTC.
-                if (DateTimeOffset.TryParse(property.GetString(), CultureInfo.InvariantCulture, DateTimeStyles.RoundtripKind, out var parsed))
+                if (DateTimeOffset.TryParse(property.GetString(), CultureInfo.InvariantCulture, DateTimeStyles.AssumeUniversal, out var parsed))
                 {
                     value = parsed.UtcDateTime;
                     return true;
