@@ -84,6 +84,21 @@ public class AdminRoleAndClientTests : AdminTestContext
     }
 
     [Fact]
+    public async Task Connected_client_list_saves_settings_without_turning_off_direct_access_grants()
+    {
+        await Server.CreateClientAsync("demo", new ClientRepresentation { ClientId = "cli", DirectAccessGrantsEnabled = true });
+        var cut = Render<SxAdminClientListConnected>();
+
+        cut.WaitForAssertion(() => cut.Find("button[title=Settings]").Click());
+        cut.Find("input[placeholder='Enter display name...']").Change("Command line");
+        cut.FindAll("button").Single(b => b.TextContent.Trim() == "Save").Click();
+
+        var saved = (await Server.GetClientsAsync("demo")).Single(c => c.ClientId == "cli");
+        Assert.Equal("Command line", saved.Name);
+        Assert.True(saved.DirectAccessGrantsEnabled);
+    }
+
+    [Fact]
     public void Client_registrar_registers_an_app_and_reports_a_taken_key()
     {
         var registered = new List<string>();

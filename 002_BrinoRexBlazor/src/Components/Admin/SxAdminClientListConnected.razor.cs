@@ -1074,10 +1074,12 @@ public class SxAdminClientListConnected : ComponentBase, IDisposable
     public async Task RefreshClients()
     {
         // Without a provider there is nothing to load. Loading is cleared so the spinner does not
-        // stay up forever, and the client list is left unchanged.
+        // stay up forever, and the client list is emptied.
         if (_keycloakProvider is null)
         {
             _loading = false;
+            _clients = new List<ClientRepresentation>();
+            StateHasChanged();
             return;
         }
 
@@ -1243,9 +1245,6 @@ public class SxAdminClientListConnected : ComponentBase, IDisposable
             _selectedClient.WebOrigins = ParseLines(_editWebOrigins);
             _selectedClient.StandardFlowEnabled = _editStandardFlow;
             _selectedClient.ImplicitFlowEnabled = _editImplicitFlow;
-            // Direct access grants are forced off on every save, whatever the client had before.
-            // The dialog has no control for this flag.
-            _selectedClient.DirectAccessGrantsEnabled = false;
             _selectedClient.ServiceAccountsEnabled = _editServiceAccount;
 
             // The whole edited representation is sent, so any field the dialog does not show goes
