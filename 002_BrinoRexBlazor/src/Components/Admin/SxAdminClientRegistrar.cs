@@ -226,9 +226,8 @@ public class SxAdminClientRegistrar : ComponentBase
     private static void RenderBusyLabel(RenderTreeBuilder builder, string text)
     {
         builder.OpenComponent<SxProgressRing>(0);
-        // The size is passed as the literal text "ControlSize.Small", not the ControlSize enum
-        // value that the other components receive.
-        builder.AddComponentParameter(1, "Size", "ControlSize.Small");
+        // The size is passed as the ControlSize enum value, as the other components receive.
+        builder.AddComponentParameter(1, "Size", ControlSize.Small);
         builder.CloseComponent();
         builder.AddContent(2, " ");
         builder.OpenElement(3, "span");
