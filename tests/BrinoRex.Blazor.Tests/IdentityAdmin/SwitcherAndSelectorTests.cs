@@ -67,4 +67,18 @@ public class SwitcherAndSelectorTests : BunitContext
         Assert.Equal("shop", cut.Instance.GetSelectedClient()?.ClientId);
         Assert.NotNull(picked);
     }
+
+    [Fact]
+    public async Task Client_selector_lists_the_clients_of_a_realm_given_later()
+    {
+        var server = new InMemoryKeycloakServer();
+        await server.CreateClientAsync("demo", new ClientRepresentation { ClientId = "shop" });
+        await server.CreateClientAsync("other", new ClientRepresentation { ClientId = "blog" });
+        var cut = Render<SxAdminClientSelector>(p => p.Add(x => x.KeycloakClient, server).Add(x => x.Realm, "demo"));
+
+        cut.Render(p => p.Add(x => x.Realm, "other"));
+
+        cut.Find(".sx-select-container").Click();
+        Assert.Equal(["blog"], cut.FindAll("[role=option]").Select(o => o.TextContent.Trim()));
+    }
 }

@@ -85,6 +85,8 @@ public class SxAdminClientSelector : ComponentBase
     private List<ClientRepresentation> _clients = new();
     private List<string> _clientIds = new();
     private bool _loading = true;
+    private string? _loadedRealm;
+    private IKeycloakAdminClient? _loadedClient;
 
     protected override async Task OnInitializedAsync()
     {
@@ -94,7 +96,11 @@ public class SxAdminClientSelector : ComponentBase
     protected override async Task OnParametersSetAsync()
     {
         // This method computes the first client's Id but never uses it. Changes to Realm or
-        // KeycloakClient do not reload the list; only RefreshAsync does.
+        // KeycloakClient reload the list.
+        if (KeycloakClient != null && (!ReferenceEquals(KeycloakClient, _loadedClient) || Realm != _loadedRealm))
+        {
+            await LoadClients();
+        }
         if (_clients.Count > 0)
         {
             var firstId = _clients.FirstOrDefault()?.Id;
@@ -104,11 +110,14 @@ public class SxAdminClientSelector : ComponentBase
     private async Task LoadClients()
     {
         // With no admin client, _loading stays at its initial true, so the dropdown remains
-        // disabled until a client is supplied and RefreshAsync is called.
+        // disabled until a client is supplied.
         if (KeycloakClient == null)
         {
             return;
         }
+
+        _loadedClient = KeycloakClient;
+        _loadedRealm = Realm;
 
         _loading = true;
         // This renders the disabled state before the await, so the user cannot pick from a stale
