@@ -58,6 +58,20 @@ public class SxTag : SxComponentBase
         }));
         builder.CloseComponent();
 
+        if (Removable)
+        {
+            builder.OpenElement(21, "button");
+            builder.AddAttribute(22, "type", "button");
+            builder.AddAttribute(23, "class", "sx-tag__remove");
+            builder.AddAttribute(24, "aria-label", "Remove");
+            builder.AddAttribute(25, "onclick", OnRemove);
+            builder.AddAttribute(26, "brinorex-blazor");
+            builder.OpenComponent<SxIcon>(27);
+            builder.AddComponentParameter(28, "Name", "xmark");
+            builder.CloseComponent();
+            builder.CloseElement();
+        }
+
         builder.CloseElement();
     }
 
@@ -101,4 +115,14 @@ public class SxTag : SxComponentBase
     /// Gets or sets a value indicating whether the colored notch is shown.
     /// </summary>
     [Parameter] public bool ShowHole { get; set; } = true;
+
+    /// <summary>
+    /// Whether the tag shows a remove button, which raises OnRemove.
+    /// </summary>
+    [Parameter] public bool Removable { get; set; }
+
+    /// <summary>
+    /// Raised when the remove button is clicked.
+    /// </summary>
+    [Parameter] public EventCallback OnRemove { get; set; }
 }

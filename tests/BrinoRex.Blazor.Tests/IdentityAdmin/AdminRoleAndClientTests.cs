@@ -72,6 +72,22 @@ public class AdminRoleAndClientTests : AdminTestContext
     }
 
     [Fact]
+    public async Task Role_editor_removes_an_included_role_through_its_tag()
+    {
+        await Server.CreateRealmRoleAsync("demo", new RoleRepresentation { Name = "bundle" });
+        var roles = await Server.GetRealmRolesAsync("demo");
+        Server.AddRealmComposite("demo", "bundle", roles.Where(r => r.Name is "offline_access" or "uma_authorization").Select(r => r.Id!).ToArray());
+        var bundle = (await Server.GetRealmRolesAsync("demo")).Single(r => r.Name == "bundle");
+        var cut = Render<SxAdminRoleEditor>(p => p
+            .Add(x => x.Realm, "demo").Add(x => x.KeycloakClient, Server).Add(x => x.Role, bundle));
+        cut.WaitForAssertion(() => Assert.Equal(2, cut.FindAll(".sx-tag").Count));
+
+        cut.FindAll(".sx-tag").Single(t => t.TextContent.Contains("offline_access")).QuerySelector(".sx-tag__remove")!.Click();
+
+        Assert.Equal(["uma_authorization"], cut.Instance.GetCompositeRoles().Select(r => r.Name));
+    }
+
+    [Fact]
     public async Task Client_list_shows_the_realms_clients()
     {
         await Server.CreateClientAsync("demo", new ClientRepresentation { ClientId = "shop", Name = "Shop" });

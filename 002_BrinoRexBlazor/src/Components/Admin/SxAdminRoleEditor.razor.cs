@@ -280,14 +280,12 @@ public class SxAdminRoleEditor : ComponentBase
         {
             if (_compositeRealmRoles.Count > 0)
             {
-                builder.AddContent(13, RoleGroup("Realm Roles", _compositeRealmRoles, "shield-halved",
-                    "() => RemoveCompositeRole(role, isClient: false)"));
+                builder.AddContent(13, RoleGroup("Realm Roles", _compositeRealmRoles, "shield-halved", isClient: false));
             }
 
             if (_compositeClientRoles.Count > 0)
             {
-                builder.AddContent(14, RoleGroup("Client Roles", _compositeClientRoles, "window-maximize",
-                    "() => RemoveCompositeRole(role, isClient: true)"));
+                builder.AddContent(14, RoleGroup("Client Roles", _compositeClientRoles, "window-maximize", isClient: true));
             }
         }
     };
@@ -309,7 +307,7 @@ public class SxAdminRoleEditor : ComponentBase
         builder.CloseComponent();
     };
 
-    private RenderFragment RoleGroup(string title, List<RoleRepresentation> roles, string icon, string onRemove) => builder =>
+    private RenderFragment RoleGroup(string title, List<RoleRepresentation> roles, string icon, bool isClient) => builder =>
     {
         builder.OpenComponent<SxStack>(0);
         builder.AddComponentParameter(1, "Orientation", StackOrientation.Vertical);
@@ -331,7 +329,8 @@ public class SxAdminRoleEditor : ComponentBase
                 {
                     tagsBuilder.OpenComponent<SxTag>(0);
                     tagsBuilder.AddComponentParameter(1, "Removable", !ReadOnly);
-                    tagsBuilder.AddComponentParameter(2, "OnRemove", onRemove);
+                    tagsBuilder.AddComponentParameter(2, "OnRemove",
+                        EventCallback.Factory.Create(this, () => RemoveCompositeRole(role, isClient)));
                     tagsBuilder.AddAttribute(3, "ChildContent", (RenderFragment)(tagBuilder =>
                     {
                         tagBuilder.OpenComponent<SxIcon>(0);
@@ -566,7 +565,7 @@ public class SxAdminRoleEditor : ComponentBase
     private static RenderFragment Loading(string text) => builder =>
     {
         builder.OpenComponent<SxProgressRing>(0);
-        builder.AddComponentParameter(1, "Size", "ControlSize.Small");
+        builder.AddComponentParameter(1, "Size", ControlSize.Small);
         builder.CloseComponent();
 
         builder.OpenComponent<SxTypography>(2);
