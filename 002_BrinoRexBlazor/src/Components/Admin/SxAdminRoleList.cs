@@ -167,7 +167,7 @@ public class SxAdminRoleList : ComponentBase
                 content.AddAttribute(72, "ChildContent", (RenderFragment)(loading =>
                 {
                     loading.OpenComponent<SxProgressRing>(73);
-                    loading.AddComponentParameter(74, "Size", "ControlSize.Small");
+                    loading.AddComponentParameter(74, "Size", ControlSize.Small);
                     loading.CloseComponent();
 
                     loading.OpenComponent<SxTypography>(76);
@@ -709,6 +709,10 @@ public class SxAdminRoleList : ComponentBase
                 else if (!string.IsNullOrEmpty(_selectedClientId))
                 {
                     await KeycloakClient.CreateClientRoleAsync(Realm, _selectedClientId, role);
+                }
+                else
+                {
+                    return;
                 }
                 await OnRoleAdded.InvokeAsync(role);
             }
