@@ -146,6 +146,8 @@ public partial class SxAdminRoleListConnected : ComponentBase, IDisposable
             // With no provider (no server, or creation failed) the spinner must still be cleared,
             // because _loading starts as true.
             _loading = false;
+            _roles = new List<ProviderAdminRole>();
+            StateHasChanged();
             return;
         }
 
