@@ -15,6 +15,7 @@ public partial class SxAdminRoleUsers : ComponentBase
     private int _totalCount;
     private bool _removeDialogOpen;
     private UserRepresentation? _removingUser;
+    private string? _lastRoleName;
 
     /// <summary>
     /// The role to display users for.
@@ -73,10 +74,15 @@ public partial class SxAdminRoleUsers : ComponentBase
     /// <inheritdoc/>
     protected override async Task OnParametersSetAsync()
     {
-        // This runs on every parameter update, so any change from the host reloads the current
-        // page.
+        // This runs on every parameter update, so any change from the host reloads the list; a
+        // different role starts again at the first page.
         if (Role != null)
         {
+            if (Role.Name != _lastRoleName)
+            {
+                _currentPage = 0;
+                _lastRoleName = Role.Name;
+            }
             await RefreshUsers();
         }
     }
