@@ -106,7 +106,7 @@ public class SxAdminServerSelector : ComponentBase
             builder.AddAttribute(8, "ChildContent", (RenderFragment)(content =>
             {
                 content.OpenComponent<SxProgressRing>(9);
-                content.AddComponentParameter(10, "Size", "ControlSize.Small");
+                content.AddComponentParameter(10, "Size", ControlSize.Small);
                 content.CloseComponent();
                 content.AddMarkupContent(11, "\n            ");
                 content.OpenComponent<SxTypography>(12);
