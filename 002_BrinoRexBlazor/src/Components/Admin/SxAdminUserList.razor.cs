@@ -183,7 +183,7 @@ public class SxAdminUserList : ComponentBase
             builder.AddAttribute(42, "ChildContent", (RenderFragment)(loading =>
             {
                 loading.OpenComponent<SxProgressRing>(43);
-                loading.AddComponentParameter(44, "Size", "ControlSize.Small");
+                loading.AddComponentParameter(44, "Size", ControlSize.Small);
                 loading.CloseComponent();
                 loading.OpenComponent<SxTypography>(46);
                 loading.AddAttribute(47, "ChildContent", (RenderFragment)(text => text.AddContent(48, "Loading users...")));
@@ -537,7 +537,7 @@ public class SxAdminUserList : ComponentBase
                 {
                     content.OpenComponent<SxMessageBar>(225);
                     content.AddComponentParameter(226, "Intent", MessageIntent.Error);
-                    content.AddComponentParameter(227, "Dismissible", "true");
+                    content.AddComponentParameter(227, "Dismissible", true);
                     // Dismissing the bar only clears the message. A later failed validation sets
                     // it again.
                     content.AddComponentParameter(228, "OnDismiss", EventCallback.Factory.Create(this, () => _validationError = null));
