@@ -96,7 +96,7 @@ public class SxAdminUserListConnected : ComponentBase, IDisposable
             __builder.AddAttribute(5, "ChildContent", (RenderFragment)(stack =>
             {
                 stack.OpenComponent<SxProgressRing>(6);
-                stack.AddComponentParameter(7, "Size", "ControlSize.Small");
+                stack.AddComponentParameter(7, "Size", ControlSize.Small);
                 stack.CloseComponent();
                 stack.AddMarkupContent(8, "\n        ");
                 stack.OpenComponent<SxTypography>(9);
