@@ -618,7 +618,7 @@ public class SxAdminUserRoles : ComponentBase
 
                 list.OpenComponent<SxSearch>(12);
                 list.AddComponentParameter(13, "Placeholder", "Search...");
-                list.AddComponentParameter(14, "Size", "ControlSize.Small");
+                list.AddComponentParameter(14, "Size", ControlSize.Small);
                 list.AddComponentParameter(15, "Value", search);
                 list.AddComponentParameter(16, "ValueChanged", EventCallback.Factory.Create<string>(this, searchChanged));
                 list.CloseComponent();
