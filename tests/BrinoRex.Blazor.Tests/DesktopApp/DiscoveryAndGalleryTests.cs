@@ -65,4 +65,21 @@ public class DiscoveryAndGalleryTests : DesktopAppTestContext
         var empty = Render<SxTaskOverview>();
         Assert.Single(empty.FindAll(".sx-task-overview__empty"));
     }
+
+    [Fact]
+    public void Task_overview_stack_button_keeps_enter_from_its_card_and_escape_still_closes_the_stack()
+    {
+        string? activated = null;
+        var cut = Render<SxTaskOverview>(p => p
+            .Add(x => x.Tasks, [Task("docs", "/docs", "/docs/a")])
+            .Add(x => x.OnActivateTask, id => activated = id));
+
+        cut.Find(".sx-task-card__stack-button").KeyDown("Enter");
+        Assert.Null(activated);
+
+        cut.Find(".sx-task-card__stack-button").Click();
+        Assert.Contains("sx-task-overview--stack-open", cut.Find(".sx-task-overview").ClassList);
+        cut.Find(".sx-task-card__stack-button").KeyDown("Escape");
+        Assert.DoesNotContain("sx-task-overview--stack-open", cut.Find(".sx-task-overview").ClassList);
+    }
 }

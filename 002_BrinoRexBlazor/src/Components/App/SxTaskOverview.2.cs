@@ -232,6 +232,10 @@ public class SxTaskOverview : SxComponentBase, IAsyncDisposable
                 // Stops the click from reaching the card's own onclick. Otherwise opening the
                 // stack would also activate the tab.
                 builder.AddEventStopPropagationAttribute(84, "onclick", true);
+                // Keys stop here too, so Enter or Space does not also activate the tab; Escape is
+                // handled here as on the overview, closing its innermost layer.
+                builder.AddAttribute(217, "onkeydown", EventCallback.Factory.Create<KeyboardEventArgs>(this, HandleKeyDown));
+                builder.AddEventStopPropagationAttribute(218, "onkeydown", true);
                 builder.AddAttribute(85, "brinorex-blazor");
                 builder.OpenComponent<SxIcon>(86);
                 builder.AddComponentParameter(87, "Name", "layer-group");
