@@ -32,7 +32,7 @@ public class DetectionStepContent : ComponentBase
                 content.AddAttribute(8, "ChildContent", (RenderFragment)(loading =>
                 {
                     loading.OpenComponent<SxProgressRing>(9);
-                    loading.AddComponentParameter(10, "Size", "ControlSize.Small");
+                    loading.AddComponentParameter(10, "Size", ControlSize.Small);
                     loading.CloseComponent();
                     loading.AddContent(11, " ");
                     loading.OpenComponent<SxTypography>(12);
