@@ -368,8 +368,9 @@ public class IdentitySetupService : IIdentitySetupService
             dataServerApi = oidcConfig?.DataServerApi
         };
 
-        // The response status is ignored, so a rejected apply is not reported to the caller.
-        await _http.PostAsJsonAsync("/api/identity-setup/apply", request, ct);
+        // A failure status throws, so a rejected apply is reported to the caller.
+        var response = await _http.PostAsJsonAsync("/api/identity-setup/apply", request, ct);
+        response.EnsureSuccessStatusCode();
     }
 
     #region Private Helpers
