@@ -157,7 +157,7 @@ public partial class SxLoginPanel : SxComponentBase
         await OnUserLoggedIn.InvokeAsync();
     }
 
-    private void SelectLocalUser(LocalUser user)
+    private async Task SelectLocalUser(LocalUser user)
     {
         // A non-null hash marks a protected account. Accounts without one sign in on a single
         // click.
@@ -171,7 +171,7 @@ public partial class SxLoginPanel : SxComponentBase
         }
         else
         {
-            SignInLocalUser(user.UserId);
+            await SignInLocalUser(user.UserId);
         }
     }
 
