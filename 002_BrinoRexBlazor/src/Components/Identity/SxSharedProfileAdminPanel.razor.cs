@@ -149,7 +149,7 @@ public class SxSharedProfileAdminPanel : ComponentBase, IDisposable
                 panel.AddAttribute(31, "ChildContent", (RenderFragment)(loading =>
                 {
                     loading.OpenComponent<SxProgressRing>(32);
-                    loading.AddComponentParameter(33, "Size", "ControlSize.Small");
+                    loading.AddComponentParameter(33, "Size", ControlSize.Small);
                     loading.CloseComponent();
                     loading.AddMarkupContent(34, "\n                ");
                     loading.OpenComponent<SxTypography>(35);
