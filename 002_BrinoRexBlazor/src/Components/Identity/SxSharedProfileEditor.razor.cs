@@ -214,8 +214,8 @@ public class SxSharedProfileEditor : ComponentBase
     private void RenderSummary(RenderTreeBuilder builder)
     {
         builder.OpenComponent<SxGrid>(74);
-        // Here Columns is passed the string "2", while RenderFields passes an int.
-        builder.AddComponentParameter(75, "Columns", "2");
+        // Columns is passed an int, as in RenderFields.
+        builder.AddComponentParameter(75, "Columns", 2);
         builder.AddComponentParameter(76, "Gap", (ControlSize?)ControlSize.Medium);
         builder.AddAttribute(77, "ChildContent", (RenderFragment)(grid =>
         {
