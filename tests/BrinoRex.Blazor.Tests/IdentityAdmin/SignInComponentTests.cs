@@ -43,7 +43,7 @@ public class SignInComponentTests : BunitContext
         guard.WaitForAssertion(() => Assert.Single(guard.FindAll("#secret")));
         var avatar = Render<SxUserAvatar>();
         Assert.Equal("Alice Smith", avatar.Find(".sx-avatar").GetAttribute("aria-label"));
-        Assert.Equal("A", avatar.Find(".sx-avatar__initials").TextContent);
+        Assert.Equal("AS", avatar.Find(".sx-avatar__initials").TextContent);
     }
 
     [Fact]

@@ -29,13 +29,13 @@ public class SxUserAvatar : ComponentBase
     private string? AvatarUrl => OverrideAvatarUrl ?? User.AvatarUrl;
 
     /// <summary>
-    /// Initials always come from the user id, even when OverrideName is given.
+    /// Initials come from the shown name, so OverrideName is used when given.
     /// </summary>
     private string? ComputedInitials
     {
         get
         {
-            var id = User.UserId;
+            var id = DisplayName;
             if (string.IsNullOrEmpty(id)) return null;
             // Splitting on all four separators means "jane.doe" and "jane_doe" both give "JD";
             // empty entries are dropped, so an id made only of separators returns null.
