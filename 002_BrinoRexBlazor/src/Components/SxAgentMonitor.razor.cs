@@ -188,8 +188,14 @@ else
     private async Task SelectAsync(string runId)
     {
         _selectedRunId = runId;
-        _selectedEvents = await Orchestrator.ReplayAsync(runId);
+        var events = await Orchestrator.ReplayAsync(runId);
         var run = await Orchestrator.GetRunAsync(runId);
+        if (_selectedRunId != runId)
+        {
+            return;
+        }
+
+        _selectedEvents = events;
         _selectedStatus = run?.Status;
         StateHasChanged();
     }
