@@ -84,9 +84,9 @@ public partial class SxAppShell
     private bool IsSidebarLayout => !IsSmallBreakpoint || IsExplicitSidebarMode;
     /// <summary>
     /// Small breakpoints switch to drawer mode unless the layout is explicitly Sidebar. An explicit
-    /// Drawer mode on a wide screen does not enable it here.
+    /// Drawer mode enables it at any breakpoint.
     /// </summary>
-    private bool ShouldUseDrawerMode => IsSmallBreakpoint && !IsExplicitSidebarMode;
+    private bool ShouldUseDrawerMode => (IsSmallBreakpoint && !IsExplicitSidebarMode) || IsExplicitDrawerMode;
 
     private bool ShouldShowRailPlaceholder => ResolveCollapsedRailVisible();
 
