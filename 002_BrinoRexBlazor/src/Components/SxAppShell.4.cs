@@ -127,9 +127,9 @@ public partial class SxAppShell : SxComponentBase, IAsyncDisposable
         }
 
         // When the target tab already shows this route, its entry is reused and only the tab
-        // becomes current. This branch is reached only when switching tabs or when Replace or
-        // ResetStack is set.
-        if (alreadyActive)
+        // becomes current. This branch is reached only when switching tabs. Replace in the
+        // current tab goes to the Replace branch below.
+        if (alreadyActive && !(request.Replace && !switchingTabs))
         {
             var activeEntry = tab.Entries[tab.ActiveIndex];
             PrepareRouteEntryForNavigation(activeEntry, navigationId, navigationStartedAt);
