@@ -476,10 +476,16 @@ public partial class SxAppShell
             }
 
             CleanupRouteEntry(candidate.Entry);
+            var removedIndex = candidate.Tab.Entries.IndexOf(candidate.Entry);
             candidate.Tab.Entries.Remove(candidate.Entry);
+            // Removing an entry that sits before the active one shifts the active index down by one.
+            if (removedIndex >= 0 && removedIndex < candidate.Tab.ActiveIndex)
+            {
+                candidate.Tab.ActiveIndex--;
+            }
+
             // Removing an entry that sits after the active one can leave the active index past the
-            // end, so it is pulled back to the last entry. This check does not catch the case
-            // where the removed entry sat before the active one.
+            // end, so it is pulled back to the last entry.
             if (candidate.Tab.ActiveIndex >= candidate.Tab.Entries.Count)
             {
                 candidate.Tab.ActiveIndex = candidate.Tab.Entries.Count - 1;

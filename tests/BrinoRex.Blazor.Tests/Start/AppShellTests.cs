@@ -42,4 +42,23 @@ public class AppShellTests : StartTestContext
         Assert.Equal("page", cut.Find("a[href='/notes']").GetAttribute("aria-current"));
         Assert.EndsWith("/notes", Services.GetRequiredService<NavigationManager>().Uri);
     }
+
+    [Fact]
+    public async Task A_tab_keeps_the_page_gone_back_to_when_another_tab_pushes_the_cache_over_its_limit()
+    {
+        var cut = Render<SxAppShell>(p => p
+            .Add(s => s.MaxCachedPages, 3)
+            .Add(s => s.NavigationContent, route => b => b.AddMarkupContent(0, $"<p class='page'>page {route}</p>")));
+        Services.GetRequiredService<ISxAppShellRouteRegistry>().TryGetPrimaryNavigation(out var shell);
+        Task Go(string href, string? tab = null) => cut.InvokeAsync(() => shell!.NavigateAsync(new SxAppShellNavigateRequest { Href = href, TabKey = tab }));
+
+        await Go("/a");
+        await Go("/b");
+        await cut.InvokeAsync(() => shell!.GoBackAsync());
+        await Go("/x", "x");
+        await Go("/y", "x");
+        await Go("/a", "/");
+
+        Assert.Equal("page /a", cut.Find(".sx-shell-tab-stack--active .sx-shell-route--active .page").TextContent);
+    }
 }
