@@ -119,8 +119,8 @@ public partial class SxAreaChart : SxChartBase
         if (Data == null)
             return new object[] { 820, 932, 901, 934, 1290, 1330, 1320 };
 
-        // Value-type arrays are not IEnumerable<object>, so double[] and int[] are boxed
-        // explicitly; other numeric arrays fall through to the single-item case.
+        // Value-type sequences are not IEnumerable<object>, so double[] and int[] are boxed
+        // explicitly; other value-type sequences are boxed below.
         if (Data is double[] doubleData)
             return doubleData.Cast<object>().ToArray();
         if (Data is int[] intData)
@@ -142,6 +142,9 @@ public partial class SxAreaChart : SxChartBase
             return list;
         }
 
+        if (Data is System.Collections.IEnumerable values && Data is not string)
+            return values.Cast<object>().ToArray();
+
         // Any other non-enumerable value is plotted as a single point.
         return new object[] { Data };
     }
@@ -161,7 +164,10 @@ public partial class SxAreaChart : SxChartBase
             }
         }
 
-        // Default labels are used when Data is not IEnumerable<object>, even if XField is set.
+        // Other Data is labelled 1..N; the weekday labels go with the sample values.
+        if (Data != null)
+            return Enumerable.Range(1, ExtractSeriesData().Length).Select(i => i.ToString()).ToArray();
+
         return new[] { "Mon", "Tue", "Wed", "Thu", "Fri", "Sat", "Sun" };
     }
 
