@@ -178,12 +178,17 @@ public class SxBarChart : SxChartBase
             return items;
         }
 
+        if (Data is System.Collections.IEnumerable values && Data is not string)
+        {
+            return values.Cast<object?>().ToArray();
+        }
+
         return new[] { Data };
     }
 
     /// <summary>
-    /// Category labels come from Labels, then XField, then the weekday sample. Labels are not
-    /// checked to be as many as the values.
+    /// Category labels come from Labels, then XField, then 1..N for given Data, then the weekday
+    /// sample. Labels are not checked to be as many as the values.
     /// </summary>
     private string[] ExtractCategoryData()
     {
@@ -200,6 +205,11 @@ public class SxBarChart : SxChartBase
                 // with values.
                 return enumerable.Select(item => GetPropertyValue(item, XField)?.ToString() ?? "").ToArray();
             }
+        }
+
+        if (Data != null)
+        {
+            return Enumerable.Range(1, ExtractSeriesData().Length).Select(i => i.ToString()).ToArray();
         }
 
         return new[] { "Mon", "Tue", "Wed", "Thu", "Fri", "Sat", "Sun" };
