@@ -89,7 +89,7 @@ public class SxChipList : SxComponentBase
         builder.AddAttribute(4, "title", Title);
         builder.AddAttribute(5, "role", "listbox");
         builder.AddAttribute(6, "aria-label", EffectiveAriaLabel);
-        builder.AddAttribute(7, "aria-multiselectable", Selectable);
+        builder.AddAttribute(7, "aria-multiselectable", Selectable ? "true" : "false");
         builder.AddMultipleAttributes(8, AdditionalAttributes);
         builder.AddAttribute(9, "brinorex-blazor");
 
@@ -110,7 +110,7 @@ public class SxChipList : SxComponentBase
                 builder.OpenElement(14, "span");
                 builder.AddAttribute(15, "class", GetChipClass(item));
                 builder.AddAttribute(16, "role", "option");
-                builder.AddAttribute(17, "aria-selected", item.Selected);
+                builder.AddAttribute(17, "aria-selected", item.Selected ? "true" : "false");
                 builder.AddAttribute(18, "brinorex-blazor");
 
                 builder.OpenElement(19, "button");
