@@ -475,7 +475,7 @@ public partial class SxDataGrid<TGridItem> : SxComponentBase, IAsyncDisposable
         // expanded.
         if (expanded && RowDetailMode == DataGridRowDetailMode.Single)
         {
-            changed = _expandedRowKeys.Count != 1 || !_expandedRowKeys.Contains(key);
+            changed |= _expandedRowKeys.Count != 1 || !_expandedRowKeys.Contains(key);
             _expandedRowKeys.Clear();
             _expandedRowKeys.Add(key);
         }

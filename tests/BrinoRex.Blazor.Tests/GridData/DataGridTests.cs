@@ -76,4 +76,24 @@ public class DataGridTests : GridDataTestContext
         await cut.InvokeAsync(() => model.SortByColumnAsync("Price", "descending"));
         Assert.Equal("Lamp", RowNames(cut)[0]);
     }
+
+    [Fact]
+    public void Single_detail_mode_shows_the_clicked_row_and_closes_the_other()
+    {
+        var changes = new List<string>();
+        var cut = Render<SxDataGrid<Product>>(p => p
+            .Add(x => x.Items, Products.AsQueryable())
+            .Add(x => x.RowDetailMode, DataGridRowDetailMode.Single)
+            .Add(x => x.ExpandRowDetailOnClick, true)
+            .Add(x => x.OnRowDetailChanged, e => changes.Add($"{e.Item.Name}:{e.Expanded}"))
+            .Add(x => x.RowDetailTemplate, d => b => b.AddMarkupContent(0, $"<p class=\"detail\">{d.Item.Name}</p>"))
+            .Add(x => x.ChildContent, Columns));
+
+        cut.FindAll("[role=gridcell]").First(c => c.TextContent.Trim() == "Kettle").Click();
+        Assert.Equal(new[] { "Kettle" }, cut.FindAll(".detail").Select(d => d.TextContent));
+
+        cut.FindAll("[role=gridcell]").First(c => c.TextContent.Trim() == "Lamp").Click();
+        Assert.Equal(new[] { "Lamp" }, cut.FindAll(".detail").Select(d => d.TextContent));
+        Assert.Equal(new[] { "Kettle:True", "Lamp:True" }, changes);
+    }
 }
