@@ -537,7 +537,7 @@ public partial class SxDataGrid<TGridItem> : SxComponentBase, IAsyncDisposable
         var selection = EnsureChecklistSelection(column, options);
         // Having everything ticked is treated as no filter, so the filter is removed rather than
         // storing a list of every value.
-        if (selection.Count == options.Count)
+        if (options.All(option => selection.Contains(GetFilterOptionKey(option))))
         {
             EffectiveFilterState.ClearFilter(propertyName);
             return;
