@@ -90,6 +90,7 @@ public class SxDialog : SxComponentBase, IAsyncDisposable
     private DotNetObjectReference<SxDialog>? _dotNetRef;
     private bool _pointerDownStartedInsideDialog;
     private bool _teleported;
+    private bool _wasOpen;
     /// <summary>
     /// Appended as a query string to the module path so a changed script URL is fetched again
     /// instead of served from cache.
@@ -412,6 +413,7 @@ public class SxDialog : SxComponentBase, IAsyncDisposable
         }
 
         await CloseAsync();
+        await InvokeAsync(StateHasChanged);
     }
 
     private void HandleDialogClick()
@@ -477,10 +479,14 @@ public class SxDialog : SxComponentBase, IAsyncDisposable
             await SyncKeyboardAsync();
         }
 
-        // Raised after every render while open, not only on the transition to open.
-        if (IsOpen)
+        // Raised only on the transition to open, not after every render while open.
+        if (IsOpen != _wasOpen)
         {
-            await OnDialogOpened.InvokeAsync();
+            _wasOpen = IsOpen;
+            if (_wasOpen)
+            {
+                await OnDialogOpened.InvokeAsync();
+            }
         }
     }
 

@@ -50,6 +50,36 @@ public class OverlayTests
     }
 
     [Fact]
+    public async Task Dialog_that_its_parent_does_not_bind_closes_on_escape()
+    {
+        using var ctx = MenusOverlaysContext.Create();
+        var cut = ctx.Render<SxDialog>(p => p
+            .Add(d => d.Visible, true)
+            .AddChildContent("<p class=\"body\">Unsaved changes</p>"));
+
+        await cut.InvokeAsync(() => cut.Instance.HandleEscapeAsync());
+
+        Assert.DoesNotContain("sx-is-open", cut.Find(".sx-dialog-overlay").ClassList);
+    }
+
+    [Fact]
+    public void Dialog_reports_each_opening_once_however_often_it_renders()
+    {
+        using var ctx = MenusOverlaysContext.Create();
+        var opened = 0;
+        var cut = ctx.Render<SxDialog>(p => p
+            .Add(d => d.Visible, true)
+            .Add(d => d.OnDialogOpened, () => opened++));
+
+        cut.Render(p => p.Add(d => d.Title, "Rename file"));
+        Assert.Equal(1, opened);
+
+        cut.Render(p => p.Add(d => d.Visible, false));
+        cut.Render(p => p.Add(d => d.Visible, true));
+        Assert.Equal(2, opened);
+    }
+
+    [Fact]
     public async Task Popover_closes_on_escape_and_on_outside_click()
     {
         using var ctx = MenusOverlaysContext.Create();
