@@ -4,6 +4,7 @@ using Microsoft.AspNetCore.Components.Web;
 using Microsoft.JSInterop;
 using BrinoRex.Blazor.Models;
 using System.Threading.Tasks;
+using System.Globalization;
 
 namespace BrinoRex.Blazor.Components
 {
@@ -116,10 +117,10 @@ namespace BrinoRex.Blazor.Components
             if (IsInAppShell && _shellInsets != null)
             {
                 return CombineStyle(
-                    $"top: {_shellInsets.Top}px",
-                    $"left: {_shellInsets.Left}px",
-                    $"right: {_shellInsets.Right}px",
-                    $"bottom: {_shellInsets.Bottom}px");
+                    $"top: {_shellInsets.Top.ToString(CultureInfo.InvariantCulture)}px",
+                    $"left: {_shellInsets.Left.ToString(CultureInfo.InvariantCulture)}px",
+                    $"right: {_shellInsets.Right.ToString(CultureInfo.InvariantCulture)}px",
+                    $"bottom: {_shellInsets.Bottom.ToString(CultureInfo.InvariantCulture)}px");
             }
             return CombineStyle();
         }
