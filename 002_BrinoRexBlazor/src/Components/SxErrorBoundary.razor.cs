@@ -302,14 +302,14 @@ public class SxErrorBoundary : ComponentBase, IDisposable
                         try { document.execCommand('copy'); } catch (err) { }
                         document.body.removeChild(textArea);
                     }
-                })(arguments[0])
+                })(" + System.Text.Json.JsonSerializer.Serialize(errText) + @")
             ";
         
         try
         {
-            // The text is passed as an argument instead of being joined into the script, so quotes
-            // or newlines in the message do not change the code that runs.
-            await JS.InvokeVoidAsync("eval", fallbackScript, errText);
+            // The text is inserted into the script as a JSON string literal, so quotes or newlines
+            // in the message do not change the code that runs.
+            await JS.InvokeVoidAsync("eval", fallbackScript);
 
             // The check icon shows for 2 seconds and then reverts. An interop failure goes to the
             // catch block, so the copied state is never shown for it.
