@@ -32,14 +32,14 @@ public class SxFileUpload : SxComponentBase
         _isDragging = false;
         if (Multiple)
         {
-            // GetMultipleFiles throws when the browser picked more than MaximumFileCount files,
-            // and then OnFilesChanged is not raised. The cap applies per selection, not to the
+            // Only the first MaximumFileCount picked files are kept, and files larger than
+            // MaximumFileSize are skipped. The cap applies per selection, not to the
             // running total in _files.
-            _files.AddRange(e.GetMultipleFiles(MaximumFileCount));
+            _files.AddRange(e.GetMultipleFiles(e.FileCount).Take(MaximumFileCount).Where(f => f.Size <= MaximumFileSize));
         }
         else
         {
-            _files = new List<IBrowserFile> { e.File };
+            _files = e.File.Size <= MaximumFileSize ? new List<IBrowserFile> { e.File } : new List<IBrowserFile>();
         }
 
         // Callers receive the raw event args and not the accumulated _files list.

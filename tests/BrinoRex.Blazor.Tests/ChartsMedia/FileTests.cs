@@ -127,17 +127,22 @@ public class UploadAndEditorTests : ChartsMediaContext
         Assert.Contains("a.txt", cut.Markup);
         Assert.Contains("b.txt", cut.Markup);
 
-        // Three files where two are allowed: the pick is refused and nothing is reported.
-        try
-        {
-            cut.FindComponent<Microsoft.AspNetCore.Components.Forms.InputFile>().UploadFiles(
-                InputFileContent.CreateFromText("1", "1.txt"), InputFileContent.CreateFromText("2", "2.txt"), InputFileContent.CreateFromText("3", "3.txt"));
-        }
-        catch (InvalidOperationException)
-        {
-        }
-        Assert.Equal(1, raised);
+        // Three files where two are allowed: the first two are listed and the pick is reported.
+        cut.FindComponent<Microsoft.AspNetCore.Components.Forms.InputFile>().UploadFiles(
+            InputFileContent.CreateFromText("1", "1.txt"), InputFileContent.CreateFromText("2", "2.txt"), InputFileContent.CreateFromText("3", "3.txt"));
+        Assert.Equal(2, raised);
+        Assert.Contains("2.txt", cut.Markup);
         Assert.DoesNotContain("3.txt", cut.Markup);
+    }
+
+    [Fact]
+    public void File_upload_leaves_out_a_file_larger_than_its_maximum_size()
+    {
+        var cut = Render<SxFileUpload>(p => p.Add(c => c.Multiple, true).Add(c => c.MaximumFileSize, 3));
+        cut.FindComponent<Microsoft.AspNetCore.Components.Forms.InputFile>().UploadFiles(
+            InputFileContent.CreateFromText("abc", "small.txt"), InputFileContent.CreateFromText("abcdef", "large.txt"));
+        Assert.Contains("small.txt", cut.Markup);
+        Assert.DoesNotContain("large.txt", cut.Markup);
     }
 
     [Fact]
