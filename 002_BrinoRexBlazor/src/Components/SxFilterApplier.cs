@@ -213,7 +213,12 @@ public static class SxFilterApplier
                 var toStringMethod = property.Type.GetMethod("ToString", Type.EmptyTypes);
                 if (toStringMethod is not null)
                 {
-                    stringExpression = Expression.Call(property, toStringMethod);
+                    stringExpression = property.Type.IsValueType
+                        ? Expression.Call(property, toStringMethod)
+                        : (Expression)Expression.Condition(
+                            Expression.Equal(property, Expression.Constant(null, property.Type)),
+                            Expression.Constant(null, typeof(string)),
+                            Expression.Call(property, toStringMethod));
                 }
                 else
                 {

@@ -35,6 +35,16 @@ public class FilterTests : GridDataTestContext
     }
 
     [Fact]
+    public void Text_filter_on_an_object_column_skips_rows_without_a_value()
+    {
+        var rows = new[] { new Owned("Kettle", new Uri("https://ada.example/")), new Owned("Kite", null), new Owned("Lamp", new Uri("https://bob.example/")) };
+        var filter = new SxStringFilterDescriptor { PropertyName = "Home", Value = "ada" };
+        Assert.Equal(new[] { "Kettle" }, SxFilterApplier.ApplyTo(rows, [filter]).Select(r => r.Name));
+    }
+
+    private sealed record Owned(string Name, Uri? Home);
+
+    [Fact]
     public void A_disabled_filter_stays_stored_but_matches_everything()
     {
         var state = new SxFilterState();
