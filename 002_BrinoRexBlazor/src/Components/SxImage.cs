@@ -6,8 +6,7 @@ namespace BrinoRex.Blazor.Components;
 public partial class SxImage : SxComponentBase
 {
     /// <summary>
-    /// Changing Src does not reset the loading or error flags, so a new source keeps the previous
-    /// state.
+    /// Changing Src resets the loading and error flags, so a new source starts with the placeholder.
     /// </summary>
     [Parameter] public string Src { get; set; } = "";
     [Parameter] public string Alt { get; set; } = "";
@@ -15,6 +14,18 @@ public partial class SxImage : SxComponentBase
 
     private bool _isLoading = true;
     private bool _hasError = false;
+    private string _lastSrc = "";
+
+    protected override void OnParametersSet()
+    {
+        base.OnParametersSet();
+        if (_lastSrc != Src)
+        {
+            _lastSrc = Src;
+            _isLoading = true;
+            _hasError = false;
+        }
+    }
 
     private string GetStyle() => CombineStyle();
 

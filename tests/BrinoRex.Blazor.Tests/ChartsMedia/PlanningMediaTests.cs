@@ -109,6 +109,19 @@ public class PlanningMediaTests : ChartsMediaContext
     }
 
     [Fact]
+    public void Image_shows_a_new_source_that_loads_after_the_last_one_failed()
+    {
+        var cut = Render<SxImage>(p => p.Add(c => c.Src, "/missing.png"));
+        cut.Find("img").TriggerEvent("onerror", new Microsoft.AspNetCore.Components.Web.ErrorEventArgs());
+
+        cut.Render(p => p.Add(c => c.Src, "/a.png"));
+        cut.Find("img").TriggerEvent("onload", EventArgs.Empty);
+
+        Assert.Empty(cut.FindAll(".sx-image-error"));
+        Assert.DoesNotContain("sx-image-hidden", cut.Find("img").ClassName);
+    }
+
+    [Fact]
     public void Viewer_and_players_place_their_media()
     {
         var viewer = Render<SxImageViewer>(p => p.Add(c => c.Source, "/b.jpg").Add(c => c.Alt, "B"));
