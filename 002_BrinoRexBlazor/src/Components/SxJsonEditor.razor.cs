@@ -376,14 +376,15 @@ public class SxJsonEditor : SxComponentBase
         }
         else
         {
-            if (_rootNode != null)
+            if (_rootNode != null &&
+                !(_rootNode.Type == SxJsonNodeType.Null && !string.IsNullOrEmpty(_rootNode.KeyEditBuffer)))
             {
                 // Switching to raw re-serializes the tree with indent 2. Any formatting the user
                 // typed earlier is replaced by this normalized output.
                 _rawText = SxJsonSerializer.Serialize(_rootNode, 2);
                 _rawValidationError = null;
             }
-            else
+            else if (_rootNode == null)
             {
                 // With no root there is nothing to serialize, and the raw view starts empty.
                 _rawText = "";
@@ -708,9 +709,9 @@ public class SxJsonEditor : SxComponentBase
             return node.DateValue;
         }
 
-        // The string is parsed with current-culture rules, and a success is cached in DateValue.
-        // Later calls then return the cache even if StringValue changes through other paths.
-        if (DateTime.TryParse(node.StringValue, out var parsed))
+        // The string is parsed with invariant rules, as it is written, and a success is cached in
+        // DateValue. Later calls then return the cache even if StringValue changes through other paths.
+        if (DateTime.TryParse(node.StringValue, CultureInfo.InvariantCulture, DateTimeStyles.None, out var parsed))
         {
             node.DateValue = parsed;
             return parsed;
@@ -726,7 +727,7 @@ public class SxJsonEditor : SxComponentBase
             node.DateValue = value.Value;
             // A picked date is stored as UTC text in the form yyyy-MM-ddTHH:mm:ss.fffZ. DateValue
             // keeps the value as picked.
-            node.StringValue = value.Value.ToUniversalTime().ToString("yyyy-MM-ddTHH:mm:ss.fffZ");
+            node.StringValue = value.Value.ToUniversalTime().ToString("yyyy-MM-ddTHH:mm:ss.fffZ", CultureInfo.InvariantCulture);
         }
         else
         {
@@ -891,7 +892,7 @@ public class SxJsonEditor : SxComponentBase
                 // The toggle only appears when there are children. Otherwise a spacer keeps the
                 // rows aligned.
                 builder.AddAttribute(7, "class", "sx-json-toggle " + (node.IsExpanded ? "sx-is-expanded" : ""));
-                builder.AddAttribute(8, "aria-expanded", node.IsExpanded);
+                builder.AddAttribute(8, "aria-expanded", node.IsExpanded ? "true" : "false");
                 builder.AddAttribute(9, "aria-label", FormatText("SxJsonEditor.ToggleNode", "Toggle {0}", NodeLabel(node, parent)));
                 builder.AddAttribute(10, "disabled", IsDisabled);
                 builder.AddAttribute(11, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, () => ToggleNode(node)));
@@ -988,7 +989,7 @@ public class SxJsonEditor : SxComponentBase
                     builder.AddAttribute(48, "class", "sx-json-bracket");
                     // aria-expanded is omitted for empty collections because there is nothing to
                     // expand.
-                    builder.AddAttribute(49, "aria-expanded", hasChildren ? node.IsExpanded : (object?)null);
+                    builder.AddAttribute(49, "aria-expanded", hasChildren ? (node.IsExpanded ? "true" : "false") : null);
                     builder.AddAttribute(50, "aria-label", FormatText("SxJsonEditor.ToggleNode", "Toggle {0}", NodeLabel(node, parent)));
                     builder.AddAttribute(51, "disabled", IsDisabled);
                     builder.AddAttribute(52, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, () => ToggleNode(node)));
@@ -1000,7 +1001,7 @@ public class SxJsonEditor : SxComponentBase
                     builder.OpenElement(54, "button");
                     builder.AddAttribute(55, "type", "button");
                     builder.AddAttribute(56, "class", "sx-json-bracket");
-                    builder.AddAttribute(57, "aria-expanded", hasChildren ? node.IsExpanded : (object?)null);
+                    builder.AddAttribute(57, "aria-expanded", hasChildren ? (node.IsExpanded ? "true" : "false") : null);
                     builder.AddAttribute(58, "aria-label", FormatText("SxJsonEditor.ToggleNode", "Toggle {0}", NodeLabel(node, parent)));
                     builder.AddAttribute(59, "disabled", IsDisabled);
                     builder.AddAttribute(60, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, () => ToggleNode(node)));

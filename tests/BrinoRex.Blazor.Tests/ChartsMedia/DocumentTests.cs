@@ -112,6 +112,17 @@ public class JsonEditorAndBrowserTests : ChartsMediaContext
     }
 
     [Fact]
+    public void Json_editor_opens_an_invalid_value_as_its_own_text_in_raw_mode()
+    {
+        var cut = Render<SxJsonEditor>(p => p.Add(c => c.Value, "{\"a\": [1, 2"));
+
+        cut.FindAll("button").First(b => b.TextContent.Contains("Raw JSON") || b.GetAttribute("aria-label") == "Raw JSON").Click();
+
+        Assert.Equal("{\"a\": [1, 2", cut.FindComponent<SxTextArea>().Instance.Value);
+        Assert.NotEmpty(cut.FindAll(".sx-json-validation-error"));
+    }
+
+    [Fact]
     public void Browser_shows_its_address_in_a_frame_and_a_prompt_without_one()
     {
         var cut = Render<SxBrowser>(p => p.Add(c => c.Url, "https://example.org/"));
