@@ -141,8 +141,7 @@ public class SxLineChart : SxChartBase
         if (Data is double[] doubles)
         {
             // Numeric arrays are boxed one by one because int[] and double[] are not
-            // IEnumerable<object>; without these checks they would fall through to the
-            // single-value case.
+            // IEnumerable<object>; other value-type sequences are boxed below.
             return doubles.Cast<object>().ToArray();
         }
 
@@ -171,6 +170,11 @@ public class SxLineChart : SxChartBase
             return objArray;
         }
 
+        if (Data is System.Collections.IEnumerable values && Data is not string)
+        {
+            return values.Cast<object>().ToArray();
+        }
+
         // 单个值
         return new[] { Data };
     }
@@ -193,6 +197,11 @@ public class SxLineChart : SxChartBase
                     GetPropertyValue(item, XField)?.ToString() ?? ""
                 ).ToArray();
             }
+        }
+
+        if (Data != null)
+        {
+            return Enumerable.Range(1, ExtractSeriesData().Length).Select(i => i.ToString()).ToArray();
         }
 
         // 默认示例
