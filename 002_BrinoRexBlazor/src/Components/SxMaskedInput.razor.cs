@@ -73,7 +73,7 @@ public class SxMaskedInput : SxComponentBase, IDisposable
     /// have a target.
     /// </summary>
     private string EffectiveControlId => string.IsNullOrWhiteSpace(Id) ? _fallbackControlId : Id!;
-    private int? EffectiveMaxLength => MaxLength ?? GetMaskDisplayLength();
+    private int? EffectiveMaxLength => MaxLength ?? (ShowPrompt ? null : GetMaskDisplayLength());
     private string? ClearButtonAriaLabelText => ClearButtonAriaLabel ?? L["MaskedInput.Clear"];
     private bool HasValue => !string.IsNullOrEmpty(_displayValue);
     private bool ShouldShowClear => Clearable && HasValue && !IsDisabled && !ReadOnly;
@@ -368,6 +368,8 @@ public class SxMaskedInput : SxComponentBase, IDisposable
         var raw = new StringBuilder();
         foreach (var ch in input)
         {
+            // Prompt placeholders shown in the display are not data.
+            if (ShowPrompt && ch == PromptChar) continue;
             // Optional tokens are skipped until one accepts ch. A required token that rejects ch
             // stops the search, so ch is dropped and the same token waits for the next character.
             // Example: with tokens "00", the input "1x2" gives "12".
@@ -494,7 +496,7 @@ public class SxMaskedInput : SxComponentBase, IDisposable
 
     /// <summary>
     /// Counts each escaped character and each mask character, whether token or literal, as one
-    /// display position. This is used as the default maxlength. Example: "(000) 000" has length 9.
+    /// display position. This is used as the default maxlength when ShowPrompt is off. Example: "(000) 000" has length 9.
     /// </summary>
     private int? GetMaskDisplayLength()
     {

@@ -75,6 +75,33 @@ public class TextEntryTests : InputsTestContext
     }
 
     [Fact]
+    public void MaskedInput_with_a_prompt_leaves_room_to_type()
+    {
+        var cut = Render<SxMaskedInput>(p => p
+            .Add(x => x.Mask, "(000) 000")
+            .Add(x => x.ShowPrompt, true));
+
+        // The prompt already fills the mask's nine places, so a maxlength of nine would refuse every key.
+        Assert.Equal("(___) ___", cut.Find("input").GetAttribute("value"));
+        Assert.Null(cut.Find("input").GetAttribute("maxlength"));
+    }
+
+    [Fact]
+    public void MaskedInput_with_a_prompt_keeps_the_prompt_characters_out_of_the_value()
+    {
+        string? raw = null;
+        var cut = Render<SxMaskedInput>(p => p
+            .Add(x => x.Mask, "****")
+            .Add(x => x.ShowPrompt, true)
+            .Add(x => x.ValueMode, SxMaskedInputValueMode.Raw)
+            .Add(x => x.ValueChanged, v => raw = v));
+
+        cut.Find("input").Change("ab__");
+
+        Assert.Equal("ab", raw);
+    }
+
+    [Fact]
     public void MaskedInput_shows_its_validation_message_and_marks_the_field_invalid()
     {
         var cut = Render<SxMaskedInput>(p => p
