@@ -107,6 +107,7 @@ public class SxMenu : SxComponentBase, IAsyncDisposable, IMenuController
     private bool _scrollWatcherRegistered = false;
     private IJSObjectReference _clickOutsideHandler;
     private string _resolvedAnchorId;
+    private string _triggerIdBeforePortal;
     private string _menuId = Guid.NewGuid().ToString("N");
     private IMenuService _menuService;
     private CancellationTokenSource _positioningCancellation;
@@ -484,9 +485,9 @@ public class SxMenu : SxComponentBase, IAsyncDisposable, IMenuController
             }
             else
             {
-                // For legacy support: try to find the anchor/trigger element
-                await JSRuntime.InvokeVoidAsync("eval", "window.__sxFindTriggerId = window.__sxFindTriggerId || function(id) { return document.getElementById(id)?.parentElement?.querySelector('.sx-menu-trigger')?.id || ''; }");
-                anchorId = await JSRuntime.InvokeAsync<string>("__sxFindTriggerId", menuId);
+                // For legacy support: try to find the anchor/trigger element; once the menu sits
+                // in the portal, the trigger found in its original container is used.
+                anchorId = _movedToPortal ? _triggerIdBeforePortal : await FindTriggerIdAsync(menuId);
             }
             
             _resolvedAnchorId = anchorId;
@@ -550,7 +551,7 @@ public class SxMenu : SxComponentBase, IAsyncDisposable, IMenuController
             var maxHeightPart = positionResult.MaxHeight > 0
                 ? $" max-height: {positionResult.MaxHeight.ToString("0.##", CultureInfo.InvariantCulture)}px; overflow-y: auto;"
                 : string.Empty;
-            _menuStyle = $"{zIndexPart}top: {positionResult.Top}px; left: {positionResult.Left}px; position: fixed; visibility: visible; opacity: 1; pointer-events: auto;{maxHeightPart}";
+            _menuStyle = $"{zIndexPart}top: {positionResult.Top.ToString(CultureInfo.InvariantCulture)}px; left: {positionResult.Left.ToString(CultureInfo.InvariantCulture)}px; position: fixed; visibility: visible; opacity: 1; pointer-events: auto;{maxHeightPart}";
             _isPositionCalculated = true;
             // Marks the anchor scroll watcher as registered so closing and disposal call
             // unwatchAnchorScroll.
@@ -680,6 +681,10 @@ public class SxMenu : SxComponentBase, IAsyncDisposable, IMenuController
                         // the script was running.
                         if (shouldMoveToPortal && !_movedToPortal && !cancellationToken.IsCancellationRequested)
                         {
+                            if (string.IsNullOrEmpty(AnchorId) && !AnchorElement.HasValue)
+                            {
+                                _triggerIdBeforePortal = await FindTriggerIdAsync(menuId);
+                            }
                             await _jsPositionModule.InvokeVoidAsync("moveToPortal", menuId, new Dictionary<string, object>
                             {
                                 ["forceBody"] = _useService,
@@ -808,6 +813,13 @@ public class SxMenu : SxComponentBase, IAsyncDisposable, IMenuController
         }
     }
     
+    // Finds the ".sx-menu-trigger" beside the menu within its current parent element
+    private async Task<string> FindTriggerIdAsync(string menuId)
+    {
+        await JSRuntime.InvokeVoidAsync("eval", "window.__sxFindTriggerId = window.__sxFindTriggerId || function(id) { return document.getElementById(id)?.parentElement?.querySelector('.sx-menu-trigger')?.id || ''; }");
+        return await JSRuntime.InvokeAsync<string>("__sxFindTriggerId", menuId);
+    }
+
     // Helper method to resolve the effective anchor/trigger element ID
     // Uses the JS-resolved ID first, then falls back to AnchorId
     private string GetEffectiveAnchorId()
