@@ -2,6 +2,7 @@ using Microsoft.AspNetCore.Components;
 using BrinoRex.Blazor.Components;
 using Microsoft.AspNetCore.Components.Web;
 using Microsoft.Extensions.DependencyInjection;
+using Microsoft.JSInterop;
 using BrinoRex.AI.Abstractions.Capabilities;
 using BrinoRex.Blazor.Models;
 using BrinoRex.Blazor.Services;
@@ -289,7 +290,7 @@ public partial class SxMenuItem : SxComponentBase, IDisposable
     {
         // Only the primary button (0) activates. Other buttons fall through to the click path or
         // browser behavior, so middle-click and context-menu use of the href still work.
-        if (IsDisabled || args.Button != 0)
+        if (IsDisabled || args.Button != 0 || ((args.CtrlKey || args.MetaKey) && ShouldUseBlazorNavigation))
         {
             return;
         }
@@ -307,6 +308,14 @@ public partial class SxMenuItem : SxComponentBase, IDisposable
         if (_handledPointerActivation)
         {
             _handledPointerActivation = false;
+            return;
+        }
+
+        // The link's default action is prevented, so a Ctrl- or Cmd-click opens the href in a new
+        // tab here instead of activating the item.
+        if ((args.CtrlKey || args.MetaKey) && ShouldUseBlazorNavigation)
+        {
+            await JSRuntime.InvokeVoidAsync("open", Href, "_blank");
             return;
         }
 
@@ -498,4 +507,7 @@ public partial class SxMenuItem : SxComponentBase, IDisposable
 
     [Inject]
     private NavigationManager NavigationManager { get; set; } = default!;
+
+    [Inject]
+    private IJSRuntime JSRuntime { get; set; } = default!;
 }

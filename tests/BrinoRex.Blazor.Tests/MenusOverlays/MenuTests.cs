@@ -1,6 +1,8 @@
 using BrinoRex.Blazor.Components;
 using Bunit;
 using Microsoft.AspNetCore.Components;
+using Microsoft.AspNetCore.Components.Web;
+using Microsoft.Extensions.DependencyInjection;
 using Xunit;
 using static BrinoRex.Blazor.Tests.MenusOverlays.MenusOverlaysContext;
 
@@ -56,6 +58,22 @@ public class MenuTests
 
         check.Click();
         Assert.False(showArchived);
+    }
+
+    [Fact]
+    public void Ctrl_click_on_a_link_item_opens_its_href_in_a_new_tab_and_leaves_the_page_as_it_is()
+    {
+        using var ctx = Create();
+        var clicks = 0;
+        var cut = ctx.Render<SxMenuItem>(p => p.Add(x => x.Text, "Reports").Add(x => x.Href, "/reports").Add(x => x.OnClick, () => clicks++));
+        var navigation = ctx.Services.GetRequiredService<NavigationManager>();
+
+        cut.Find("a").PointerUp(new PointerEventArgs { Button = 0, CtrlKey = true });
+        cut.Find("a").Click(new MouseEventArgs { CtrlKey = true });
+
+        Assert.Equal(0, clicks);
+        Assert.Equal(navigation.BaseUri, navigation.Uri);
+        Assert.Contains(ctx.JSInterop.Invocations, i => i.Identifier == "open" && Equals(i.Arguments[0], "/reports"));
     }
 
     [Fact]
