@@ -104,9 +104,13 @@ public class SxModelHost<
             // The handler is attached before InitializeAsync so that change notifications raised
             // during initialization are not missed.
             _activeModel.Changed += HandleModelChanged;
+            var model = _activeModel;
             await
-                _activeModel.InitializeAsync(new SxPresentationModelContext(Services, _activeModelKey, this), default);
-            _initializedModel = _activeModel;
+                model.InitializeAsync(new SxPresentationModelContext(Services, _activeModelKey, this), default);
+            if (ReferenceEquals(model, _activeModel))
+            {
+                _initializedModel = model;
+            }
         }
     }
 
