@@ -387,7 +387,8 @@ public partial class SxAppShell : SxComponentBase, IAsyncDisposable
         __builder.AddComponentParameter(328, "LeftActions", GetNavBarLeftActions(isSidebarMode));
         __builder.AddComponentParameter(329, "EnableAppStack", enableAppStack);
         __builder.AddComponentParameter(330, "ShowBackButton", showBackButton);
-        __builder.AddComponentParameter(331, "ShowHomeButton", showHomeButton);
+        // Unforced, the nav bar decides; an explicit false would hide its app-stack home button.
+        __builder.AddComponentParameter(331, "ShowHomeButton", showHomeButton ? true : (bool?)null);
         __builder.AddComponentParameter(332, "ShowHomeButtonOnGlobalPage", ShowHomeButtonOnGlobalPage);
         __builder.AddComponentParameter(333, "ShowCloseButtonOnGlobalPage", ShowCloseButtonOnGlobalPage);
         __builder.AddComponentParameter(334, "ShowFloatButtonOnGlobalPage", ShowFloatButtonOnGlobalPage);

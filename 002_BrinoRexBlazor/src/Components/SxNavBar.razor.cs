@@ -418,12 +418,12 @@ namespace BrinoRex.Blazor.Components
             string.Equals(page.Id, GlobalPages.ActivePageId, StringComparison.OrdinalIgnoreCase) &&
             page.Presentation == GlobalPagePresentation.Page);
         /// <summary>
-        /// On a global page the home button needs an explicit opt-in; otherwise the app stack shows
-        /// it anywhere except the root path.
+        /// On a global page the home button needs an explicit opt-in; otherwise an explicit
+        /// ShowHomeButton wins, else the app stack shows it anywhere except the root path.
         /// </summary>
         private bool ShouldShowHomeButton => IsGlobalPage
             ? ShowHomeButton == true || ShowHomeButtonOnGlobalPage
-            : ShowHomeButton == true || (EnableAppStack && !string.Equals(Navigator.CurrentPath, "/", StringComparison.Ordinal));
+            : ShowHomeButton ?? (EnableAppStack && !string.Equals(Navigator.CurrentPath, "/", StringComparison.Ordinal));
 
         /// <summary>
         /// An explicit ShowBackButton wins; otherwise the app stack's history decides, or, without

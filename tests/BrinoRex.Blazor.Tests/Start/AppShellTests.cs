@@ -44,6 +44,21 @@ public class AppShellTests : StartTestContext
     }
 
     [Fact]
+    public void A_shell_with_external_navigation_offers_home_away_from_its_start_route()
+    {
+        var nav = Services.GetRequiredService<NavigationManager>();
+        nav.NavigateTo("/notes");
+        var cut = Render<SxAppShell>(p => p
+            .Add(s => s.NavigationMode, SxAppShellNavigationMode.External)
+            .Add(s => s.InitialRoute, "/")
+            .Add(s => s.Content, _ => b => b.AddMarkupContent(0, "<p>notes</p>")));
+
+        cut.Find(".sx-navbar-home").Click();
+
+        Assert.Equal(nav.BaseUri, nav.Uri);
+    }
+
+    [Fact]
     public async Task A_tab_keeps_the_page_gone_back_to_when_another_tab_pushes_the_cache_over_its_limit()
     {
         var cut = Render<SxAppShell>(p => p
