@@ -134,11 +134,7 @@ public class SxNavMenu : SxComponentBase, IAsyncDisposable
         }
 
         // A collapsed state from the parameter or the shell always wins over both bound and local
-        // expansion. It is applied last so nothing above can undo it.
-        if (EffectiveCollapsed)
-        {
-            _expanded = false;
-        }
+        // expansion. IsExpanded applies it, so the local flag survives the outer collapse.
 
         // The context is rebuilt rather than mutated, so the CascadingValue sees a new reference
         // and descendants re-render. Every method that changes filter or expansion state must call
@@ -249,6 +245,7 @@ public class SxNavMenu : SxComponentBase, IAsyncDisposable
             return ExpandedChanged.InvokeAsync(value);
         }
 
+        UpdateFilterContext();
         StateHasChanged();
         return Task.CompletedTask;
     }
@@ -408,7 +405,7 @@ public class SxNavMenu : SxComponentBase, IAsyncDisposable
         builder.AddComponentParameter(92, "Disabled", IsDisabled);
         builder.AddComponentParameter(93, "OnClick", EventCallback.Factory.Create<MouseEventArgs>(this, ToggleExpanded));
         builder.AddComponentParameter(94, "Class", "sx-nav-menu-expander");
-        builder.AddComponentParameter(95, "aria-expanded", IsExpanded);
+        builder.AddComponentParameter(95, "aria-expanded", IsExpanded ? "true" : "false");
 
         builder.AddAttribute(96, "ChildContent", (RenderFragment)(childBuilder =>
         {
@@ -629,7 +626,7 @@ public class SxNavMenu : SxComponentBase, IAsyncDisposable
                 });
 
             // The JS result is in viewport pixels, which is why the flyout uses fixed positioning.
-            _filterFlyoutStyle = $"position: fixed; top: {position.Top}px; left: {position.Left}px;";
+            _filterFlyoutStyle = FormattableString.Invariant($"position: fixed; top: {position.Top}px; left: {position.Left}px;");
             StateHasChanged();
         }
         catch (Exception ex)
