@@ -204,7 +204,7 @@ public class SxNavMenuGroup : SxComponentBase, IAsyncDisposable
         builder.AddAttribute(2, "style", GetItemStyle());
         builder.AddAttribute(3, "role", "treeitem");
         builder.AddAttribute(4, "aria-expanded", AriaExpanded);
-        builder.AddAttribute(5, "aria-selected", IsSelected);
+        builder.AddAttribute(5, "aria-selected", IsSelected ? "true" : "false");
         builder.AddAttribute(6, "aria-disabled", IsDisabled || MenuContext?.IsDisabled == true);
         builder.AddAttribute(7, "aria-level", GetAriaLevel());
         builder.AddAttribute(8, "data-show-line", ShouldShowIndentLine() ? "true" : null);
@@ -568,7 +568,7 @@ public class SxNavMenuGroup : SxComponentBase, IAsyncDisposable
                     viewportPaddingToken = "--sx-spacing-s"
                 });
 
-            _flyoutStyle = $"position: fixed; top: {position.Top}px; left: {position.Left}px;";
+            _flyoutStyle = FormattableString.Invariant($"position: fixed; top: {position.Top}px; left: {position.Left}px;");
             StateHasChanged();
         }
         catch (Exception ex)
@@ -670,9 +670,8 @@ public class SxNavMenuGroup : SxComponentBase, IAsyncDisposable
             return;
         }
 
-        // Sets the parameter locally so IsSelected is true right away for the args below, even if
-        // the parent never binds SelectedChanged.
-        Selected = true;
+        // The args below report the group as selected right away, even if the parent never binds
+        // SelectedChanged; the Selected parameter itself stays owned by the parent.
 
         if (SelectedChanged.HasDelegate)
         {
@@ -688,7 +687,7 @@ public class SxNavMenuGroup : SxComponentBase, IAsyncDisposable
             Text = Text,
             Href = Href,
             Value = Value,
-            Selected = IsSelected,
+            Selected = true,
             TabKey = tabKey,
             Target = NavigationTarget
         };
@@ -750,6 +749,7 @@ public class SxNavMenuGroup : SxComponentBase, IAsyncDisposable
     /// </summary>
     private Task HandleKeyDown(KeyboardEventArgs args) => args.Key switch
     {
+        "Enter" when !string.IsNullOrWhiteSpace(Href) => Task.CompletedTask,
         "Enter" or " " or "Spacebar" => HandleHeaderClick(),
         "ArrowRight" => HasChildren && !IsExpanded ? ToggleExpanded() : Task.CompletedTask,
         "ArrowLeft" => HasChildren && IsExpanded ? ToggleExpanded() : Task.CompletedTask,
@@ -813,8 +813,9 @@ public class SxNavMenuGroup : SxComponentBase, IAsyncDisposable
         builder.OpenElement(0, "span");
         builder.AddAttribute(1, "class", className);
         builder.AddEventStopPropagationAttribute(2, "onclick", true);
-        builder.AddAttribute(3, "brinorex-blazor");
-        builder.AddContent(4, HeaderActions);
+        builder.AddEventPreventDefaultAttribute(3, "onclick", !string.IsNullOrWhiteSpace(Href));
+        builder.AddAttribute(4, "brinorex-blazor");
+        builder.AddContent(5, HeaderActions);
         builder.CloseElement();
     };
 
