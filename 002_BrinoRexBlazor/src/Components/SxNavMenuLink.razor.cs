@@ -88,7 +88,7 @@ public class SxNavMenuLink : SxComponentBase, IDisposable
         builder.AddAttribute(1, "class", GetItemClass());
         builder.AddAttribute(2, "style", GetItemStyle());
         builder.AddAttribute(3, "role", "treeitem");
-        builder.AddAttribute(4, "aria-selected", IsSelected);
+        builder.AddAttribute(4, "aria-selected", IsSelected ? "true" : "false");
         builder.AddAttribute(5, "aria-disabled", disabled);
         builder.AddAttribute(6, "aria-level", MenuContext?.Level);
         // A null value removes the attribute entirely instead of rendering "false".
@@ -396,13 +396,15 @@ public class SxNavMenuLink : SxComponentBase, IDisposable
     }
 
     /// <summary>
-    /// Enter and Space activate the item like a click. "Spacebar" is the key value some older
-    /// browsers report for Space.
+    /// Enter and Space activate the item like a click. On a link with an Href, Enter is left to
+    /// the browser, which raises a click on the anchor itself. "Spacebar" is the key value some
+    /// older browsers report for Space.
     /// </summary>
     private Task HandleKeyDown(KeyboardEventArgs args)
     {
         return args.Key switch
         {
+            "Enter" when !string.IsNullOrWhiteSpace(Href) => Task.CompletedTask,
             "Enter" or " " or "Spacebar" => HandleClick(new MouseEventArgs()),
             _ => Task.CompletedTask
         };
