@@ -57,6 +57,7 @@ public class SxOverlayProvider : ComponentBase, IDisposable
     protected override void OnInitialized()
     {
         OverlayService.StackChanged += OnStackChanged;
+        _overlays = OverlayService.GetActiveOverlays();
     }
 
     private void OnStackChanged()
