@@ -161,7 +161,7 @@ public class SxPickList : SxComponentBase
                 __builder3.AddAttribute(56, "type", "button");
                 __builder3.AddAttribute(57, "class", GetItemClass(item, selection));
                 __builder3.AddAttribute(58, "role", "option");
-                __builder3.AddAttribute(59, "aria-selected", selection.Contains(item.Value));
+                __builder3.AddAttribute(59, "aria-selected", selection.Contains(item.Value) ? "true" : "false");
                 // Disabled items are rendered disabled, and ToggleSelection checks the same
                 // condition again, so a click event that still arrives is ignored.
                 __builder3.AddAttribute(60, "disabled", IsDisabled || item.Disabled);
