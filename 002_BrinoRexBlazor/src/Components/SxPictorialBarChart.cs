@@ -209,9 +209,9 @@ public class SxPictorialBarChart : SxChartBase
     }
 
     /// <summary>
-    /// Null Data gives seven sample values, one per default category label. Only an
-    /// IEnumerable&lt;object&gt; is read. Any other value, including a double[] or int[], yields an
-    /// empty series.
+    /// Null Data gives seven sample values, one per default category label. An
+    /// IEnumerable&lt;object&gt; or a sequence of numbers, such as a double[] or int[], is read. Any
+    /// other value yields an empty series.
     /// </summary>
     private object[] ExtractChartData()
     {
@@ -238,12 +238,17 @@ public class SxPictorialBarChart : SxChartBase
             return array.Cast<object>().ToArray();
         }
 
+        if (Data is System.Collections.IEnumerable values && Data is not string)
+        {
+            return values.Cast<object>().ToArray();
+        }
+
         return Array.Empty<object>();
     }
 
     /// <summary>
-    /// Categories win, then CategoryField read from each item, then seven sample weekday labels.
-    /// The sample labels are used even with user Data when neither of the other two is set.
+    /// Categories win, then CategoryField read from each item, then 1..N for user Data, then
+    /// seven sample weekday labels.
     /// </summary>
     private string[] ExtractCategories()
     {
@@ -257,6 +262,11 @@ public class SxPictorialBarChart : SxChartBase
             // A null item or a missing property gives an empty label, so labels stay aligned with
             // the values.
             return enumerable.Select(item => GetPropertyValue(item, CategoryField)?.ToString() ?? "").ToArray();
+        }
+
+        if (Data != null)
+        {
+            return Enumerable.Range(1, ExtractChartData().Length).Select(i => i.ToString()).ToArray();
         }
 
         return new[] { "周一", "周二", "周三", "周四", "周五", "周六", "周日" };

@@ -71,6 +71,20 @@ public class ChartTests : ChartsMediaContext
     }
 
     [Fact]
+    public void Charts_plot_each_number_of_a_numeric_list_or_array_over_numbered_categories()
+    {
+        Render<SxLineChart>(p => p.Add(c => c.Data, new List<double> { 1, 3, 2 }));
+        Render<SxAreaChart>(p => p.Add(c => c.Data, new List<int> { 4, 5, 6 }));
+        Render<SxBarChart>(p => p.Add(c => c.Data, new decimal[] { 1.5m, 2.5m, 4m }));
+        Render<SxPictorialBarChart>(p => p.Add(c => c.Data, new double[] { 7, 8, 9 }));
+
+        var draws = ChartDraws().Select(j => JsonDocument.Parse(j).RootElement).ToList();
+        Assert.All(draws, d => Assert.Equal(3, d.GetProperty("series")[0].GetProperty("data").GetArrayLength()));
+        Assert.All(draws.Take(4), d => Assert.Equal(["1", "2", "3"], d.GetProperty("xAxis").GetProperty("data").EnumerateArray().Select(e => e.GetString())));
+        Assert.Equal(2.5, draws[2].GetProperty("series")[0].GetProperty("data")[1].GetDouble());
+    }
+
+    [Fact]
     public void Map_chart_sends_its_geojson_for_the_script_to_register_under_the_map_name()
     {
         Render<SxMapChart>(p => p.Add(c => c.MapName, "islands").Add(c => c.GeoJson, new { type = "FeatureCollection", features = Array.Empty<object>() }));
