@@ -111,7 +111,7 @@ public class SxPreviewCollectionItem : SxComponentBase
         __builder.AddAttribute(11, "data-sx-preview-collection-selection-mode", BoolAttr(SelectionMode));
         // Rendered on every item, so draggable="false" is explicit rather than omitted when
         // Draggable is off.
-        __builder.AddAttribute(12, "draggable", Draggable);
+        __builder.AddAttribute(12, "draggable", BoolAttr(Draggable));
         // Added after the component's own attributes, so caller attributes with the same name
         // replace the built-in id, class, role and data-* values.
         __builder.AddMultipleAttributes(13, AdditionalAttributes);
