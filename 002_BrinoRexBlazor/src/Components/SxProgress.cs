@@ -57,9 +57,10 @@ public class SxProgress : SxComponentBase
             __builder.OpenElement(17, "span");
             __builder.AddAttribute(18, "class", "sx-progress-value");
             __builder.AddAttribute(19, "brinorex-blazor");
-            // The label shows the raw Value truncated toward zero, not the clamped percent, so
-            // with Min 0 and Max 200 a Value of 150.7 reads "150%" while the bar fills 75.35%.
-            __builder.AddContent(20, (int)Value.Value);
+            // The label shows the clamped percent truncated toward zero, so with Min 0 and
+            // Max 200 a Value of 150.7 reads "75%" while the bar fills 75.35%.
+            var span = Max - Min;
+            __builder.AddContent(20, span <= 0 ? 0 : (int)Math.Clamp((Value.Value - Min) / span * 100, 0, 100));
             __builder.AddContent(21, "%");
             __builder.CloseElement();
         }
