@@ -440,11 +440,7 @@ public class SxPropertyInspector : SxComponentBase, IAsyncDisposable
                     if (prop.Value == null || 
                         (prop.Value is string s && (s == "Dictionary" || string.IsNullOrWhiteSpace(s) || s.Contains("not support") || s.Contains("不支持"))))
                     {
-                        prop.Value = new Dictionary<string, object>
-                        {
-                            { "class", "my-custom-class" },
-                            { "style", "margin: 8px;" }
-                        };
+                        prop.Value = new Dictionary<string, object>();
                     }
                 }
             }
@@ -602,7 +598,7 @@ public class SxPropertyInspector : SxComponentBase, IAsyncDisposable
         // The label column width is passed as a CSS variable, so a position of 33.33 becomes
         // "--sx-inspector-label-width: 33.33%". The caller's Style comes last.
         return CombineStyle(
-            $"--sx-inspector-label-width: {_labelSplitPos}%",
+            $"--sx-inspector-label-width: {_labelSplitPos.ToString(System.Globalization.CultureInfo.InvariantCulture)}%",
             $"--sx-inspector-label-min: {LabelMinWidth}",
             $"--sx-inspector-value-min: {ValueMinWidth}",
             Style
