@@ -11,6 +11,7 @@ public class SxResponsiveGrid<TItem> : SxComponentBase, IAsyncDisposable
     private const int DefaultColumns = 1;
 
     private IReadOnlyList<TItem> _items = Array.Empty<TItem>();
+    private TItem[] _itemsSnapshot = Array.Empty<TItem>();
     private ElementReference _rootElement;
     private Virtualize<ResponsiveGridRow<TItem>>? _virtualize;
     private IJSObjectReference? _module;
@@ -135,12 +136,12 @@ public class SxResponsiveGrid<TItem> : SxComponentBase, IAsyncDisposable
 
     protected override void OnParametersSet()
     {
-        var oldItems = _items;
-        // ToArray makes a new array on every parameter pass, so an Items value that is not an
-        // IReadOnlyList always counts as changed and recreates the virtualizer.
+        // ToArray makes a new array on every parameter pass, so the items are compared with a copy
+        // of the last shown contents; only a change in contents recreates the virtualizer.
         _items = Items as IReadOnlyList<TItem> ?? Items.ToArray();
-        if (!ReferenceEquals(oldItems, _items))
+        if (!_itemsSnapshot.SequenceEqual(_items))
         {
+            _itemsSnapshot = _items.ToArray();
             // A new key makes Blazor discard the Virtualize instance and its cached rows, so rows
             // built from the old list are never shown again.
             _virtualizeInstanceKey++;
