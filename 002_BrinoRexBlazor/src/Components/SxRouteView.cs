@@ -1,5 +1,6 @@
 using System.Collections;
 using System.Collections.Concurrent;
+using System.Globalization;
 using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.CompilerServices;
 using Microsoft.AspNetCore.Components.Rendering;
@@ -244,7 +245,7 @@ namespace BrinoRex.Blazor.Components
                     var attributes = type.GetCustomAttributes<RouteAttribute>();
                     foreach (var attribute in attributes)
                     {
-                        var template = NormalizePath(attribute.Template);
+                        var template = NormalizeTemplate(attribute.Template);
                         // Empty entries are dropped, so "/" has zero segments and "/a//b" splits
                         // like "/a/b".
                         var segments = template.Split('/', StringSplitOptions.RemoveEmptyEntries);
@@ -257,8 +258,8 @@ namespace BrinoRex.Blazor.Components
             }
 
             // Literal routes come before templates with parameters, so "/items/new" is tried
-            // before "/items/{id}". Within each group longer templates come first. List.Sort is
-            // not stable, so ties have no fixed order.
+            // before "/items/{id}". Within each group longer templates come first, then those with
+            // fewer parameter segments. List.Sort is not stable, so remaining ties have no fixed order.
             routes.Sort((a, b) =>
             {
                 if (a.HasParameters != b.HasParameters)
@@ -266,7 +267,13 @@ namespace BrinoRex.Blazor.Components
                     return a.HasParameters ? 1 : -1;
                 }
 
-                return b.Segments.Length.CompareTo(a.Segments.Length);
+                var lengthOrder = b.Segments.Length.CompareTo(a.Segments.Length);
+                if (lengthOrder != 0)
+                {
+                    return lengthOrder;
+                }
+
+                return a.Segments.Count(s => s.StartsWith('{')).CompareTo(b.Segments.Count(s => s.StartsWith('{')));
             });
 
             return routes;
@@ -276,7 +283,9 @@ namespace BrinoRex.Blazor.Components
         {
             var normalizedPath = NormalizePath(pathAndQuery);
             var queryValues = ParseQueryValues(pathAndQuery);
-            var pathSegments = normalizedPath.Split('/', StringSplitOptions.RemoveEmptyEntries);
+            var pathSegments = normalizedPath.Split('/', StringSplitOptions.RemoveEmptyEntries)
+                .Select(Uri.UnescapeDataString)
+                .ToArray();
 
             foreach (var route in routes)
             {
@@ -292,14 +301,16 @@ namespace BrinoRex.Blazor.Components
 
         private static RouteMatch? TryMatchRoute(string[] pathSegments, IReadOnlyDictionary<string, IReadOnlyList<string>> queryValues, RouteEntry route)
         {
-            // A path matches only a template with exactly the same number of non-empty segments.
-            if (pathSegments.Length != route.Segments.Length)
+            // A path matches a template with the same number of non-empty segments, or fewer when
+            // every missing template segment is an optional parameter.
+            if (pathSegments.Length > route.Segments.Length
+                || route.Segments.Skip(pathSegments.Length).Any(s => !s.EndsWith("?}", StringComparison.Ordinal)))
             {
                 return null;
             }
 
             var parameters = new Dictionary<string, object?>(StringComparer.OrdinalIgnoreCase);
-            for (var i = 0; i < route.Segments.Length; i++)
+            for (var i = 0; i < pathSegments.Length; i++)
             {
                 var templateSegment = route.Segments[i];
                 var actualSegment = pathSegments[i];
@@ -308,7 +319,7 @@ namespace BrinoRex.Blazor.Components
                 // compared as literal text, ignoring case.
                 if (templateSegment.StartsWith('{') && templateSegment.EndsWith('}'))
                 {
-                    var placeholder = templateSegment[1..^1];
+                    var placeholder = templateSegment[1..^1].TrimEnd('?');
                     var constraintIndex = placeholder.IndexOf(':');
                     var parameterName = constraintIndex >= 0
                         ? placeholder.Substring(0, constraintIndex)
@@ -338,8 +349,9 @@ namespace BrinoRex.Blazor.Components
         }
 
         /// <summary>
-        /// Every public instance property marked [Parameter] gets a descriptor, not only those with
-        /// SupplyParameterFromQuery. The query name is the attribute's Name when it is set and not
+        /// Only public instance properties marked both [Parameter] and SupplyParameterFromQuery get
+        /// a descriptor; one with SupplyParameterFromQuery alone takes only a cascading value, which
+        /// the framework supplies. The query name is the attribute's Name when it is set and not
         /// blank, otherwise the property name.
         /// </summary>
         private static QueryParameterDescriptor[] BuildQueryParameterDescriptors(Type componentType)
@@ -352,7 +364,7 @@ namespace BrinoRex.Blazor.Components
                     ParameterAttribute = property.GetCustomAttribute<ParameterAttribute>(),
                     QueryAttribute = property.GetCustomAttribute<SupplyParameterFromQueryAttribute>()
                 })
-                .Where(x => x.ParameterAttribute is not null)
+                .Where(x => x.ParameterAttribute is not null && x.QueryAttribute is not null)
                 .Select(x => new QueryParameterDescriptor(
                     x.Property.Name,
                     string.IsNullOrWhiteSpace(x.QueryAttribute?.Name) ? x.Property.Name : x.QueryAttribute!.Name!,
@@ -474,19 +486,19 @@ namespace BrinoRex.Blazor.Components
 
             try
             {
-                // These Parse overloads use the current culture, so decimal, floating-point and
-                // date text is read according to that culture.
+                // These Parse overloads use the invariant culture, so decimal, floating-point and
+                // date text is read the same regardless of the current culture.
                 converted = underlyingType switch
                 {
-                    _ when underlyingType == typeof(int) => int.Parse(value),
-                    _ when underlyingType == typeof(long) => long.Parse(value),
+                    _ when underlyingType == typeof(int) => int.Parse(value, CultureInfo.InvariantCulture),
+                    _ when underlyingType == typeof(long) => long.Parse(value, CultureInfo.InvariantCulture),
                     _ when underlyingType == typeof(bool) => bool.Parse(value),
                     _ when underlyingType == typeof(Guid) => Guid.Parse(value),
-                    _ when underlyingType == typeof(DateTime) => DateTime.Parse(value),
-                    _ when underlyingType == typeof(decimal) => decimal.Parse(value),
-                    _ when underlyingType == typeof(double) => double.Parse(value),
-                    _ when underlyingType == typeof(float) => float.Parse(value),
-                    _ => Convert.ChangeType(value, underlyingType)
+                    _ when underlyingType == typeof(DateTime) => DateTime.Parse(value, CultureInfo.InvariantCulture),
+                    _ when underlyingType == typeof(decimal) => decimal.Parse(value, CultureInfo.InvariantCulture),
+                    _ when underlyingType == typeof(double) => double.Parse(value, CultureInfo.InvariantCulture),
+                    _ when underlyingType == typeof(float) => float.Parse(value, CultureInfo.InvariantCulture),
+                    _ => Convert.ChangeType(value, underlyingType, CultureInfo.InvariantCulture)
                 };
                 return true;
             }
@@ -566,16 +578,35 @@ namespace BrinoRex.Blazor.Components
 
             return constraint.ToLowerInvariant() switch
             {
-                "int" => int.TryParse(value, out var intValue) ? intValue : null,
-                "long" => long.TryParse(value, out var longValue) ? longValue : null,
+                "int" => int.TryParse(value, NumberStyles.Integer, CultureInfo.InvariantCulture, out var intValue) ? intValue : null,
+                "long" => long.TryParse(value, NumberStyles.Integer, CultureInfo.InvariantCulture, out var longValue) ? longValue : null,
                 "bool" => bool.TryParse(value, out var boolValue) ? boolValue : null,
                 "guid" => Guid.TryParse(value, out var guidValue) ? guidValue : null,
-                "datetime" => DateTime.TryParse(value, out var dateTimeValue) ? dateTimeValue : null,
-                "decimal" => decimal.TryParse(value, out var decimalValue) ? decimalValue : null,
-                "double" => double.TryParse(value, out var doubleValue) ? doubleValue : null,
-                "float" => float.TryParse(value, out var floatValue) ? floatValue : null,
+                "datetime" => DateTime.TryParse(value, CultureInfo.InvariantCulture, DateTimeStyles.None, out var dateTimeValue) ? dateTimeValue : null,
+                "decimal" => decimal.TryParse(value, NumberStyles.Number, CultureInfo.InvariantCulture, out var decimalValue) ? decimalValue : null,
+                "double" => double.TryParse(value, NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out var doubleValue) ? doubleValue : null,
+                "float" => float.TryParse(value, NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out var floatValue) ? floatValue : null,
                 _ => value
             };
+        }
+
+        /// <summary>
+        /// Adds a leading slash and drops one trailing slash, keeping optional markers such as "{id?}".
+        /// </summary>
+        private static string NormalizeTemplate(string template)
+        {
+            var path = template.Trim();
+            if (!path.StartsWith("/", StringComparison.Ordinal))
+            {
+                path = "/" + path;
+            }
+
+            if (path.Length > 1 && path.EndsWith("/", StringComparison.Ordinal))
+            {
+                path = path.Substring(0, path.Length - 1);
+            }
+
+            return path;
         }
 
         internal readonly record struct RouteDescriptor(string Template, Type ComponentType, bool HasParameters);

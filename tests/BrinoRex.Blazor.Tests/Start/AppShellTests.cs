@@ -1,6 +1,7 @@
 using BrinoRex.Blazor.Components;
 using BrinoRex.Blazor.Models;
 using BrinoRex.Blazor.Services;
+using System.Globalization;
 using Bunit;
 using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Rendering;
@@ -76,4 +77,83 @@ public class AppShellTests : StartTestContext
 
         Assert.Equal("page /a", cut.Find(".sx-shell-tab-stack--active .sx-shell-route--active .page").TextContent);
     }
+
+    private IRenderedComponent<SxRouteView> Route(string path) =>
+        Render<SxRouteView>(p => p.Add(r => r.Path, path).Add(r => r.AppAssembly, typeof(AppShellTests).Assembly));
+
+    [Fact]
+    public void A_route_with_an_optional_parameter_opens_with_and_without_it()
+    {
+        Assert.Equal("note ", Route("/shell-notes").Find(".note").TextContent);
+        Assert.Equal("note 7", Route("/shell-notes/7").Find(".note").TextContent);
+    }
+
+    [Fact]
+    public void An_encoded_address_gives_the_page_its_decoded_text()
+    {
+        Assert.Equal("note two words", Route("/shell-note/two%20words").Find(".note").TextContent);
+    }
+
+    [Fact]
+    public void A_query_leaves_a_plain_parameter_at_its_default_and_fills_a_query_parameter()
+    {
+        Assert.Equal("30 p2", Route("/shell-list?page=2").Find(".list").TextContent);
+    }
+
+    [Fact]
+    public void A_page_whose_query_property_takes_only_cascading_values_opens()
+    {
+        Services.GetRequiredService<NavigationManager>().NavigateTo("/shell-search?q=ada");
+        Assert.Equal("search ada", Route("/shell-search?q=ada").Find(".search").TextContent);
+    }
+
+    [Fact]
+    public void A_decimal_in_the_address_is_read_alike_in_every_culture()
+    {
+        var previous = CultureInfo.CurrentCulture;
+        try
+        {
+            CultureInfo.CurrentCulture = CultureInfo.GetCultureInfo("de-DE");
+            Assert.Equal("1.5", Route("/shell-price/1.5").Find(".price").TextContent);
+        }
+        finally
+        {
+            CultureInfo.CurrentCulture = previous;
+        }
+    }
+}
+
+[Route("/shell-notes/{Id?}")]
+[Route("/shell-note/{Id}")]
+public class ShellNotePage : ComponentBase
+{
+    [Parameter] public string? Id { get; set; }
+
+    protected override void BuildRenderTree(RenderTreeBuilder b) => b.AddMarkupContent(0, $"<p class='note'>note {Id}</p>");
+}
+
+[Route("/shell-list")]
+public class ShellListPage : ComponentBase
+{
+    [Parameter] public int PageSize { get; set; } = 30;
+    [Parameter, SupplyParameterFromQuery] public int Page { get; set; }
+
+    protected override void BuildRenderTree(RenderTreeBuilder b) => b.AddMarkupContent(0, $"<p class='list'>{PageSize} p{Page}</p>");
+}
+
+[Route("/shell-search")]
+public class ShellSearchPage : ComponentBase
+{
+    [SupplyParameterFromQuery(Name = "q")] public string? Text { get; set; }
+
+    protected override void BuildRenderTree(RenderTreeBuilder b) => b.AddMarkupContent(0, $"<p class='search'>search {Text}</p>");
+}
+
+[Route("/shell-price/{Price:decimal}")]
+public class ShellPricePage : ComponentBase
+{
+    [Parameter] public decimal Price { get; set; }
+
+    protected override void BuildRenderTree(RenderTreeBuilder b) =>
+        b.AddMarkupContent(0, $"<p class='price'>{Price.ToString(CultureInfo.InvariantCulture)}</p>");
 }
