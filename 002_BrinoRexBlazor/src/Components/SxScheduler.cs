@@ -434,7 +434,7 @@ public class SxScheduler : SxComponentBase
             builder.AddAttribute(106, "disabled", IsDisabled || item.Disabled);
             // Draggable only when dragging is on and neither the scheduler nor the entry is
             // disabled; HandleEventDragStart checks the same again.
-            builder.AddAttribute(107, "draggable", AllowEventDrag && !IsDisabled && !item.Disabled);
+            builder.AddAttribute(107, "draggable", AllowEventDrag && !IsDisabled && !item.Disabled ? "true" : "false");
             builder.AddAttribute(108, "ondragstart", EventCallback.Factory.Create<DragEventArgs>(this, () => HandleEventDragStart(item)));
             builder.AddAttribute(109, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, () => OnEventClick.InvokeAsync(item)));
             builder.AddAttribute(110, "brinorex-blazor");
@@ -541,13 +541,16 @@ public class SxScheduler : SxComponentBase
             return;
         }
 
-        // RequireEvent throws if the dragged id is no longer in Events (for example when the host
-        // replaced the list between drag start and drop), and in that case the id is not cleared
-        // here.
-        SxSchedulerEvent item = RequireEvent(_draggedEventId);
+        // If the dragged id is no longer in Events (for example when the host replaced the list
+        // between drag start and drop), the id is cleared and the drop is ignored.
+        SxSchedulerEvent? item = EffectiveEvents.FirstOrDefault(entry => string.Equals(entry.Id, _draggedEventId, StringComparison.Ordinal));
         // Cleared before the host callback runs, so a second drop without a new drag start does
         // nothing.
         _draggedEventId = null;
+        if (item == null)
+        {
+            return;
+        }
         // Keeps the event's time of day and moves only its date, so an entry at 09:30 dropped on
         // another day still starts at 09:30; MoveEventAsync then keeps the original duration for
         // the end.

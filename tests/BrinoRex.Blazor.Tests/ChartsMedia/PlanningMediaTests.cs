@@ -76,6 +76,29 @@ public class PlanningMediaTests : ChartsMediaContext
     }
 
     [Fact]
+    public void Scheduler_ignores_a_drop_of_an_event_the_host_removed_during_the_drag()
+    {
+        var review = new SxSchedulerEvent { Id = "r", Title = "Review", Start = new DateTime(2026, 2, 2, 9, 0, 0), End = new DateTime(2026, 2, 2, 10, 0, 0) };
+        var standup = new SxSchedulerEvent { Id = "s", Title = "Standup", Start = new DateTime(2026, 2, 3, 8, 0, 0), End = new DateTime(2026, 2, 3, 8, 15, 0) };
+        var moved = new List<string>();
+        var cut = Render<SxScheduler>(p => p
+            .Add(c => c.Events, new[] { review, standup })
+            .Add(c => c.CurrentDate, new DateTime(2026, 2, 2))
+            .Add(c => c.View, SxSchedulerView.Week)
+            .Add(c => c.AllowEventDrag, true)
+            .Add(c => c.OnEventMove, e => moved.Add(e.Item.Id)));
+
+        cut.FindAll(".sx-scheduler__event")[0].DragStart();
+        cut.Render(p => p.Add(c => c.Events, new[] { standup }));
+        cut.FindAll(".sx-scheduler__column")[4].Drop();
+        Assert.Empty(moved);
+
+        cut.FindAll(".sx-scheduler__event")[0].DragStart();
+        cut.FindAll(".sx-scheduler__column")[4].Drop();
+        Assert.Equal(["s"], moved);
+    }
+
+    [Fact]
     public void Qr_code_is_drawn_for_its_text_and_skipped_when_empty()
     {
         Render<SxQRCode>(p => p.Add(c => c.Value, "https://example.com").Add(c => c.Size, 64));
