@@ -74,14 +74,23 @@ public class SxSortableList<TItem> : SxComponentBase, IAsyncDisposable
 
         if (Items is not null && ItemTemplate is not null)
         {
+            var usedKeys = new HashSet<string>();
             foreach (var item in Items)
             {
+                var itemKey = GetItemKey(item);
+                var baseKey = itemKey;
+                var suffix = 1;
+                while (!usedKeys.Add(itemKey))
+                {
+                    itemKey = $"{baseKey}-{suffix++}";
+                }
+
                 __builder.OpenElement(6, "div");
                 __builder.AddAttribute(7, "class", "sx-sortable-item");
-                // The key is used both as data-id for the script and as the diff key, so keys must
-                // be unique within the list or rendering throws on duplicates.
-                __builder.AddAttribute(8, "data-id", GetItemKey(item));
-                __builder.SetKey(GetItemKey(item));
+                // The key is used both as data-id for the script and as the diff key; repeated keys
+                // within the list get a numeric suffix so that each key is unique.
+                __builder.AddAttribute(8, "data-id", itemKey);
+                __builder.SetKey(itemKey);
                 __builder.AddContent(9, ItemTemplate(item));
                 __builder.CloseElement();
             }

@@ -51,6 +51,18 @@ public class ListTests : GridDataTestContext
     }
 
     [Fact]
+    public void SortableList_reorders_equal_items_without_an_item_key()
+    {
+        var cut = Render<SxSortableList<string>>(p => p
+            .Add(x => x.Items, new[] { "one", "two", "one" })
+            .Add(x => x.ItemTemplate, s => b => b.AddContent(0, s)));
+
+        // The host hands the reordered list back after a drop.
+        cut.Render(p => p.Add(x => x.Items, new[] { "two", "one", "one" }));
+        Assert.Equal(new[] { "two", "one", "one" }, cut.FindAll(".sx-sortable-item").Select(e => e.TextContent));
+    }
+
+    [Fact]
     public async Task InfiniteList_asks_for_more_items_when_its_sentinel_scrolls_into_view_unless_disabled()
     {
         var module = JSInterop.SetupModule("./_content/BrinoRex.Blazor/js/sx-infinite-list.js");
