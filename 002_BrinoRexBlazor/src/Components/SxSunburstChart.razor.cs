@@ -98,6 +98,10 @@ public class SxSunburstChart : SxChartBase
         // With no Data the chart shows built-in sample categories, so an unbound chart still
         // renders.
         var data = Data ?? GetDefaultSunburstData();
+        if (Data != null && (NameField != "name" || ValueField != "value" || ChildrenField != "children"))
+        {
+            data = Charting.ChartOptions.MapNodes(data is IEnumerable<object> items ? items : new[] { data }, NameField, ValueField, ChildrenField);
+        }
 
         // Radius is a pair of inner and outer percentages; an InnerRadius of "15%" leaves a hole
         // in the centre, and a radius equal to Radius leaves no ring at all.

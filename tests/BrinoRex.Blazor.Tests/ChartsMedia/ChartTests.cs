@@ -8,6 +8,7 @@ namespace BrinoRex.Blazor.Tests.ChartsMedia;
 public class ChartTests : ChartsMediaContext
 {
     private sealed record Sale(string Month, double Amount);
+    private sealed record Node(string Title, int? Size, Node[]? Items);
 
     [Fact]
     public void Bar_chart_draws_its_data_and_redraws_when_the_data_changes()
@@ -82,6 +83,21 @@ public class ChartTests : ChartsMediaContext
         Assert.All(draws, d => Assert.Equal(3, d.GetProperty("series")[0].GetProperty("data").GetArrayLength()));
         Assert.All(draws.Take(4), d => Assert.Equal(["1", "2", "3"], d.GetProperty("xAxis").GetProperty("data").EnumerateArray().Select(e => e.GetString())));
         Assert.Equal(2.5, draws[2].GetProperty("series")[0].GetProperty("data")[1].GetDouble());
+    }
+
+    [Fact]
+    public void Hierarchical_charts_read_names_values_and_children_from_the_given_fields()
+    {
+        var tree = new[] { new Node("Fruit", null, [new Node("Apple", 4, null), new Node("Pear", 6, null)]) };
+        Render<SxSunburstChart>(p => p.Add(c => c.Data, tree).Add(c => c.NameField, "Title").Add(c => c.ValueField, "Size").Add(c => c.ChildrenField, "Items"));
+
+        foreach (var draw in ChartDraws().Select(j => JsonDocument.Parse(j).RootElement))
+        {
+            var root = draw.GetProperty("series")[0].GetProperty("data")[0];
+            Assert.Equal("Fruit", root.GetProperty("name").GetString());
+            Assert.Equal(["Apple", "Pear"], root.GetProperty("children").EnumerateArray().Select(c => c.GetProperty("name").GetString()));
+        }
+        Assert.Equal(6, JsonDocument.Parse(ChartDraws()[0]).RootElement.GetProperty("series")[0].GetProperty("data")[0].GetProperty("children")[1].GetProperty("value").GetInt32());
     }
 
     [Fact]

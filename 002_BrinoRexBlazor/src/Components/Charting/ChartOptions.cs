@@ -30,4 +30,50 @@ public static class ChartOptions
             }
         }
     }
+
+    /// <summary>
+    /// Maps tree nodes to name, value and children read from the given field names, for the
+    /// hierarchical charts whose data uses other property names.
+    /// </summary>
+    internal static List<object?> MapNodes(System.Collections.IEnumerable nodes, string nameField, string valueField, string childrenField)
+    {
+        var result = new List<object?>();
+        foreach (var node in nodes)
+        {
+            if (node is null)
+            {
+                result.Add(null);
+                continue;
+            }
+
+            var mapped = new Dictionary<string, object?> { ["name"] = GetFieldValue(node, nameField) };
+            var value = GetFieldValue(node, valueField);
+            if (value != null)
+            {
+                mapped["value"] = value;
+            }
+
+            if (GetFieldValue(node, childrenField) is System.Collections.IEnumerable children and not string)
+            {
+                mapped["children"] = MapNodes(children, nameField, valueField, childrenField);
+            }
+
+            result.Add(mapped);
+        }
+
+        return result;
+    }
+
+    /// <summary>
+    /// Reads a field from a dictionary or an object property.
+    /// </summary>
+    private static object? GetFieldValue(object node, string field)
+    {
+        if (node is System.Collections.IDictionary dict)
+        {
+            return dict.Contains(field) ? dict[field] : null;
+        }
+
+        return node.GetType().GetProperty(field, BindingFlags.Public | BindingFlags.Instance | BindingFlags.IgnoreCase)?.GetValue(node);
+    }
 }
