@@ -48,9 +48,8 @@ public class SxSyncSignInDialog : ComponentBase
         builder.AddComponentParameter(2, "Width", Width);
         builder.AddComponentParameter(3, "aria-label", DialogAriaLabel);
         builder.AddComponentParameter(4, "Visible", Visible);
-        // A close request from the inner dialog only updates the local Visible flag.
-        // VisibleChanged is not raised from here.
-        builder.AddComponentParameter(5, "VisibleChanged", EventCallback.Factory.Create<bool>(this, value => Visible = value));
+        // A close request from the inner dialog updates the local Visible flag and raises VisibleChanged.
+        builder.AddComponentParameter(5, "VisibleChanged", EventCallback.Factory.Create<bool>(this, SetVisibleAsync));
         builder.AddAttribute(6, "ChildContent", (RenderFragment)(dialogContent =>
         {
             dialogContent.OpenComponent<SxStack>(7);

@@ -134,6 +134,19 @@ public class SyncComponentTests : IDisposable
     }
 
     [Fact]
+    public void Sign_in_dialog_tells_its_caller_when_its_close_button_closes_it()
+    {
+        var visible = new List<bool>();
+        var cut = _ctx.Render<SxSyncSignInDialog>(p => p
+            .Add(x => x.Visible, true)
+            .Add(x => x.VisibleChanged, v => visible.Add(v)));
+
+        cut.Find(".sx-dialog-header-actions button").Click();
+
+        Assert.Equal(new[] { false }, visible);
+    }
+
+    [Fact]
     public async Task Indicator_shows_pending_then_offline_and_hands_clicks_to_its_caller()
     {
         UseSyncService();
