@@ -126,8 +126,9 @@ public class SxToc : SxComponentBase
     {
         // The comparison is ordinal and case-sensitive. ActiveId may match either the Id or the
         // Href, so several items can be active at once.
-        return string.Equals(item.Id, ActiveId, StringComparison.Ordinal)
-            || string.Equals(item.Href, ActiveId, StringComparison.Ordinal);
+        return ActiveId is not null
+            && (string.Equals(item.Id, ActiveId, StringComparison.Ordinal)
+            || string.Equals(item.Href, ActiveId, StringComparison.Ordinal));
     }
 
     private string GetItemClass(SxTocItem item)
