@@ -215,7 +215,7 @@ public class SxTreeItem : SxComponentBase, IDisposable
             builder.CloseComponent();
         }
 
-        if (_context?.ItemActions is not null && _context.ItemActionsPlacement == TreeItemActionsPlacement.Start)
+        if (_context?.ItemActions is not null && _context.ItemActionsPlacement is TreeItemActionsPlacement.Start or TreeItemActionsPlacement.AfterIcon)
         {
             builder.AddContent(54, RenderItemActions());
         }

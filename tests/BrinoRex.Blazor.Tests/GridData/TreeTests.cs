@@ -58,4 +58,14 @@ public class TreeTests : GridDataTestContext
 
         Assert.Equal(new[] { "cat" }, selected);
     }
+
+    [Fact]
+    public void Tree_shows_item_actions_after_the_icon_by_default()
+    {
+        var cut = Render<SxTree>(p => p
+            .Add(x => x.Items, new[] { new SxTreeItemData { Id = "docs", Text = "Documents", Icon = "folder" }, new SxTreeItemData { Id = "pics", Text = "Pictures" } })
+            .Add(x => x.ItemActions, i => b => b.AddContent(0, "Share " + i.Text)));
+
+        Assert.Equal(new[] { "Share Documents", "Share Pictures" }, cut.FindAll(".sx-tree-item__actions--after-icon").Select(a => a.TextContent));
+    }
 }
