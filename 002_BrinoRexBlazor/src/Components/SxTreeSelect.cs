@@ -70,7 +70,7 @@ public class SxTreeSelect : SxComponentBase
         builder.AddAttribute(17, "type", "button");
         builder.AddAttribute(18, "class", "sx-tree-select__trigger");
         builder.AddAttribute(19, "aria-haspopup", "tree");
-        builder.AddAttribute(20, "aria-expanded", Open);
+        builder.AddAttribute(20, "aria-expanded", Open ? "true" : "false");
         builder.AddAttribute(21, "disabled", IsDisabled);
         builder.AddAttribute(22, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, ToggleOpen));
         builder.AddAttribute(23, "brinorex-blazor");
@@ -158,10 +158,10 @@ public class SxTreeSelect : SxComponentBase
         builder.OpenElement(49, "div");
         builder.AddAttribute(50, "class", GetNodeRowClass(item));
         builder.AddAttribute(51, "role", "treeitem");
-        builder.AddAttribute(52, "aria-selected", IsSelected(item));
+        builder.AddAttribute(52, "aria-selected", IsSelected(item) ? "true" : "false");
         // A null value drops aria-expanded from leaf rows, so only nodes with children announce an
         // expanded state.
-        builder.AddAttribute(53, "aria-expanded", hasChildren ? (object)IsExpanded(item) : null);
+        builder.AddAttribute(53, "aria-expanded", hasChildren ? (IsExpanded(item) ? "true" : "false") : null);
         builder.AddAttribute(54, "brinorex-blazor");
 
         if (hasChildren)
