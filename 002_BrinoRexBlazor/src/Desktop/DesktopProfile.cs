@@ -78,14 +78,15 @@ public sealed record DesktopProfile(
         string id, string name, double width, double height, string icon, double cornerRadius,
         double safeTop = 0, double safeBottom = 0, string? notch = null, bool supportsUpsideDown = true)
     {
-        // One column or row per roughly 190 CSS pixels, clamped to 1–8 columns and 1–16 rows. For
-        // example, 440×956 gives round(2.32)=2 columns and round(5.03)=5 rows. A 1032-wide tablet
-        // gives round(5.43)=5 columns. A 176-wide watch gives round(0.93)=1, and the clamp keeps
+        // One column per roughly 190 CSS pixels, clamped to 1–8 columns. Rows are as many whole
+        // square cells as fit the height, clamped to 1–16. For example, 440×956 gives
+        // round(2.32)=2 columns of 220 px and floor(4.35)=4 rows. A 1032-wide tablet gives
+        // round(5.43)=5 columns. A 176-wide watch gives round(0.93)=1, and the clamp keeps
         // any narrower device at 1.
         int columns = Math.Clamp((int)Math.Round(width / 190.0), 1, 8);
-        // The row clamp of 16 is twice the column clamp. Tall canvases such as 1376 still give
-        // only round(7.24)=7 rows, so the limit matters only for much taller inputs.
-        int rows = Math.Clamp((int)Math.Round(height / 190.0), 1, 16);
+        // The row clamp of 16 is twice the column clamp. Tall canvases such as 1032×1376 still
+        // give only floor(6.67)=6 rows, so the limit matters only for much taller inputs.
+        int rows = Math.Clamp((int)Math.Floor(height / (width / columns)), 1, 16);
         // Columns and rows are derived here from the portrait canvas, so CellSize later equals
         // width / columns. For example, 440 / 2 gives 220 px.
         return new DesktopProfile(id, name, icon, columns, rows, width, height, cornerRadius,
