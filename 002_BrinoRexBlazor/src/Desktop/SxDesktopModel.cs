@@ -1771,6 +1771,12 @@ public sealed class SxDesktopModel : SxComponentModel, ISxDeviceView
         };
 
         (FindPage(pageId) ?? _active).Widgets.Add(instance);
+        if (column >= 0 && row >= 0 && ActiveProfile.IsResponsive && ResolveMode() != SxDesktopLayoutMode.Paged)
+        {
+            // An explicit cell on a responsive scroll surface is recorded as part of the current
+            // arrangement, so the pack below keeps it pinned there.
+            RememberArrangement(CurrentArrangementKey(), FindPage(pageId) ?? _active);
+        }
         // Reflow can move the new widget to another page (paged spill-over) or flatten pages
         // (scroll modes), so its page is looked up again afterwards and activated.
         Reflow();

@@ -51,6 +51,23 @@ public class DesktopTests : DesktopAppTestContext
     }
 
     [Fact]
+    public void A_widget_added_at_a_cell_stays_at_that_cell()
+    {
+        var (cut, model) = RenderDesktop("t-add-at");
+
+        cut.InvokeAsync(() =>
+        {
+            model.AddWidget("notes");
+            model.AddWidget("clock", pageId: null, column: 3, row: 1);
+        });
+        cut.WaitForAssertion(() =>
+        {
+            var clock = cut.Find(".sx-widget[data-sx-widget-definition-id=clock]");
+            Assert.Equal(("3", "1"), (clock.GetAttribute("data-sx-widget-column"), clock.GetAttribute("data-sx-widget-row")));
+        });
+    }
+
+    [Fact]
     public void A_layout_saved_in_the_browser_comes_back_after_a_reload()
     {
         // What an earlier visit saved: the browser store keeps the desktop's layout in localStorage.
