@@ -21,7 +21,7 @@ public sealed class LocalFileSystemProvider : IFileSystemDataProvider
         }
 
         // The trailing separator is trimmed so the prefix check in TryMapToLocal can append
-        // exactly one separator.
+        // exactly one separator; a drive or filesystem root keeps its own.
         _rootFull = Path.TrimEndingDirectorySeparator(Path.GetFullPath(rootDirectory));
         var folderName = Path.GetFileName(_rootFull);
         // A drive or filesystem root has an empty file name, so the full path is shown as the
@@ -93,7 +93,7 @@ public sealed class LocalFileSystemProvider : IFileSystemDataProvider
         // inside "/srv/site". Comparison is ordinal, so a case difference on a case-insensitive
         // volume is rejected.
         if (candidate.Equals(_rootFull, StringComparison.Ordinal) ||
-            candidate.StartsWith(_rootFull + Path.DirectorySeparatorChar, StringComparison.Ordinal))
+            candidate.StartsWith(Path.EndsInDirectorySeparator(_rootFull) ? _rootFull : _rootFull + Path.DirectorySeparatorChar, StringComparison.Ordinal))
         {
             localPath = candidate;
             return true;

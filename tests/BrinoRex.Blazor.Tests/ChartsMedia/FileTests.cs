@@ -44,6 +44,11 @@ public class FileTests : ChartsMediaContext
             // A path climbing above the root stays at the root folder.
             var escape = await local.ListAsync("/../..");
             Assert.Equal(["docs"], escape.Entries.Select(e => e.Name));
+
+            // A provider on the filesystem root lists the folders below it.
+            var root = Path.GetPathRoot(temp.FullName)!;
+            var docs = await new LocalFileSystemProvider(root).ListAsync("/" + Path.GetRelativePath(root, Path.Combine(temp.FullName, "docs")).Replace('\\', '/'));
+            Assert.Equal(["a.txt", "b.txt"], docs.Entries.Select(e => e.Name).OrderBy(n => n));
         }
         finally
         {
