@@ -108,6 +108,9 @@ public static class MacCatalystWebViewHelper
     [DllImport("/usr/lib/libobjc.dylib", EntryPoint = "objc_msgSend")]
     private static extern NSRect NSRect_objc_msgSend(nint receiver, nint selector);
 
+    [DllImport("/usr/lib/libobjc.dylib", EntryPoint = "objc_msgSend_stret")]
+    private static extern NSRect NSRect_objc_msgSend_stret(nint receiver, nint selector);
+
     private delegate nint EventMonitorCallback(nint nsEvent);
     
     private delegate nint EventMonitorCallbackProxy(nint block, nint nsEvent);
@@ -293,7 +296,7 @@ public static class MacCatalystWebViewHelper
         var normalizedHeight = double.IsFinite(height) && height > 0
             ? Math.Round(height, 2)
             : 0;
-        var cssValue = $"{normalizedHeight:0.##}px";
+        var cssValue = FormattableString.Invariant($"{normalizedHeight:0.##}px");
         // Serializing produces a quoted and escaped JavaScript string literal, so the value cannot
         // break out of the script.
         var encodedValue = JsonSerializer.Serialize(cssValue);
@@ -328,7 +331,7 @@ public static class MacCatalystWebViewHelper
     public static void SetWindowModeTrafficReserve(WKWebView webView, double px)
     {
         var normalized = double.IsFinite(px) && px > 0 ? Math.Round(px, 2) : 0;
-        var cssValue = $"{normalized:0.##}px";
+        var cssValue = FormattableString.Invariant($"{normalized:0.##}px");
         SetCssVariable(webView, "--sx-winmode-traffic-reserve", cssValue);
     }
 
@@ -347,7 +350,7 @@ public static class MacCatalystWebViewHelper
     public static void SetWindowModeTitlebarHeight(WKWebView webView, double px)
     {
         var normalized = double.IsFinite(px) && px > 0 ? Math.Round(px, 2) : 0;
-        var cssValue = $"{normalized:0.##}px";
+        var cssValue = FormattableString.Invariant($"{normalized:0.##}px");
         SetCssVariable(webView, "--sx-winmode-titlebar-height", cssValue);
     }
 
@@ -1388,7 +1391,9 @@ public static class MacCatalystWebViewHelper
             }
         }
 
-        var contentRect = NSRect_objc_msgSend(eventWindow, sel_registerName("contentLayoutRect"));
+        var contentRect = RuntimeInformation.ProcessArchitecture == Architecture.X64
+            ? NSRect_objc_msgSend_stret(eventWindow, sel_registerName("contentLayoutRect"))
+            : NSRect_objc_msgSend(eventWindow, sel_registerName("contentLayoutRect"));
         // An empty content rect cannot bound anything, so no outside interaction is reported for
         // it.
         if (contentRect.Size.Width <= 0 || contentRect.Size.Height <= 0)
