@@ -449,9 +449,10 @@ public sealed class SxAgentTeamViewModel : SxComponentModel
         {
             return;
         }
-        // Replays of finished runs are reused; active runs are reloaded on every expand to catch
-        // new events.
-        if (!_replays.ContainsKey(runId) || IsActive(node.Run.Status))
+        // Replays loaded after a run finished are reused; active runs, or runs whose status moved
+        // on since their replay was loaded, are reloaded on expand to catch new events.
+        if (!_replays.ContainsKey(runId) || IsActive(node.Run.Status)
+            || _replayStatuses.GetValueOrDefault(runId) != node.Run.Status)
         {
             await LoadReplayAsync(node.Run);
         }

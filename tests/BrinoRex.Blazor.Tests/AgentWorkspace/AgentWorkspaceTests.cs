@@ -241,6 +241,27 @@ public class AgentWorkspaceTests
     }
 
     [Fact]
+    public async Task Team_model_reloads_a_member_that_finished_while_collapsed()
+    {
+        var orchestrator = new Orchestrator();
+        orchestrator.Runs.Add(new BrinoRexAgentRun("lead", "planner", BrinoRexAgentRunStatus.Running));
+        orchestrator.Runs.Add(new BrinoRexAgentRun("m1", "writer", BrinoRexAgentRunStatus.Running) { ParentRunId = "lead" });
+        var services = new ServiceCollection().AddSingleton<IBrinoRexAgentOrchestrator>(orchestrator).BuildServiceProvider();
+        await using var model = new SxAgentTeamViewModel { TargetParentRunId = "lead" };
+        await model.InitializeAsync(new SxPresentationModelContext(services));
+
+        // Expanded while running, collapsed, then the member finishes with its answer.
+        await model.ToggleNodeAsync("m1");
+        await model.ToggleNodeAsync("m1");
+        orchestrator.Runs[1] = orchestrator.Runs[1] with { Status = BrinoRexAgentRunStatus.Completed };
+        orchestrator.Events["m1"] = [new BrinoRexAgentMessageCompletedEvent("t1", new BrinoRexAgentMessage(BrinoRexAgentRole.Assistant, "Done"))];
+        await model.RefreshAsync();
+
+        await model.ToggleNodeAsync("m1");
+        Assert.Equal("Done", model.GetFinalTextPreview("m1"));
+    }
+
+    [Fact]
     public async Task Capability_explorer_model_lists_the_registry_and_filters_by_query()
     {
         var services = new ServiceCollection()
