@@ -581,9 +581,9 @@ public sealed partial class SxAgentWorkspaceModel : SxComponentModel
                 var kind = await ReportRoutedFailureAsync(
                     backend,
                     new BrinoRexAgentError(ex.Message, ex.GetType().Name));
-                // An exception has no tool-call guard: an Unavailable classification here is
-                // always retryable, even when tools already ran.
-                retryableRoutedProviderFailure = kind == BrinoRexModelFailureKind.Unavailable;
+                // As with a failed turn, an Unavailable classification is retryable only when no
+                // tool call has started.
+                retryableRoutedProviderFailure = !sawToolCallEvent && kind == BrinoRexModelFailureKind.Unavailable;
             }
             ErrorMessage = FriendlyRuntimeErrorMessage(ex.Message);
         }
