@@ -75,7 +75,7 @@ public sealed partial class SxAgentWorkspaceModel : SxComponentModel
                 StartedAtUtc: DateTimeOffset.FromUnixTimeMilliseconds(startMs),
                 EndedAtUtc: DateTimeOffset.FromUnixTimeMilliseconds(closedAt),
                 DurationMs: Math.Max(0, closedAt - startMs),
-                DataAsOfUtcMs: Math.Max(0, closedAt - startMs),
+                DataAsOfUtcMs: closedAt,
                 ModelPlanningLatencyMs: modelPlanningLatency is null ? null : (long)Math.Round(modelPlanningLatency.Value.TotalMilliseconds),
                 HarnessId: backend?.HarnessId,
                 ProviderId: backend?.ProviderId,
