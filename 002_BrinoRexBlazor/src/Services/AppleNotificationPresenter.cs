@@ -66,8 +66,8 @@ public sealed class AppleNotificationPresenter : IBrinoRexNotificationPresenter
             // of action buttons.
             var categoryId = $"brinorex.notification.{request.PresentationId}";
             content.CategoryIdentifier = categoryId;
-            // SetNotificationCategories replaces the whole registered set, so only the most
-            // recently registered category remains.
+            // SetNotificationCategories replaces the whole registered set, so every category
+            // registered so far is passed again with the new one.
             RegisterCategory(categoryId, request.Actions);
         }
 
@@ -82,6 +82,9 @@ public sealed class AppleNotificationPresenter : IBrinoRexNotificationPresenter
             trigger);
         await AddNotificationRequestAsync(notificationRequest, cancellationToken).ConfigureAwait(false);
     }
+
+    private static readonly object CategoriesLock = new();
+    private static readonly Dictionary<string, UNNotificationCategory> RegisteredCategories = new();
 
     private static void RegisterCategory(
         string categoryId,
@@ -100,7 +103,12 @@ public sealed class AppleNotificationPresenter : IBrinoRexNotificationPresenter
             System.Array.Empty<string>(),
             options);
 
-        UNUserNotificationCenter.Current.SetNotificationCategories(new NSSet<UNNotificationCategory>(category));
+        lock (CategoriesLock)
+        {
+            RegisteredCategories[categoryId] = category;
+            UNUserNotificationCenter.Current.SetNotificationCategories(
+                new NSSet<UNNotificationCategory>(RegisteredCategories.Values.ToArray()));
+        }
     }
 
     private static async Task<UNNotificationSettings> GetNotificationSettingsAsync(CancellationToken cancellationToken)
