@@ -41,7 +41,7 @@ public sealed class AppleVisualRecordingPlaybackEncoder : IVisualRecordingPlayba
 
         // The first readable frame fixes the output size; later frames are drawn into buffers of
         // this size, so larger ones are clipped and smaller ones leave cleared space.
-        using var firstImage = UIKit.UIImage.FromFile(frames[0].FilePath);
+        using var firstImage = LoadFirstReadableImage(frames);
         using var firstCgImage = firstImage?.CGImage;
         if (firstCgImage is null)
         {
@@ -121,11 +121,16 @@ public sealed class AppleVisualRecordingPlaybackEncoder : IVisualRecordingPlayba
                 if (!adaptor.AppendPixelBufferWithPresentationTime(pixelBuffer, presentationTime))
                 {
                     // After a failed append the writer is in a failed state, so the loop stops and
-                    // finishes with the frames written so far.
+                    // no playback file is returned.
                     break;
                 }
 
                 lastPresentationSeconds = presentationSeconds;
+            }
+
+            if (writer.Status == AVFoundation.AVAssetWriterStatus.Failed)
+            {
+                return null;
             }
 
             input.MarkAsFinished();
@@ -145,6 +150,22 @@ public sealed class AppleVisualRecordingPlaybackEncoder : IVisualRecordingPlayba
             "video/mp4",
             info.Length,
             "mp4");
+    }
+
+    private static UIKit.UIImage? LoadFirstReadableImage(IReadOnlyList<VisualRecordingFrameInfo> frames)
+    {
+        foreach (var frame in frames)
+        {
+            var image = UIKit.UIImage.FromFile(frame.FilePath);
+            if (image?.CGImage is not null)
+            {
+                return image;
+            }
+
+            image?.Dispose();
+        }
+
+        return null;
     }
 
     private static AVFoundation.AVAssetWriter? CreateWriter(string outputPath)
