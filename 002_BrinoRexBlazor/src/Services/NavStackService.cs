@@ -191,7 +191,7 @@ public sealed class NavStackService : INavStackService, IDisposable
             _pendingReplaceUri = target;
         }
 
-        _nav.NavigateTo(target, forceLoad: false, replace: replace || resetStack);
+        _nav.NavigateTo(IsBrowserOnlyNavigation(href) ? href : target, forceLoad: false, replace: replace || resetStack);
     }
 
     /// <summary>
@@ -219,7 +219,7 @@ public sealed class NavStackService : INavStackService, IDisposable
         _stack.Clear();
         _stack.Add(target);
 
-        _nav.NavigateTo(target, forceLoad: false, replace: false);
+        _nav.NavigateTo(IsBrowserOnlyNavigation(href) ? href : target, forceLoad: false, replace: false);
 
         NotifyChanged();
     }
