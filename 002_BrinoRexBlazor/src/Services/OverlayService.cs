@@ -230,6 +230,10 @@ public class OverlayService : IOverlayService
                 callback = overlay.OnDismiss;
                 _activeOverlays.Remove(overlay);
             }
+            else
+            {
+                callback = _stack.FindLast(r => r.Id == overlayId)?.OnDismiss;
+            }
             _stack.RemoveAll(r => r.Id == overlayId);
         }
 
