@@ -745,7 +745,7 @@ internal static partial class PrimitiveDiagnosticsAssistantSurface
 
         private static string? StringArgument(JsonObject? arguments, string name)
         {
-            return arguments?.TryGetPropertyValue(name, out var value) == true ? value?.GetValue<string>() : null;
+            return arguments?.TryGetPropertyValue(name, out var value) == true && value is JsonValue jsonValue && jsonValue.TryGetValue<string>(out var text) ? text : null;
         }
 
         /// <summary>
