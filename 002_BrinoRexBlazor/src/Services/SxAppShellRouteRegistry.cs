@@ -11,6 +11,7 @@ public sealed class SxAppShellRouteRegistry : ISxAppShellRouteRegistry, ISxAppSh
     private readonly object _gate = new();
     private readonly Dictionary<string, string> _routes = new(StringComparer.Ordinal);
     private SxAppShellNavigationContext? _primaryNavigation;
+    private string? _primaryNavigationRoute;
 
     public event Action? PrimaryNavigationChanged;
 
@@ -47,8 +48,9 @@ public sealed class SxAppShellRouteRegistry : ISxAppShellRouteRegistry, ISxAppSh
             // Raises a change when the owner object differs or when the same owner now reports a
             // different current route, so in-place route updates are still announced.
             raisePrimaryNavigationChanged = !ReferenceEquals(_primaryNavigation, navigation) ||
-                !string.Equals(_primaryNavigation?.CurrentRoute, navigation.CurrentRoute, StringComparison.OrdinalIgnoreCase);
+                !string.Equals(_primaryNavigationRoute, navigation.CurrentRoute, StringComparison.OrdinalIgnoreCase);
             _primaryNavigation = navigation;
+            _primaryNavigationRoute = navigation.CurrentRoute;
         }
         // The event fires after the lock is released so handlers can call back into the registry
         // without deadlocking.
