@@ -109,6 +109,7 @@ public sealed class WindowsVisualRecordingPlaybackEncoder : IVisualRecordingPlay
         }
 
         await prepareResult.TranscodeAsync();
+        cancellationToken.ThrowIfCancellationRequested();
 
         var fileInfo = new FileInfo(outputPath);
         // A missing or empty file after transcoding counts as a failure and returns null.
@@ -179,6 +180,11 @@ public sealed class WindowsVisualRecordingPlaybackEncoder : IVisualRecordingPlay
 	                var streamSample = MediaStreamSample.CreateFromBuffer(decoded.Buffer, frame.Timestamp);
 	                streamSample.Duration = frame.Duration;
 	                args.Request.Sample = streamSample;
+	            }
+	            catch (Exception)
+	            {
+	                // A frame that fails to load, or a cancelled run, ends the stream at that point.
+	                args.Request.Sample = null;
 	            }
 	            finally
 	            {
