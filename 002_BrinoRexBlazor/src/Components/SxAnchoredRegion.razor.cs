@@ -130,7 +130,7 @@ public partial class SxAnchoredRegion : IAsyncDisposable
                     ["viewportPadding"] = 8
                 });
 
-            _positionStyle = $"position: {positionMode}; top: {position.Top}px; left: {position.Left}px;";
+            _positionStyle = FormattableString.Invariant($"position: {positionMode}; top: {position.Top}px; left: {position.Left}px;");
             StateHasChanged();
         }
         catch (Exception ex)
