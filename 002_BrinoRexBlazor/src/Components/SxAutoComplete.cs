@@ -479,7 +479,7 @@ namespace BrinoRex.Blazor.Components
 
                 // These are viewport pixel coordinates from the JS module. Example: Top 240 and
                 // Left 32 give "top: 240px; left: 32px" with position: fixed.
-                _popupStyle = $"top: {position.Top}px; left: {position.Left}px; position: fixed; visibility: visible; opacity: 1; pointer-events: auto;";
+                _popupStyle = FormattableString.Invariant($"top: {position.Top}px; left: {position.Left}px; position: fixed; visibility: visible; opacity: 1; pointer-events: auto;");
                 _isPositionCalculated = true;
                 // calculateMenuPosition receives dotNetRef and closeMethod and may keep watching
                 // anchor scrolling; the flag makes sure unwatchAnchorScroll is called on close and
