@@ -604,7 +604,7 @@ public class SxDatePicker : SxComponentBase, IAsyncDisposable
                     ["closeMethod"] = "HandleAnchorOutOfView"
                 });
 
-            _popupStyle = $"top: {position.Top}px; left: {position.Left}px; position: fixed; visibility: visible; opacity: 1; pointer-events: auto;";
+            _popupStyle = FormattableString.Invariant($"top: {position.Top}px; left: {position.Left}px; position: fixed; visibility: visible; opacity: 1; pointer-events: auto;");
 
             _isPositionCalculated = true;
             // Recorded so that close and dispose call unwatchAnchorScroll. calculateMenuPosition
