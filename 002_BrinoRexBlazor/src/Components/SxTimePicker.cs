@@ -425,7 +425,7 @@ public class SxTimePicker : SxComponentBase, IAsyncDisposable
                 }
             );
 
-            _popupStyle = $"top: {position.Top}px; left: {position.Left}px; position: fixed; visibility: visible; opacity: 1; pointer-events: auto;";
+            _popupStyle = FormattableString.Invariant($"top: {position.Top}px; left: {position.Left}px; position: fixed; visibility: visible; opacity: 1; pointer-events: auto;");
             _isPositionCalculated = true;
             // The script was handed the close callback above, so from here on the scroll watcher
             // is treated as registered and must be unwatched on close.
