@@ -394,7 +394,7 @@ namespace BrinoRex.Blazor.Components
             {
                 // aria-expanded appears only when rows can expand, so rows without a detail
                 // template carry no expansion state.
-                builder.AddAttribute(9, "aria-expanded", IsRowDetailExpanded(item));
+                builder.AddAttribute(9, "aria-expanded", IsRowDetailExpanded(item) ? "true" : "false");
             }
 
             // Drag attributes are emitted only while reordering is allowed and the grid is
