@@ -42,7 +42,7 @@ public partial class SxLookupGrid
         builder.AddAttribute(17, "type", "button");
         builder.AddAttribute(18, "class", "sx-lookup-grid__trigger");
         builder.AddAttribute(19, "aria-haspopup", "dialog");
-        builder.AddAttribute(20, "aria-expanded", Open);
+        builder.AddAttribute(20, "aria-expanded", Open ? "true" : "false");
         builder.AddAttribute(21, "aria-label", EffectiveAriaLabel);
         builder.AddAttribute(22, "disabled", IsDisabled);
         builder.AddAttribute(23, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, ToggleOpen));
@@ -136,7 +136,7 @@ public partial class SxLookupGrid
                     builder.AddAttribute(75, "type", "button");
                     builder.AddAttribute(76, "class", GetRowClass(item));
                     builder.AddAttribute(77, "role", "row");
-                    builder.AddAttribute(78, "aria-selected", IsSelected(item));
+                    builder.AddAttribute(78, "aria-selected", IsSelected(item) ? "true" : "false");
                     builder.AddAttribute(79, "disabled", item.Disabled || IsDisabled);
                     builder.AddAttribute(80, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, () => SelectItem(item)));
                     builder.AddAttribute(81, "brinorex-blazor");
