@@ -157,7 +157,7 @@ namespace BrinoRex.Blazor.Components
                 // out-of-range index renders with no dot active while a clamped slide still shows.
                 builder.AddAttribute(55, "class", index == ActiveIndex ? "sx-is-active" : null);
                 builder.AddAttribute(56, "aria-label", L["Carousel.GoTo", index + 1]);
-                builder.AddAttribute(57, "aria-selected", index == ActiveIndex);
+                builder.AddAttribute(57, "aria-selected", index == ActiveIndex ? "true" : "false");
                 builder.AddAttribute(58, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, () => SetActive(index)));
                 builder.AddAttribute(59, "disabled", IsDisabled);
                 builder.AddAttribute(60, ScopeAttribute);
