@@ -1493,7 +1493,7 @@ public class SxAgentWorkspace : SxComponentBase, IAsyncDisposable
         __builder.AddAttribute(729, "class", "sx-agent-workspace__history-index");
         // Dragging is turned off in selection mode, where mouse presses on rows are used for sweep
         // selection instead.
-        __builder.AddAttribute(730, "draggable", !m.SelectionMode);
+        __builder.AddAttribute(730, "draggable", m.SelectionMode ? "false" : "true");
         __builder.AddAttribute(731, "title", L["SxAgentWorkspace.DragToReorder"]);
         __builder.AddAttribute(732, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, args => HandleConversationIndexClick(m, item, args)));
         __builder.AddEventStopPropagationAttribute(733, "onclick", true);
