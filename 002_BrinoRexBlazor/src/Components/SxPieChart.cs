@@ -267,6 +267,17 @@ public class SxPieChart : SxChartBase
                 .ToArray();
         }
 
+        if (this.Data is System.Collections.IEnumerable values && this.Data is not string)
+        {
+            return values.Cast<object>().Select((v, i) => new
+                {
+                    value = v,
+                    name = (Labels?.Length > i ? Labels[i] : $"Item {i + 1}")
+                })
+                .Cast<object>()
+                .ToArray();
+        }
+
         // 默认返回单个数据点
         return new object[] { new { name = "Item 1", value = this.Data } };
     }
