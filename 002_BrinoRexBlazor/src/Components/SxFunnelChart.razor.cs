@@ -123,8 +123,8 @@ public class SxFunnelChart : SxChartBase
                           .Cast<object>().ToArray();
         }
 
-        // Arrays of value types are not IEnumerable<object>, so only double[] and int[] are caught
-        // above; other numeric arrays fall through to the empty result.
+        // Arrays of value types are not IEnumerable<object>, so double[] and int[] are caught
+        // above; other value-type sequences are read below.
         if (Data is IEnumerable<object> enumerable)
         {
             var itemsArray = enumerable.ToArray();
@@ -166,6 +166,12 @@ public class SxFunnelChart : SxChartBase
             // the arrays.
             return itemsArray.Select((v, i) => new { value = v, name = Labels?.Length > i ? Labels[i] : $"Stage {i + 1}" })
                             .Cast<object>().ToArray();
+        }
+
+        if (Data is System.Collections.IEnumerable values && Data is not string)
+        {
+            return values.Cast<object>().Select((v, i) => new { value = v, name = Labels?.Length > i ? Labels[i] : $"Stage {i + 1}" })
+                          .Cast<object>().ToArray();
         }
 
         return Array.Empty<object>();

@@ -79,6 +79,7 @@ public class ChartTests : ChartsMediaContext
         Render<SxBarChart>(p => p.Add(c => c.Data, new decimal[] { 1.5m, 2.5m, 4m }));
         Render<SxPictorialBarChart>(p => p.Add(c => c.Data, new double[] { 7, 8, 9 }));
         Render<SxPieChart>(p => p.Add(c => c.Data, new List<double> { 3, 4, 5 }));
+        Render<SxFunnelChart>(p => p.Add(c => c.Data, new float[] { 9, 6, 3 }));
 
         var draws = ChartDraws().Select(j => JsonDocument.Parse(j).RootElement).ToList();
         Assert.All(draws, d => Assert.Equal(3, d.GetProperty("series")[0].GetProperty("data").GetArrayLength()));
