@@ -67,6 +67,10 @@ public class SxTreeMapChart : SxChartBase
     {
         // When no Data is given, a fixed three-category sample is shown.
         var data = Data ?? GetDefaultTreemapData();
+        if (Data != null && (NameField != "name" || ValueField != "value" || ChildrenField != "children"))
+        {
+            data = Charting.ChartOptions.MapNodes(data is IEnumerable<object> items ? items : new[] { data }, NameField, ValueField, ChildrenField);
+        }
 
         // Reference-type arrays and lists match IEnumerable<object> and pass through as they are.
         // Any other single object, including a string or a value-type array, is wrapped as a
