@@ -96,6 +96,10 @@ public class SxTreeChart : SxChartBase
     {
         // With no Data, a two-branch sample tree is used so the chart is never empty.
         var data = Data ?? GetDefaultTreeData();
+        if (Data != null && (NameField != "name" || ChildrenField != "children"))
+        {
+            data = Charting.ChartOptions.MapNodes(new[] { data }, NameField, "value", ChildrenField)[0]!;
+        }
 
         // The tree series takes a single root, so Data is always wrapped as one element, even when
         // it is itself a collection.

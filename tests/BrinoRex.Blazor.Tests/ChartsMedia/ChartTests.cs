@@ -93,6 +93,7 @@ public class ChartTests : ChartsMediaContext
         var tree = new[] { new Node("Fruit", null, [new Node("Apple", 4, null), new Node("Pear", 6, null)]) };
         Render<SxSunburstChart>(p => p.Add(c => c.Data, tree).Add(c => c.NameField, "Title").Add(c => c.ValueField, "Size").Add(c => c.ChildrenField, "Items"));
         Render<SxTreeMapChart>(p => p.Add(c => c.Data, tree).Add(c => c.NameField, "Title").Add(c => c.ValueField, "Size").Add(c => c.ChildrenField, "Items"));
+        Render<SxTreeChart>(p => p.Add(c => c.Data, tree[0]).Add(c => c.NameField, "Title").Add(c => c.ChildrenField, "Items"));
 
         foreach (var draw in ChartDraws().Select(j => JsonDocument.Parse(j).RootElement))
         {
