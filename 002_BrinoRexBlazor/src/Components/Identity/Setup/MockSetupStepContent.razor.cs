@@ -3,14 +3,6 @@ using Microsoft.AspNetCore.Components.Rendering;
 using BrinoRex.Blazor.Components.Identity.Setup.Models;
 using BrinoRex.Blazor;
 using BrinoRex.Blazor.Components;
-using BrinoRex.Blazor.Components;
-using BrinoRex.Blazor.Components;
-using BrinoRex.Blazor.Components;
-using SxCheckbox = BrinoRex.Blazor.Components.SxCheckbox;
-using SxInput = BrinoRex.Blazor.Components.SxInput;
-using SxMessageBar = BrinoRex.Blazor.Components.SxMessageBar;
-using SxStack = BrinoRex.Blazor.Components.SxStack;
-using SxTypography = BrinoRex.Blazor.Components.SxTypography;
 
 namespace BrinoRex.Blazor.Components.Identity.Setup;
 

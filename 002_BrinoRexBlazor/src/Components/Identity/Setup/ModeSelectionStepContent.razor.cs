@@ -4,12 +4,6 @@ using Microsoft.AspNetCore.Components.Web;
 using BrinoRex.Blazor.Components.Identity.Setup.Models;
 using BrinoRex.Blazor;
 using BrinoRex.Blazor.Components;
-using BrinoRex.Blazor.Components;
-using SxBadge = BrinoRex.Blazor.Components.SxBadge;
-using SxButton = BrinoRex.Blazor.Components.SxButton;
-using SxIcon = BrinoRex.Blazor.Components.SxIcon;
-using SxStack = BrinoRex.Blazor.Components.SxStack;
-using SxTypography = BrinoRex.Blazor.Components.SxTypography;
 
 namespace BrinoRex.Blazor.Components.Identity.Setup;
 
