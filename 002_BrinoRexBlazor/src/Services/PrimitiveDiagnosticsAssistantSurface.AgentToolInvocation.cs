@@ -45,7 +45,7 @@ internal static partial class PrimitiveDiagnosticsAssistantSurface
                 ?? JsonObjectArgument(call.Arguments, "argumentsJson")
                 ?? new JsonObject();
 
-            var targetDefinition = _innerRegistry.Find(targetName);
+            var targetDefinition = inner.Find(targetName);
             if (targetDefinition is null
                 || ShouldHideFromPrimitiveModel(targetDefinition))
             {
@@ -70,7 +70,7 @@ internal static partial class PrimitiveDiagnosticsAssistantSurface
 
             // A tool runs only when it is read-only or mutation has been allowed for the surface
             // as a whole.
-            if (!_allowMutatingTools && !targetDefinition.IsReadOnly)
+            if (!allowLiveObjectMutations && !targetDefinition.IsReadOnly)
                 return BlockedMutatingModelTool(call, targetName);
 
             if (_innerExecutor is null)
@@ -235,7 +235,7 @@ internal static partial class PrimitiveDiagnosticsAssistantSurface
             JsonObject arguments,
             CancellationToken cancellationToken)
         {
-            if (_agentObjectInvoker is null)
+            if (agentObjects is null)
                 return null;
 
             // The split is on the last dot, so the object query may itself contain dots while the
@@ -258,10 +258,10 @@ internal static partial class PrimitiveDiagnosticsAssistantSurface
             // The member is resolved before the mutation check so that the block decision rests on
             // the resolved member rather than on its name alone. When mutation is allowed the
             // check is skipped, and the member is invoked even if it resolves to nothing usable.
-            if (!_allowMutatingTools && !CanExecuteLiveObjectMember(member))
+            if (!allowLiveObjectMutations && !CanExecuteLiveObjectMember(member))
                 return BlockedMutatingLiveObjectTool(call, toolName, member);
 
-            var invokeResult = await _agentObjectInvoker
+            var invokeResult = await agentObjects
                 .InvokeAsync(
                     new DiagnosticsAgentObjectInvokeRequest(
                         objectQuery,

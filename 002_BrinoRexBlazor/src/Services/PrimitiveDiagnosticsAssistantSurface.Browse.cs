@@ -202,7 +202,7 @@ internal static partial class PrimitiveDiagnosticsAssistantSurface
             CancellationToken cancellationToken,
             string? memberNameOverride = null)
         {
-            if (liveObjectService is null)
+            if (agentObjects is null)
             {
                 return new BrinoRexToolResult(call.Id, call.ToolName, false)
                 {
@@ -264,7 +264,7 @@ internal static partial class PrimitiveDiagnosticsAssistantSurface
             var executionStopwatch = Stopwatch.GetTimestamp();
             // The arguments are cloned before the invoke call, so the service cannot change the
             // copy that is echoed in the payload.
-            var inner = await liveObjectService.InvokeAsync(
+            var inner = await agentObjects.InvokeAsync(
                     new DiagnosticsAgentObjectInvokeRequest(
                         objectName,
                         memberName,

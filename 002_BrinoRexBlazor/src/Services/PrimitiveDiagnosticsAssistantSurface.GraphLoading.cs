@@ -17,7 +17,7 @@ internal static partial class PrimitiveDiagnosticsAssistantSurface
         {
             // Only state members of live agent objects are read here; every other node kind
             // returns null, and the read is skipped entirely when no agent object source exists.
-            if (_agentObjects is null
+            if (agentObjects is null
                 || !string.Equals(ReadString(node, "sourceKind"), "agentObjectMember", StringComparison.OrdinalIgnoreCase))
                 return null;
 
@@ -33,7 +33,7 @@ internal static partial class PrimitiveDiagnosticsAssistantSurface
 
             // The state member is invoked with empty arguments; the scope key is passed through
             // and may be null.
-            var result = await _agentObjects.InvokeAsync(
+            var result = await agentObjects.InvokeAsync(
                     new DiagnosticsAgentObjectInvokeRequest(
                         objectName!,
                         memberName!,
@@ -184,7 +184,7 @@ internal static partial class PrimitiveDiagnosticsAssistantSurface
             // becomes 20.
             var maxResults = Math.Clamp(IntArgument(call.Arguments, "maxResults") ?? 5, 1, 20);
             var includeFailed = BoolArgument(call.Arguments, "includeFailed") ?? false;
-            if (!_enablePathCache)
+            if (!pathCacheEnabled)
             {
                 return new BrinoRexToolResult(call.Id, call.ToolName, true)
                 {
@@ -193,7 +193,7 @@ internal static partial class PrimitiveDiagnosticsAssistantSurface
                 };
             }
 
-            if (_advisoryLog is null)
+            if (advisoryLog is null)
             {
                 return new BrinoRexToolResult(call.Id, call.ToolName, true)
                 {
@@ -207,7 +207,7 @@ internal static partial class PrimitiveDiagnosticsAssistantSurface
             var normalizedTask = NormalizeForLookup(task!);
             // Only the last 100 agent run trace records are considered, so older recipes are never
             // returned regardless of score.
-            var recipes = _advisoryLog.Query(new DiagnosticsAdvisoryQueryRequest(
+            var recipes = advisoryLog.Query(new DiagnosticsAdvisoryQueryRequest(
                     Source: "agent-run-trace",
                     MaxRecords: 100))
                 .Records
@@ -251,7 +251,7 @@ internal static partial class PrimitiveDiagnosticsAssistantSurface
                 return new InnerJsonToolResult(false, unavailablePayload["error"]?.GetValue<string>(), unavailablePayload, null);
             }
 
-            var tool = _innerRegistry.Find(toolName);
+            var tool = inner.Find(toolName);
             // Hidden tools are refused exactly like unknown ones, so callers cannot tell the two
             // apart.
             if (tool is null || ShouldHide(tool))
@@ -294,11 +294,11 @@ internal static partial class PrimitiveDiagnosticsAssistantSurface
             var liveObjectStartedTimestamp = Stopwatch.GetTimestamp();
             DiagnosticsAgentObjectsResult? liveObjects = null;
             string? liveObjectError = null;
-            if (_agentObjects is not null)
+            if (agentObjects is not null)
             {
                 try
                 {
-                    liveObjects = await _agentObjects.ListObjectsAsync(cancellationToken).ConfigureAwait(false);
+                    liveObjects = await agentObjects.ListObjectsAsync(cancellationToken).ConfigureAwait(false);
                     liveObjectError = liveObjects.Error;
                 }
                 catch (Exception ex) when (ex is not OperationCanceledException)

@@ -52,14 +52,14 @@ internal static partial class PrimitiveDiagnosticsAssistantSurface
             string memberName,
             CancellationToken cancellationToken)
         {
-            if (liveObjectService is null)
+            if (agentObjects is null)
             {
                 return null;
             }
 
             try
             {
-                var objects = await liveObjectService.ListObjectsAsync(cancellationToken).ConfigureAwait(false);
+                var objects = await agentObjects.ListObjectsAsync(cancellationToken).ConfigureAwait(false);
                 if (!objects.Succeeded)
                 {
                     return null;

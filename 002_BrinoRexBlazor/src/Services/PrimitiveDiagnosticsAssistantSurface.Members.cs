@@ -5,28 +5,12 @@ using BrinoRex.Core.Services.Diagnostics;
 
 namespace BrinoRex.Blazor.Services;
 
-// Members the pieces of Surface call under the names of the versions they come from.
+// Shared members of Surface: tracked execution, argument readers, node listing, graph text, source reading and recipe lookup.
 internal static partial class PrimitiveDiagnosticsAssistantSurface
 {
     private sealed partial class Surface
     {
         internal const int MaxToolListLimit = 50;
-
-        private IBrinoRexToolRegistry _innerRegistry => inner;
-        private IDiagnosticsAdvisoryLogService? _advisoryLog => advisoryLog;
-        private IDiagnosticsAgentObjectService? _agentObjects => agentObjects;
-        private IDiagnosticsAgentObjectService? liveObjectService => agentObjects;
-        private IDiagnosticsAgentObjectService? _agentObjectInvoker => agentObjects;
-        private bool _enablePathCache => pathCacheEnabled;
-        private bool _allowMutatingTools => allowLiveObjectMutations;
-        private bool enableLiveObjectMutations => allowLiveObjectMutations;
-
-        // The "syntheticgraph__" tools are the inner registry's own tools; they run only when the run allows mutations.
-        private bool _includeMutable => allowLiveObjectMutations;
-        private IBrinoRexToolExecutor? _mutableBackend => _innerExecutor;
-
-        // Recipes come from this surface's advisory log (FindSuccessfulRecipesAsync below).
-        private Surface _diagnostics => this;
 
         /// <summary>
         /// The path of every tool this surface offers: a task outcome report, a fail-fast answer once

@@ -156,7 +156,7 @@ internal static partial class PrimitiveDiagnosticsAssistantSurface
             {
                 // Without live-object mutations enabled, only nodes that CanExecuteLiveObjectNode
                 // accepts may run; the rest are reported as blocked.
-                if (!enableLiveObjectMutations && !CanExecuteLiveObjectNode(node))
+                if (!allowLiveObjectMutations && !CanExecuteLiveObjectNode(node))
                 {
                     return BlockedMutatingLiveObjectNode(call, node, requestedAction);
                 }

@@ -28,8 +28,8 @@ internal static partial class PrimitiveDiagnosticsAssistantSurface
             {
                 // Mutable tools require both the flag and a backend; if either is missing, the
                 // call fails with an error result instead of throwing.
-                if (_includeMutable && _mutableBackend is not null)
-                    return await _mutableBackend.ExecuteAsync(call, cancellationToken);
+                if (allowLiveObjectMutations && _innerExecutor is not null)
+                    return await _innerExecutor.ExecuteAsync(call, cancellationToken);
                 return BrinoRexToolResult.FromError("Mutable graph tools are unavailable in this primitive diagnostics task.");
             }
 
@@ -85,7 +85,7 @@ internal static partial class PrimitiveDiagnosticsAssistantSurface
             // screen filter respectively.
             var normalizedTask = string.IsNullOrWhiteSpace(task) ? null : task.Trim();
             var normalizedScreenId = string.IsNullOrWhiteSpace(screenId) ? null : screenId.Trim();
-            var matches = await _diagnostics.FindSuccessfulRecipesAsync(screenId: normalizedScreenId, cancellationToken: cancellationToken);
+            var matches = await FindSuccessfulRecipesAsync(screenId: normalizedScreenId, cancellationToken: cancellationToken);
             // Filtering runs before paging, so skip counts only qualifying recipes; ties on score
             // fall back to the newest sequence first.
             var ranked = matches
