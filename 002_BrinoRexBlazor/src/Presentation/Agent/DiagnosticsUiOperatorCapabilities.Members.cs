@@ -17,7 +17,7 @@ internal static class DiagnosticsUiOperationKinds
     public const string AssistantQueryAndSetValue = "assistantQueryAndSetValue";
 }
 
-// The operator's task entry point, and the members its pieces (from several versions) call.
+// The operator's task entry point and the members the other parts call.
 public sealed partial class DiagnosticsUiOperatorCapabilities
 {
     /// <summary>
