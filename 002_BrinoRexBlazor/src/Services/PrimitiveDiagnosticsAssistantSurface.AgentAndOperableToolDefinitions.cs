@@ -5,6 +5,9 @@ using BrinoRex.AI.Abstractions.Capabilities;
 
 namespace BrinoRex.Blazor.Services;
 
+// The definitions in PrimitiveDiagnosticsAssistantSurface.cs and its SyntheticDefinitions read the static fields
+// below. Static fields of a partial class start in the order its files are compiled, which follows the file
+// names, so this file's name has to sort before that one.
 internal static partial class PrimitiveDiagnosticsAssistantSurface
 {
     /// <summary>
