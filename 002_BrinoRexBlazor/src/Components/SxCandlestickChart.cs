@@ -162,9 +162,9 @@ public class SxCandlestickChart : SxChartBase
 
         // Reached only when Dates is empty or Data is not a sequence. Without all four fields this
         // path falls through to the sample data.
-        if (Data is System.Collections.Generic.IEnumerable<object?> enumerable2 && !string.IsNullOrEmpty(DateField))
+        if (Data is System.Collections.Generic.IEnumerable<object?> rows && !string.IsNullOrEmpty(DateField))
         {
-            var items = enumerable2.ToArray();
+            var items = rows.ToArray();
             var dates = items.Select(item => GetPropertyValue(item, DateField!)?.ToString() ?? "").ToArray();
             if (!string.IsNullOrEmpty(OpenField) && !string.IsNullOrEmpty(CloseField) &&
                 !string.IsNullOrEmpty(LowField) && !string.IsNullOrEmpty(HighField))

@@ -114,12 +114,12 @@ public sealed partial class DiagnosticsUiOperatorCapabilities
             yield break;
         }
 
-        if (coverageNode is not JsonObject obj2)
+        if (coverageNode is not JsonObject wrapper)
             yield break;
 
         // If "items" is present but is not an array, the wrapper object itself is yielded as one
         // item.
-        if (obj2.TryGetPropertyValue("items", out var itemsNode) && itemsNode is JsonArray itemsArray)
+        if (wrapper.TryGetPropertyValue("items", out var itemsNode) && itemsNode is JsonArray itemsArray)
         {
             foreach (var item in itemsArray)
             {
@@ -130,7 +130,7 @@ public sealed partial class DiagnosticsUiOperatorCapabilities
             yield break;
         }
 
-        yield return obj2;
+        yield return wrapper;
     }
 
     /// <summary>

@@ -28,9 +28,9 @@ public sealed class DiagnosticsUiOperatorCapabilityRootInitializer : ISxAppRootI
     {
         // The activation passes true and no second argument, tied to the same type the reflection
         // provider scans.
-        var a = new BrinoRexAgentCapabilityActivation(true, null, typeof(DiagnosticsUiOperatorCapabilities));
+        var activation = new BrinoRexAgentCapabilityActivation(true, null, typeof(DiagnosticsUiOperatorCapabilities));
         // Registration is synchronous, so the completed task is returned directly.
-        _registry.Register(new ReflectionCapabilityProvider(typeof(DiagnosticsUiOperatorCapabilities), a));
+        _registry.Register(new ReflectionCapabilityProvider(typeof(DiagnosticsUiOperatorCapabilities), activation));
         return Task.CompletedTask;
     }
 }

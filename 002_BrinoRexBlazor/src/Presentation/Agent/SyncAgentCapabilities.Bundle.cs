@@ -43,10 +43,10 @@ public sealed partial class SyncAgentCapabilities
     {
         get
         {
-            var r = _sync.LastResult;
+            var result = _sync.LastResult;
             // A null LastResult means no sync has completed yet; the agent gets a readable
             // sentence instead of null.
-            return r is null ? "No sync has run yet" : DescribeResult(r);
+            return result is null ? "No sync has run yet" : DescribeResult(result);
         }
     }
 
@@ -60,8 +60,8 @@ public sealed partial class SyncAgentCapabilities
     {
         // Exceptions from ManualSyncAsync propagate to the caller; only a returned failed result
         // is turned into text.
-        var r = await _sync.ManualSyncAsync().ConfigureAwait(false);
-        return DescribeResult(r);
+        var result = await _sync.ManualSyncAsync().ConfigureAwait(false);
+        return DescribeResult(result);
     }
 
     private static string DescribeResult(SyncResult r)

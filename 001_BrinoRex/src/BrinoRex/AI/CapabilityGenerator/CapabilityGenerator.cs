@@ -549,13 +549,13 @@ public sealed class CapabilityGenerator : IIncrementalGenerator
         foreach (var capture in states) Track(capture);
         foreach (var capture in interactives) Track(capture);
 
-        var builder2 = ImmutableArray.CreateBuilder<OwnerTypeModel>(byType.Count);
+        var owners = ImmutableArray.CreateBuilder<OwnerTypeModel>(byType.Count);
         foreach (var owner in byType.Values.OrderBy(static b => b.QualifiedTypeName, System.StringComparer.Ordinal))
         {
-            builder2.Add(owner.Build());
+            owners.Add(owner.Build());
         }
 
-        return builder2.ToImmutable();
+        return owners.ToImmutable();
     }
 
     /// <summary>Deep equality so incremental providers do not churn on identical snapshots.</summary>
