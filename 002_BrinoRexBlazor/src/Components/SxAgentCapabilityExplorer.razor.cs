@@ -124,8 +124,8 @@ public class SxAgentCapabilityExplorer : LocalizedComponentBase
         // Both panes bind to the same model.Query, so typing in either box filters both and keeps
         // them in sync.
         builder.AddComponentParameter(5, "ValueChanged", EventCallback.Factory.Create<string>(this, (string value) => model.SetQuery(value)));
-        builder.AddComponentParameter(6, "Placeholder", (string)L["AiCapabilities.Filter"]);
-        builder.AddComponentParameter(7, "AriaLabel", (string)L["AiCapabilities.Filter"]);
+        builder.AddComponentParameter(6, "Placeholder", L["AiCapabilities.Filter"]);
+        builder.AddComponentParameter(7, "AriaLabel", L["AiCapabilities.Filter"]);
         builder.CloseComponent();
         builder.CloseElement();
         builder.CloseRegion();
@@ -146,7 +146,7 @@ public class SxAgentCapabilityExplorer : LocalizedComponentBase
 
         builder.OpenElement(5, "nav");
         builder.AddAttribute(6, "class", "sx-cap-explorer__index");
-        builder.AddAttribute(7, "aria-label", (string)L["AiCapabilities.Filter"]);
+        builder.AddAttribute(7, "aria-label", L["AiCapabilities.Filter"]);
         builder.AddAttribute(8, ScopeAttribute);
         foreach (var group in groups)
         {

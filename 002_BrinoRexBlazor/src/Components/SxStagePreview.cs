@@ -183,7 +183,7 @@ public class SxStagePreview : SxComponentBase
             builder.AddComponentParameter(38, "Size", ControlSize.XSmall);
             builder.AddComponentParameter(39, "IconStart", "xmark");
             builder.AddComponentParameter(40, "IconOnly", true);
-            builder.AddComponentParameter(41, "AriaLabel", (string)L["SxDesktop.RemovePage"]);
+            builder.AddComponentParameter(41, "AriaLabel", L["SxDesktop.RemovePage"]);
             builder.AddComponentParameter(42, "OnClick", EventCallback.Factory.Create<MouseEventArgs>(this, HandleRemove));
             builder.CloseComponent();
         }

@@ -117,7 +117,7 @@ public class SxStageRail : SxComponentBase, IAsyncDisposable
         builder.OpenElement(0, "div");
         builder.AddAttribute(1, "class", GetClass());
         builder.AddAttribute(2, "role", "group");
-        builder.AddAttribute(3, "aria-label", (string)L["SxDesktop.Page"]);
+        builder.AddAttribute(3, "aria-label", L["SxDesktop.Page"]);
         builder.AddAttribute(4, "brinorex-blazor");
 
         builder.OpenElement(5, "div");

@@ -116,7 +116,7 @@ public class SxTaskOverview : SxComponentBase, IAsyncDisposable
         builder.AddComponentParameter(27, "Size", ControlSize.Small);
         builder.AddComponentParameter(28, "IconOnly", true);
         builder.AddComponentParameter(29, "IconStart", "xmark");
-        builder.AddComponentParameter(30, "AriaLabel", (string)L["TaskOverview.Close"]);
+        builder.AddComponentParameter(30, "AriaLabel", L["TaskOverview.Close"]);
         builder.AddComponentParameter(31, "OnClick", EventCallback.Factory.Create<MouseEventArgs>(this, CloseAsync));
         builder.AddComponentParameter(32, "Class", "sx-task-overview__close");
         builder.CloseComponent();
@@ -323,7 +323,7 @@ public class SxTaskOverview : SxComponentBase, IAsyncDisposable
         builder.AddComponentParameter(143, "Size", ControlSize.Small);
         builder.AddComponentParameter(144, "IconOnly", true);
         builder.AddComponentParameter(145, "IconStart", "xmark");
-        builder.AddComponentParameter(146, "AriaLabel", (string)L["TaskOverview.CloseStack"]);
+        builder.AddComponentParameter(146, "AriaLabel", L["TaskOverview.CloseStack"]);
         builder.AddComponentParameter(147, "OnClick", EventCallback.Factory.Create<MouseEventArgs>(this, CloseStack));
         builder.AddComponentParameter(148, "Class", "sx-task-stack-panel__close");
         builder.CloseComponent();
@@ -378,7 +378,7 @@ public class SxTaskOverview : SxComponentBase, IAsyncDisposable
             // ActiveIndex - entry.Index is how many entries sit above this one and would be
             // popped. For example, ActiveIndex 4 and entry Index 1 give 3.
             builder.AddContent(183, entry.IsActive
-                ? (string)L["TaskOverview.TopEntry"]
+                ? L["TaskOverview.TopEntry"]
                 : string.Format(L["TaskOverview.PopHint"], stackTask.ActiveIndex - entry.Index));
             builder.CloseElement();
             builder.CloseElement();

@@ -44,7 +44,7 @@ public sealed class LocalAgentOrchestrator : IBrinoRexAgentOrchestrator, IBrinoR
         Task.FromResult(_runs.TryGetValue(runId, out var state) ? state.Run : null);
 
     public Task<IReadOnlyList<BrinoRexAgentEvent>> ReplayAsync(string runId, CancellationToken cancellationToken = default) =>
-        Task.FromResult(_runs.TryGetValue(runId, out var state) ? state.Log.Snapshot() : (IReadOnlyList<BrinoRexAgentEvent>)Array.Empty<BrinoRexAgentEvent>());
+        Task.FromResult(_runs.TryGetValue(runId, out var state) ? state.Log.Snapshot() : Array.Empty<BrinoRexAgentEvent>());
 
     public Task RecordAppActivityAsync(string runId, BrinoRexAgentAppActivityEvent activity, CancellationToken cancellationToken = default)
     {
