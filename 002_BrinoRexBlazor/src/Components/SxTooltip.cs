@@ -62,14 +62,14 @@ public class SxTooltip : SxComponentBase, IAsyncDisposable
     /// The delay in milliseconds before the tooltip appears.
     /// </summary>
     [Parameter]
-    public int Delay { get; set; } = 300;
+    public int Delay { get; set; } = DefaultShowDelay;
 
     /// <summary>
     /// The delay in milliseconds before the tooltip disappears after the pointer or
     /// focus leaves the trigger.
     /// </summary>
     [Parameter]
-    public int HideDelay { get; set; } = 150;
+    public int HideDelay { get; set; } = DefaultHideDelay;
 
     /// <summary>
     /// Whether to show an arrow pointing to the trigger element.

@@ -7,8 +7,8 @@ internal sealed class SxTooltipContext
 {
     public SxTooltipContext(
         TooltipPosition position = TooltipPosition.Auto,
-        int showDelay = 300,
-        int hideDelay = 150,
+        int showDelay = SxTooltip.DefaultShowDelay,
+        int hideDelay = SxTooltip.DefaultHideDelay,
         bool useAccessibleLabelFallback = true)
     {
         Position = position;
