@@ -10,12 +10,12 @@ public static class DeviceGeometry
 {
     /// <summary>The well-known supported-orientation sets, in degrees (0 = portrait,
     /// 90 = landscape-right, 180 = upside-down, 270 = landscape-left).</summary>
-    public static readonly int[] OrientationsFour = [0, 90, 180, 270];
+    public static readonly int[] OrientationsFour = [SxDesktopOrientation.Portrait, SxDesktopOrientation.Landscape, SxDesktopOrientation.PortraitUpsideDown, SxDesktopOrientation.LandscapeFlipped];
     /// <summary>
     /// Used for profiles with SupportsUpsideDown false, so rotating skips 180 and goes 0 → 90 → 270
     /// → 0.
     /// </summary>
-    public static readonly int[] OrientationsThree = [0, 90, 270];
+    public static readonly int[] OrientationsThree = [SxDesktopOrientation.Portrait, SxDesktopOrientation.Landscape, SxDesktopOrientation.LandscapeFlipped];
 
     /// <summary>Orientations supported by <paramref name="profile"/>.</summary>
     public static int[] SupportedOrientations(DesktopProfile profile) =>
@@ -35,7 +35,7 @@ public static class DeviceGeometry
         int[] supported = SupportedOrientations(profile);
         // A normalized 180 on a profile without upside-down support returns 0 rather than the
         // nearest landscape angle.
-        return System.Array.IndexOf(supported, normalized) >= 0 ? normalized : 0;
+        return System.Array.IndexOf(supported, normalized) >= 0 ? normalized : SxDesktopOrientation.Portrait;
     }
 
     /// <summary>The next supported orientation after <paramref name="current"/>,
@@ -53,7 +53,7 @@ public static class DeviceGeometry
     }
 
     /// <summary>True when <paramref name="orientation"/> is landscape (90 or 270).</summary>
-    public static bool IsLandscape(int orientation) => orientation is 90 or 270;
+    public static bool IsLandscape(int orientation) => orientation is SxDesktopOrientation.Landscape or SxDesktopOrientation.LandscapeFlipped;
 
     /// <summary>
     /// Safe inset at the given logical edge (degrees) accounting for orientation.

@@ -1534,8 +1534,8 @@ public sealed class SxDesktopModel : SxComponentModel, ISxDeviceView
         return true;
     }
 
-    public int Orientation => ActiveProfile.IsResponsive ? 0 : _orientation;
-    public bool IsLandscape => !ActiveProfile.IsResponsive && (_orientation == 90 || _orientation == 270);
+    public int Orientation => ActiveProfile.IsResponsive ? SxDesktopOrientation.Portrait : _orientation;
+    public bool IsLandscape => !ActiveProfile.IsResponsive && (_orientation == SxDesktopOrientation.Landscape || _orientation == SxDesktopOrientation.LandscapeFlipped);
 
     /// <summary>
     /// Stepped in <see cref="Rotate"/> so the frame can drive an orientation flip
@@ -1588,8 +1588,8 @@ public sealed class SxDesktopModel : SxComponentModel, ISxDeviceView
         }
 
         var newOrientation = DeviceGeometry.NextOrientation(ActiveProfile, _orientation);
-        var wasLandscape = _orientation == 90 || _orientation == 270;
-        var nowLandscape = newOrientation == 90 || newOrientation == 270;
+        var wasLandscape = _orientation == SxDesktopOrientation.Landscape || _orientation == SxDesktopOrientation.LandscapeFlipped;
+        var nowLandscape = newOrientation == SxDesktopOrientation.Landscape || newOrientation == SxDesktopOrientation.LandscapeFlipped;
         _orientation = newOrientation;
         _orientations[_activeProfileId] = _orientation;
         OrientationTick++;
