@@ -15,8 +15,8 @@ namespace BrinoRex.Blazor.Presentation.Agent;
 [SxAgentObject("Appearance", Name = "appearance", Description = "Global appearance and theme capability bundle.")]
 public sealed partial class ThemeAgentCapabilities
 {
-    internal const double MinFontScale = 0.5;
-    internal const double MaxFontScale = 2.0;
+    internal const double MinFontScale = ThemeState.MinScale;
+    internal const double MaxFontScale = ThemeState.MaxScale;
     internal const double FontScaleStep = 0.1;
 
     private readonly IThemeState _theme;
