@@ -1625,13 +1625,12 @@ public class SxSelect<TValue> : SxComponentBase, IAsyncDisposable
                 // the full list. With [A, B, C, D] and B filtered out, Alt+ArrowUp on C targets A
                 // at full index 0. C then moves to position 0, and only if B is reorderable, since
                 // CanReorderBetween checks every item in between.
-                var items2 = GetItemsCollection();
-                if (_activeOptionIndex + direction < 0 || _activeOptionIndex + direction >= items2.Count)
+                if (_activeOptionIndex + direction < 0 || _activeOptionIndex + direction >= items.Count)
                 {
                     _reorderAnnouncement = L["Select.ReorderUnavailable", GetLabel(item)];
                     return;
                 }
-                var target = items2[_activeOptionIndex + direction];
+                var target = items[_activeOptionIndex + direction];
                 var targetIndex = IndexOfOption(GetAllItemsCollection(), target);
                 await ReorderOptionAsync(item, targetIndex, isKeyboard: true);
                 return;

@@ -392,8 +392,7 @@ Use confidence below 0.55 when unsure.
     {
         // The task is sent as a serialized object rather than raw text, so quotes and newlines in
         // it stay escaped data. With the Web defaults the property name is "task".
-        var payload = JsonSerializer.Serialize(new { task }, JsonOptions);
-        return payload;
+        return JsonSerializer.Serialize(new { task }, JsonOptions);
     }
 
     private static long ElapsedMilliseconds(long startedTimestamp) =>
