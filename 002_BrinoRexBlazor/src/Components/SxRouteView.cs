@@ -193,17 +193,7 @@ namespace BrinoRex.Blazor.Components
                 path = path.Substring(0, queryIndex);
             }
 
-            if (!path.StartsWith("/", StringComparison.Ordinal))
-            {
-                path = "/" + path;
-            }
-
-            if (path.Length > 1 && path.EndsWith("/", StringComparison.Ordinal))
-            {
-                path = path.Substring(0, path.Length - 1);
-            }
-
-            return path;
+            return NormalizeSlashes(path);
         }
 
         private static List<RouteEntry> BuildRouteEntries(Assembly appAssembly, IEnumerable<Assembly>? additionalAssemblies)
@@ -245,7 +235,7 @@ namespace BrinoRex.Blazor.Components
                     var attributes = type.GetCustomAttributes<RouteAttribute>();
                     foreach (var attribute in attributes)
                     {
-                        var template = NormalizeTemplate(attribute.Template);
+                        var template = NormalizeSlashes(attribute.Template.Trim());
                         // Empty entries are dropped, so "/" has zero segments and "/a//b" splits
                         // like "/a/b".
                         var segments = template.Split('/', StringSplitOptions.RemoveEmptyEntries);
@@ -591,11 +581,11 @@ namespace BrinoRex.Blazor.Components
         }
 
         /// <summary>
-        /// Adds a leading slash and drops one trailing slash, keeping optional markers such as "{id?}".
+        /// Adds a leading slash and drops one trailing slash. A route template goes through this
+        /// alone, so its optional markers such as "{id?}" are kept.
         /// </summary>
-        private static string NormalizeTemplate(string template)
+        private static string NormalizeSlashes(string path)
         {
-            var path = template.Trim();
             if (!path.StartsWith("/", StringComparison.Ordinal))
             {
                 path = "/" + path;
