@@ -1535,7 +1535,7 @@ public sealed class SxDesktopModel : SxComponentModel, ISxDeviceView
     }
 
     public int Orientation => ActiveProfile.IsResponsive ? SxDesktopOrientation.Portrait : _orientation;
-    public bool IsLandscape => !ActiveProfile.IsResponsive && (_orientation == SxDesktopOrientation.Landscape || _orientation == SxDesktopOrientation.LandscapeFlipped);
+    public bool IsLandscape => !ActiveProfile.IsResponsive && DeviceGeometry.IsLandscape(_orientation);
 
     /// <summary>
     /// Stepped in <see cref="Rotate"/> so the frame can drive an orientation flip
@@ -1588,8 +1588,8 @@ public sealed class SxDesktopModel : SxComponentModel, ISxDeviceView
         }
 
         var newOrientation = DeviceGeometry.NextOrientation(ActiveProfile, _orientation);
-        var wasLandscape = _orientation == SxDesktopOrientation.Landscape || _orientation == SxDesktopOrientation.LandscapeFlipped;
-        var nowLandscape = newOrientation == SxDesktopOrientation.Landscape || newOrientation == SxDesktopOrientation.LandscapeFlipped;
+        var wasLandscape = DeviceGeometry.IsLandscape(_orientation);
+        var nowLandscape = DeviceGeometry.IsLandscape(newOrientation);
         _orientation = newOrientation;
         _orientations[_activeProfileId] = _orientation;
         OrientationTick++;
