@@ -59,8 +59,7 @@ public class SxProgress : SxComponentBase
             __builder.AddAttribute(19, "brinorex-blazor");
             // The label shows the clamped percent truncated toward zero, so with Min 0 and
             // Max 200 a Value of 150.7 reads "75%" while the bar fills 75.35%.
-            var span = Max - Min;
-            __builder.AddContent(20, span <= 0 ? 0 : (int)Math.Clamp((Value.Value - Min) / span * 100, 0, 100));
+            __builder.AddContent(20, (int)GetPercent());
             __builder.AddContent(21, "%");
             __builder.CloseElement();
         }
@@ -81,16 +80,17 @@ public class SxProgress : SxComponentBase
     /// Example: Min 10, Max 60, Value 35 gives (35-10)/50*100 = 50%; values outside the range clamp
     /// to 0% or 100%.
     /// </summary>
-    private string GetProgressPercent()
+    private string GetProgressPercent() => $"{GetPercent().ToString(CultureInfo.InvariantCulture)}%";
+
+    private double GetPercent()
     {
         var span = Max - Min;
 
         // A zero or negative span would divide by zero or invert the bar, so it renders empty.
         if (span <= 0)
-            return "0%";
+            return 0;
 
-        var percent = Math.Clamp((Value.GetValueOrDefault() - Min) / span * 100, 0, 100);
-        return $"{percent.ToString(CultureInfo.InvariantCulture)}%";
+        return Math.Clamp((Value.GetValueOrDefault() - Min) / span * 100, 0, 100);
     }
 
     // Track last value to avoid unnecessary events
