@@ -279,6 +279,9 @@ public static class AndroidWebViewHelper
                 // PNG ignores the quality value, so 100 only fills the parameter. Any exception,
                 // including a failed directory or file open, reports false.
                 var ok = bitmap.Compress(Bitmap.CompressFormat.Png, 100, stream);
+                // Closed before done, so the caller reads the whole file; a failure while closing
+                // reports false, once.
+                stream.Dispose();
                 done(ok);
             }
             catch

@@ -142,10 +142,11 @@ public static class WindowsWebViewHelper
             await using (var output = File.Create(filePath))
             {
                 await input.CopyToAsync(output);
-                // Reported inside the block, before the file is closed. A failure while disposing
-                // can still reach the catch and call done a second time.
-                done(true);
             }
+
+            // Reported after the block has closed the file, so the caller can open it at once. A
+            // failure while closing reaches the catch and reports false, once.
+            done(true);
         }
         catch
         {
@@ -209,6 +210,9 @@ public static class WindowsWebViewHelper
                 96,
                 pixels);
             await encoder.FlushAsync();
+            // Closed before done, so the caller can open the file at once; a failure while closing
+            // reports false, once.
+            await output.DisposeAsync();
 
             done(true);
         }
