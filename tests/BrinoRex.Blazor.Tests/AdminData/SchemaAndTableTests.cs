@@ -41,6 +41,31 @@ public class SchemaAndTableTests : BunitContext
     }
 
     [Fact]
+    public void Sync_schema_dialog_install_that_completes_off_the_dispatcher_reloads_and_shows_success()
+    {
+        Services.AddSingleton<IDataServerAdminService>(new OffDispatcherAdmin(_server));
+        var cut = Render<SxAdminSyncSchemaDialog>(p => p.Add(x => x.Visible, true).Add(x => x.BaseUrl, Url));
+        cut.WaitForAssertion(() => Assert.Contains("Shop", cut.Markup));
+
+        cut.FindAll("button").First(b => b.TextContent.Trim() == _l["Admin.SyncSchemas.Install"]).Click();
+
+        cut.WaitForAssertion(() => Assert.Contains(_l["Admin.SyncSchemas.InstallSuccess", "notes", "1.0"], cut.Markup), TimeSpan.FromSeconds(5));
+        Assert.DoesNotContain(_l["Admin.SyncSchemas.Loading"], cut.Markup);
+        Assert.Contains(_l["Admin.SyncSchemas.InstalledVersion", "1.0"], cut.Markup);
+    }
+
+    /// <summary>A data server whose answers arrive on a pool thread, as a remote server's do.</summary>
+    private sealed class OffDispatcherAdmin(IDataServerAdminService inner) : IDataServerAdminService
+    {
+        public async Task<IReadOnlyList<SyncSchemaCatalogItemInfo>> GetSyncSchemaCatalogAsync(string baseUrl)
+        { await Task.Delay(10).ConfigureAwait(false); return await inner.GetSyncSchemaCatalogAsync(baseUrl); }
+        public async Task<IReadOnlyList<InstalledSyncSchemaManifestInfo>> GetInstalledSyncSchemasAsync(string baseUrl)
+        { await Task.Delay(10).ConfigureAwait(false); return await inner.GetInstalledSyncSchemasAsync(baseUrl); }
+        public async Task<SyncSchemaInstallResult> InstallSyncSchemaAsync(string baseUrl, SyncSchemaInstallRequest request)
+        { await Task.Delay(10).ConfigureAwait(false); return await inner.InstallSyncSchemaAsync(baseUrl, request); }
+    }
+
+    [Fact]
     public async Task Managed_table_editor_builds_the_request_that_creates_and_changes_a_table()
     {
         var definition = await _server.UpsertManagedTableAsync(Url, new ManagedTableUpsertRequest("notes", "pages", "user", "private", null, null,

@@ -535,7 +535,9 @@ public class SxAdminSyncSchemaDialog : LocalizedComponentBase, IAsyncDisposable
         _errorMessage = null;
         // A reload clears both messages. InstallAsync sets its success message after this runs.
         _successMessage = null;
-        StateHasChanged();
+        // InstallAsync calls this after a server call that may finish away from the renderer's
+        // context, so this refresh goes through InvokeAsync too.
+        await InvokeAsync(StateHasChanged);
 
         try
         {
