@@ -493,8 +493,14 @@ public class SxNumberInput<TValue> : SxComponentBase
             }
 
             var targetType = Nullable.GetUnderlyingType(typeof(TValue)) ?? typeof(TValue);
-            // Parsed with the invariant culture, so "1,5" fails for numeric types instead of
-            // reading as 1.5.
+            // Parsed with the invariant culture, where a comma only groups thousands; a comma is
+            // refused, so "1,5" fails for numeric types instead of reading as 15.
+            if (text.Contains(','))
+            {
+                result = default;
+                return false;
+            }
+
             result = (TValue)Convert.ChangeType(text, targetType, CultureInfo.InvariantCulture);
             return true;
         }

@@ -22,6 +22,20 @@ public class TextEntryTests : InputsTestContext
     }
 
     [Fact]
+    public void NumberInput_refuses_a_decimal_comma_instead_of_reading_it_as_a_group_separator()
+    {
+        var values = new List<double>();
+        var cut = Render<SxNumberInput<double>>(p => p
+            .Add(x => x.Value, 1.5)
+            .Add(x => x.ValueChanged, v => values.Add(v)));
+
+        cut.Find("input.sx-number-field").Change("2,5");
+        cut.Find("input.sx-number-field").Change("2.5");
+
+        Assert.Equal(new[] { 2.5 }, values);
+    }
+
+    [Fact]
     public void NumberInput_step_buttons_use_step_and_stop_at_max_in_any_culture()
     {
         var previous = System.Globalization.CultureInfo.CurrentCulture;
