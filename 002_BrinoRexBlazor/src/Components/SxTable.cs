@@ -68,6 +68,18 @@ public class SxTable<TItem> : SxComponentBase
         }
     }
 
+    /// <summary>
+    /// A column that leaves the child content is disposed and removed here, so its header and
+    /// cells go on the next render.
+    /// </summary>
+    internal void RemoveColumn(SxTableColumn<TItem> column)
+    {
+        if (this._columns.Remove(column))
+        {
+            this.StateHasChanged();
+        }
+    }
+
     private string GetClass()
         => this.CombineClass(
             "sx-table-wrapper",

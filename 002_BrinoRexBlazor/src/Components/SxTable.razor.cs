@@ -8,7 +8,7 @@ namespace BrinoRex.Blazor.Components;
 /// BrinoRex Table Column component. Defines a column in a data table.
 /// </summary>
 /// <typeparam name="TItem">The type of data item displayed in the table.</typeparam>
-public class SxTableColumn<TItem> : SxComponentBase
+public class SxTableColumn<TItem> : SxComponentBase, IDisposable
 {
     /// <summary>
     /// This is supplied by an enclosing SxTable of the same TItem. Outside such a table it stays
@@ -82,4 +82,7 @@ public class SxTableColumn<TItem> : SxComponentBase
     /// Gets the raw sort value.
     /// </summary>
     public object? GetSortValue(TItem item) => GetValue(item);
+
+    /// <inheritdoc />
+    public void Dispose() => Parent?.RemoveColumn(this);
 }

@@ -96,4 +96,28 @@ public class DataGridTests : GridDataTestContext
         Assert.Equal(new[] { "Lamp" }, cut.FindAll(".detail").Select(d => d.TextContent));
         Assert.Equal(new[] { "Kettle:True", "Lamp:True" }, changes);
     }
+
+    [Fact]
+    public void Table_drops_a_column_once_it_leaves_the_child_content()
+    {
+        RenderFragment TableColumns(bool withPrice) => b =>
+        {
+            b.OpenComponent<SxTableColumn<Product>>(0);
+            b.AddComponentParameter(1, "Field", "Name");
+            b.CloseComponent();
+            if (withPrice)
+            {
+                b.OpenComponent<SxTableColumn<Product>>(2);
+                b.AddComponentParameter(3, "Field", "Price");
+                b.CloseComponent();
+            }
+        };
+        var cut = Render<SxTable<Product>>(p => p.Add(x => x.Items, Products).Add(x => x.ChildContent, TableColumns(true)));
+        Assert.Equal(new[] { "Kettle", "120" }, cut.FindAll("tbody tr:first-child td").Select(c => c.TextContent));
+
+        cut.Render(p => p.Add(x => x.ChildContent, TableColumns(false)));
+
+        Assert.Single(cut.FindAll("th"));
+        Assert.Equal(new[] { "Kettle" }, cut.FindAll("tbody tr:first-child td").Select(c => c.TextContent));
+    }
 }
