@@ -12,6 +12,9 @@ public class SxContextMenu : SxComponentBase, IAsyncDisposable
     private bool _isOpen;
     private IJSObjectReference? _jsModule;
     private DotNetObjectReference<SxContextMenu>? _objRef;
+    // Where the last right click landed; the menu is anchored to an empty element placed there.
+    private (double X, double Y)? _point;
+    private readonly string _pointId = $"sx-context-point-{Guid.NewGuid():N}";
 
     [Inject] private IJSRuntime JSRuntime { get; set; } = null!;
 
@@ -29,7 +32,7 @@ public class SxContextMenu : SxComponentBase, IAsyncDisposable
         builder.AddAttribute(4, "title", Title);
         builder.AddMultipleAttributes(5, AdditionalAttributes);
         builder.OpenComponent<SxMenu>(6);
-        builder.AddComponentParameter(7, "AnchorId", TriggerId);
+        builder.AddComponentParameter(7, "AnchorId", _point.HasValue ? _pointId : TriggerId);
         builder.AddComponentParameter(8, "Placement", MenuPlacement.Auto);
         builder.AddComponentParameter(9, "OnOpen", EventCallback.Factory.Create(this, OnOpen));
         builder.AddComponentParameter(10, "OnClose", EventCallback.Factory.Create(this, OnClose));
@@ -40,6 +43,13 @@ public class SxContextMenu : SxComponentBase, IAsyncDisposable
         builder.AddAttribute(13, "ChildContent", (RenderFragment)(content => content.AddContent(14, ChildContent)));
         builder.AddComponentReferenceCapture(15, value => _menu = (SxMenu)value);
         builder.CloseComponent();
+        if (_point is { } point)
+        {
+            builder.OpenElement(16, "div");
+            builder.AddAttribute(17, "id", _pointId);
+            builder.AddAttribute(18, "style", FormattableString.Invariant($"position: fixed; left: {point.X}px; top: {point.Y}px;"));
+            builder.CloseElement();
+        }
         builder.CloseElement();
     }
 
@@ -61,6 +71,9 @@ public class SxContextMenu : SxComponentBase, IAsyncDisposable
     {
         if (_menu != null)
         {
+            // Rendered before opening, so the menu is placed at the pointer.
+            _point = (x, y);
+            StateHasChanged();
             await _menu.Open();
         }
     }

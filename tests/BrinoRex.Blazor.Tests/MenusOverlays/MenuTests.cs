@@ -100,6 +100,24 @@ public class MenuTests
     }
 
     [Fact]
+    public async Task ContextMenu_opens_at_the_pointer_not_at_its_trigger()
+    {
+        using var ctx = Create();
+        var cut = ctx.Render<SxContextMenu>(p => p
+            .Add(c => c.TriggerId, "row-7")
+            .AddChildContent<SxMenuItem>(i => i.Add(x => x.Text, "Copy")));
+
+        await cut.InvokeAsync(() => cut.Instance.OpenAtPosition(40, 80));
+        cut.WaitForPlacedMenuItems(1);
+
+        // The menu is placed next to the element it is anchored to: one at the pointer.
+        var anchorId = (string?)ctx.JSInterop.Invocations.Last(i => i.Identifier == "calculateMenuPosition").Arguments[0];
+        var style = cut.Find($"[id='{anchorId}']").GetAttribute("style") ?? "";
+        Assert.Contains("left: 40px", style);
+        Assert.Contains("top: 80px", style);
+    }
+
+    [Fact]
     public void ContextMenu_without_a_trigger_registers_no_script()
     {
         using var ctx = Create();
