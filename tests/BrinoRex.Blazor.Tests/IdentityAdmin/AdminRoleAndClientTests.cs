@@ -1,5 +1,7 @@
+using System.Reflection;
 using Bunit;
 using BrinoRex.Blazor.Components.Admin;
+using BrinoRex.Identity.Admin.Keycloak;
 using BrinoRex.Identity.Admin.Keycloak.Models;
 using Xunit;
 
@@ -38,6 +40,37 @@ public class AdminRoleAndClientTests : AdminTestContext
             .Add(x => x.Role, auditor).Add(x => x.Realm, "demo").Add(x => x.KeycloakClient, Server));
         users.WaitForAssertion(() => Assert.Contains("hana", users.Markup));
         Assert.DoesNotContain("ivan", users.Markup);
+    }
+
+    [Fact]
+    public void Role_users_role_list_and_client_list_show_a_failed_load_not_an_empty_list()
+    {
+        var down = DispatchProxy.Create<IKeycloakAdminClient, UnreachableKeycloak>();
+
+        var users = Render<SxAdminRoleUsers>(p => p.Add(x => x.Role, new RoleRepresentation { Name = "staff" }).Add(x => x.KeycloakClient, down));
+        users.WaitForAssertion(() => Assert.Contains("Connection refused", users.Markup));
+        Assert.DoesNotContain("No users are assigned", users.Markup);
+
+        var roles = Render<SxAdminRoleList>(p => p.Add(x => x.KeycloakClient, down));
+        roles.WaitForAssertion(() => Assert.Contains("Connection refused", roles.Markup));
+        Assert.DoesNotContain("No roles found", roles.Markup);
+
+        var clients = Render<SxAdminClientList>(p => p.Add(x => x.KeycloakClient, down));
+        clients.WaitForAssertion(() => Assert.Contains("Connection refused", clients.Markup));
+        Assert.DoesNotContain("No clients found", clients.Markup);
+    }
+
+    /// <summary>A Keycloak client whose server cannot be reached: every call fails.</summary>
+    public class UnreachableKeycloak : DispatchProxy
+    {
+        protected override object? Invoke(MethodInfo? method, object?[]? args)
+        {
+            var error = new HttpRequestException("Connection refused");
+            var type = method!.ReturnType;
+            return type == typeof(Task) ? Task.FromException(error) : typeof(Task).GetMethods()
+                .Single(m => m.Name == nameof(Task.FromException) && m.IsGenericMethod)
+                .MakeGenericMethod(type.GetGenericArguments()[0]).Invoke(null, [error]);
+        }
     }
 
     [Fact]

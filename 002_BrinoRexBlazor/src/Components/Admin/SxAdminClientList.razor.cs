@@ -20,6 +20,7 @@ public class SxAdminClientList : ComponentBase
 {
     private List<ClientRepresentation> _clients = [];
     private bool _loading = true;
+    private string? _error;
     private bool _rolesDialogOpen;
     private bool _settingsDialogOpen;
     private ClientRepresentation? _selectedClient;
@@ -227,11 +228,11 @@ public class SxAdminClientList : ComponentBase
                         empty.OpenComponent<SxTypography>(65);
                         empty.AddComponentParameter(66, "Variant", TypographyVariant.H6);
                         empty.AddAttribute(67, "ChildContent", (RenderFragment)(text =>
-                            text.AddContent(68, string.IsNullOrEmpty(_searchText) ? "No clients found" : "No clients match your search")));
+                            text.AddContent(68, _error ?? (string.IsNullOrEmpty(_searchText) ? "No clients found" : "No clients match your search"))));
                         empty.CloseComponent();
                         // The explanatory text appears only with no search text. When a search
                         // finds nothing, only the heading is shown.
-                        if (string.IsNullOrEmpty(_searchText))
+                        if (string.IsNullOrEmpty(_searchText) && _error is null)
                         {
                             empty.OpenComponent<SxTypography>(69);
                             empty.AddComponentParameter(70, "Variant", TypographyVariant.Body);
@@ -836,17 +837,19 @@ public class SxAdminClientList : ComponentBase
         // The re-render is requested before the await so the spinner and the disabled refresh
         // button appear while the request is in flight.
         _loading = true;
+        _error = null;
         StateHasChanged();
 
         try
         {
             _clients = await KeycloakClient.GetClientsAsync(Realm);
         }
-        catch (Exception)
+        catch (Exception ex)
         {
-            // When the fetch fails, the list is emptied so the empty-state card is shown instead
-            // of older data.
+            // When the fetch fails, the list is emptied so the empty-state card shows the failure
+            // instead of older data.
             _clients = [];
+            _error = $"Failed to load clients: {ex.Message}";
         }
         finally
         {

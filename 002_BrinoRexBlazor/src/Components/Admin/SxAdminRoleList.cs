@@ -26,6 +26,7 @@ public class SxAdminRoleList : ComponentBase
     private List<RoleRepresentation> _realmRoles = new();
     private List<RoleRepresentation> _clientRoles = new();
     private bool _loading = true;
+    private string? _error;
     private string _activeTab = "realm";
     private string? _selectedClientId;
     private bool _editorDialogOpen;
@@ -208,12 +209,12 @@ public class SxAdminRoleList : ComponentBase
                             }
                             else
                             {
-                                heading.AddContent(95, "No roles found");
+                                heading.AddContent(95, _error ?? "No roles found");
                             }
                         }));
                         empty.CloseComponent();
 
-                        if (!awaitingClient)
+                        if (!awaitingClient && _error is null)
                         {
                             empty.OpenComponent<SxTypography>(96);
                             empty.AddComponentParameter(97, "Variant", TypographyVariant.Body);
@@ -596,6 +597,7 @@ public class SxAdminRoleList : ComponentBase
         if (KeycloakClient == null) return;
         
         _loading = true;
+        _error = null;
         // The explicit render before the await makes the spinner appear during the call; otherwise
         // it would only render after the method finished.
         StateHasChanged();
@@ -611,12 +613,13 @@ public class SxAdminRoleList : ComponentBase
                 _clientRoles = await KeycloakClient.GetClientRolesAsync(Realm, _selectedClientId);
             }
         }
-        catch (Exception)
+        catch (Exception ex)
         {
             // Any failure empties both lists, even if the realm call succeeded and only the client
-            // call failed, so the empty-state card is shown.
+            // call failed, so the empty-state card shows the failure instead of "No roles found".
             _realmRoles = new List<RoleRepresentation>();
             _clientRoles = new List<RoleRepresentation>();
+            _error = $"Failed to load roles: {ex.Message}";
         }
         finally
         {
@@ -632,15 +635,17 @@ public class SxAdminRoleList : ComponentBase
         if (KeycloakClient == null || string.IsNullOrEmpty(_selectedClientId)) return;
         
         _loading = true;
+        _error = null;
         StateHasChanged();
         
         try
         {
             _clientRoles = await KeycloakClient.GetClientRolesAsync(Realm, _selectedClientId);
         }
-        catch (Exception)
+        catch (Exception ex)
         {
             _clientRoles = new List<RoleRepresentation>();
+            _error = $"Failed to load roles: {ex.Message}";
         }
         finally
         {

@@ -16,6 +16,7 @@ public partial class SxAdminRoleUsers : ComponentBase
     private bool _removeDialogOpen;
     private UserRepresentation? _removingUser;
     private string? _lastRoleName;
+    private string? _error;
 
     /// <summary>
     /// The role to display users for.
@@ -95,6 +96,7 @@ public partial class SxAdminRoleUsers : ComponentBase
         }
 
         _loading = true;
+        _error = null;
         // Renders before the await so the spinner and the disabled Refresh button show while the
         // request is pending.
         StateHasChanged();
@@ -121,11 +123,12 @@ public partial class SxAdminRoleUsers : ComponentBase
                 ? _users.Count
                 : (_currentPage + 1) * PageSize + (_users.Count == PageSize ? 1 : 0);
         }
-        catch (Exception)
+        catch (Exception ex)
         {
-            // Silently handle error
+            // The empty state shows the failure, so it does not read as a role without users.
             _users = [];
             _totalCount = 0;
+            _error = $"Failed to load users: {ex.Message}";
         }
         finally
         {
