@@ -3,6 +3,7 @@ using BrinoRex.Blazor.Components.Identity;
 using BrinoRex.Core;
 using BrinoRex.Core.Identity;
 using BrinoRex.Identity;
+using BrinoRex.Identity.Builtin;
 using BrinoRex.Identity.Local;
 using Microsoft.Extensions.DependencyInjection;
 using Xunit;
@@ -36,5 +37,18 @@ public class LoginPanelTests : BunitContext
         cut.Find("[aria-label=sx-login-panel-login-submit]").Click();
         cut.WaitForAssertion(() => Assert.Equal(1, loggedIn));
         Assert.Equal("Erin", user.DisplayName);
+    }
+
+    [Fact]
+    public void Login_panel_lists_the_mock_users_without_a_local_user_service()
+    {
+        JSInterop.Mode = JSRuntimeMode.Loose;
+        Services.AddSingleton<IBrinoRexLocalizer>(new BrinoRexLocalizer());
+        Services.AddSingleton<IIdentityService>(new BuiltinIdentityService(new CurrentUser(),
+            [new BuiltinUser { UserId = "ada", DisplayName = "Ada" }, new BuiltinUser { UserId = "bo", DisplayName = "Bo" }]));
+
+        var cut = Render<SxLoginPanel>();
+
+        Assert.Equal(2, cut.FindAll(".sx-login-panel-user").Count);
     }
 }

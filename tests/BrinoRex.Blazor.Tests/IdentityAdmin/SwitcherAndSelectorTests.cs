@@ -3,6 +3,8 @@ using BrinoRex.Blazor.Components.Admin;
 using BrinoRex.Blazor.Components.Identity;
 using BrinoRex.Core;
 using BrinoRex.Core.Identity;
+using BrinoRex.Identity;
+using BrinoRex.Identity.Builtin;
 using BrinoRex.Identity.Admin.Keycloak.Models;
 using BrinoRex.Stubs.Identity;
 using Microsoft.AspNetCore.Components.Web;
@@ -46,6 +48,20 @@ public class SwitcherAndSelectorTests : BunitContext
         var cut = Render<SxTenantSwitcher>();
         Assert.Equal("north", cut.Find(".sx-tenant-switcher-name").TextContent);
         Assert.Empty(cut.FindAll(".sx-select-container"));
+    }
+
+    [Fact]
+    public void User_switcher_offers_New_without_a_local_user_service_only_when_a_handler_creates_users()
+    {
+        var user = new CurrentUser();
+        Services.AddSingleton<ICurrentUser>(user);
+        Services.AddSingleton<IIdentityService>(new BuiltinIdentityService(user, [new BuiltinUser { UserId = "ada", DisplayName = "Ada" }]));
+
+        var cut = Render<SxUserSwitcher>(p => p.Add(x => x.Visible, true));
+        Assert.Empty(cut.FindAll("[aria-label=sx-user-switcher-add-user]"));
+
+        cut.Render(p => p.Add(x => x.OnCreateUserRequested, () => { }));
+        Assert.Single(cut.FindAll("[aria-label=sx-user-switcher-add-user]"));
     }
 
     [Fact]

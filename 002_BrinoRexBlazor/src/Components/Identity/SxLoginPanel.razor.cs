@@ -1,5 +1,6 @@
 using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Web;
+using Microsoft.Extensions.DependencyInjection;
 using BrinoRex.Identity;
 using BrinoRex.Identity.Builtin;
 using BrinoRex.Identity.Local;
@@ -24,7 +25,12 @@ public partial class SxLoginPanel : SxComponentBase
     [Parameter] public EventCallback OnUserLoggedIn { get; set; }
 
     [Inject] private IIdentityService? IdentityService { get; set; }
-    [Inject] private ILocalUserService? LocalUserService { get; set; }
+    [Inject] private IServiceProvider ServiceProvider { get; set; } = default!;
+    /// <summary>
+    /// Resolved rather than injected, so the panel still renders (mock mode) when no local user
+    /// service is registered.
+    /// </summary>
+    private ILocalUserService? LocalUserService => ServiceProvider.GetService<ILocalUserService>();
 
     /// <summary>
     /// The mode flags test the concrete type of the injected service. If it is neither type, both

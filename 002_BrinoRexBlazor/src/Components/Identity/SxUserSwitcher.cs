@@ -118,9 +118,10 @@ namespace BrinoRex.Blazor.Components.Identity
 
         /// <summary>
         /// The header "New" button is hidden while either form is open, so the user must cancel
-        /// before creating another account.
+        /// before creating another account, and when neither a handler nor a local user service
+        /// could create one.
         /// </summary>
-        private bool CanShowCreateUserHeaderAction => !_showRegisterForm && !_showPasswordInput;
+        private bool CanShowCreateUserHeaderAction => !_showRegisterForm && !_showPasswordInput && (OnCreateUserRequested.HasDelegate || LocalUserService is not null);
 
         protected override void BuildRenderTree(RenderTreeBuilder builder)
         {
@@ -537,8 +538,8 @@ namespace BrinoRex.Blazor.Components.Identity
                 return;
             }
 
-            // The null-forgiving operator assumes a local user service is registered; the name is
-            // trimmed, so "  Ann " is stored as "Ann".
+            // The register form opens only when a local user service is registered (see
+            // CanShowCreateUserHeaderAction); the name is trimmed, so "  Ann " is stored as "Ann".
             var newUser = await LocalUserService!.CreateUserAsync(_registerName.Trim());
             // Signs the new user in at once and then closes, just like a switch to an existing
             // account.
