@@ -90,6 +90,20 @@ public class AdminRoleAndClientTests : AdminTestContext
     }
 
     [Fact]
+    public async Task Connected_role_list_saves_an_edited_description_on_the_server()
+    {
+        await Server.CreateRealmRoleAsync("demo", new RoleRepresentation { Name = "auditor", Description = "Reads logs" });
+        var list = Render<SxAdminRoleListConnected>();
+        list.WaitForAssertion(() => list.Find("button[title=Edit]:not([disabled])").Click());
+
+        list.Find("input[placeholder='Enter role description']").Change("Reads all logs");
+        list.FindAll("button").Single(b => b.TextContent.Trim() == "Save").Click();
+
+        list.WaitForAssertion(() => Assert.Contains("Reads all logs", list.Markup));
+        Assert.Equal("Reads all logs", (await Server.GetRealmRolesAsync("demo")).Single(r => r.Name == "auditor").Description);
+    }
+
+    [Fact]
     public void Role_editor_saves_a_named_role_and_not_a_blank_one()
     {
         RoleRepresentation? saved = null;

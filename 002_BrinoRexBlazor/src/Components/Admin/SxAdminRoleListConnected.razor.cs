@@ -228,6 +228,7 @@ public partial class SxAdminRoleListConnected : ComponentBase, IDisposable
             else if (_editingRole is not null)
             {
                 _editingRole.Description = _editingRoleDescription.Trim();
+                await _provider.UpdateRoleAsync(_editingRole);
                 await OnRoleEdited.InvokeAsync(_editingRole);
 
                 ToastService.Notify($"Role '{_editingRole.Name}' updated.", "Success", ToastAppearance.Success);

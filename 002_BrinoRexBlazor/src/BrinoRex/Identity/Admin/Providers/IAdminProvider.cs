@@ -14,6 +14,8 @@ public interface IAdminProvider
     /// <summary>All realm roles and the roles of every client.</summary>
     Task<List<AdminRole>> GetRolesAsync();
     Task CreateRoleAsync(AdminRole role);
+    /// <summary>Saves the name and description of the role with the given role's id.</summary>
+    Task UpdateRoleAsync(AdminRole role);
     Task DeleteRoleAsync(string roleId);
     Task AssignUserRolesAsync(string userId, IEnumerable<string> roleIds);
     Task RemoveUserRolesAsync(string userId, IEnumerable<string> roleIds);

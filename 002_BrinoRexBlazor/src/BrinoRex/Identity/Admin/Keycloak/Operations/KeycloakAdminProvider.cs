@@ -100,6 +100,17 @@ public sealed class KeycloakAdminProvider : IAdminProvider
         }
     }
 
+    /// <summary>Updates the stored realm or client role, so its other fields (attributes) are kept.</summary>
+    public async Task UpdateRoleAsync(AdminRole role)
+    {
+        var (stored, clientInternalId) = await FindRoleAsync(role.Id);
+        var name = stored.Name;
+        stored.Name = role.Name;
+        stored.Description = role.Description;
+        if (clientInternalId is null) await _client.UpdateRealmRoleAsync(_realm, name, stored);
+        else await _client.UpdateClientRoleAsync(_realm, clientInternalId, name, stored);
+    }
+
     public async Task DeleteRoleAsync(string roleId)
     {
         var (role, clientInternalId) = await FindRoleAsync(roleId);
