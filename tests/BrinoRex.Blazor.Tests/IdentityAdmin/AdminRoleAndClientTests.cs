@@ -135,6 +135,23 @@ public class AdminRoleAndClientTests : AdminTestContext
     }
 
     [Fact]
+    public async Task Role_editor_drops_the_included_roles_when_switched_to_another_role()
+    {
+        await Server.CreateRealmRoleAsync("demo", new RoleRepresentation { Name = "bundle" });
+        var roles = await Server.GetRealmRolesAsync("demo");
+        Server.AddRealmComposite("demo", "bundle", roles.Single(r => r.Name == "offline_access").Id!);
+        var bundle = (await Server.GetRealmRolesAsync("demo")).Single(r => r.Name == "bundle");
+        var cut = Render<SxAdminRoleEditor>(p => p
+            .Add(x => x.Realm, "demo").Add(x => x.KeycloakClient, Server).Add(x => x.Role, bundle));
+        cut.WaitForAssertion(() => Assert.Single(cut.Instance.GetCompositeRoles()));
+
+        cut.Render(p => p.Add(x => x.Role, roles.Single(r => r.Name == "uma_authorization")));
+        Assert.Empty(cut.Instance.GetCompositeRoles());
+        cut.Render(p => p.Add(x => x.Role, new RoleRepresentation()));
+        Assert.Empty(cut.Instance.GetCompositeRoles());
+    }
+
+    [Fact]
     public async Task Client_list_shows_the_realms_clients()
     {
         await Server.CreateClientAsync("demo", new ClientRepresentation { ClientId = "shop", Name = "Shop" });

@@ -581,9 +581,9 @@ public class SxAdminRoleEditor : ComponentBase
     protected override async Task OnParametersSetAsync()
     {
         // This runs on every parameter set, not only the first. Whenever the parent supplies a
-        // non-null Role again, the name, description and composite flag are reset from it and the
-        // composites are fetched again, which drops unsaved edits. With a null Role the fields
-        // keep their current values.
+        // non-null Role again, the name, description, composite flag and included roles are reset
+        // from it and the composites are fetched again, which drops unsaved edits. With a null Role
+        // the fields keep their current values.
         if (Role is not null)
         {
             // A role with no name becomes an empty string, which leaves it invalid for saving
@@ -591,10 +591,12 @@ public class SxAdminRoleEditor : ComponentBase
             _name = Role.Name ?? "";
             _description = Role.Description;
             _isComposite = Role.Composite;
+            _compositeRealmRoles = [];
+            _compositeClientRoles = [];
 
             // Composites are only fetched for an existing role, because the lookup goes by the
-            // role's stored name. A new role starts with whatever lists the component already
-            // holds.
+            // role's stored name. A new or non-composite role starts with empty lists, so it never
+            // keeps the included roles of a role shown before.
             if (_isComposite && !IsNew)
             {
                 await LoadCompositeRoles();
