@@ -164,6 +164,19 @@ public class AdminRoleAndClientTests : AdminTestContext
     }
 
     [Fact]
+    public async Task Client_list_view_roles_shows_the_chosen_clients_roles()
+    {
+        var shop = await Server.CreateClientAsync("demo", new ClientRepresentation { ClientId = "shop" });
+        await Server.CreateClientRoleAsync("demo", shop, new RoleRepresentation { Name = "buyer" });
+
+        var cut = Render<SxAdminClientList>(p => p.Add(x => x.KeycloakClient, Server).Add(x => x.Realm, "demo"));
+        cut.WaitForAssertion(() => cut.Find("button[title='View Roles']").Click());
+
+        cut.WaitForAssertion(() => Assert.Contains("buyer", cut.FindComponent<SxAdminRoleList>().Markup));
+        Assert.DoesNotContain("offline_access", cut.FindComponent<SxAdminRoleList>().Markup);
+    }
+
+    [Fact]
     public async Task Connected_client_list_saves_settings_without_turning_off_direct_access_grants()
     {
         await Server.CreateClientAsync("demo", new ClientRepresentation { ClientId = "cli", DirectAccessGrantsEnabled = true });

@@ -463,6 +463,7 @@ public class SxAdminClientList : ComponentBase
                 dialog.AddComponentParameter(191, "Realm", Realm);
                 dialog.AddComponentParameter(192, "HeaderText", "");
                 dialog.AddComponentParameter(193, "KeycloakClient", KeycloakClient);
+                dialog.AddComponentParameter(194, "ClientId", _selectedClient.Id);
                 dialog.CloseComponent();
             }
         }));

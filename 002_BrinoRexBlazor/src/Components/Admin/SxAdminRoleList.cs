@@ -17,6 +17,8 @@ public class SxAdminRoleList : ComponentBase
     [Parameter] public string HeaderText { get; set; } = "Role Management";
     [Parameter] public string Realm { get; set; } = "master";
     [Parameter] public BrinoRex.Identity.Admin.Keycloak.IKeycloakAdminClient? KeycloakClient { get; set; }
+    /// <summary>Internal id of a client whose roles to show: the list opens on the client tab with it chosen.</summary>
+    [Parameter] public string? ClientId { get; set; }
     [Parameter] public EventCallback<RoleRepresentation> OnRoleAdded { get; set; }
     [Parameter] public EventCallback<RoleRepresentation> OnRoleEdited { get; set; }
     [Parameter] public EventCallback<RoleRepresentation> OnRoleDeleted { get; set; }
@@ -29,6 +31,7 @@ public class SxAdminRoleList : ComponentBase
     private string? _error;
     private string _activeTab = "realm";
     private string? _selectedClientId;
+    private string? _givenClientId;
     private bool _editorDialogOpen;
     private RoleRepresentation? _editingRole;
     private SxAdminRoleEditor? _roleEditor;
@@ -580,10 +583,18 @@ public class SxAdminRoleList : ComponentBase
 
     /// <summary>
     /// Runs on every parameter update from the parent, so each parent re-render refetches client
-    /// roles while the client tab has a selection. Realm roles are not refetched here.
+    /// roles while the client tab has a selection. Realm roles are not refetched here. A ClientId
+    /// is chosen, on the client tab, when it is first given or changes; a tab or client the user
+    /// picks afterwards then stands.
     /// </summary>
     protected override async Task OnParametersSetAsync()
     {
+        if (!string.IsNullOrEmpty(ClientId) && ClientId != _givenClientId)
+        {
+            _givenClientId = ClientId;
+            _selectedClientId = ClientId;
+            _activeTab = "client";
+        }
         if (!string.IsNullOrEmpty(_selectedClientId) && _activeTab == "client")
         {
             await LoadClientRoles();
