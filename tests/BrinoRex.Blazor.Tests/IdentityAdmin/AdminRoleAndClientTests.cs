@@ -152,6 +152,17 @@ public class AdminRoleAndClientTests : AdminTestContext
     }
 
     [Fact]
+    public void Role_editor_keeps_a_typed_name_when_the_parent_renders_the_same_role_again()
+    {
+        var role = new RoleRepresentation();
+        var cut = Render<SxAdminRoleEditor>(p => p.Add(x => x.Realm, "demo").Add(x => x.KeycloakClient, Server).Add(x => x.Role, role));
+        cut.FindAll("input").First().Change("mixer");
+
+        cut.Render(p => p.Add(x => x.Role, role));
+        Assert.Equal("mixer", cut.Instance.GetRole()?.Name);
+    }
+
+    [Fact]
     public async Task Client_list_shows_the_realms_clients()
     {
         await Server.CreateClientAsync("demo", new ClientRepresentation { ClientId = "shop", Name = "Shop" });

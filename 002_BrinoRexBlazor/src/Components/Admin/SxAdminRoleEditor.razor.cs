@@ -89,6 +89,7 @@ public class SxAdminRoleEditor : ComponentBase
     private List<RoleRepresentation> _availableClientRoles = [];
     private string? _pickerClientId;
     private bool _loadingAvailable;
+    private RoleRepresentation? _shownRole;
 
     #endregion
 
@@ -580,12 +581,13 @@ public class SxAdminRoleEditor : ComponentBase
     /// <inheritdoc />
     protected override async Task OnParametersSetAsync()
     {
-        // This runs on every parameter set, not only the first. Whenever the parent supplies a
-        // non-null Role again, the name, description, composite flag and included roles are reset
-        // from it and the composites are fetched again, which drops unsaved edits. With a null Role
-        // the fields keep their current values.
-        if (Role is not null)
+        // This runs on every parameter set, not only the first. When the parent supplies another
+        // non-null Role, the name, description, composite flag and included roles are reset from it
+        // and the composites are fetched again; a re-render with the same Role keeps unsaved edits.
+        // With a null Role the fields keep their current values.
+        if (Role is not null && !ReferenceEquals(Role, _shownRole))
         {
+            _shownRole = Role;
             // A role with no name becomes an empty string, which leaves it invalid for saving
             // until a name is entered.
             _name = Role.Name ?? "";
